@@ -1,0 +1,11 @@
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+#nullable disable
+/// <summary>
+/// Single explicit initialisation entry point.
+/// </summary>
+public interface IInit
+{
+  void Init();
+}

@@ -1,0 +1,65 @@
+using System;
+using UnityEngine;
+using Random = UnityEngine.Random;
+
+public class NotificationsMng : MonoBehaviour {
+
+	#region Singleton
+
+	public static NotificationsMng Instance;
+	public NotificationsMng() {
+		Instance = this;
+	}
+
+	#endregion
+
+	public delegate void HasReceivedNotification(int nb);
+	public event HasReceivedNotification onHasReceivedNotification;
+
+	int nbMessagesUnread = 0;
+	int nbNotificationsUnread = 0;
+	public int NbMessagesUnread { get { return nbMessagesUnread; } }
+	public int NbNotificationsUnread { get { return nbNotificationsUnread; } }
+
+	public void LoadUnreadMessages() {
+		API.DoSingleApiCall(new APICall("messaging.totalUnread", null, (Data data, ErrorsData errors) => {
+			if(errors != null && errors.HasErrors())
+					return;
+
+			if(data.Exist("totalUnread"))
+				SetUnreadMessages(data.Get<int>("totalUnread"));
+		}));
+	}
+
+	public void LoadUnreadNotifications() {
+		API.DoSingleApiCall(new APICall("notifications.totalUnread", null, (Data data, ErrorsData errors) => {
+			if(errors != null && errors.HasErrors())
+					return;
+
+			if (data.Exist("totalUnread"))
+				SetUnreadNotifications(data.Get<int>("totalUnread"));
+		}));
+	}
+
+	public void SetUnreadMessages(int n) {
+		nbMessagesUnread = Mathf.Max(0, n);
+
+		if(onHasReceivedNotification != null)
+			onHasReceivedNotification(NbMessagesUnread + nbNotificationsUnread);
+	}
+
+	public void SetUnreadNotifications(int m) {
+		nbNotificationsUnread = Mathf.Max(0, m);
+
+		if (onHasReceivedNotification != null)
+			onHasReceivedNotification(NbMessagesUnread + nbNotificationsUnread);
+	}
+
+	public void DecrementUnreadMessages(int n = 1) {
+		SetUnreadMessages(nbMessagesUnread - n);
+	}
+
+	public void DecrementUnreadNotifications(int n = 1) {
+		SetUnreadNotifications(nbNotificationsUnread - n);
+	}
+}

@@ -1,0 +1,27 @@
+using UnityEngine;
+
+namespace UI.Desktop
+{
+    /// <summary>
+    /// Kate dialog — desktop: the standard direct sheet, animated by the shared fade slide.
+    /// </summary>
+    public sealed class KateDialogComposition : NewUI.IKateDialogUITKViewComposition
+    {
+        readonly NewUI.IKateDialogUITKViewCompositionHost v;
+        public KateDialogComposition(NewUI.IKateDialogUITKViewCompositionHost host) { v = host; }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        static void Register()
+        {
+            UR.Game.Screens.UiCompositions.Register<NewUI.IKateDialogUITKViewCompositionHost, NewUI.IKateDialogUITKViewComposition>(
+                UR.Game.Screens.UiPlatform.Desktop, h => new KateDialogComposition(h));
+        }
+
+        public UR.Game.Screens.UiPlatform Kind => UR.Game.Screens.UiPlatform.Desktop;
+
+        /// <summary>
+        /// Animates the chat element, not a separate sheet, with the shared sheet-in slide.
+        /// </summary>
+        public void AnimateIn() { NewUI.UiKit.SheetIn(v.Chat); }
+    }
+}

@@ -1,0 +1,39 @@
+using UnityEngine;
+using NewUI;
+
+/// <summary>
+/// Façade for the TeamBattle forfeit UITK surface
+/// Always resolves to TeamBattleUITKView.Instance and no-ops otherwise.
+/// </summary>
+public class TeamBattleForfeitView : MonoBehaviour
+{
+	public static TeamBattleForfeitView Instance;
+
+	public TeamBattleForfeitView()
+	{
+		Instance = this;
+	}
+
+	/// <summary>
+	/// Activates this object even without the UITK view, which only makes the forwarding a no-op.
+	/// </summary>
+	public void Show()
+	{
+		gameObject.SetActive(true);
+		if (TeamBattleUITKView.Instance != null) TeamBattleUITKView.Instance.ShowForfeit();
+	}
+
+	/// <summary>
+	/// The UITK surface is hidden first, then this object.
+	/// </summary>
+	public void Hide()
+	{
+		if (TeamBattleUITKView.Instance != null) TeamBattleUITKView.Instance.HideForfeit();
+		gameObject.SetActive(false);
+	}
+
+	public void Refresh()
+	{
+		if (TeamBattleUITKView.Instance != null) TeamBattleUITKView.Instance.RefreshForfeit();
+	}
+}

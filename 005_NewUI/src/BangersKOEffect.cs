@@ -1,0 +1,25 @@
+using UnityEngine;
+
+public class BangersKOEffect : KOEffect {
+
+    public override void ShowEffect(SpriteRenderer affectedCard, bool isTargetPlayer) {
+        SoundMng.Instance.PlaySFX("ko_bangers_*", 1f);
+        koGameObject.SetActive(true);
+        koGameObject.GetComponent<ParticleSystem>().Play();
+
+        // The card is removed and life updated 1.25 s before the end; koDuration should be at
+        // least 1.25 s.
+        LeanTween.delayedCall(koDuration - 1.25f,
+			() => {
+				Destroy(affectedCard);
+				if (isTargetPlayer) {
+					BattleScene.Instance.PlayerInBattleUI.RemoveLife(BattleMng.Instance.CurrentBattle.Player.Life);
+				} else {
+					BattleScene.Instance.OpponentInBattleUI.RemoveLife(BattleMng.Instance.CurrentBattle.Opponent.Life);
+				}
+			});
+
+        // Hiding at koDuration leaves the particles 1.25 s after the card goes.
+        LeanTween.delayedCall(koDuration, () => { koGameObject.SetActive(false);});
+    }
+}

@@ -1,0 +1,6 @@
+using UR.Game.Screens;
+
+/// <summary>
+/// Marker contract exposing only the platform.
+/// </summary>
+public interface IMarketFiltersUIComposition { UiPlatform Kind { get; } }

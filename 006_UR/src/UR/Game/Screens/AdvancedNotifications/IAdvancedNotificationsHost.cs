@@ -1,0 +1,10 @@
+namespace UR.Game.Screens.AdvancedNotifications
+{
+    /// <summary>
+    /// Host check polled before toasts are shown.
+    /// </summary>
+    public interface IAdvancedNotificationsHost
+    {
+        bool Ready { get; }
+    }
+}
