@@ -1842,16 +1842,16 @@ public class FightFXsUI : MonoBehaviour
         bool matches;
         switch (weather.ID)
         {
-            case WeatherConfig.WEATHER.Drought:
+            case WeatherConfig.WEATHER.DROUGHT:
                 // A weather entry is matched by kind and size. Drought drains pillz and Storm
                 // drains life by at most the weather's absolute value. Sunny adds pillz of exactly
                 // that value.
                 matches = !isLife && decrease && quantity <= weatherValue;
                 break;
-            case WeatherConfig.WEATHER.Storm:
+            case WeatherConfig.WEATHER.STORM:
                 matches = isLife && decrease && quantity <= weatherValue;
                 break;
-            case WeatherConfig.WEATHER.Sunny:
+            case WeatherConfig.WEATHER.SUNNY:
                 matches = !isLife && !decrease && quantity == weatherValue;
                 break;
             default:

@@ -145,16 +145,16 @@ public class RiftArenaUI : MonoBehaviour
         // this order, or a matching case throws IndexOutOfRange.
         switch (RiftMng.Instance.CurrentRift.Stage.GetWeather())
         {
-            case RiftConfig.WEATHER.WINDY:
+            case RiftConfig.WEATHER.WIND:
                 weathers[0].SetActive(true);
                 break;
-            case RiftConfig.WEATHER.FOGGY:
+            case RiftConfig.WEATHER.FOG:
                 weathers[1].SetActive(true);
                 break;
             case RiftConfig.WEATHER.BLIZZARD:
                 weathers[2].SetActive(true);
                 break;
-            case RiftConfig.WEATHER.RAINY:
+            case RiftConfig.WEATHER.RAIN:
                 weathers[3].SetActive(true);
                 break;
             case RiftConfig.WEATHER.STORM:
@@ -166,13 +166,13 @@ public class RiftArenaUI : MonoBehaviour
             case RiftConfig.WEATHER.MAGNETIC_STORM:
                 weathers[6].SetActive(true);
                 break;
-            case RiftConfig.WEATHER.ASHES_AND_CLOUDS:
+            case RiftConfig.WEATHER.ASH_CLOUDS:
                 weathers[7].SetActive(true);
                 break;
-            case RiftConfig.WEATHER.AURORA:
+            case RiftConfig.WEATHER.AURORA_BOREALIS:
                 weathers[8].SetActive(true);
                 break;
-            case RiftConfig.WEATHER.RADIOACTIVE:
+            case RiftConfig.WEATHER.RADIOACTIVITY:
                 weathers[9].SetActive(true);
                 break;
         }

@@ -114,13 +114,13 @@ public class RiftMapUI : MonoBehaviour
                 if (Path == null) return null;
                 switch (Path.Stage.GetWeather())
                 {
-                    case RiftConfig.WEATHER.WINDY:
+                    case RiftConfig.WEATHER.WIND:
                         return Resources.Load<Sprite>("UITK/RiftMap/wind");
-                    case RiftConfig.WEATHER.FOGGY:
+                    case RiftConfig.WEATHER.FOG:
                         return Resources.Load<Sprite>("UITK/RiftMap/foggy");
                     case RiftConfig.WEATHER.BLIZZARD:
                         return Resources.Load<Sprite>("UITK/RiftMap/blizzard");
-                    case RiftConfig.WEATHER.RAINY:
+                    case RiftConfig.WEATHER.RAIN:
                         return Resources.Load<Sprite>("UITK/RiftMap/rainy");
                     case RiftConfig.WEATHER.STORM:
                         return Resources.Load<Sprite>("UITK/RiftMap/storm");
@@ -128,11 +128,11 @@ public class RiftMapUI : MonoBehaviour
                         return Resources.Load<Sprite>("UITK/RiftMap/sandstorm");
                     case RiftConfig.WEATHER.MAGNETIC_STORM:
                         return Resources.Load<Sprite>("UITK/RiftMap/magnetic-storm");
-                    case RiftConfig.WEATHER.ASHES_AND_CLOUDS:
+                    case RiftConfig.WEATHER.ASH_CLOUDS:
                         return Resources.Load<Sprite>("UITK/RiftMap/ashesClouds");
-                    case RiftConfig.WEATHER.AURORA:
+                    case RiftConfig.WEATHER.AURORA_BOREALIS:
                         return Resources.Load<Sprite>("UITK/RiftMap/aurora");
-                    case RiftConfig.WEATHER.RADIOACTIVE:
+                    case RiftConfig.WEATHER.RADIOACTIVITY:
                         return Resources.Load<Sprite>("UITK/RiftMap/radioactive");
                     case RiftConfig.WEATHER.ACID_HAIL:
                         return Resources.Load<Sprite>("UITK/RiftMap/unknown");

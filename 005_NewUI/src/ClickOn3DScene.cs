@@ -1,0 +1,1 @@
+public class ClickOn3DScene : UnityEngine.MonoBehaviour {}

@@ -1,0 +1,1 @@
+public class CustomCurvesMng : UnityEngine.MonoBehaviour {}
