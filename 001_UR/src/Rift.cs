@@ -11,6 +11,7 @@ public class Rift : ServerObject
     private int dateCreation;
     private long timeExpiration;
     private bool prismaticMode;
+    private bool isTutorial;
     private int playerLives;
     private int playerMaxLives;
     private int playerShield;
@@ -31,12 +32,14 @@ public class Rift : ServerObject
     private RiftHand opponentHand;
     private RiftPerk lastOpponentPerk;
     private RiftBonus playerLeaderBonusGlobalAbility;
+    private List<int> winrates = new List<int>();
 
     public int ID { get { return id; } }
     public RiftConfig.STEP Step { get { return RiftConfig.Parse(step, RiftConfig.STEP.NONE); } }
     public int DateCreation { get { return dateCreation; } }
     public long TimeExpiration { get { return timeExpiration; } }
     public bool PrismaticMode { get { return prismaticMode; } }
+    public bool IsTutorial { get { return isTutorial; } }
     public int PlayerLives { get { return playerLives; } }
     public int PlayerMaxLives { get { return playerMaxLives; } }
     public int PlayerShield { get { return playerShield; } }
@@ -57,6 +60,8 @@ public class Rift : ServerObject
     public RiftHand OpponentHand { get { return opponentHand; } }
     public RiftPerk LastOpponentPerk { get { return lastOpponentPerk; } }
     public RiftBonus PlayerLeaderBonusGlobalAbility { get { return playerLeaderBonusGlobalAbility; } }
+    /// <summary>The player's chance to win each lane, in percent; below 0 when the weather hides it.</summary>
+    public List<int> Winrates { get { return winrates; } }
 
     public Rift(Data data)
     {
@@ -72,6 +77,7 @@ public class Rift : ServerObject
         else if (key.Equals("playerHand", StringComparison.OrdinalIgnoreCase)) playerHand = new RiftHand(d);
         else if (key.Equals("opponentHand", StringComparison.OrdinalIgnoreCase)) opponentHand = new RiftHand(d);
         else if (key.Equals("lastOpponentPerk", StringComparison.OrdinalIgnoreCase)) lastOpponentPerk = value == null ? null : new RiftPerk(d);
+        else if (key.Equals("winrates", StringComparison.OrdinalIgnoreCase) && value is List<object>) winrates = ((List<object>)value).ConvertAll(o => Convert.ToInt32(o));
         else if (key.Equals("playerLeaderBonusGlobalAbility", StringComparison.OrdinalIgnoreCase)) playerLeaderBonusGlobalAbility = value == null ? null : new RiftBonus(d);
         base.SetSpecificData(key, value);
     }
