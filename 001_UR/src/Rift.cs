@@ -35,7 +35,7 @@ public class Rift : ServerObject
     private List<int> winrates = new List<int>();
 
     public int ID { get { return id; } }
-    public RiftConfig.STEP Step { get { return RiftConfig.Parse(step, RiftConfig.STEP.NONE); } }
+    public RiftConfig.STEP Step { get { return RiftConfig.Parse(step, RiftConfig.STEP.NONE); } set { step = value; } }
     public int DateCreation { get { return dateCreation; } }
     public long TimeExpiration { get { return timeExpiration; } }
     public bool PrismaticMode { get { return prismaticMode; } }

@@ -658,7 +658,7 @@ public class BattleScene : MonoBehaviour
             // New forfeit vote
             else
             {
-                TeamBattleHandler.Forfeit(TeamBattleMng.Instance.CurrentTeam.TeamBattle.ID);
+                TeamBattleHandler.Forfeit(TeamBattleMng.Instance.CurrentTeam.TeamBattle.ID, null);
             }
         }
         else

@@ -1912,7 +1912,7 @@ public class CardPrefab : MonoBehaviour
     {
         if (BattleScene.Instance != null && BattleMng.Instance != null && BattleMng.Instance.CurrentBattle != null && BattleMng.Instance.CurrentBattle.Opponent != null && this.CardInBattle != null)
         {
-            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.PLAYER_HOVER_CARD, CardInBattle.InBattleID.ToString());
+            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.HOVER_CARD, CardInBattle.InBattleID.ToString());
             // tilt only my own card, only while it has not been played
             if (CardInBattle.IsPlayerCard && CardInBattle.RoundPlayed < 0) GetComponent<CardTilt>()?.SetHovered(true);
             if (hoverEffect != null && this.CardInBattle.IsPlayerCard && this.CardInBattle.RoundPlayed < 0 && Selected != this && !InDuel()) // own unplayed card only
@@ -1946,7 +1946,7 @@ public class CardPrefab : MonoBehaviour
     {
         if (BattleScene.Instance != null && BattleMng.Instance != null && BattleMng.Instance.CurrentBattle != null && BattleMng.Instance.CurrentBattle.Opponent != null && this.CardInBattle != null)
         {
-            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.PLAYER_UNHOVER_CARD, CardInBattle.InBattleID.ToString());
+            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.UNHOVER_CARD, CardInBattle.InBattleID.ToString());
             if (hoverEffect != null && this.CardInBattle.IsPlayerCard)
             {
                 hoverEffect.SetActive(false);

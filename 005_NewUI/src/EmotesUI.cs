@@ -110,7 +110,7 @@ public class EmotesUI : MonoBehaviour
         {
             StartCooldown();
 
-            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.DIRECT_EMOTE, ((int)emote).ToString(), "");
+            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.EMOTE, ((int)emote).ToString(), "");
         }
 
         ShowEmote(emote, PlayerMng.Instance.Player);

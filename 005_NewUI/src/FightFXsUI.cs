@@ -202,7 +202,7 @@ public class FightFXsUI : MonoBehaviour
     static bool HasStrikeBack(PlayerInBattle player)
     {
         foreach (CardInBattle card in player.CharacterList)
-            if (card.Ability.AbilityData != null && card.Ability.AbilityData.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.StrikeBack) return true;
+            if (card.Ability.AbilityData != null && card.Ability.AbilityData.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.STRIKE_BACK) return true;
         return false;
     }
 
@@ -223,8 +223,8 @@ public class FightFXsUI : MonoBehaviour
         if (card.InfiltratedClanID >= 0) view.FxInfiltrated(isPlayerCard);
         AbilitiesConfig.SPECIAL_ACTION special = card.Ability.AbilityData != null
             ? card.Ability.AbilityData.SpecialAction
-            : AbilitiesConfig.SPECIAL_ACTION.None;
-        if (special == AbilitiesConfig.SPECIAL_ACTION.NoLimits)
+            : AbilitiesConfig.SPECIAL_ACTION.NONE;
+        if (special == AbilitiesConfig.SPECIAL_ACTION.CANCEL_MIN_MAX)
         {
             view.FxClampBadge(isPlayerCard, T._("No limits"));
             return;
@@ -399,7 +399,7 @@ public class FightFXsUI : MonoBehaviour
 
     private static bool IsPlainModifier(AbilityData aD)
     {
-        return aD != null && (aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Increase || aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Decrease);
+        return aD != null && (aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE || aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.DECREASE);
     }
 
     private void ShowBlockedStamp(bool isPlayerCard)
@@ -421,9 +421,9 @@ public class FightFXsUI : MonoBehaviour
     private static bool IsCopyAction(AbilityData aD)
     {
         if (aD == null) return false;
-        return aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Copy
-            || aD.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.CopyAbility
-            || aD.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.CopyBonus;
+        return aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.COPY
+            || aD.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.COPY_ABILITY
+            || aD.SpecialAction == AbilitiesConfig.SPECIAL_ACTION.COPY_BONUS;
     }
 
     public void ShowCopyFeedbacks(List<bool> stoppedAbilities)
@@ -478,16 +478,16 @@ public class FightFXsUI : MonoBehaviour
         bool tuneOut = false;
         CardInBattle player = playerCard.CardInBattle;
         CardInBattle opponent = opponentCard.CardInBattle;
-        if (player.Ability.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.TuneOut && !stoppedAbilities[0]
+        if (player.Ability.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.SIMPLIFY && !stoppedAbilities[0]
             && Rules.IsAbilityRequirementsMet(Bm.CurrentBattle, player.InfiltratedClanID, true, player.Ability.AbilityData, player.PillzUsed))
             tuneOut = true;
-        if (player.Bonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.TuneOut && !stoppedAbilities[1]
+        if (player.Bonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.SIMPLIFY && !stoppedAbilities[1]
             && Rules.IsAbilityRequirementsMet(Bm.CurrentBattle, player.InfiltratedClanID, true, player.Bonus.AbilityData, player.PillzUsed))
             tuneOut = true;
-        if (opponent.Ability.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.TuneOut && !stoppedAbilities[2]
+        if (opponent.Ability.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.SIMPLIFY && !stoppedAbilities[2]
             && Rules.IsAbilityRequirementsMet(Bm.CurrentBattle, opponent.InfiltratedClanID, false, opponent.Ability.AbilityData, opponent.PillzUsed))
             tuneOut = true;
-        if (opponent.Bonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.TuneOut && !stoppedAbilities[3]
+        if (opponent.Bonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.SIMPLIFY && !stoppedAbilities[3]
             && Rules.IsAbilityRequirementsMet(Bm.CurrentBattle, opponent.InfiltratedClanID, false, opponent.Bonus.AbilityData, opponent.PillzUsed))
             tuneOut = true;
         return tuneOut;
@@ -495,15 +495,15 @@ public class FightFXsUI : MonoBehaviour
 
     private static bool AffectsPlayerSide(bool isPlayer, AbilityData aD)
     {
-        return isPlayer && aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.Self
-            || aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.Both
-            || !isPlayer && aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.Opponent;
+        return isPlayer && aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.PLAYER
+            || aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.BOTH
+            || !isPlayer && aD.SideAffected == AbilitiesConfig.SITE_AFFECTED.OPPONENT;
     }
 
     public void ShowPreRevealAbility(List<bool> stoppedAbilities, bool isPlayer, CardInBattle emitterCard, CardInBattle opponentCard, Ability ability, Ability otherAbility, Ability otherBonus)
     {
         AbilityData aD = ability.AbilityData;
-        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Power || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)
+        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)
         {
             // AffectsPlayerSide picks which card is changed, not who emitted. Protection comes
             // from the target's own side (indices 0/1 protect the player card when the opponent
@@ -547,7 +547,7 @@ public class FightFXsUI : MonoBehaviour
                 }
             }
         }
-        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Damages || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)
+        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)
         {
             if (AffectsPlayerSide(isPlayer, aD))
             {
@@ -597,32 +597,32 @@ public class FightFXsUI : MonoBehaviour
     public bool ShouldProtectPowerModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Power, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Power, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
         return result;
     }
 
     public bool ShouldStopPowerModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Power, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Power, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
         return result;
     }
 
     public bool ShouldProtectDamagesModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Damages, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Damages, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
         return result;
     }
 
     public bool ShouldStopDamagesModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Damages, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Damages, AbilitiesConfig.ATTRIBUTE_AFFECTED.PowerAndDamages)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES, AbilitiesConfig.ATTRIBUTE_AFFECTED.POWER_AND_DAMAGES)) result = true;
         return result;
     }
 
@@ -745,11 +745,11 @@ public class FightFXsUI : MonoBehaviour
 
         switch (aD.AttributeAction)
         {
-            case AbilitiesConfig.ATTRIBUTE_ACTION.Cap:
+            case AbilitiesConfig.ATTRIBUTE_ACTION.LIMIT:
                 // Cap only lowers a value. A value already at or below the modifier is kept.
                 if (valueToModify > modifier) valueToModify = modifier;
                 break;
-            case AbilitiesConfig.ATTRIBUTE_ACTION.Increase:
+            case AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE:
                 if (cancelMinMax)
                 {
                     valueToModify += modifier;
@@ -764,7 +764,7 @@ public class FightFXsUI : MonoBehaviour
                     }
                 }
                 break;
-            case AbilitiesConfig.ATTRIBUTE_ACTION.Decrease:
+            case AbilitiesConfig.ATTRIBUTE_ACTION.DECREASE:
                 if (cancelMinMax)
                 {
                     valueToModify -= modifier;
@@ -779,7 +779,7 @@ public class FightFXsUI : MonoBehaviour
                     }
                 }
                 break;
-            case AbilitiesConfig.ATTRIBUTE_ACTION.TuneOut:
+            case AbilitiesConfig.ATTRIBUTE_ACTION.SIMPLIFY:
                 // TuneOut sets the value to 1 whatever it was.
                 valueToModify = 1;
                 break;
@@ -968,8 +968,8 @@ public class FightFXsUI : MonoBehaviour
     private static bool IsAttackModificationStop(AbilityData data)
     {
         return data != null
-            && data.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack
-            && data.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Stop;
+            && data.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK
+            && data.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION;
     }
 
     private static void FadeInSprite(SpriteRenderer sprite)
@@ -1092,7 +1092,7 @@ public class FightFXsUI : MonoBehaviour
     public void ShowPostRevealAbility(List<bool> stoppedAbilities, bool isPlayer, CardInBattle emitterCard, CardInBattle opponentCard, Ability ability, Ability otherAbility, Ability otherBonus)
     {
         AbilityData aD = ability.AbilityData;
-        if (aD.AttributeAffected != AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack) return;
+        if (aD.AttributeAffected != AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK) return;
 
         // The blocked flag belongs to the emitting side. Once set, that side's attack abilities
         // and attack bonuses are skipped.
@@ -1138,9 +1138,9 @@ public class FightFXsUI : MonoBehaviour
     public bool ShouldProtectAttackModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (!stoppedAbility && otherAbility.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Protection && otherAbility.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack)
+        if (!stoppedAbility && otherAbility.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT && otherAbility.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK)
             result = true;
-        if (!stoppedBonus && otherBonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Protection && otherBonus.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack)
+        if (!stoppedBonus && otherBonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT && otherBonus.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK)
             result = true;
         return result;
     }
@@ -1148,9 +1148,9 @@ public class FightFXsUI : MonoBehaviour
     public bool ShouldStopAttackModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (!stoppedAbility && otherAbility.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Stop && otherAbility.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack)
+        if (!stoppedAbility && otherAbility.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION && otherAbility.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK)
             result = true;
-        if (!stoppedBonus && otherBonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Stop && otherBonus.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Attack)
+        if (!stoppedBonus && otherBonus.AbilityData.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION && otherBonus.AbilityData.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK)
             result = true;
         return result;
     }
@@ -1277,7 +1277,7 @@ public class FightFXsUI : MonoBehaviour
     public void ShowPostFightAbility(List<bool> stoppedAbilities, bool isPlayer, CardInBattle emitterCard, CardInBattle opponentCard, Ability ability, Ability otherAbility, Ability otherBonus)
     {
         AbilityData aD = ability.AbilityData;
-        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Life || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)
+        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             if (AffectsPlayerSide(isPlayer, aD))
             {
@@ -1311,7 +1311,7 @@ public class FightFXsUI : MonoBehaviour
                 }
             }
         }
-        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)
+        if (aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             if (AffectsPlayerSide(isPlayer, aD))
             {
@@ -1349,32 +1349,32 @@ public class FightFXsUI : MonoBehaviour
     public bool ShouldProtectLifeModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Life, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Life, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
         return result;
     }
 
     public bool ShouldStopLifeModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Life, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Life, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
         return result;
     }
 
     public bool ShouldProtectPillzModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Protection, AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.PROTECT, AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
         return result;
     }
 
     public bool ShouldStopPillzModification(bool stoppedAbility, bool stoppedBonus, Ability otherAbility, Ability otherBonus)
     {
         bool result = false;
-        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
-        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.Stop, AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz, AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz)) result = true;
+        if (HasAction(stoppedAbility, otherAbility, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
+        if (HasAction(stoppedBonus, otherBonus, AbilitiesConfig.ATTRIBUTE_ACTION.STOP_MODIFICATION, AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ, AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)) result = true;
         return result;
     }
 
@@ -1778,8 +1778,8 @@ public class FightFXsUI : MonoBehaviour
         {
             if (aD == null) continue;
             AbilitiesConfig.SPECIAL_ACTION special = aD.SpecialAction;
-            bool fromOwn = isLife ? special == AbilitiesConfig.SPECIAL_ACTION.ConvertOwnLife : special == AbilitiesConfig.SPECIAL_ACTION.ConvertOwnPillz;
-            bool fromOpponent = isLife ? special == AbilitiesConfig.SPECIAL_ACTION.StealLife : special == AbilitiesConfig.SPECIAL_ACTION.StealPillz;
+            bool fromOwn = isLife ? special == AbilitiesConfig.SPECIAL_ACTION.CONVERT_DAMAGES_TO_LIFE : special == AbilitiesConfig.SPECIAL_ACTION.CONVERT_DAMAGES_TO_PILLZ;
+            bool fromOpponent = isLife ? special == AbilitiesConfig.SPECIAL_ACTION.CONVERT_OPPONENT_DAMAGES_TO_LIFE : special == AbilitiesConfig.SPECIAL_ACTION.CONVERT_OPPONENT_DAMAGES_TO_PILLZ;
             if (fromOwn | fromOpponent)
             {
                 // A steal ability sends the orb from the other side, while a convert-own ability
@@ -1811,9 +1811,9 @@ public class FightFXsUI : MonoBehaviour
             AbilityData aD = card.Ability != null ? card.Ability.AbilityData : null;
             // The leader card is found as the first roster card whose ability is a plain increase
             // of the same kind with exactly this quantity.
-            if (aD != null && aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Increase && aD.Value == quantity)
+            if (aD != null && aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE && aD.Value == quantity)
             {
-                if (isLife ? aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Life : aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz)
+                if (isLife ? aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE : aD.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ)
                 {
                     sourceName = card.Name;
                     return true;
@@ -1826,11 +1826,11 @@ public class FightFXsUI : MonoBehaviour
     private static bool HasMatchingGain(Ability ability, bool isLife)
     {
         AbilityData aD = ability != null ? ability.AbilityData : null;
-        if (aD == null || aD.AttributeAction != AbilitiesConfig.ATTRIBUTE_ACTION.Increase) return false;
+        if (aD == null || aD.AttributeAction != AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE) return false;
         AbilitiesConfig.ATTRIBUTE_AFFECTED affected = aD.AttributeAffected;
         if (!isLife)
-            return affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz;
-        return affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Life || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz;
+            return affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ;
+        return affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ;
     }
 
     private bool IsWeatherEntry(bool isLife, bool decrease, int quantity, out string weatherName)
@@ -1875,11 +1875,11 @@ public class FightFXsUI : MonoBehaviour
                 if (aD == null) continue;
                 AbilitiesConfig.ATTRIBUTE_AFFECTED affected = aD.AttributeAffected;
                 bool affectsValue = isLife
-                    ? affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Life || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz
-                    : affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.Pillz || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LifeAndPillz;
+                    ? affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ
+                    : affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || affected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ;
                 bool sameDirection = decrease
-                    ? aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Decrease
-                    : aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.Increase;
+                    ? aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.DECREASE
+                    : aD.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE;
                 if (affectsValue && sameDirection)
                 {
                     // This returns the first matching limit among both current cards, ability

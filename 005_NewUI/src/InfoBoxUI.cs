@@ -16,8 +16,8 @@ public class InfoBoxUI : MonoBehaviour
     {
         card = c;
         gameObject.SetActive(true);
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current != null) {
-            UR.Game.Presentation3D.NewUI.FightHud.Current.ShowInfobox(
+        if (NewUI.FightHud.Current != null) {
+            NewUI.FightHud.Current.ShowInfobox(
                 c.Name,
                 c.Clan != null ? c.Clan.Name : "",
                 c.Ability != null ? c.Ability.LongDescriptionInBattle : "",
@@ -29,8 +29,8 @@ public class InfoBoxUI : MonoBehaviour
 
     public void Hide()
     {
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current != null)
-            UR.Game.Presentation3D.NewUI.FightHud.Current.HideInfobox();
+        if (NewUI.FightHud.Current != null)
+            NewUI.FightHud.Current.HideInfobox();
         gameObject.SetActive(false);
     }
 

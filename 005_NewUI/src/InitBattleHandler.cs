@@ -148,7 +148,7 @@ public class InitBattleHandler  {
 			int pillz = 0;
 			foreach(var TB in BattleMng.Instance.CurrentBattle.Player.TeamBattleEffects) {
 				if(TB.ToPlayerID==BattleMng.Instance.CurrentBattle.Player.ID) {
-					bool minus = TB.AttributeAction==ATTRIBUTE_ACTION.MINUS;
+					bool minus = TB.AttributeAction==ATTRIBUTE_ACTION.DECREASE;
 					if(TB.AttributeAffected==ATTRIBUTE_AFFECTED.LIFE || TB.AttributeAffected==ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ) {
 						// Each matching effect overwrites the running value rather than adding to
 						// it, so with several effects on this player only the last LIFE or
@@ -172,7 +172,7 @@ public class InitBattleHandler  {
 				// Only effects aimed at this side's own ID are applied; effects in the list that
 				// target other players are skipped.
 				if(TB.ToPlayerID==BattleMng.Instance.CurrentBattle.Opponent.ID) {
-					bool minus = TB.AttributeAction==ATTRIBUTE_ACTION.MINUS;
+					bool minus = TB.AttributeAction==ATTRIBUTE_ACTION.DECREASE;
 					if(TB.AttributeAffected==ATTRIBUTE_AFFECTED.LIFE || TB.AttributeAffected==ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ) {
 						life = minus ? -1*TB.Quantity : TB.Quantity;
 					}
@@ -343,7 +343,7 @@ public class InitBattleHandler  {
 			foreach(CardPrefab cP in BattleScene.Instance.PlayerCards) {
 				// Only the first card with RANDOM_BASE_FIGHT triggers the sequence; the break
 				// stops the loop so the stamp and shake happen once per side.
-				if(cP.CardInBattle.Ability.AbilityData.SpecialAction==SPECIAL_ACTION.RANDOM_BASE_FIGHT) {
+				if(cP.CardInBattle.Ability.AbilityData.SpecialAction==SPECIAL_ACTION.RANDOM_ABILITIES) {
 					cP.ForceFightAbility();
 					if(FightHud.SuspenseEnabled && FightHud.Enabled && FightHud.Current != null) FightHud.Current.FxStamp(true, T._("Random!"), StampColor.Blue);
 					LeanTween.moveLocalZ(cP.gameObject, -10, 0.2f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
@@ -352,7 +352,7 @@ public class InitBattleHandler  {
 							foreach(CardPrefab _cP in BattleScene.Instance.PlayerCards) {
 								// The triggering card was already switched above; the others
 								// switch only after their hazard effect, 0.25 s later.
-								if(_cP.CardInBattle.Ability.AbilityData.SpecialAction!=SPECIAL_ACTION.RANDOM_BASE_FIGHT) {
+								if(_cP.CardInBattle.Ability.AbilityData.SpecialAction!=SPECIAL_ACTION.RANDOM_ABILITIES) {
 									LeanTween.moveLocalZ(_cP.gameObject, -10, 0.2f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 										_cP.PlayHazardEffect();
 										LeanTween.delayedCall(0.25f,()=> {
@@ -370,14 +370,14 @@ public class InitBattleHandler  {
 		}
 		if(AbilityFeedbackHandler.HasRandomAbilities(BattleMng.Instance.CurrentBattle.Opponent)) {
 			foreach(CardPrefab cP in BattleScene.Instance.OpponentCards) {
-				if(cP.CardInBattle.Ability.AbilityData.SpecialAction==SPECIAL_ACTION.RANDOM_BASE_FIGHT) {
+				if(cP.CardInBattle.Ability.AbilityData.SpecialAction==SPECIAL_ACTION.RANDOM_ABILITIES) {
 					cP.ForceFightAbility();
 					if(FightHud.SuspenseEnabled && FightHud.Enabled && FightHud.Current != null) FightHud.Current.FxStamp(false, T._("Random!"), StampColor.Blue);
 					LeanTween.moveLocalZ(cP.gameObject, -10, 0.2f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 						LeanTween.moveLocalZ(cP.gameObject, 0, 0.1f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 							((BattleScene.Instance.ArenaLayout.GetComponentInParent<ShakeThis>())).Shake(0.1f, 0.2f);
 							foreach(CardPrefab _cP in BattleScene.Instance.OpponentCards) {
-								if(_cP.CardInBattle.Ability.AbilityData.SpecialAction!=SPECIAL_ACTION.RANDOM_BASE_FIGHT) {
+								if(_cP.CardInBattle.Ability.AbilityData.SpecialAction!=SPECIAL_ACTION.RANDOM_ABILITIES) {
 									LeanTween.moveLocalZ(_cP.gameObject, -10, 0.2f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 										_cP.PlayHazardEffect();
 										LeanTween.delayedCall(0.25f,()=> {

@@ -30,7 +30,7 @@ public class OpponentInRiftUI : MonoBehaviour
         if (newShield > 0)
         {
             RiftFXsUI.Instance.SpawnShieldText("+" + newShield.ToString(), false,
-                RiftFXsUI.TEXT_COLOR.INCREASE);
+                RiftFXsUI.TEXT_COLOR.INCREASE, true);
         }
         oldShield = RiftMng.Instance.CurrentRift.OpponentShield;
     }
@@ -52,12 +52,12 @@ public class OpponentInRiftUI : MonoBehaviour
             if (tmpShield > damages)
             {
                 tmpShield -= damages;
-                RiftFXsUI.Instance.SpawnShieldText("-" + damages.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+                RiftFXsUI.Instance.SpawnShieldText("-" + damages.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
                 oldShield = tmpShield;
                 return;
             }
             damages -= tmpShield;
-            RiftFXsUI.Instance.SpawnShieldText("-" + tmpShield.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+            RiftFXsUI.Instance.SpawnShieldText("-" + tmpShield.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
             oldShield = 0;
 
         }
@@ -71,7 +71,7 @@ public class OpponentInRiftUI : MonoBehaviour
             {
                 tmpLife = 0;
             }
-            RiftFXsUI.Instance.SpawnBarText("-" + damages.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+            RiftFXsUI.Instance.SpawnBarText("-" + damages.ToString(), false, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
 
             // Checks the rift's own lives, not tmpLife, so the shake depends on RiftMng having
             // already applied the hit.

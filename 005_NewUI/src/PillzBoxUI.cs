@@ -33,7 +33,7 @@ public class PillzBoxUI : MonoBehaviour
 
         if (BattleScene.Instance != null && BattleMng.Instance.CurrentBattle != null)
         {
-            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.SELECT_CARD, card.CardInBattle.InBattleID.ToString(), "");
+            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.OPEN_PILLZBOX, card.CardInBattle.InBattleID.ToString(), "");
         }
 
 
@@ -52,9 +52,9 @@ public class PillzBoxUI : MonoBehaviour
 
         // ClearPillz resets fury, the bet log and pillzPlayed before the first refresh.
         ClearPillz();
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current != null)
+        if (NewUI.FightHud.Current != null)
         {
-            UR.Game.Presentation3D.NewUI.FightHud.Current.ShowPillzbox(
+            NewUI.FightHud.Current.ShowPillzbox(
                 this,
                 card.CardInBattle.Name,
                 card.CardInBattle.Clan != null ? card.CardInBattle.Clan.Name : "",
@@ -66,7 +66,7 @@ public class PillzBoxUI : MonoBehaviour
     
     private void PushUITKSnapshot(int currentAttack)
     {
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current == null || card == null) return;
+        if (NewUI.FightHud.Current == null || card == null) return;
         int pillzRemaining = BattleMng.Instance.CurrentBattle.Player.Pillz;
         int damage = previewDamage;
         // Overdose lowers the preview by 2, floored at 0; fury adds 2. Example: preview 5 gives 3
@@ -77,7 +77,7 @@ public class PillzBoxUI : MonoBehaviour
         // when a free pillz applies, or has overdose, which makes fury cost 0.
         bool furyEnabled = !BattleMng.Instance.IsFuryDisabledByWeather()
                            && (isOverdose || pillzRemaining >= (FuryCost + (SettingsMng.Instance.CurrentFreePillzIndex > 0 ? 1 : 0)));
-        UR.Game.Presentation3D.NewUI.FightHud.Current.RefreshPillzbox(
+        NewUI.FightHud.Current.RefreshPillzbox(
             pillzRemaining, pillzPlayed, pillzRemaining, currentAttack, damage,
             !isOverdose, fury, furyEnabled, isOverdose, isOverdoseEnabled,
             CanAddPillz, CanRemovePillz, FuryCost);
@@ -107,12 +107,12 @@ public class PillzBoxUI : MonoBehaviour
     public void Hide(bool keepPillzPlayed = false)
     {
 
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current != null)
-            UR.Game.Presentation3D.NewUI.FightHud.Current.HidePillzbox(keepPillzPlayed);
+        if (NewUI.FightHud.Current != null)
+            NewUI.FightHud.Current.HidePillzbox(keepPillzPlayed);
 
         if (card != null && BattleScene.Instance != null && BattleMng.Instance.CurrentBattle != null)
         {
-            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.DESELECT_CARD, card.CardInBattle.InBattleID.ToString(), "");
+            SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Opponent.ID, SocketMng.EVENT_TYPE.CLOSE_PILLZBOX, card.CardInBattle.InBattleID.ToString(), "");
 
             card.SetAbilityPillzCheck(false, false);
             card.SetBonusPillzCheck(false, false);

@@ -1,5 +1,5 @@
 using UnityEngine;
-using UR.Game.Presentation3D.NewUI;
+using NewUI;
 using UnityEngine.UI;
 using DG.Tweening;
 using TMPro;

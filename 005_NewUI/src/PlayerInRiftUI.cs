@@ -33,7 +33,7 @@ public class PlayerInRiftUI : MonoBehaviour
 			int diffShield = RiftMng.Instance.CurrentRift.PlayerShield - oldShield;
 			if (diffShield > 0)
 			{
-				RiftFXsUI.Instance.SpawnShieldText("+" + diffShield, true, RiftFXsUI.TEXT_COLOR.INCREASE);
+				RiftFXsUI.Instance.SpawnShieldText("+" + diffShield, true, RiftFXsUI.TEXT_COLOR.INCREASE, true);
 			}
 			oldShield = RiftMng.Instance.CurrentRift.PlayerShield;
 		}
@@ -54,13 +54,13 @@ public class PlayerInRiftUI : MonoBehaviour
 				if (dbgShield > damages)
 				{
 					dbgShield -= damages;
-					RiftFXsUI.Instance.SpawnShieldText("-" + damages, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+					RiftFXsUI.Instance.SpawnShieldText("-" + damages, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
 					oldShield = dbgShield;
 					return;
 				}
 
 				damages -= dbgShield;
-				RiftFXsUI.Instance.SpawnShieldText("-" + dbgShield, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+				RiftFXsUI.Instance.SpawnShieldText("-" + dbgShield, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
 				oldShield = 0;
 			}
 			else
@@ -77,7 +77,7 @@ public class PlayerInRiftUI : MonoBehaviour
 					dbgLives = 0;
 				}
 
-				RiftFXsUI.Instance.SpawnBarText("-" + damages, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE);
+				RiftFXsUI.Instance.SpawnBarText("-" + damages, true, RiftFXsUI.TEXT_COLOR.HIT_LIFE, false);
 				UITKDisplayLife = dbgLives;
 				UITKDisplayMax = RiftMng.Instance.CurrentRift.PlayerMaxLives;
 			}

@@ -42,7 +42,7 @@ public class ResultBattleHandler : MonoBehaviour
             // here.
             if (TeamBattleMng.Instance.CurrentTeam.TeamBattle.Step == 6)
             {
-                TeamBattleMng.Instance.CurrentTeam.TeamBattle.WatchingBattleTurnID = 0L;
+                TeamBattleMng.Instance.CurrentTeam.TeamBattle.WatchingBattleTurnID = 0;
                 ScenesMng.Instance.ShowHome(false);
             }
             else

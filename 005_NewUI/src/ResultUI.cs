@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UR.Game.Presentation3D.NewUI;
+using NewUI;
 
 /// <summary>
 /// Result screen: shows the outcome once per instance and handles menu, rematch, follow and message

@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UR;
 
 /// <summary>
 /// Scene controller for the rift arena. It reads the current rift from RiftMng, turns its step into
@@ -3099,13 +3100,13 @@ public class RiftScene : MonoBehaviour
                     case 3:
                         RiftFXsUI.Instance.SpawnBarText(
                             $"+{RiftMng.Instance.CurrentRift.LastOpponentPerk.Value}",
-                            false, RiftFXsUI.TEXT_COLOR.INCREASE);
+                            false, RiftFXsUI.TEXT_COLOR.INCREASE, true);
                         opponentInRiftUI.RefreshOpponentInfos();
                         break;
                     case 4:
                         RiftFXsUI.Instance.SpawnShieldText(
                             $"+{RiftMng.Instance.CurrentRift.LastOpponentPerk.Value}",
-                            false, RiftFXsUI.TEXT_COLOR.INCREASE);
+                            false, RiftFXsUI.TEXT_COLOR.INCREASE, true);
                         opponentInRiftUI.RefreshOpponentInfos();
                         break;
                 }

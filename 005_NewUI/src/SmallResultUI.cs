@@ -15,11 +15,11 @@ public class SmallResultUI : MonoBehaviour
 
         gameObject.SetActive(true);
 
-        if (UR.Game.Presentation3D.NewUI.FightHud.Current != null) {
+        if (NewUI.FightHud.Current != null) {
             var r = BattleMng.Instance.CurrentBattle.Result;
             int opLife = r.OpponentInBattle.Life;
             int plLife = r.PlayerInBattle.Life;
-            UR.Game.Presentation3D.NewUI.FightHud.Current.ShowSmallResult(
+            NewUI.FightHud.Current.ShowSmallResult(
                 r.Opponent.Name, opLife, r.OpponentInBattle.Pillz,
                 opLife > plLife, opLife < plLife,
                 hasOpponentLeft || opLife <= 0,

@@ -204,7 +204,7 @@ public class TeamBattleTipUI : MonoBehaviour
     {
         // The wire format is "card_pillz_round_fury" with fury as 1 or 0, e.g. "2_3_4_1"; ShowTip
         // splits on '_' in this same order.
-        SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Player.ID, SocketMng.EVENT_TYPE.TEAMBATTLE_TIP, (selectedCardPos.ToString() + "_" + pillzCount.ToString() + "_" + roundCount.ToString() + "_" + (fury ? 1 : 0).ToString()), "");
+        SocketMng.Instance.SendDirectEvent(BattleMng.Instance.CurrentBattle.Player.ID, SocketMng.EVENT_TYPE.SEND_TEAMMATE_TIP, (selectedCardPos.ToString() + "_" + pillzCount.ToString() + "_" + roundCount.ToString() + "_" + (fury ? 1 : 0).ToString()), "");
 
         // The sender records its own tip locally, since the event goes out to the other player
         // only.

@@ -42,7 +42,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
     public void OnNeedHelp()
     {
-        SocketMng.Instance.SendDirectEvent(mate.ID, SocketMng.EVENT_TYPE.TEAM_NEED_HELP_BUBBLE, "", "");
+        SocketMng.Instance.SendDirectEvent(mate.ID, SocketMng.EVENT_TYPE.ASK_TEAMMATE_HELP, "", "");
         ShowAskedHelp();
     }
 
@@ -114,13 +114,13 @@ public class TeamMateInBattleUI : MonoBehaviour
         effectText = effectText + "\n";
 
         // STAT affects both life and energy, so it passes both checks and builds a two-part line.
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=heartfull> ";
             modifyHealth = true;
         }
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=pillz>";
             modifyPillz = true;
@@ -193,13 +193,13 @@ public class TeamMateInBattleUI : MonoBehaviour
         var increase = ability.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE;
         effectText = effectText + "\n";
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=heartfull> ";
             modifyHealth = true;
         }
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=pillz>";
             modifyPillz = true;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TMPro;
 using UR;
 using UnityEngine;
-using UR.GameServer;
 
 public class VersusBattleHandler
 {

@@ -68,8 +68,8 @@ namespace NewUI
         /// </summary>
         bool ApplyRailBoardZoom(bool railOpen);
 
-        void SetRiftPlayerInfos(RiftHud.UITKSideInfosSnap snap);
-        void SetRiftOpponentInfos(RiftHud.UITKSideInfosSnap snap);
+        void SetRiftPlayerInfos(UR.Game.Screens.RiftHud.UITKSideInfosSnap snap);
+        void SetRiftOpponentInfos(UR.Game.Screens.RiftHud.UITKSideInfosSnap snap);
 
         void ShowRiftMap(RiftMapUI map);
         void HideRiftMap();

@@ -26,7 +26,8 @@ namespace Fight.Timeline
         Cancelled,
         ConditionFailed,
         AtLimit,
-        Copied
+        Copied,
+        Unchanged
     }
 
     /// <summary>

@@ -217,9 +217,9 @@ namespace Fight.Timeline
             // A zero or negative Value is refused, because the sign comes from AttributeAction
             // alone.
             if (d == null || d.Value <= 0 || d.IsInverted) return false;
-            if (d.PositionRequirement != AbilitiesConfig.POSITION_REQUIREMENT.DEFAULT_NO_REQUIREMENT
-                || d.PreviousRoundRequirement != AbilitiesConfig.PREVIOUS_ROUND_REQUIREMENT.DEFAULT_NO_REQUIREMENT
-                || d.CurrentRoundRequirement != AbilitiesConfig.CURRENT_ROUND_REQUIREMENT.DEFAULT_NO_REQUIREMENT) return false;
+            if (d.PositionRequirement != AbilitiesConfig.POSITION_REQUIREMENT.ANY
+                || d.PreviousRoundRequirement != AbilitiesConfig.PREVIOUS_ROUND_REQUIREMENT.ANY
+                || d.CurrentRoundRequirement != AbilitiesConfig.CURRENT_ROUND_REQUIREMENT.ANY) return false;
             if (d.ClanRequirement != null && d.ClanRequirement.Count > 0
                 || d.PreviousClanRequirement != null && d.PreviousClanRequirement.Count > 0
                 || d.OpponentClanRequirement != null && d.OpponentClanRequirement.Count > 0) return false;
@@ -229,26 +229,26 @@ namespace Fight.Timeline
                 || d.IsPillzLinked || d.IsLostLifeLinked || d.IsLostPillzLinked
                 || d.IsOpponentStarsLinked || d.IsClanmatesCountLinked || d.IsAntiClanmatesCountLinked
                 || d.IsPermanent || d.IsImmediatePermanent) return false;
-            if (d.SpecialAction != AbilitiesConfig.SPECIAL_ACTION.DEFAULT_NO_SPECIAL_ACTION) return false;
+            if (d.SpecialAction != AbilitiesConfig.SPECIAL_ACTION.NONE) return false;
 
             // Any action other than add or subtract gives sign 0 and is refused.
-            int sign = d.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.ADD ? 1
-                     : d.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.SUBTRACT ? -1 : 0;
+            int sign = d.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE ? 1
+                     : d.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.DECREASE ? -1 : 0;
             if (sign == 0) return false;
             FightStat stat;
             switch (d.AttributeAffected)
             {
                 // Abilities on PILLZ map to the Power stat.
                 case AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ: stat = FightStat.Power; break;
-                case AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGE: stat = FightStat.Damage; break;
+                case AbilitiesConfig.ATTRIBUTE_AFFECTED.DAMAGES: stat = FightStat.Damage; break;
                 case AbilitiesConfig.ATTRIBUTE_AFFECTED.ATTACK: stat = FightStat.Attack; break;
                 default: return false;
             }
             int target;
             switch (d.SideAffected)
             {
-                case AbilitiesConfig.SITE_AFFECTED.IS_ON_OWNER_SIDE: target = ownerPlayerID; break;
-                case AbilitiesConfig.SITE_AFFECTED.IS_ON_OPPONENT_SIDE: target = opponentPlayerID; break;
+                case AbilitiesConfig.SITE_AFFECTED.PLAYER: target = ownerPlayerID; break;
+                case AbilitiesConfig.SITE_AFFECTED.OPPONENT: target = opponentPlayerID; break;
                 default: return false;
             }
             mod = new RoundModifier {
