@@ -13,6 +13,8 @@ public class CardEvo : ServerObject {
 	private string hdPictureURL;
 	private string hdPictureURLNight;
 	private string ileMaskPictureURL;
+	private string ilePictureURL;
+	private string rampagePictureURL;
 	private List<Ability> abilities = new List<Ability>();
 
 	public int Level { get { return level; } }
@@ -24,6 +26,10 @@ public class CardEvo : ServerObject {
 	public string HDPictureURLNight { get { return hdPictureURLNight; } }
 	/// <summary>The holo mask drawn over serial #1 of an Immortal Legacy Edition copy.</summary>
 	public string ILEMaskPictureURL { get { return ileMaskPictureURL; } }
+	/// <summary>The picture of the Immortal Legacy Edition (state "i").</summary>
+	public string ILEPictureURL { get { return ilePictureURL; } }
+	/// <summary>The picture of the Rampage Edition (state "rp").</summary>
+	public string RampagePictureURL { get { return rampagePictureURL; } }
 
 	public CardEvo(Data data) {
 		SetData(data);

@@ -14,6 +14,7 @@ public class Club : ServerObject {
 	private int level;
 	private string grade;
 	private int gradeID;
+	private string gradeName;
 	private long creationTime;
 	private int forumID;
 	private int totalMembers;
@@ -35,6 +36,8 @@ public class Club : ServerObject {
 	/// <summary>The name of the grade held in the club.</summary>
 	public string Grade { get { return grade; } }
 	public int GradeID { get { return gradeID; } }
+	/// <summary>The name of the player's grade in the club (with GradeID).</summary>
+	public string GradeName { get { return gradeName; } }
 	public long CreationTime { get { return creationTime; } }
 	public int ForumID { get { return forumID; } }
 	public int TotalMembers { get { return totalMembers; } }
