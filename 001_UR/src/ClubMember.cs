@@ -16,7 +16,7 @@ public class ClubMember : ServerObject {
 	public int ClubID { get { return clubID; } }
 	public int GradeID { get { return gradeID; } }
 	public string GradeString { get { return grade ?? ""; } }
-	public bool IsPlayingWars { get { return isPlayingWars; } }
+	public bool IsPlayingWars { get { return isPlayingWars; } set { isPlayingWars = value; } }
 
 	public ClubMember(Data data) {
 		SetData(data);

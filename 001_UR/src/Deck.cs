@@ -19,7 +19,7 @@ public class Deck : ServerObject {
 	private string temporaryName;
 
 	public long ID { get { return id; } }
-	public string Name { get { return name; } }
+	public string Name { get { return name; } set { name = value ?? ""; } }
 	public bool IsCurrent { get { return isCurrent; } set { isCurrent = value; } }
 	public string TemporaryName { get { return temporaryName; } set { temporaryName = value; } }
 	public List<CardInDeck> TemporaryCharacters { get { return temporaryCharacters; } set { temporaryCharacters = value; } }
@@ -38,6 +38,11 @@ public class Deck : ServerObject {
 	public int Stars { get { return temporaryCharacters != null ? temporaryCharacters.Sum(c => c.Level) : stars; } }
 	public int Power { get { return temporaryCharacters != null && temporaryCharacters.All(c => c.Evos != null) ? temporaryCharacters.Sum(c => c.GetEvo() != null ? c.GetEvo().Power : 0) : power; } }
 	public int Damages { get { return temporaryCharacters != null && temporaryCharacters.All(c => c.Evos != null) ? temporaryCharacters.Sum(c => c.GetEvo() != null ? c.GetEvo().Damages : 0) : damages; } }
+
+	/// <summary>A new deck, not saved yet (no ID).</summary>
+	public Deck() {
+		temporaryName = "";
+	}
 
 	public Deck(Data data) {
 		SetData(data);

@@ -87,7 +87,7 @@ public class Player : ServerObject {
 	public string Name { get { return name; } }
 	public string PictureURL { get { return pictureURL; } }
 	public string Country { get { return country; } }
-	public string Bio { get { return bio; } }
+	public string Bio { get { return bio; } set { bio = value; } }
 	public string Email { get { return email; } }
 	/// <summary>The phone number used for 2FA, masked but its last 4 digits.</summary>
 	public string Number { get { return number; } set { number = value; } }
@@ -105,7 +105,7 @@ public class Player : ServerObject {
 	public int MaxDecks { get { return maxDecks; } }
 	public long RegistrationTime { get { return registrationTime; } }
 	public long NextLoginChangeAt { get { return nextLoginChangeAt; } }
-	public int Followers { get { return followers; } }
+	public int Followers { get { return followers; } set { followers = value; } }
 	/// <summary>This player is followed by the signed-in player.</summary>
 	public bool Followed { get { return followed; } set { followed = value; } }
 	/// <summary>This player follows the signed-in player.</summary>
@@ -123,7 +123,7 @@ public class Player : ServerObject {
 	public bool IsNPC { get { return isNPC; } }
 	public bool IsTutorialDone { get { return isTutorialDone; } }
 	public bool IsConfirmed { get { return isConfirmed; } }
-	public bool IsPasswordSet { get { return isPasswordSet; } }
+	public bool IsPasswordSet { get { return isPasswordSet; } set { isPasswordSet = value; } }
 	public bool Has2FA { get { return has2FA; } }
 	public bool IsMailBounced { get { return isMailBounced; } }
 	public bool IsMailCheckDue { get { return isMailCheckDue; } set { isMailCheckDue = value; } }

@@ -11,7 +11,7 @@ public class SeasonLevel : ServerObject {
 	/// <summary>The level number.</summary>
 	public int ID { get { return id; } }
 	public bool Available { get { return available; } }
-	public bool Claimed { get { return claimed; } }
+	public bool Claimed { get { return claimed; } set { claimed = value; } }
 
 	public SeasonLevel(Data data) {
 		SetData(data);
