@@ -94,7 +94,8 @@ public class CardData : ServerObject {
 	protected override void SetSpecificData(string key, object value) {
 		if (value == null) return;
 		if (key.Equals("rarity", StringComparison.OrdinalIgnoreCase)) {
-			rarityValue = ParseRarity(value);
+			// sent as its name ("legendary") or as its number
+			rarityValue = value is string ? RarityConfig.ToRarity((string)value) : (RarityConfig.RARITIES)Convert.ToInt32(value);
 		}
 		else if (key.Equals("evos", StringComparison.OrdinalIgnoreCase) && value is List<object>) {
 			evos = new List<CardEvo>();
@@ -112,14 +113,6 @@ public class CardData : ServerObject {
 			relations = new List<CardRelation>();
 			foreach (object relation in (List<object>)value) relations.Add(new CardRelation(new Data(relation)));
 		}
-	}
-
-	/// <summary>A rarity sent as its name ("legendary") or as its number.</summary>
-	public static RarityConfig.RARITIES ParseRarity(object value) {
-		RarityConfig.RARITIES rarity;
-		if (value is string && Enum.TryParse((string)value, true, out rarity)) return rarity;
-		try { return (RarityConfig.RARITIES)Convert.ToInt32(value); }
-		catch (Exception) { return default(RarityConfig.RARITIES); }
 	}
 
 	/// <summary>The evolution of the given level; a level out of range gives the nearest one.</summary>

@@ -22,7 +22,17 @@ public class Deck : ServerObject {
 	public string Name { get { return name; } set { name = value ?? ""; } }
 	public bool IsCurrent { get { return isCurrent; } set { isCurrent = value; } }
 	public string TemporaryName { get { return temporaryName; } set { temporaryName = value; } }
-	public List<CardInDeck> TemporaryCharacters { get { return temporaryCharacters; } set { temporaryCharacters = value; } }
+	/// <summary>
+	/// The characters being edited. The first ones given to a saved deck (ID set) are its saved
+	/// characters, so a deck just loaded does not count as edited.
+	/// </summary>
+	public List<CardInDeck> TemporaryCharacters {
+		get { return temporaryCharacters; }
+		set {
+			temporaryCharacters = value;
+			if (cards == null && id != 0 && value != null) cards = Copy(value);
+		}
+	}
 
 	/// <summary>The saved characters. Setting them also starts the edition from them.</summary>
 	public List<CardInDeck> Cards {
