@@ -68,6 +68,12 @@ public class API
 		return ret;
 	}
 
+	// The handlers' form: the callbacks given beside the call instead of inside it.
+	public static long DoSingleApiCall(APICall apiCall, Action<Data, ErrorsData> success, Action<string> fail = null)
+	{
+		return DoSingleApiCall(new APICall(apiCall.ApiURLRaw, apiCall.Parameters, success, fail));
+	}
+
 	/// <summary>
 	/// Priority calls skip the overflow check and get no ID, so they cannot be cancelled.
 	/// </summary>
@@ -237,7 +243,7 @@ public class API
 					ProcessNextApiRequest();
 					ServerMng.Instance.RefreshTokens(
 						onSuccess: () => { refreshOk = true; refreshDone = true; },
-						onFailure: () => { refreshOk = false; refreshDone = true; });
+						onFail: () => { refreshOk = false; refreshDone = true; });
 					// Gives up waiting for the refresh after 20 seconds of real time.
 					float refreshDeadline = Time.realtimeSinceStartup + 20f;
 					while (!refreshDone && Time.realtimeSinceStartup < refreshDeadline) yield return null;

@@ -20,7 +20,7 @@ public class APICall
 	/// The dotted name becomes a path, e.g. "user.get" gives API_URL + "user/get.php". A null parms
 	/// becomes an empty dictionary so the batch always sends a params object.
 	/// </summary>
-	public APICall(string api, Dictionary<string, object> parms, Action<Data, ErrorsData> success = null, Action<string> fail = null, bool noAPIInURL = false)
+	public APICall(string api, Dictionary<string, object> parms = null, Action<Data, ErrorsData> success = null, Action<string> fail = null, bool noAPIInURL = false)
 	{
 		this.apiURLRaw = api;
 		this.apiURL = ServerConfig.API_URL + api.Replace(".", "/") + ".php";

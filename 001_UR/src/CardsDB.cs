@@ -281,7 +281,7 @@ public class CardsDB : MonoBehaviour
     /// <summary>
     /// Download new cards from server
     /// </summary>
-    public void GetLastCardsDataFromServer(Action cb)
+    public void GetLastCardsDataFromServer(Action cb = null)
     {
         // Fetches only cards changed since the stored timestamp, starting at page 0 and collecting
         // every page before saving.

@@ -6,6 +6,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
+using UR;
 
 /// <summary>
 /// Front end for UI images: GIF URLs go through a one-at-a-time queue here, everything else is

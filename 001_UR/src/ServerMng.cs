@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System;
 using DG.Tweening;
 using UnityEngine.Networking;
+using UR;
 
 /// <summary>
 /// Drives the client from the server status check through login and token handling to the home

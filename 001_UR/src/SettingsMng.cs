@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.PostProcessing;
 using UnityEngine.SceneManagement;
-using Views;
+using static Views;
 
 public class SettingsMng : MonoBehaviour
 {

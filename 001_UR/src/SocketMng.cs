@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using MiniJSON;
 using Socket;
 using UnityEngine;
 
@@ -505,7 +504,7 @@ public class SocketMng : MonoBehaviour
                 {
                     playerIDs41.Add(Convert.ToInt32(playerId));
                 }
-                TeamBattleHandler.CreateTeamAndFindOpponents(playerIDs41, true);
+                TeamBattleHandler.CreateTeamAndFindOpponents(playerIDs41, true, null);
                 break;
             case 42: // Stop team matchmaking
                 TeamBattleMng.Instance.SetInMatchmakingInfo(false);
@@ -514,7 +513,7 @@ public class SocketMng : MonoBehaviour
                 break;
             case 43: // Create team battle
                 var opp = valueString.Split(':');
-                TeamBattleHandler.CreateTeamBattle(Convert.ToInt32(opp[0]), Convert.ToInt32(opp[1]));
+                TeamBattleHandler.CreateTeamBattle(Convert.ToInt32(opp[0]), Convert.ToInt32(opp[1]), null);
                 break;
             case 44: // Refused Team
                 TeamBattleMng.Instance.GetTeamBattleStatus(); //In case of error in same time

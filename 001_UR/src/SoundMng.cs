@@ -460,7 +460,7 @@ public class SoundMng : MonoBehaviour
         // Uses the device's local date. A change of day or time zone on the device can allow the
         // song to play again.
         string today = DateTime.Now.ToString("yyyy-MM-dd");
-        if (SaveHandler.GetValue(DAILY_FIRST_MUSIC_KEY, "").Equals(today)) return null;
+        if (SaveHandler.GetValue<string>(DAILY_FIRST_MUSIC_KEY, "").Equals(today)) return null;
         foreach (SoundDB.Sound sound in soundDB.GetMusics())
         {
             if (sound.Name.Equals(DAILY_FIRST_MUSIC_NAME) && sound.SoundFile != null)
