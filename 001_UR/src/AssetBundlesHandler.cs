@@ -10,7 +10,7 @@ using UnityEngine.Networking;
 /// </summary>
 public class AssetBundlesHandler
 {
-	const string BUNDLE_BASE_URL = "https://s.cdn.example/bundles/";
+	static string BUNDLE_BASE_URL { get { return ServerConfig.BASE_URL + "/bundles/"; } }
 	private static int totalMissingBundles = 0;
 	private static int totalDownloadedBundles = 0;
 	private static Dictionary<int, AssetBundle> bundlesSD = new Dictionary<int, AssetBundle>();

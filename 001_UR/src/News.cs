@@ -41,7 +41,7 @@ public class News : ServerObject {
 		if (isNB) {
 			// This can only switch the flag on, and only within a fixed number of seconds after
 			// the news date. It never turns it off.
-			if (PritedorUtils.Timestamp - date < 219600L) {
+			if (AcuteUtils.Timestamp - date < 219600L) {
 				GameMng.Instance.ClientParameters.ShowNewBloods = true;
 			}
 		}

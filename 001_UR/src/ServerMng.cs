@@ -838,7 +838,7 @@ public class ServerMng : MonoBehaviour
 
 	System.Collections.IEnumerator GetStatusWebPage()
 	{
-		UnityWebRequest request = UnityWebRequest.Get("https://www.portal.example/api/clientdata/");
+		UnityWebRequest request = UnityWebRequest.Get(ServerConfig.STATUS_URL);
 		request.timeout = 20;
 		yield return request.SendWebRequest();
 
@@ -937,7 +937,7 @@ public class ServerMng : MonoBehaviour
 
 	public void RedirectToStore()
 	{
-		Application.OpenURL("https://www.portal.example/game/play/");
+		Application.OpenURL(ServerConfig.WEBSITE_URL + "game/play/");
 		Application.Quit();
 	}
 }

@@ -1476,7 +1476,7 @@ public class SettingsMng : MonoBehaviour
 	private void ShowRatingPrePrompt() {
 		// Recorded before the popup is shown, so the cooldown starts even if the player dismisses
 		// it.
-		LastShowRatingPopupTimestamp = PritedorUtils.Timestamp;
+		LastShowRatingPopupTimestamp = AcuteUtils.Timestamp;
 		ShowRatingPopupStep = 1;
 		Popups.Instance.Show(
 			T._("Do you like DalraRix?"),
