@@ -1,0 +1,267 @@
+// Plain stand-in for the game's server and its sign-in service, on this machine only.
+// Answers the HTTP batch API (POST form field `requests` = JSON [{"call","params"}], reply
+// {call: {data, errors}}), the status page, the auth.* calls and the web login page, and the
+// realtime WebSocket (ticket, ping/pong, pushed events). Replies come from data/<call>.json: one
+// reply, or a list of replies given in order with the last repeating; a call with no file gets an
+// empty data. Every call is printed with its params.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace GameServer
+{
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            var url = args.FirstOrDefault(a => a.StartsWith("http")) ?? Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "http://127.0.0.1:5080";
+            var dataDir = Environment.GetEnvironmentVariable("GAME_SERVER_DATA") ?? Path.Combine(AppContext.BaseDirectory, "data");
+            var app = Build(url, dataDir);
+            app.Run();
+        }
+
+        public static WebApplication Build(string url, string dataDir)
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.Logging.ClearProviders();
+            builder.WebHost.UseUrls(url);
+            var app = builder.Build();
+            var server = new Server(dataDir, url);
+            app.UseWebSockets();
+            app.MapPost("/api", server.Batch);
+            app.MapGet("/api/clientdata/", ctx => server.Reply(ctx, server.Load("status")));
+            app.MapGet("/login", server.WebLogin);
+            app.MapGet("/{**path}", ctx => server.Page(ctx));
+            app.Map("/socket", server.Socket);
+            return app;
+        }
+    }
+
+    public class Server
+    {
+        readonly string dataDir, baseUrl;
+        readonly byte[] secret = Encoding.UTF8.GetBytes(Environment.GetEnvironmentVariable("GAME_SERVER_SECRET") ?? "stand-in-secret");
+        readonly ConcurrentDictionary<string, int> served = new ConcurrentDictionary<string, int>();
+        // web login: state -> (code challenge, granted code)
+        readonly ConcurrentDictionary<string, (string challenge, string code)> logins = new ConcurrentDictionary<string, (string, string)>();
+        readonly ConcurrentDictionary<string, string> codes = new ConcurrentDictionary<string, string>();
+        readonly ConcurrentDictionary<string, long> tickets = new ConcurrentDictionary<string, long>();
+        readonly ConcurrentDictionary<long, Func<string, Task>> sockets = new ConcurrentDictionary<long, Func<string, Task>>();
+        long nextPlayer = Environment.TickCount64 % 100000 + 1000;
+
+        public Server(string dataDir, string baseUrl) { this.dataDir = dataDir; this.baseUrl = baseUrl.TrimEnd('/'); }
+
+        static void Log(string line) { lock (Console.Out) Console.WriteLine("[server] " + line); }
+
+        public JsonNode Load(string name)
+        {
+            var path = Path.Combine(dataDir, name + ".json");
+            if (!File.Exists(path)) return null;
+            var node = JsonNode.Parse(File.ReadAllText(path));
+            if (node is JsonArray list && name != "socket-events")
+            {
+                int i = served.AddOrUpdate(name, 0, (_, n) => n + 1);
+                return list.Count == 0 ? null : list[Math.Min(i, list.Count - 1)]?.DeepClone();
+            }
+            return node;
+        }
+
+        public Task Reply(HttpContext ctx, JsonNode node)
+        {
+            ctx.Response.ContentType = "application/json";
+            return ctx.Response.WriteAsync((node ?? new JsonObject()).ToJsonString());
+        }
+
+        public Task Page(HttpContext ctx)
+        {
+            Log("GET " + ctx.Request.Path + ctx.Request.QueryString);
+            ctx.Response.ContentType = "text/html";
+            return ctx.Response.WriteAsync("<html><body><p>Game server stand-in.</p></body></html>");
+        }
+
+        // ---- tokens: "kind|player|expiry" signed with the server's secret, so they outlive a restart ----
+        string Token(string kind, long player, long lifetime)
+        {
+            var body = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{kind}|{player}|{DateTimeOffset.UtcNow.ToUnixTimeSeconds() + lifetime}"));
+            return body + "." + Convert.ToHexString(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(body)));
+        }
+
+        long? Check(string token, string kind)
+        {
+            if (string.IsNullOrEmpty(token)) return null;
+            var parts = token.Split('.');
+            if (parts.Length != 2 || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(parts[1]),
+                Encoding.UTF8.GetBytes(Convert.ToHexString(HMACSHA256.HashData(secret, Encoding.UTF8.GetBytes(parts[0])))))) return null;
+            var f = Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])).Split('|');
+            if (f[0] != kind || long.Parse(f[2]) < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
+            return long.Parse(f[1]);
+        }
+
+        JsonObject Tokens(long player) => new JsonObject
+        {
+            ["accessToken"] = Token("access", player, 3600),
+            ["refreshToken"] = Token("refresh", player, 30 * 86400),
+            ["accessTokenExpiresIn"] = 3600,
+        };
+
+        static JsonObject Errors(int id, string message) => new JsonObject
+        {
+            ["data"] = new JsonObject(),
+            ["errors"] = new JsonArray(new JsonObject { ["id"] = id, ["errorCode"] = 1, ["message"] = message }),
+        };
+
+        static JsonObject Ok(JsonNode data) => new JsonObject { ["data"] = data ?? new JsonObject() };
+
+        static string Str(JsonNode p, string key) => p is JsonObject o && o[key] != null ? o[key].ToString() : null;
+
+        public async Task Batch(HttpContext ctx)
+        {
+            var form = await ctx.Request.ReadFormAsync();
+            var calls = JsonNode.Parse(form["requests"].ToString() ?? "[]") as JsonArray ?? new JsonArray();
+            var auth = ctx.Request.Headers.Authorization.ToString();
+            long? player = auth.StartsWith("Bearer ") ? Check(auth.Substring(7), "access") : null;
+            bool authOnly = calls.All(c => (Str(c, "call") ?? "").StartsWith("auth."));
+            foreach (var c in calls) Log($"{Str(c, "call")} {c?["params"]?.ToJsonString() ?? "null"}" + (authOnly || player != null ? "" : "  -> 401"));
+            if (!authOnly && player == null) { ctx.Response.StatusCode = 401; return; }
+
+            var reply = new JsonObject();
+            foreach (var c in calls)
+            {
+                var name = Str(c, "call");
+                if (name == null || reply.ContainsKey(name)) continue;
+                reply[name] = Answer(name, c["params"], player ?? 0);
+            }
+            await Reply(ctx, reply);
+        }
+
+        JsonNode Answer(string name, JsonNode p, long player)
+        {
+            switch (name)
+            {
+                case "auth.register":
+                    return Ok(Tokens(Interlocked.Increment(ref nextPlayer)));
+                case "auth.refresh":
+                    var who = Check(Str(p, "refreshToken"), "refresh");
+                    return who == null ? Errors(4, "Session expired") : Ok(Tokens(who.Value));
+                case "auth.checkLogin":
+                    var state = Str(p, "state") ?? "";
+                    return logins.TryGetValue(state, out var l) && l.code != null
+                        ? Ok(new JsonObject { ["status"] = "granted", ["code"] = l.code })
+                        : Ok(new JsonObject { ["status"] = "pending" });
+                case "auth.exchangeToken":
+                    var code = Str(p, "code") ?? "";
+                    if (!codes.TryRemove(code, out var challenge)) return Errors(1, "Unknown code");
+                    var verifier = Str(p, "verifier") ?? "";
+                    var hashed = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+                    return hashed == challenge ? Ok(Tokens(Interlocked.Increment(ref nextPlayer))) : Errors(1, "Verifier does not match");
+                case "general.loginToSocketServer":
+                    var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                    tickets[ticket] = player;
+                    return Ok(new JsonObject { ["ticket"] = ticket });
+            }
+            var stored = Load(name);
+            if (stored is JsonObject o && (o.ContainsKey("data") || o.ContainsKey("errors"))) return stored;
+            return Ok(stored);
+        }
+
+        /// <summary>The sign-in stand-in: opening the login page grants its state.</summary>
+        public Task WebLogin(HttpContext ctx)
+        {
+            var q = ctx.Request.Query;
+            string state = q["state"], challenge = q["code_challenge"], redirect = q["redirect_uri"];
+            Log("GET /login " + ctx.Request.QueryString);
+            if (string.IsNullOrEmpty(state)) { ctx.Response.StatusCode = 400; return Task.CompletedTask; }
+            var code = Convert.ToHexString(RandomNumberGenerator.GetBytes(12));
+            logins[state] = (challenge, code);
+            codes[code] = challenge;
+            if (!string.IsNullOrEmpty(redirect))
+            {
+                ctx.Response.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "code=" + Uri.EscapeDataString(code) + "&state=" + Uri.EscapeDataString(state));
+                return Task.CompletedTask;
+            }
+            ctx.Response.ContentType = "text/html";
+            return ctx.Response.WriteAsync("<html><body><p>Signed in. You can go back to the game.</p></body></html>");
+        }
+
+        /// <summary>The realtime socket: V2 JSON frames ({"type":"ticket"}, ping/pong, {code, values}) or V1 words.</summary>
+        public async Task Socket(HttpContext ctx)
+        {
+            if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            var gate = new SemaphoreSlim(1);
+            async Task Send(string text)
+            {
+                await gate.WaitAsync();
+                try { if (ws.State == WebSocketState.Open) await ws.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None); }
+                finally { gate.Release(); }
+            }
+            long player = -1; bool v2 = true;
+            var buffer = new byte[64 * 1024];
+            while (ws.State == WebSocketState.Open)
+            {
+                var sb = new StringBuilder();
+                WebSocketReceiveResult r;
+                do
+                {
+                    try { r = await ws.ReceiveAsync(buffer, CancellationToken.None); }
+                    catch (WebSocketException) { r = null; break; }
+                    if (r.MessageType == WebSocketMessageType.Close) { r = null; break; }
+                    sb.Append(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                } while (!r.EndOfMessage);
+                if (r == null) break;
+                var msg = sb.ToString();
+                JsonNode frame = null;
+                try { if (msg.StartsWith("{")) frame = JsonNode.Parse(msg); } catch (JsonException) { }
+                var type = Str(frame, "type");
+                if (type != "ping" && msg != "ping") Log("socket <- " + msg);
+                if (type == "ping" || msg == "ping") await Send(v2 && frame != null ? "{\"type\":\"pong\"}" : "pong");
+                else if (type == "ticket" || msg.StartsWith("id_player:"))
+                {
+                    v2 = type == "ticket";
+                    if (v2 && !tickets.TryRemove(Str(frame, "ticket") ?? "", out player)) { await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "bad ticket", CancellationToken.None); break; }
+                    if (!v2) long.TryParse(msg.Substring(10), out player);
+                    sockets[player] = Send;
+                    _ = Push(player, v2, Send);
+                }
+                else if (type == "toclient" || msg.StartsWith("toclient:"))
+                {
+                    long to; string relay;
+                    if (frame != null) { to = frame["to"].GetValue<long>(); relay = new JsonObject { ["code"] = frame["code"]?.DeepClone(), ["values"] = frame["values"]?.DeepClone() }.ToJsonString(); }
+                    else { var f = msg.Split(':', 4); long.TryParse(f[1], out to); relay = f.Length > 3 ? f[2] + ":" + f[3] : f[2]; }
+                    if (sockets.TryGetValue(to, out var target)) await target(relay);
+                }
+            }
+            if (player >= 0) sockets.TryRemove(player, out _);
+        }
+
+        /// <summary>Pushes the validation (code 20) and then data/socket-events.json: [{"after": seconds, "code", "values"}].</summary>
+        async Task Push(long player, bool v2, Func<string, Task> send)
+        {
+            var events = new List<JsonNode> { new JsonObject { ["code"] = 20, ["values"] = new JsonArray() } };
+            if (Load("socket-events") is JsonArray list) events.AddRange(list.Select(e => e.DeepClone()));
+            foreach (var e in events)
+            {
+                var after = e["after"]?.GetValue<double>() ?? 0;
+                if (after > 0) await Task.Delay(TimeSpan.FromSeconds(after));
+                var values = (e["values"] as JsonArray ?? new JsonArray()).Select(v => v?.ToString() ?? "").ToList();
+                var text = v2 ? new JsonObject { ["code"] = e["code"]?.DeepClone(), ["values"] = e["values"]?.DeepClone() ?? new JsonArray() }.ToJsonString()
+                              : e["code"] + (values.Count > 0 ? ":" + string.Join(":", values) : "");
+                Log($"socket -> {player} {text}");
+                await send(text);
+            }
+        }
+    }
+}
