@@ -38,8 +38,9 @@ public static class ServerConfig
 	public static string WEBLOGIN_URL { get { return BASE_URL + "/login/"; } }
 	public static string WEBSITE_URL { get { return BASE_URL + "/"; } }
 	public static string STATUS_URL { get { return BASE_URL + "/api/clientdata/"; } }
+	// One socket endpoint speaks both the classic and the realtime (V2) protocol.
 	public static string SOCKET_HOST { get { return SocketBase + "/socket"; } }
-	public static string REALTIME_SOCKET_HOST { get { return SocketBase + "/realtime"; } }
+	public static string REALTIME_SOCKET_HOST { get { return SocketBase + "/socket"; } }
 
 	// http becomes ws and https wss, on the same host and port.
 	static string SocketBase
