@@ -38,10 +38,11 @@ public class GameMng : MonoBehaviour
 		}
 	}
 
+	// The first scene holds the managers only: all of its root objects are kept.
 	void Awake()
 	{
 		Instance = this;
-		DontDestroyOnLoad(gameObject);
+		foreach (GameObject root in gameObject.scene.GetRootGameObjects()) DontDestroyOnLoad(root);
 	}
 
 	void Start()
