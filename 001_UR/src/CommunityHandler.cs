@@ -313,7 +313,7 @@ public class CommunityHandler : MonoBehaviour
 		{
 			// Only loads page 0 (50 friends) before sorting pinned ones to the front. If the load
 			// fails, onLoaded is never called.
-			onLoaded(PinsHandler.SortPinnedFirst(friends ?? new List<Player>(), (Player f) => f.ID));
+			onLoaded(PinsHandler.SortPinnedFirst(friends ?? new List<Player>(), (Player f) => f.ID, true));
 		}, 0);
 	}
 

@@ -16,7 +16,7 @@ public interface IPopups
 
   void Show(string title, string content, bool force = false);
 
-  void Show(string title, string content, Action onYes, Action onNo, bool force = false);
+  void Show(string title, string content, Action yesCallback, Action noCallback, bool force = false);
 
   void ShowOk(string title, string content, string okText, Action onOk);
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using PKD;
 
 public class Notification : ServerObject {
     protected int id;

@@ -884,7 +884,7 @@ public class SocketMng : MonoBehaviour
         SendString(toSend, true);
     }
 
-    public void ForceCheckConnection(Action onReconnect, Action onReconnectFail, bool veryFast)
+    public void ForceCheckConnection(Action onReconnect, Action onReconnectFail, bool veryFast = false)
     {
         onReconnectSuccess = onReconnect;
         onReconnectFailed = onReconnectFail;
