@@ -7,6 +7,9 @@ using System;
 public class CardInBattle : Card
 {
     private int inBattleID;
+    private int level;
+    private string state = "";
+    private int serial;
     private int posInBattle;
     private int roundPlayed = -1;
     private int pillzUsed;
@@ -22,6 +25,9 @@ public class CardInBattle : Card
     private Ability bonus;
 
     public int InBattleID { get { return inBattleID; } }
+    public int Level { get { return level; } }
+    public string State { get { return state; } }
+    public int Serial { get { return serial; } }
     public int PosInBattle { get { return posInBattle; } }
     public int RoundPlayed { get { return roundPlayed; } }
     public int PillzUsed { get { return pillzUsed; } }
@@ -43,6 +49,12 @@ public class CardInBattle : Card
     public bool HasChangedID { get; set; }
 
     public CardInBattle(Data data) : base(data) { }
+
+    /// <summary>The card at the level it fights with.</summary>
+    public override CardEvo GetEvo()
+    {
+        return GetEvo(level);
+    }
 
     public override void SetData(Data data)
     {

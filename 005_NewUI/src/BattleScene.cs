@@ -667,7 +667,7 @@ public class BattleScene : MonoBehaviour
             {
                 Telemetry.ScreenView("combat_forfeit");
                 BattleMng.Instance.Forfeit();
-            });
+            }, null);
         }
     }
 

@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 public interface IScene3DUi
 {
-    void ShowTooltip(string title, string content);
+    void ShowTooltip(string title, string desc);
     void ShowHorizontalPopup(string title, string content);
     void ShowLightRewards(List<Reward> rewards);
     void ShowTrainingLoading(bool training);

@@ -141,7 +141,7 @@ public class ResultUI : MonoBehaviour
 
             if (PlayerMng.Instance.Player.OldEFCLeague != PlayerMng.Instance.Player.EFCleague)
             {
-                Scene3DUi.Instance.ShowRankUpAnim(PlayerMng.Instance.Player.OldEFCLeague, PlayerMng.Instance.Player.EFCleague);
+                Scene3DUi.Instance.ShowRankUpAnim(PlayerMng.Instance.Player.OldEFCLeague, PlayerMng.Instance.Player.EFCleague, null);
                 // Syncing the league after the animation stops it from showing again on the next
                 // result.
                 PlayerMng.Instance.Player.SyncLeague();
