@@ -43,4 +43,25 @@ public class RiftCard : ServerObject
     {
         SetData(data);
     }
+
+    /// <summary>
+    /// A collection card shown as a rift card (info card): its character at this level and state.
+    /// </summary>
+    public RiftCard(Card card, int level, string state)
+    {
+        idCharacter = card.ID;
+        name = card.Name;
+        idFaction = card.FactionID;
+        this.level = level;
+        minLevel = card.LevelMin;
+        maxLevel = card.LevelMax;
+        rarity = (int)card.Rarity;
+        this.state = state ?? "";
+        isLeader = card.IsLeader;
+        isOculus = card.IsOculus;
+        isMeteora = card.IsMeteora;
+        CardEvo evo = card.GetEvo(level);
+        power = evo != null ? evo.Power : 0;
+        pickable = false;
+    }
 }
