@@ -23,6 +23,7 @@ public class CardInBattle : Card
     private int mockCharacterID = -1;
     private Ability ability;
     private Ability bonus;
+    private Clan clan;
 
     public int InBattleID { get { return inBattleID; } }
     public int Level { get { return level; } }
@@ -41,7 +42,11 @@ public class CardInBattle : Card
     public int MockCharacterID { get { return mockCharacterID; } }
     public Ability Ability { get { return ability ?? (ability = new Ability(new Data(null), false)); } }
     public Ability Bonus { get { return bonus ?? (bonus = new Ability(new Data(null), true)); } }
-    public Card Card { get { return this; } }
+    public CardInBattle Card { get { return this; } }
+    /// <summary>
+    /// A mock shows the card under another clan; setting null gives the card its own clan back.
+    /// </summary>
+    public new Clan Clan { get { return clan ?? base.Clan; } set { clan = value; } }
     /// <summary>
     /// Set when a reply turns the card into another character (same InBattleID); the scene swaps
     /// its face and clears it.

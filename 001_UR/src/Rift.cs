@@ -33,6 +33,8 @@ public class Rift : ServerObject
     private RiftPerk lastOpponentPerk;
     private RiftBonus playerLeaderBonusGlobalAbility;
     private List<int> winrates = new List<int>();
+    private List<RiftCard> picks = new List<RiftCard>();
+    private List<RiftPerk> perks = new List<RiftPerk>();
 
     public int ID { get { return id; } }
     public RiftConfig.STEP Step { get { return RiftConfig.Parse(step, RiftConfig.STEP.NONE); } set { step = value; } }
@@ -58,7 +60,11 @@ public class Rift : ServerObject
     public RiftPath FirstMapPath { get { return firstMapPath; } }
     public RiftHand PlayerHand { get { return playerHand; } }
     public RiftHand OpponentHand { get { return opponentHand; } }
-    public RiftPerk LastOpponentPerk { get { return lastOpponentPerk; } }
+    public RiftPerk LastOpponentPerk { get { return lastOpponentPerk; } set { lastOpponentPerk = value; } }
+    /// <summary>The cards offered at a pick step.</summary>
+    public List<RiftCard> Picks { get { return picks; } }
+    /// <summary>The perks offered at a perk step.</summary>
+    public List<RiftPerk> Perks { get { return perks; } }
     public RiftBonus PlayerLeaderBonusGlobalAbility { get { return playerLeaderBonusGlobalAbility; } }
     /// <summary>The player's chance to win each lane, in percent; below 0 when the weather hides it.</summary>
     public List<int> Winrates { get { return winrates; } }
@@ -77,6 +83,8 @@ public class Rift : ServerObject
         else if (key.Equals("playerHand", StringComparison.OrdinalIgnoreCase)) playerHand = new RiftHand(d);
         else if (key.Equals("opponentHand", StringComparison.OrdinalIgnoreCase)) opponentHand = new RiftHand(d);
         else if (key.Equals("lastOpponentPerk", StringComparison.OrdinalIgnoreCase)) lastOpponentPerk = value == null ? null : new RiftPerk(d);
+        else if (key.Equals("picks", StringComparison.OrdinalIgnoreCase) && value is List<object>) picks = ((List<object>)value).ConvertAll(o => new RiftCard(new Data(o)));
+        else if (key.Equals("perks", StringComparison.OrdinalIgnoreCase) && value is List<object>) perks = ((List<object>)value).ConvertAll(o => new RiftPerk(new Data(o)));
         else if (key.Equals("winrates", StringComparison.OrdinalIgnoreCase) && value is List<object>) winrates = ((List<object>)value).ConvertAll(o => Convert.ToInt32(o));
         else if (key.Equals("playerLeaderBonusGlobalAbility", StringComparison.OrdinalIgnoreCase)) playerLeaderBonusGlobalAbility = value == null ? null : new RiftBonus(d);
         base.SetSpecificData(key, value);

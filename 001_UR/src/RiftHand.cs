@@ -12,6 +12,11 @@ public class RiftHand : ServerObject
     /// <summary>The cards of the last update, by board position.</summary>
     public Dictionary<int, RiftCard> LastCardsUpdate { get; private set; } = new Dictionary<int, RiftCard>();
 
+    public RiftCard GetCardAtPosition(int position)
+    {
+        return cards.Find(c => c.Position == position);
+    }
+
     public RiftHand(Data data)
     {
         SetData(data);

@@ -11,6 +11,8 @@ public class RiftPath : ServerObject
     private bool isPrismatic;
     private string title;
     private string discoveredBy;
+    private int doneAchievementID;
+    private Data riftPlayerData;
     private RiftStage stage;
     private List<Reward> rewards;
     private List<RiftPath> paths = new List<RiftPath>();
@@ -20,6 +22,10 @@ public class RiftPath : ServerObject
     public bool IsPrismatic { get { return isPrismatic; } }
     public string Title { get { return title; } }
     public string DiscoveredBy { get { return discoveredBy; } }
+    /// <summary>The achievement this move completed, 0 for none.</summary>
+    public int DoneAchievementID { get { return doneAchievementID; } }
+    /// <summary>The rift player after this move (its experience), for RiftPlayer.SetData.</summary>
+    public Data RiftPlayerData { get { return riftPlayerData; } }
     public RiftStage Stage { get { return stage; } }
     public List<Reward> Rewards { get { return rewards; } }
     public List<RiftPath> Paths { get { return paths; } }
@@ -34,6 +40,7 @@ public class RiftPath : ServerObject
         if (key.Equals("stage", StringComparison.OrdinalIgnoreCase)) stage = new RiftStage(new Data(value));
         else if (key.Equals("rewards", StringComparison.OrdinalIgnoreCase) && value is List<object>)
             rewards = ((List<object>)value).ConvertAll(o => new Reward(new Data(o)));
+        else if (key.Equals("riftPlayer", StringComparison.OrdinalIgnoreCase)) riftPlayerData = new Data(value);
         else if (key.Equals("paths", StringComparison.OrdinalIgnoreCase) && value is List<object>)
             paths = ((List<object>)value).ConvertAll(o => new RiftPath(new Data(o)));
         base.SetSpecificData(key, value);

@@ -9,12 +9,17 @@ public class RiftPlayer : ServerObject
     private int availableSkillPoints;
     private int nbPlayableCharacters;
     private int minPlayableCharacters;
+    private int currentLevelXP;
+    private int nextLevelXP;
     private List<int> unlockedSkillsIDs = new List<int>();
     private List<int> unlockedAchievementsIDs = new List<int>();
 
     public int AvailableSkillPoints { get { return availableSkillPoints; } }
     public int NbPlayableCharacters { get { return nbPlayableCharacters; } }
     public int MinPlayableCharacters { get { return minPlayableCharacters; } }
+    /// <summary>Experience in the current skill level, out of NextLevelXP.</summary>
+    public int CurrentLevelXP { get { return currentLevelXP; } }
+    public int NextLevelXP { get { return nextLevelXP; } }
     public bool LacksPlayableCharacters { get { return nbPlayableCharacters < minPlayableCharacters; } }
     public List<int> UnlockedSkillsIDs { get { return unlockedSkillsIDs; } }
     public List<int> UnlockedAchievementsIDs { get { return unlockedAchievementsIDs; } }

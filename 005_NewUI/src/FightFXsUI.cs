@@ -2273,5 +2273,8 @@ public class FightFXsUI : MonoBehaviour
         HIT_LIFE = 3,
         POISON = 4,
         PERFECT = 5,
+        // The HUD's names: the same colours, then its own.
+        DEC = DECREASE, INC = INCREASE, HIT = HIT_LIFE, DAMAGE = HIT_LIFE, RED = DECREASE, GREEN = INCREASE,
+        HEAL = 6, ATTACK = 7, CURSE = 8, PINK = 9, DIAMOND_GREEN = 10, DIAMOND_RED = 11,
     }
 }

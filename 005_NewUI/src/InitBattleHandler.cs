@@ -4,11 +4,9 @@ using static BattleConfig;
 using static AbilitiesConfig;
 using static MissionsConfig;
 using UnityEngine.UI;
-using static ClansConfig;
 using static ModesConfig;
 using static TrainingMatchesConfig;
 using static SeasonsConfig;
-using static DisclosingStepsConfig;
 using static WeatherConfig;
 using NewUI;
 

@@ -14,7 +14,9 @@ public class RiftFXsUI : MonoBehaviour
         DECREASE,
         INCREASE,
         HIT_LIFE,
-        POISON
+        POISON,
+        // The rift HUD's names for the same colours.
+        DECREMENT = DECREASE, INCREMENT = INCREASE, DEC_PV1 = HIT_LIFE, POISON_V4 = POISON
     }
 
     /// <summary>

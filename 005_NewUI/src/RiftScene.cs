@@ -1279,7 +1279,7 @@ public class RiftScene : MonoBehaviour
                     NewUI.IRiftHud hud = NewUI.RiftHud.Current;
                     if (hud != null)
                     {
-                        hud.PlayRiftTransition(() => riftMapUI.ShowMap());
+                        hud.PlayRiftTransition(() => riftMapUI.ShowMap(), false);
                         return;
                     }
 

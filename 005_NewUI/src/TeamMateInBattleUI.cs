@@ -136,7 +136,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyHealth)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 // Decrease is applied as a negative amount, e.g. quantity 5 gives -5 life.
                 BattleScene.Instance.PlayerInBattleUI.AddLife(increase ? ability.Quantity : -ability.Quantity);
 
@@ -145,7 +145,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyPillz)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.PlayerInBattleUI.AddPillz(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("pillz_note_*");
@@ -213,7 +213,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyHealth)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.OpponentInBattleUI.AddLife(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("rift_perk_hp_heal");
@@ -221,7 +221,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyPillz)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.OpponentInBattleUI.AddPillz(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("pillz_note_*");
