@@ -12,5 +12,5 @@ namespace NewUI
     public enum PillzMode { Normal, Consume, Dope }
     public enum LifeTint { None, Poison, Heal }
     public enum PermKind { Poison, Heal, Dope, Consume, Backlash, Leader }
-    public enum StampColor { White, Red, Blue, Gold, Green }
+    public enum StampColor { White, Red, Blue, Gold, Green, Water, Purple }
 }
