@@ -23,7 +23,7 @@ public class CardInBattle : Card
     private int mockCharacterID = -1;
     private Ability ability;
     private Ability bonus;
-    private Clan clan;
+    private Clan mockClan;
 
     public int InBattleID { get { return inBattleID; } }
     public int Level { get { return level; } }
@@ -46,7 +46,7 @@ public class CardInBattle : Card
     /// <summary>
     /// A mock shows the card under another clan; setting null gives the card its own clan back.
     /// </summary>
-    public new Clan Clan { get { return clan ?? base.Clan; } set { clan = value; } }
+    public new Clan Clan { get { return mockClan ?? base.Clan; } set { mockClan = value; } }
     /// <summary>
     /// Set when a reply turns the card into another character (same InBattleID); the scene swaps
     /// its face and clears it.
