@@ -387,7 +387,9 @@ namespace UnityEngine
     public partial class AsyncOperation : YieldInstruction
     {
         bool _done;
-        public bool isDone { get => _done; internal set { if (_done == value) return; _done = value; if (value) { progress = 1f; completed?.Invoke(this); } } }
+        /// <summary>Set by operations that finish off the main thread: called when isDone is read, to apply their result.</summary>
+        internal Action poll;
+        public bool isDone { get { if (!_done) poll?.Invoke(); return _done; } internal set { if (_done == value) return; _done = value; if (value) { progress = 1f; completed?.Invoke(this); } } }
         public float progress { get; internal set; }
         public bool allowSceneActivation { get; set; } = true;
         public int priority { get; set; }

@@ -121,6 +121,12 @@ namespace UnityEngine.SceneManagement
             return op;
         }
         public static bool UnloadScene(string name) { Unload(name); return true; }
+        /// <summary>An empty scene, loaded at once (it has no loader).</summary>
+        public static Scene CreateScene(string name)
+        {
+            if (!loaded.Contains(name)) loaded.Add(name);
+            return new Scene(name);
+        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.sceneName = scene.name;
     }
 }
