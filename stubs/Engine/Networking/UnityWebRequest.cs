@@ -340,18 +340,6 @@ namespace UnityEngine.Networking
         public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
     }
 
-    public sealed partial class DownloadHandlerFile : DownloadHandler
-    {
-        readonly string path;
-        public bool removeFileOnAbort { get; set; }
-        public DownloadHandlerFile(string path) { this.path = path; }
-        protected override void OnReceived(byte[] body)
-        {
-            try { Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))); File.WriteAllBytes(path, body); }
-            catch (Exception ex) { error = ex.Message; }
-        }
-    }
-
     /// <summary>Gives a blank texture of the image's size (read from its header).</summary>
     public sealed partial class DownloadHandlerTexture : DownloadHandler
     {

@@ -1,5 +1,5 @@
 // Stand-in for the engine's geometry types (Bounds, Ray, Plane, Matrix4x4) and physics:
-// colliders and bodies hold values; casts hit nothing (no physics world).
+// colliders hold values; casts hit nothing (no physics world).
 using System;
 
 namespace UnityEngine
@@ -36,14 +36,6 @@ namespace UnityEngine
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
         public Vector3 GetPoint(float distance) => origin + dir * distance;
         public override string ToString() => $"Origin: {origin}, Dir: {dir}";
-    }
-
-    public partial struct Ray2D
-    {
-        public Vector2 origin { get; set; }
-        public Vector2 direction { get; set; }
-        public Ray2D(Vector2 origin, Vector2 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector2 GetPoint(float distance) => origin + direction * distance;
     }
 
     public partial struct Plane
@@ -179,130 +171,31 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Vector2 textureCoord { get; set; }
     }
 
-    public partial struct RaycastHit2D
-    {
-        public Vector2 point { get; set; }
-        public Vector2 normal { get; set; }
-        public float distance { get; set; }
-        public Collider2D collider { get; set; }
-        public Transform transform => collider?.transform;
-        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
-    }
-
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
-    public enum ForceMode2D { Force, Impulse }
-    public enum RigidbodyType2D { Dynamic, Kinematic, Static }
-
-    /// <summary>No physics world: casts and overlaps find nothing.</summary>
+    /// <summary>No physics world: casts hit nothing.</summary>
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
-        public static bool autoSimulation { get; set; } = true;
-        public static bool queriesHitTriggers { get; set; } = true;
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { hit = default; return false; }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Array.Empty<RaycastHit>();
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) => Array.Empty<Collider>();
-        public static void Simulate(float step) { }
-        public static void SyncTransforms() { }
-    }
-
-    public static partial class Physics2D
-    {
-        public static Vector2 gravity { get; set; } = new Vector2(0, -9.81f);
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = -5) => default;
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = -5) => Array.Empty<RaycastHit2D>();
-        public static RaycastHit2D GetRayIntersection(Ray ray, float distance = float.PositiveInfinity, int layerMask = -5) => default;
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = -5) => null;
-        public static Collider2D[] OverlapPointAll(Vector2 point, int layerMask = -5) => Array.Empty<Collider2D>();
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = -5) => null;
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => false;
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5) { hit = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5) { hit = default; return false; }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => Array.Empty<RaycastHit>();
     }
 
     public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => gameObject?.GetComponent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get; set; }
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = default; return false; }
-        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
     }
-    public partial class PhysicMaterial : Object { }
     public partial class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
     }
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-    }
-    public partial class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-    }
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-    }
-
-    public partial class Rigidbody : Component
-    {
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public void Sleep() { }
-        public void WakeUp() { }
-    }
-
-    public partial class Collider2D : Behaviour
-    {
-        public bool isTrigger { get; set; }
-        public Vector2 offset { get; set; }
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public bool OverlapPoint(Vector2 point) => false;
-    }
-    public partial class BoxCollider2D : Collider2D { public Vector2 size { get; set; } = Vector2.one; }
-    public partial class CircleCollider2D : Collider2D { public float radius { get; set; } = 0.5f; }
-    public partial class PolygonCollider2D : Collider2D { public Vector2[] points { get; set; } = Array.Empty<Vector2>(); }
-
-    public partial class Rigidbody2D : Component
-    {
-        public Vector2 velocity { get; set; }
-        public float angularVelocity { get; set; }
-        public float gravityScale { get; set; } = 1f;
-        public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public RigidbodyType2D bodyType { get; set; }
-        public Vector2 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector2 p) => transform.position = p;
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) { }
-    }
+    public partial class SphereCollider : Collider { }
+    public partial class CapsuleCollider : Collider { }
+    public partial class MeshCollider : Collider { }
 }

@@ -17,8 +17,6 @@ namespace UnityEngine
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     public partial class Texture : Object
     {
@@ -288,29 +286,14 @@ namespace UnityEngine
         public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.props.values) props.values[p.Key] = p.Value; }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public sealed partial class Mesh : Object
     {
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
         public Vector3[] normals { get; set; } = Array.Empty<Vector3>();
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Vector2[] uv2 { get; set; } = Array.Empty<Vector2>();
-        public Color[] colors { get; set; } = Array.Empty<Color>();
-        public Color32[] colors32 { get; set; } = Array.Empty<Color32>();
-        public Vector4[] tangents { get; set; } = Array.Empty<Vector4>();
         public int[] triangles { get; set; } = Array.Empty<int>();
         public int vertexCount => vertices.Length;
-        public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
-        public void Clear() { vertices = Array.Empty<Vector3>(); triangles = Array.Empty<int>(); uv = Array.Empty<Vector2>(); normals = Array.Empty<Vector3>(); colors = Array.Empty<Color>(); }
-        public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else uv2 = v.ToArray(); }
-        public void SetColors(List<Color> c) => colors = c.ToArray();
-        public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
-        public void SetTriangles(int[] t, int submesh) => triangles = t;
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
-        public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
             if (vertices.Length == 0) { bounds = default; return; }
@@ -318,20 +301,9 @@ namespace UnityEngine
             foreach (var v in vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
-    public partial class Font : Object
-    {
-        public Font() { }
-        public Font(string name) { this.name = name; }
-        public int fontSize { get; set; }
-        public bool dynamic => true;
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => Array.Empty<string>();
-    }
+    public partial class Font : Object { }
 
     public partial class TextAsset : Object
     {
@@ -344,28 +316,22 @@ namespace UnityEngine
         public override string ToString() => text;
     }
 
-    /// <summary>No bundles ship here: loads give null, and requests complete at once with nothing.</summary>
+    /// <summary>No bundles ship here: loads give null.</summary>
     public partial class AssetBundle : Object
     {
         public static AssetBundle LoadFromFile(string path) => null;
         public static AssetBundle LoadFromFile(string path, uint crc) => null;
         public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) { var r = new AssetBundleCreateRequest(); r.Complete(); return r; }
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) { var r = new AssetBundleCreateRequest(); r.Complete(); return r; }
         public static void UnloadAllAssetBundles(bool unloadAllObjects) { }
         public static AssetBundle[] GetAllLoadedAssetBundles() => Array.Empty<AssetBundle>();
         public T LoadAsset<T>(string name) where T : Object => null;
         public Object LoadAsset(string name) => null;
         public Object LoadAsset(string name, Type type) => null;
         public T[] LoadAllAssets<T>() where T : Object => Array.Empty<T>();
-        public AssetBundleRequest LoadAssetAsync<T>(string name) { var r = new AssetBundleRequest(); r.Complete(); return r; }
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) { var r = new AssetBundleRequest(); r.Complete(); return r; }
         public string[] GetAllAssetNames() => Array.Empty<string>();
         public bool Contains(string name) => false;
         public void Unload(bool unloadAllLoadedObjects) { }
     }
-    public partial class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle => null; }
-    public partial class AssetBundleRequest : AsyncOperation { public Object asset => null; public Object[] allAssets => Array.Empty<Object>(); }
 
     /// <summary>Blits and GL calls draw nothing.</summary>
     public static partial class Graphics
@@ -374,21 +340,11 @@ namespace UnityEngine
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass = -1) { }
         public static void Blit(Texture source, Material mat, int pass = -1) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
-        public static void CopyTexture(Texture src, Texture dst) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
     }
 
     public static partial class GL
     {
-        public static bool sRGBWrite { get; set; }
         public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor, float depth = 1f) { }
-        public static void PushMatrix() { }
-        public static void PopMatrix() { }
-        public static void LoadOrtho() { }
-        public static void LoadPixelMatrix() { }
-        public static void Flush() { }
-        public static void IssuePluginEvent(IntPtr callback, int eventID) { }
     }
 
     public static partial class ColorUtility

@@ -1,4 +1,4 @@
-// Stand-in for the engine's legacy input (Input, KeyCode, Touch, Cursor, TouchScreenKeyboard) and
+// Stand-in for the engine's legacy input (Input, KeyCode, Touch, TouchScreenKeyboard) and
 // IMGUI bits (GUI, GUIUtility). Input reads StandIn.InputState, which a driver sets; by default
 // nothing is pressed and the mouse is at (0, 0).
 using System;
@@ -64,29 +64,14 @@ namespace UnityEngine
     }
 
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-    public enum TouchType { Direct, Indirect, Stylus }
 
     public partial struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
         public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public TouchType type { get; set; }
-        public float pressure { get; set; }
-    }
-
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum CursorMode { Auto, ForceSoftware }
-
-    public static partial class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
     public partial class TouchScreenKeyboard

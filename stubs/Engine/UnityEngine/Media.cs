@@ -48,14 +48,6 @@ namespace UnityEngine
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 
-    public partial class AudioListener : Behaviour
-    {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
-    }
-
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-
     /// <summary>Emits nothing; isPlaying follows Play/Stop (and the duration, when not looping).</summary>
     public partial class ParticleSystem : Component
     {
@@ -79,7 +71,7 @@ namespace UnityEngine
             if (withChildren) foreach (var c in Children()) c.startedAt = startedAt;
         }
         public void Stop() => Stop(true);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren)
         {
             startedAt = -1;
             if (withChildren) foreach (var c in Children()) c.startedAt = -1;
@@ -125,8 +117,6 @@ namespace UnityEngine
         }
     }
 
-    public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8, Clamp = 1 }
-
     public partial struct Keyframe
     {
         public float time { get; set; }
@@ -147,8 +137,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = (value ?? Array.Empty<Keyframe>()).OrderBy(x => x.time).ToArray(); }
         public int length => k.Length;
         public Keyframe this[int index] => k[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
         public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
         public int AddKey(Keyframe key) { keys = k.Append(key).ToArray(); return Array.IndexOf(k, key); }
         public void RemoveKey(int index) => keys = k.Where((_, i) => i != index).ToArray();
@@ -197,26 +185,23 @@ namespace UnityEngine
         public float time;
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
-    public enum GradientMode { Blend, Fixed, PerceptualBlend }
 
-    /// <summary>Evaluate is real: colour and alpha keys are blended (or stepped, in Fixed mode) separately.</summary>
+    /// <summary>Evaluate is real: colour and alpha keys are blended separately.</summary>
     [Serializable]
     public partial class Gradient
     {
         GradientColorKey[] ck = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         GradientAlphaKey[] ak = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode { get; set; }
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])ck.Clone(); set => ck = value.OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])ak.Clone(); set => ak = value.OrderBy(k => k.time).ToArray(); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-        static float Blend<TK>(TK[] keys, float t, Func<TK, float> time, Func<TK, float> value, bool fixedMode)
+        static float Blend<TK>(TK[] keys, float t, Func<TK, float> time, Func<TK, float> value)
         {
             if (keys.Length == 0) return 1f;
             if (t <= time(keys[0])) return value(keys[0]);
             for (int i = 1; i < keys.Length; i++)
                 if (t <= time(keys[i]))
                 {
-                    if (fixedMode) return value(keys[i]);
                     float span = time(keys[i]) - time(keys[i - 1]);
                     return Mathf.LerpUnclamped(value(keys[i - 1]), value(keys[i]), span <= 0f ? 1f : (t - time(keys[i - 1])) / span);
                 }
@@ -224,30 +209,21 @@ namespace UnityEngine
         }
         public Color Evaluate(float time)
         {
-            bool f = mode == GradientMode.Fixed;
-            return new Color(Blend(ck, time, k => k.time, k => k.color.r, f), Blend(ck, time, k => k.time, k => k.color.g, f),
-                             Blend(ck, time, k => k.time, k => k.color.b, f), Blend(ak, time, k => k.time, k => k.alpha, f));
+            return new Color(Blend(ck, time, k => k.time, k => k.color.r), Blend(ck, time, k => k.time, k => k.color.g),
+                             Blend(ck, time, k => k.time, k => k.color.b), Blend(ak, time, k => k.time, k => k.alpha));
         }
     }
 }
 
 namespace UnityEngine.Audio
 {
-    public partial class AudioMixer : Object
-    {
-        readonly Dictionary<string, float> values = new Dictionary<string, float>();
-        public bool SetFloat(string name, float value) { values[name] = value; return true; }
-        public bool GetFloat(string name, out float value) => values.TryGetValue(name, out value);
-        public AudioMixerGroup[] FindMatchingGroups(string subPath) => Array.Empty<AudioMixerGroup>();
-    }
-    public partial class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
+    public partial class AudioMixerGroup : Object { }
 }
 
 namespace UnityEngine.Video
 {
     public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
     public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
-    public enum VideoSource { VideoClip, Url }
 
     public sealed partial class VideoClip : Object
     {
@@ -270,7 +246,6 @@ namespace UnityEngine.Video
         long _frame = -1;
         public VideoClip clip { get; set; }
         public string url { get; set; }
-        public VideoSource source { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool skipOnDrop { get; set; } = true;

@@ -26,21 +26,8 @@ namespace UnityEngine
 
     public partial struct DisplayInfo
     {
-        public ulong handle;
         public int width, height;
-        public RefreshRate refreshRate;
-        public RectInt workArea;
         public string name;
-    }
-    public partial struct RefreshRate
-    {
-        public uint numerator, denominator;
-        public double value => denominator == 0 ? 0 : (double)numerator / denominator;
-    }
-    public partial struct RectInt
-    {
-        public int x, y, width, height;
-        public RectInt(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 
     /// <summary>One display, the size of the Screen.</summary>
@@ -58,7 +45,7 @@ namespace UnityEngine
 
     public static partial class Screen
     {
-        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, name = "Display 1", refreshRate = new RefreshRate { numerator = 60, denominator = 1 } };
+        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, name = "Display 1" };
         public static Vector2Int mainWindowPosition { get; private set; }
         public static void GetDisplayLayout(List<DisplayInfo> displayLayout) { displayLayout.Clear(); displayLayout.Add(mainWindowDisplayInfo); }
         public static AsyncOperation MoveMainWindowTo(in DisplayInfo display, Vector2Int position)
