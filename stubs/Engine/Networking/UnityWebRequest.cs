@@ -47,18 +47,14 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest() { }
         public UnityWebRequest(string url) { this.url = url; }
-        public UnityWebRequest(Uri uri) { url = uri.AbsoluteUri; }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         { this.url = url; this.method = method; this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; } = kHttpVerbGET;
         /// <summary>Seconds; 0 means no limit.</summary>
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public CertificateHandler certificateHandler { get; set; }
@@ -71,20 +67,12 @@ namespace UnityEngine.Networking
         Result _result;
         public Result result { get { Poll(); return _result; } }
         public bool isDone { get { Poll(); return _result != Result.InProgress; } }
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public bool isModifiable => task == null;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => task == null ? 0f : isDone ? 1f : 0.5f;
-        public ulong downloadedBytes => (ulong)(downloadHandler?.data?.Length ?? 0);
-        public ulong uploadedBytes => isDone ? (ulong)(uploadHandler?.data?.Length ?? 0) : 0;
 
         public void SetRequestHeader(string name, string value)
         {
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("Cannot set a request header with a null or empty name");
             requestHeaders[name] = value;
         }
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var v) ? v : null;
         public string GetResponseHeader(string name) => responseHeaders != null && responseHeaders.TryGetValue(name, out var v) ? v : null;
         public Dictionary<string, string> GetResponseHeaders() => responseHeaders == null ? null : new Dictionary<string, string>(responseHeaders);
 
@@ -133,7 +121,6 @@ namespace UnityEngine.Networking
                 else if (!h.Key.Equals("Host", StringComparison.OrdinalIgnoreCase))
                     msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
             }
-            if (!useHttpContinue) msg.Headers.ExpectContinue = false;
             return msg;
         }
 
@@ -232,22 +219,13 @@ namespace UnityEngine.Networking
 
         // ---- factories ----
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        public static UnityWebRequest Get(Uri uri) => Get(uri.AbsoluteUri);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
         public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
         public static UnityWebRequest Put(string uri, byte[] bodyData)
             => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
         public static UnityWebRequest Put(string uri, string bodyData)
             => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData ?? "")));
-        /// <summary>The old form: the string is sent url-encoded as a form body.</summary>
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            var data = string.IsNullOrEmpty(postData) ? null : Encoding.UTF8.GetBytes(Uri.EscapeDataString(postData));
-            return new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(data) { contentType = "application/x-www-form-urlencoded" });
-        }
         public static UnityWebRequest Post(string uri, string postData, string contentType)
             => new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType });
-        public static UnityWebRequest PostWwwForm(string uri, string form) => Post(uri, form, "application/x-www-form-urlencoded");
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {
             var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), null);
@@ -259,12 +237,6 @@ namespace UnityEngine.Networking
                 r.uploadHandler.contentType = formData.headers["Content-Type"];
             }
             return r;
-        }
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields)
-        {
-            var f = new WWWForm();
-            foreach (var p in formFields) f.AddField(p.Key, p.Value);
-            return Post(uri, f);
         }
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections) => Post(uri, multipartFormSections, GenerateBoundary());
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections, byte[] boundary)
@@ -362,7 +334,6 @@ namespace UnityEngine.Networking
     {
         public DownloadHandlerAssetBundle(string url, uint crc) { }
         public DownloadHandlerAssetBundle(string url, uint version, uint crc) { }
-        public AssetBundle assetBundle => null;
         public static AssetBundle GetContent(UnityWebRequest www) => null;
     }
 
@@ -372,7 +343,6 @@ namespace UnityEngine.Networking
         readonly string url;
         AudioClip clip;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { this.url = url; }
-        public bool streamAudio { get; set; }
         protected override void OnReceived(byte[] body) { clip = new AudioClip { name = Path.GetFileNameWithoutExtension(url) }; }
         public AudioClip audioClip => clip;
         public static AudioClip GetContent(UnityWebRequest www) => (www.downloadHandler as DownloadHandlerAudioClip)?.audioClip;

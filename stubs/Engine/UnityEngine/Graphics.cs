@@ -24,13 +24,8 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(width == 0 ? 0 : 1f / width, height == 0 ? 0 : 1f / height);
         public bool isReadable { get; internal set; } = true;
         public bool ignoreMipmapLimit { get; set; }
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
     }
 
     /// <summary>A texture holding its pixels (row 0 at the bottom, as the engine does) and, after LoadImage, the encoded bytes.</summary>
@@ -44,18 +39,13 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, false) { }
 
-        public static Texture2D whiteTexture => Filled(Color.white);
         public static Texture2D blackTexture => Filled(Color.black);
-        public static Texture2D grayTexture => Filled(Color.gray);
         static Texture2D Filled(Color c) { var t = new Texture2D(4, 4); t.SetPixels(Enumerable.Repeat(c, 16).ToArray()); return t; }
 
-        public bool Reinitialize(int w, int h) { Resize(w, h); return true; }
-        public bool Reinitialize(int w, int h, TextureFormat f, bool mip) { Resize(w, h); format = f; return true; }
         public bool Resize(int w, int h) { width = Math.Max(0, w); height = Math.Max(0, h); pixels = new Color32[width * height]; return true; }
         public bool Resize(int w, int h, TextureFormat f, bool mip) { format = f; return Resize(w, h); }
 
         public Color GetPixel(int x, int y) => pixels.Length == 0 ? Color.clear : (Color)pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * width), (int)(v * height));
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color[] GetPixels() => pixels.Select(p => (Color)p).ToArray();
         public Color[] GetPixels(int x, int y, int w, int h)
@@ -73,10 +63,6 @@ namespace UnityEngine
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
         /// <summary>Nothing is rendered: the pixels read are left as they were.</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
-        public byte[] GetRawTextureData() => pixels.SelectMany(p => new[] { p.r, p.g, p.b, p.a }).ToArray();
-        public void LoadRawTextureData(byte[] data)
-        { for (int i = 0; i < pixels.Length && i * 4 + 3 < data.Length; i++) pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]); }
-        public void Compress(bool highQuality) { }
 
         /// <summary>Keeps the bytes and takes the image's size from its PNG/JPEG header (2 x 2 if unknown); pixels are blank.</summary>
         public bool LoadImage(byte[] data, bool markNonReadable = false)
@@ -89,14 +75,12 @@ namespace UnityEngine
             return ImageConversion.IsImage(data);
         }
         public byte[] EncodeToPNG() => encoded ?? ImageConversion.BlankPng(width, height);
-        public byte[] EncodeToJPG(int quality = 75) => encoded ?? ImageConversion.BlankPng(width, height);
     }
 
     public static partial class ImageConversion
     {
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false) => tex.LoadImage(data, markNonReadable);
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) => tex.EncodeToJPG(quality);
 
         internal static bool IsImage(byte[] d) => d != null && d.Length > 8 && ((d[0] == 0x89 && d[1] == 'P' && d[2] == 'N' && d[3] == 'G') || (d[0] == 0xFF && d[1] == 0xD8));
 
@@ -144,19 +128,14 @@ namespace UnityEngine
         public static RenderTexture active { get; set; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public bool useMipMap { get; set; }
-        public bool autoGenerateMips { get; set; }
         public int antiAliasing { get; set; } = 1;
         public RenderTextureMemoryless memorylessMode { get; set; }
-        public bool enableRandomWrite { get; set; }
         bool created;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; this.depth = depth; this.format = format; }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite) : this(width, height, depth, format) { }
         public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
         public void Release() { created = false; }
-        public void DiscardContents() { }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
             => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
@@ -187,17 +166,12 @@ namespace UnityEngine
         public static Shader Find(string name) => new Shader { name = name };
         public static int PropertyToID(string name) { lock (ids) { if (!ids.TryGetValue(name, out var id)) ids[name] = id = ids.Count + 1; return id; } }
         public bool isSupported => true;
-        public int maximumLOD { get; set; }
         public static void SetGlobalFloat(string name, float v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalFloat(int id, float v) => globals[id] = v;
-        public static void SetGlobalInt(string name, int v) => globals[PropertyToID(name)] = (float)v;
         public static void SetGlobalVector(string name, Vector4 v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalVector(int id, Vector4 v) => globals[id] = v;
         public static void SetGlobalColor(string name, Color v) => globals[PropertyToID(name)] = v;
         public static void SetGlobalColor(int id, Color v) => globals[id] = v;
-        public static void SetGlobalTexture(string name, Texture v) => globals[PropertyToID(name)] = v;
-        public static void SetGlobalTexture(int id, Texture v) => globals[id] = v;
-        public static float GetGlobalFloat(string name) => globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
         public static void EnableKeyword(string keyword) { }
         public static void DisableKeyword(string keyword) { }
     }
@@ -207,20 +181,15 @@ namespace UnityEngine
     {
         internal readonly Dictionary<int, object> values = new Dictionary<int, object>();
         T Get<T>(int id, T fallback) => values.TryGetValue(id, out var v) && v is T t ? t : fallback;
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(string name, float v) => values[Shader.PropertyToID(name)] = v;
         public void SetFloat(int id, float v) => values[id] = v;
-        public void SetInt(string name, int v) => values[Shader.PropertyToID(name)] = (float)v;
-        public void SetInt(int id, int v) => values[id] = (float)v;
         public void SetColor(string name, Color v) => values[Shader.PropertyToID(name)] = v;
         public void SetColor(int id, Color v) => values[id] = v;
         public void SetVector(string name, Vector4 v) => values[Shader.PropertyToID(name)] = v;
         public void SetVector(int id, Vector4 v) => values[id] = v;
         public void SetTexture(string name, Texture v) => values[Shader.PropertyToID(name)] = v;
         public void SetTexture(int id, Texture v) => values[id] = v;
-        public void SetFloatArray(int id, float[] v) => values[id] = v;
-        public void SetVectorArray(int id, Vector4[] v) => values[id] = v;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => Get(id, 0f);
         public Color GetColor(int id) => Get(id, default(Color));
@@ -244,46 +213,27 @@ namespace UnityEngine
         }
         public Color color { get => GetColor(colorId); set => SetColor(colorId, value); }
         public Texture mainTexture { get => GetTexture(texId); set => SetTexture(texId, value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public string[] shaderKeywords { get => keywords.ToArray(); set { keywords.Clear(); if (value != null) keywords.UnionWith(value); } }
         public bool HasProperty(string name) => true;
         public bool HasProperty(int id) => true;
-        public bool HasFloat(string name) => true;
-        public bool HasColor(string name) => true;
-        public bool HasTexture(string name) => true;
         public void EnableKeyword(string k) => keywords.Add(k);
         public void DisableKeyword(string k) => keywords.Remove(k);
-        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
         public void SetFloat(string name, float v) => props.SetFloat(name, v);
         public void SetFloat(int id, float v) => props.SetFloat(id, v);
-        public void SetInt(string name, int v) => props.SetInt(name, v);
-        public void SetInt(int id, int v) => props.SetInt(id, v);
-        public void SetInteger(string name, int v) => props.SetInt(name, v);
-        public void SetInteger(int id, int v) => props.SetInt(id, v);
         public void SetColor(string name, Color v) => props.SetColor(name, v);
         public void SetColor(int id, Color v) => props.SetColor(id, v);
         public void SetVector(string name, Vector4 v) => props.SetVector(name, v);
         public void SetVector(int id, Vector4 v) => props.SetVector(id, v);
         public void SetTexture(string name, Texture v) => props.SetTexture(name, v);
         public void SetTexture(int id, Texture v) => props.SetTexture(id, v);
-        public void SetFloatArray(string name, float[] v) => props.SetFloatArray(Shader.PropertyToID(name), v);
-        public void SetFloatArray(int id, float[] v) => props.SetFloatArray(id, v);
-        public void SetVectorArray(int id, Vector4[] v) => props.SetVectorArray(id, v);
-        public void SetTextureOffset(string name, Vector2 v) => props.values[Shader.PropertyToID(name + "_ST_Offset")] = (Vector4)v;
-        public void SetTextureScale(string name, Vector2 v) => props.values[Shader.PropertyToID(name + "_ST_Scale")] = (Vector4)v;
-        public Vector2 GetTextureOffset(string name) => props.values.TryGetValue(Shader.PropertyToID(name + "_ST_Offset"), out var v) ? (Vector2)(Vector4)v : Vector2.zero;
-        public Vector2 GetTextureScale(string name) => props.values.TryGetValue(Shader.PropertyToID(name + "_ST_Scale"), out var v) ? (Vector2)(Vector4)v : Vector2.one;
         public float GetFloat(string name) => props.GetFloat(name);
         public float GetFloat(int id) => props.GetFloat(id);
-        public int GetInt(string name) => (int)props.GetFloat(name);
         public Color GetColor(string name) => props.GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => props.values.ContainsKey(id) ? props.GetColor(id) : Color.white;
         public Vector4 GetVector(string name) => props.GetVector(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => props.GetVector(id);
         public Texture GetTexture(string name) => props.GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => props.GetTexture(id);
-        public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.props.values) props.values[p.Key] = p.Value; }
     }
 
     public sealed partial class Mesh : Object
@@ -312,7 +262,6 @@ namespace UnityEngine
         public TextAsset(string text) { data = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         public string text => System.Text.Encoding.UTF8.GetString(data);
         public byte[] bytes => data;
-        public long dataSize => data.Length;
         public override string ToString() => text;
     }
 
@@ -321,14 +270,9 @@ namespace UnityEngine
     {
         public static AssetBundle LoadFromFile(string path) => null;
         public static AssetBundle LoadFromFile(string path, uint crc) => null;
-        public static AssetBundle LoadFromMemory(byte[] binary) => null;
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { }
-        public static AssetBundle[] GetAllLoadedAssetBundles() => Array.Empty<AssetBundle>();
         public T LoadAsset<T>(string name) where T : Object => null;
         public Object LoadAsset(string name) => null;
         public Object LoadAsset(string name, Type type) => null;
-        public T[] LoadAllAssets<T>() where T : Object => Array.Empty<T>();
-        public string[] GetAllAssetNames() => Array.Empty<string>();
         public bool Contains(string name) => false;
         public void Unload(bool unloadAllLoadedObjects) { }
     }

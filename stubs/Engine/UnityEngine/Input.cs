@@ -15,8 +15,6 @@ namespace UnityEngine.StandIn
     public static class InputState
     {
         public static Vector3 MousePosition { get; set; }
-        public static Vector2 MouseScrollDelta { get; set; }
-        public static string InputString { get; set; } = "";
         public static readonly List<Touch> Touches = new List<Touch>();
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         static bool hooked;
@@ -24,7 +22,7 @@ namespace UnityEngine.StandIn
         {
             if (hooked) return;
             hooked = true;
-            EngineLoop.EndOfFrame += () => { down.Clear(); up.Clear(); MouseScrollDelta = Vector2.zero; InputString = ""; };
+            EngineLoop.EndOfFrame += () => { down.Clear(); up.Clear(); };
         }
         public static void Press(KeyCode key) { Hook(); if (held.Add(key)) down.Add(key); }
         public static void Release(KeyCode key) { Hook(); if (held.Remove(key)) up.Add(key); }
@@ -40,11 +38,6 @@ namespace UnityEngine
     public static partial class Input
     {
         public static Vector3 mousePosition => InputState.MousePosition;
-        public static Vector2 mouseScrollDelta => InputState.MouseScrollDelta;
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static bool multiTouchEnabled { get; set; } = true;
-        public static string inputString => InputState.InputString;
         public static bool anyKey { get { InputState.Hook(); return InputState.held.Count > 0; } }
         public static bool anyKeyDown { get { InputState.Hook(); return InputState.down.Count > 0; } }
         public static bool GetKey(KeyCode key) { InputState.Hook(); return InputState.held.Contains(key); }
@@ -56,11 +49,6 @@ namespace UnityEngine
         public static int touchCount => InputState.Touches.Count;
         public static Touch GetTouch(int index) => InputState.Touches[index];
         public static Touch[] touches => InputState.Touches.ToArray();
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
     }
 
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }

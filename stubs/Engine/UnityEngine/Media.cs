@@ -40,10 +40,8 @@ namespace UnityEngine
         }
         public void Play() { startedAt = Time.unscaledTimeAsDouble; pausedAt = -1; }
         public void Play(ulong delay) => Play();
-        public void PlayDelayed(float delay) => Play();
         public void Stop() { startedAt = -1; pausedAt = -1; }
         public void Pause() { if (startedAt >= 0) { pausedAt = time; startedAt = -1; } }
-        public void UnPause() { if (pausedAt >= 0) { startedAt = Time.unscaledTimeAsDouble - pausedAt; pausedAt = -1; } }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
@@ -52,15 +50,12 @@ namespace UnityEngine
     public partial class ParticleSystem : Component
     {
         double startedAt = -1;
-        internal float duration = 5f, simulationSpeed = 1f;
+        internal float duration = 5f;
+        internal MinMaxCurve startSize = 1f;
         internal bool looping = true, playOnAwake = true, emissionEnabled = true;
         internal MinMaxGradient startColor = Color.white;
-        internal MinMaxCurve startSize = 1f, startLifetime = 5f, startSpeed = 5f;
-        internal int maxParticles = 1000;
         public bool isPlaying => startedAt >= 0 && (looping || Time.timeAsDouble - startedAt < duration);
         public bool isStopped => !isPlaying;
-        public bool isEmitting => isPlaying && emissionEnabled;
-        public int particleCount => 0;
         public float time => startedAt < 0 ? 0f : (float)(Time.timeAsDouble - startedAt);
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -78,8 +73,6 @@ namespace UnityEngine
         }
         public void Pause(bool withChildren = true) { }
         public void Clear(bool withChildren = true) { }
-        public void Simulate(float t, bool withChildren = true, bool restart = true) { }
-        public void Emit(int count) { }
         IEnumerable<ParticleSystem> Children() => gameObject.GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
 
         /// <summary>Like the engine's modules: a view whose setters write through to the system.</summary>
@@ -92,10 +85,6 @@ namespace UnityEngine
             public bool playOnAwake { get => ps.playOnAwake; set => ps.playOnAwake = value; }
             public MinMaxGradient startColor { get => ps.startColor; set => ps.startColor = value; }
             public MinMaxCurve startSize { get => ps.startSize; set => ps.startSize = value; }
-            public MinMaxCurve startLifetime { get => ps.startLifetime; set => ps.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => ps.startSpeed; set => ps.startSpeed = value; }
-            public float simulationSpeed { get => ps.simulationSpeed; set => ps.simulationSpeed = value; }
-            public int maxParticles { get => ps.maxParticles; set => ps.maxParticles = value; }
         }
         public partial struct EmissionModule
         {
@@ -137,10 +126,6 @@ namespace UnityEngine
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set => k = (value ?? Array.Empty<Keyframe>()).OrderBy(x => x.time).ToArray(); }
         public int length => k.Length;
         public Keyframe this[int index] => k[index];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key) { keys = k.Append(key).ToArray(); return Array.IndexOf(k, key); }
-        public void RemoveKey(int index) => keys = k.Where((_, i) => i != index).ToArray();
-        public int MoveKey(int index, Keyframe key) { RemoveKey(index); return AddKey(key); }
         /// <summary>Sets the key's in and out tangents to the slope between its neighbours (weight ignored).</summary>
         public void SmoothTangents(int index, float weight)
         {
@@ -239,26 +224,21 @@ namespace UnityEngine.Video
     {
         public delegate void EventHandler(VideoPlayer source);
         public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
-        public delegate void ErrorEventHandler(VideoPlayer source, string message);
         public event EventHandler prepareCompleted, seekCompleted, started, loopPointReached;
         public event FrameReadyEventHandler frameReady;
-        public event ErrorEventHandler errorReceived;
         long _frame = -1;
         public VideoClip clip { get; set; }
         public string url { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool skipOnDrop { get; set; } = true;
-        public bool waitForFirstFrame { get; set; } = true;
         public bool sendFrameReadyEvents { get; set; }
-        public float playbackSpeed { get; set; } = 1f;
         public VideoRenderMode renderMode { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; }
         public RenderTexture targetTexture { get; set; }
         public Texture texture => null;
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
-        public bool isPaused => !isPlaying;
         public ulong frameCount => clip?.frameCount ?? 0;
         public float frameRate => (float)(clip?.frameRate ?? 0);
         public double length => clip?.length ?? 0;
@@ -272,6 +252,5 @@ namespace UnityEngine.Video
         public void Play() { isPrepared = true; isPlaying = true; started?.Invoke(this); }
         public void Pause() => isPlaying = false;
         public void Stop() { isPlaying = false; _frame = -1; }
-        public void SetDirectAudioMute(ushort trackIndex, bool mute) { }
     }
 }

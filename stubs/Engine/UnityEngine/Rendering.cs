@@ -15,15 +15,10 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public int rendererPriority { get; set; }
-        public uint renderingLayerMask { get; set; } = 1;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
         public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
-        public Bounds localBounds { get; set; } = new Bounds(Vector3.zero, Vector3.one);
         public Material sharedMaterial { get => shared.Length > 0 ? shared[0] : null; set { shared = new[] { value }; instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set { shared = value ?? Array.Empty<Material>(); instanced = false; } }
         /// <summary>As in the engine, reading material gives this renderer its own copies.</summary>
@@ -35,7 +30,6 @@ namespace UnityEngine
             shared = shared.Select(m => m == null ? null : new Material(m) { name = m.name + " (Instance)" }).ToArray();
             instanced = true;
         }
-        public bool HasPropertyBlock() => block != null && !block.isEmpty;
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             block = new MaterialPropertyBlock();
@@ -53,7 +47,7 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
     }
 
-    public partial class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+    public partial class MeshRenderer : Renderer { }
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
@@ -66,7 +60,6 @@ namespace UnityEngine
         Sprite _sprite;
         public Sprite sprite { get => _sprite; set { _sprite = value; if (value != null && drawMode == SpriteDrawMode.Simple) size = value.rect.size / value.pixelsPerUnit; } }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
         public bool flipY { get; set; }
         public SpriteDrawMode drawMode { get; set; }
         public Vector2 size { get; set; }
@@ -94,7 +87,6 @@ namespace UnityEngine
     public partial class TrailRenderer : Renderer { }
     public partial class ParticleSystemRenderer : Renderer
     {
-        public Material trailMaterial { get; set; }
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
@@ -115,14 +107,11 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public DepthTextureMode depthTextureMode { get; set; }
         public bool allowMSAA { get; set; } = true;
-        public bool allowHDR { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
         public int targetDisplay { get; set; }
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public Rect pixelRect
@@ -132,18 +121,8 @@ namespace UnityEngine
         }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect { get => fixedAspect ?? (pixelHeight == 0 ? 1f : (float)pixelWidth / pixelHeight); set => fixedAspect = value; }
         public void ResetAspect() => fixedAspect = null;
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-        public Matrix4x4 cameraToWorldMatrix => Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one);
-        public Matrix4x4 projectionMatrix
-        {
-            get => orthographic ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
-                                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane);
-            set { }
-        }
 
         public static Camera main
         {
@@ -155,7 +134,6 @@ namespace UnityEngine
         }
         public static Camera current => main;
         public static Camera[] allCameras => Object.FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         float HalfHeightAt(float z) => orthographic ? orthographicSize : z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
@@ -207,25 +185,14 @@ namespace UnityEngine
     {
         public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
         public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.Medium;
-        public static float shadowDistance { get; set; } = 40f;
         public static int vSyncCount { get; set; } = 1;
         public static int antiAliasing { get; set; }
-        public static int pixelLightCount { get; set; } = 4;
-        public static int masterTextureLimit { get; set; }
-        public static int globalTextureMipmapLimit { get; set; }
-        public static float lodBias { get; set; } = 1f;
-        public static string[] names => new[] { "Low", "Medium", "High" };
-        static int level = 2;
-        public static int GetQualityLevel() => level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = index;
     }
 
 
     /// <summary>Nothing is rendered: captures leave the target as it was.</summary>
     public static partial class ScreenCapture
     {
-        public static void CaptureScreenshot(string filename, int superSize = 1) { }
-        public static Texture2D CaptureScreenshotAsTexture(int superSize = 1) => new Texture2D(Screen.width, Screen.height);
         public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
 
@@ -237,8 +204,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
         public static int NameToLayer(string name) => Array.IndexOf(builtin, name) is int i && i >= 0 && name != "" ? i : -1;
-        public static string LayerToName(int layer) => layer >= 0 && layer < builtin.Length ? builtin[layer] : "";
-        public static int GetMask(params string[] names) { int m = 0; foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
     }
 }
 
@@ -251,7 +216,6 @@ namespace UnityEngine.Rendering
     public sealed partial class SortingGroup : Behaviour
     {
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
         public bool sortAtRoot { get; set; }
     }

@@ -37,17 +37,13 @@ namespace UnityEngine
         public static Display main => displays[0];
         public int systemWidth => Screen.width;
         public int systemHeight => Screen.height;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
         public bool active => true;
         public void Activate() { }
     }
 
     public static partial class Screen
     {
-        public static DisplayInfo mainWindowDisplayInfo => new DisplayInfo { width = width, height = height, name = "Display 1" };
         public static Vector2Int mainWindowPosition { get; private set; }
-        public static void GetDisplayLayout(List<DisplayInfo> displayLayout) { displayLayout.Clear(); displayLayout.Add(mainWindowDisplayInfo); }
         public static AsyncOperation MoveMainWindowTo(in DisplayInfo display, Vector2Int position)
         {
             mainWindowPosition = position;
@@ -70,8 +66,5 @@ namespace UnityEngine.Profiling
         public static bool enabled { get; set; }
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
-        public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 }
