@@ -120,6 +120,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            if (AddRectTransformHook(type) is RectTransform rt) return rt;   // uGUI stand-in (stubs/Engine/UI)
             var c = (Component)Activator.CreateInstance(type, true);
             c.Attach(this);
             components.Add(c);
