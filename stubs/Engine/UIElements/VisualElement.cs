@@ -103,7 +103,7 @@ namespace UnityEngine.UIElements
 
     public partial interface IExperimentalFeatures { ITransitionAnimations animation { get; } }
 
-    public partial class VisualElement : Focusable, ITransform, IExperimentalFeatures, IEnumerable<VisualElement>
+    public partial class VisualElement : Focusable, ITransform, IExperimentalFeatures
     {
         internal readonly List<VisualElement> children = new List<VisualElement>();
         readonly HashSet<string> classList = new HashSet<string>();
@@ -160,8 +160,6 @@ namespace UnityEngine.UIElements
         public VisualElement ElementAt(int index) => this[index];
         public int IndexOf(VisualElement element) => contentContainer == this ? children.IndexOf(element) : contentContainer.IndexOf(element);
         public IEnumerable<VisualElement> Children() => contentContainer == this ? children.ToList() : contentContainer.Children();
-        public IEnumerator<VisualElement> GetEnumerator() => Children().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public void Add(VisualElement child) { if (contentContainer == this) hierarchy.Add(child); else contentContainer?.Add(child); }
         public void Insert(int index, VisualElement element) { if (contentContainer == this) hierarchy.Insert(index, element); else contentContainer?.Insert(index, element); }
         public void Remove(VisualElement element) { if (contentContainer == this) hierarchy.Remove(element); else contentContainer?.Remove(element); }
