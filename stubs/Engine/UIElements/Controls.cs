@@ -322,14 +322,6 @@ namespace UnityEngine.UIElements
         public Slider(string label, float start = 0, float end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : base(label, start, end, direction, pageSize) { AddToClassList(ussClassName); }
     }
 
-    public partial class SliderInt : BaseSlider<int>
-    {
-        public new static readonly string ussClassName = "unity-slider-int";
-        public SliderInt() : this(null) { }
-        public SliderInt(int start, int end, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : this(null, start, end, direction, pageSize) { }
-        public SliderInt(string label, int start = 0, int end = 10, SliderDirection direction = SliderDirection.Horizontal, float pageSize = 0) : base(label, start, end, direction, pageSize) { AddToClassList(ussClassName); }
-    }
-
     // ---- scrolling ----
     public partial class Scroller : VisualElement
     {

@@ -97,7 +97,6 @@ namespace UnityEngine.UIElements
     public sealed partial class TransitionRunEvent : TransitionEventBase<TransitionRunEvent> { }
     public sealed partial class TransitionStartEvent : TransitionEventBase<TransitionStartEvent> { }
     public sealed partial class TransitionEndEvent : TransitionEventBase<TransitionEndEvent> { }
-    public sealed partial class TransitionCancelEvent : TransitionEventBase<TransitionCancelEvent> { }
 
     // ---- pointer and mouse ----
     public partial interface IPointerEvent
@@ -182,7 +181,6 @@ namespace UnityEngine.UIElements
     public sealed partial class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed partial class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed partial class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed partial class PointerStationaryEvent : PointerEventBase<PointerStationaryEvent> { }
     public sealed partial class PointerOverEvent : PointerEventBase<PointerOverEvent> { }
     public sealed partial class PointerOutEvent : PointerEventBase<PointerOutEvent> { }
     public sealed partial class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { protected override void Init() { base.Init(); bubbles = false; } }
@@ -199,8 +197,6 @@ namespace UnityEngine.UIElements
     }
     public sealed partial class PointerCaptureEvent : PointerCaptureEventBase<PointerCaptureEvent> { }
     public sealed partial class PointerCaptureOutEvent : PointerCaptureEventBase<PointerCaptureOutEvent> { }
-    public sealed partial class MouseCaptureEvent : PointerCaptureEventBase<MouseCaptureEvent> { }
-    public sealed partial class MouseCaptureOutEvent : PointerCaptureEventBase<MouseCaptureOutEvent> { }
 
     public partial interface IMouseEvent
     {
@@ -241,7 +237,6 @@ namespace UnityEngine.UIElements
     public sealed partial class MouseOutEvent : MouseEventBase<MouseOutEvent> { }
     public sealed partial class MouseEnterEvent : MouseEventBase<MouseEnterEvent> { protected override void Init() { base.Init(); bubbles = false; } }
     public sealed partial class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent> { protected override void Init() { base.Init(); bubbles = false; } }
-    public sealed partial class ContextClickEvent : MouseEventBase<ContextClickEvent> { }
     public sealed partial class WheelEvent : MouseEventBase<WheelEvent>
     {
         public Vector3 delta { get; set; }
@@ -313,12 +308,6 @@ namespace UnityEngine.UIElements
         public string newData { get; private set; }
         protected override void Init() { base.Init(); bubbles = tricklesDown = true; }
         public static InputEvent GetPooled(string previousData, string newData) { var e = GetPooled(); e.previousData = previousData; e.newData = newData; return e; }
-    }
-
-    public sealed partial class TooltipEvent : EventBase<TooltipEvent>
-    {
-        public string tooltip { get; set; }
-        public Rect rect { get; set; }
     }
 
     /// <summary>Holds an element's callbacks and takes part in dispatch.</summary>
@@ -429,11 +418,6 @@ namespace UnityEngine.UIElements
 namespace UnityEngine.UIElements.Experimental
 {
     public sealed partial class PointerUpLinkTagEvent : PointerEventBase<PointerUpLinkTagEvent>
-    {
-        public string linkID { get; set; }
-        public string linkText { get; set; }
-    }
-    public sealed partial class PointerDownLinkTagEvent : PointerEventBase<PointerDownLinkTagEvent>
     {
         public string linkID { get; set; }
         public string linkText { get; set; }

@@ -12,7 +12,6 @@ namespace UnityEngine.UIElements
     public enum PickingMode { Position, Ignore }
     [Flags] public enum UsageHints { None = 0, DynamicTransform = 1, GroupTransform = 2, MaskContainer = 4, DynamicColor = 8, DynamicPostProcessing = 16, LargePixelCoverage = 32 }
     public enum ContextType { Player, Editor }
-    public enum LanguageDirection { Inherit, LTR, RTL }
 
     public abstract partial class Focusable : CallbackEventHandler
     {
@@ -125,7 +124,6 @@ namespace UnityEngine.UIElements
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; }
         public UsageHints usageHints { get; set; }
-        public LanguageDirection languageDirection { get; set; }
         public IStyle style => inlineStyle;
         public IResolvedStyle resolvedStyle => resolved;
         public ICustomStyle customStyle { get; } = new NoCustomStyle();
