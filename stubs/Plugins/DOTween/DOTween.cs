@@ -49,8 +49,8 @@ namespace DG.Tweening
         internal float Eased(float r)
         {
             if (ease == Ease.Linear || ease >= Ease.Flash) return r;
-            var (kind, dir) = Easing.Parse((ease == Ease.Unset ? Ease.OutQuad : ease).ToString());
-            return Easing.Apply(kind, dir, r);
+            var (kind, dir) = TweenEasing.Parse((ease == Ease.Unset ? Ease.OutQuad : ease).ToString());
+            return TweenEasing.Apply(kind, dir, r);
         }
 
         internal static void Call(TweenCallback cb) { try { cb?.Invoke(); } catch (Exception ex) { Debug.LogException(ex); } }
@@ -269,7 +269,7 @@ namespace DG.Tweening
             Vector3 start = Vector3.zero;
             var t = DOTween.Make(null, v => { if (target != null) target.localScale = v; }, V(punch), duration).SetTarget(target);
             t.startup = () => start = target.localScale;
-            t.custom = r => V(start + punch * Easing.Punch(r, vibrato, elasticity));
+            t.custom = r => V(start + punch * TweenEasing.Punch(r, vibrato, elasticity));
             return t;
         }
 

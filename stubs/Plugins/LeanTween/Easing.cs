@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine.StandIn
 {
-    internal static class Easing
+    internal static class TweenEasing
     {
         const float Back = 1.70158f;
 

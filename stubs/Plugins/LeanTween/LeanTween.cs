@@ -52,7 +52,7 @@ public partial class LTDescr
     public LTDescr setEase(LeanTweenType easeType)
     {
         tweenType = easeType; curve = null;
-        ease = easeType == LeanTweenType.notUsed ? ("linear", 0) : Easing.Parse(easeType.ToString());
+        ease = easeType == LeanTweenType.notUsed ? ("linear", 0) : TweenEasing.Parse(easeType.ToString());
         return this;
     }
     public LTDescr setEase(AnimationCurve easeCurve) { curve = easeCurve; tweenType = LeanTweenType.animationCurve; return this; }
@@ -91,9 +91,9 @@ public partial class LTDescr
         if (curve != null) return curve.Evaluate(r);
         switch (tweenType)
         {
-            case LeanTweenType.punch: case LeanTweenType.easeShake: return Easing.Punch(r);
-            case LeanTweenType.easeSpring: return Easing.Apply("Elastic", 1, r);
-            default: return ease.dir < 0 ? r : Easing.Apply(ease.kind, ease.dir, r);
+            case LeanTweenType.punch: case LeanTweenType.easeShake: return TweenEasing.Punch(r);
+            case LeanTweenType.easeSpring: return TweenEasing.Apply("Elastic", 1, r);
+            default: return ease.dir < 0 ? r : TweenEasing.Apply(ease.kind, ease.dir, r);
         }
     }
 
