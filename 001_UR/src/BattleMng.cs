@@ -104,7 +104,8 @@ public class BattleMng : MonoBehaviour
                 Popups.Instance.Show(T._("Error"), errors.Errors[0].Message);
                 return;
             }
-            StatusHandler.ForceStatusInBattle();
+            // The forfeited battle is over: the scene goes to its result once the last state is in.
+            StatusHandler.ForceStatusInBattle(() => { if (Presentation != null && Presentation.SceneOpen) Presentation.OnResult(); });
         })));
     }
 
