@@ -105,7 +105,7 @@ public class BattleMng : MonoBehaviour
                 return;
             }
             // The forfeited battle is over: the scene goes to its result once the last state is in.
-            StatusHandler.ForceStatusInBattle(() => { if (Presentation != null && Presentation.SceneOpen) Presentation.OnResult(); });
+            StatusHandler.ForceStatusInBattle(() => { if (Presentation != null && Presentation.SceneOpen && FightStep != "result") Presentation.OnResult(); });
         })));
     }
 
