@@ -127,7 +127,7 @@ namespace UnityEngine.UIElements
         public void CloneTree(VisualElement target, out int firstElementIndex, out int elementAddedCount) { firstElementIndex = target?.childCount ?? 0; elementAddedCount = 0; }
     }
 
-    public sealed partial class VectorImage : Object
+    public sealed partial class VectorImage : ScriptableObject
     {
         public float width { get; internal set; }
         public float height { get; internal set; }

@@ -173,6 +173,7 @@ namespace UnityEngine.StandIn
         static GameObject Copy(GameObject src, Transform parent, Dictionary<Object, Object> map, bool top)
         {
             var go = new GameObject(src.name);
+            go.CopyRectTransformFrom(src);
             go.activeSelfValue = src.activeSelfValue;
             go.tag = src.tag; go.layer = src.layer;
             if (parent != null) { go.transform.parentValue = parent; parent.children.Add(go.transform); }

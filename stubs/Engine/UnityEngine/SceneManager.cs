@@ -74,6 +74,8 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(int index) => LoadSceneAsync(buildList[index], LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode)
         {
+            // a scene that is not in the build is refused: the engine logs and returns null
+            if (!Loaders.ContainsKey(name)) { Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings"); return null; }
             var op = new AsyncOperation();
             op.progress = 0.9f;
             // the scene comes in on the next frame, once activation is allowed, as the engine does it
