@@ -74,6 +74,8 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(int index) => LoadSceneAsync(buildList[index], LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode)
         {
+            // a scene that is not in the build is refused: the engine logs and returns null
+            if (!Loaders.ContainsKey(name)) { Debug.LogError("Scene '" + name + "' couldn't be loaded because it has not been added to the build settings"); return null; }
             var op = new AsyncOperation();
             op.progress = 0.9f;
             // the scene comes in on the next frame, once activation is allowed, as the engine does it
@@ -121,6 +123,12 @@ namespace UnityEngine.SceneManagement
             return op;
         }
         public static bool UnloadScene(string name) { Unload(name); return true; }
+        /// <summary>An empty scene, loaded at once (it has no loader).</summary>
+        public static Scene CreateScene(string name)
+        {
+            if (!loaded.Contains(name)) loaded.Add(name);
+            return new Scene(name);
+        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.sceneName = scene.name;
     }
 }
