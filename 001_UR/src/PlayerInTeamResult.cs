@@ -6,11 +6,11 @@ using System.Collections.Generic;
 /// </summary>
 public class PlayerInTeamResult : ServerObject {
 	private int id;
-	private long newScore;
+	private int newScore;
 	private List<Reward> rewards = new List<Reward>();
 
 	public int ID { get { return id; } }
-	public long NewScore { get { return newScore; } }
+	public int NewScore { get { return newScore; } }
 	public List<Reward> Rewards { get { return rewards; } }
 
 	public PlayerInTeamResult(Data data) {

@@ -5,11 +5,11 @@ using System;
 /// </summary>
 public class PlayerRankingData : ServerObject {
 	private int rank;
-	private long score;
+	private int score;
 	private int league;
 
 	public int Rank { get { return rank; } }
-	public long Score { get { return score; } }
+	public int Score { get { return score; } }
 	public int League { get { return league; } }
 
 	public PlayerRankingData(Data data) {

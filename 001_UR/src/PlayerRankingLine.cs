@@ -5,10 +5,10 @@ using System;
 /// </summary>
 public class PlayerRankingLine : ServerObject {
 	private int rank;
-	private long score;
+	private int score;
 
 	public int Rank { get { return rank; } }
-	public long Score { get { return score; } }
+	public int Score { get { return score; } }
 
 	public PlayerRankingLine(Data data) {
 		SetData(data);

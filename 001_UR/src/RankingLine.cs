@@ -15,7 +15,7 @@ public class RankingLine : ServerObject {
 	private int level;
 	private int league;
 	private int rank;
-	private long score;
+	private int score;
 
 	public int ID { get { return id; } }
 	public string Name { get { return name; } }
@@ -28,7 +28,7 @@ public class RankingLine : ServerObject {
 	public int Level { get { return level; } }
 	public int League { get { return league; } }
 	public int Rank { get { return rank; } }
-	public long Score { get { return score; } }
+	public int Score { get { return score; } }
 
 	public RankingLine(Data data) {
 		SetData(data);

@@ -8,13 +8,13 @@ using System.Collections.Generic;
 public class ResultRankingLine : ServerObject {
 	private Player player;
 	private int rank;
-	private long score;
+	private int score;
 	private int league;
 	private int nbMatches;
 
 	public Player Player { get { return player; } }
 	public int Rank { get { return rank; } }
-	public long Score { get { return score; } }
+	public int Score { get { return score; } }
 	public int League { get { return league; } }
 	public int NbMatches { get { return nbMatches; } }
 

@@ -5,13 +5,13 @@ using System.Collections.Generic;
 /// A day of the advent calendar (advent.get): its rewards, open or not yet, claimed or not.
 /// </summary>
 public class RewardsCalendarDay : ServerObject {
-	private int id;
+	private string id;
 	private bool available;
 	private bool claimed;
 	private List<Reward> rewards = new List<Reward>();
 
-	/// <summary>The day number.</summary>
-	public int ID { get { return id; } }
+	/// <summary>The day as its date ("2026-12-05").</summary>
+	public string ID { get { return id; } }
 	public bool Available { get { return available; } }
 	public bool Claimed { get { return claimed; } }
 	public List<Reward> Rewards { get { return rewards; } }
