@@ -8,7 +8,8 @@ public class CardInMarket : Card {
 	private int level;
 	private string state = "";
 
-	public int Level { get { return level; } set { level = value; } }
+	/// <summary>The listing's level; the top level until one is given.</summary>
+	public int Level { get { return level > 0 ? level : levelMax; } set { level = value; } }
 	public string State { get { return state; } set { state = value ?? ""; } }
 
 	public CardInMarket(int id) : base(id) {
@@ -17,10 +18,9 @@ public class CardInMarket : Card {
 		if (CardsDB.Instance != null && CardsDB.Instance.CollectionCards != null && CardsDB.Instance.CollectionCards.TryGetValue(id, out known)) {
 			CopyFieldsFrom(known);
 		}
-		level = levelMax;
 	}
 
 	public override CardEvo GetEvo() {
-		return GetEvo(level);
+		return GetEvo(Level);
 	}
 }
