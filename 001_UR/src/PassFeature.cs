@@ -42,4 +42,16 @@ public enum PassFeature
   SLOT_MACHINE = 76,
   EVENTS = 77,
   HUB = 88,
+  // The names the views use for the same features.
+  None = NONE, TutoSolo = NONE, Collection = COLLECTION, Clintz = CLINTZ, Training = TRAINING, Play = TRAINING,
+  Shop = SHOP, OpenShop = SHOP, Missions = MISSIONS, HubMissions = MISSIONS, Dojo = DOJO_FULL, Market = MARKET,
+  OpenMarket = MARKET, OpenMarket_S1 = MARKET, MarketPlace = MARKET, Bank_Sale = MARKET, Make_Evolution = EVO,
+  Seasons = SEASONS, BreakingPoint = HOME_BOT, Spot = SPOT, UseChat = MESSAGES, CLANCHAT = MESSAGES,
+  CommunityVideo = FRIENDS, Clubs = CLUBS, ACCESS_CLUBZ_COMMUNITY = CLUBS, Rift = RIFT,
+  MarketPrivateSales = MARKET_PRIVATE, Private_Sale = MARKET_PRIVATE, ClubCreation = CLUB_CREATION,
+  Show_Item = SHOWCASE, Pull = SHOWCASE, Slots = SLOT_MACHINE, JeuxHasard = SLOT_MACHINE, Evenements = EVENTS,
+  Hub = HUB, HubAccess = HUB, LobbyHub = HUB,
+  // Groups above 1000: OverHere (1001) needs the whole visa, the others are always open.
+  OverHere = 1001, Livres = 1001, NewBloods = NOTIF_NEWBLOODS, AutoDeckBuilder = AUTODECK, BotVisa = HOME_BOT_VISA,
+  BreakingPointHard = HOME_BOT_VISA, CommunityParties = NEWS, Menu = 1002,
 }
