@@ -15,6 +15,9 @@ public class Data {
     // Case-insensitive key lookup, built lazily.
     Dictionary<string, string> looseIndex;
 
+    public Data() {
+    }
+
     public Data(Dictionary<string, object> content) {
         data = content;
 

@@ -8,6 +8,7 @@ public class GGHandler
 {
 	public const int REFUSED_NO_GG       = 20;
 	public const int REFUSED_ALREADY_SENT = 21;
+	public enum Refused { NO_GG = REFUSED_NO_GG, ALREADY_SENT = REFUSED_ALREADY_SENT }
 
 	private static readonly HashSet<long> sent = new HashSet<long>();
 	private static readonly Dictionary<long, int> received = new Dictionary<long, int>();

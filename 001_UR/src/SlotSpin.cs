@@ -13,10 +13,21 @@ public class SlotSpin : ServerObject
 	private Dictionary<int, List<SlotInMachine>> slotsByReel;
 	private long clintz;
 	private long jackpotWon;
+	private List<Reward> rewards;
 
 	public Dictionary<int, List<SlotInMachine>> SlotsByReel { get { return  slotsByReel; } }
 	public long Clintz { get { return clintz; } }
 	public long JackpotWon { get { return jackpotWon; } }
+	public List<Reward> Rewards { get { return rewards; } }
+
+	/// <summary>
+	/// The clintz this spin won: its line win plus any jackpot. The server already scaled the win to
+	/// the spinner's level, so the level only names whose win it is.
+	/// </summary>
+	public long GetWinnedClintz(int level)
+	{
+		return clintz + jackpotWon;
+	}
 
 	// ------------------------
 	// PROPERTIES
@@ -49,6 +60,11 @@ public class SlotSpin : ServerObject
 				}
 				slotsByReel.Add(Convert.ToInt32(col.Key), slotsInMachine);
 			}
+		}
+		else if (key.Equals("rewards", StringComparison.OrdinalIgnoreCase) && value is List<object> list)
+		{
+			rewards = new List<Reward>();
+			foreach (object r in list) rewards.Add(new Reward(new Data(r)));
 		}
 		// The base handler still runs after the custom parse, so plain fields keep being filled
 		// the usual way.

@@ -22,6 +22,10 @@ public class Sticker : ServerObject
 	protected string source;
 	protected string sourceDetails;
 	protected bool isExclusive;
+	// Unlock cost in shards or in credits (0: not for sale); restriction 1 marks a sticker every player holds.
+	protected int shard;
+	protected int price;
+	protected int restriction;
 	// ------------------------
 	protected override bool KeepRawData { get { return true; } }
 	// ------------------------------------------------------------
@@ -64,6 +68,9 @@ public class Sticker : ServerObject
 	public string Source { get { return source; } }
 	public string SourceDetails { get { return sourceDetails; } }
 	public bool IsExclusive { get { return isExclusive; } }
+	public int Shard { get { return shard; } }
+	public int Price { get { return price; } }
+	public int Restriction { get { return restriction; } }
 
 	// ------------------------------------------------------------
 	// BUILDER
@@ -114,6 +121,14 @@ public class Sticker : ServerObject
 		}
 	}
 
+
+	/// <summary>
+	/// The sticker as placed on the card back, with no placement: enough to unstick it.
+	/// </summary>
+	public StuckSticker GetAsStuckSticker()
+	{
+		return new StuckSticker(id, 0, 0, 0, 0);
+	}
 
 	public ShowcaseItem GetAsShowcaseItem()
 	{
