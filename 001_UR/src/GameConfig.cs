@@ -54,14 +54,9 @@ public static class GameConfig
 		}
 	}
 
-	/// <summary>
-	/// A window fits a display when it fits in the display's work area (the screen minus task bars).
-	/// </summary>
 	public static bool WindowFits(int width, int height, DisplayInfo display)
 	{
-		int w = display.workArea.width > 0 ? display.workArea.width : display.width;
-		int h = display.workArea.height > 0 ? display.workArea.height : display.height;
-		return width <= w && height <= h;
+		return width <= display.width && height <= display.height;
 	}
 
 	public static bool MeetsMinimumResolution(int width, int height)
