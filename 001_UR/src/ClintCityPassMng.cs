@@ -113,8 +113,8 @@ public class ClintCityPassMng : MonoBehaviour
 
     // Opens Kate's call for a task: the help dialogue while the task is
     // pending, the finished one once it is done or when there is no help.
-    public void ShowKateTaskDialog(int taskID, bool finished, bool skipCall, PassHighlight highlight,
-        PassTask.CATEGORY category, System.Action<bool> onResolved = null)
+    public void ShowKateTaskDialog(int taskID, bool finished, bool skipCall, PassHighlight highlight = PassHighlight.NONE,
+        PassTask.CATEGORY category = PassTask.CATEGORY.NONE, System.Action<bool> onResolved = null)
     {
 Dictionary<string, object> dData = new Dictionary<string, object>();
 dData.Add("taskID", taskID);
