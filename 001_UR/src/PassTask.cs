@@ -5,7 +5,10 @@ public class PassTask : ServerObject {
 		UNKNOWN,
 		VISA,
 		CITIZEN,
-		ENDGAME
+		ENDGAME,
+		// The names of the pass screen's tabs for the same categories, and its account tab.
+		NONE = UNKNOWN, GAMEPLAY = VISA, DECK = CITIZEN, NEWS = ENDGAME, ACCOUNT = 4,
+		PASS_CITIZEN = CITIZEN, PASS_ENDGAME = ENDGAME
 	}
 	protected int id;
 	protected int categoryID;
