@@ -41,7 +41,8 @@ public class Notification : ServerObject {
         OTHER,
         REWARDS,
         MISSIONS,
-        CLUB
+        CLUB,
+        CLUBZ = CLUB
     }
 
     public Notification(Data data) {

@@ -43,7 +43,7 @@ public class SocketMng : MonoBehaviour
 
     public bool IsConnected => isConnected;
 
-    public enum EVENT_TYPE { EMOTE = 2, HOVER_CARD = 5, UNHOVER_CARD = 6, OPEN_PILLZBOX = 7, CLOSE_PILLZBOX = 8, ASK_TEAMMATE_HELP = 49, SEND_TEAMMATE_TIP = 50, SEND_TEAMMATE_EMOTE = 51 };
+    public enum EVENT_TYPE { EMOTE = 2, HOVER_CARD = 5, UNHOVER_CARD = 6, OPEN_PILLZBOX = 7, CLOSE_PILLZBOX = 8, ASK_TEAMMATE_HELP = 49, SEND_TEAMMATE_TIP = 50, SEND_TEAMMATE_EMOTE = 51, BATTLE_EMOTE = EMOTE, TEAM_BATTLE_EMOTE = SEND_TEAMMATE_EMOTE, TEAM_EMOTE = SEND_TEAMMATE_EMOTE };
 
     public static event Action SeasonProgressed;
     public static event Action PassTaskChanged;
