@@ -56,7 +56,7 @@ public class AssetBundlesHandler
 	/// Picks the highest per-year version text as the shipped folder version, then loads only the
 	/// pack matching the current HD setting; isStart is not used here.
 	/// </summary>
-	public static void TryLoadingAssetBundles(System.Action cb, bool isStart)
+	public static void TryLoadingAssetBundles(System.Action cb, bool isStart = false)
 	{
 		// Years with no version text count as 1; for versions 1, 3 and 2 the folder used is "3".
 		uint latestVersion = 1;
