@@ -137,10 +137,11 @@ public static class AbilityFeedbackHandler
     /// </summary>
     public static void PreviewOwnStats(Battle battle, CardInBattle card, int slotIndex, int freePillz, ref int elixir, ref int damage, ref int attack)
     {
-        if (card == null) return;
+        CardEvo evo = card != null ? card.GetEvo() : null;
+        if (evo == null) return;
         int pillz = slotIndex + freePillz;
-        int power = card.GetEvo().Power;
-        int dmg = card.GetEvo().Damages;
+        int power = evo.Power;
+        int dmg = evo.Damages;
         int atkBonus = 0;
         foreach (Ability ability in new Ability[] { card.Ability, card.Bonus })
         {
