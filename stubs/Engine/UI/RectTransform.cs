@@ -93,6 +93,8 @@ namespace UnityEngine
     public sealed partial class Canvas : Behaviour
     {
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
+        public Camera worldCamera { get; set; }
+        public static void ForceUpdateCanvases() { }
     }
 
     public sealed partial class CanvasGroup : Behaviour

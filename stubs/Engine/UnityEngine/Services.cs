@@ -44,6 +44,11 @@ namespace UnityEngine
     public static partial class Screen
     {
         public static Vector2Int mainWindowPosition { get; private set; }
+        public static void GetDisplayLayout(System.Collections.Generic.List<DisplayInfo> displayLayout)
+        {
+            displayLayout.Clear();
+            displayLayout.Add(new DisplayInfo { width = width, height = height, name = "Display 1" });
+        }
         public static AsyncOperation MoveMainWindowTo(in DisplayInfo display, Vector2Int position)
         {
             mainWindowPosition = position;
