@@ -2,7 +2,6 @@ using NewUI;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UI;
-using UR.Game.Game;
 using UR.Game.Screens;
 using UR.Game.Screens.ClintCityPass;
 

@@ -1,6 +1,5 @@
 using System;
 using UnityEngine.UIElements;
-using UR.Game.Elements;
 using UR.Game.Screens;
 
 namespace UI.Desktop

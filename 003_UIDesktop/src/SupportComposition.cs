@@ -1,8 +1,6 @@
 using UnityEngine.UIElements;
 using NewUI;
-using UR.Game.Audio;
 using UR.Game.Screens;
-using UR.Game.Services.TalkChat;
 
 namespace UI.Desktop {
     /// <summary>

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UIElements;
 using NewUI;
-using UR.Game.Audio;
 using UR.Game.Screens;
 
 namespace UI.Desktop {

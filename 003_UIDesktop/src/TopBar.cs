@@ -2,12 +2,8 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using NewUI;
-using UR.Game.Audio;
 using UR.Game.Screens;
 using UR.Game.Screens.TopBar;
-using UR.Game.Services;
-using UR.Game.Services.Rewards;
-using UR.Game.Services.TalkChat;
 
 namespace UI.Desktop {
     /// <summary>

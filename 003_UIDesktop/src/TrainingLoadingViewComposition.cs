@@ -1,7 +1,5 @@
 using UnityEngine.UIElements;
 using NewUI;
-using UR.Game.Services.Rewards;
-using UR.Game.Services.UI;
 using UR.Game.Screens;
 
 namespace UI.Desktop {

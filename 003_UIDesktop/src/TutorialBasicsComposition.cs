@@ -2,9 +2,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
 using NewUI;
-using UR.Game.Services.Rewards;
 using UR.Game.Screens;
-using UR.Game.UserData;
 using Task = System.Threading.Tasks.Task;
 
 namespace UI.Desktop {

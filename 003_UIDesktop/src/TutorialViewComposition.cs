@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UR.Game.UserData;
 using NewUI;
 using UR.Game.Screens;
 using Task = System.Threading.Tasks.Task;

@@ -92,7 +92,7 @@ public class LightRewardsView : MonoBehaviour, ILightRewardsViewCompositionHost,
     void OnLrChanged(UR.Game.Screens.LightRewards.LightRewardsChange c)
     {
         // Only changes carrying the Visible flag open the sheet; any other change is ignored here.
-        if ((c & UR.Game.Screens.LightRewards.LightRewardsChange.Visible) == 0) return;
+        if ((c & UR.Game.Screens.LightRewards.LightRewardsChange.Opened) == 0) return;
         composition.Mount();
         OpenLrSheet();
         NewUI.UINavMng.FocusInitial(lrCloseBtn);

@@ -99,7 +99,7 @@ namespace NewUI
 
 			// Reload only clears the table and the "See more" area; the rows come with a later
 			// Rows change.
-			if ((c & MarketHistoryChange.Reload) != 0)
+			if ((c & MarketHistoryChange.Loading) != 0)
 			{
 				// The "…" fills the table until the first page lands.
 				table.Clear();
@@ -107,7 +107,7 @@ namespace NewUI
 				more.Clear();
 			}
 
-			if ((c & MarketHistoryChange.Rows) != 0)
+			if ((c & MarketHistoryChange.Table) != 0)
 			{
 				Render();
 			}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace BRIRONO.Game.Screens.CollectionFilters
+namespace UR.Game.Screens.CollectionFilters
 {
     /// <summary>
     /// Drives the collection filter sheet. It edits a copy read from the source and writes it back

@@ -1,4 +1,4 @@
-namespace BRIRONO.Game.Screens.CollectionFilters
+namespace UR.Game.Screens.CollectionFilters
 {
     /// <summary>
     /// Staged filter values that are edited in the sheet and applied only through Apply. The index

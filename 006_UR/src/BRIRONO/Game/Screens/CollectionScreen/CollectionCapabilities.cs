@@ -1,4 +1,4 @@
-namespace BRIRONO.Game.Screens.CollectionScreen
+namespace UR.Game.Screens.CollectionScreen
 {
     /// <summary>
     /// Platform switches for the collection screen. They are passed in and default to all false.

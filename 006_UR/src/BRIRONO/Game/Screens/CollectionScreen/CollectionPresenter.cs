@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRIRONO.Game.Screens.CollectionScreen
+namespace UR.Game.Screens.CollectionScreen
 {
     /// <summary>
     /// Presenter for the collection screen: the tab, deck mode, the grid or list view preference,

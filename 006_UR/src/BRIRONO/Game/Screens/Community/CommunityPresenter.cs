@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace BRIRONO.Game.Screens.Community
+namespace UR.Game.Screens.Community
 {
     /// <summary>
     /// Presenter state for the community screen: which tab is chosen, how the three tab buttons

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace BRIRONO.Game.Screens.MarketPopup
+namespace UR.Game.Screens.MarketPopup
 {
 	/// <summary>
 	/// The popup's presentation core: owns the inner-view state (mode / page / search /

@@ -1,6 +1,6 @@
 using System;
 
-namespace BRIRONO.Game.Screens.SlotMachineSlot
+namespace UR.Game.Screens.SlotMachineSlot
 {
     /// <summary>
     /// The reel cell's own rules (project rule 12): what a slot ID draws, what a

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace BRIRONO.Game.Screens.SmallMenu
+namespace UR.Game.Screens.SmallMenu
 {
     public sealed class MenuRow
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace BRIRONO.Game.Screens.SpotPromotion
+namespace UR.Game.Screens.SpotPromotion
 {
     /// <summary>
     /// The Spot's sponsoring panel (project rule 12): every decision the panel took

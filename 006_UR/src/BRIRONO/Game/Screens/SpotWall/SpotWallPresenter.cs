@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace BRIRONO.Game.Screens.SpotWall
+namespace UR.Game.Screens.SpotWall
 {
     /// <summary>
     /// The Spot's data/decision half (project rule 12): every decision the Spot wall took

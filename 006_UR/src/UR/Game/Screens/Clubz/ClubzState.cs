@@ -1,5 +1,4 @@
 using System;
-using UR.Game.Clubz;
 using UnityEngine.UIElements;
 
 namespace UR.Game.Screens.Clubz

@@ -1,17 +1,10 @@
 using System;
-using UR.Game.FrontUtils;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.Gallarex
 {
     // UI state of the community card: two links, nothing else. The presenter only speaks URLs;
     // the view owns the button markup and the event wiring.
 
-    // What a view needs.
-    public interface IGallarexServices
-    {
-        void OpenUrl(string url);
-    }
     /// <summary>
     /// Presenter for the community card: tracks whether it is open and hands the two fixed links to
     /// the services to open.

@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Text;
 
 namespace UR.Game.Screens.LightRewards {
-    /// Display kind of a reward: a card, a sticker the host knows, or anything else.
-    public enum LightRewardKind { Card, Sticker, Other }
     /// One granted reward with its display kind.
     public sealed class LightRewardItem {
         public Reward Reward;
         public LightRewardKind Kind;
     }
-    /// What the functional view paints.
-    public enum LightRewardsChange { Opened }
 
     /// The reward sheet: closes the zoom and the info card first, lists the rewards, sizes the grid.
     public sealed class LightRewardsPresenter : IDisposable {

@@ -3,15 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 
 namespace UR.Game.Screens.MarketFilters {
-    /// What a Changed tells the view.
-    public enum MarketFiltersChange {
-        Panel,
-        PanelClosed,
-        Row, MinPrice, MaxPrice, Owned, SaleKind,
-        Formats,
-        Body
-    }
-
     /// Search-sheet stage: a pure-data snapshot of the source's filters (the view mutates this copy;
     /// Apply copies it onto the source). Indexes match MarketFiltersPresenter.SortKeys / DirectionKeys /
     /// OwnedKeys / SaleKindKeys.

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace UR.Game.Screens.MarketHistory {
-    /// What a Changed tells the one functional view this frame.
-    public enum MarketHistoryChange { Open, Tabs, Loading, Table }
-
     /// One history row with its direction — Sale (I sold) vs Buy (I bought).
     public sealed class MarketHistoryRow {
         public MarketOffer O;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UR.Services;
 using UnityEngine;
 
 namespace UR.Game.Screens.MissionsScreen

@@ -1,5 +1,4 @@
 using System;
-using UR.Game.Materialization;
 
 namespace UR.Game.Screens.Poll
 {

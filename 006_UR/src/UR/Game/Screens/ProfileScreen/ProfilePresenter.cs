@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using UR.Game.Materialization;
 
 namespace UR.Game.Screens.ProfileScreen
 {

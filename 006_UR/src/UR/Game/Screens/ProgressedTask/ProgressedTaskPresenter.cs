@@ -1,13 +1,7 @@
 using System;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.ProgressedTask
 {
-    // What a view needs.
-    public interface IProgressedTaskServices
-    {
-        void ShowNextProgressedTask();
-    }
     /// <summary>
     /// One progress toast at a time; the fade's end asks the services for the next queued task.
     /// </summary>

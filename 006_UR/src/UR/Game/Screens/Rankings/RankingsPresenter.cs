@@ -1,26 +1,8 @@
 using System;
 using System.Collections.Generic;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.Rankings
 {
-    // Navigation requests the platform view performs.
-    public interface IRankingsNav
-    {
-        void ChooseBoard(List<string> options, int selectedIndex);
-        void ShowProfile(RankedPlayer player);
-    }
-
-    // Everything the presenter only knows through the game's caches and services.
-    public interface IRankingsData
-    {
-        List<string> Rankings { get; }
-        bool TourneyRunning { get; }
-        Player Me { get; }
-        void LoadRankings(Action handle);
-        void LoadRankingData(string ranking, Action handle);
-        RankingData Board(string ranking);
-    }
     /// <summary>
     /// Holds the selected board and its data; loads are asynchronous, and only the answer for the
     /// latest selection is kept.

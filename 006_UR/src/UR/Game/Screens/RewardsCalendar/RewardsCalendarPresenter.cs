@@ -1,22 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.RewardsCalendar
 {
-    // Presenter-requested actions for the platform view.
-    public interface IRewardsCalendarServices
-    {
-        string BackgroundUrl { get; }
-        void GetCalendar(Action<List<RewardsCalendarDay>> handle);
-        void Claim(RewardsCalendarDay day, Action<List<Reward>> handle);
-        void SetHasUnclaimed(bool value);
-        void RefreshHomeNotification();
-        void ShowClaimedRewards(List<Reward> rewards);
-        void ShowNewRewards(List<Reward> rewards);
-    }
-
     /// <summary>
     /// Loads the daily cells, keeps the unclaimed flag and the home notification in step, and
     /// handles cell taps.

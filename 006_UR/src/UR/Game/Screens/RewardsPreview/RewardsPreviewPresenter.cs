@@ -4,9 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
-using UR.Game.FrontUtils;
-using UR.Game.Missions;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.RewardsPreview
 {
@@ -39,12 +36,6 @@ namespace UR.Game.Screens.RewardsPreview
         public bool Jackpot;
     }
 
-    // What the screen reads from outside: the card catalogue and the sticker reads.
-    public interface IRewardsPreviewData
-    {
-        bool TryCard(int id, out Card card);
-        bool TrySticker(int id, out Sticker sticker);
-    }
     /// <summary>
     /// Turns the server's prize lines into tiles, counts regular and jackpot tiles, and holds the
     /// claim action until Claim.

@@ -2,28 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using UR.Game.FrontUtils;
-using UR.Game.Presentation.Abstractions;
 
 namespace UR.Game.Screens.RewardsScreen
 {
     // The post-game reveal: cards one at a time (swipe to advance, auto-advance on demand), then a
     // summary of everything won. This class is that flow.
 
-    // Everything the presenter only knows through the game's caches and services.
-    public interface IRewardsScreenData
-    {
-        int OwnedCount(Card card);
-        MarketData CollectionMarketData(int id);
-    }
-
-    // Frame work: certificates for new things, notification badge.
-    public interface IRewardsScreenHost
-    {
-        HashSet<long> SnapshotCertificates();
-        void RevealCertificates(List<Reward> rewards, HashSet<long> before);
-        bool OpenNotifications();
-    }
     /// <summary>
     /// Drives the reveal: the step counter, auto mode, closing guard, running pack value and the
     /// end summaries.
