@@ -21,6 +21,10 @@ namespace UI.Desktop {
 
         public UiPlatform Kind => UiPlatform.MobilePatched;
 
+        /// <summary>
+        /// Escape closes the popup while its document is up; 130 is the full-screen popups' band.
+        /// </summary>
+        public void RegisterBack() => UiKit.RegisterCancel(v, HasDocument, v.CloseSlotUITK, 130);
         public void UnregisterBack() => UiKit.UnregisterCancel(v);
         /// <summary>
         /// The bet display anchors to the top bar's currency element rather than to a popup

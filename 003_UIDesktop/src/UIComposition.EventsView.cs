@@ -23,5 +23,32 @@ namespace UI.Desktop
         public EventsViewComposition(IEventsViewCompositionHost view) { v = view; }
 
         public UiPlatform Kind => UiPlatform.Desktop;
+
+        /// <summary>
+        /// Scrim, then the sheet: the host's title in the head beside a close button, and the host's
+        /// content in its scroll (FillContent adds the sheet to the root). Scrim, close button and
+        /// swipe all close through the host.
+        /// </summary>
+        public void Mount()
+        {
+            v.evScrim = NewUI.UiKit.E("scrim");
+            NewUI.UiKit.OnClick(v.evScrim, v.CloseEventsSheet);
+            v.evRoot.Add(v.evScrim);
+            v.evSheet = NewUI.UiKit.E("sheet gp-sheet msg-sheet");
+            v.evSheet.Add(NewUI.UiKit.E("grab"));
+            var head = NewUI.UiKit.E("sh-head");
+            v.AddTitle(head);
+            head.Add(NewUI.UiKit.CloseBtn(v.CloseEventsSheet));
+            v.evSheet.Add(head);
+            var scroll = v.NewScroll();
+            NewUI.UiKit.EnableSheetSwipe(scroll, v.evSheet, v.CloseEventsSheet);
+            v.FillContent(scroll);
+            v.evScrim.AddToClassList("on");
+            v.evSheet.AddToClassList("on");
+            NewUI.UiKit.SheetIn(v.evSheet);
+        }
+
+        /// <summary>The sheet slides out, then the host's back hides the popup.</summary>
+        public void Close() => NewUI.UiKit.CloseSheet(v.evScrim, v.evSheet, v.OnBack);
     }
 }

@@ -9,7 +9,7 @@ namespace UI.Desktop
     public sealed class InfoCardComposition : IInfoCardUITKViewComposition
     {
         // The site's redeem/sinks rails, hover gestures, etc.
-        public InfoCardScreen.InfoCardCapabilities Capabilities { get; } = new InfoCardScreen.InfoCardCapabilities
+        public UR.Game.Screens.InfoCardScreen.InfoCardCapabilities Capabilities { get; } = new UR.Game.Screens.InfoCardScreen.InfoCardCapabilities
         {
             SiteEnter = true,
             WideModal = true,

@@ -9,7 +9,7 @@ namespace UI.Desktop
     public sealed class InfoCardViewComposition : IInfoCardViewComposition
     {
         // The standard stage framing — nothing else lives in this composition.
-        public InfoCardStage.InfoCardStageCaps Caps { get; } = new InfoCardStage.InfoCardStageCaps
+        public UR.Game.Screens.InfoCardStage.InfoCardStageCaps Caps { get; } = new UR.Game.Screens.InfoCardStage.InfoCardStageCaps
         {
             Fov = 54f,
             ZoomFov = 60f,

@@ -20,6 +20,19 @@ namespace UI.Desktop
         public UR.Game.Screens.UiPlatform Kind => UR.Game.Screens.UiPlatform.Desktop;
 
         /// <summary>
+        /// Root, call overlay, scrim, then the chat sheet, so the sheet draws above the scrim.
+        /// </summary>
+        public void Mount()
+        {
+            v.MountRoot();
+            v.AddCallOverlay();
+            v.AddScrim();
+            v.Chat = NewUI.UiKit.E("sheet gp-sheet kdlg-chat");
+            v.FillChat();
+            v.Root.Add(v.Chat);
+        }
+
+        /// <summary>
         /// Animates the chat element, not a separate sheet, with the shared sheet-in slide.
         /// </summary>
         public void AnimateIn() { NewUI.UiKit.SheetIn(v.Chat); }

@@ -140,6 +140,14 @@ public sealed class PlayViewComposition : IPlayViewComposition
         }
         public RewardsViewComposition(IRewardsViewCompositionHost view) { v = view; }
         public UiPlatform Kind { get { return UiPlatform.Desktop; } }
+        /// <summary>
+        /// Desktop puts a Notifications button ahead of Ok, so the won items can be looked at
+        /// straight away.
+        /// </summary>
+        public void AddSummaryFooterButtons(VisualElement footer)
+        {
+            footer.Add(UiKit.Btn("btn", T._("Notifications"), v.OnNotifications));
+        }
         public VisualElement SummaryGrid()
         {
             var grid = UiKit.E("rw-grid");
@@ -346,6 +354,58 @@ public sealed class RewardsPreviewComposition : IRewardsPreviewComposition
         public SettingsComposition(ISettingsUITKViewCompositionHost view) { v = view; }
         public UiPlatform Kind { get { return UiPlatform.Desktop; } }
 
+        /// <summary>
+        /// Builds the sheet (scrim, head, body) and the choice picker beside it. The root stays
+        /// click-through until the view opens the sheet; the picker stays hidden until a choice
+        /// opens, and shows as a centred modal on desktop.
+        /// </summary>
+        public void Mount()
+        {
+            var root = v.root;
+            root.Clear();
+            if (v.themeStyleSheet != null && !root.styleSheets.Contains(v.themeStyleSheet)) root.styleSheets.Add(v.themeStyleSheet);
+            root.AddToClassList("root");
+            root.pickingMode = PickingMode.Ignore;
+
+            v.scrim = UiKit.E("scrim");
+            UiKit.OnClick(v.scrim, v.Hide);
+            root.Add(v.scrim);
+
+            v.sheet = UiKit.E("sheet gp-sheet");
+            v.sheet.Add(UiKit.E("grab"));
+            var head = UiKit.E("sh-head");
+            var col = UiKit.E();
+            col.style.flexGrow = 1;
+            col.Add(UiKit.L("h3", T._("Settings")));
+            var sub = new System.Collections.Generic.List<string>();
+            foreach (var key in v.presenter.SubtitleKeys) sub.Add(T._(key));
+            col.Add(UiKit.L("sub", string.Join(" · ", sub)));
+            head.Add(col);
+            head.Add(UiKit.CloseBtn(v.Hide));
+            v.sheet.Add(head);
+
+            var body = new ScrollView(ScrollViewMode.Vertical)
+            {
+                verticalScrollerVisibility = ScrollerVisibility.Hidden,
+                horizontalScrollerVisibility = ScrollerVisibility.Hidden
+            };
+            body.style.flexGrow = 1;
+            body.style.minHeight = 0;
+            body.contentContainer.AddToClassList("sheet-content");
+            UiKit.EnableSheetSwipe(body, v.sheet, v.Hide);
+            v.body = body;
+            v.sheet.Add(body);
+            root.Add(v.sheet);
+
+            v.choiceScrim = UiKit.E("scrim");
+            v.choiceScrim.style.display = DisplayStyle.None;
+            UiKit.OnClick(v.choiceScrim, v.presenter.CloseChoice);
+            root.Add(v.choiceScrim);
+            v.choiceBox = UiKit.E("sheet gp-sheet gp-modal");
+            v.choiceBox.style.display = DisplayStyle.None;
+            root.Add(v.choiceBox);
+        }
+
         public void RenderBody()
         {
             // Rows are added in the presenter's entry order, after any content already in the
@@ -364,6 +424,36 @@ public sealed class RewardsPreviewComposition : IRewardsPreviewComposition
         }
         public ShopViewComposition(IShopViewCompositionHost view) { v = view; }
         public FormFactor Kind { get { return FormFactor.Desktop; } }
+        /// <summary>
+        /// One scrolling column under the prepared root: the chips (New Bloods, Hub), the pending
+        /// purchase note, then the body that RenderBody fills.
+        /// </summary>
+        public void Mount()
+        {
+            var scroll = new ScrollView(ScrollViewMode.Vertical);
+            v.uiScroll = scroll;
+            scroll.AddToClassList("screen-scroll");
+            UiKit.ClearDock(scroll);
+            scroll.verticalScrollerVisibility = ScrollerVisibility.Hidden;
+            scroll.horizontalScrollerVisibility = ScrollerVisibility.Hidden;
+            UiKit.EnableDragScroll(scroll);
+            var content = scroll.contentContainer;
+            content.AddToClassList("screen-content");
+            UiKit.ApplyScreenLandscape(scroll);
+            var chips = UiKit.E("mkt-chips");
+            v.uiTabChips.Clear();
+            var nbChip = UiKit.Btn("chip", "", v.OpenNewBloods);
+            nbChip.Add(UiKit.L("chip-lbl chip-nb komik", "NB"));
+            nbChip.Add(UiKit.L("chip-lbl", " New Bloods"));
+            chips.Add(nbChip);
+            chips.Add(UiKit.Btn("chip", T._("Hub"), v.OpenHub));
+            content.Add(chips);
+            v.pendingNote = UiKit.E();
+            content.Add(v.pendingNote);
+            v.bview = UiKit.E();
+            content.Add(v.bview);
+            v.uiRoot.Add(scroll);
+        }
         public void RenderBody()
         {
             // Root-element refs and the gauge hook delegate must die with the old tree.
@@ -385,7 +475,7 @@ public sealed class RewardsPreviewComposition : IRewardsPreviewComposition
             if (v.uiLottery != null)
             {
                 v.bview.Add(v.Marker("section:lottery"));
-                v.bview.Add(v.LotteryBanner(phoneFlow: true));
+                v.bview.Add(v.LotteryBanner(slabOnStand: true));
             }
             // Each section is preceded by a marker built from its section anchor, so anchors can
             // find the section that follows.

@@ -13,7 +13,7 @@ namespace NewUI
         /// the web build to Web, everything else to Phone.</summary>
         public static UiPlatform Of(DisplayProfile.Kind k) => k switch
         {
-            DisplayProfile.Kind.WebLight => UiPlatform.Web,
+            DisplayProfile.Kind.WebLight => UiPlatform.WebGL,
             DisplayProfile.Kind.Desktop or DisplayProfile.Kind.SteamDeck => UiPlatform.Desktop,
             DisplayProfile.Kind.TabletLandscape or DisplayProfile.Kind.TabletPortrait => UiPlatform.Tablet,
             _ => UiPlatform.Phone

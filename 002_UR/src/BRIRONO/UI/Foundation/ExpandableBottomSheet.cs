@@ -3,7 +3,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UIElements;
 
-namespace BRIRONO.UI.Foundation
+namespace UR.UI.Foundation
 {
     /// <summary>
     /// Bottom sheet with two detents - a collapsed peek and an expanded full height - that is opened and
@@ -305,6 +305,29 @@ namespace BRIRONO.UI.Foundation
 
             // The inset lifts the sheet as a bottom margin; none clears the inline value.
             sheet.style.marginBottom = points > 0 ? (StyleLength)points : StyleKeyword.Null;
+            heldNatural = 0f;
+            Recompute();
+        }
+
+        /// <summary>How the sheet meets the bottom edge: Standard is lifted by the keyboard inset; a
+        /// FullscreenBackground sheet keeps its surface down to the edge and takes a manual bottom
+        /// inset instead.</summary>
+        public enum SheetTypes { Standard, FullscreenBackground }
+
+        public SheetTypes SheetType { get; set; }
+
+        private float manualBottomInset;
+
+        /// <summary>
+        /// Points kept clear at the bottom inside the sheet (as padding, so its surface still reaches
+        /// the edge) - zero clears the inline value.
+        /// </summary>
+        public void SetManualBottomInset(float points)
+        {
+            points = Mathf.Max(0, points);
+            if (Mathf.Abs(points - manualBottomInset) < 1f) return;
+            manualBottomInset = points;
+            sheet.style.paddingBottom = points > 0 ? (StyleLength)points : StyleKeyword.Null;
             heldNatural = 0f;
             Recompute();
         }

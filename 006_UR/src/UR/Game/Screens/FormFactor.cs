@@ -7,6 +7,8 @@ namespace UR.Game.Screens
     public enum FormFactor
     {
         Phone,
-        Tablet
+        Tablet,
+        // The desktop layout, which the desktop shop composition reports.
+        Desktop
     }
 }

@@ -8,6 +8,12 @@ namespace UR.Game.Screens
         Phone,
         Tablet,
         Desktop,
-        WebGL
+        WebGL,
+        // The fallback platform, kept first by UiCompositions.RegisterDefault.
+        Default,
+        // The desktop compositions written for the desktop client or patched from the mobile ones:
+        // both run as Desktop.
+        DesktopClient = Desktop,
+        MobilePatched = Desktop
     }
 }
