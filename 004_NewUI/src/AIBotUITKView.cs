@@ -145,9 +145,9 @@ public class AIBotUITKView : MonoBehaviour, IAIBotUITKViewCompositionHost
     {
         // The flags can arrive together, and this order matters. Ranking rebuilds the empty frame
         // before RankingRows fills it, so rows never land in a frame that is about to be replaced.
-        if ((c & AIBotChange.Banner) != 0) Render();
-        if ((c & AIBotChange.Ranking) != 0) RenderRanking();
-        if ((c & AIBotChange.RankingRows) != 0) RenderRankingRows();
+        if ((c & AIBotChange.Body) != 0) Render();
+        if ((c & AIBotChange.RankingOpened) != 0) RenderRanking();
+        if ((c & AIBotChange.RankingLoaded) != 0) RenderRankingRows();
     }
 
     // ── event view ─────────────────────────────────────────────────────

@@ -202,7 +202,7 @@ public class AdvancedNotificationsUITKView : MonoBehaviour, IAdvancedNotificatio
     // toast down; a dismissal slides it up, hides it and moves on to the next one.
     private void OnPresenterChanged(ToastChange c)
     {
-        if ((c & ToastChange.ContentChanged) != 0)
+        if ((c & ToastChange.Shown) != 0)
         {
             // A toast that shows early must not be hidden by the previous toast's pending
             // ten-second timer, so that timer is paused first.

@@ -129,7 +129,7 @@ public class BugReportUITKView : MonoBehaviour, IBugReportUITKViewCompositionHos
     {
         // A Close flag takes priority over any other flags in the same change, and hides without
         // rebuilding.
-        if ((change & BugReportChange.Close) != 0) { Hide(); return; }
+        if ((change & BugReportChange.Hidden) != 0) { Hide(); return; }
         Rebuild();
         Open();
         // descField is recreated by Rebuild, so focus must come after it to target the new field.

@@ -130,7 +130,7 @@ public class ChoicePopupView : MonoBehaviour, IChoicePopupViewCompositionHost
         if (!built) return;
         if ((change & ChoiceChange.Options) != 0)
             RenderOptions(out firstOpt, out selOpt);
-        if ((change & ChoiceChange.Visibility) != 0)
+        if ((change & ChoiceChange.Visible) != 0)
         {
             // Options is handled before Visibility, so when both flags arrive together the list is
             // rebuilt before focus picks its target.
@@ -188,7 +188,7 @@ public class ChoicePopupView : MonoBehaviour, IChoicePopupViewCompositionHost
     void Open()
     {
         if (layerMount == null)
-            layerMount = new NewUI.LayerMount(document, "choice-popup", LayerBand.Overlay, Hide);
+            layerMount = new NewUI.LayerMount(document, "choice-popup", LayerBand.Modal, Hide);
         if (!layerMount.Mount())
         {
             // Fallback (no host allocated): join the open sheet panel and

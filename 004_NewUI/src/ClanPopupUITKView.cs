@@ -703,7 +703,7 @@ public class ClanPopupUITKView : MonoBehaviour, IClanPopupUITKViewCompositionHos
     {
         // Only changes flagged Invalidated rebuild the body; other change notifications are
         // ignored here. Each rebuild clears and repaints the whole current page.
-        if (!built || (c & ClanPopupChange.Invalidated) == 0) return;
+        if (!built || (c & ClanPopupChange.Page) == 0) return;
         if (presenter.Page == ClanPage.Clan) RenderSiteClan(presenter.Current);
         else if (presenter.Page == ClanPage.Factions) RenderFactions();
     }

@@ -65,7 +65,7 @@ public class ClintCityPassUITKView : MonoBehaviour, IClintCityPassUITKViewCompos
 		// The change is a flag set, so one event can do several steps; they run in this order, so
 		// the subtitle and open state come before the task list, and a Close flag is handled last.
 		if ((c & ClintCityPassSheetChange.Subtitle) != 0) SetSubtitle();
-		if ((c & ClintCityPassSheetChange.EnsureOpen) != 0) Open();
+		if ((c & ClintCityPassSheetChange.Opened) != 0) Open();
 		if ((c & ClintCityPassSheetChange.Tasks) != 0) RenderTasks();
 		if ((c & ClintCityPassSheetChange.Close) != 0) Hide();
 	}

@@ -269,8 +269,8 @@ public class ClubBrowserUITKView : MonoBehaviour, IClubBrowserUITKViewCompositio
             body.Clear(); body.Add(Loading());
             scroll.scrollOffset = Vector2.zero;
         }
-        if ((c & ClubBrowserChange.Filter) != 0) RenderFilterChips();
-        if ((c & ClubBrowserChange.RankingProbe) != 0)
+        if ((c & ClubBrowserChange.Filters) != 0) RenderFilterChips();
+        if ((c & ClubBrowserChange.RankingTab) != 0)
             tabChips[ClubTab.Ranking].style.display = presenter.RankingTabVisible ? DisplayStyle.Flex : DisplayStyle.None;
         // The body is not redrawn while the presenter reports a placeholder, so the loading note
         // stays.
@@ -323,7 +323,7 @@ public class ClubBrowserUITKView : MonoBehaviour, IClubBrowserUITKViewCompositio
         if (!built) return;
         // Sheets above the main sheet are reset at once; the main sheet and scrim are reset by FinishClose.
         foreach (var s in were)
-            if (s != ClubSheet.None)
+            if (s != ClubSheet.Main)
             {
                 var el = SheetOf(s);
                 el.RemoveFromClassList("on");

@@ -169,7 +169,7 @@ public class ClubzView : MonoBehaviour, IClubzViewCompositionHost, IInit
         // Tabs (Info / Members / Settings).
         clubTabChips.Clear();
         var tabs = NewUI.UITK.E("cls-tabs");
-        tabs.Add(ClubTab(ClubzTab.Info, " " + T._("Info")));
+        tabs.Add(ClubTab(ClubzTab.Home, " " + T._("Info")));
         var membersTab = ClubTab(ClubzTab.Members, " " + T._("Members"));
         tabs.Add(membersTab);
         tabs.Add(NewUI.UITK.L("cls-tab-n", club.TotalMembers.ToString()));
@@ -413,8 +413,8 @@ public class ClubzView : MonoBehaviour, IClubzViewCompositionHost, IInit
         // pane in that order. Club comes first because RenderClubSite replaces clubPanes and the
         // tab chips that the later steps write into.
         if (0 != (c & ClubzChange.Club)) { RenderClubSite(); }
-        if (0 != (c & ClubzChange.CurrentTab)) { RefreshClubTabs(); }
-        if (0 != (c & ClubzChange.CurrentList)) { RenderClubPane(); }
+        if (0 != (c & ClubzChange.Tabs)) { RefreshClubTabs(); }
+        if (0 != (c & ClubzChange.Pane)) { RenderClubPane(); }
     }
 
     Label ClubTab(ClubzTab key, string label)
@@ -439,8 +439,8 @@ public class ClubzView : MonoBehaviour, IClubzViewCompositionHost, IInit
         clubPanes.Clear();
         switch (presenter.Pane)
         {
-            case ClubzPane.Loading:
-            case ClubzPane.Placeholders:
+            case ClubzPane.MembersLoading:
+            case ClubzPane.SettingsLoading:
                 clubPanes.Add(NewUI.UITK.L("empty-note muted", "…"));
                 break;
             case ClubzPane.Members:

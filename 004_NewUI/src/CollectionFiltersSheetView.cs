@@ -150,7 +150,7 @@ public class CollectionFiltersSheetView : MonoBehaviour, ICollectionFiltersSheet
         body.Add(RangeRow(StatIcon("strenght_centered_icon"), 1, 9, s.PowerMin, s.PowerMax,
             delegate(int mn, int mx) { presenter.SetRange(CollectionFilterRange.Power, mn, mx); }));
         body.Add(RangeRow(StatIcon("damage_icon"), 1, 9, s.DamMin, s.DamMax,
-            delegate(int mn, int mx) { presenter.SetRange(CollectionFilterRange.Damage, mn, mx); }));
+            delegate(int mn, int mx) { presenter.SetRange(CollectionFilterRange.Damages, mn, mx); }));
 
         body.Add(Rarity(T._("Common"), "C", "sw-common", CollectionRarity.Common));
         body.Add(Rarity(T._("Uncommon"), "U", "sw-uncommon", CollectionRarity.Uncommon));

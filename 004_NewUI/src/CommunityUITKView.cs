@@ -871,7 +871,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
         if (!built) return;
         // Flags are handled in this order: the tab and scope renders clear the body before the
         // list and showcase rows are drawn into it.
-        if ((c & CommunityHubChange.Expansion) != 0) SyncShowcaseExpansion();
+        if ((c & CommunityHubChange.ShowcaseExpansion) != 0) SyncShowcaseExpansion();
         if ((c & CommunityHubChange.Tab) != 0) RenderTab();
         if ((c & CommunityHubChange.Scope) != 0) RenderScope();
         if ((c & CommunityHubChange.Stats) != 0) RenderSiteStats();

@@ -93,7 +93,7 @@ public class CommunityView : MonoBehaviour, ICommunityViewCompositionHost
         {
             warNotification.SetActive(presenter.WarNotification);
             // Subtitle visibility is only updated while the friends/clubs tab is current.
-            if (presenter.Tab == CommunityTab.FriendsClubz)
+            if (presenter.Tab == CommunityTab.Friends)
             {
                 suggestionsText.gameObject.SetActive(presenter.SubtitlesVisible);
                 followedText.gameObject.SetActive(presenter.SubtitlesVisible);
@@ -106,7 +106,7 @@ public class CommunityView : MonoBehaviour, ICommunityViewCompositionHost
             RefreshCurrentGroup();
             RefreshButtons();
         }
-        if ((c & CommunityChange.PageReset) != 0)
+        if ((c & CommunityChange.FreshList) != 0)
         {
             friendsLoader.SetActive(true);
             noFriendsText.gameObject.SetActive(false);
@@ -133,7 +133,7 @@ public class CommunityView : MonoBehaviour, ICommunityViewCompositionHost
                 i++;
             }
         }
-        if ((c & CommunityChange.PageItems) != 0)
+        if ((c & CommunityChange.Page) != 0)
         {
             friendsLoader.SetActive(false);
             foreach (Player friend in presenter.LastPage)
@@ -162,7 +162,7 @@ public class CommunityView : MonoBehaviour, ICommunityViewCompositionHost
     void ClearFriends() { foreach (Transform p3 in friendsLayout) Destroy(p3.gameObject); }
 
     public void OnDiscordBtn() => Presenter.Discord();
-    public void RefreshCurrentGroup() => friendsGroup.SetActive(Presenter.Tab == CommunityTab.FriendsClubz);
+    public void RefreshCurrentGroup() => friendsGroup.SetActive(Presenter.Tab == CommunityTab.Friends);
     public void RefreshButtons() { }
     public void OnMoreInfos() => Presenter.MoreInfos();
     public void OnAddFriends() => Presenter.AddFriends();

@@ -187,7 +187,7 @@ public class CurrencyTooltipUITKView : MonoBehaviour, ICurrencyTooltipUITKViewCo
     {
         // A visibility change only hides the sheet; the content below is rebuilt only for other
         // changes.
-        if ((change & TooltipChange.Visibility) != 0)
+        if ((change & TooltipChange.Hidden) != 0)
         {
             Hide();
             return;
@@ -269,19 +269,19 @@ public class CurrencyTooltipUITKView : MonoBehaviour, ICurrencyTooltipUITKViewCo
         {
             switch (action)
             {
-                case TooltipAction.HelpMarket:
+                case TooltipAction.OpenSiteMarket:
                     LinkURL.OpenSitePage("/market/", false);
                     break;
-                case TooltipAction.BuyClintz:
+                case TooltipAction.OpenMarket:
                     HomeScene.Instance.OnMarket();
                     break;
-                case TooltipAction.HelpShop:
+                case TooltipAction.OpenSiteShop:
                     LinkURL.OpenSitePage("/shop/", false);
                     break;
-                case TooltipAction.BuyCredits:
+                case TooltipAction.OpenShop:
                     HomeScene.Instance.OnShop();
                     break;
-                case TooltipAction.BuyCreditsInMarket:
+                case TooltipAction.CreditsOffers:
                     HomeScene.Instance.ShopView.OnCreditsOffers();
                     break;
             }

@@ -171,13 +171,13 @@ public class DeckInMatchmakingUITKView : MonoBehaviour, IDeckInMatchmakingUITKVi
         // them again after the build.
         if (!built) return;
         
-        if ((change & DeckInMatchmakingChange.Visibility) != 0)
+        if ((change & DeckInMatchmakingChange.Visible) != 0)
         {
             if (Presenter.Visible) Open();
             else Close();
         }
         
-        if ((change & DeckInMatchmakingChange.Deck) != 0)
+        if ((change & DeckInMatchmakingChange.Cards) != 0)
         {
             RenderCards();
         }

@@ -33,7 +33,7 @@ public class DeckToolsUITKView : MonoBehaviour, IDeckToolsUITKViewCompositionHos
         // The deck list is re-rendered only once built; before Build the body element does not
         // exist. Each flag is tested separately, so one change can trigger several refreshes in
         // this fixed order.
-        if ((c & DeckToolsChange.DeckDeleted) != 0 && built) RenderDeckList();
+        if ((c & DeckToolsChange.DeckList) != 0 && built) RenderDeckList();
         if ((c & DeckToolsChange.Rooms) != 0) composition.Rooms();
         if ((c & DeckToolsChange.ClansLoading) != 0) composition.ClansLoading();
         if ((c & DeckToolsChange.Clans) != 0) composition.Clans();

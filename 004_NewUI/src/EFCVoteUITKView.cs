@@ -118,13 +118,13 @@ public class EFCVoteUITKView : MonoBehaviour, IEFCVoteUITKViewCompositionHost
     {
         // Change is a flag set, so Loading and List can arrive together; Loading is handled first
         // so a List render in the same call replaces the placeholder.
-        if ((change & EFCVoteChange.Loading) != 0)
+        if ((change & EFCVoteChange.Opened) != 0)
         {
             body.Clear();
             body.Add(UITK.L("empty-note muted", "…"));
             Open();
         }
-        if ((change & EFCVoteChange.List) != 0) Render();
+        if ((change & EFCVoteChange.Loaded) != 0) Render();
     }
 
     void Render()

@@ -238,10 +238,10 @@ public class EventsView : MonoBehaviour, IEventsViewCompositionHost {
 		// Any state other than GettingData and NoEvents lists presenter.Rooms, so a state with an
 		// empty list shows an empty container, not the no-events note.
 		switch (presenter.State) {
-		case EventsListState.GettingData:
+		case EventsListState.Loading:
 			evList.Add(NewUI.UITK.L("empty-note muted", "…"));
 			break;
-		case EventsListState.NoEvents:
+		case EventsListState.Empty:
 			evList.Add(NewUI.UITK.L("tiny t3", T._("No event running right now.")));
 			break;
 		default:
@@ -279,15 +279,15 @@ public class EventsView : MonoBehaviour, IEventsViewCompositionHost {
 	/// <summary>The tag text for a blocked event, or null when it can be entered.</summary>
 	static string BlockedText(EventRoom r, EventBlock block) {
 		switch (block) {
-		case EventBlock.NotStarted:
+		case EventBlock.Upcoming:
 			// SecondsUntilStart is passed as-is to the timer formatter; the row only shows it
 			// while the presenter reports NotStarted.
 			return T._("Opens in") + " " + BradaRio.GetTimerTextFromSecondsLeft(r.SecondsUntilStart, false, -1, true, true);
-		case EventBlock.LevelTooLow:
+		case EventBlock.MinLevel:
 			// LevelTooLow shows the minimum as "Level N+", e.g. MinLevel 10 gives "Level 10+";
 			// LevelTooHigh names MaxLevel through the translated format string.
 			return T._("Level") + " " + r.MinLevel.ToString() + "+";
-		case EventBlock.LevelTooHigh:
+		case EventBlock.MaxLevel:
 			return T._("Up to level {0}", r.MaxLevel);
 		default:
 			return null;
@@ -299,7 +299,7 @@ public class EventsView : MonoBehaviour, IEventsViewCompositionHost {
 
 	void OnPresenterChanged(EventsChange change) {
 		// Only ListChanged triggers a redraw; other change flags leave the list as it is.
-		if ((change & EventsChange.ListChanged) != 0)   RenderList();
+		if ((change & EventsChange.List) != 0)   RenderList();
 	}
 
 }

@@ -223,11 +223,11 @@ public class FaqUITKView : MonoBehaviour, IFaqUITKViewCompositionHost
 
         // A full list render already draws the results, so Search is only handled on its own when
         // the list is not being rebuilt.
-        if ((c & FaqChange.QuestionList) != 0)
+        if ((c & FaqChange.List) != 0)
         {
             RenderList();
         }
-        else if ((c & FaqChange.Search) != 0)
+        else if ((c & FaqChange.Results) != 0)
         {
             // typing only refreshes the result rows — the TextField is never
             // rebuilt, so the caret and focus neither reset nor flicker
@@ -239,7 +239,7 @@ public class FaqUITKView : MonoBehaviour, IFaqUITKViewCompositionHost
 
         // Handled last so an opened question replaces whatever list or loading text the same
         // change drew.
-        if ((c & FaqChange.Opened) != 0)
+        if ((c & FaqChange.Question) != 0)
             RenderQuestion(presenter.Opened);
     }
 
@@ -291,7 +291,7 @@ public class FaqUITKView : MonoBehaviour, IFaqUITKViewCompositionHost
             var label = e.LabelIsKey ? T._(e.Label) : e.Label;
             switch (e.Kind)
             {
-                case FaqEntryKind.Note:
+                case FaqEntryKind.Empty:
                     resultsHolder.Add(UITK.L("empty-note muted", label));
                     break;
                 case FaqEntryKind.Section:

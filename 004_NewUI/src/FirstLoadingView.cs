@@ -69,7 +69,7 @@ public class FirstLoadingView : MonoBehaviour, IFirstLoadingViewCompositionHost,
    /// bubble together.
    /// </summary>
    private void OnPresenterChanged(FirstLoadingChange c) {
-      if ((c & FirstLoadingChange.BarReset) != 0 && barFill != null) {
+      if ((c & FirstLoadingChange.Reset) != 0 && barFill != null) {
          barFill.style.width = Length.Percent(0f);
       }
       if ((c & FirstLoadingChange.Status) != 0 && statusLbl != null) {
@@ -80,7 +80,7 @@ public class FirstLoadingView : MonoBehaviour, IFirstLoadingViewCompositionHost,
       }
       // Pop uses bubble without a null check, so BubbleShake must only be raised after MountScreen
       // has run.
-      if ((c & FirstLoadingChange.BubbleShake) != 0) {
+      if ((c & FirstLoadingChange.Pop) != 0) {
          Pop();
       }
    }

@@ -49,7 +49,7 @@ public class FormatsUI : MonoBehaviour
     {
         // A catalog change clears the rules and shows the loader; a pick in the same change then
         // refills them and hides it, so the Catalog check must stay before the Pick check.
-        if ((c & FormatsChange.Catalog) != 0 && gameObject.activeSelf
+        if ((c & FormatsChange.Loading) != 0 && gameObject.activeSelf
             && selectedFormatNameText != null)
         {
             selectedFormatNameText.text = T._("Loading...");
@@ -57,7 +57,7 @@ public class FormatsUI : MonoBehaviour
             criteriasLoader.SetActive(true);
         }
 
-        if ((c & FormatsChange.Pick) != 0 && gameObject.activeSelf
+        if ((c & FormatsChange.Loaded) != 0 && gameObject.activeSelf
             && criteriasLoader != null)
         {
             Refresh();
@@ -66,7 +66,7 @@ public class FormatsUI : MonoBehaviour
 
         // Compliance alone rebuilds the rule list even while the panel is inactive; Refresh stops
         // only when the name text is missing.
-        if ((c & FormatsChange.Compliance) != 0) Refresh();
+        if ((c & FormatsChange.Format) != 0) Refresh();
 
         if ((c & FormatsChange.Pin) != 0)
         {

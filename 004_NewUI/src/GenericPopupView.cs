@@ -467,7 +467,7 @@ public partial class GenericPopupView : MonoBehaviour, IInit
         {
             Key = "generic-popup",
             State = titleLbl.text,
-            Band = LayerBand.Dialog,
+            Band = LayerBand.Modal,
             OpenedFrom = service.Top,
             Presenter = new LayerPresenter(this),
             Factory = BuildLayerContent

@@ -358,7 +358,7 @@ public class HubUITKView : MonoBehaviour, IHubUITKViewCompositionHost
     {
         // Flags are handled in this order, so when several are set, the last one to repaint the
         // body is what stays on screen.
-        if ((c & UR.Game.Screens.HubScreen.HubChange.History) != 0)
+        if ((c & UR.Game.Screens.HubScreen.HubChange.Page) != 0)
         {
             titleLbl.text = T._("The Hub");
             backBtn.style.display = DisplayStyle.None;
@@ -368,7 +368,7 @@ public class HubUITKView : MonoBehaviour, IHubUITKViewCompositionHost
             body.Clear();
             body.Add(UIMotion.ClanLoader());
         }
-        if ((c & UR.Game.Screens.HubScreen.HubChange.Error) != 0)
+        if ((c & UR.Game.Screens.HubScreen.HubChange.LoadFailed) != 0)
         {
             body.Clear();
             body.Add(UITK.L("empty-note muted", presenter.LoadError));

@@ -144,11 +144,11 @@ public class IleCertificateUITKView : MonoBehaviour, IIleCertificateUITKViewComp
     {
         // Dismissed is checked first so that a previous card's render is stopped before Shown and
         // View set up the next one when several flags arrive together.
-        if ((c & IleCertificateChange.Dismissed) != 0) End3D();
+        if ((c & IleCertificateChange.Reset) != 0) End3D();
         // The body gets a placeholder label until the View change renders the certificate text.
-        if ((c & IleCertificateChange.Shown) != 0) { Open(); body.Clear(); body.Add(NewUI.UITK.L("tiny t3", "…")); }
-        if ((c & IleCertificateChange.View) != 0) { RefreshCardVisual(); RenderBody(); }
-        if ((c & IleCertificateChange.Hidden) != 0) Close();
+        if ((c & IleCertificateChange.Opened) != 0) { Open(); body.Clear(); body.Add(NewUI.UITK.L("tiny t3", "…")); }
+        if ((c & IleCertificateChange.Card) != 0) { RefreshCardVisual(); RenderBody(); }
+        if ((c & IleCertificateChange.Closing) != 0) Close();
     }
 
     // --------------------------------------------------------------- Build

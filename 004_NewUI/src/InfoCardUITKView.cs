@@ -546,11 +546,11 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
         // Flags are tested independently, so one change can run several appliers in this order:
         // open, card, level, tabs, body, scroll.
         if ((c & InfoCardChange.Opened) != 0) OnOpened();
-        if ((c & InfoCardChange.CardData) != 0) { RefreshCardVisual(); RefreshSiteHead(); }
+        if ((c & InfoCardChange.CardLoaded) != 0) { RefreshCardVisual(); RefreshSiteHead(); }
         if ((c & InfoCardChange.Level) != 0) RefreshCardVisual();
         if ((c & InfoCardChange.Tabs) != 0) RenderTabs();
         if ((c & InfoCardChange.Body) != 0) RenderBody();
-        if ((c & InfoCardChange.Scroll) != 0) scroll.scrollOffset = Vector2.zero;
+        if ((c & InfoCardChange.ScrollTop) != 0) scroll.scrollOffset = Vector2.zero;
     }
 
     void OnOpened()
@@ -609,7 +609,7 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
     void Open()
     {
         if (layerMount == null)
-            layerMount = new LayerMount(document, "card-sheet", LayerBand.SheetAndModal, () =>
+            layerMount = new LayerMount(document, "card-sheet", LayerBand.Modal, () =>
             {
                 if (zoomed) SetZoom(false); else Hide();
             });

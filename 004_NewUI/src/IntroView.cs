@@ -104,9 +104,9 @@ public class IntroView : IIntroViewCompositionHost
 	
 	void OnPresenterChanged(IntroChange change)
 	{
-		if ((change & IntroChange.Tick) != 0)
+		if ((change & IntroChange.Mounted) != 0)
 			tick = block.schedule.Execute(() => { if (block != null) presenter.Tick(); }).Every(0);
-		if ((change & IntroChange.Rendered) != 0 && block != null)
+		if ((change & IntroChange.Frame) != 0 && block != null)
 		{
 			block.style.opacity = presenter.Opacity;
 			block.style.scale = new StyleScale(new UnityEngine.UIElements.Scale(new Vector2(presenter.Scale, presenter.Scale)));

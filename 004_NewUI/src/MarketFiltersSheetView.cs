@@ -128,7 +128,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         // Ranges
         body.Add(RangeRow(StatIcon("star"), 1, 5, st.StarsMin, st.StarsMax, (mn, mx) => presenter.SetRange(MarketFilterRange.Stars, mn, mx)));
         body.Add(RangeRow(StatIcon("strenght_centered_icon"), 1, 9, st.PowerMin, st.PowerMax, (mn, mx) => presenter.SetRange(MarketFilterRange.Power, mn, mx)));
-        body.Add(RangeRow(StatIcon("damage_icon"), 1, 9, st.DamMin, st.DamMax, (mn, mx) => presenter.SetRange(MarketFilterRange.Damage, mn, mx)));
+        body.Add(RangeRow(StatIcon("damage_icon"), 1, 9, st.DamMin, st.DamMax, (mn, mx) => presenter.SetRange(MarketFilterRange.Damages, mn, mx)));
 
         // Rarity
         body.Add(Rarity(T._("Common"), "C", "sw-common", MarketRarity.Common));

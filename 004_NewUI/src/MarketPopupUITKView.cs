@@ -199,8 +199,8 @@ public class MarketPopupUITKView : MonoBehaviour, IMarketPopupUITKViewCompositio
 		// change paint correctly.
 		if ( (c & MarketPopupChange.SearchReset) != 0 ) ResetSearch();
 		if ( (c & MarketPopupChange.Head) != 0 ) RenderHead();
-		if ( (c & MarketPopupChange.CedeState) != 0 ) RenderCedeState();
-		if ( (c & MarketPopupChange.Body) != 0 ) {
+		if ( (c & MarketPopupChange.Cede) != 0 ) RenderCedeState();
+		if ( (c & MarketPopupChange.List) != 0 ) {
 			// spinner pendant le chargement
 			if ( presenter.Loading ) {
 				body.Clear();

@@ -540,12 +540,12 @@ public class MarketView : View
         basketBody.Add(tiles);
 
         var types = NewUI.UITK.E("mks-rars mkb-types");
-        foreach (var type in new[] { MarketSellType.PUBLIC_SALE, MarketSellType.NO_PRICE, MarketSellType.TO_BANK, MarketSellType.TO_PLAYER })
+        foreach (var type in new[] { MarketSellType.Public, MarketSellType.Negotiable, MarketSellType.Kate, MarketSellType.Private })
         {
             if (!pr.TypeOk(type)) continue;
-            string label = type == MarketSellType.NO_PRICE ? T._("To negotiate (no price)")
-                : type == MarketSellType.PUBLIC_SALE ? T._("Public sale")
-                : type == MarketSellType.TO_BANK ? T._("Sell to Kate")
+            string label = type == MarketSellType.Negotiable ? T._("To negotiate (no price)")
+                : type == MarketSellType.Public ? T._("Public sale")
+                : type == MarketSellType.Kate ? T._("Sell to Kate")
                 : T._("Private sale to");
             var t = type;
             types.Add(RarityChip(label, null, pr.BasketType == type, () => pr.SetBasketType(t)));
@@ -554,7 +554,7 @@ public class MarketView : View
         // shows as selected.
         pr.FixBasketType(); // NO_PRICE is hidden when nothing in the basket still allows it
         basketBody.Add(types);
-        if (pr.BasketType == MarketSellType.TO_PLAYER)
+        if (pr.BasketType == MarketSellType.Private)
         {
             var tWrap = NewUI.UITK.E("search gp-input ic-sec-input mkb-input");
             var target = new TextField { value = pr.BasketTarget };
@@ -565,7 +565,7 @@ public class MarketView : View
             tRow.Add(tWrap);
             basketBody.Add(tRow);
         }
-        if (pr.BasketType == MarketSellType.PUBLIC_SALE || pr.BasketType == MarketSellType.TO_PLAYER)
+        if (pr.BasketType == MarketSellType.Public || pr.BasketType == MarketSellType.Private)
         {
             var unique = NewUI.UITK.E((pr.BasketUnique ? "rar-row on" : "rar-row") + " mkb-unique");
             unique.Add(NewUI.UITK.L("check-box", ((char)0xF00C).ToString()));
@@ -598,7 +598,7 @@ public class MarketView : View
         var totals = NewUI.UITK.E("mkb-totals");
         totals.Add(BasketTotal(T._("Total price"), gross));
         // sales to the bank are untaxed, so only the others show the deduction
-        if (pr.BasketType != MarketSellType.TO_BANK)
+        if (pr.BasketType != MarketSellType.Kate)
             totals.Add(BasketTotal(T._("Kate's tax ({0}%)", 1.25f.ToString("0.##")), tax));
         totals.Add(BasketTotal(T._("Total income"), gross - tax, true));
         basketBody.Add(totals);
@@ -722,7 +722,7 @@ public class MarketView : View
         qtyRow.Add(NewUI.UITK.Btn("qb fa", ((char)0xF068).ToString(), () => pr.LineQtyDown(l)));
         qtyRow.Add(NewUI.UITK.L("mkb-qty komik", l.Qty + " / " + pr.Owned(l)));
         qtyRow.Add(NewUI.UITK.Btn("qb fa", ((char)0xF067).ToString(), () => pr.LineQtyUp(l)));
-        if (pr.BasketType == MarketSellType.PUBLIC_SALE || pr.BasketType == MarketSellType.TO_PLAYER)
+        if (pr.BasketType == MarketSellType.Public || pr.BasketType == MarketSellType.Private)
         {
             qtyRow.Add(NewUI.UITK.L("mkb-k mkb-k2", T._("Price")));
             var pWrap = NewUI.UITK.E("search gp-input ic-sec-input mkb-input");
@@ -735,7 +735,7 @@ public class MarketView : View
             qtyRow.Add(pWrap);
             qtyRow.Add(NewUI.UITK.CurrencyIcon(NewUI.UITK.Currency.Clintz, 14f));
         }
-        else if (pr.BasketType == MarketSellType.TO_BANK)
+        else if (pr.BasketType == MarketSellType.Kate)
         {
             // Bank prices are read-only here; a missing BankData shows 0.
             var bank = l.Card.BankData != null ? l.Card.BankData.GetPriceForState(l.State) : 0;
@@ -1580,8 +1580,8 @@ public class MarketView : View
         // Sell takes precedence over Basket because SyncBasket already redraws an open basket.
         // Both together render it only once.
         if ((c & MarketChange.HoldUp) != 0) OnHoldUpLoaded();
-        if ((c & MarketChange.Sell) != 0) SyncBasket();
-        else if ((c & MarketChange.Basket) != 0) RenderBasket();
+        if ((c & MarketChange.Basket) != 0) SyncBasket();
+        else if ((c & MarketChange.BasketBody) != 0) RenderBasket();
         if ((c & MarketChange.SellList) != 0) RenderSellList();
         if ((c & MarketChange.SalesDots) != 0) RefreshSalesDots();
     }
@@ -2398,13 +2398,13 @@ public class MarketView : View
         {
             switch (type)
             {
-                case MarketSellType.TO_BANK:
+                case MarketSellType.Kate:
                     MarketHandler.SellCardToBank(l.Card, l.Level, l.State, qty, done);
                     return;
-                case MarketSellType.TO_PLAYER:
+                case MarketSellType.Private:
                     MarketHandler.SellCardToTarget(l.Card, l.Level, l.State, qty, l.Price, target, done, -1, l.Lot);
                     return;
-                case MarketSellType.NO_PRICE:
+                case MarketSellType.Negotiable:
                     // A sale to negotiate is sent with price 0 and the negotiable flag set. Public
                     // sales send the line's price with the flag cleared.
                     MarketHandler.SellCard(l.Card, l.Level, l.State, qty, 0L, done, -1, l.Lot, true);

@@ -43,10 +43,10 @@ public class MatchmakingUITKView : MonoBehaviour, IMatchmakingUITKViewCompositio
     private IMatchmakingUITKViewComposition CreateComposition(UiPlatform p)
         => UiCompositions.Create<IMatchmakingUITKViewCompositionHost, IMatchmakingUITKViewComposition>(p, this);
     private void OnPresenterChanged(MatchmakingChange c) {
-        if ((c & MatchmakingChange.Shown) != 0) {
+        if ((c & MatchmakingChange.Open) != 0) {
             Open();
         }
-        if ((c & MatchmakingChange.Timer) != 0) {
+        if ((c & MatchmakingChange.Ticking) != 0) {
             if (presenter.TimerRunning) timer.Resume(); else timer.Pause();
         }
         if ((c & MatchmakingChange.Mode) != 0) {
@@ -55,16 +55,16 @@ public class MatchmakingUITKView : MonoBehaviour, IMatchmakingUITKViewCompositio
             modeLbl.text = T._(MatchmakingPresenter.SearchingInKey,
                                presenter.ModeIsKey ? T._(presenter.ModeText) : presenter.ModeText);
         }
-        if ((c & MatchmakingChange.Deck) != 0) {
+        if ((c & MatchmakingChange.DeckChip) != 0) {
             deckChip.SetEnabled(presenter.DeckEnabled);
         }
-        if ((c & MatchmakingChange.Elapsed) != 0) {
+        if ((c & MatchmakingChange.Timer) != 0) {
             // The estimate is appended only when a real elapsed time is shown and an estimate
             // exists.
             timerLbl.text = presenter.TimerText +
                             (presenter.TimerText != "--:--" && presenter.EstimateText.Length > 0 ? $"  ({presenter.EstimateText} {T._(MatchmakingPresenter.EstimatedKey)})" : "");
         }
-        if ((c & MatchmakingChange.Hidden) != 0) {
+        if ((c & MatchmakingChange.Close) != 0) {
             Close();
         }
     }

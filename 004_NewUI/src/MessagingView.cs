@@ -80,15 +80,15 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
     // Folds each presenter change into the matching repaint
     void OnPresenterChanged(MessagingChange c)
     {
-        if ((c & MessagingChange.NotifList) != 0) RenderNotifs();
-        if ((c & MessagingChange.NotifRows) != 0) RenderNotifList();
+        if ((c & MessagingChange.NotifRestart) != 0) RenderNotifs();
+        if ((c & MessagingChange.NotifList) != 0) RenderNotifList();
         if ((c & MessagingChange.NotifPage) != 0 && notifHasNext) NewUI.UITK.Once(body, MaybeAutoLoad, 16);
-        if ((c & MessagingChange.ConvList) != 0) RenderMessages();
-        if ((c & MessagingChange.ConvRows) != 0) RenderConvList();
+        if ((c & MessagingChange.ConvRestart) != 0) RenderMessages();
+        if ((c & MessagingChange.ConvList) != 0) RenderConvList();
         if ((c & MessagingChange.ConvPage) != 0 && convHasNext) NewUI.UITK.Once(body, MaybeAutoLoad, 16);
-        if ((c & MessagingChange.TabDots) != 0) RefreshTabDots();
+        if ((c & MessagingChange.Dots) != 0) RefreshTabDots();
         if ((c & MessagingChange.ReplyArea) != 0) PaintReplyArea(currentConv);
-        if ((c & MessagingChange.ScopePill) != 0)
+        if ((c & MessagingChange.Scope) != 0)
         {
             // The scope panel is re-rendered only while it is the active panel. The pill label is
             // refreshed in every case.
@@ -96,7 +96,7 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
             RefreshInboxPills();
         }
         if ((c & MessagingChange.Blacklist) != 0) { RenderBlacklist(); RefreshInboxPills(); }
-        if ((c & MessagingChange.NegoList) != 0) RenderNegotiationList();
+        if ((c & MessagingChange.Negotiations) != 0) RenderNegotiationList();
     }
 
     // Every negotiation as a row; a tap opens the conversation the deal runs in
@@ -172,9 +172,9 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
         ApplyCombatTabs();
         switch (presenter.ClubChanged())
         {
-            case ClubChangeAction.ToClub: SelectTab("club"); break;
-            case ClubChangeAction.CloseSheet: Hide(); break;
-            case ClubChangeAction.ToNotifications: SelectTab("notifs"); break;
+            case ClubChangeAction.ShowClub: SelectTab("club"); break;
+            case ClubChangeAction.Hide: Hide(); break;
+            case ClubChangeAction.ShowNotifs: SelectTab("notifs"); break;
         }
     }
 

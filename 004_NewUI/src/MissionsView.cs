@@ -879,16 +879,16 @@ public class MissionsView : View {
     }
 
     private void OnPresenterChanged(MissionsChange c) {
-        if ((c & MissionsChange.Header) != 0) {
+        if ((c & MissionsChange.Loaded) != 0) {
             skeleton.style.display = DisplayStyle.None;
             mainContent.style.display = DisplayStyle.Flex;  // there or we stay on skeleton, forever
             seasonSection.style.display = SeasonsUnlocked ? DisplayStyle.Flex : DisplayStyle.None;
         }
         if ((c & MissionsChange.Season) != 0) DisplaySeasonInfos(currentMissionSeason, currentSeasonPlayer);
-        if ((c & MissionsChange.SeasonTrack) != 0) DisplaySeasonTrack();
+        if ((c & MissionsChange.Track) != 0) DisplaySeasonTrack();
         if ((c & MissionsChange.Tabs) != 0) RefreshTabs();
         if ((c & MissionsChange.Filters) != 0) RefreshFilterChips();
-        if ((c & MissionsChange.Missions) != 0) RenderMissions();
+        if ((c & MissionsChange.List) != 0) RenderMissions();
         if ((c & MissionsChange.Contract) != 0) BuildContractBlock();
         if ((c & MissionsChange.Dares) != 0) {
             BuildDaresEncart();

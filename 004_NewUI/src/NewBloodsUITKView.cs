@@ -177,7 +177,7 @@ public class NewBloodsUITKView : MonoBehaviour, INewBloodsUITKViewCompositionHos
         if ((c & UR.Game.Screens.NewBloods.NewBloodsChange.Prices) != 0 && body.panel != null) { RenderPrices(); }
         // UITK.CloseSheet plays the closing animation and calls FinishClose afterwards, which
         // releases the 3D render target.
-        if ((c & UR.Game.Screens.NewBloods.NewBloodsChange.Closed) != 0 && built) UITK.CloseSheet(scrim, sheet, FinishClose, 240);
+        if ((c & UR.Game.Screens.NewBloods.NewBloodsChange.Closing) != 0 && built) UITK.CloseSheet(scrim, sheet, FinishClose, 240);
     }
 
     private readonly System.Collections.Generic.Dictionary<int, Label> priceLabels = new System.Collections.Generic.Dictionary<int, Label>();

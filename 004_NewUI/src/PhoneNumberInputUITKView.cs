@@ -156,7 +156,7 @@ public class PhoneNumberInputUITKView : MonoBehaviour , IPhoneNumberInputUITKVie
         // text.
         if ((change & PhoneNumberChange.Input) != 0) phoneInput.value = presenter.Input;
         if ((change & PhoneNumberChange.Country) != 0) RefreshCountry();
-        if ((change & PhoneNumberChange.Visibility) != 0)
+        if ((change & PhoneNumberChange.Visible) != 0)
         {
             // Closing plays a 240 ms animation first; FinishClose then strips the "on" classes and
             // turns input pass-through back on.

@@ -237,7 +237,7 @@ public class PlayerActionsUITKView : MonoBehaviour, IPlayerActionsUITKViewCompos
     public void ShowNewMessage(Action onSent, string playerName, string presetSubject = null, string presetMessage = null)
     {
         if (!built) return;
-        Begin(PlayerActionsSheet.Compose, T._("New message"));
+        Begin(PlayerActionsSheet.NewMessage, T._("New message"));
         string ownRefusal = presenter.OwnMessagingRefusalKey();
         string ownRefusalText = ownRefusal != null ? T._(ownRefusal) : null;
         // When the player may not send messages at all, only the warning and Ok are shown, and no

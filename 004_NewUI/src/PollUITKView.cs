@@ -74,7 +74,7 @@ public class PollUITKView : MonoBehaviour, IPollUITKViewCompositionHost
         // The change is a flag set, so one notification can combine Open, Loading, Error and
         // Content. They are handled in this order, and Content renders last, after the body was
         // cleared by Loading or Error.
-        if ((c & UR.Game.Screens.Poll.PollChange.Open) != 0) Open();
+        if ((c & UR.Game.Screens.Poll.PollChange.Opened) != 0) Open();
         if ((c & UR.Game.Screens.Poll.PollChange.Loading) != 0) { body.Clear(); body.Add(UIMotion.ClanLoader()); }
         if ((c & UR.Game.Screens.Poll.PollChange.Error) != 0)
         {
@@ -82,7 +82,7 @@ public class PollUITKView : MonoBehaviour, IPollUITKViewCompositionHost
             body.Add(UITK.L("empty-note muted",
                 presenter.ErrorLiteral));
         }
-        if ((c & UR.Game.Screens.Poll.PollChange.Content) != 0) Render();
+        if ((c & UR.Game.Screens.Poll.PollChange.Body) != 0) Render();
     }
 
     void MountRoot()
@@ -255,7 +255,7 @@ public class PollUITKView : MonoBehaviour, IPollUITKViewCompositionHost
             string when;
             switch (presenter.When(out left))
             {
-                case UR.Game.Screens.Poll.PollWhen.NeedsLevel:
+                case UR.Game.Screens.Poll.PollWhen.LevelTooLow:
                     when = T._("Reach level {0} to vote.", poll.MinLevel); break;
                 case UR.Game.Screens.Poll.PollWhen.Closed:
                     when = T._("This poll is closed."); break;

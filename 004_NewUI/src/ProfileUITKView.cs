@@ -248,8 +248,8 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
     void OnPresenterChanged(ProfileChange change)
     {
         if ((change & ProfileChange.Opened) != 0) OnOpened();
-        if ((change & ProfileChange.Profile) != 0 && built) Render();
-        if ((change & ProfileChange.Tabs) != 0)
+        if ((change & ProfileChange.Body) != 0 && built) Render();
+        if ((change & ProfileChange.Pane) != 0)
         {
             RefreshTabChips();       // the chips stay mounted, only their highlight follows
             RenderPane();

@@ -73,9 +73,9 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 
 	private void OnPresenterChanged(ProgressedMissionsChange c)
 	{
-		if ((c & ProgressedMissionsChange.ToastShown) != 0) RenderToast(presenter.Current);
-		if ((c & ProgressedMissionsChange.ToastHidden) != 0) FadeOutToast();
-		if ((c & ProgressedMissionsChange.ObjectiveList) != 0) RenderObjectiveList();
+		if ((c & ProgressedMissionsChange.Toast) != 0) RenderToast(presenter.Current);
+		if ((c & ProgressedMissionsChange.Dismissed) != 0) FadeOutToast();
+		if ((c & ProgressedMissionsChange.List) != 0) RenderObjectiveList();
 	}
 
 	private void MountToast()
@@ -191,8 +191,8 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		var where = presenter.Placement;
 		// Each branch clears the edges the previous placement set, since leftover top/bottom or
 		// left/right would stretch or pin the toast wrongly.
-		bool rift = where == MissionToastPlacement.RiftBoss;
-		bool results = where == MissionToastPlacement.FightResult;
+		bool rift = where == MissionToastPlacement.Rift;
+		bool results = where == MissionToastPlacement.Result;
 		toast.EnableInClassList("land", presenter.Land);
 		toast.EnableInClassList("rift", rift);
 		toast.EnableInClassList("fight", where == MissionToastPlacement.Fight);
@@ -279,9 +279,9 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		toast.Add(text);
 
 		var action = presenter.DoneAction(m);
-		if (action == MissionDoneAction.TooltipUntilFaded)
+		if (action == MissionDoneAction.KateBox)
 			text.Add(UITK.L("kc-mrow-lbl", T._(ProgressedMissionsPresenter.KateBoxKey)));   // "tap Kate's box for loot" (tooltip row style)
-		else if (action == MissionDoneAction.NotifyOnTap)            // done & claimable
+		else if (action == MissionDoneAction.Rewards)            // done & claimable
 		{
 			var btn = UITK.E("btn sm primary ht-ok");
 			btn.Add(UITK.L("fa", "\uf06b"));                        // gift

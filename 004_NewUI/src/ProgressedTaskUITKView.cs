@@ -104,7 +104,7 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 
 	private void OnPresenterChanged(ProgressedTaskChange change)
 	{
-		if ((change & ProgressedTaskChange.Hidden) != 0)
+		if ((change & ProgressedTaskChange.Dismissing) != 0)
 		{
 			FadeOut();
 			return;

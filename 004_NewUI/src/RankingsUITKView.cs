@@ -311,13 +311,13 @@ public class RankingsUITKView : MonoBehaviour, IRankingsUITKViewCompositionHost
     {
         // The change flags are checked in order. When Board is set along with a loading flag, the
         // placeholder is replaced by the rendered board in the same call.
-        if ((c & RankingsChange.BoardLoading) != 0)
+        if ((c & RankingsChange.Loading) != 0)
         {
             body.Clear();
             body.Add(UITK.L("empty-note muted", "…"));
         }
-        if ((c & RankingsChange.Boards) != 0) RenderSiteTabs();
-        if ((c & RankingsChange.Mode) != 0)
+        if ((c & RankingsChange.Tabs) != 0) RenderSiteTabs();
+        if ((c & RankingsChange.Selected) != 0)
         {
             modeChip.text = HomeUITKView.RankLabel(presenter.CurrentRanking);
             body.Clear();

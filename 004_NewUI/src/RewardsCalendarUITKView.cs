@@ -123,8 +123,8 @@ public class RewardsCalendarUITKView : MonoBehaviour, IRewardsCalendarUITKViewCo
     /// order.
     /// </summary>
     void OnPresenterChanged(CalendarChange change) {
-        if ((change & CalendarChange.OpenedChange) != 0) ShowOpened();
-        if ((change & CalendarChange.Refreshed) != 0) RenderDays();
+        if ((change & CalendarChange.Opened) != 0) ShowOpened();
+        if ((change & CalendarChange.Days) != 0) RenderDays();
     }
 
     void ShowOpened() {

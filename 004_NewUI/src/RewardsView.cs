@@ -725,7 +725,7 @@ public class RewardsView : MonoBehaviour, IRewardsViewCompositionHost
         if (!NewUI.LayerServiceSwitch.Enabled) return;
         // The layer is created once. Its cancel callback closes the summary or skips the opening,
         // like the registered cancel.
-        layerMount ??= new NewUI.LayerMount(uiDocument, "rewards", UR.UI.Foundation.LayerBand.ExplorerHigh,
+        layerMount ??= new NewUI.LayerMount(uiDocument, "rewards", UR.UI.Foundation.LayerBand.Rewards,
             CancelRewardsUITK);
         layerMount.Mount();
     }
@@ -877,7 +877,7 @@ public class RewardsView : MonoBehaviour, IRewardsViewCompositionHost
     }
     void OnPresenterChanged(RewardsScreenChange c)
     {
-        if ((c & RewardsScreenChange.AutoChip) != 0) RefreshAutoButton();
+        if ((c & RewardsScreenChange.Auto) != 0) RefreshAutoButton();
         if ((c & RewardsScreenChange.PackValue) != 0)
             TweenPackValue(Presenter.PackValueFrom, Presenter.PackValue);
     }

@@ -522,7 +522,7 @@ public class RoomView : MonoBehaviour
         }
         if ((c & RoomSheetChange.DeckPick) != 0) RefreshDeckPickUITK();
         if ((c & RoomSheetChange.DeckFilters) != 0) RenderRoomDeckFilters();
-        if ((c & RoomSheetChange.DeckList) != 0) RenderRoomDecksList();
+        if ((c & RoomSheetChange.DecksList) != 0) RenderRoomDecksList();
     }
 
     private void InitRoomUITK(Room r)

@@ -108,7 +108,7 @@ public class SalesPopupUITKView : MonoBehaviour, ISalesPopupUITKViewCompositionH
 
     void OnPresenterChanged(SalesChange change)
     {
-        if ((change & SalesChange.Card) != 0)
+        if ((change & SalesChange.Opened) != 0)
         {
             // The first buy button is recorded again for the new card so initial focus lands on
             // this list, not a stale row.

@@ -72,10 +72,10 @@ public class SeasonLevelUITKView : MonoBehaviour, ISeasonLevelUITKViewCompositio
         if ((c & SeasonLevelChange.Card) != 0) RenderCard();
         // The offset must be saved before RenderLevels clears the list, because the clear resets
         // the content height.
-        if ((c & SeasonLevelChange.KeepScroll) != 0) keptOffset = scroll != null ? scroll.scrollOffset.y : 0;
+        if ((c & SeasonLevelChange.LevelsLoading) != 0) keptOffset = scroll != null ? scroll.scrollOffset.y : 0;
         if ((c & SeasonLevelChange.Levels) != 0) RenderLevels();
         // Open runs last so it applies to content already rendered in this same change.
-        if ((c & SeasonLevelChange.Open) != 0) Open();
+        if ((c & SeasonLevelChange.Opened) != 0) Open();
     }
 
     void MountSheet()
@@ -204,12 +204,12 @@ public class SeasonLevelUITKView : MonoBehaviour, ISeasonLevelUITKViewCompositio
             levelsHost.Add(el);
         }
         // after a claim: glide to the next reward to claim; otherwise restore position
-        if (presenter.Scroll == SeasonScroll.ToNextClaim)
+        if (presenter.Scroll == SeasonScroll.NextClaim)
         {
             // With no matching row, no scroll is started and the offset left by Open stays.
             if (target != null) Coroutines.SecureStart(ScrollUpToClaim(target), ref scrollCr);
         }
-        else Coroutines.SecureStart(RestoreScroll(presenter.Scroll == SeasonScroll.Center ? target : null, keptOffset), ref scrollCr);
+        else Coroutines.SecureStart(RestoreScroll(presenter.Scroll == SeasonScroll.Intro ? target : null, keptOffset), ref scrollCr);
     }
 
     IEnumerator RestoreScroll(VisualElement target, float fallbackOffset)

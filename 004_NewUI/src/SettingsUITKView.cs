@@ -111,9 +111,9 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
     void OnPresenterChanged(SettingsChange c) {
         // Open runs after the rebuild because it resets the scroll to the top and re-arms the
         // sheet on the new content.
-        if ((c & SettingsChange.Rebuild) != 0) { Rebuild(false); Open(); }
+        if ((c & SettingsChange.Opened) != 0) { Rebuild(false); Open(); }
         // Volume changes keep the scroll position, so dragging a slider does not jump the list.
-        if ((c & SettingsChange.Volume) != 0) { Rebuild(true); }               // scroll gardé
+        if ((c & SettingsChange.Entries) != 0) { Rebuild(true); }               // scroll gardé
         if ((c & SettingsChange.Choice) != 0) {
             // The open choice is looked up again on the rebuilt entries. If the presenter no
             // longer reports one, the picker is hidden.
@@ -122,7 +122,7 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
         }
         // The picker is hidden first so it does not stay over the scrim while the sheet closes.
         // FinishClose runs when the close animation ends.
-        if ((c & SettingsChange.Close) != 0) { HideChoice(); NewUI.UITK.CloseSheet(scrim, sheet, FinishClose, 240); }
+        if ((c & SettingsChange.Closed) != 0) { HideChoice(); NewUI.UITK.CloseSheet(scrim, sheet, FinishClose, 240); }
     }
 
     VisualElement FirstSettingControl() {
@@ -163,7 +163,7 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
 
     VisualElement EntryElement(SettingsEntry e) {
         switch (e.Kind) {
-            case SettingsEntryKind.Action:
+            case SettingsEntryKind.Button:
                 return SetBtn(Text(e), e.Variant, () => presenter.Activate(e.Id));
             case SettingsEntryKind.Accordion:
                 return Accordion(e);
@@ -173,7 +173,7 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
                 return ChoiceRow(e);
             case SettingsEntryKind.Toggle:
                 return ToggleRow(Text(e), e.On, on => presenter.Toggle(e.Id, on));
-            case SettingsEntryKind.Volume:
+            case SettingsEntryKind.Slider:
                 return SliderRow(Text(e), e.Value, v => presenter.SetVolume(e.Id, v));
             case SettingsEntryKind.Link:
                 return LinkRow(e.Glyph, Text(e), e.External, () => presenter.Activate(e.Id));
@@ -361,22 +361,22 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
         static SettingsMng S => SettingsMng.Instance;
         public int Get(SettingId id) {
             switch (id) {
-                case SettingId.MissionsProgressDots: return S.CurrentMissionsProgressIndex;
-                case SettingId.OpponentEmotes: return S.CurrentMuteOpponentEmotes ? 1 : 0;
+                case SettingId.MissionsPopup: return S.CurrentMissionsProgressIndex;
+                case SettingId.MuteOpponentEmotes: return S.CurrentMuteOpponentEmotes ? 1 : 0;
                 case SettingId.FreePillz: return S.CurrentFreePillzIndex;
-                case SettingId.AdvancedNotifications: return S.CurrentEnableAdvancedNotifications ? 1 : 0;
+                case SettingId.Notifications: return S.CurrentEnableAdvancedNotifications ? 1 : 0;
                 case SettingId.Language: return S.CurrentLanguageIndex;
                 case SettingId.SoundVolume: return S.CurrentSoundVolumePercent;
                 case SettingId.AmbienceVolume: return S.CurrentAmbienceVolumePercent;
                 case SettingId.MusicVolume: return S.CurrentMusicVolumePercent;
-                case SettingId.ChatNotifications: return S.CurrentChatNotifications ? 1 : 0;
+                case SettingId.ChatSound: return S.CurrentChatNotifications ? 1 : 0;
                 case SettingId.Fps: return S.CurrentFPS;
                 case SettingId.AntiAliasing: return S.CurrentAntiAliasingIndex;
-                case SettingId.HdCharacters: return S.DisplayedHDCharactersIndex;
+                case SettingId.HDCharacters: return S.DisplayedHDCharactersIndex;
                 case SettingId.PostProcess: return S.CurrentPostProcessQualityIndex;
                 case SettingId.Shadows: return S.CurrentShadowsQualityIndex;
-                case SettingId.DebugView: return S.CurrentDebugViewIndex;
-                case SettingId.PillzReveal: return S.CurrentSkipPillzRevealIndex;
+                case SettingId.ShowFps: return S.CurrentDebugViewIndex;
+                case SettingId.SkipPillzReveal: return S.CurrentSkipPillzRevealIndex;
                 case SettingId.ScreenShake: return S.CurrentEnableScreenShake ? 1 : 0;
                 case SettingId.TextSize: return S.CurrentTextSizeIndex;
                 case SettingId.Display: return S.CurrentDisplayIndex;
@@ -384,45 +384,45 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
                 case SettingId.Vsync: return S.CurrentVsyncIndex;
                 // This setting is inverted: PillzboxSimple true maps to 0 and false to 1. Set
                 // mirrors this mapping.
-                case SettingId.MobileLayout: return S.PillzboxSimple ? 0 : 1;
+                case SettingId.PillzboxStyle: return S.PillzboxSimple ? 0 : 1;
                 case SettingId.FightParallax: return S.CurrentFightParallax ? 1 : 0;
-                case SettingId.GgButton: return S.CurrentGGButton ? 1 : 0;
+                case SettingId.GGButton: return S.CurrentGGButton ? 1 : 0;
                 case SettingId.FightClock: return S.CurrentFightClock ? 1 : 0;
                 case SettingId.RiftGlitches: return S.CurrentRiftGlitches ? 1 : 0;
-                case SettingId.UltraFinish: return S.CurrentUltraFinisher ? 1 : 0;
+                case SettingId.UltraFinisher: return S.CurrentUltraFinisher ? 1 : 0;
                 // Unknown ids read as 0, and Set ignores them.
                 default: return 0;
             }
         }
         public void Set(SettingId id, int v) {
             switch (id) {
-                case SettingId.MissionsProgressDots: S.CurrentMissionsProgressIndex = v; break;
-                case SettingId.OpponentEmotes: S.CurrentMuteOpponentEmotes = v != 0; break;
+                case SettingId.MissionsPopup: S.CurrentMissionsProgressIndex = v; break;
+                case SettingId.MuteOpponentEmotes: S.CurrentMuteOpponentEmotes = v != 0; break;
                 case SettingId.FreePillz: S.CurrentFreePillzIndex = v; break;
-                case SettingId.AdvancedNotifications: S.CurrentEnableAdvancedNotifications = v != 0; break;
+                case SettingId.Notifications: S.CurrentEnableAdvancedNotifications = v != 0; break;
                 case SettingId.Language: S.CurrentLanguageIndex = v; break;
                 case SettingId.SoundVolume: S.CurrentSoundVolumePercent = v; break;
                 case SettingId.AmbienceVolume: S.CurrentAmbienceVolumePercent = v; break;
                 case SettingId.MusicVolume: S.CurrentMusicVolumePercent = v; break;
-                case SettingId.ChatNotifications: S.CurrentChatNotifications = v != 0; break;
+                case SettingId.ChatSound: S.CurrentChatNotifications = v != 0; break;
                 case SettingId.Fps: S.CurrentFPS = v; break;
                 case SettingId.AntiAliasing: S.CurrentAntiAliasingIndex = v; break;
-                case SettingId.HdCharacters: S.CurrentHDCharactersIndex = v; break;
+                case SettingId.HDCharacters: S.CurrentHDCharactersIndex = v; break;
                 case SettingId.PostProcess: S.CurrentPostProcessQualityIndex = v; break;
                 case SettingId.Shadows: S.CurrentShadowsQualityIndex = v; break;
-                case SettingId.DebugView: S.CurrentDebugViewIndex = v; break;
-                case SettingId.PillzReveal: S.CurrentSkipPillzRevealIndex = v; break;
+                case SettingId.ShowFps: S.CurrentDebugViewIndex = v; break;
+                case SettingId.SkipPillzReveal: S.CurrentSkipPillzRevealIndex = v; break;
                 case SettingId.ScreenShake: S.CurrentEnableScreenShake = v != 0; break;
                 case SettingId.TextSize: S.CurrentTextSizeIndex = v; break;
                 case SettingId.Display: S.CurrentDisplayIndex = v; break;
                 case SettingId.WindowMode: S.CurrentWindowModeIndex = v; break;
                 case SettingId.Vsync: S.CurrentVsyncIndex = v; break;
-                case SettingId.MobileLayout: S.PillzboxSimple = v == 0; break;
+                case SettingId.PillzboxStyle: S.PillzboxSimple = v == 0; break;
                 case SettingId.FightParallax: S.CurrentFightParallax = v != 0; break;
-                case SettingId.GgButton: S.CurrentGGButton = v != 0; break;
+                case SettingId.GGButton: S.CurrentGGButton = v != 0; break;
                 case SettingId.FightClock: S.CurrentFightClock = v != 0; break;
                 case SettingId.RiftGlitches: S.CurrentRiftGlitches = v != 0; break;
-                case SettingId.UltraFinish: S.CurrentUltraFinisher = v != 0; break;
+                case SettingId.UltraFinisher: S.CurrentUltraFinisher = v != 0; break;
             }
         }
         public string Resolution { get => S.CurrentResolution; set => S.CurrentResolution = value; }

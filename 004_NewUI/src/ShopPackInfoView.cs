@@ -399,19 +399,19 @@ public class ShopPackInfoView : MonoBehaviour, IShopPackInfoViewCompositionHost
     /// </summary>
     void OnPresenterChanged(ShopPackInfoChange c)
     {
-        if ((c & ShopPackInfoChange.PackSite) != 0) ShowPackSite();
+        if ((c & ShopPackInfoChange.Site) != 0) ShowPackSite();
         if ((c & ShopPackInfoChange.SkinSite) != 0) ShowSkinSite();
         if ((c & ShopPackInfoChange.PromoSite) != 0) ShowPromoSite();
-        if ((c & (ShopPackInfoChange.PackSheet | ShopPackInfoChange.GaugeSheet)) != 0)
+        if ((c & (ShopPackInfoChange.OpenedQuiet | ShopPackInfoChange.Opened)) != 0)
         {
             SetSheetHead();
             RenderBody();
             Open();
             // The particle effect plays only for packs. It needs heroEl, which the RenderBody call
             // above has just set.
-            if ((c & ShopPackInfoChange.PackSheet) != 0) PlayPackStorm();
+            if ((c & ShopPackInfoChange.OpenedQuiet) != 0) PlayPackStorm();
         }
-        if ((c & ShopPackInfoChange.Content) != 0)
+        if ((c & ShopPackInfoChange.Purchase) != 0)
         {
             if (presenter.SiteMode) RenderSite();
             else Render();

@@ -479,16 +479,16 @@ public class ShopView : View, IShopViewCompositionHost {
         if (composition == null || bview == null) return;
         // A catalog change re-renders the whole body, which already redraws the pending note and
         // popups. That is why it returns before the narrower flags are checked.
-        if ((c & ShopChange.Catalog) != 0)
+        if ((c & ShopChange.Data) != 0)
         {
-            bool packsLoaded = (c & ShopChange.Sections) != 0;
+            bool packsLoaded = (c & ShopChange.Loading) != 0;
             RenderFromState();
             //Header puff: the pack feed has now answered for the first time.
             if (packsLoaded) { onPacksLoaded?.Invoke(); onPacksLoaded = null; }
             return;
         }
         if ((c & ShopChange.Pending) != 0) RenderPending();
-        if ((c & ShopChange.Scroll) != 0) RestoreScrollAnchor();
+        if ((c & ShopChange.Section) != 0) RestoreScrollAnchor();
         if ((c & ShopChange.Popups) != 0) SyncPopups();
     }
 
@@ -601,8 +601,8 @@ public class ShopView : View, IShopViewCompositionHost {
     void ApplyOrientation(FormFactor f)
     {
         AppliedOrientation = PanelContract.OrientationFor(f);
-        if (AppliedOrientation == OrientationPolicy.Landscape) { OrientationService.LockLandscape(-1f); return; }
-        if (AppliedOrientation == OrientationPolicy.Both) { OrientationService.AllowBoth(); return; }
+        if (AppliedOrientation == OrientationPolicy.LockLandscape) { OrientationService.LockLandscape(-1f); return; }
+        if (AppliedOrientation == OrientationPolicy.AllowBoth) { OrientationService.AllowBoth(); return; }
         OrientationService.LockPortrait(-1f);
     }
 

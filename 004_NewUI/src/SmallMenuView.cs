@@ -170,7 +170,7 @@ public class SmallMenuView : MonoBehaviour, ISmallMenuViewCompositionHost
                     kv.Value.style.display = DisplayStyle.Flex;
         // The close animation is skipped before Build because scrim and sheet do not exist yet.
         // FinishClose runs once the 240 ms CloseSheet animation has played.
-        if ((c & SmallMenuChange.HiddenChanged) != 0 && built)
+        if ((c & SmallMenuChange.Closing) != 0 && built)
             UITK.CloseSheet(scrim, sheet, FinishClose, 240);
     }
 
@@ -306,7 +306,7 @@ public class SmallMenuView : MonoBehaviour, ISmallMenuViewCompositionHost
             MenuGate.Collection => PassFeature.Collection,
             MenuGate.Market => PassFeature.MarketPlace,
             MenuGate.Hub => PassFeature.LobbyHub,
-            MenuGate.Community => PassFeature.CommunityVideo,
+            MenuGate.Spot => PassFeature.CommunityVideo,
             _ => PassFeature.Menu, // Shop, Settings
         };
 

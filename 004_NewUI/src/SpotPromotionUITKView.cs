@@ -89,8 +89,8 @@ public class SpotPromotionUITKView : UnityEngine.MonoBehaviour, ISpotPromotionUI
         // because each clears the body first.
         if ((c & SpotPromotionChange.Opened) != 0) OpenSheet();
         if ((c & SpotPromotionChange.Loading) != 0) { body.Clear(); body.Add(NewUI.UIMotion.ClanLoader()); }
-        if ((c & SpotPromotionChange.Failed) != 0) { body.Clear(); body.Add(NewUI.UITK.L("empty-note muted", presenter.ErrorLiteral)); }
-        if ((c & SpotPromotionChange.Offer) != 0) Render();
+        if ((c & SpotPromotionChange.Error) != 0) { body.Clear(); body.Add(NewUI.UITK.L("empty-note muted", presenter.ErrorLiteral)); }
+        if ((c & SpotPromotionChange.Body) != 0) Render();
     }
 
     // ------------------------------------------------------------------ building

@@ -129,11 +129,11 @@ public class SupportUITKView : MonoBehaviour, ISupportUITKViewCompositionHost
     {
         // Flags can be combined. Content goes first because Render clears the body, and the error
         // button or load-failure note added after it would be wiped otherwise.
-        if ((c & SupportChange.Content) != 0)
+        if ((c & SupportChange.Body) != 0)
             Render();
-        if ((c & SupportChange.Error) != 0)
+        if ((c & SupportChange.Escalation) != 0)
             body.Add(UITK.Btn("btn primary block", T._("Contact the team"), presenter.Escalate));
-        if ((c & SupportChange.LoadFailed) != 0)
+        if ((c & SupportChange.LoadError) != 0)
             body.Add(UITK.L("empty-note muted", presenter.LoadErrorText));
     }
 
@@ -149,9 +149,9 @@ public class SupportUITKView : MonoBehaviour, ISupportUITKViewCompositionHost
         switch (presenter.Pane)
         {
             case SupportPane.Chat: RenderChat(); break;
-            case SupportPane.NewRequest: RenderNewRequest(); break;
+            case SupportPane.New: RenderNewRequest(); break;
             case SupportPane.Requests: RenderRequests(); break;
-            case SupportPane.RequestThread: RenderRequestThread(); break;
+            case SupportPane.Request: RenderRequestThread(); break;
             // Any pane without a case of its own shows the home menu.
             default: RenderHome(); break;
         }

@@ -150,22 +150,22 @@ public class SystemDialogsUITKView : MonoBehaviour, ISystemDialogsUITKViewCompos
         // A Kind change re-renders the whole dialog, including its buttons and focus, so it
         // returns early and skips the finer Actions, Consent and Close checks in the same
         // notification.
-        if ((c & SysDialogChange.Kind) != 0)
+        if ((c & SysDialogChange.Opened) != 0)
         {
             switch (presenter.Kind)
             {
                 case SysDialogKind.WelcomeBack: RenderWelcomeBack(); return;
-                case SysDialogKind.NewMissionSeason: RenderNewSeason(true); return;
-                case SysDialogKind.NewEFCSeason: RenderNewSeason(false); return;
+                case SysDialogKind.NewMissionsSeason: RenderNewSeason(true); return;
+                case SysDialogKind.NewEfcSeason: RenderNewSeason(false); return;
                 case SysDialogKind.DeleteAccount: RenderDeleteAccount(); return;
                 default: return;
             }
         }
         // Only the button row is rebuilt here; the content stays as it is and focus moves to the
         // Ok button, or nowhere when the button set has no Ok.
-        if ((c & SysDialogChange.Actions) != 0) composition.FocusInitial(RenderButtons());
-        if ((c & SysDialogChange.Consent) != 0) RefreshDeleteYes();
-        if ((c & SysDialogChange.Close) != 0) Hide();
+        if ((c & SysDialogChange.Buttons) != 0) composition.FocusInitial(RenderButtons());
+        if ((c & SysDialogChange.DeleteYes) != 0) RefreshDeleteYes();
+        if ((c & SysDialogChange.Closing) != 0) Hide();
     }
 
     void RenderWelcomeBack()
@@ -176,9 +176,9 @@ public class SystemDialogsUITKView : MonoBehaviour, ISystemDialogsUITKViewCompos
         // collection line is left out.
         int n = CardsDB.Instance != null && CardsDB.Instance.CollectionCards != null ? CardsDB.Instance.CollectionCards.Count : 0;
         if (n > 0) content.Add(Seg(T._("Your collection is waiting for you: {0} cards.", n)));
-        content.Add(WrapBtn(LinkBtn(T._("My decks"), SysAction.MyDecks)));
+        content.Add(WrapBtn(LinkBtn(T._("My decks"), SysAction.Decks)));
         var row = UITK.E("dlg-actions"); content.Add(row);
-        row.Add(LinkBtn(T._("What's new"), SysAction.WhatsNew));
+        row.Add(LinkBtn(T._("What's new"), SysAction.Timeline));
         row.Add(LinkBtn(T._("Rules"), SysAction.Rules));
         row.Add(LinkBtn("Discord", SysAction.Discord));
         Label defElement = RenderButtons();
@@ -207,8 +207,8 @@ public class SystemDialogsUITKView : MonoBehaviour, ISystemDialogsUITKViewCompos
             switch (a)
             {
                 case SysAction.Discord: btnRow.Add(UITK.Btn("btn sm", "Discord", () => presenter.Act(act))); break;
-                case SysAction.Vote: btnRow.Add(UITK.Btn("btn sm", T._("EFC vote"), () => presenter.Act(act))); break;
-                case SysAction.MissionInfo: btnRow.Add(UITK.Btn("btn sm", T._("Infos"), () => presenter.Act(act))); break;
+                case SysAction.EfcVote: btnRow.Add(UITK.Btn("btn sm", T._("EFC vote"), () => presenter.Act(act))); break;
+                case SysAction.EfcInfos: btnRow.Add(UITK.Btn("btn sm", T._("Infos"), () => presenter.Act(act))); break;
                 // Ok is the only action returned as the default focus target; Discord, Vote and
                 // MissionInfo buttons are never focused initially.
                 case SysAction.Ok: def = UITK.Btn("btn sm primary", T._("Ok"), () => presenter.Act(act)); btnRow.Add(def); break;

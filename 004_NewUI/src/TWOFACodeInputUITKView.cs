@@ -146,7 +146,7 @@ public class TWOFACodeInputUITKView : MonoBehaviour, ITWOFACodeInputUITKViewComp
         // This writes the presenter's input back to the field, which triggers the change callback
         // again; the presenter is expected to treat the same value as a no-op.
         if ((change & TwoFAChange.Input) != 0) codeInput.value = presenter.Input;
-        if ((change & TwoFAChange.SendButton) != 0) RenderSend();
+        if ((change & TwoFAChange.Send) != 0) RenderSend();
         if ((change & TwoFAChange.Visible) != 0)
         {
             // The countdown timer runs only while the sheet is visible and is paused before the

@@ -308,12 +308,12 @@ public class TeamBattleUITKView : MonoBehaviour, ITeamBattleUITKViewCompositionH
         // The clan grid alone is redrawn, only with a battle and once the picks-and-bans shell
         // exists.
         if ((c & TeamBattleChange.PbClans) != 0 && presenter.HasBattle && pbClansGrid != null) RenderPbClans();
-        if ((c & TeamBattleChange.Forfeit) != 0 && forfeitBtn != null) forfeitBtn.SetEnabled(false);
-        if ((c & TeamBattleChange.DbTimer) != 0) ResetDbTimer();
+        if ((c & TeamBattleChange.ForfeitSent) != 0 && forfeitBtn != null) forfeitBtn.SetEnabled(false);
+        if ((c & TeamBattleChange.DeckTimer) != 0) ResetDbTimer();
         if ((c & TeamBattleChange.DbClan) != 0) RenderDbClanSelector();
         if ((c & TeamBattleChange.DbGrid) != 0 && dbGrid != null) RenderDbGrid();
         if ((c & TeamBattleChange.DbGridSelection) != 0) RefreshDbGridSelection();
-        if ((c & TeamBattleChange.DbDeck) != 0) RefreshDeckPanel();
+        if ((c & TeamBattleChange.DeckPanel) != 0) RefreshDeckPanel();
     }
 
     private void OnHideRequested(TeamBattlePanel p)

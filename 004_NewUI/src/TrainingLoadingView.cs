@@ -164,12 +164,12 @@ public class TrainingLoadingView : MonoBehaviour, ITrainingLoadingViewCompositio
 
     void OnPresenterChanged(TrainingLoadingChange change)
     {
-        if ((change & TrainingLoadingChange.Show) != 0)
+        if ((change & TrainingLoadingChange.Shown) != 0)
         {
             StartCoroutine(ShowWhenReady(presenter.Training));
         }
         // Hiding only re-adds the hidden class. Before the card is built it does nothing.
-        if ((change & TrainingLoadingChange.Hide) != 0 && card != null)
+        if ((change & TrainingLoadingChange.Hidden) != 0 && card != null)
         {
             card.AddToClassList("hidden");
         }

@@ -138,17 +138,17 @@ public class TutorialBasicsUITKView : MonoBehaviour, ITutorialBasicsUITKViewComp
             case TutIcon.Grade: return Ico.S(GradeSprite);
             case TutIcon.Card: return Ico.F(FaCard);
             case TutIcon.Deck: return Ico.F(FaDeck);
-            case TutIcon.Clan: return Ico.F(FaFlag);
-            case TutIcon.VS: return Ico.F(FaSwords);
+            case TutIcon.Flag: return Ico.F(FaFlag);
+            case TutIcon.Swords: return Ico.F(FaSwords);
             case TutIcon.Shuffle: return Ico.F(FaShuffle);
             case TutIcon.Heart: return Ico.F(FaHeart);
-            case TutIcon.Character: return Ico.F(FaUser);
-            case TutIcon.Goal: return Ico.F(FaBullseye);
+            case TutIcon.User: return Ico.F(FaUser);
+            case TutIcon.Bullseye: return Ico.F(FaBullseye);
             case TutIcon.Repeat: return Ico.F(FaRepeat);
             case TutIcon.Trophy: return Ico.F(FaTrophy);
             case TutIcon.Skull: return Ico.F(FaSkull);
-            case TutIcon.Inactive: return Ico.F(FaBan);
-            case TutIcon.Active: return Ico.F(FaCheck);
+            case TutIcon.Ban: return Ico.F(FaBan);
+            case TutIcon.Check: return Ico.F(FaCheck);
             default: return Ico.F(FaWand);
         }
     }

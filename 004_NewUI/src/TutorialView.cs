@@ -169,18 +169,18 @@ public class TutorialView : ITutorialViewCompositionHost
 
     void OnPresenterChanged(TutorialChange c)
     {
-        if ((c & TutorialChange.HideRoot) != 0)
+        if ((c & TutorialChange.Ended) != 0)
             root.style.display = DisplayStyle.Flex;
         // Clear runs before Show within the same change, so the previous line's bubbles, cursors
         // and button are gone before the new ones appear.
-        if ((c & TutorialChange.Clear) != 0)
+        if ((c & TutorialChange.Cleared) != 0)
             ClearTutorial();
-        if ((c & TutorialChange.EnsureRoot) != 0)
+        if ((c & TutorialChange.Started) != 0)
         {
             if (root != null) root.style.display = DisplayStyle.Flex;
             if (overlay != null) overlay.pickingMode = PickingMode.Ignore;
         }
-        if ((c & TutorialChange.Show) != 0)
+        if ((c & TutorialChange.Line) != 0)
         {
             ShowDialog();
             ShowNPC();

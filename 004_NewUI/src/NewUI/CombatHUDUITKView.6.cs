@@ -68,11 +68,11 @@ namespace NewUI
             UiCompositions.Create<ICombatHUDUITKViewCompositionHost, ICombatHUDUITKViewComposition>(p, this);
         private void OnHudChanged(FightHudChange c)
         {
-            if ((c & FightHudChange.Forfeit) != 0 && forfeitBtnLbl != null && hud.ForfeitLabel != null && forfeitBtnLbl.text != hud.ForfeitLabel) forfeitBtnLbl.text = hud.ForfeitLabel;
-            if ((c & FightHudChange.ForfeitVisibility) != 0 && forfeitBtnLbl != null) forfeitBtnLbl.style.display = hud.ForfeitVisible ? DisplayStyle.Flex : DisplayStyle.None;
+            if ((c & FightHudChange.ForfeitLabel) != 0 && forfeitBtnLbl != null && hud.ForfeitLabel != null && forfeitBtnLbl.text != hud.ForfeitLabel) forfeitBtnLbl.text = hud.ForfeitLabel;
+            if ((c & FightHudChange.ForfeitVisible) != 0 && forfeitBtnLbl != null) forfeitBtnLbl.style.display = hud.ForfeitVisible ? DisplayStyle.Flex : DisplayStyle.None;
             if ((c & FightHudChange.Tutorial) != 0) if (tutorialBtnLbl != null) tutorialBtnLbl.style.display = hud.TutorialVisible ? DisplayStyle.Flex : DisplayStyle.None;
             if ((c & FightHudChange.Timer) != 0) if (built) RenderTimer();
-            if ((c & FightHudChange.Result) != 0) RefreshResultGG();
+            if ((c & FightHudChange.GG) != 0) RefreshResultGG();
         }
         public void Relayout()
         {

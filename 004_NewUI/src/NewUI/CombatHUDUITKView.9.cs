@@ -473,9 +473,9 @@ namespace NewUI
 
             // With cue None, the narration and the round call are skipped, but the round is still
             // recorded with the hud.
-            if (cue != UR.Game.Screens.FightHudScreen.RoundCue.None)
+            if (cue != UR.Game.Screens.FightHudScreen.RoundCue.Quiet)
             {
-                if (cue == UR.Game.Screens.FightHudScreen.RoundCue.Reset) NarrationReset();
+                if (cue == UR.Game.Screens.FightHudScreen.RoundCue.First) NarrationReset();
                 else NarrationDropFrom(round);
 
                 FxRoundCall($"{T._("Round").ToUpper()} {round}");

@@ -79,8 +79,8 @@ namespace NewUI
             // or blocked states, and Home is the fallback.
             if (CombatHUDUITKView.Instance != null) return DockHintContext.Combat;
             if (global::TeamBattleUITKView.Instance != null && global::TeamBattleUITKView.Instance.DeckBuilderOpen) return DockHintContext.DeckBuilder;
-            if (UINavMng.IsModalOpen || !NavAllowed()) return DockHintContext.Shared;
-            return DockHintContext.Home;
+            if (UINavMng.IsModalOpen || !NavAllowed()) return DockHintContext.Modal;
+            return DockHintContext.Dock;
         }
         private IDockViewComposition CreateComposition(UiPlatform p) => UiCompositions.Create<IDockViewCompositionHost, IDockViewComposition>(p, this);
 
@@ -129,12 +129,12 @@ namespace NewUI
             if (!built) return;
             // DockChange is a flag set, so one notification can repaint locks, dots, the active
             // tab and the chrome together.
-            if ((c & DockChange.Locks) != 0)
+            if ((c & DockChange.Locked) != 0)
                 foreach (var key in DockPresenter.Tabs)
                     if (tabs.TryGetValue(key, out var t)) t.EnableInClassList("locked", presenter.IsLocked(key));
             if ((c & DockChange.Dots) != 0)
                 foreach (var kvp in dots) kvp.Value.style.display = presenter.Dot(kvp.Key) ? DisplayStyle.Flex : DisplayStyle.None;
-            if ((c & DockChange.Render) != 0) composition.RenderActiveTab();
+            if ((c & DockChange.ActiveTab) != 0) composition.RenderActiveTab();
             if ((c & DockChange.Chrome) != 0) ApplyChromeVisibility();
         }
 
@@ -483,7 +483,7 @@ namespace NewUI
             ScheduleHintsWiggle();
             // The hints start in the Home context with gamepad off; the 250 ms poll below corrects
             // both.
-            presenter.SetHints(DockHintContext.Home, false);
+            presenter.SetHints(DockHintContext.Dock, false);
             FillHints();
             hintsBar.schedule.Execute(() =>
             {

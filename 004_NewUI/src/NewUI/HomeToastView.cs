@@ -330,11 +330,11 @@ namespace NewUI {
 
         void OnPresenterChanged(HomeToastChange c) {
             if ((c & HomeToastChange.Shown) != 0) Shown(presenter.Current);
-            if ((c & HomeToastChange.TextChanged) != 0) {
+            if ((c & HomeToastChange.Folded) != 0) {
                 textLbl.text = TextOf(presenter.Current);
                 ArmDismiss();
             }
-            if ((c & HomeToastChange.Dismissed) != 0) FadeOut(presenter.TakeDismissedDone());
+            if ((c & HomeToastChange.Dismissing) != 0) FadeOut(presenter.TakeDismissedDone());
         }
 
         static string TextOf(ToastEntry e) {

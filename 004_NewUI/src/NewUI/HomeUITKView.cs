@@ -123,12 +123,12 @@ namespace NewUI {
         private void OnPresenterChanged(HomeChange c) {
             // Tabs are rendered before the selection and the selection before the data, so
             // highlighting and rows always land on the freshly built tabs.
-            if ((c & HomeChange.RankingMode) != 0) RenderRankingTabs();
-            if ((c & HomeChange.Ranking) != 0) RenderRankingSelected();
+            if ((c & HomeChange.RankingTabs) != 0) RenderRankingTabs();
+            if ((c & HomeChange.RankingSelected) != 0) RenderRankingSelected();
             // The presets list only renders while the rank card is on a panel, so a reply that
             // arrives after the screen left doesn't build into a detached card.
-            if ((c & HomeChange.Presets) != 0 && rankCard.panel != null) RenderPresetRanking(Presenter.TopPresets);
-            if ((c & HomeChange.RankingData) != 0) RenderRanking(Presenter.RankingBoard);
+            if ((c & HomeChange.PresetRanking) != 0 && rankCard.panel != null) RenderPresetRanking(Presenter.TopPresets);
+            if ((c & HomeChange.RankingBoard) != 0) RenderRanking(Presenter.RankingBoard);
             if ((c & HomeChange.Contract) != 0 && missionsCard != null && missionsCard.panel != null) RenderContractAny(Presenter.Contract);
         }
 

@@ -223,7 +223,7 @@ namespace NewUI
         void OnPresenterChanged(KateChange c)
         {
             // Showing either the call or the chat makes the root visible and able to take clicks.
-            if ((c & KateChange.Visibility) != 0)
+            if ((c & KateChange.Call) != 0)
             {
                 root.pickingMode = PickingMode.Position;
                 root.style.display = DisplayStyle.Flex;
@@ -240,7 +240,7 @@ namespace NewUI
                     callOverlay.style.display = DisplayStyle.None;
                 }
             }
-            if ((c & KateChange.Opened) != 0)
+            if ((c & KateChange.ChatOpened) != 0)
             {
                 ClearMessages();
                 chat.style.display = DisplayStyle.Flex;
@@ -268,13 +268,13 @@ namespace NewUI
                 answerBtn.SetEnabled(Presenter.AnswerEnabled);
                 answerLbl.text = Presenter.AnswerIsKey ? T._(Presenter.AnswerText) : Presenter.AnswerText;
             }
-            if ((c & KateChange.ToBottom) != 0) { ScrollToBottom(); }
-            if ((c & KateChange.CloseAnimation) != 0)
+            if ((c & KateChange.Scroll) != 0) { ScrollToBottom(); }
+            if ((c & KateChange.Closing) != 0)
             {
                 // Presenter.FinishHide runs only after the sheet close animation completes.
                 UITK.CloseSheet(chatScrim, chat, Presenter.FinishHide);
             }
-            if ((c & KateChange.Cleared) != 0) { FinishHide(); }
+            if ((c & KateChange.Hidden) != 0) { FinishHide(); }
         }
 
         void FinishHide()

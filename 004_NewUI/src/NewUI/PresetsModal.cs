@@ -41,9 +41,9 @@ namespace NewUI
         private static void OnPresenterChanged(PresetsChange c)
         {
             if ((c & PresetsChange.Filters) != 0) RenderFilters();
-            if ((c & PresetsChange.Sort) != 0 && table != null) { table.Clear(); table.Add(UITK.L("mks-note", "…")); }
-            if ((c & PresetsChange.Rows) != 0) Render();
-            if ((c & PresetsChange.Failed) != 0) { table.Clear(); table.Add(UITK.L("mks-note", presenter.LoadError)); }
+            if ((c & PresetsChange.Loading) != 0 && table != null) { table.Clear(); table.Add(UITK.L("mks-note", "…")); }
+            if ((c & PresetsChange.Table) != 0) Render();
+            if ((c & PresetsChange.Error) != 0) { table.Clear(); table.Add(UITK.L("mks-note", presenter.LoadError)); }
         }
 
         public static void Show() => Composition.Mount(UITK.E("prm"));
@@ -115,10 +115,10 @@ namespace NewUI
             head.Add(Head("name", T._("Preset"), PresetsCol.Name));
             head.Add(Head("fmt", T._("Designed for"), PresetsCol.Format));
             head.Add(UITK.L("prm-c clans", T._("Clans").ToUpperInvariant()));
-            head.Add(Head("num", "\uF005", PresetsCol.StarSum, true));
-            head.Add(Head("num", "\uF6DE", PresetsCol.PowerSum, true));
-            head.Add(Head("num", "\uF7E4", PresetsCol.DamageSum, true));
-            head.Add(Head("likes", "\uF004", PresetsCol.Score, true));
+            head.Add(Head("num", "\uF005", PresetsCol.Stars, true));
+            head.Add(Head("num", "\uF6DE", PresetsCol.Power, true));
+            head.Add(Head("num", "\uF7E4", PresetsCol.Damage, true));
+            head.Add(Head("likes", "\uF004", PresetsCol.Likes, true));
             head.Add(UITK.L("prm-c copy", T._("Copy").ToUpperInvariant()));
             head.Add(Head("date", T._("Date"), PresetsCol.Date));
             table.Add(head);

@@ -294,14 +294,14 @@ namespace NewUI
         {
             switch (l.Kind)
             {
-                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.CARD:
+                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.Card:
                     return new Prize
                     {
                         Visual = UITK.CardThumb(l.Card, 1, "rwp-card"),
                         Label = l.Label,
                         Tag = l.Tag
                     };
-                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.CHANCE:
+                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.Draw:
                     {
                         // a card-back slot followed by the whole pool.
                         // Pool slots are level 1 cards.
@@ -320,7 +320,7 @@ namespace NewUI
                         box.Add(pool);
                         return new Prize { Visual = box, Label = T._(l.LabelKey, l.LabelArg), Tag = l.Tag };
                     }
-                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.CURRENCY:
+                case UR.Game.Screens.RewardsPreview.PrizeVisualKind.Currency:
                     return new Prize
                     {
                         Visual = RewardCard(l.Icons[0])

@@ -390,10 +390,10 @@ namespace NewUI
         void OnPresenterChanged(RiftHudChange c)
         {
             if ((c & RiftHudChange.SideInfos) != 0) RenderSideInfos();
-            if ((c & RiftHudChange.Claim) != 0) RenderClaimButton();
+            if ((c & RiftHudChange.ClaimButton) != 0) RenderClaimButton();
             if ((c & RiftHudChange.RunStats) != 0) RenderRunStats();
             if ((c & RiftHudChange.Ranking) != 0) RenderRanking();
-            if ((c & RiftHudChange.StatsVisibility) != 0 && goStatsWrap != null)
+            if ((c & RiftHudChange.Stats) != 0 && goStatsWrap != null)
                 goStatsWrap.style.display = presenter.StatsShown ? DisplayStyle.Flex : DisplayStyle.None;
         }
 
@@ -407,7 +407,7 @@ namespace NewUI
                 case RiftClaimLabel.Pending: goClaimBtn.text = "…"; break;
                 case RiftClaimLabel.Continue: goClaimBtn.text = T._("Continue").ToUpperInvariant(); break;
                 case RiftClaimLabel.Claim: goClaimBtn.text = T._("Claim my rewards").ToUpperInvariant(); break;
-                case RiftClaimLabel.Rewards: goClaimBtn.text = T._("My rewards").ToUpperInvariant(); break;
+                case RiftClaimLabel.MyRewards: goClaimBtn.text = T._("My rewards").ToUpperInvariant(); break;
             }
         }
 

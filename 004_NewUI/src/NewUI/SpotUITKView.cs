@@ -532,7 +532,7 @@ namespace NewUI
             }
             if ((c & SpotWallChange.WallCounts) != 0 && wallSub != null)
                 wallSub.text = SpotCountsLine(presenter.FollowersCount, presenter.FollowedCount);
-            if ((c & SpotWallChange.WallPosts) != 0)
+            if ((c & SpotWallChange.Wall) != 0)
                 RenderWall();
             if ((c & SpotWallChange.CommentsReset) != 0)
             {
@@ -540,7 +540,7 @@ namespace NewUI
                 AddCommentsHead();
                 commentsBody.Add(Loading());
             }
-            if ((c & SpotWallChange.CommentsPosts) != 0)
+            if ((c & SpotWallChange.Comments) != 0)
                 RenderComments();
             if ((c & SpotWallChange.PeopleReset) != 0)
             {
@@ -548,9 +548,9 @@ namespace NewUI
                 peopleBody.Clear();
                 peopleBody.Add(Loading());
             }
-            if ((c & SpotWallChange.PeoplePeople) != 0)
+            if ((c & SpotWallChange.People) != 0)
                 RenderPeople();
-            if ((c & SpotWallChange.LayoutSettled) != 0)
+            if ((c & SpotWallChange.PeopleProbe) != 0)
                 UITK.Once(peopleBody, MaybeLoadPeople, 50);
         }
 

@@ -129,10 +129,10 @@ namespace NewUI
         void OnPresenterChanged(SpotlightChange c)
         {
             // Hid takes priority over any other flag in the same change and skips the text update.
-            if ((c & SpotlightChange.Hid) != 0) { HideAll(); return; }
+            if ((c & SpotlightChange.Hidden) != 0) { HideAll(); return; }
 
             textLbl.text = presenter.Text;
-            if ((c & SpotlightChange.Targeted) != 0)
+            if ((c & SpotlightChange.Target) != 0)
             {
                 LayoutRect(dimT, presenter.DimTop);
                 LayoutRect(dimB, presenter.DimBottom);

@@ -170,8 +170,8 @@ namespace NewUI
             {
                 case TopBarFeature.Market:    return PassFeature.OpenMarket;
                 case TopBarFeature.Shop:      return PassFeature.OpenShop;
-                case TopBarFeature.Messaging: return PassFeature.UseChat;
-                case TopBarFeature.Play:      return PassFeature.Play;
+                case TopBarFeature.Messages: return PassFeature.UseChat;
+                case TopBarFeature.Evo:      return PassFeature.Play;
                 // Any feature not listed falls back to the OpenMarket_S1 value.
                 default:                      return PassFeature.OpenMarket_S1;
             }

@@ -55,7 +55,7 @@ namespace UR.Game.Screens.SlotMachineSlot
             }
             else
             {
-                host.SetIcon(blurred ? SlotIconSet.Blurred : SlotIconSet.Normal, Slot.ID);
+                host.SetIcon(blurred ? SlotIconSet.Blurred : SlotIconSet.Icons, Slot.ID);
                 host.SetIconInset(0f);
             }
         }

@@ -299,8 +299,8 @@ namespace UR.Game.Screens.SpotWall
                 bool more = PeopleHasNext && list.Count == 0;
                 // PeopleNext is only raised once a page is final for now. An empty page that
                 // fetches again raises only PeopleAppended.
-                if (Changed != null) Changed(more ? SpotWallChange.PeopleAppended
-                                                  : SpotWallChange.PeopleAppended | SpotWallChange.PeopleNext);
+                if (Changed != null) Changed(more ? SpotWallChange.People
+                                                  : SpotWallChange.People | SpotWallChange.PeopleProbe);
                 if (more) LoadPeople();
             });
         }

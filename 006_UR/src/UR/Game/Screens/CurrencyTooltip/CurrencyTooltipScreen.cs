@@ -107,7 +107,7 @@ namespace UR.Game.Screens.CurrencyTooltip {
             // The modal is hidden before the action runs, so an action that opens another screen
             // or modal is not covered by this one.
             this.Changed?.Invoke(TooltipChange.Hidden);
-            if (action != TooltipAction.None) {
+            if (action != TooltipAction.Ok) {
                 this.services.Run(action);
             }
         }

@@ -60,7 +60,7 @@ namespace UR.Game.Screens.DeckInMatchmaking {
                 this.cards.AddRange(list);
             }
             // A failed load leaves State at Loading, since OnFailed only shows the error.
-            this.State = this.cards.Count == 0 ? DeckListState.Empty : DeckListState.Ready;
+            this.State = this.cards.Count == 0 ? DeckListState.Empty : DeckListState.Cards;
             this.Changed?.Invoke(DeckInMatchmakingChange.Cards);
         }
 

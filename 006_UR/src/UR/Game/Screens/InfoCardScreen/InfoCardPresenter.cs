@@ -159,7 +159,7 @@ namespace UR.Game.Screens.InfoCardScreen
             Level = Level > Card.LevelMin ? Level - 1 : Card.LevelMax;
             // On the info tab only the setup and tooltip change with the level; other tabs redraw
             // their body.
-            Changed?.Invoke(Tab == TabInfos ? (InfoCardChange.Setup | InfoCardChange.TooltipSlot) : InfoCardChange.Body);
+            Changed?.Invoke(Tab == TabInfos ? InfoCardChange.Level : InfoCardChange.Body);
         }
 
         public void NextLevel()
@@ -168,7 +168,7 @@ namespace UR.Game.Screens.InfoCardScreen
                 return;
 
             Level = Level < Card.LevelMax ? Level + 1 : Card.LevelMin;
-            Changed?.Invoke(Tab == TabInfos ? (InfoCardChange.Setup | InfoCardChange.TooltipSlot) : InfoCardChange.Body);
+            Changed?.Invoke(Tab == TabInfos ? InfoCardChange.Level : InfoCardChange.Body);
         }
         public int OwnedCount => Card == null || Card.CollectionData == null ? 0 : Card.CollectionData.TotalOwned;
 

@@ -595,7 +595,7 @@ namespace UR.Game.Screens.MessagingSheet
                     return;
                 // Deleting the open thread raises ConvDeleted so the view can leave it.
                 Raise(CurrentConv == c
-                    ? MessagingChange.ConvDeleted
+                    ? MessagingChange.ConvRestart
                     : MessagingChange.ConvList);
             });
         }

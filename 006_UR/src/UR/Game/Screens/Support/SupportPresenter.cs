@@ -193,7 +193,7 @@ namespace UR.Game.Screens.Support
                 Chat.Add(new SupportChatLine { IsKey = key, Text = key ? HandOverKey : reply.Reply });
                 // The ask row only when a ticket may be opened at all.
                 Raise((reply.Escalate || reply.SuggestEscalate) && CanOpenRequests
-                          ? SupportChange.BodyStopped
+                          ? SupportChange.Body | SupportChange.Escalation
                           : SupportChange.Body);
             }, err =>
             {

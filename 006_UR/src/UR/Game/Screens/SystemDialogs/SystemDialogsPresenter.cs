@@ -46,7 +46,7 @@ namespace UR.Game.Screens.SystemDialogs
 
         public void ShowNewSeason(bool missions)
         {
-            Kind = missions ? SysDialogKind.MissionsSeason : SysDialogKind.EfcSeason;
+            Kind = missions ? SysDialogKind.NewMissionsSeason : SysDialogKind.NewEfcSeason;
             SeasonEndDate = host.FormatDate(missions ? host.MissionSeasonEndTime : host.EfcSeasonEndTime);
             RebuildSeasonButtons(missions);
 
