@@ -1,3 +1,4 @@
+using UnityEngine;
 using UnityEngine.UIElements;
 using NewUI;
 using UR.Game.Screens;

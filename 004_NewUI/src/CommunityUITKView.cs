@@ -600,7 +600,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
     {
         if (siteFilterRow == null) return;
         siteFilterRow.Clear();
-        bool on = presenter.Filter != CommunityHubPresenter.PeopleFilter.None;
+        bool on = presenter.Filter != NetworkFilter.None;
         siteFilterRow.style.display = on ? DisplayStyle.Flex : DisplayStyle.None;
         if (!on) return;
         var chip = UITK.E("chip act cms-fchip");

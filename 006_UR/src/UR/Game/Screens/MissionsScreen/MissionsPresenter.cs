@@ -91,7 +91,7 @@ namespace UR.Game.Screens.MissionsScreen
         /// <summary>First population.</summary>
         public void Load()
         {
-            data.LoadMissions(first: true, done: missions =>
+            data.LoadMissions(priority: true, done: missions =>
             {
                 Missions = missions;
 
@@ -142,7 +142,7 @@ namespace UR.Game.Screens.MissionsScreen
             // flight, so at most one LoadMissions(first: false) runs at a time.
             if (!active() || Missions == null || refreshPending) return;
             refreshPending = true;
-            data.LoadMissions(first: false, done: missions =>
+            data.LoadMissions(priority: false, done: missions =>
             {
                 // The pending flag is cleared before the activity check, so a reply that lands
                 // after the screen went inactive still allows the next refresh.

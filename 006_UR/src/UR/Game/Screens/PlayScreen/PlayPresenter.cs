@@ -82,6 +82,16 @@ public sealed class PlayPresenter
         return b;
     }
 
+    /// <summary>Moves the pinned modes out of their buckets into Favs, in bucket order.</summary>
+    public void ExtractFavourites(PlayModeBuckets b)
+    {
+        foreach (var list in new[] { b.Pve, b.Pvp, b.Events, b.Other })
+        {
+            b.Favs.AddRange(list.FindAll(r => IsPinned(r.ID)));
+            list.RemoveAll(r => IsPinned(r.ID));
+        }
+    }
+
     public bool IsPinned(long id) => data.IsPinned(id);
     public void TogglePin(long id) => data.TogglePin(id);
 

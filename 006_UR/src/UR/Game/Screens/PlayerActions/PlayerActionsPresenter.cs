@@ -74,6 +74,9 @@ public sealed class PlayerActionsPresenter : System.IDisposable
     /// </summary>
     public string OwnMessagingRefusalKey() => MessagingRefusalKey(false, false, null, host.MessagingScope);
 
+    /// <summary>The find-a-player search: by ID first, then by login.</summary>
+    public void Search(string q) => SearchByID(q);
+
     private void SearchByID(string q)
     {
         // Searching by ID comes first; a null player with no error falls through to a login search
