@@ -78,27 +78,27 @@ namespace UR.Game.Screens.AdvancedNotifications
         {
             switch (n.Type)
             {
-                case AdvancedNotification.TYPE.CardFight:
+                case AdvancedNotification.TYPE.IMMORTAL_BOT_AVAILABLE:
                     return KeyArg(T._TAG("An IMMORTAL card available in {0}"), T._TAG("Fight"));
-                case AdvancedNotification.TYPE.CardTemple:
+                case AdvancedNotification.TYPE.IMMORTAL_SLOT_AVAILABLE:
                     return KeyArg(T._TAG("An IMMORTAL card available in {0}"), T._TAG("Temple"));
-                case AdvancedNotification.TYPE.CardMission:
+                case AdvancedNotification.TYPE.IMMORTAL_MISSION_AVAILABLE:
                     return KeyArg(T._TAG("An IMMORTAL card available in {0}"), T._TAG("Mission"));
-                case AdvancedNotification.TYPE.ExistScoreDuel:
+                case AdvancedNotification.TYPE.IMMORTAL_WON:
                     return Literal(T._TAG("{0} has been won"), n.ValueDisplayed);
-                case AdvancedNotification.TYPE.ExistScoreFight:
+                case AdvancedNotification.TYPE.BOT_AVAILABLE:
                     if (n.ValueDisplayed == null || n.ValueDisplayed.Length <= 0)
                         return new ToastText { Key = T._TAG("A bot is available in {0}"), Arg = T._TAG("Fight"), ArgIsKey = true, ArgPrefix = " " };
                     return Literal(T._TAG("A bot is available in {0}"), n.ValueDisplayed);
-                case AdvancedNotification.TYPE.FESongAvailable:
+                case AdvancedNotification.TYPE.LIVE_AVAILABLE:
                     return Literal(T._TAG("A live video by {0} is available right now!"), n.ValueDisplayed);
-                case AdvancedNotification.TYPE.NewFinalBlood:
+                case AdvancedNotification.TYPE.NEW_BLOODS_AVAILABLE:
                     return new ToastText { Key = T._TAG("New bloods release is finally here!") };
-                case AdvancedNotification.TYPE.MeteoEvolvable:
+                case AdvancedNotification.TYPE.METEORA_AVAILABLE:
                     return Literal(T._TAG("METEORA {0} can finally evolve!"), n.ValueDisplayed);
-                case AdvancedNotification.TYPE.VersusEvent:
+                case AdvancedNotification.TYPE.VERSUS_EVENT_AVAILABLE:
                     return new ToastText { Key = T._TAG("A versus event is available in game rooms!") };
-                case AdvancedNotification.TYPE.CommunityEvent:
+                case AdvancedNotification.TYPE.COMMUNITY_EVENT_AVAILABLE:
                     return new ToastText { Key = T._TAG("A community event is available!") };
                 default:
                     // An unknown kind gives an empty body with a null key.

@@ -29,10 +29,10 @@ namespace UR.Game.Screens.Dock
         /// </summary>
         static readonly Dictionary<string, PassFeature> lockFeatures = new Dictionary<string, PassFeature>
         {
-            { "market", PassFeature.Market },
-            { "collection", PassFeature.Collection },
-            { "missions", PassFeature.Missions },
-            { "shop", PassFeature.Shop },
+            { "market", PassFeature.MARKET },
+            { "collection", PassFeature.COLLECTION },
+            { "missions", PassFeature.MISSIONS },
+            { "shop", PassFeature.SHOP },
         };
 
         public static readonly DockMenuItem[] CollectionMenu =
@@ -166,7 +166,7 @@ namespace UR.Game.Screens.Dock
             RefreshLocked();
             // The synchronous part of the missions dot. The callbacks below may later turn it on,
             // but they are never meant to drop these local reasons.
-            bool bm = data.Unlocked(PassFeature.Missions) && data.BattleModeRunning;
+            bool bm = data.Unlocked(PassFeature.MISSIONS) && data.BattleModeRunning;
             bool dared = data.DaresEnabled && data.PendingDares > 0;
             SetDot("missions", bm || dared);
             // This refresh only runs when dares are on but nothing is pending yet. Its callback
@@ -175,12 +175,12 @@ namespace UR.Game.Screens.Dock
             // This callback can finish before or after the dares callback. Because it ORs in the
             // earlier state, a late "no unclaimed" result cannot clear a dot that bm or dared
             // already set.
-            if (data.Unlocked(PassFeature.Missions)) data.LoadSeason(unclaimed => SetDot("missions", bm || dared || unclaimed));
+            if (data.Unlocked(PassFeature.MISSIONS)) data.LoadSeason(unclaimed => SetDot("missions", bm || dared || unclaimed));
             // Starter-pack tasks show the shop dot even when NewBloods is locked.
             bool newBloods = data.CurrentTaskIsStarterPack
-                || (data.Unlocked(PassFeature.NewBloods) && data.ShowNewBloods);
+                || (data.Unlocked(PassFeature.NOTIF_NEWBLOODS) && data.ShowNewBloods);
             SetDot("shop", newBloods);
-            if (data.Unlocked(PassFeature.Shop))
+            if (data.Unlocked(PassFeature.SHOP))
             {
                 // As with missions, a late promo result can add to newBloods but never remove it.
                 data.HasPromoGauge(promo => SetDot("shop", newBloods || promo));
@@ -205,15 +205,15 @@ namespace UR.Game.Screens.Dock
             switch (tab)
             {
                 case "market":
-                    locked = !nav.Require(PassFeature.Market); if (locked) return;
+                    locked = !nav.Require(PassFeature.MARKET); if (locked) return;
                     Nav("MarketView");
                     break;
                 case "collection":
-                    locked = !nav.Require(PassFeature.Collection); if (locked) return;
+                    locked = !nav.Require(PassFeature.COLLECTION); if (locked) return;
                     Nav("CollectionView");
                     break;
                 case "missions":
-                    locked = !nav.Require(PassFeature.Missions); if (locked) return;
+                    locked = !nav.Require(PassFeature.MISSIONS); if (locked) return;
                     Nav("MissionsView");
                     break;
                 case "play":
@@ -221,7 +221,7 @@ namespace UR.Game.Screens.Dock
                     Nav("PlayView");
                     break;
                 case "shop":
-                    locked = !nav.Require(PassFeature.Shop); if (locked) return;
+                    locked = !nav.Require(PassFeature.SHOP); if (locked) return;
                     Nav("ShopView");
                     break;
             }
@@ -241,13 +241,13 @@ namespace UR.Game.Screens.Dock
 
         public void GoHome() => nav.Home();
 
-        public void GoMarket() { if (nav.Require(PassFeature.Market)) nav.Go("MarketView"); }
+        public void GoMarket() { if (nav.Require(PassFeature.MARKET)) nav.Go("MarketView"); }
 
-        public void GoCollection() { if (nav.Require(PassFeature.Collection)) nav.Go("CollectionView"); }
+        public void GoCollection() { if (nav.Require(PassFeature.COLLECTION)) nav.Go("CollectionView"); }
 
-        public void GoMissions() { if (nav.Require(PassFeature.Missions)) nav.Go("MissionsView"); }
+        public void GoMissions() { if (nav.Require(PassFeature.MISSIONS)) nav.Go("MissionsView"); }
 
-        public void GoShop() { if (nav.Require(PassFeature.Shop)) nav.Go("ShopView"); }
+        public void GoShop() { if (nav.Require(PassFeature.SHOP)) nav.Go("ShopView"); }
 
         public void GoPlay() { nav.PlaySfx("button_play"); nav.Go("PlayView"); }
 
@@ -287,12 +287,12 @@ namespace UR.Game.Screens.Dock
                 case "market":
                     // Does nothing when the market is already open, unlike tab taps, which go
                     // home.
-                    if (nav.Require(PassFeature.Market) && nav.CurrentView != "MarketView")
+                    if (nav.Require(PassFeature.MARKET) && nav.CurrentView != "MarketView")
                         nav.Go("MarketView");
                     break;
                 case "hub": nav.ShowHub(); break;
                 case "decks":
-                    if (nav.Require(PassFeature.Collection)) nav.ShowDecks();
+                    if (nav.Require(PassFeature.COLLECTION)) nav.ShowDecks();
                     break;
                 case "mysales": nav.ShowMarketPopup("mysales"); break;
                 case "history": nav.ShowMarketHistory(); break;
@@ -301,7 +301,7 @@ namespace UR.Game.Screens.Dock
 
         private void OpenCollectionTab(string key)
         {
-            if (!nav.Require(PassFeature.Collection)) return;
+            if (!nav.Require(PassFeature.COLLECTION)) return;
             // The tab is chosen before navigating, so the collection view opens straight on that
             // tab.
             nav.OpenCollectionTab(key);

@@ -41,10 +41,10 @@ public sealed class PlayPresenter
     public static PassFeature ModeFeature(long id)
     {
         if (id == ModesConfig.TUTORIAL) return PassFeature.TutoSolo;
-        if (id == ModesConfig.TRAINING) return PassFeature.Training;
-        if (id == ModesConfig.RIFT) return PassFeature.Rift;
-        if (id == ModesConfig.EVENTS) return PassFeature.Evenements;
-        if (id == ModesConfig.SLOT) return PassFeature.JeuxHasard;
+        if (id == ModesConfig.TRAINING) return PassFeature.TRAINING;
+        if (id == ModesConfig.RIFT) return PassFeature.RIFT;
+        if (id == ModesConfig.EVENTS) return PassFeature.EVENTS;
+        if (id == ModesConfig.SLOT) return PassFeature.SLOT_MACHINE;
         // Any mode not listed above maps to the Livres feature.
         return PassFeature.Livres;
     }
@@ -54,7 +54,7 @@ public sealed class PlayPresenter
         PassFeature f = ModeFeature(id);
         if (f == PassFeature.TutoSolo) return true;
         // Rift, events and slot modes stay hidden until Livres is unlocked; tutorial always shows.
-        bool gate = f == PassFeature.Rift || f == PassFeature.Evenements || f == PassFeature.JeuxHasard;
+        bool gate = f == PassFeature.RIFT || f == PassFeature.EVENTS || f == PassFeature.SLOT_MACHINE;
         return !gate || data.Unlocked(PassFeature.Livres);
     }
 
