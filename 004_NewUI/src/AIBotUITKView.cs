@@ -490,7 +490,7 @@ public class AIBotUITKView : MonoBehaviour, IAIBotUITKViewCompositionHost
         public bool RequireModeUnlocked(long battleRuleId)
         {
             PassFeature f = PlayView.ModeFeatureOf(battleRuleId);
-            return f == PassFeature.None || ClintCityPassView.RequireUnlocked(f);
+            return f == PassFeature.NONE || ClintCityPassView.RequireUnlocked(f);
         }
 
         public void OpenPlay()

@@ -814,7 +814,7 @@ public class ClubBrowserUITKView : MonoBehaviour, IClubBrowserUITKViewCompositio
 
         public void ShowRankedProfile(RankedPlayer p) { ProfileUITKView.Instance.Show(p, false); }
 
-        public bool RequireClubCreationUnlocked() { return ClintCityPassView.RequireUnlocked(PassFeature.ClubCreation); }
+        public bool RequireClubCreationUnlocked() { return ClintCityPassView.RequireUnlocked(PassFeature.CLUB_CREATION); }
 
         public string ValidateClubName(string name) { return PlayerNames.Validate(name, false); }
 

@@ -1563,7 +1563,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
 
         public void ShowClub(Club club) => ClubzView.Instance.ShowClub(club);
 
-        public bool RequireClubsUnlocked() => ClintCityPassView.RequireUnlocked(PassFeature.Clubs);
+        public bool RequireClubsUnlocked() => ClintCityPassView.RequireUnlocked(PassFeature.CLUBS);
 
         public void ShowClubBrowser() => ClubBrowserUITKView.Instance.Show();
 

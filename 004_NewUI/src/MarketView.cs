@@ -2368,9 +2368,9 @@ public class MarketView : View
         /// At least two copies are needed for a lot.
         /// </summary>
         public int MinLotCopies { get { return 2; } }
-        public bool MarketUnlocked { get { return ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.Market); } }
+        public bool MarketUnlocked { get { return ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.MARKET); } }
         public bool PrivateSalesUnlocked { get { return ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.MarketPrivateSales); } }
-        public bool ClintzUnlocked { get { return ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.Clintz); } }
+        public bool ClintzUnlocked { get { return ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.CLINTZ); } }
 
         public int Owned(Card card, int level, string state)
         {

@@ -1087,7 +1087,7 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
         {
             case Notification.CATEGORY.REWARDS: return T._("Rewards");
             case Notification.CATEGORY.MISSIONS: return T._("Missions");
-            case Notification.CATEGORY.CLUBZ: return T._("Clubz");
+            case Notification.CATEGORY.CLUB: return T._("Clubz");
             default: return T._("Other");
         }
     }
@@ -1098,7 +1098,7 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
         {
             case Notification.CATEGORY.REWARDS: return "\uF06B";
             case Notification.CATEGORY.MISSIONS: return "\uF140";
-            case Notification.CATEGORY.CLUBZ: return "\uF3ED";
+            case Notification.CATEGORY.CLUB: return "\uF3ED";
             default: return "\uF0E0";
         }
     }
@@ -1121,7 +1121,7 @@ public class MessagingView : MonoBehaviour, IMessagingViewCompositionHost
         Filter(T._("All"), null, null);
         Filter(CatLabel(Notification.CATEGORY.MISSIONS), Notification.CATEGORY.MISSIONS, CatGlyph(Notification.CATEGORY.MISSIONS));
         Filter(CatLabel(Notification.CATEGORY.REWARDS), Notification.CATEGORY.REWARDS, CatGlyph(Notification.CATEGORY.REWARDS));
-        Filter(CatLabel(Notification.CATEGORY.CLUBZ), Notification.CATEGORY.CLUBZ, CatGlyph(Notification.CATEGORY.CLUBZ));
+        Filter(CatLabel(Notification.CATEGORY.CLUB), Notification.CATEGORY.CLUB, CatGlyph(Notification.CATEGORY.CLUB));
         Filter(CatLabel(Notification.CATEGORY.OTHER), Notification.CATEGORY.OTHER, "\uF141");
         bar.Add(NewUI.UITK.E("dm-spacer"));
         if (presenter.AnyUnreadNotif) bar.Add(NewUI.UITK.Btn("msg-pill", T._("Mark all as read"), MarkAllNotifsRead));

@@ -1722,7 +1722,7 @@ public class MissionsView : View {
     private readonly List<(Label, int)> timerLabels = new List<(Label, int)>();  // rows are rebuilt; only the LEFT labels tick
     /// <summary>Data port implementation for the missions presenter.</summary>
     private sealed class MissionsData : IMissionsData {
-        public bool SeasonsUnlocked => ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.Missions);
+        public bool SeasonsUnlocked => ClintCityPassView.Instance.IsFeatureUnlocked(PassFeature.MISSIONS);
         public void LoadMissions(bool priority, Action<Dictionary<int, List<PlayerMission>>> done) =>
             MissionsHandler.LoadMissions(m => done(m), priority);
         public void LoadSeasonInfos(Action<MissionSeason, SeasonPlayer> done) =>

@@ -78,7 +78,7 @@ public class PassTaskInListPrefab : MonoBehaviour
                     });
 
                 ClintCityPassMng.Instance.ShowKateTaskDialog(step, true, true, 
-                    justViewed ? ClintCityPassView.Instance.GetHighlightAfterDialog(step) : PassHighlight.None, 
+                    justViewed ? ClintCityPassView.Instance.GetHighlightAfterDialog(step) : PassHighlight.NONE, 
                     passTask.Category);
             }
             else

@@ -915,7 +915,7 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
     }
 
     void OpenMissions() {
-        if (Svc.Home == null || !ClintCityPassView.RequireUnlocked(PassFeature.Missions)) return;
+        if (Svc.Home == null || !ClintCityPassView.RequireUnlocked(PassFeature.MISSIONS)) return;
         Hide();
         Svc.Home.OnMissions();
     }

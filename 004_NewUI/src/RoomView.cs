@@ -1387,7 +1387,7 @@ public class RoomView : MonoBehaviour
             PassFeature feature = PlayView.ModeFeatureOf(battleRule);
             // Modes with no pass feature are always unlocked. Otherwise a missing pass view means
             // locked.
-            return feature == PassFeature.None || (ClintCityPassView.Instance != null && ClintCityPassView.Instance.IsFeatureUnlocked(feature));
+            return feature == PassFeature.NONE || (ClintCityPassView.Instance != null && ClintCityPassView.Instance.IsFeatureUnlocked(feature));
         }
 
         public long MyPlayerId => PlayerMng.Instance.Player != null ? PlayerMng.Instance.Player.ID : 0;

@@ -303,7 +303,7 @@ public class SmallMenuView : MonoBehaviour, ISmallMenuViewCompositionHost
         private static PassFeature Feature(MenuGate gate) => gate switch
         {
             MenuGate.Missions => PassFeature.HubMissions,
-            MenuGate.Collection => PassFeature.Collection,
+            MenuGate.Collection => PassFeature.COLLECTION,
             MenuGate.Market => PassFeature.MarketPlace,
             MenuGate.Hub => PassFeature.LobbyHub,
             MenuGate.Spot => PassFeature.CommunityVideo,

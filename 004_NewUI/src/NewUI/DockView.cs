@@ -370,8 +370,8 @@ namespace NewUI
         /// <summary>Hover menus on the Collection and Market tabs, each gated by its pass feature.</summary>
         private void BuildCollectionMenu()
         {
-            BuildTabMenu("collection", PassFeature.Collection, DockPresenter.CollectionMenu);
-            BuildTabMenu("market", PassFeature.Market, DockPresenter.MarketMenu);
+            BuildTabMenu("collection", PassFeature.COLLECTION, DockPresenter.CollectionMenu);
+            BuildTabMenu("market", PassFeature.MARKET, DockPresenter.MarketMenu);
         }
 
         private void BuildTabMenu(string key, PassFeature feature, DockMenuItem[] items)

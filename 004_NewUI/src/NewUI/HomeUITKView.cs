@@ -135,14 +135,14 @@ namespace NewUI {
         // feature locked behind a Clint City Pass step, one flag from the server
         private static bool Unlocked(PassFeature f) => Services.Unlocked(f);
 
-        private static bool SeasonsUnlocked => Services.Unlocked(PassFeature.Seasons);
+        private static bool SeasonsUnlocked => Services.Unlocked(PassFeature.SEASONS);
 
         void OnEnable() {
             Services.BreakingPointChanged += RenderBreakingPoint;
             Services.ContractChanged += OnContractChanged;
             StartCoroutine(BuildAndLoad());
             // Replayed after 0.9 s, which leaves BuildAndLoad time to build the screen first.
-            if (pendingHighlight != PassHighlight.None) Invoke(nameof(ShowPendingHighlight), 0.9f);
+            if (pendingHighlight != PassHighlight.NONE) Invoke(nameof(ShowPendingHighlight), 0.9f);
             StartEventsHint();
             UITK.OnCompactChanged += OnCompactChanged;
         }
@@ -543,7 +543,7 @@ namespace NewUI {
             Composition.ArrangePass(new HomePassCard { Banner = ccpassBanner, Top = top, Stamp = stampIcon, Title = ccTitleLbl, Sub = ccSubLbl, Steps = ccStamps, Task = ccTaskLbl });
         }
 
-        private static string PassCategoryName(PassTask.CATEGORY cat) => cat == PassTask.CATEGORY.PASS_ENDGAME ? T._("Endgame") : cat == PassTask.CATEGORY.PASS_CITIZEN ? T._("Citizen") : T._("Visa");
+        private static string PassCategoryName(PassTask.CATEGORY cat) => cat == PassTask.CATEGORY.ENDGAME ? T._("Endgame") : cat == PassTask.CATEGORY.CITIZEN ? T._("Citizen") : T._("Visa");
 
         private void BuildEventsSection() {
             eventsSection = UITK.E("ev-scroll hsec");
@@ -1164,19 +1164,19 @@ namespace NewUI {
         public PassHighlight CurrentHighlight {
             set {
                 // None is ignored, and nothing is kept while the highlight view doesn't exist.
-                if (value == PassHighlight.None || !Services.HighlightReady) return;
+                if (value == PassHighlight.NONE || !Services.HighlightReady) return;
                 // an inactive or unbuilt screen keeps it for later
                 if (!built || !isActiveAndEnabled) { pendingHighlight = value; return; }
-                pendingHighlight = PassHighlight.None;
+                pendingHighlight = PassHighlight.NONE;
                 Services.Highlight(value);
             }
         }
-        private static PassHighlight pendingHighlight = PassHighlight.None;
+        private static PassHighlight pendingHighlight = PassHighlight.NONE;
         private void ShowPendingHighlight() {
-            if (pendingHighlight == PassHighlight.None || !built || !isActiveAndEnabled) return;
+            if (pendingHighlight == PassHighlight.NONE || !built || !isActiveAndEnabled) return;
             // The pending value is cleared before the setter runs again, so the setter doesn't see
             // it still pending.
-            var h = pendingHighlight; pendingHighlight = PassHighlight.None;
+            var h = pendingHighlight; pendingHighlight = PassHighlight.NONE;
             CurrentHighlight = h;
         }
 
@@ -1226,7 +1226,7 @@ namespace NewUI {
             // from an older strip.
             eventsRow.Clear(); seasonCard = null;
             if (aiBotSection != null) aiBotSection.style.display = DisplayStyle.None;
-            bool seasons = Unlocked(PassFeature.Seasons);
+            bool seasons = Unlocked(PassFeature.SEASONS);
             // The shadow map is emptied because the cards it keyed on were just removed.
             // FrameWidgets then builds fresh shadows.
             widgetShadows.Clear();
@@ -1309,7 +1309,7 @@ namespace NewUI {
             // RenderBreakingPoint.
             if (botSlot) { botHost = UITK.E(null); row.Add(botHost); }
             // the hub is gated behind a visa step: the card stays but says it needs one
-            bool hubLocked = !cp.HubOpen && !Unlocked(PassFeature.Hub);
+            bool hubLocked = !cp.HubOpen && !Unlocked(PassFeature.HUB);
             row.Add(HubCard(hubLocked));
             // The slot card needs both the server flag and the mode-cards switch. Without the pass
             // step, the card still shows, but locked.
@@ -1317,7 +1317,7 @@ namespace NewUI {
             row.Add(GallarexCard());
             // Returned through `season` as well, so the caller can refer to it after the row is
             // shuffled.
-            season = LockedIf(BuildSeasonCard(), PassFeature.Seasons, !SeasonsUnlocked);
+            season = LockedIf(BuildSeasonCard(), PassFeature.SEASONS, !SeasonsUnlocked);
             row.Add(season);
         }
 
@@ -1534,9 +1534,9 @@ namespace NewUI {
             var row = UITK.E("ev-foot");
             if (locked) {
                 c.AddToClassList("locked");
-                row.Add(UITK.L("ev-cta hub-cta", " " + Services.LockReason(PassFeature.Hub)));
+                row.Add(UITK.L("ev-cta hub-cta", " " + Services.LockReason(PassFeature.HUB)));
                 c.Add(row);
-                UITK.OnClick(c, () => Services.RequireUnlocked(PassFeature.Hub));
+                UITK.OnClick(c, () => Services.RequireUnlocked(PassFeature.HUB));
                 return c;
             }
             if (Services.ClientParameters.HubNew) c.Add(UITK.L("hub-new hub-card-new", T._("New")));
@@ -1677,7 +1677,7 @@ namespace NewUI {
         }
 
         private void RefreshSpot() {
-            SetLocked(spotSectionRoot, PassFeature.Spot, !Unlocked(PassFeature.Spot));
+            SetLocked(spotSectionRoot, PassFeature.SPOT, !Unlocked(PassFeature.SPOT));
             spotSectionRoot.style.display = DisplayStyle.Flex;
             spotBody.Clear();
             spotBody.Add(Skel(3, "sk-spotrow"));
@@ -1749,7 +1749,7 @@ namespace NewUI {
         }
 
         private void RefreshRankings() {
-            SetLocked(rankSection, PassFeature.Seasons, !Unlocked(PassFeature.Seasons));
+            SetLocked(rankSection, PassFeature.SEASONS, !Unlocked(PassFeature.SEASONS));
             rankSection.style.display = DisplayStyle.Flex;
             Presenter.LoadRankings();
         }
@@ -1867,7 +1867,7 @@ namespace NewUI {
         }
 
         private void RefreshMissions() {
-            SetLocked(missionsSection, PassFeature.Missions, !Unlocked(PassFeature.Missions));
+            SetLocked(missionsSection, PassFeature.MISSIONS, !Unlocked(PassFeature.MISSIONS));
             missionsSection.style.display = DisplayStyle.Flex;
             missionsCard.Clear();
             missionsCard.Add(Skel(3, "sk-mmrow"));
@@ -2124,7 +2124,7 @@ namespace NewUI {
             }
 
             public void ShowYearlyRecapCall() {
-                KateDialogUITKView.Instance.ShowCall(true, false, null, null, PassHighlight.None, default(PassTask.CATEGORY), false);
+                KateDialogUITKView.Instance.ShowCall(true, false, null, null, PassHighlight.NONE, default(PassTask.CATEGORY), false);
             }
 
             public void AfterEntry() {
@@ -2173,7 +2173,7 @@ namespace NewUI {
 
             public void ShowCommunity() => HomeScene.Instance.OnCommunity(null);
 
-            public bool ShopUnlocked => HomeUITKView.Unlocked(PassFeature.Shop);
+            public bool ShopUnlocked => HomeUITKView.Unlocked(PassFeature.SHOP);
 
             public void ShowShop() => HomeScene.Instance.OnShop();
 
