@@ -19,10 +19,20 @@ public class Deck : ServerObject {
 	private string temporaryName;
 
 	public long ID { get { return id; } }
-	public string Name { get { return name; } }
+	public string Name { get { return name; } set { name = value ?? ""; } }
 	public bool IsCurrent { get { return isCurrent; } set { isCurrent = value; } }
 	public string TemporaryName { get { return temporaryName; } set { temporaryName = value; } }
-	public List<CardInDeck> TemporaryCharacters { get { return temporaryCharacters; } set { temporaryCharacters = value; } }
+	/// <summary>
+	/// The characters being edited. The first ones given to a saved deck (ID set) are its saved
+	/// characters, so a deck just loaded does not count as edited.
+	/// </summary>
+	public List<CardInDeck> TemporaryCharacters {
+		get { return temporaryCharacters; }
+		set {
+			temporaryCharacters = value;
+			if (cards == null && id != 0 && value != null) cards = Copy(value);
+		}
+	}
 
 	/// <summary>The saved characters. Setting them also starts the edition from them.</summary>
 	public List<CardInDeck> Cards {
@@ -38,6 +48,11 @@ public class Deck : ServerObject {
 	public int Stars { get { return temporaryCharacters != null ? temporaryCharacters.Sum(c => c.Level) : stars; } }
 	public int Power { get { return temporaryCharacters != null && temporaryCharacters.All(c => c.Evos != null) ? temporaryCharacters.Sum(c => c.GetEvo() != null ? c.GetEvo().Power : 0) : power; } }
 	public int Damages { get { return temporaryCharacters != null && temporaryCharacters.All(c => c.Evos != null) ? temporaryCharacters.Sum(c => c.GetEvo() != null ? c.GetEvo().Damages : 0) : damages; } }
+
+	/// <summary>A new deck, not saved yet (no ID).</summary>
+	public Deck() {
+		temporaryName = "";
+	}
 
 	public Deck(Data data) {
 		SetData(data);

@@ -26,59 +26,59 @@ public class Player : ServerObject {
 	/**
 	 * Attributes
 	 */
-	private int id;
-	private string name;
-	private string pictureURL;
-	private string country;
-	private string bio;
-	private string email;
-	private string number;
-	private string status;
-	private string grade;
-	private int level;
-	private int currentLevelPoints;
-	private int nextLevelPoints;
-	private int certificationLevel;
-	private int efcLeague;
-	private long clintz;
-	private long credits;
-	private int maxDecks;
-	private long registrationTime;
-	private long nextLoginChangeAt;
-	private int followers;
-	private bool followed;
-	private bool following;
-	private bool isOnline;
-	private bool hasPresence;
-	private bool contactable;
-	private bool hasContactSummary;
-	private string contactRefusalReason;
-	private bool dareable;
-	private bool hasDareSummary;
-	private bool isNPC;
-	private bool isTutorialDone;
-	private bool isConfirmed;
-	private bool isPasswordSet;
-	private bool has2FA;
-	private bool isMailBounced;
-	private bool isMailCheckDue;
-	private bool showUrbanniversaryPopup;
-	private bool isAvailable = true;
-	private string avatarFrame;
-	private string hudSkin;
-	private List<string> availableAvatarFrames = new List<string>();
-	private Dictionary<string, string> availableHUDSkins = new Dictionary<string, string>();
-	private List<int> stickerz;
-	private List<StuckSticker> stuckStickers;
-	private Club club;
-	private XPReserveData xpReserve;
-	private List<CardCertificate> immortalCertificates = new List<CardCertificate>();
-	private List<CardCertificate> rampageCertificates = new List<CardCertificate>();
+	protected int id;
+	protected string name;
+	protected string pictureURL;
+	protected string country;
+	protected string bio;
+	protected string email;
+	protected string number;
+	protected string status;
+	protected string grade;
+	protected int level;
+	protected int currentLevelPoints;
+	protected int nextLevelPoints;
+	protected int certificationLevel;
+	protected int efcLeague;
+	protected long clintz;
+	protected long credits;
+	protected int maxDecks;
+	protected long registrationTime;
+	protected long nextLoginChangeAt;
+	protected int followers;
+	protected bool followed;
+	protected bool following;
+	protected bool isOnline;
+	protected bool hasPresence;
+	protected bool contactable;
+	protected bool hasContactSummary;
+	protected string contactRefusalReason;
+	protected bool dareable;
+	protected bool hasDareSummary;
+	protected bool isNPC;
+	protected bool isTutorialDone;
+	protected bool isConfirmed;
+	protected bool isPasswordSet;
+	protected bool has2FA;
+	protected bool isMailBounced;
+	protected bool isMailCheckDue;
+	protected bool showUrbanniversaryPopup;
+	protected bool isAvailable = true;
+	protected string avatarFrame;
+	protected string hudSkin;
+	protected List<string> availableAvatarFrames = new List<string>();
+	protected Dictionary<string, string> availableHUDSkins = new Dictionary<string, string>();
+	protected List<int> stickerz;
+	protected List<StuckSticker> stuckStickers;
+	protected Club club;
+	protected XPReserveData xpReserve;
+	protected List<CardCertificate> immortalCertificates = new List<CardCertificate>();
+	protected List<CardCertificate> rampageCertificates = new List<CardCertificate>();
 
 	// the values of the last sync, for the level-up / grade / league animations
-	private int oldLevel;
-	private string oldGrade = "";
-	private int oldEFCLeague;
+	protected int oldLevel;
+	protected string oldGrade = "";
+	protected int oldEFCLeague;
 
 	/**
 	 * Getters
@@ -87,7 +87,7 @@ public class Player : ServerObject {
 	public string Name { get { return name; } }
 	public string PictureURL { get { return pictureURL; } }
 	public string Country { get { return country; } }
-	public string Bio { get { return bio; } }
+	public string Bio { get { return bio; } set { bio = value; } }
 	public string Email { get { return email; } }
 	/// <summary>The phone number used for 2FA, masked but its last 4 digits.</summary>
 	public string Number { get { return number; } set { number = value; } }
@@ -105,7 +105,7 @@ public class Player : ServerObject {
 	public int MaxDecks { get { return maxDecks; } }
 	public long RegistrationTime { get { return registrationTime; } }
 	public long NextLoginChangeAt { get { return nextLoginChangeAt; } }
-	public int Followers { get { return followers; } }
+	public int Followers { get { return followers; } set { followers = value; } }
 	/// <summary>This player is followed by the signed-in player.</summary>
 	public bool Followed { get { return followed; } set { followed = value; } }
 	/// <summary>This player follows the signed-in player.</summary>
@@ -123,7 +123,7 @@ public class Player : ServerObject {
 	public bool IsNPC { get { return isNPC; } }
 	public bool IsTutorialDone { get { return isTutorialDone; } }
 	public bool IsConfirmed { get { return isConfirmed; } }
-	public bool IsPasswordSet { get { return isPasswordSet; } }
+	public bool IsPasswordSet { get { return isPasswordSet; } set { isPasswordSet = value; } }
 	public bool Has2FA { get { return has2FA; } }
 	public bool IsMailBounced { get { return isMailBounced; } }
 	public bool IsMailCheckDue { get { return isMailCheckDue; } set { isMailCheckDue = value; } }

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UR.Game.Presentation3D.NewUI;
+using NewUI;
 
 /// <summary>
 /// Result screen: shows the outcome once per instance and handles menu, rematch, follow and message
@@ -141,7 +141,7 @@ public class ResultUI : MonoBehaviour
 
             if (PlayerMng.Instance.Player.OldEFCLeague != PlayerMng.Instance.Player.EFCleague)
             {
-                Scene3DUi.Instance.ShowRankUpAnim(PlayerMng.Instance.Player.OldEFCLeague, PlayerMng.Instance.Player.EFCleague);
+                Scene3DUi.Instance.ShowRankUpAnim(PlayerMng.Instance.Player.OldEFCLeague, PlayerMng.Instance.Player.EFCleague, null);
                 // Syncing the league after the animation stops it from showing again on the next
                 // result.
                 PlayerMng.Instance.Player.SyncLeague();
