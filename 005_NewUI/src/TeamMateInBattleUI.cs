@@ -42,7 +42,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
     public void OnNeedHelp()
     {
-        SocketMng.Instance.SendDirectEvent(mate.ID, SocketMng.EVENT_TYPE.TEAM_NEED_HELP_BUBBLE, "", "");
+        SocketMng.Instance.SendDirectEvent(mate.ID, SocketMng.EVENT_TYPE.ASK_TEAMMATE_HELP, "", "");
         ShowAskedHelp();
     }
 
@@ -114,13 +114,13 @@ public class TeamMateInBattleUI : MonoBehaviour
         effectText = effectText + "\n";
 
         // STAT affects both life and energy, so it passes both checks and builds a two-part line.
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=heartfull> ";
             modifyHealth = true;
         }
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=pillz>";
             modifyPillz = true;
@@ -136,7 +136,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyHealth)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 // Decrease is applied as a negative amount, e.g. quantity 5 gives -5 life.
                 BattleScene.Instance.PlayerInBattleUI.AddLife(increase ? ability.Quantity : -ability.Quantity);
 
@@ -145,7 +145,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyPillz)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), true, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.PlayerInBattleUI.AddPillz(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("pillz_note_*");
@@ -193,13 +193,13 @@ public class TeamMateInBattleUI : MonoBehaviour
         var increase = ability.AttributeAction == AbilitiesConfig.ATTRIBUTE_ACTION.INCREASE;
         effectText = effectText + "\n";
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=heartfull> ";
             modifyHealth = true;
         }
 
-        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.STAT)
+        if (ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.PILLZ || ability.AttributeAffected == AbilitiesConfig.ATTRIBUTE_AFFECTED.LIFE_AND_PILLZ)
         {
             effectText += (increase ? "+" : "-") + ability.Quantity.ToString() + "<sprite name=pillz>";
             modifyPillz = true;
@@ -213,7 +213,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyHealth)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, true, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.OpponentInBattleUI.AddLife(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("rift_perk_hp_heal");
@@ -221,7 +221,7 @@ public class TeamMateInBattleUI : MonoBehaviour
 
             if (modifyPillz)
             {
-                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED));
+                FightFXsUI.Instance.SpawnCounterText((increase ? "+" : "-") + ability.Quantity.ToString(), false, false, (increase ? FightFXsUI.TEXT_COLOR.GREEN : FightFXsUI.TEXT_COLOR.RED), increase);
                 BattleScene.Instance.OpponentInBattleUI.AddPillz(increase ? ability.Quantity : -ability.Quantity);
 
                 SoundMng.Instance.PlaySFX("pillz_note_*");
