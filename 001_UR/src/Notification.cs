@@ -1,5 +1,4 @@
 using UnityEngine;
-using PKD;
 
 public class Notification : ServerObject {
     protected int id;
@@ -42,7 +41,8 @@ public class Notification : ServerObject {
         OTHER,
         REWARDS,
         MISSIONS,
-        CLUB
+        CLUB,
+        CLUBZ = CLUB
     }
 
     public Notification(Data data) {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using MiniJSON;
 using Socket;
 using UnityEngine;
 
@@ -44,7 +43,7 @@ public class SocketMng : MonoBehaviour
 
     public bool IsConnected => isConnected;
 
-    public enum EVENT_TYPE { EMOTE = 2, HOVER_CARD = 5, UNHOVER_CARD = 6, OPEN_PILLZBOX = 7, CLOSE_PILLZBOX = 8, ASK_TEAMMATE_HELP = 49, SEND_TEAMMATE_TIP = 50, SEND_TEAMMATE_EMOTE = 51 };
+    public enum EVENT_TYPE { EMOTE = 2, HOVER_CARD = 5, UNHOVER_CARD = 6, OPEN_PILLZBOX = 7, CLOSE_PILLZBOX = 8, ASK_TEAMMATE_HELP = 49, SEND_TEAMMATE_TIP = 50, SEND_TEAMMATE_EMOTE = 51, BATTLE_EMOTE = EMOTE, TEAM_BATTLE_EMOTE = SEND_TEAMMATE_EMOTE, TEAM_EMOTE = SEND_TEAMMATE_EMOTE };
 
     public static event Action SeasonProgressed;
     public static event Action PassTaskChanged;
@@ -505,7 +504,7 @@ public class SocketMng : MonoBehaviour
                 {
                     playerIDs41.Add(Convert.ToInt32(playerId));
                 }
-                TeamBattleHandler.CreateTeamAndFindOpponents(playerIDs41, true);
+                TeamBattleHandler.CreateTeamAndFindOpponents(playerIDs41, true, null);
                 break;
             case 42: // Stop team matchmaking
                 TeamBattleMng.Instance.SetInMatchmakingInfo(false);
@@ -514,7 +513,7 @@ public class SocketMng : MonoBehaviour
                 break;
             case 43: // Create team battle
                 var opp = valueString.Split(':');
-                TeamBattleHandler.CreateTeamBattle(Convert.ToInt32(opp[0]), Convert.ToInt32(opp[1]));
+                TeamBattleHandler.CreateTeamBattle(Convert.ToInt32(opp[0]), Convert.ToInt32(opp[1]), null);
                 break;
             case 44: // Refused Team
                 TeamBattleMng.Instance.GetTeamBattleStatus(); //In case of error in same time
@@ -885,7 +884,7 @@ public class SocketMng : MonoBehaviour
         SendString(toSend, true);
     }
 
-    public void ForceCheckConnection(Action onReconnect, Action onReconnectFail, bool veryFast)
+    public void ForceCheckConnection(Action onReconnect, Action onReconnectFail, bool veryFast = false)
     {
         onReconnectSuccess = onReconnect;
         onReconnectFailed = onReconnectFail;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace BRIRONO.Game.Screens.SpotWall
+namespace UR.Game.Screens.SpotWall
 {
     /// <summary>
     /// The Spot's data/decision half (project rule 12): every decision the Spot wall took
@@ -299,8 +299,8 @@ namespace BRIRONO.Game.Screens.SpotWall
                 bool more = PeopleHasNext && list.Count == 0;
                 // PeopleNext is only raised once a page is final for now. An empty page that
                 // fetches again raises only PeopleAppended.
-                if (Changed != null) Changed(more ? SpotWallChange.PeopleAppended
-                                                  : SpotWallChange.PeopleAppended | SpotWallChange.PeopleNext);
+                if (Changed != null) Changed(more ? SpotWallChange.People
+                                                  : SpotWallChange.People | SpotWallChange.PeopleProbe);
                 if (more) LoadPeople();
             });
         }
