@@ -46,7 +46,7 @@ public class MarketCardHandlerPrefab : MonoBehaviour
             //Update spawned card if there is one
             if(spawnedCard != null)
             {
-                spawnedCard.SetCard(cardInMarket, cardInMarket.Level, cardInMarket.State, false, isPreview: false);
+                spawnedCard.SetCard(cardInMarket, cardInMarket.Level, cardInMarket.State, false);
                 spawnedCard.Refresh();
 
                 //Edge case where card is not owned by players (since card is visible, we already know this one isn't in collection)
@@ -83,7 +83,7 @@ public class MarketCardHandlerPrefab : MonoBehaviour
         foreach (Transform t in ts)
             t.gameObject.layer = LayerMask.NameToLayer("Collection");
 
-        spawnedCard.SetCard(cardInMarket, cardInMarket.Level, cardInMarket.State, false, isPreview: false);
+        spawnedCard.SetCard(cardInMarket, cardInMarket.Level, cardInMarket.State, false);
         spawnedCard.OnClickCb = OnClick;
 
         //Edge case where card is not owned by players (since card is visible, we already know this one isn't in collection)

@@ -87,8 +87,8 @@ public class MarketCardOffersPrefab : MonoBehaviour
         // case.
         apiTrendRequestKey = MarketHandler.GetMarketTrend(cardInMarket.ID, HomeScene.Instance!=null? (HomeScene.Instance.MarketView.FiltersUI.GetEditionStateRequired(HomeScene.Instance.MarketView.FiltersUI.EditionIndex).Equals("")?"": HomeScene.Instance.MarketView.FiltersUI.GetEditionStateRequired(HomeScene.Instance.MarketView.FiltersUI.EditionIndex)):"", (before, after, evolution) =>
         {
-            beforeTrendText.text = BradaRio.GetMoneyNumber(before) + " Ctz";
-            afterTrendText.text = BradaRio.GetMoneyNumber(after) + " Ctz";
+            beforeTrendText.text = BradaRio.GetMoneyNumber(before, 18) + " Ctz";
+            afterTrendText.text = BradaRio.GetMoneyNumber(after, 18) + " Ctz";
             // The "+" is added by hand only for gains; negative values already carry their "-"
             // sign.
             evolutionTrendText.text = (evolution > 0 ? "+" : "") + evolution + "%";

@@ -3,7 +3,6 @@ using UnityEngine.UIElements;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using UR.Platform;
 using NewUI;
 using UR.Game.Screens;
 using UR.Game.Screens.MarketFilters;
@@ -65,7 +64,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         root.pickingMode = PickingMode.Ignore;
 
         scrim = UITK.E("scrim");
-        scrim.OnClick(Hide);
+        UITK.OnClick(scrim, Hide);
         root.Add(scrim);
 
         sheet = UITK.E("sheet gp-sheet msg-sheet");
@@ -90,7 +89,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         // scrolls instead of pushing the footer off the sheet.
         body.style.minHeight = 0;
         body.contentContainer.AddToClassList("sheet-content");
-        body.EnableSheetSwipe(sheet, Hide);
+        UITK.EnableSheetSwipe(body, sheet, Hide);
         sheet.Add(body);
 
         footer = UITK.E("msg-footer flt-actions");
@@ -179,7 +178,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         var row = UITK.E(on ? "rar-row on" : "rar-row");
         row.Add(UITK.L("check-box", "\uf00c"));
         row.Add(UITK.L("rar-name komik", name));
-        row.OnClick(toggle);
+        UITK.OnClick(row, toggle);
         return row;
     }
 
@@ -229,19 +228,19 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         row.Add(UITK.L("rar-name komik", name));
         var badgeEl = UITK.L("rar-badge " + swatchClass, badge);
         row.Add(badgeEl);
-        row.OnClick(toggle);
+        UITK.OnClick(row, toggle);
         return row;
     }
 
     VisualElement FltSel(string label, Action onPrev, Action onNext, Action onOpen)
     {
         var row = UITK.E("flt-sel");
-        row.SetGradient("#1E222B,#171A21");
-        var prev = UITK.L("arw", "‹"); prev.OnClick(onPrev);
+        UITK.SetGradient(row, "#1E222B,#171A21");
+        var prev = UITK.L("arw", "‹"); UITK.OnClick(prev, onPrev);
         row.Add(prev);
-        var mid = UITK.L("fsl komik", label); mid.OnClick(onOpen);
+        var mid = UITK.L("fsl komik", label); UITK.OnClick(mid, onOpen);
         row.Add(mid);
-        var next = UITK.L("arw", "›"); next.OnClick(onNext);
+        var next = UITK.L("arw", "›"); UITK.OnClick(next, onNext);
         row.Add(next);
         return row;
     }
@@ -277,13 +276,13 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
     void Open()
     {
         // A reopen that happens mid-close-animation must not be washed out by its tween.
-        sheet.CancelClose(); // a reopen mid-close-animation must not be washed out by its tween
+        UITK.CancelClose(sheet); // a reopen mid-close-animation must not be washed out by its tween
         // The root ignores picks while closed so the game underneath stays clickable. Picking is
         // switched back on only while the sheet is shown.
         root.pickingMode = PickingMode.Position;
         scrim.AddToClassList("on");
         sheet.AddToClassList("on");
-        sheet.SheetIn();
+        UITK.SheetIn(sheet);
         body.scrollOffset = Vector2.zero;
     }
 
@@ -293,7 +292,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
         // Staged changes are applied before the close animation starts. This means every close
         // path commits: scrim, close button, swipe, Apply and Enter.
         presenter.Apply();
-        scrim.CloseSheet(sheet, FinishClose, 240);
+        UITK.CloseSheet(scrim, sheet, FinishClose, 240);
     }
 
     void FinishClose()
@@ -406,7 +405,7 @@ public class MarketFiltersSheetView : MonoBehaviour, IMarketFiltersSheetViewComp
             thumb = UITK.E("uslider-thumb");
             Add(thumb);
             RegisterCallback<GeometryChangedEvent>(_ => Layout());
-            this.SliderPointer(SetFromPointer);
+            UITK.SliderPointer(this, SetFromPointer);
         }
 
         /// <summary>

@@ -1869,11 +1869,11 @@ public class MarketView : View
         ClearClanSelection();
         foreach (var clan in MarketSvc.Clans.Clans)
         {
-            Instantiate(clanSelectorPrefab, clanSelectionLayout, false).GetComponent<ClanSelectorPrefab>().SetClan(clan, picked =>
+            Instantiate(clanSelectorPrefab, clanSelectionLayout, false).GetComponent<ClanSelectorWithInfosPrefab>().SetClan(clan, picked =>
             {
                 SetCurrentClan(picked);
                 HideClanSelection();
-            }, currentClan.ID == clan.ID, 0, false);
+            }, currentClan.ID == clan.ID, 0);
         }
     }
 
@@ -2208,7 +2208,7 @@ public class MarketView : View
 
     #region small viewports : site search, heads, buy rows
 
-    MarketScreen.MarketPresenter presenter;
+    MarketPresenter presenter;
 
     [UnityEngine.Header("UI Toolkit")]
     [UnityEngine.SerializeField] UnityEngine.UIElements.UIDocument document;

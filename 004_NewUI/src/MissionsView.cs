@@ -199,7 +199,7 @@ public class MissionsView : View {
         seasonTitleLbl = NewUI.UITK.L(null, "");
         seasonTimerLbl = NewUI.UITK.L(null, "");
         seasonCountLbl = NewUI.UITK.L(null, "");
-        seasonXpBar = NewUI.UITK.Bar();
+        seasonXpBar = NewUI.UITK.Bar(0);
         // These labels stay in the tree but hidden, because DisplaySeasonInfos still writes to
         // them.
         foreach (var d in new[] { seasonTitleLbl, seasonTimerLbl, seasonCountLbl, seasonXpBar }) { d.style.display = DisplayStyle.None; card.Add(d); }
@@ -235,7 +235,7 @@ public class MissionsView : View {
         pass.Add(passText);
         siteClimb.Add(pass);
         NewUI.UITK.OnClick(pass, ShowMyLevelOnTrack);
-        siteGauge = NewUI.UITK.Bar();
+        siteGauge = NewUI.UITK.Bar(0);
         siteGauge.AddToClassList("msn-gauge");
         siteClimb.Add(siteGauge);
         siteClaim = NewUI.UITK.Btn("btn primary msn-claim komik", T._("Get my rewards"), DisplaySeasonTrack);
@@ -961,7 +961,7 @@ public class MissionsView : View {
         info.Add(NewUI.UITK.L("kc-state", c.BoxOpened
             ? (goldOpened ? T._("Golden box opened") : T._("Box opened"))
             : c.BoxCanOpen ? T._("Your box is ready") : T._("Finish the three tasks to open the box")));
-        var deadline = NewUI.UITK.L("kc-timer");
+        var deadline = NewUI.UITK.L("kc-timer", "");
         void Upd() {
             long t = c.SecondsLeft;
             // SecondsLeft as hh:mm:ss. Example: 3725 shows 01:02:05. Hours are not capped at 24.
@@ -1203,9 +1203,9 @@ public class MissionsView : View {
         // Progress stays hidden until a quantity is known, and always stays hidden when the goal
         // is 0 or less.
         pr.style.display = DisplayStyle.None;
-        var bar = NewUI.UITK.Bar();
+        var bar = NewUI.UITK.Bar(0);
         bar.AddToClassList(iAmRunner ? "mine" : "theirs");
-        var progTxt = NewUI.UITK.L("mprog");
+        var progTxt = NewUI.UITK.L("mprog", "");
         pr.Add(bar);
         pr.Add(progTxt);
         b.Add(pr);
@@ -1275,7 +1275,7 @@ public class MissionsView : View {
 
     /// <summary>"{0} left" label that ticks once a minute; empty once the end is past.</summary>
     private Label DeadlineLabel(long end, string pattern) {
-        var lbl = NewUI.UITK.L("msub");
+        var lbl = NewUI.UITK.L("msub", "");
         // Blank once the end is past.
         void Tick() => lbl.text = end > AcuteUtils.Timestamp
             ? string.Format(pattern, BradaRio.GetTimerTextFromTimestamp((int)end)) : "";
@@ -1471,7 +1471,7 @@ public class MissionsView : View {
         seasonCountLbl = NewUI.UITK.L(null, "-");
         xpRow.Add(seasonCountLbl);
         meta.Add(xpRow);
-        seasonXpBar = NewUI.UITK.Bar();
+        seasonXpBar = NewUI.UITK.Bar(0);
         meta.Add(seasonXpBar);
         lvl.Add(meta);
         card.Add(lvl);
@@ -1746,7 +1746,7 @@ public class MissionsView : View {
 
     /// <summary>Keyboard and card collection lookups.</summary>
     private static class MissionsSvc {
-        public static KeyboardMng Keyboard => KeyboardMng.Instance;
+        public static UR.KeyboardMng Keyboard => UR.KeyboardMng.Instance;
         public static bool TryCollectionCard(int id, out Card card) {
             card = null;
             return CardsDB.Instance != null && CardsDB.Instance.CollectionCards.TryGetValue(id, out card);

@@ -2,7 +2,6 @@ using UnityEngine.UI;
 using TMPro;
 using UnityEngine;
 using UR;
-using UR.Animations;
 
 /// <summary>
 /// Row for one of the player's own market offers: card name, clan, stars, price, rarity frame and a

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using TMPro;
 using System.Globalization;
 using UR;
-using UR.Animations;
 
 /// <summary>
 /// Compact news tile with title, date and image; a tap opens the full news in the home view.

@@ -104,7 +104,7 @@ public class PhoneNumberInputUITKView : MonoBehaviour , IPhoneNumberInputUITKVie
         country.Add(flagImg);
         prefixLbl = UITK.L("dlg-prefix", "");
         country.Add(prefixLbl);
-        country.Add(UITK.L("cv", UI.Ico.ChevronDown));
+        country.Add(UITK.L("cv", "\uf078"));
         UITK.OnClick(country, presenter.SelectCountry);
         row.Add(country);
 

@@ -141,7 +141,7 @@ public class PlayerActionsUITKView : MonoBehaviour, IPlayerActionsUITKViewCompos
     private static Label Seg(string s)
     {
         Label l = new Label(s) { enableRichText = true };
-        l.AddClasses("gp-content-seg tiny center muted");
+        UITK.AddClasses(l, "gp-content-seg tiny center muted");
         return l;
     }
 

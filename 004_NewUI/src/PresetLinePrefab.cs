@@ -136,7 +136,7 @@ public class PresetLinePrefab : MonoBehaviour
                 {
                     Destroy(gameObject);
                 });
-            });
+            }, null);
     }
 
     public void OnCopy()

@@ -1508,7 +1508,7 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
                 Svc.Players.LoadPlayer(gameObject, () => { if (Svc.Home != null && Svc.Home.TopBar != null) Svc.Home.TopBar.RefreshPlayer(); ShowAccount(); }, true);
                 Svc.Popup.Show(T._("Success"), T._("Username changed!"), false);
             }));
-        });
+        }, null);
     }
 
     void OnEditMailUITK()
@@ -1528,7 +1528,7 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
                 Svc.Players.LoadPlayer(gameObject, () => ShowAccount(), true);
                 Svc.Popup.Show(T._("Success"), T._("Check your mailbox to confirm the change."), false);
             });
-        });
+        }, null);
     }
 
     /// <summary>The e-mail change form. The player may declare the current address

@@ -271,7 +271,7 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		{
 			var prog = UITK.E("mprog-row");
 			prog.Add(UITK.Bar(ProgressedMissionsPresenter.Ratio(m)));
-			prog.Add(UITK.L("mprog", ProgressedMissionsPresenter.ProgressText(m, capProgress: true)));
+			prog.Add(UITK.L("mprog", ProgressedMissionsPresenter.ProgressText(m, withGain: true)));
 			text.Add(prog);
 		}
 		else
@@ -299,7 +299,7 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		{
 			toast.style.opacity = 1f;
 			SetAnimY(0f);
-		});
+		}, 0);
 		// Toasts that do not auto-hide stay until tapped or dismissed by the presenter.
 		if (ProgressedMissionsPresenter.AutoHides(m)) autoHide = UITK.Once(toast, presenter.Dismiss, 5000);
 	}
@@ -362,7 +362,7 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		{
 			var prog = UITK.E("mprog-row");
 			prog.Add(UITK.Bar(ProgressedMissionsPresenter.Ratio(pM)));
-			prog.Add(UITK.L("mprog", ProgressedMissionsPresenter.ProgressText(pM, capProgress: false)));
+			prog.Add(UITK.L("mprog", ProgressedMissionsPresenter.ProgressText(pM, withGain: false)));
 			body.Add(prog);
 		}
 		row.Add(body);

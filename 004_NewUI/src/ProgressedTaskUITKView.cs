@@ -89,7 +89,7 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 		{
 			// Only the top is set: this toast always sits under the top bar, 54px bar height plus
 			// safe-area inset plus 8px.
-			UITK.GetSafeArea(root, out float safeTop, out _);
+			UITK.GetSafeArea(root, out float safeTop, out float _);
 			toast.style.top = 54f + safeTop + 8f;
 		});
 
@@ -149,7 +149,7 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 		{
 			toast.style.opacity = 1f;
 			SetAnimY(0f);
-		});
+		}, 0);
 		// auto-hide after 5s
 		autoHide = UITK.Once(toast, presenter.Dismiss, 5000);
 	}

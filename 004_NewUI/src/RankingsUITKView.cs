@@ -384,7 +384,7 @@ public class RankingsUITKView : MonoBehaviour, IRankingsUITKViewCompositionHost
         private readonly RankingsUITKView view;
         public RankingsNav(RankingsUITKView view) { this.view = view; }
         public void ChooseBoard(List<string> boards, int current) =>
-            ChoicePopupView.Show(T._("Rankings"), boards.ConvertAll(CheckStatisticsPopup.RankLabel), current,
+            ChoicePopupView.Show(T._("Rankings"), boards.ConvertAll(HomeUITKView.RankLabel), current,
                 view.presenter.PickedBoard);
         public void ShowProfile(RankedPlayer rp) => ProfileUITKView.Instance.Show(rp);
     }

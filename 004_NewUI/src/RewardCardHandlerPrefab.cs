@@ -121,7 +121,7 @@ public class RewardCardHandlerPrefab : MonoBehaviour
         // Reveal the card
         instantiatedCardPrefab.SuppressPriceTag = true;
         // Price tag is suppressed before SetCard, so the card is built without one.
-        instantiatedCardPrefab.SetCard(card, 0, "", goTo: false);
+        instantiatedCardPrefab.SetCard(card, 0, "");
         instantiatedCardPrefab.SetBansVisible(false);
 
         // Every child, inactive ones included, is moved to this object's layer so the reveal

@@ -1095,7 +1095,7 @@ public class RoomView : MonoBehaviour
         {
             roomDecksList.Add(RoomDeckRow(d));
             // The expansion is inserted directly after its own row.
-            if (presenter.ExpandedDeck.HasValue && d.ID == presenter.ExpandedDeck.Value) roomDecksList.Add(RoomDeckExpansion(d));
+            if (d.ID == presenter.ExpandedDeck) roomDecksList.Add(RoomDeckExpansion(d));
         }
         // Restore the scroll position a beat later, once the rebuilt rows have laid out.
         if (sv != null && keepScroll > 0f)
@@ -1120,7 +1120,7 @@ public class RoomView : MonoBehaviour
         var row = UITK.E((d.IsCurrent ? "preset pr-row on" : "preset pr-row"));
         if (d.IsCurrent)
             NewUI.UITK.SetSelectionGlow(row, true, NewUI.UITK.GlowGold, 12f, 13f, 0.55f);
-        if (presenter.ExpandedDeck.HasValue && d.ID == presenter.ExpandedDeck.Value) row.AddToClassList("open");
+        if (d.ID == presenter.ExpandedDeck) row.AddToClassList("open");
         NewUI.UITK.SetNavKey(row, "deck:" + d.ID);
 
         // Same deck-plate layout as RefreshDeckPickUITK (pr-b / pr-l1 / pr-l2).
