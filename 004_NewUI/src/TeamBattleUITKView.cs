@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using NewUI;
+using UR;
 using UR.Bootstrap;
 using UR.Game.Screens;
 using UR.Game.Screens.TeamBattleScreen;
@@ -95,7 +96,7 @@ public class TeamBattleUITKView : MonoBehaviour, ITeamBattleUITKViewCompositionH
     private static void ShowLeaguePromotion(Player pl)
     {
         if (pl.OldEFCLeague != pl.EFCleague && GenericFXsUI.Instance != null)
-        { GenericFXsUI.Instance.ShowRankUpAnim(pl.OldEFCLeague, pl.EFCleague); pl.SyncLeague(); }
+        { GenericFXsUI.Instance.ShowRankUpAnim(pl.OldEFCLeague, pl.EFCleague, null); pl.SyncLeague(); }
     }
     private static bool KeysAvailable => KeyboardMng.Instance != null;
     private static void RegisterKey(KeyboardActionClass key) => KeyboardMng.Instance.RegisterAction(key);
@@ -1702,9 +1703,9 @@ public class TeamBattleUITKView : MonoBehaviour, ITeamBattleUITKViewCompositionH
                 var team = TB != null ? TB.GetPlayerTeam() : null;
                 if (team == null) return 0f;
                 // Seconds left in the teammate's forfeit vote: 10 seconds after the last forfeit
-                // timestamp, measured on the IxreZo clock; e.g. forfeited at 1000, now 1004,
+                // timestamp, measured on the AcuteUtils clock; e.g. forfeited at 1000, now 1004,
                 // gives 6. Negative once the window has passed; ShowForfeit clamps it to 0.
-                return team.TimestampLastForfeit - IxreZo.Timestamp + 10f;
+                return team.TimestampLastForfeit - AcuteUtils.Timestamp + 10f;
             }
         }
 
@@ -1719,7 +1720,7 @@ public class TeamBattleUITKView : MonoBehaviour, ITeamBattleUITKViewCompositionH
 
         public IList<int> AvailableClans => TeamBattleMng.Instance.AvailableClans;
         public Clan GetClan(int id) => ClansMng.Instance.GetClan(id);
-        public long Timestamp => IxreZo.Timestamp;
+        public long Timestamp => AcuteUtils.Timestamp;
 
         public void GetInvitablePlayers(Action<List<Player>> done)
             => TeamBattleHandler.GetInvitablePlayers(view.gameObject, p => done(p));

@@ -4,7 +4,6 @@ using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
-using UR.Platform;
 
 namespace NewUI
 {
@@ -125,6 +124,34 @@ namespace NewUI
         /// their margins.
         /// </summary>
         private static void Place(VisualElement e, Vector2 p) { e.style.left = p.x; e.style.top = p.y; }
+        // Heart tear timeline, in strobe progress (0..1): the halves strobe in HeartStrobeStep steps and
+        // split at HeartTearAt; the fall-away then runs HeartTearFadeOutMs. Distances are in px.
+        const float HeartTearAt = 0.45f; const float HeartTearProgressMax = 1f; const float HeartStrobeStep = 0.075f;
+        const float HeartStrobeScale = 1.12f; const float HeartTearGap = 10f; const float HeartHalfShift = 2f;
+        const int HeartTearFadeOutMs = 380; const float HeartFuryPopBase = 8f;
+        const float FlipBackScaleLoss = 0.5f; const float FlipBackGap = 6f; const float FlipBackDrop = 24f; const float FlipBackSpinMore = 1.2f;
+        // How far each half's inner edge stands off the heart's centre line.
+        static float I() => HeartHalfShift;
+        // Strobe scale of step i: even steps rest, odd steps swell.
+        static float Cycle(int i) => (i & 1) == 0 ? 1f : HeartStrobeScale;
+        /// <summary>
+        /// One half of the torn heart: a clip box half the heart wide showing the life sprite's left
+        /// (dx &lt; 0) or right half, its inner edge dx off c and dy below it.
+        /// </summary>
+        static VisualElement Heart(VisualElement layer, Vector2 c, float size, float dx, float dy)
+        {
+            var half = new VisualElement { pickingMode = PickingMode.Ignore };
+            half.style.position = Position.Absolute; half.style.overflow = Overflow.Hidden;
+            half.style.width = size * 0.5f; half.style.height = size;
+            half.style.marginLeft = dx < 0f ? -size * 0.5f : 0f; half.style.marginTop = -size * 0.5f;
+            var art = new VisualElement { pickingMode = PickingMode.Ignore };
+            art.style.position = Position.Absolute; art.style.width = size; art.style.height = size;
+            art.style.left = dx < 0f ? 0f : -size * 0.5f;
+            art.style.backgroundImage = new StyleBackground(LifeIcon);
+            half.Add(art); layer.Add(half);
+            Place(half, c + new Vector2(dx, dy));
+            return half;
+        }
         /// <summary>
         /// Plays the heart-loss effect for one side. The heart icon squashes, then two heart halves
         /// strobe, tear apart and fall away. Nothing runs if the fx layer, the reference element or

@@ -4,10 +4,8 @@ using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
-using UI.Foundation;
 using UR;
 using UR.Game;
-using UR.Game.Presentation;
 
 namespace NewUI
 {
@@ -111,7 +109,7 @@ namespace NewUI
         private bool PillzLockedTap()
         {
             if (!FightGame.FirstTutorial) return false;
-            ShowCoachDialog(T._("You don't have the magic pillz yet... that comes in the next fight!"), 3.5f);
+            ShowCoachDialog(T._("You don't have the magic pillz yet... that comes in the next fight!"), 3.5f, null);
             return true;
         }
 

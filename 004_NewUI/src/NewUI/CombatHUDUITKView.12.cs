@@ -348,6 +348,40 @@ namespace NewUI
             boundMates = null;
         }
 
+        public void ShowTeamHelpBubble(bool onMateSide, string text)
+        {
+            if (!built || matesStrip == null) return;
+            (onMateSide ? bubbleMateLbl : bubbleMineLbl).text = text;
+            var b = onMateSide ? bubbleMate : bubbleMine;
+            PopBubble(b);
+            (onMateSide ? bubbleMateHide : bubbleMineHide)?.Pause();
+            var t = UITK.Once(b, () => b.style.display = DisplayStyle.None, 2400);
+            if (onMateSide) bubbleMateHide = t; else bubbleMineHide = t;
+        }
+
+        public void ShowTeamEmoteBubble(bool mineSide, EmotesConfig.EMOTE emote, int senderLevel)
+        {
+            if (!built || matesStrip == null) return;
+            UITK.SetEmote(mineSide ? emoteBubbleImgMine : emoteBubbleImgMate, mineSide ? emoteLvlMine : emoteLvlMate, emote, senderLevel);
+            var b = mineSide ? emoteBubbleMine : emoteBubbleMate;
+            PopBubble(b);
+            (mineSide ? emoteMineHide : emoteMateHide)?.Pause();
+            var t = UITK.Once(b, () => b.style.display = DisplayStyle.None, 2400);
+            if (mineSide) emoteMineHide = t; else emoteMateHide = t;
+        }
+
+        // The ability banner of a side's corner; the stats change 2 s after it appears.
+        public void ShowTeamAbilityText(bool isPlayer, string text)
+        {
+            if (!built || abilityMine == null) return;
+            var l = isPlayer ? abilityMine : abilityOpp;
+            l.text = text;
+            PopBubble(l);
+            (isPlayer ? abilityMineHide : abilityOppHide)?.Pause();
+            var t = UITK.Once(l, () => l.style.display = DisplayStyle.None, 2400);
+            if (isPlayer) abilityMineHide = t; else abilityOppHide = t;
+        }
+
         void ToggleMateMenu()
         {
             if (mateMenu == null) return;

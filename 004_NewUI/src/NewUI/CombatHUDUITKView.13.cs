@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
+using UR;
 using UR.Game.Screens;
 using Color = UnityEngine.Color;
 using Object = UnityEngine.Object;
@@ -245,7 +246,7 @@ namespace NewUI
             }
         }
 
-        private sealed class HudHost : FightHudScreen.IFightHudHost
+        private sealed class HudHost : UR.Game.Screens.FightHudScreen.IFightHudHost
         {
             public bool ClubChatAvailable => GameMng.Instance == null || GameMng.Instance.ClubChatAvailable;
 

@@ -36,7 +36,7 @@ namespace NewUI
         }
 
         /// <summary>Status hold-glow kind shown under the life/pill borders.</summary>
-        public enum StatusKind { None, Poison, Heal }
+        public enum StatusKind { None, Poison, Heal, Dope, Consume }
 
         /// <summary>
         /// One narration entry tagged with the round it belongs to.

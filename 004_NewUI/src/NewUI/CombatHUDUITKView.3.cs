@@ -1,9 +1,9 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
 
-using NewUI.Widgets;
 
 namespace NewUI
 {
@@ -142,8 +142,8 @@ namespace NewUI
             {
                 case PermKind.Poison:      glyph = "\uF714"; cls = "poison";   label = "POISON";   color = CfxPoison; break;
                 case PermKind.Heal:        glyph = "\uF067"; cls = "heal";     label = "HEAL";     color = CfxHeal; break;
-                case PermKind.Doping:      glyph = "\uF484"; cls = "dope";     label = "DOPE";     color = CfxPillz; break;
-                case PermKind.Consumption: glyph = "\uF043"; cls = "consume";  label = "CONSUME";  color = UITK.Hex("#C86BF2"); break;
+                case PermKind.Dope:        glyph = "\uF484"; cls = "dope";     label = "DOPE";     color = CfxPillz; break;
+                case PermKind.Consume:     glyph = "\uF043"; cls = "consume";  label = "CONSUME";  color = UITK.Hex("#C86BF2"); break;
                 case PermKind.Backlash:    glyph = "\uF54C"; cls = "backlash"; label = "BACKLASH"; color = UITK.Hex("#FF8A3C"); break;
                 default:                   glyph = "\uF521"; cls = "leader";   label = "LEADER";   color = CfxAtk; break;
             }
@@ -178,6 +178,43 @@ namespace NewUI
                 }).OnCompleted(OutDone);
             else Fly();
             return;
+
+            // The new chip takes the slot of the one it replaces, with its label as a tooltip.
+            void Fly()
+            {
+                var chip = UITK.E("cfx-perm " + cls);
+                chip.style.borderTopColor = chip.style.borderBottomColor = chip.style.borderLeftColor = chip.style.borderRightColor = color;
+                var ico = UITK.L("cfx-perm-ico fa", glyph); ico.style.color = color; chip.Add(ico);
+                chip.Add(UITK.L("cfx-perm-val komik", value.ToString()));
+                if (!string.IsNullOrEmpty(minMax)) chip.Add(UITK.L("cfx-perm-mm", minMax));
+                var tip = UITK.L("cfx-perm-tip", label); chip.Add(tip);
+                MakePermChipCollapsible(chip, tip);
+                int at = old != null && old.parent == row ? row.IndexOf(old) : -1;
+                if (at >= 0) { old.RemoveFromHierarchy(); row.Insert(at, chip); } else row.Add(chip);
+                defaultStats[kind] = chip;
+                if (!AnimationsOff) OverBounce(chip, 300, -8f, 0f);
+            }
+            void OutDone() => Fly();
+        }
+
+        // The side's row of perm chips under its identity column, built on first use.
+        private VisualElement PermsRow(bool isPlayer)
+        {
+            var s = isPlayer ? player : opponent;
+            if (!built || s?.idcol == null) return null;
+            var row = isPlayer ? permsRowMine : permsRowOpp;
+            if (row != null) return row;
+            row = UITK.E("cfx-perms " + (isPlayer ? "mine" : "opp"));
+            s.idcol.Add(row);
+            if (isPlayer) permsRowMine = row; else permsRowOpp = row;
+            return row;
+        }
+
+        // Chip tooltip: its opacity while closed, and how long a tap keeps it open.
+        private static class CfxPerms
+        {
+            public const float TIP_RESTING = 0f;
+            public const long AUTO_CLOSE_MS = PERM_CHIP_TAP_OPEN_MS;
         }
 
         // Tooltip behaviour of a perm chip: hover on desktop, tap to toggle on touch.
@@ -354,6 +391,48 @@ namespace NewUI
             return;
         }
 
+        // Keeps an fx element over a moving 3D slab: every frame its box is the panel bounds of the
+        // slab's world corners. False when the corners do not project now.
+        private bool TrackSlab(VisualElement e, Func<Vector3[]> corners)
+        {
+            bool Fit()
+            {
+                var cs = corners();
+                if (cs == null || cs.Length == 0) return false;
+                var min = new Vector2(float.MaxValue, float.MaxValue); var max = -min;
+                foreach (var c in cs)
+                {
+                    if (!CardWorldToPanel(c, out var p)) return false;
+                    min = Vector2.Min(min, p); max = Vector2.Max(max, p);
+                }
+                e.style.left = min.x; e.style.top = min.y;
+                e.style.width = max.x - min.x; e.style.height = max.y - min.y;
+                return true;
+            }
+            if (!Fit()) return false;
+            IVisualElementScheduledItem follow = null;
+            follow = e.schedule.Execute(() => { if (e.panel == null) follow.Pause(); else Fit(); }).Every(16);
+            FxPoolClient.Attach(e, follow);
+            return true;
+        }
+
+        /// <summary>
+        /// The tracked slabs (card shines) in start order. They all live equally long, so the one
+        /// whose animation completes is always the oldest: Detach stops and removes it.
+        /// </summary>
+        private static class FxPoolClient
+        {
+            static readonly Queue<KeyValuePair<VisualElement, IVisualElementScheduledItem>> live = new Queue<KeyValuePair<VisualElement, IVisualElementScheduledItem>>();
+            public static void Attach(VisualElement e, IVisualElementScheduledItem follow) => live.Enqueue(new KeyValuePair<VisualElement, IVisualElementScheduledItem>(e, follow));
+            public static void Detach()
+            {
+                if (live.Count == 0) return;
+                var c = live.Dequeue();
+                c.Value?.Pause();
+                c.Key.RemoveFromHierarchy();
+            }
+        }
+
         private static Texture2D SheenTexture()
         {
             // The texture is built once and cached. It is a 64×1 horizontal alpha ramp.
@@ -413,6 +492,20 @@ namespace NewUI
                 if (t != null) return t.position;
             }
             return LifeBarWorld3D(isPlayer);
+        }
+
+        // The renderers of the card in the versus overlay, looked up again when the card changes.
+        private Renderer[] VersusCardRenderers(bool isPlayer)
+        {
+            var card = FightGame.CurrentCard(isPlayer);
+            if (card == null) return null;
+            if (isPlayer)
+            {
+                if (vsCardMine != card || vsRendsMine == null) { vsCardMine = card; vsRendsMine = card.GetComponentsInChildren<Renderer>(false); }
+                return vsRendsMine;
+            }
+            if (vsCardOpp != card || vsRendsOpp == null) { vsCardOpp = card; vsRendsOpp = card.GetComponentsInChildren<Renderer>(false); }
+            return vsRendsOpp;
         }
 
         // Vertical span of the card's renderers in panel space.

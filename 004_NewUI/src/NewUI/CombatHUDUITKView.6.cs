@@ -11,7 +11,6 @@ using UnityEngine.UIElements.Experimental;
 using UnityEngine.TextCore;
 using UR.Game.Screens;
 using UR.Game.Screens.FightHudScreen;
-using Game.Presentation3D;
 
 namespace NewUI
 {
@@ -328,6 +327,32 @@ namespace NewUI
             public Action onArrive;
             public float streakT, accel, headT, tailT, flicker, haloAlpha, w, lastEmber;
             public Color halo, mid, core;
+            // The flight path: a quadratic curve from the muzzle through ctrl to the target.
+            Vector2 Path(float e) { float v = 1f - e; return v * v * from + 2f * v * e * ctrl + e * e * to; }
+            // Per frame: the head accelerates along the path (accel bends the linear t), the tail
+            // trails it by streakT, fire shots drop embers every 0.12 of the flight.
+            public void Tick(VisualElement e, float t)
+            {
+                headT = Mathf.Lerp(t, t * t, accel);
+                tailT = Mathf.Max(0f, headT - streakT);
+                flicker = UnityEngine.Random.Range(0.85f, 1f);
+                if (fire && headT - lastEmber >= 0.12f) { lastEmber = headT; owner.Ember(layer, Path(headT)); }
+                tracer.MarkDirtyRepaint();
+            }
+            // Three ribbons over the streak: a wide faint halo, the coloured body and a thin hot core.
+            public void Draw(MeshGenerationContext mgc)
+            {
+                if (headT <= tailT) return;
+                var mwd = mgc.Allocate(RIBBON_VERTS * 3, RIBBON_INDICES * 3);
+                CurveRibbon(mwd, 0, Path, tailT, headT, w * 9f, halo, haloAlpha * flicker);
+                CurveRibbon(mwd, 1, Path, tailT, headT, w * 4f, mid, 0.9f * flicker);
+                CurveRibbon(mwd, 2, Path, tailT, headT, w * 1.6f, core, flicker);
+            }
+            public void Finish()
+            {
+                tracer.RemoveFromHierarchy();
+                onArrive?.Invoke();
+            }
         }
         private void Shot(VisualElement layer, Vector2 from, Vector2 to, bool fire, float pace,
             UnityEngine.Color[] tint, Action onArrive)

@@ -141,6 +141,21 @@ namespace NewUI
             }
         }
 
+        public void ShowSoloEmote(bool mine, EmotesConfig.EMOTE emote, int senderLevel)
+        {
+            if (!built || root == null) return;
+            EnsureSoloBubbles();
+            var el = mine ? soloBubbleMine : soloBubbleOpp;
+            UITK.SetEmote(mine ? soloImgMine : soloImgOpp, mine ? soloLvlMine : soloLvlOpp, emote, senderLevel);
+            // The emote takes the pillz announcement's place beside the photo.
+            (mine ? soloPillzMine : soloPillzOpp).style.display = DisplayStyle.None;
+            PlaceSoloBubble(el, mine);
+            PopBubble(el);
+            (mine ? soloMineHide : soloOppHide)?.Pause();
+            var t = UITK.Once(el, () => HideSoloEmote(mine), 2400);
+            if (mine) soloMineHide = t; else soloOppHide = t;
+        }
+
         public void HideSoloEmote(bool mine)
         {
             // Both emote bubbles are built together, so one null check covers both.

@@ -1,7 +1,4 @@
 using System;
-using NewUI.Data;
-using UI.Foundation;
-using UI.Foundation.Screens.Fight;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
@@ -59,6 +56,28 @@ namespace NewUI
                 tint == LifeTint.Heal ? StatusKind.Heal
                 : tint == LifeTint.Poison ? StatusKind.Poison
                 : StatusKind.None);
+        }
+
+        // Holds a glow of the status colour under the life bar (life) or the pillz pill; None hides it.
+        void SetStatus(SideHUD s, bool life, StatusKind kind)
+        {
+            var host = life ? s?.lifebar : s?.pillzPill;
+            if (host == null) return;
+            var glow = life ? s.lifeStatusGlow : s.pillzStatusGlow;
+            if (kind == StatusKind.None) { if (glow != null) glow.style.display = DisplayStyle.None; return; }
+            if (glow == null)
+            {
+                glow = UITK.E("chud-status-glow");
+                glow.pickingMode = PickingMode.Ignore;
+                glow.style.position = Position.Absolute;
+                glow.style.left = glow.style.right = glow.style.top = glow.style.bottom = -6f;
+                glow.style.backgroundImage = new StyleBackground(GlowTexture());
+                host.Insert(0, glow);
+                if (life) s.lifeStatusGlow = glow; else s.pillzStatusGlow = glow;
+            }
+            glow.style.unityBackgroundImageTintColor = kind == StatusKind.Poison ? StatusPoison : kind == StatusKind.Heal ? StatusHeal
+                : kind == StatusKind.Dope ? CfxPillz : UITK.Hex("#C86BF2");
+            glow.style.display = DisplayStyle.Flex;
         }
         #endregion
         #region ── Arena plate: presentation piece stored here; timing under FightHudScreen ──

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UR.GameModeNodes;
 
 // CombatHUD — Pillzbox zoom + Pillzbox fury selector.
 namespace NewUI

@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
 using UR.Game.Screens.FightHudScreen;
-using KateTalk;
+using static NewUI.KateTalk;
 
 namespace NewUI
 {
@@ -34,12 +34,6 @@ namespace NewUI
         VisualElement coachBubble;VisualElement coachFace;Label coachText;VisualElement coachRich;Label coachNext;
         bool coachWaits;IVisualElementScheduledItem coachHide;Flipbook coachTalk;Action coachOnTap;
         Vector2 coachOffset;bool coachDragging;bool coachMoved;Vector2 coachDragStart;Vector2 coachOffsetStart;
-        static readonly Regex BrRx;static readonly Regex ParaRx;static readonly Regex ColorSpanRx;
-        static readonly Regex StrongRx;static readonly Regex EmRx;static readonly Regex LiRx;
-        static readonly Regex OtherTagRx;static readonly Regex SpacesRx;static readonly Regex BlankLinesRx;
-        static readonly Color CfxPoison;static readonly Color CfxHeal;static readonly Color CfxPillz;
-        static readonly Color CfxPower;static readonly Color CfxDmg;static readonly Color CfxAtk;
-        static readonly Color CfxDone;static readonly Color CfxClanYou;static readonly Color CfxClanOpp;
         VisualElement fxLayer;VisualElement fxFlash;VisualElement hurtGlow;IVisualElementScheduledItem hurtGlowPulse;
         /// <summary>
         /// Durations are in seconds. One hurt flash lasts 0.1 + 0.25 + 0.45 = 0.8 s and peaks at
@@ -75,10 +69,6 @@ namespace NewUI
         /// Both timings are in seconds. A burst lasts 0.7 s and its fade 0.25 s.
         /// </summary>
         const float PbFxBurstSeconds=0.7f;const float PbFxFadeSeconds=0.25f;const float PbFxPixelShare=0.75f;
-        static readonly int FxMaskId;static readonly int FxMaskUVId;static readonly int FxMaskRectId;
-        static readonly int FxDiscId;static readonly int FxParamsId;static readonly int FxDriveId;
-        static readonly int FxOuterId;static readonly int FxMidId;static readonly int FxCoreId;
-        static readonly Color FxFuryOuter;static readonly Color FxFuryMid;static readonly Color FxFuryCore;
         VisualElement pbFuryAura;VisualElement pbFuryBtnFx;RenderTexture pbAuraRT;RenderTexture pbBtnRT;
         Material pbAuraMat;Material pbBtnMat;IVisualElementScheduledItem pbFxTick;
         bool pbFxOn;bool pbFxOverdose;float pbFxLevel;
@@ -87,7 +77,6 @@ namespace NewUI
         bool narrOpen;IVisualElementScheduledItem narrPlace;
         const float NarrGap=10f;
         ICombatHUDUITKViewComposition composition;FightHudPresenter hudPresenter;
-        static readonly Color StatusPoison;static readonly Color StatusHeal;
         UltraFinisher ultraFinisher;global::UltraFinisherSettings ultraSettings;
         /// <summary>
         /// Projectiles launch 70 ms apart and each flies for 230 ms, so a volley of n shots ends
@@ -201,7 +190,6 @@ namespace NewUI
         bool? pendingSoloPillzMine;
         bool? pendingSoloPillzOpp;
         CanvasGroup settingsBtnsMask;
-        static readonly StyleTranslate FxCenter;
         IVisualElementScheduledItem turnPulse;ValueAnimation<float> turnScaleAnim;
         VisualElement weatherBtn;VisualElement weatherIco;VisualElement weatherPanel;Label weatherPanelLbl;
         IVisualElementScheduledItem weatherRibbonHide;
@@ -247,7 +235,6 @@ namespace NewUI
         Label pbRoundLbl;Label pbNameLbl;Label pbFuryLbl;Label pbOk;Label pbAtkLbl;Label pbAtkSub;Label pbDmgLbl;
         global::PillzBoxUI boundBox;
         string pbSkinApplied;string pbClanCodename;
-        static readonly Dictionary<string,Vector4> PbFrameOpenings;
         /// <summary>
         /// Reference width of the frame art. Other Pb* pixel constants are scaled against the art
         /// size.
@@ -264,7 +251,6 @@ namespace NewUI
         /// The skin key used when a frame lookup finds no entry for the current skin.
         /// </summary>
         const string PbFrameFallback="dojo";
-        static readonly Dictionary<string,Vector2> PbFrameScreens;
         /// <summary>
         /// Art dimensions in pixels. The Pb* positions and type sizes below are given in this pixel
         /// space.
