@@ -182,37 +182,37 @@ namespace NewUI
 		}
 
 		/// <summary>
-		/// Maps run-mode weather onto the general weather list for display names. Thousand shows
+		/// Maps run-mode weather onto the general weather list for display names. HIDDEN shows
 		/// "???" and unlisted values fall back to Normal.
 		/// </summary>
 		private static string WeatherName(RiftConfig.WEATHER w)
 		{
 			switch (w)
 			{
-			case RiftConfig.WEATHER.Rift:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Evil);
-			case RiftConfig.WEATHER.Micro:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Sandstorm);
-			case RiftConfig.WEATHER.Event:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Rainy);
-			case RiftConfig.WEATHER.Netherealm:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Celestial);
-			case RiftConfig.WEATHER.Hooh:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Fog);
-			case RiftConfig.WEATHER.Kyogre:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.HarshSunLight);
-			case RiftConfig.WEATHER.Explosion:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Snowstorm);
-			case RiftConfig.WEATHER.Desert:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Drought);
-			case RiftConfig.WEATHER.Evil:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Thunderstorm);
-			case RiftConfig.WEATHER.Abstract:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Windy);
-			case RiftConfig.WEATHER.Thousand:
+			case RiftConfig.WEATHER.WIND:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.CYCLONE);
+			case RiftConfig.WEATHER.FOG:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.UNSTABLE_WEATHER);
+			case RiftConfig.WEATHER.BLIZZARD:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.BLIZZARD);
+			case RiftConfig.WEATHER.RAIN:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.RAIN);
+			case RiftConfig.WEATHER.STORM:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.STORM);
+			case RiftConfig.WEATHER.SANDSTORM:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.TORNADO);
+			case RiftConfig.WEATHER.MAGNETIC_STORM:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.MAGNETIC_STORM);
+			case RiftConfig.WEATHER.ASH_CLOUDS:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.ASH_CLOUDS);
+			case RiftConfig.WEATHER.AURORA_BOREALIS:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.FULL_MOON);
+			case RiftConfig.WEATHER.RADIOACTIVITY:
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.RADIOACTIVE_CLOUD);
+			case RiftConfig.WEATHER.HIDDEN:
 				return "???";
 			default:
-				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.Normal);
+				return WeatherConfig.GetWeatherName(WeatherConfig.WEATHER.NONE);
 			}
 		}
 
@@ -369,7 +369,7 @@ namespace NewUI
 			// With no tutorial, or when the tutorial allows the action, the overlay starts its
 			// closing style. The node's click runs either way.
 			RiftTutorialUI tutorial = (RiftScene.Instance != null) ? RiftScene.Instance.RiftTutorialUI : null;
-			if (tutorial == null || tutorial.CanDoAction(RiftConfig.TUTORIAL_ACTION.GoTokaGym))
+			if (tutorial == null || tutorial.CanDoAction(RiftConfig.TUTORIAL_ACTION.CHOSE_MAP_STAGE))
 			{
 				this.mapOverlay.AddToClassList("closing");
 			}
@@ -413,7 +413,7 @@ namespace NewUI
 				return true;
 			}
 			RiftConfig.PATH_RARITIES rarity = (RiftConfig.PATH_RARITIES)path.Rarity;
-			return rarity == RiftConfig.PATH_RARITIES.Super || rarity == RiftConfig.PATH_RARITIES.Unique || rarity == RiftConfig.PATH_RARITIES.Legendary;
+			return rarity == RiftConfig.PATH_RARITIES.EPIC || rarity == RiftConfig.PATH_RARITIES.WONDER || rarity == RiftConfig.PATH_RARITIES.LEGENDARY;
 		}
 
 		/// <summary>

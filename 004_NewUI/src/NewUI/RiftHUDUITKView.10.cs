@@ -4,7 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using TMPro;
-using NewUI.NewUIFoundation;
 using DG.Tweening;
 using UR;
 using UR.Game.Screens.RiftHud;

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
 using Random = UnityEngine.Random;
-using UITK = NewUI.UITKCommon;
 
 namespace NewUI
 {

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UR;
 using UR.Game.Screens;
 using UR.Game.Screens.RiftHud;
 

@@ -116,7 +116,7 @@ namespace NewUI
             return full;
         }
 
-        private VisualElement BuildCrumbSeg(string key, out Label val, Action onTap)
+        private VisualElement BuildCrumbSeg(string key, out Label val, Action onTap = null)
         {
             var seg = UITK.E("rstage-seg");
             seg.Add(UITK.L("rstage-seg-k", key));
@@ -126,7 +126,7 @@ namespace NewUI
             return seg;
         }
 
-        private VisualElement BuildStat(string icon, string label, string valClass, out Label val, Action onTap)
+        private VisualElement BuildStat(string icon, string label, string valClass, out Label val, Action onTap = null)
         {
             var d = UITK.E("rstat");
             d.Add(UITK.L("rstat-ic fas", icon));

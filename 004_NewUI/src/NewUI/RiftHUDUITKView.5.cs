@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UR.Bootstrap;
-using UR.Platform;
 using UR.Game;
 using UR.Game.Screens;
 using UR.Game.Screens.RiftHud;
@@ -305,7 +304,7 @@ namespace NewUI
             sideFly.style.display = DisplayStyle.Flex;
             // The call right away sets a position using whatever height is current. The deferred
             // call re-centres it once layout has given the flyout a real height.
-            Once(sideFly, () => PositionFly(host)); // layout one frame so height is measurable
+            Once(sideFly, () => PositionFly(host), 16); // layout one frame so height is measurable
             PositionFly(host);
         }
 

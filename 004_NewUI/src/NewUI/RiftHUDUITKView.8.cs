@@ -15,7 +15,7 @@ namespace NewUI {
             // NONE. goShown can keep the root visible without a duel, but the side wrappers stay
             // hidden then.
             bool onRift = Enabled && RiftScene.Instance != null
-                          && rift != null && rift.Step != eRiftStep.NONE;
+                          && rift != null && rift.Step != RiftConfig.STEP.NONE;
             bool showRoot = onRift || goShown;
             // The root display is written only when visibility flips, to avoid restyling every
             // frame.
@@ -59,7 +59,7 @@ namespace NewUI {
                 life = rift.PlayerLives;
                 // With a LIFE_V5 opponent perk, the perk's value is added on top of the player's
                 // stored lives for display only.
-                if (rift.LastOpponentPerk != null && rift.LastOpponentPerk.ID == eCraftPerkID.LIFE_V5)
+                if (rift.LastOpponentPerk != null && rift.LastOpponentPerk.ID == (int)RiftConfig.PERK.MASTER)
                     life += rift.LastOpponentPerk.Value;
                 max = rift.PlayerMaxLives;
             }

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
 using UR.Game.Screens.RiftHud;
-using UR.Platform;
 
 namespace NewUI {
     /// UI Toolkit view of the rift HUD.

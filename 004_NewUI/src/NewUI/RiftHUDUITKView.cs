@@ -1,9 +1,9 @@
 using System;
-using _G;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
 using UnityEngine.UIElements.Experimental;
+using UR.Game.Screens.RiftHud;
 
 namespace NewUI
 {
@@ -13,6 +13,82 @@ namespace NewUI
     /// </summary>
     public partial class RiftHUDUITKView : MonoBehaviour, IRiftHUDUITKViewCompositionHost, IRiftHud
     {
+        [HeaderAttribute("UI Toolkit")][SerializeField] UIDocument document;[SerializeField] StyleSheet themeStyleSheet;
+        public static RiftHUDUITKView Instance;
+        RiftHudPresenter presenter;IRiftHUDUITKViewComposition composition;
+        VisualElement root;RiftSide player;RiftSide opponent;bool built;bool rootShown;bool riftThemeAdded;bool anchorsBound;
+        CanvasGroup settingsBtnsMask;
+        /// <summary>
+        /// Timings in milliseconds, shared with the combat HUD: the KO call settles, holds and goes
+        /// out, the veil fades in and out around a screen switch.
+        /// </summary>
+        const int KO_SETTLE_MS=90;const int KO_HOLD_MS=1100;const int KO_OUT_MS=200;const int VeilInMs=180;const int VeilOutMs=220;
+        const float DIALOG_CARD_GAP=55f;
+        /// <summary>
+        /// Upper bound of the board zoom on desktop; also the start scale of a banner figure.
+        /// </summary>
+        const float DesktopBoardZoomMax=1.6f;
+        const float GoGuyRatio=0.6f;const float GoNarrowAspect=1.45f;
+        /// <summary>
+        /// Height in panel units of the world-space band that carries the lane pills.
+        /// </summary>
+        const float LaneBandHeight=120f;
+        /// <summary>
+        /// Map: node margin in panel px, seconds between two glitches, web texture side in px and the
+        /// far web layer's parallax against the near one (0.35).
+        /// </summary>
+        const float MapPadding=60f;const float MAP_GLITCH_REST_MIN=2.4f;const float MAP_GLITCH_REST_MAX=5.5f;
+        const int MAP_WEB_TILE=256;const float MAP_WEB_FAR_PARALLAX=0.15f;
+        /// <summary>
+        /// Rails: samples per rail (the s_rail* buffers hold RAIL_STEPS + 1 points) and per neural wire
+        /// (s_nPts), pattern length in px, pattern scroll in UV per second.
+        /// </summary>
+        internal const int RAIL_STEPS=24;internal const int NEURAL_STEPS=40;internal const float RAIL_PATTERN_PX=64f;internal const float RAIL_SCROLL=0.35f;
+        const float RailInset=18f;const float RailZoomMaxFactor=1.12f;const float RailOpenWidth=160f;
+        /// <summary>
+        /// Left edge of the side panels: clear of the stage rail once it is laid out.
+        /// </summary>
+        float StageRailClearance=>stagePanel!=null&&stagePanel.resolvedStyle.display!=DisplayStyle.None&&stagePanel.layout.width>1f?stagePanel.layout.xMax+6f:6f;
+        VisualElement banner;Label bannerLbl;Label bannerFigure;IVisualElementScheduledItem bannerHideItem;int bannerSeq;VisualElement koCall;
+        VisualElement bottomBar;VisualElement bottomRightSlot;bool bottomShown;
+        VisualElement runButtons;bool runButtonsShown;Label runChatBtn;VisualElement runChatBadge;
+        VisualElement fightBtn;VisualElement fightFace;VisualElement fightInner;VisualElement fightGlow;Label fightLbl;
+        IVisualElementScheduledItem fightBreath;bool fightBtnShown;bool fightHover;bool fightPress;float fightFlashUntil;
+        bool lastFightInteractable;string lastFightBtnTxt;string lastActionTxt;
+        Label dialogBubble;VisualElement dialogTail;IVisualElementScheduledItem dialogHide;
+        float dialogAnchorX;float dialogAnchorY;bool dialogAnchorIsPlayer;
+        VisualElement sideFly;Label sideFlyHead;Label sideFlyBody;VisualElement sideFlySticky;
+        VisualElement stagePanel;Label stageHandle;Label stagePrismatic;bool stagePrismaticShown;bool stageShown;bool stageSmallShown;
+        VisualElement stageSynHost;VisualElement stageTotemHost;VisualElement stageTotemHostOpp;Label stageTotemPlayerHead;Label stageTotemOppHead;
+        VisualElement stageActionWrap;Label stageActionLbl;
+        VisualElement stageWeather;VisualElement stageWeatherIc;Label stageWeatherLbl;Label stageWeatherSub;VisualElement stageInstab;Label stageInstabLbl;
+        string lastWeatherTxt;string lastInstabTxt;bool lastWeatherBoxShown;
+        Label crumbStageVal;Label crumbFightVal;Label statPickVal;Label statShardVal;Label miniProgVal;Label miniPickVal;Label miniShardVal;string lastMiniProgTxt;
+        VisualElement tickerBand;Label tickerLbl;
+        VisualElement tutWrap;VisualElement tutNpc;Label tutTxt;VisualElement tutMarker;bool tutShown;bool tutMarkerShown;string lastTutTxt;Sprite lastNpcSprite;
+        VisualElement veil;bool veilBusy;
+        VisualElement lanesHost;static Texture2D laneThumbWon;static Texture2D laneThumbLost;
+        UIDocument laneWorldDoc;PanelSettings laneWorldPanel;RenderTexture laneWorldTex;MeshRenderer laneWorldQuad;VisualElement laneWorldRoot;bool laneWorldFailed;
+        VisualElement[] safeEls;UITK.SafeEdge[] safeEdges;float[] safeBases;
+        int lastZoomW;int lastZoomH;bool railZoomPending;float railExtraWorld;
+        VisualElement railCanvas;bool railAnimated;float railGlitchUntil;
+        global::MetroMapTheme metroTheme;static Sprite cachedLeadersIcon;
+        RiftMapUI boundMap;RiftMapUI.MapNode selectedNode;VisualElement selectedNodeEl;
+        VisualElement mapOverlay;VisualElement mapViewport;VisualElement mapContent;VisualElement mapNodesLayer;VisualElement mapFogWall;
+        VisualElement mapWebFar;VisualElement mapWebNear;static Texture2D mapWebFarTex;static Texture2D mapWebNearTex;
+        VisualElement mapGlitchLayer;IVisualElementScheduledItem mapGlitchItem;IVisualElementScheduledItem afterMapPoll;
+        Label mapCenterBtn;Label mapUpBtn;Label mapDownBtn;Label mapLevelUp;bool mapShown;bool mapLegendShown;bool mapHasWideFork;
+        Vector2 mapContentSize;Vector2 mapTranslate;Vector2 mapHomeTranslate;Vector2 mapPrevTranslate;Vector2 mapTranslateStart;
+        bool mapPanning;bool mapPanCandidate;Vector2 mapPanStart;
+        int mCount;Vector2 mFling;Vector2 mPanPrev;float mPanPrevTime;float mLastTick;IVisualElementScheduledItem mTick;
+        VisualElement cheminTop;VisualElement cheminScrim;VisualElement cheminLegendList;Label cheminHint;Label progCount;VisualElement progFill;Label weatherName;Label weatherDesc;
+        VisualElement navObjBadge;Label navObjBadgeLbl;VisualElement navSkillBadge;Label navSkillBadgeLbl;
+        VisualElement cheminDetail;VisualElement cheminRiskRow;VisualElement dGlyph;Label dName;Label dBy;VisualElement dKindDot;Label dKind;
+        Label dDesc;VisualElement dRewards;VisualElement dRisk;Label dGo;
+        ResultInRiftUI boundRiftResult;VisualElement goPanel;VisualElement goGuy;VisualElement goLeft;Label goTitle;VisualElement goRankBox;VisualElement goRankList;
+        VisualElement goStatsWrap;Label goStageVal;Label goFightsVal;Label goTimeVal;Label goWinsVal;Label goLossVal;Label goPicksVal;Label goLifeVal;
+        VisualElement goXpRow;Label goXpVal;VisualElement goRightPanel;Label goRewTitle;ScrollView goRewScroll;VisualElement goRewards;
+        Label goClaimBtn;Label goBackBtn;Label goShareBtn;Image goRt;RenderTexture goRT;Camera goCam;bool goCamBound;
         // ───────── ①② 卡片小标签（锚卡牌上沿，翻开后触发 bang 飘字） ─────────
 
         private void ArmCardTag(CardTag tag)
@@ -70,15 +146,16 @@ namespace NewUI
             // Both the short tag and the info line hide when the card object is inactive or the
             // stage is covered.
             bool visible = tag.Card.gameObject.activeInHierarchy && !StageCovered;
+            Vector2 spot = default, spot2 = default;
 
             // 小标签：已出场且未退场才显示
             bool ok = visible && tag.Armed && !tag.Gone
-                      && WorldAnchor.WorldToPanel(WorldCam, tag.Anchor.position, root, out Vector2 spot);
+                      && WorldAnchor.WorldToPanel(WorldCam, tag.Anchor.position, root, out spot);
             tag.El.style.display = ok ? DisplayStyle.Flex : DisplayStyle.None;
             if (ok) { tag.El.style.left = spot.x; tag.El.style.top = spot.y; }
 
             // 牌面信息：小标签走完后才出；手牌在牌的上边、场牌在下边
-            bool info = visible && tag.Armed && tag.Gone && CardTagInfoSpot(tag, out Vector2 spot2);
+            bool info = visible && tag.Armed && tag.Gone && CardTagInfoSpot(tag, out spot2);
             tag.Info.style.display = info ? DisplayStyle.Flex : DisplayStyle.None;
             if (!info) return;
             tag.Info.style.left = spot2.x;
