@@ -600,7 +600,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
     {
         if (siteFilterRow == null) return;
         siteFilterRow.Clear();
-        bool on = presenter.Filter != CommunityHubPresenter.PeopleFilter.None;
+        bool on = presenter.Filter != NetworkFilter.None;
         siteFilterRow.style.display = on ? DisplayStyle.Flex : DisplayStyle.None;
         if (!on) return;
         var chip = UITK.E("chip act cms-fchip");
@@ -871,7 +871,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
         if (!built) return;
         // Flags are handled in this order: the tab and scope renders clear the body before the
         // list and showcase rows are drawn into it.
-        if ((c & CommunityHubChange.Expansion) != 0) SyncShowcaseExpansion();
+        if ((c & CommunityHubChange.ShowcaseExpansion) != 0) SyncShowcaseExpansion();
         if ((c & CommunityHubChange.Tab) != 0) RenderTab();
         if ((c & CommunityHubChange.Scope) != 0) RenderScope();
         if ((c & CommunityHubChange.Stats) != 0) RenderSiteStats();
@@ -1563,7 +1563,7 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
 
         public void ShowClub(Club club) => ClubzView.Instance.ShowClub(club);
 
-        public bool RequireClubsUnlocked() => ClintCityPassView.RequireUnlocked(PassFeature.Clubs);
+        public bool RequireClubsUnlocked() => ClintCityPassView.RequireUnlocked(PassFeature.CLUBS);
 
         public void ShowClubBrowser() => ClubBrowserUITKView.Instance.Show();
 

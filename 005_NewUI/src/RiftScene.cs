@@ -4,6 +4,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UR;
 
 /// <summary>
 /// Scene controller for the rift arena. It reads the current rift from RiftMng, turns its step into
@@ -1278,7 +1279,7 @@ public class RiftScene : MonoBehaviour
                     NewUI.IRiftHud hud = NewUI.RiftHud.Current;
                     if (hud != null)
                     {
-                        hud.PlayRiftTransition(() => riftMapUI.ShowMap());
+                        hud.PlayRiftTransition(() => riftMapUI.ShowMap(), false);
                         return;
                     }
 
@@ -3099,13 +3100,13 @@ public class RiftScene : MonoBehaviour
                     case 3:
                         RiftFXsUI.Instance.SpawnBarText(
                             $"+{RiftMng.Instance.CurrentRift.LastOpponentPerk.Value}",
-                            false, RiftFXsUI.TEXT_COLOR.INCREASE);
+                            false, RiftFXsUI.TEXT_COLOR.INCREASE, true);
                         opponentInRiftUI.RefreshOpponentInfos();
                         break;
                     case 4:
                         RiftFXsUI.Instance.SpawnShieldText(
                             $"+{RiftMng.Instance.CurrentRift.LastOpponentPerk.Value}",
-                            false, RiftFXsUI.TEXT_COLOR.INCREASE);
+                            false, RiftFXsUI.TEXT_COLOR.INCREASE, true);
                         opponentInRiftUI.RefreshOpponentInfos();
                         break;
                 }
