@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using NewUI;
-using UI.Foundation;
-using T = T;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UR.Game.Screens;

@@ -48,7 +48,7 @@ public static class Scene3DUiBridge
 
         public bool IsPointerOverToast(Vector2 screenPos)
         {
-            return NewUI.AdvancedNotificationsUITKView.IsPointerOverToast(screenPos);
+            return AdvancedNotificationsUITKView.IsPointerOverToast(screenPos);
         }
 
         public bool TeamDeckBuilderActive =>
@@ -72,22 +72,22 @@ public static class Scene3DUiBridge
         public void InfoCardHide() => InfoCardView.Instance.Hide();
 
         public void ShowRiftObjectives() =>
-            NewUI.RiftDialogsUITKView.Instance.ShowObjectives();
+            RiftDialogsUITKView.Instance.ShowObjectives();
 
-        public void ShowRiftExit() => NewUI.RiftDialogsUITKView.Instance.ShowExitRift();
+        public void ShowRiftExit() => RiftDialogsUITKView.Instance.ShowExitRift();
 
         public List<int> RiftNotificationObjectivesIDs =>
-            NewUI.RiftDialogsUITKView.Instance.NotificationObjectivesIDs;
+            RiftDialogsUITKView.Instance.NotificationObjectivesIDs;
 
         public void ShowRiftAchievementUnlocked(RiftAchievement achievement, bool discovered) =>
-            NewUI.RiftDialogsUITKView.Instance.ShowAchievementUnlocked(achievement, discovered);
+            RiftDialogsUITKView.Instance.ShowAchievementUnlocked(achievement, discovered);
 
         public void ShowRiftSkill(
             RiftSkill skill,
             System.Action onUnlock,
             bool unlocked,
             bool unlockable) =>
-            NewUI.RiftDialogsUITKView.Instance.ShowSkill(skill, onUnlock, unlocked, unlockable);
+            RiftDialogsUITKView.Instance.ShowSkill(skill, onUnlock, unlocked, unlockable);
 
         public void RefreshHomeRiftSkills()
         {
@@ -99,9 +99,9 @@ public static class Scene3DUiBridge
             }
         }
 
-        public void ShowRiftSkillsFromRun() => NewUI.RiftSkillsModal.ShowFromRun();
+        public void ShowRiftSkillsFromRun() => RiftSkillsModal.ShowFromRun();
 
-        public void CloseRiftSkills() => NewUI.RiftSkillsModal.Close();
+        public void CloseRiftSkills() => RiftSkillsModal.Close();
 
         /// <summary>
         /// Both the device check and the quality tier must allow it; either one alone is not

@@ -1,9 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using NewUI;
-using UI.Foundation;
 using UR;
-using T = T;
 using UnityEngine;
 using UnityEngine.UIElements;
 using UR.Bootstrap;

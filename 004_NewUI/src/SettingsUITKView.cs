@@ -342,7 +342,7 @@ public class SettingsUITKView : MonoBehaviour, ISettingsUITKViewCompositionHost 
         GenericPopupView.Instance.Show(
             T._("Close the game?"),
             T._("Do you really want to close the Game?"),
-            () => Application.Quit());
+            () => Application.Quit(), null);
     }
 
     void Open() {

@@ -14,11 +14,11 @@ public class ShopBundlePrefab : MonoBehaviour
 	[SerializeField] Material grayMat = default;
 
 	ShopBundle shopBundle;
-	PritedorProduct bundleProduct;
+	AcuteProduct bundleProduct;
 
 	Coroutine timeLeftCr;
 
-	public void SetBundle( ShopBundle bundle, PritedorProduct aP )
+	public void SetBundle( ShopBundle bundle, AcuteProduct aP )
 	{
 		shopBundle = bundle;
 		bundleProduct = aP;
@@ -70,7 +70,7 @@ public class ShopBundlePrefab : MonoBehaviour
 			// The confirm callback is empty, so confirming this popup starts no purchase.
 			GenericPopupView.Instance.Show( T._("Purchase bundle"), ( !string.IsNullOrEmpty( shopBundle.Description ) ? shopBundle.Description + "\n\n" : "" ) + "<b>" + T._("Content") + ":</b>\n" + content, () =>
 			{
-			} );
+			}, null );
 		}
 	}
 
@@ -79,7 +79,7 @@ public class ShopBundlePrefab : MonoBehaviour
 		// The loop ends once the object is destroyed or deactivated.
 		while ( this != null && gameObject != null && gameObject.activeSelf )
 		{
-			if ( shopBundle.EndTimestamp < PritedorUtils.Timestamp )
+			if ( shopBundle.EndTimestamp < AcuteUtils.Timestamp )
 			{
 				// Destroy takes effect at frame end, so the label is still written once more
 				// before the loop stops.
@@ -89,7 +89,7 @@ public class ShopBundlePrefab : MonoBehaviour
 			bundleTimer.text = "<color=white>" + T._("Ends in") + "</color> " + BradaRio.GetTimerTextFromTimestamp( shopBundle.EndTimestamp, true, -1, true, true );
 
 			// The wait comes from the time remaining, converted from milliseconds to seconds.
-			yield return new WaitForSeconds( BradaRio.GetTimerRefreshMs( shopBundle.EndTimestamp - PritedorUtils.Timestamp ) / 1000f );
+			yield return new WaitForSeconds( BradaRio.GetTimerRefreshMs( shopBundle.EndTimestamp - AcuteUtils.Timestamp ) / 1000f );
 		}
 	}
 }

@@ -10,7 +10,6 @@ using UR.Bootstrap;
 using UR.Game.Screens;
 using UR.Game.Screens.Shop;
 using UR.UI.Foundation;
-using UR.Platform;
 using UR.Game;
 
 public class ShopView : View, IShopViewCompositionHost {

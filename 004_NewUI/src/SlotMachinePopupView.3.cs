@@ -416,9 +416,9 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
         uiBetCount = PlateStat(uiPlateSlots[1], T._("Bets"));
         uiWinCount = PlateStat(uiPlateSlots[2], T._("Winnings"));
 
-        ExactTip(uiBetVal, T._("Bet"), () => Stake.BetMc);
-        ExactTip(uiPlateSlots[1], T._("Bets"), () => NewSlot.Stats().BotSpinCount);
-        ExactTip(uiPlateSlots[2], T._("Winnings"), () => NewSlot.Stats().TotalWon);
+        ExactTip(uiBetVal, T._("Bet"), btm);
+        ExactTip(uiPlateSlots[1], T._("Bets"), bto);
+        ExactTip(uiPlateSlots[2], T._("Winnings"), btp);
 
         uiSpinsCount = UITK.L("slot-plate-v", "0");
 
@@ -431,7 +431,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
             var b = UITK.Btn("slot-plate-btn", "", actions[i]);
             b.style.position = Position.Absolute; b.style.backgroundSize = new BackgroundSize(Length.Percent(100f), Length.Percent(100f));
             // Trickle-down gets the pressed state before the button's own click handling.
-            b.RegisterCallback<PointerDownEvent>(_ => PlateButtonIn(idx), TrickleDown.TrickleDown);
+            b.RegisterCallback<PointerDownEvent>(_ => { plateBtnDown[idx] = true; RefreshPlateButtonUITK(idx); }, TrickleDown.TrickleDown);
             b.RegisterCallback<PointerUpEvent>(_ => PlateButtonOut(idx));
             b.RegisterCallback<PointerLeaveEvent>(_ => PlateButtonOut(idx));
             uiPlateBtns[i] = b; bar.Add(b);
@@ -493,6 +493,8 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
     /// </summary>
     private bool PlateButtonIn(int i)
     { if (plateBtnDown[i]) return true; return i == 1 ? spinHeld : i == 3 ? uitkAuto : uitkSpinning; }
+
+    private void PlateButtonOut(int i) { plateBtnDown[i] = false; RefreshPlateButtonUITK(i); }
 
     // Swaps the per-skin button art in and re-fits it to its socket.
     private void RefreshPlateButtonUITK(int i)

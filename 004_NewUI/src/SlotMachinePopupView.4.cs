@@ -2,30 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Com.Rewarded;
 using DG.Tweening;
 using NewUI;
-using NewUI.MainTopBar;
-using NewUI.Screen;
-using UI.Foundation.Tween.Runtime;
 using UnityEngine;
 using UR.Bootstrap;
-using UR.Game.Sounds;
-using UR.Game.Tools.Tweens;
-using UR.Game.Utils;
-using UR.Platform;
-using UR.Screens.Poppups;
-using UI.Battles;
 using UnityEngine.UIElements;
-using Acute.UI.TabbedPages;
-using Com.Activities;
-using Game.Presentation3D;
-using MotionToolkit;
 using TMPro;
-using UR.GameServices.ActivitiesSystem;
-using UR.LegacyBridge;
-using UR.SignalR;
-using UR.Utils;
 using Random = UnityEngine.Random;
 
 public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupViewCompositionHost
@@ -609,7 +591,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 		VisualElement betAnchor = Composition.BetAnchor();
 		if (betAnchor != null)
 		{
-			GenericFXsUI.Instance.SpawnFadingTextFromElement("-" + BradaRio.GetCleanNumber(bet) + " <sprite name=clintz>", increasedUnits: false, GenericFXsUI.TEXT_COLOR.HIT_LIFE, betAnchor, 1f, SCREEN_FIRE_RISE_S, longLiving: false);
+			GenericFXsUI.Instance.SpawnFadingTextFromElement("-" + BradaRio.GetCleanNumber(bet) + " <sprite name=clintz>", goUp: false, GenericFXsUI.TEXT_COLOR.HIT_LIFE, betAnchor, 1f, SCREEN_FIRE_RISE_S, alternate: false);
 		}
 		SlotSvc.Spin((int)bet, delegate(List<SlotSpin> spins, int won, List<Reward> rewards)
 		{
@@ -632,7 +614,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 			return;
 		}
 		uitkUnclipHolds = 0;
-		SetWinPulseUnclipped(on: false);
+		SetWinPulseUnclipped(unclipped: false);
 		P.CountSpin();
 		RefreshSessionInfosUITK();
 		// When the reels were pre-rolled by OnSpinUITK, the per-spin effect reset and ambience are
@@ -656,7 +638,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 			{
 				if (++done == 5)
 				{
-					int num = (int)spins.Sum((SlotSpin s) => s.GetWinnedClintz(SlotSvc.Player.Player.Level));
+					int num = (int)spins.Sum((SlotSpin s) => s.GetWinnedClintz(SlotSvc.Player.Player.LevelNumber));
 					// Rewards come from the first spin that carries any. Otherwise the request's
 					// rewards are used, or null when both are empty.
 					List<Reward> rewards2 = ((spins.FirstOrDefault((SlotSpin s) => s.Rewards != null && s.Rewards.Count > 0) is SlotSpin slotSpin && slotSpin.Rewards != null && slotSpin.Rewards.Count > 0) ? slotSpin.Rewards : ((rewards == null || rewards.Count <= 0) ? null : rewards));

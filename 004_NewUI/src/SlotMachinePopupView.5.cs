@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using CZ.Displays;
 using TMPro;
 using DG.Tweening;
 using UnityEngine.Rendering;
 using UnityEngine.UIElements;
-using UR.Platform;
 
 public partial class SlotMachinePopupView : MonoBehaviour, global::ISlotMachinePopupViewCompositionHost
 {
@@ -218,6 +216,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, global::ISlotMachineP
 		private const string SESSION_PANEL_FOLDED = "TEMPLE_SESSION_FOLDED";
 
 		public static SoundMng Sound { get { return SoundMng.Instance; } }
+		public static PlayerMng Player { get { return PlayerMng.Instance; } }
 		public static long Clintz { get { return PlayerMng.Instance.Player.Clintz; } }
 		public static NewUI.TopBarView TopBar { get { return NewUI.TopBarView.Instance; } }
 		public static SettingsUITKView Settings { get { return SettingsUITKView.Instance; } }

@@ -460,6 +460,8 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
     private const float FURY_CRUISE_SHARE = 0.85f;
     private const float FURY_JOLT_CELLS = 0.04f;
     private const float FURY_JOLT_S     = 0.22f;
+    private const float LANDING_S        = 0.30f;  // one nudge row's drop-in
+    private const float NUDGE_DECEL_PX_PER_S = 0.002f;  // the nudge slide takes this many seconds per px
     private bool preRolled;
     private bool fxReduced;
     #endregion

@@ -46,7 +46,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
             }
             var job = jobs[ji++];
             var r = job.Key;
-            var cells = VisibleCellsUITK(r);
+            var cells = VisibleCellsUITK(r).ToList();
             // Cell i starts (multiplier - i) rows of 125 px lower and slides up to rest. For
             // example, with a multiplier of 2, cell 0 starts at 250 px and cell 1 at 125 px.
             for (var i = 0; i < cells.Count; i++)
@@ -75,7 +75,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
                         // the reel's own rows.
                         for (var i = 0; i < Mathf.Min(job.Value, rib.childCount); i++)
                             content[i].style.visibility = Visibility.Hidden; // the extra one above
-                        cells = VisibleCellsUITK(r);
+                        cells = VisibleCellsUITK(r).ToList();
                         for (var i = 0; i < cells.Count; i++)
                         {
                             var n = job.Value - i;
@@ -90,6 +90,22 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
         }
 
         go();
+    }
+
+    /// <summary>Refills a cleared ribbon after a nudge: <paramref name="above"/> filler cells over the reel's
+    /// rows, the first <paramref name="shifted"/> rows showing the reel's nudge design slices.</summary>
+    private void SetReelCells(int r, int above, int shifted)
+    {
+        var ribbon = uiRibbons[r];
+        int rows = IsSideReel(r) ? 3 : 4;
+        for (int i = 0; i < above; i++) ribbon.Add(NewPlainCellUITK(FillerItem(false)));
+        for (int i = 0; i < rows; i++)
+        {
+            var cell = NewPlainCellUITK(FillerItem(false));
+            var slice = i < shifted ? NudgeSliceSprite(uiReelNudgeDesign[r], NudgeSlice(i, rows)) : null;
+            if (slice != null) { cell.AddToClassList("scell-nudge"); cell.style.backgroundImage = new StyleBackground(slice); }
+            ribbon.Add(cell);
+        }
     }
 
     private void AnimateWildsUITK(SlotSpin spin, Action onDone)

@@ -29,7 +29,7 @@ public class TextLinkClick : MonoBehaviour, IPointerClickHandler, IEventSystemHa
 		{
 			string[] array = tMP_LinkInfo.GetLinkID().Split(":");
 			// "card:N" uses N as an index into the collection; a non-number throws.
-			CardItem item = CardsDB.Instance.CollectionCards[int.Parse(array[1])];
+			Card item = CardsDB.Instance.CollectionCards[int.Parse(array[1])];
 			InfoCardView.Instance.ShowCardInfos(item);
 		}
 		else if (tMP_LinkInfo.GetLinkID().Contains("player:"))

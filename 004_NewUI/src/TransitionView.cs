@@ -118,7 +118,7 @@ public class TransitionView : MonoBehaviour, ITransitionViewCompositionHost
     public void ShowTransition(DimensionalTransitionManager.Direction direction, Action onTransitionDone)
     {
         // When the presenter refuses, nothing is shown and the callback is not invoked here.
-        if (!presenter.ShowTransition(direction, onTransitionDone))
+        if (!presenter.ShowTransition((TransitionDirection)direction, onTransitionDone))
             return;
 
         EnsureBuiltNow();

@@ -198,15 +198,15 @@ public static class ViewServicesBridge
             RewardsView.Instance.gameObject.activeSelf ||
             LightRewardsView.Instance.gameObject.activeSelf;
 
-        public bool ProgressedTaskShown => NewUI.ProgressedTaskUITKView.Instance.IsShowing;
+        public bool ProgressedTaskShown => ProgressedTaskUITKView.Instance.IsShowing;
 
         public void ShowProgressedTask(PassTask task) =>
-            NewUI.ProgressedTaskUITKView.Instance.ShowProgressedTask(task);
+            ProgressedTaskUITKView.Instance.ShowProgressedTask(task);
 
-        public bool ProgressedMissionShown => NewUI.ProgressedMissionsUITKView.Instance.IsShowing;
+        public bool ProgressedMissionShown => ProgressedMissionsUITKView.Instance.IsShowing;
 
         public void ShowProgressedMission(PlayerMission mission) =>
-            NewUI.ProgressedMissionsUITKView.Instance.ShowProgressedMission(mission);
+            ProgressedMissionsUITKView.Instance.ShowProgressedMission(mission);
 
         /// <summary>
         /// The first argument to ShowCall is always false here; callers cannot set it through this
@@ -282,13 +282,13 @@ public static class ViewServicesBridge
             ((ProfileView)legacyView).SetProfileParameter(param);
 
         public void ShowNewMessage(System.Action onSent, string playerName, string subject, string message) =>
-            NewUI.PlayerActionsUITKView.Instance.ShowNewMessage(onSent, playerName, subject, message);
+            PlayerActionsUITKView.Instance.ShowNewMessage(onSent, playerName, subject, message);
 
         public void ShowFormatInfos(DeckFormat deckFormat) =>
-            NewUI.FormatInfosUITKView.Instance.Show(deckFormat);
+            FormatInfosUITKView.Instance.Show(deckFormat);
 
         public void ShowChoice(string title, List<string> options, int currentIndex, System.Action<int> onPicked) =>
-            NewUI.ChoicePopupView.Show(title, options, currentIndex, onPicked);
+            ChoicePopupView.Show(title, options, currentIndex, onPicked);
 
         /// <summary>
         /// Null, not an empty dictionary, when the decks view is not loaded.
@@ -306,22 +306,22 @@ public static class ViewServicesBridge
             }
         }
 
-        public bool AdvancedNotificationsLive => NewUI.AdvancedNotificationsUITKView.Instance != null;
+        public bool AdvancedNotificationsLive => AdvancedNotificationsUITKView.Instance != null;
 
         public void AddAdvancedNotification(AdvancedNotification notification) =>
-            NewUI.AdvancedNotificationsUITKView.Instance.AddNewAdvancedNotification(notification);
+            AdvancedNotificationsUITKView.Instance.AddNewAdvancedNotification(notification);
 
     }
 
     private sealed class Match : IMatchScreens
     {
-        public void ShowMatchmaking() => NewUI.MatchmakingUITKView.Instance.ShowMatchmakingView();
+        public void ShowMatchmaking() => MatchmakingUITKView.Instance.ShowMatchmakingView();
 
-        public void HideMatchmaking() => NewUI.MatchmakingUITKView.Instance.HideMatchmakingView();
+        public void HideMatchmaking() => MatchmakingUITKView.Instance.HideMatchmakingView();
 
-        public void SetMatchmaking(string rawInfos) => NewUI.MatchmakingUITKView.Instance.SetMatchmaking(rawInfos);
+        public void SetMatchmaking(string rawInfos) => MatchmakingUITKView.Instance.SetMatchmaking(rawInfos);
 
-        public void ShowMatchmakingCanceling() => NewUI.MatchmakingUITKView.Instance.ShowAsCancelingMM();
+        public void ShowMatchmakingCanceling() => MatchmakingUITKView.Instance.ShowAsCancelingMM();
 
         public void ShowTrainingLoading() => TrainingLoadingView.Instance.Show(true);
 
@@ -419,10 +419,10 @@ public static class ViewServicesBridge
         {
             if (panel == TeamPanel.PicksAndBans)
             {
-                TeamBattlePicksAndBansView.Instance.TeamEmotesUI.ShowEmote(emote);
+                TeamBattlePicksAndBansView.Instance.TeamEmotesUI.ShowEmote(emote, true, false);
                 return;
             }
-            TeamBattleMatchmakingView.Instance.TeamEmotesUI.ShowEmote(emote);
+            TeamBattleMatchmakingView.Instance.TeamEmotesUI.ShowEmote(emote, true, false);
         }
 
     }
