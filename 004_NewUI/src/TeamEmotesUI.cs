@@ -110,7 +110,7 @@ public class TeamEmotesUI : MonoBehaviour, ITeamEmotesUi
         presenter.Send(emote, true);
     }
 
-    public void ShowEmote(EmotesConfig.EMOTE emote, bool fromSocket = true, bool inFight = false)
+    public void ShowEmote(EmotesConfig.EMOTE emote, bool fromSocket, bool inFight)
     {
         presenter.Show(emote, fromSocket, inFight);
     }
