@@ -7,7 +7,6 @@ using System.Linq;
 using UR.Bootstrap;
 using NewUI;
 using Color = UnityEngine.Color;
-using CardVisualStyle = UR.UI.CardVisualStyle;
 /// <summary>
 /// UITK surface for the collection screen, hosted as a presenter view.
 /// </summary>

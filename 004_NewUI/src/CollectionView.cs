@@ -1,5 +1,4 @@
 using System;
-using Game.UI;
 using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DarklordLibrary;
-using Logic.Cards;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;

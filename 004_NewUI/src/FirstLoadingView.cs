@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using DarklordLibrary;
 using UnityEngine.UIElements;
 using UR.Game.Screens.FirstLoading;
 using UR.Game.Screens;

@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UR.Game;
 using UR.Game.Screens;
-using Ookii.Dialogs;
 using NewUI;
 using UR.Bootstrap;
 
@@ -16,8 +15,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 using UnityEngine.Networking;
-using Game;
-using Game.Presentation3D;
 using CanvasUI = UnityEngine.Canvas;
 
 public class HomeScene : MonoBehaviour

@@ -1,7 +1,6 @@
 using System;
 using DG.Tweening;
 using System.Collections.Generic;
-using ServiceLocatorPattern;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UR.Game.Screens.InfoCardStage;
