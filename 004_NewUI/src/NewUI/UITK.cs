@@ -400,8 +400,6 @@ namespace NewUI
             ve.RegisterCallback<GeometryChangedEvent>(ClampRadius);
         }
 
-        class RadiusClamp { public float[] Set, Own; }
-
         static void ClampRadius(GeometryChangedEvent e)
         {
             var ve = (VisualElement)e.currentTarget;
@@ -563,7 +561,7 @@ namespace NewUI
         public static VisualElement Countdown(Func<long> secondsLeft, bool compact = false, string classes = null, Action onZero = null)
         {
             var row = E(string.IsNullOrEmpty(classes) ? "cd" : "cd " + classes);
-            var nums = new Label[3], units = new Label[3];
+            Label[] nums = new Label[3], units = new Label[3];
             var boxes = new VisualElement[3];
             for (int i = 0; i < 3; i++)
             {

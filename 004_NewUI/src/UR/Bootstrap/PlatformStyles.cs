@@ -1,0 +1,23 @@
+using System;
+using UnityEngine.UIElements;
+using UR.Game.Screens;
+
+namespace UR.Bootstrap
+{
+    /// <summary>Marks a view's root with its platform's class (platform-phone, platform-tablet,
+    /// platform-desktop, platform-webgl), so one style sheet serves every platform.</summary>
+    public static class PlatformStyles
+    {
+        public const string Prefix = "platform-";
+
+        public static string ClassOf(UiPlatform p) => Prefix + p.ToString().ToLowerInvariant();
+
+        public static void Add(VisualElement root)
+        {
+            if (root == null) return;
+            // A remount may run on another platform: the old class goes first.
+            foreach (UiPlatform p in Enum.GetValues(typeof(UiPlatform))) root.RemoveFromClassList(ClassOf(p));
+            root.AddToClassList(ClassOf(UIBootstrap.Platform));
+        }
+    }
+}
