@@ -38,7 +38,7 @@ public class CommonAssetsMng : MonoBehaviour
     [Header("Misc")]
     [SerializeField] Sprite defaultAvatarSprite;
     [SerializeField] Sprite[] weatherIcons;        // by WeatherConfig.WEATHER value
-    [SerializeField] Material[] stickerMaterials;  // by sticker shader id
+    public Material[] stickerMaterials;  // by sticker shader id
     [SerializeField] Texture2D certificateDigits;  // the ten digits side by side
     [SerializeField] Texture2D pillzTexture;
     [SerializeField] float pillzRainbow;

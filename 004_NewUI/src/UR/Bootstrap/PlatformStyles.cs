@@ -4,11 +4,11 @@ using UR.Game.Screens;
 
 namespace UR.Bootstrap
 {
-    /// <summary>Marks a view's root with its platform's class (platform-phone, platform-tablet,
-    /// platform-desktop, platform-webgl), so one style sheet serves every platform.</summary>
+    /// <summary>Marks a view's root with its platform's class (gp-platform-phone, gp-platform-tablet,
+    /// gp-platform-desktop, gp-platform-webgl), so one style sheet serves every platform.</summary>
     public static class PlatformStyles
     {
-        public const string Prefix = "platform-";
+        public const string Prefix = "gp-platform-";
 
         public static string ClassOf(UiPlatform p) => Prefix + p.ToString().ToLowerInvariant();
 
