@@ -34,7 +34,7 @@ namespace NewUI
         readonly List<VisualElement> extras = new List<VisualElement>();
         readonly List<Bit> bits = new List<Bit>();
         Vector2 home, target, strikeFrom, strikeCtrl; float fly, avatarSize, diag; int phase = -1;
-        Color energy, hot; UltraFinisherWaveCamera camWave; bool waveOn, heatOn, mono;
+        Color energy, hot; UltraFinisherWaveCamera camWave; bool waveOn, heatOn, mono, snapped;
 
         public static float TotalSeconds(UltraFinisherSettings s) => s != null ? s.TotalMs / 1000f : 0f;
 
@@ -54,7 +54,7 @@ namespace NewUI
             if (tick != null || settings == null || req?.Layer?.panel == null || req.Avatar == null || req.Logo == null
                 || req.Avatar.worldBound.width < 1f)
             { req?.OnHit?.Invoke(); return false; }
-            r = req; s = settings; level = s.Active; phase = -1; lastMs = 0f; suction = 0f; nextGhostMs = 0f;
+            r = req; s = settings; level = s.Active; phase = -1; snapped = false; lastMs = 0f; suction = 0f; nextGhostMs = 0f;
             energy = s.UseClanColor && r.Tint != null && r.Tint.Length > 0 ? r.Tint[0] : s.EnergyColor;
             hot = s.UseClanColor ? Color.Lerp(energy, Color.white, 0.75f) : s.HotColor;
             var ab = r.Avatar.worldBound;
@@ -219,7 +219,7 @@ namespace NewUI
                 aura.style.opacity = 1f - p;
                 return;
             }
-            if (logo.style.rotate != new Rotate(new Angle(0f))) { logo.style.rotate = new Rotate(new Angle(0f)); Sfx(s.SfxSnap); }
+            if (!snapped) { snapped = true; logo.style.rotate = new Rotate(new Angle(0f)); Sfx(s.SfxSnap); }
             float w = (u - s.ReturnShare) / Mathf.Max(0.01f, 1f - s.ReturnShare);
             Place(logo, at); Size(logo, r.LogoSize * (1f + 0.1f * (1f - w)));
             r.CardScale?.Invoke(1f + 0.06f * Mathf.Sin(w * Mathf.PI));
