@@ -57,6 +57,13 @@ public class Card : CardData {
 		return GetEvo(levelMax);
 	}
 
+	/// <summary>The description of the ability the card has at this level, null when unknown.</summary>
+	public string GetAbility(int level) {
+		CardEvo evo = GetEvo(level);
+		Ability ability = evo != null ? evo.GetCurrentAbility() : null;
+		return ability != null ? ability.Description : null;
+	}
+
 	protected override void SetSpecificData(string key, object value) {
 		if (key.Equals("bankData", StringComparison.OrdinalIgnoreCase) && value is Dictionary<string, object>) {
 			bankData = new BankData(new Data(value));

@@ -95,6 +95,7 @@ public class Player : ServerObject {
 	public string Status { get { return status; } }
 	public string Grade { get { return grade ?? ""; } }
 	public int LevelNumber { get { return level; } }
+	public int Level { get { return level; } }
 	public string DisplayedLevel { get { return BradaRio.ToDisplayedLevel(level); } }
 	public int CurrentLevelPoints { get { return currentLevelPoints; } }
 	public int NextLevelPoints { get { return nextLevelPoints; } }
