@@ -1,75 +1,82 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
-/// A published deck (presets.list / presets.get): who made it, its clans, counts and format,
-/// its likes, and, once loaded in full, its cards ("charactersData": id, level, state) and the
-/// cards the player is missing to copy it.
+/// A deck shared by a player (presets.list, presets.get "preset"). The list gives the summary
+/// (sums, clans, format); the characters ("charactersData": id, level, state) and the ones the
+/// signed-in player does not own come with presets.get, which fills the same object.
 /// </summary>
 public class Preset : ServerObject {
 	private int id;
 	private string name;
 	private string description;
 	private Player player;
+	private int score;
+	private bool hasLiked;
 	private List<int> clanIDs = new List<int>();
+	private DeckFormat deckFormat;
+	private bool isStillCompatible = true;
+	private long dateCreated;
 	private int totalCharacters;
 	private int starSum;
 	private int powerSum;
 	private int damageSum;
-	private long dateCreated;
-	private DeckFormat deckFormat;
-	private bool isStillCompatible = true;
-	private List<int> missingCharacters;
 	private List<Dictionary<string, object>> charactersData;
-	private int score;
-	private bool hasLiked;
+	private List<int> missingCharacters;
 
 	public int ID { get { return id; } }
-	public string Name { get { return name ?? ""; } }
-	public string Description { get { return description ?? ""; } }
+	public string Name { get { return name; } }
+	public string Description { get { return description; } }
 	public Player Player { get { return player; } }
+	/// <summary>The number of likes.</summary>
+	public int Score { get { return score; } }
+	public bool HasLiked { get { return hasLiked; } }
 	public List<int> ClanIDs { get { return clanIDs; } }
+	/// <summary>The format the deck was designed for.</summary>
+	public DeckFormat DeckFormat { get { return deckFormat; } }
+	/// <summary>Whether the deck still meets its format.</summary>
+	public bool IsStillCompatible { get { return isStillCompatible; } }
+	public long DateCreated { get { return dateCreated; } }
 	public int TotalCharacters { get { return totalCharacters; } }
 	public int StarSum { get { return starSum; } }
 	public int PowerSum { get { return powerSum; } }
 	public int DamageSum { get { return damageSum; } }
-	public long DateCreated { get { return dateCreated; } }
-	public DeckFormat DeckFormat { get { return deckFormat; } }
-	/// <summary>False when the preset no longer fits its format.</summary>
-	public bool IsStillCompatible { get { return isStillCompatible; } }
-	public List<int> MissingCharacters { get { return missingCharacters; } }
 	public List<Dictionary<string, object>> CharactersData { get { return charactersData; } }
-	/// <summary>The number of likes.</summary>
-	public int Score { get { return score; } }
-	public bool HasLiked { get { return hasLiked; } }
+	/// <summary>The IDs of the characters the signed-in player lacks to copy the deck.</summary>
+	public List<int> MissingCharacters { get { return missingCharacters; } }
 
 	public Preset(Data data) {
 		SetData(data);
 	}
 
-	public void SetLike(int newScore, bool liked) {
-		score = newScore;
-		hasLiked = liked;
+	/// <summary>The count and the state presets.like answered.</summary>
+	public void SetLike(int score, bool hasLiked) {
+		this.score = score;
+		this.hasLiked = hasLiked;
 	}
 
 	protected override void SetSpecificData(string key, object value) {
-		if (key.Equals("player", StringComparison.OrdinalIgnoreCase) && value is Dictionary<string, object>) {
-			player = new Player(new Data(value));
+		switch (key) {
+			case "player":
+				if (value is Dictionary<string, object>) player = new Player(new Data(value));
+				break;
+			case "deckFormat":
+				if (value is Dictionary<string, object>) deckFormat = new DeckFormat(new Data(value));
+				break;
+			case "clanIDs":
+				if (value is List<object>) clanIDs = Ints(value);
+				break;
+			case "missingCharacters":
+				if (value is List<object>) missingCharacters = Ints(value);
+				break;
+			case "charactersData":
+				if (value is List<object>) charactersData = ((List<object>)value).OfType<Dictionary<string, object>>().ToList();
+				break;
 		}
-		else if (key.Equals("deckFormat", StringComparison.OrdinalIgnoreCase) && value is Dictionary<string, object>) {
-			deckFormat = new DeckFormat(new Data(value));
-		}
-		else if (key.Equals("clanIDs", StringComparison.OrdinalIgnoreCase) && value is List<object> clans) {
-			clanIDs = new List<int>();
-			foreach (object o in clans) clanIDs.Add(Convert.ToInt32(o));
-		}
-		else if (key.Equals("missingCharacters", StringComparison.OrdinalIgnoreCase) && value is List<object> missing) {
-			missingCharacters = new List<int>();
-			foreach (object o in missing) missingCharacters.Add(Convert.ToInt32(o));
-		}
-		else if (key.Equals("charactersData", StringComparison.OrdinalIgnoreCase) && value is List<object> chars) {
-			charactersData = new List<Dictionary<string, object>>();
-			foreach (object o in chars) if (o is Dictionary<string, object> d) charactersData.Add(d);
-		}
+	}
+
+	private static List<int> Ints(object value) {
+		return ((List<object>)value).Where(o => o != null).Select(o => Convert.ToInt32(o)).ToList();
 	}
 }
