@@ -4,6 +4,7 @@ using System.Collections;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
+using UR;
 using UR.Bootstrap;
 using UR.Game.Screens;
 using UR.Game.Screens.Dock;
@@ -62,12 +63,12 @@ namespace NewUI
             // Every shortcut and the hint context go through this gate. It returns false while
             // HomeScene or KeyboardMng is missing, so a shortcut does nothing rather than throw.
             if (global::HomeScene.Instance == null) return false;                       // nothing to act on
-            if (global::KeyboardMng.Instance == null) return false;                     // dock outlives KeyboardMng
-            if (global::KeyboardMng.Instance.AnyModalOpen()) return false;              // a modal is up - it owns the keys
+            if (UR.KeyboardMng.Instance == null) return false;                     // dock outlives KeyboardMng
+            if (UR.KeyboardMng.Instance.AnyModalOpen()) return false;              // a modal is up - it owns the keys
             // 99 is the priority this check treats as a plain screen on top of the escape stack.
             // Any other value means something system-level (a loader, for example) owns input, and
             // navigation is refused.
-            if (global::KeyboardMng.Instance.GetHighestEscapePriority() != 99) return false; // the stack's top is not a screen (loading, ShowLoader)
+            if (UR.KeyboardMng.Instance.GetHighestEscapePriority() != 99) return false; // the stack's top is not a screen (loading, ShowLoader)
             return true;
         }
 
@@ -601,7 +602,7 @@ namespace NewUI
             e.AddListener(() => { if (NavAllowed()) act(); });
             // 10 is the priority handed to KeyboardMng for every dock shortcut.
             var ka = new global::KeyboardActionClass(10, key, e, false);
-            global::KeyboardMng.Instance.RegisterAction(ka);
+            UR.KeyboardMng.Instance.RegisterAction(ka);
             // Each action is kept so OnDestroy can unregister exactly these instances.
             kbActions.Add(ka);
         }

@@ -4,7 +4,7 @@ using NewUI;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
-namespace UR.Bootstrap {
+using UR.Bootstrap;
     public partial class CollectionView : View, ICollectionViewCompositionHost {
 
         // ── UITK collection view builder ──
@@ -485,4 +485,3 @@ namespace UR.Bootstrap {
             ClearDeckHandlers();
         }
     }
-}

@@ -8,8 +8,8 @@ using UnityEngine.UI;
 using UnityEngine.UIElements;
 using static NewUI.UITK;
 
-namespace UR.Game.Screens.CollectionScreen
-{
+using UR.Game.Screens.CollectionScreen;
+
     // Collection Screen view — UITK.
     public partial class CollectionView : View, ICollectionViewCompositionHost
     {
@@ -459,4 +459,3 @@ namespace UR.Game.Screens.CollectionScreen
         /// <summary>Sheet mode on touch-first layouts.</summary>
         private static bool DeckSheet { get { return UITK.TouchFirst; } }
     }
-}
