@@ -652,7 +652,7 @@ namespace NewUI
             if (!string.IsNullOrEmpty(post.ImgURL))
             {
                 VisualElement img = UITK.E("spot-img");
-                UITK.LoadRemote(post.ImgURL, img, dead: () =>
+                UITK.LoadRemote(post.ImgURL, img, onFailed: () =>
                 {
                     img.AddToClassList("spot-img--dead");
                     img.Add(UITK.L("fa spot-img-dead-ic", "\uF03E"));
@@ -700,7 +700,7 @@ namespace NewUI
             plate.pickingMode = PickingMode.Ignore;
             VisualElement art = UITK.E("ss-share-art");
             // A shared level of 0 or below shows the art at the card's maximum level.
-            UITK.LoadCardArt(art, c, shared.Level > 0 ? shared.Level : c.LevelMax, crop: true, showArtPlaceholder: true);
+            UITK.LoadCardArt(art, c, shared.Level > 0 ? shared.Level : c.LevelMax);
             plate.Add(art);
             Label edition = UITK.L("ss-share-ed komik", EditionName(c, shared.State));
             edition.pickingMode = PickingMode.Ignore;
@@ -1206,8 +1206,7 @@ namespace NewUI
                 for (VisualElement p = cell.hierarchy.parent; p != null && !parked; p = p.hierarchy.parent)
                     parked = p.ClassListContains("home-locked");
                 // A level of 0 or below falls back to the card's maximum level.
-                stage.Add(cell, new CardInCollection(c, level > 0 ? level : c.LevelMax, state, serial),
-                    parked: parked, draggable: true);
+                stage.Add(cell, new CardInCollection(c, level > 0 ? level : c.LevelMax, state, serial));
                 if (cell.ClassListContains("cc-sc--ped"))
                     stage.AddPedestal(cell);
                 stage.StartTick(layer);

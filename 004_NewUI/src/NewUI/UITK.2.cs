@@ -92,7 +92,7 @@ namespace NewUI
             return btn;
         }
 
-        public static Label Btn(string classes, string text, Action onClick)
+        public static Label Btn(string classes, string text, Action onClick = null)
         {
             Label b = L(classes, text);
             OneLine(b);
@@ -320,7 +320,7 @@ namespace NewUI
             }
         }
 
-        public static VisualElement ImgIcon(string classes, Sprite sp)
+        public static VisualElement ImgIcon(string classes, Sprite sp = null)
         {
             VisualElement icon = E("img-ic " + classes);
             if (sp != null)

@@ -451,7 +451,7 @@ namespace NewUI
             return d;
         }
 
-        public static Label L(string classes, string text)
+        public static Label L(string classes, string text = "")
         {
             var l = new Label(text);
             AddClasses(l, classes);
