@@ -8,8 +8,9 @@ using UnityEngine.UI;
 using UnityEngine.UIElements;
 using static NewUI.UITK;
 
+using UR;
+using UR.Game.Screens;
 using UR.Game.Screens.CollectionScreen;
-
     // Collection Screen view — UITK.
     public partial class CollectionView : View, ICollectionViewCompositionHost
     {
