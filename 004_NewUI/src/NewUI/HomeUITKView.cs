@@ -965,7 +965,7 @@ namespace NewUI {
             foreach (var f in rows.Take(cap)) {
                 var p = f;
                 var face = UITK.E("st-face");
-                face.Add(UITK.Avatar(p, "st-face-av", hideName: false));
+                face.Add(UITK.Avatar(p, "st-face-av"));
                 if (p.HasPresence && p.IsOnline) face.Add(UITK.E("st-face-on"));
                 if (Services.IsPlayerPinned(p.ID)) face.Add(UITK.L("fas st-face-pin", "\uF08D"));
                 UITK.OnClick(face, () => Services.ShowProfile(p));

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UR.Game.Screens;
 using UR.Game.Screens.Presets;
 
 namespace NewUI
@@ -217,7 +218,7 @@ namespace NewUI
 
         private static string WhenText(long ts)
         {
-            string text = PresetsPresenter.WhenText(ts, DateTime.Now.Date, t => PritedorUtils.GetDateTimeFromTimestamp((int)t), out bool prefixed);
+            string text = PresetsPresenter.WhenText(ts, DateTime.Now.Date, t => AcuteUtils.GetDateTimeFromTimestamp((int)t), out bool prefixed);
             return prefixed ? T._(text) : text;
         }
 

@@ -292,6 +292,39 @@ namespace NewUI
 
         #endregion
 
+        #region Clint City clock
+
+        /// <summary>The city's time with a sun or a moon; the host gets "night" at night. The
+        /// callback hears each change between day and night (not the first reading).</summary>
+        public static VisualElement ClintCityClock(string classes, Action<bool> onDayNightChanged = null)
+        {
+            var host = E("ccclock");
+            AddClasses(host, classes);
+            var ico = L("fa ccclock-ic", "");
+            var time = L("ccclock-t komik", "");
+            host.Add(ico);
+            host.Add(time);
+            bool? night = null;
+            void Refresh()
+            {
+                if (DaytimeMng.Instance == null) return;
+                time.text = DaytimeMng.Instance.ClintCityTime();
+                bool now = !DaytimeMng.Instance.IsDay();
+                if (night == now) return;
+                bool first = !night.HasValue;
+                night = now;
+                ico.text = now ? "\uf186" : "\uf185";
+                ico.EnableInClassList("fas", !now);
+                host.EnableInClassList("night", now);
+                if (!first) onDayNightChanged?.Invoke(now);
+            }
+            Refresh();
+            host.schedule.Execute(Refresh).Every(1000);
+            return host;
+        }
+
+        #endregion
+
         #region Drag and wheel scrolling
 
 
