@@ -114,12 +114,12 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
                     CollectionView.Svc.Decks.LoadedDecks.Add(k, d);
                     k += 1;
                 }
-                PrepareDeckList();
+                SelectInitialDeck();
                 ShowAskedDeckList();
             }, null, -1L);
             return;
         }
-        PrepareDeckList();
+        SelectInitialDeck();
         ShowAskedDeckList();
     }
 
@@ -344,7 +344,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
             }
             // The reply is async, so the list is only built if this view and the stickerz tab are
             // still showing.
-            if (activeView != this || colTab != "stickerz" || stkScroll == null) return;
+            if (!isActiveAndEnabled || colTab != "stickerz" || stkScroll == null) return;
             List<int> owned = CollectionView.Svc.Player.LoadedPlayer.GetStickerz() ?? new List<int>();
             stkScroll.Clear();
             stkScroll.Add(BuildStickerEditor());
@@ -368,15 +368,15 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
                 if (!hasIt) {
                     if (p.Shard > 0) {
                         VisualElement sc = NewUI.UITK.E("st-cost");
-                        VisualElement shard = NewUI.UITK.L("iconm", NewUI.UITK.StickerSymbol(false));
-                        NewUI.UITK.Gradient(shard, "#ffc2b4,#f9a6a6");
+                        VisualElement shard = NewUI.UITK.L("iconm fas", "\uf249"); // sticker glyph
+                        NewUI.UITK.SetGradient(shard, "#ffc2b4,#f9a6a6");
                         sc.Add(shard);
                         sc.Add(NewUI.UITK.L("st-price", p.Shard.ToString()));
                         item.Add(sc);
                     } else if (p.Price > 0) {
                         VisualElement sc = NewUI.UITK.E("st-cost");
-                        VisualElement coin = NewUI.UITK.L("iconm", NewUI.UITK.StickerSymbol(false));
-                        NewUI.UITK.Gradient(coin, NewUI.UITK.IDarkPink);
+                        VisualElement coin = NewUI.UITK.L("iconm fas", "\uf249");
+                        NewUI.UITK.SetGradient(coin, "#e85a9c,#b3246b"); // dark pink
                         sc.Add(coin);
                         sc.Add(NewUI.UITK.L("st-price", p.Price.ToString()));
                         item.Add(sc);
@@ -385,7 +385,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
                 // Copied to a local so each click handler keeps its own sticker ID.
                 int id = p.ID;
                 item.RegisterCallback<ClickEvent>(delegate (ClickEvent evt) {
-                    CollectionView.Svc.StickerUITK(id);
+                    ShowStickerPopupUITK(CollectionView.Svc.Stickers[id]);
                 });
                 g.Add(item);
                 shown++;
@@ -684,5 +684,108 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
             stkStage.RegisterCallback<PointerMoveEvent>(OnMove, TrickleDown.NoTrickleDown);
             stkStage.RegisterCallback<PointerUpEvent>(OnUp, TrickleDown.NoTrickleDown);
             stkStage.RegisterCallback<PointerCancelEvent>(OnCancel, TrickleDown.NoTrickleDown);
+            VisualElement stage = stkStage;
+            Vector2 grabOff = Vector2.zero;
+
+            // A panel point as a position on the back (back units, y up, centre 0), and back.
+            Vector2 ToBack(Vector2 p) {
+                Rect r = stkCanvas.worldBound;
+                return new Vector2(((p.x - r.x) / r.width - 0.5f) * BACK_W, (0.5f - (p.y - r.y) / r.height) * BACK_H);
+            }
+            Vector2 CenterOf(StuckSticker sS) {
+                Rect r = stkCanvas.worldBound;
+                Vector2 b = CollectionView.Svc.GetBackPosFromSingle(sS.Position);
+                return new Vector2(r.x + (0.5f + b.x / BACK_W) * r.width, r.y + (0.5f - b.y / BACK_H) * r.height);
+            }
+            float AngleTo(Vector2 c, Vector2 p) => Mathf.Atan2(p.y - c.y, p.x - c.x) * Mathf.Rad2Deg;
+
+            // A press on a handle of the selected sticker rotates, resizes or detaches it; a press
+            // on a sticker selects it (front-most) and starts moving it; a press elsewhere clears
+            // the selection.
+            void OnDown(PointerDownEvent e) {
+                if (stkCanvas == null || stkStage != stage || cur != null) return;
+                VisualElement t = e.target as VisualElement;
+                VisualElement handle = ClosestByClass(t, "pl-handle", stage);
+                StuckSticker sel = handle != null ? StuckList().FirstOrDefault(s => s.ID == stkSelID) : null;
+                if (sel != null && handle.ClassListContains("pl-del")) {
+                    e.StopPropagation();
+                    DetachStickerUITK(sel);
+                    return;
+                }
+                if (sel != null) {
+                    cur = sel;
+                    mode = handle.ClassListContains("pl-rot") ? "rot" : "scale";
+                } else {
+                    VisualElement pl = ClosestByClass(t, "placed", stage);
+                    if (pl == null || !(pl.userData is StuckSticker)) {
+                        if (stkSelID != -1) { stkSelID = -1; RenderPlacedStickers(); }
+                        return;
+                    }
+                    cur = (StuckSticker)pl.userData;
+                    mode = "move";
+                    bool promoted = PromoteSticker(cur);
+                    dirty |= promoted;
+                    if (stkSelID != cur.ID || promoted) { stkSelID = cur.ID; RenderPlacedStickers(); }
+                    BringStickerToFront(cur);
+                }
+                curEl = stkCanvas.Children().FirstOrDefault(c => c.userData == cur);
+                Vector2 p = e.position, c0 = CenterOf(cur);
+                grabOff = ToBack(p) - CollectionView.Svc.GetBackPosFromSingle(cur.Position);
+                startRot = cur.Rotation;
+                startAng = AngleTo(c0, p);
+                baseDist = Mathf.Max(1f, Vector2.Distance(c0, p));
+                baseSize = cur.Size;
+                if (!blockerRegistered) {
+                    // A capture taken away (popup closed, another element grabbing) ends the gesture.
+                    stage.RegisterCallback<PointerCaptureOutEvent>(delegate { if (cur != null) Finish(); });
+                    blockerRegistered = true;
+                }
+                stage.CapturePointer(e.pointerId);
+                e.StopPropagation();
+            }
+
+            void OnMove(PointerMoveEvent e) {
+                if (cur == null || stkCanvas == null) return;
+                Vector2 p = e.position;
+                if (mode == "move") {
+                    Vector2 grid = CollectionView.Svc.GetGridPos((ToBack(p) - grabOff) * 70f);
+                    int pos = CollectionView.Svc.GetSingleGridPos(grid);
+                    if (pos == cur.Position) return;
+                    cur.Position = pos;
+                } else if (mode == "rot") {
+                    // The stored angle runs opposite to the screen's (see UpdatePlacedGeom).
+                    int rot = NormRot(startRot - (AngleTo(CenterOf(cur), p) - startAng));
+                    if (rot == cur.Rotation) return;
+                    cur.Rotation = rot;
+                } else {
+                    int size = Mathf.Clamp(Mathf.RoundToInt(baseSize * Vector2.Distance(CenterOf(cur), p) / baseDist), STK_SIZE_MIN, STK_SIZE_MAX);
+                    if (size == cur.Size) return;
+                    cur.Size = size;
+                }
+                dirty = true;
+                SyncPlacedGeom(cur);
+                e.StopPropagation();
+            }
+
+            // The gesture's result goes to the server once, on release.
+            void Finish() {
+                StuckSticker done = cur;
+                bool save = dirty;
+                cur = null; curEl = null; mode = null; dirty = false;
+                if (save && done != null) SaveStickerUITK(done);
+            }
+
+            void OnUp(PointerUpEvent e) {
+                if (cur == null) return;
+                if (stage.HasPointerCapture(e.pointerId)) stage.ReleasePointer(e.pointerId);
+                Finish();
+                e.StopPropagation();
+            }
+
+            void OnCancel(PointerCancelEvent e) {
+                if (cur == null) return;
+                if (stage.HasPointerCapture(e.pointerId)) stage.ReleasePointer(e.pointerId);
+                Finish();
+            }
     }
 }

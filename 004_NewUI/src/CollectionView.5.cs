@@ -405,6 +405,70 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         LeanTween.scale(stickerSpinT.gameObject, Vector3.one * stickerChildScale, 0.4f).setEase(LeanTweenType.easeOutBack);
     }
 
+    // The sticker picture stays square (the render texture is), as large as its zone allows.
+    void AutoSizeStkPopImg(Image img)
+    {
+        VisualElement zone = img.parent;
+        if (zone == null) return;
+        float side = Mathf.Floor(Mathf.Min(zone.resolvedStyle.width, zone.resolvedStyle.height));
+        if (float.IsNaN(side) || side <= 0f) return;
+        // Only a real change is written, so the next GeometryChangedEvent stops here.
+        if (Mathf.Approximately(img.resolvedStyle.width, side) && Mathf.Approximately(img.resolvedStyle.height, side)) return;
+        img.style.width = side;
+        img.style.height = side;
+    }
+
+    // The drag's angle turns the sticker on its vertical axis (localEulerAngles.y).
+    void ApplyStickerAngle()
+    {
+        if (stickerSpinT != null) stickerSpinT.localRotation = Quaternion.Euler(0f, stickerAngle, 0f);
+    }
+
+    // Flick of the sticker: the release move (px, last minus current x) keeps it turning at the
+    // drag's 0.45 degrees per pixel and frame, friction slows it, then it settles face front.
+    const float STICKER_SPIN_FRICTION = 2.5f;   // per second (exponential)
+    const float STICKER_SPIN_MIN = 40f;         // degrees per second under which the spin settles
+    void EndSpin1D(float releasePx)
+    {
+        Physics.Stop();
+        float w = -releasePx * 0.45f * 60f;
+        float last = Time.realtimeSinceStartup;
+        if (stickerPopup != null && Mathf.Abs(w) >= STICKER_SPIN_MIN)
+            Physics.Run(stickerPopup, () =>
+            {
+                float now = Time.realtimeSinceStartup, dt = now - last; last = now;
+                stickerAngle += w * dt;
+                w *= Mathf.Exp(-STICKER_SPIN_FRICTION * dt);
+                ApplyStickerAngle();
+                if (Mathf.Abs(w) >= STICKER_SPIN_MIN && stickerSpinT != null) return true;
+                SettleSticker();
+                return false;
+            });
+        else SettleSticker();
+    }
+
+    void SettleSticker()
+    {
+        SettleStickerRotation();
+        stickerAngle = 0f;
+    }
+
+    // The running flick of the sticker popup, one per view.
+    sealed class SpinPhysics
+    {
+        IVisualElementScheduledItem tick;
+        public bool IsRunning { get { return tick != null; } }
+        public void Stop() { if (tick != null) tick.Pause(); tick = null; }
+        // step runs every frame until it returns false or the host leaves the panel.
+        public void Run(VisualElement host, Func<bool> step)
+        {
+            Stop();
+            IVisualElementScheduledItem own = null;
+            own = tick = host.schedule.Execute(() => { if (host.panel == null || !step()) { own.Pause(); if (tick == own) tick = null; } }).Every(0);
+        }
+    }
+    readonly SpinPhysics Physics = new SpinPhysics();
+
     void SettleStickerRotation()
     {
         if (stickerSpinT == null) return;

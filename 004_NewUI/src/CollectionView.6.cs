@@ -454,13 +454,14 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         public static void HideChoice() { ChoicePopupView.Instance.Hide(); }
         public static void SitePager(VisualElement host, int page, int pages, System.Action<int> go) { MarketView.SitePager(host, page, pages, go); }
 
-        public static Dictionary<int, Sticker> Stickers { get { return StickerzHandler.Stickers; } }
+        public static Dictionary<int, Sticker> Stickers { get { return StickerzHandler.Stickers; } set { StickerzHandler.Stickers = value; } }
         public static void GetStickerz(System.Action<List<Sticker>> cb) { StickerzHandler.GetStickerz(cb); }
         public static void ApplySticker(int id, int x, int y, int rot, int size, int layer, System.Action cb) { StickerzHandler.ApplySticker(id, x, y, rot, size, layer, cb); }
         public static void UnapplySticker(int id, System.Action cb) { StickerzHandler.UnapplySticker(id, cb); }
         public static Vector2 GetGridPos(Vector2 pos) { return StickerzHandler.GetGridPos(pos); }
         public static Vector2 GetGridPosFromSingle(int pos) { return StickerzHandler.GetGridPosFromSingle(pos); }
         public static int GetSingleGridPos(Vector2 pos) { return StickerzHandler.GetSingleGridPos(pos); }
+        public static Vector2 GetGridPos(Vector2 pos) { return StickerzHandler.GetGridPos(pos); }
         public static Vector2 GetBackPosFromSingle(int pos) { return StickerzHandler.GetBackPosFromSingle(pos); }
         public static void GetShowcase(System.Action<List<ShowcaseItem>> cb) { ShowcaseHandler.GetShowcase(cb, 0, false, null); }
         public static void AddToShowcase(ShowcaseItem item, System.Action cb) { ShowcaseHandler.AddToShowcase(item, cb); }

@@ -169,7 +169,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
             NewUI.UITK.Once(row, () => row.RemoveFromClassList("dks-flash"), 900);
         }
         var thumb = NewUI.UITK.CardThumb(full, cid.Level, "dks-thumb");
-        NewUI.UITK.OnClick(thumb, () => deckbuilderUI.OnClickCharacter(full, cid.Level, cid.State));
+        NewUI.UITK.OnClick(thumb, () => Svc.InfoCard.ShowCardInfos(full, "#owned", cid.Level, cid.State));
         row.Add(thumb);
         var rar = NewUI.UITK.RarityIcon(full);
         if (rar != null) { rar.AddToClassList("dks-rar"); row.Add(rar); }
@@ -309,8 +309,16 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         opt("\uF00A", T._("Bigger cards"), () => SetColCols(uitkCols - 2));
         opt("\uF009", T._("Smaller cards"), () => SetColCols(uitkCols + 2));
         opt("\uF1DE", T._("Filters"), OpenFiltersUITK);
-        opt("\uF03A", T._("Presets"), () => OpenCollectionAUpgrade("__showPresets"));
+        opt("\uF03A", T._("Presets"), () => SwitchColTab("presets"));
         NewUI.BdTip.ShowCustom(at, T._("Options"), box);
+    }
+
+    /// <summary>Grid of n columns (2 to 14), kept in the view preference.</summary>
+    private void SetColCols(int n)
+    {
+        Presenter.SetGrid(Mathf.Clamp(n, 2, 14));
+        if (viewCycleBtn != null) viewCycleBtn.text = ViewCycleGlyph();
+        RelayoutGrid();
     }
 
     private bool UseUITK => uiDocument != null;
@@ -391,7 +399,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         if (deckStepHintShown || !isActiveAndEnabled || Svc.Spotlight == null) return;
         if (!NewUI.SpotlightTargets.TryGet("col-deck-toggle", out _)) return;
         deckStepHintShown = true;
-        Svc.Spotlight.ShowAt("col-deck-toggle", T._("Tap a card to add or remove it"));
+        Svc.Spotlight.ShowAt("col-deck-toggle", T._("Tap a card to add or remove it"), false, null);
     }
 
     /// <summary>Ensures the hidden logic hosts (FormatsUI, FiltersUI, DeckbuilderUI) exist so their

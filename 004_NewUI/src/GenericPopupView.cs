@@ -193,7 +193,7 @@ public partial class GenericPopupView : MonoBehaviour, IInit
         NewUI.UINavMng.FocusInitial(okBtn);
     }
 
-    public void Show(string title, string content, System.Action onYes, System.Action onNo, bool force = false)
+    public void Show(string title, string content, System.Action onYes, System.Action onNo = null, bool force = false)
         => Show(title, content, onYes, onNo, T._("Yes"), T._("No"), force);
 
     /// <summary>
@@ -536,6 +536,32 @@ public partial class GenericPopupView : MonoBehaviour, IInit
             // popup.
             l.RegisterCallback<UnityEngine.UIElements.Experimental.PointerUpLinkTagEvent>(e => { OnBack(); NewUI.UITK.OpenLinkTarget(e.linkID); });
         });
+    }
+
+    /// <summary>
+    /// The sheet's text. Text with sprite tags is laid out as a rich-text row whose link taps
+    /// close the sheet; plain text is one segment whose &lt;link&gt; taps go through OnLinkClicked
+    /// (Discord, missions and showcase open in the game).
+    /// </summary>
+    private void BuildContent(string content)
+    {
+        contentBox.Clear();
+        if (string.IsNullOrEmpty(content)) return;
+        string text = StripUnsupportedRichText(content);
+        if (text.Contains("<sprite"))
+        {
+            var rich = NewUI.UITK.RichText("gp-content-seg tiny center muted", text);
+            WireListLinks(rich);
+            contentBox.Add(rich);
+            return;
+        }
+        Label seg = ContentSeg(text);
+        if (_linkRx.IsMatch(text))
+        {
+            seg.pickingMode = PickingMode.Position;
+            seg.RegisterCallback<UnityEngine.UIElements.Experimental.PointerUpLinkTagEvent>(e => OnLinkClicked(e.linkID));
+        }
+        contentBox.Add(seg);
     }
 
     private static Label ContentSeg(string s)

@@ -47,7 +47,7 @@ using UR.Bootstrap;
             // toolbar
             albumToolbar = UITK.E("alb-toolbar");
             var clan = UITK.E("chip clan-chip");
-            clanChipIcon = UITK.ImgIcon("chip-img"); clan.Add(clanChipIcon);
+            clanChipIcon = UITK.ImgIcon("chip-img", null); clan.Add(clanChipIcon);
             clanChipLbl = UITK.L("chip-lbl", "—"); clan.Add(clanChipLbl);
             UITK.OnClick(clan, OpenClanSelectorUITK);
             albumToolbar.Add(clan);

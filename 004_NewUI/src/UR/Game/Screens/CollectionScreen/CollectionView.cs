@@ -23,12 +23,12 @@ using UR.Game.Screens.CollectionScreen;
             var sorts = new List<string> { T._("Clan"), T._("Name"), T._("Rarity"), T._("Power"), T._("Damages"), T._("Nb. Owned"), T._("Release date") };
             // Clamp keeps an out-of-range stored sort index from indexing past the list.
             int si = Mathf.Clamp(f.SortByIndex, 0, sorts.Count - 1);
-            siteSelects.Add(SiteSelect(sorts[si], () => Composition.OpenIndexPicker(T._("Sort By"), sorts, si,
-                i => { f.SetSortByIndex(i); Composition.Apply(); }, null, Icon.FilterArrow)));
+            siteSelects.Add(SiteSelect(sorts[si], () => Svc.Choice(T._("Sort By"), sorts, si,
+                i => { f.SetSortByIndex(i); ApplyFiltersUITK(); })));
             var dirs = new List<string> { T._("Ascending"), T._("Descending") };
             int di = f.SortByDesc ? 1 : 0;
-            siteSelects.Add(SiteSelect(dirs[di], () => Composition.OpenIndexPicker(T._("Sort By"), dirs, di,
-                i => { f.SetSortByDesc(i == 1); Composition.Apply(); }, null, Icon.FilterArrow)));
+            siteSelects.Add(SiteSelect(dirs[di], () => Svc.Choice(T._("Sort By"), dirs, di,
+                i => { f.SetSortByDesc(i == 1); ApplyFiltersUITK(); })));
             // View mode = CARDS ↔ PRO (same segmented look as the owned-state selector).
             var viewSeg = E("mks-seg");
             viewSeg.Add(Seg("\uF00A", T._("Cards"), !listView, () => SetSiteView(false)));
@@ -38,6 +38,12 @@ using UR.Game.Screens.CollectionScreen;
             var byRarity = new Dictionary<RarityConfig.RARITIES, (int, int)>();
             // Counts come from one CountCollection pass. The missing count is total minus owned.
             CountCollection(out int owned, out int total, byRarity);
+            // one rarity's chip: owned / total of that rarity; picking it shows only that rarity
+            void RarityChip(string text, string swatch, RarityConfig.RARITIES r, bool on, int only)
+            {
+                byRarity.TryGetValue(r, out var n);
+                siteRarities.Add(Chip(text, BradaRio.GetCleanNumber(n.Item1) + "/" + BradaRio.GetCleanNumber(n.Item2), swatch, on, () => SetRarity(only)));
+            }
             siteViews.Clear();
             siteViews.Add(Chip(T._("Owned"), BradaRio.GetCleanNumber(owned), null, f.OwnedIndex == 1, () => SetOwnedView(1)));
             siteViews.Add(Chip(T._("Missing"), BradaRio.GetCleanNumber(total - owned), "sw-missing", f.OwnedIndex == 2, () => SetOwnedView(2)));
@@ -48,8 +54,8 @@ using UR.Game.Screens.CollectionScreen;
             // one of them, oi is -1 and the placeholder label shows.
             int oi = System.Array.IndexOf(OtherViews, f.OwnedIndex);
             siteViews.Add(SiteSelect(oi >= 0 ? others[oi] : T._("Other views…"),
-                () => Composition.OpenIndexPicker(T._("Other Views"), others, oi,
-                    i => { f.SetSortByOwnedStates(OtherViews[i]); Composition.Apply(); }, null, Icon.FilterArrow)));
+                () => Svc.Choice(T._("Other Views"), others, oi,
+                    i => { f.SetSortByOwnedStates(OtherViews[i]); ApplyFiltersUITK(); })));
             // Rarity chips.
             siteRarities.Clear();
             // The All rarities chip lights only while all five rarity flags are on.
@@ -290,6 +296,8 @@ using UR.Game.Screens.CollectionScreen;
         {
             var row = E(sub ? "pro-tr sub" : "pro-tr");
             var card = c.Card;
+            // column i's cell, added to the row in call order (classes as in ProHeader)
+            VisualElement Cell(int i) { var td = E("pro-td " + ProCols[i]); row.Add(td); return td; }
             // The deck button goes on every row, including subrows, so single copies can be added.
             if (deckMode) // DECK stage = deck button, per-copy (subrows too)
                 Cell(0).Add(PlusBtn("cc-act cc-act-deck pro-deck", T._("Deck"), () => ToggleInDeck(uitkCards.IndexOf(c))));
@@ -311,7 +319,7 @@ using UR.Game.Screens.CollectionScreen;
                 var nc = Cell(4);
                 nc.Add(UITK.CardThumb(card, c.Level, "pro-thumb", false));
                 nc.Add(L("pro-name", card.Name));
-                OnClick(nc, () => Composition.OpenCard(c));
+                OnClick(nc, () => OpenCardSheet(c));
             }
             else { Cell(2); Cell(3); Cell(4); }
             Cell(5).Add(UITKCards.StarRow(card, c.State, c.Level, "ic-ow-stars pro-stars", "ic-ow-star"));
