@@ -23,6 +23,9 @@ public class Room : ServerObject {
 	public int IDBattleRule { get { return idBattleRule; } }
 	public int IDDeckFormat { get { return idDeckFormat; } }
 	public DeckFormat DeckFormat { get { return deckFormat; } }
+	/// <summary>0 is no bound.</summary>
+	public int MinLevel { get { return minLevel; } }
+	public int MaxLevel { get { return maxLevel; } }
 	public long StartTime { get { return startTime; } }
 	public long EndTime { get { return endTime; } }
 	public bool IsUpcoming { get { return startTime > AcuteUtils.Timestamp; } }

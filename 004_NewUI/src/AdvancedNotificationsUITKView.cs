@@ -169,7 +169,7 @@ public class AdvancedNotificationsUITKView : MonoBehaviour, IAdvancedNotificatio
     {
         // This re-runs on every geometry change, so rotation or a new safe area moves the toast
         // too.
-        root.RegisterCallback<GeometryChangedEvent>(_ =>
+        root.RegisterCallback<GeometryChangedEvent>(ev =>
         {
             UITK.GetSafeArea(root, out float topInset, out _);
             // 54 is the top bar's height and 8 is the gap. With a 44 px safe-area inset the

@@ -680,12 +680,12 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
             float baseDist = 1f, baseSize = ProPageSize;
             // All gestures are handled on the stage in the bubble phase, after the child elements
             // have received the events.
+            VisualElement stage = stkStage;
+            Vector2 grabOff = Vector2.zero;
             stkStage.RegisterCallback<PointerDownEvent>(OnDown, TrickleDown.NoTrickleDown);
             stkStage.RegisterCallback<PointerMoveEvent>(OnMove, TrickleDown.NoTrickleDown);
             stkStage.RegisterCallback<PointerUpEvent>(OnUp, TrickleDown.NoTrickleDown);
             stkStage.RegisterCallback<PointerCancelEvent>(OnCancel, TrickleDown.NoTrickleDown);
-            VisualElement stage = stkStage;
-            Vector2 grabOff = Vector2.zero;
 
             // A panel point as a position on the back (back units, y up, centre 0), and back.
             Vector2 ToBack(Vector2 p) {

@@ -461,7 +461,6 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         public static Vector2 GetGridPos(Vector2 pos) { return StickerzHandler.GetGridPos(pos); }
         public static Vector2 GetGridPosFromSingle(int pos) { return StickerzHandler.GetGridPosFromSingle(pos); }
         public static int GetSingleGridPos(Vector2 pos) { return StickerzHandler.GetSingleGridPos(pos); }
-        public static Vector2 GetGridPos(Vector2 pos) { return StickerzHandler.GetGridPos(pos); }
         public static Vector2 GetBackPosFromSingle(int pos) { return StickerzHandler.GetBackPosFromSingle(pos); }
         public static void GetShowcase(System.Action<List<ShowcaseItem>> cb) { ShowcaseHandler.GetShowcase(cb, 0, false, null); }
         public static void AddToShowcase(ShowcaseItem item, System.Action cb) { ShowcaseHandler.AddToShowcase(item, cb); }

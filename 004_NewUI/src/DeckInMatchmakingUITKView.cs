@@ -233,7 +233,7 @@ public class DeckInMatchmakingUITKView : MonoBehaviour, IDeckInMatchmakingUITKVi
             var cardInDeck = visibleCard;
             UITK.OnClick(cell, () => Presenter.OpenCard(cardInDeck));
             grid.Add(cell);
-            stage3D.Add(cell, new CardInCollection(c, visibleCard.Level, visibleCard.State), small: false, locked: false, silhouette: false, greyed: false);
+            stage3D.Add(cell, new CardInCollection(c, visibleCard.Level, visibleCard.State));
         }
         // Ticks start only after every cell has been added to the stage.
         if (render3d) stage3D.StartTick(root);

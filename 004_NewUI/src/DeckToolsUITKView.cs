@@ -564,7 +564,7 @@ public class DeckToolsUITKView : MonoBehaviour, IDeckToolsUITKViewCompositionHos
         sheet.Add(pinned);
         // The pinned bar's bottom padding is recomputed on every layout change: 12 plus the bottom
         // safe-area inset, for example 12 + 34 = 46.
-        root.RegisterCallback<GeometryChangedEvent>(_ =>
+        root.RegisterCallback<GeometryChangedEvent>(ev =>
         {
             NewUI.UITK.GetSafeArea(root, out _, out float bottomInset);
             pinned.style.paddingBottom = 12f + bottomInset;

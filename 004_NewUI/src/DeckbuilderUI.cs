@@ -80,7 +80,7 @@ public class DeckbuilderUI : MonoBehaviour
             Vector2 pos = saveBtn != null
                 ? RectTransformUtility.WorldToScreenPoint(Collection.CollectionCamera, saveBtn.transform.position)
                 : new Vector2(Screen.width / 2f, Screen.height / 2f);
-            GenericFXsUI.Instance.SpawnFadingText(T._("Deck Saved!"), true, GenericFXsUI.TEXT_COLOR.INCREASE, pos);
+            GenericFXsUI.Instance.SpawnFadingText(T._("Deck Saved!"), true, GenericFXsUI.TEXT_COLOR.INCREASE, pos, 1f);
         }
 
         public void ShowOwnedCardInfo(CardUIPrefab c) =>

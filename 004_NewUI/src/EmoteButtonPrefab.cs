@@ -44,7 +44,7 @@ public class EmoteButtonPrefab : MonoBehaviour
                 {
                     //Local display
                     TeamBattleMatchmakingView.Instance.TeamEmotesUI.StartCooldown();
-                    TeamBattleMatchmakingView.Instance.TeamEmotesUI.ShowEmote(emote, isSelf: false);
+                    TeamBattleMatchmakingView.Instance.TeamEmotesUI.ShowEmote(emote, false, false);
                     TeamBattleMatchmakingView.Instance.TeamEmotesUI.HideEmotesLayout();
 
                     //Send to members
@@ -64,7 +64,7 @@ public class EmoteButtonPrefab : MonoBehaviour
                 {
                     //Local display
                     TeamBattlePicksAndBansView.Instance.TeamEmotesUI.StartCooldown();
-                    TeamBattlePicksAndBansView.Instance.TeamEmotesUI.ShowEmote(emote, isSelf: false);
+                    TeamBattlePicksAndBansView.Instance.TeamEmotesUI.ShowEmote(emote, false, false);
                     TeamBattlePicksAndBansView.Instance.TeamEmotesUI.HideEmotesLayout();
 
                     //Send to members
@@ -82,7 +82,7 @@ public class EmoteButtonPrefab : MonoBehaviour
                     {
                         //Local display
                         BattleScene.Instance.TeamMateInBattleUI.TeamEmotesUI.StartCooldown();
-                        BattleScene.Instance.TeamMateInBattleUI.TeamEmotesUI.ShowEmote(emote, isSelf: false, true);
+                        BattleScene.Instance.TeamMateInBattleUI.TeamEmotesUI.ShowEmote(emote, false, true);
                         BattleScene.Instance.TeamMateInBattleUI.TeamEmotesUI.HideEmotesLayout();
 
                         //Send to members

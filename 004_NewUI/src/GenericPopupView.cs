@@ -232,7 +232,7 @@ public partial class GenericPopupView : MonoBehaviour, IInit
     }
 
     public void Show(string title, string content, string placeholder, System.Action<string> onValidate,
-        System.Action onCancel, bool password = false, bool force = false,
+        System.Action onCancel = null, bool password = false, bool force = false,
         bool bigInput = false, string initialValue = null)
     {
         if (!built)

@@ -284,7 +284,7 @@ public class IleCertificateUITKView : MonoBehaviour, IIleCertificateUITKViewComp
             cardRT.Create();
         }
         InfoCardView.Instance.BeginUITKRender(cardRT);
-        InfoCardView.Instance.PrepareCardForUITK(presenter.Card, presenter.Level, "i", automatedCardVisuals: false);
+        InfoCardView.Instance.PrepareCardForUITK(presenter.Card, presenter.Level, "i", false);
         cardImg.image = cardRT;
         cardImg.style.backgroundImage = StyleKeyword.None;
         threeDActive = true;

@@ -1864,7 +1864,7 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
             // EvoClintzCost splits the need into the XP still missing and the clintz covering the
             // rest. missing is filled through ref.
             clintzCost = InfoCardPresenter.EvoClintzCost(needed, InfoServices.Player.XPReserve.CurrentXP,
-                InfoServices.ClientParameters.ClintzFor100CharacterXP, ref missing);
+                InfoServices.ClientParameters.ClintzFor100CharacterXP, out missing);
             string cost = "\uF890 " + BradaRio.GetCleanNumber(missing) + " XP";
             if (clintzCost > 0)
             {

@@ -24,11 +24,11 @@ using UR.Game.Screens.CollectionScreen;
             // Clamp keeps an out-of-range stored sort index from indexing past the list.
             int si = Mathf.Clamp(f.SortByIndex, 0, sorts.Count - 1);
             siteSelects.Add(SiteSelect(sorts[si], () => Svc.Choice(T._("Sort By"), sorts, si,
-                i => { f.SetSortByIndex(i); ApplyFiltersUITK(); })));
+                i => { f.SetSort(i, f.SortByDesc); ApplyFiltersUITK(); })));
             var dirs = new List<string> { T._("Ascending"), T._("Descending") };
             int di = f.SortByDesc ? 1 : 0;
             siteSelects.Add(SiteSelect(dirs[di], () => Svc.Choice(T._("Sort By"), dirs, di,
-                i => { f.SetSortByDesc(i == 1); ApplyFiltersUITK(); })));
+                i => { f.SetSort(f.SortByIndex, i == 1); ApplyFiltersUITK(); })));
             // View mode = CARDS ↔ PRO (same segmented look as the owned-state selector).
             var viewSeg = E("mks-seg");
             viewSeg.Add(Seg("\uF00A", T._("Cards"), !listView, () => SetSiteView(false)));
@@ -55,7 +55,7 @@ using UR.Game.Screens.CollectionScreen;
             int oi = System.Array.IndexOf(OtherViews, f.OwnedIndex);
             siteViews.Add(SiteSelect(oi >= 0 ? others[oi] : T._("Other views…"),
                 () => Svc.Choice(T._("Other Views"), others, oi,
-                    i => { f.SetSortByOwnedStates(OtherViews[i]); ApplyFiltersUITK(); })));
+                    i => { f.SetOwnedIndex(OtherViews[i]); ApplyFiltersUITK(); })));
             // Rarity chips.
             siteRarities.Clear();
             // The All rarities chip lights only while all five rarity flags are on.
