@@ -454,7 +454,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         public static void HideChoice() { ChoicePopupView.Instance.Hide(); }
         public static void SitePager(VisualElement host, int page, int pages, System.Action<int> go) { MarketView.SitePager(host, page, pages, go); }
 
-        public static Dictionary<int, Sticker> Stickers { get { return StickerzHandler.Stickers; } }
+        public static Dictionary<int, Sticker> Stickers { get { return StickerzHandler.Stickers; } set { StickerzHandler.Stickers = value; } }
         public static void GetStickerz(System.Action<List<Sticker>> cb) { StickerzHandler.GetStickerz(cb); }
         public static void ApplySticker(int id, int x, int y, int rot, int size, int layer, System.Action cb) { StickerzHandler.ApplySticker(id, x, y, rot, size, layer, cb); }
         public static void UnapplySticker(int id, System.Action cb) { StickerzHandler.UnapplySticker(id, cb); }
