@@ -253,7 +253,7 @@ namespace NewUI
         }
 
         /// <summary>Run an action after delayMs, once. Returns the scheduled item.</summary>
-        public static IVisualElementScheduledItem Once(this VisualElement ve, Action action, long delayMs = 0) => UiKit.Once(ve, action, delayMs);
+        public static IVisualElementScheduledItem Once(VisualElement ve, Action action, long delayMs = 0) => UiKit.Once(ve, action, delayMs);
         /// <summary>Fade a list row out and remove it afterwards. Kept as the named entry point; the shared kit helper carries the fade itself.</summary>
         public static void FadeCutRow(VisualElement row) => UiKit.FadeCutRow(row);
         /// <summary>
