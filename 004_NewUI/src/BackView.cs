@@ -5,6 +5,7 @@ using UR.Game.Screens.BackButton;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UIElements;
+using UR;
 
 /// <summary>
 /// Gold back FAB. Own UIDocument in a persistent overlay host above the active

@@ -338,11 +338,11 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         var cell = new VisualElement();
         cell.style.position = Position.Absolute;
         cell.pickingMode = PickingMode.Position;
-        cell.MakeNavigable();
+        UITK.MakeNavigable(cell);
         // A press on the cell itself clears any press left over from the action strip.
         cell.RegisterCallback<PointerDownEvent>(_ => cellButtonPress = false, TrickleDown.TrickleDown);
         // A long press opens the card sheet.
-        cell.OnLongPress(() =>
+        UITK.OnLongPress(cell, () =>
         {
             if (cell.userData is not int i || i < 0 || i >= uitkCards.Count) return;
             longPressed = true;
@@ -363,7 +363,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
 
         var cc = uitkCards[i];
         var navKey = cc.Card != null ? "card:" + cc.Card.ID : null;
-        cell.SetNavKey(navKey);
+        UITK.SetNavKey(cell, navKey);
         if (listView)
         {
             cell.AddToClassList("cl-row");

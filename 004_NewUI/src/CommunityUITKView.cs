@@ -10,6 +10,7 @@ using NewUI;
 using UR.Bootstrap;
 using UR.Game.Screens;
 using UR.Game.Screens.CommunityHub;
+using UR;
 
 /// <summary>
 /// The Community view on UI Toolkit. On a phone it is a sheet with one list of people:

@@ -5,6 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Events;
 using UR.Game.Screens;
 using UR.Game.Screens.DragPopup;
+using UR;
 
 /// <summary>
 /// Popup that slides in from below, can be dragged down to dismiss, and closes on Escape; show,

@@ -8,6 +8,7 @@ using DG.Tweening;
 using UnityEngine.UIElements;
 using UR.Game.Screens;
 using UR.Game.Screens.Intro;
+using UR;
 
 /// <summary>
 /// UITK logo intro; the presenter drives timing and fades, and this view owns the temporary

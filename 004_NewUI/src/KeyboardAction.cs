@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
+using UR;
 
 /// <summary>
 /// Inspector-configured key binding that is registered with KeyboardMng only while this component
