@@ -309,11 +309,11 @@ public static class BreakingPointUITKView
         bar.Add(body);
 
         var cta = locked ? UITK.L("fa ba-btn bp-lock-ic", "\uf023") : UITK.L("ba-btn", T._("Go ›"));
-        UITK.OnClick(cta, OnTap);
+        cta.OnClick(OnTap);
         bar.Add(cta);
         // The button and the whole bar both call OnTap, so a tap anywhere on the encart acts the
         // same.
-        UITK.OnClick(bar, OnTap);
+        bar.OnClick(OnTap);
         return bar;
     }
 
@@ -339,7 +339,7 @@ public static class BreakingPointUITKView
         else if (Presenter.EndsIn(bp, false) != null) foot.Add(Line(Presenter.EndsIn(bp, false), "ev-cta bot-cta"));
         else foot.Add(UITK.L("ev-cta bot-cta", T._("Go") + " ›"));
         card.Add(foot);
-        UITK.OnClick(card, OnTap);
+        card.OnClick(OnTap);
         return card;
     }
 
@@ -357,7 +357,7 @@ public static class BreakingPointUITKView
             var block = BreakingPointUITKView.SiteBlock(bp);
             // The site block may be null when the state has none, so the tap is hooked up only if
             // a block was built.
-            if (block != null) UITK.OnClick(block, BreakingPointUITKView.OnTap);
+            if (block != null) block.OnClick(BreakingPointUITKView.OnTap);
             return block;
         }
     }

@@ -338,11 +338,11 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         var cell = new VisualElement();
         cell.style.position = Position.Absolute;
         cell.pickingMode = PickingMode.Position;
-        UITK.MakeNavigable(cell);
+        cell.MakeNavigable();
         // A press on the cell itself clears any press left over from the action strip.
         cell.RegisterCallback<PointerDownEvent>(_ => cellButtonPress = false, TrickleDown.TrickleDown);
         // A long press opens the card sheet.
-        UITK.OnLongPress(cell, () =>
+        cell.OnLongPress(() =>
         {
             if (cell.userData is not int i || i < 0 || i >= uitkCards.Count) return;
             longPressed = true;
@@ -363,7 +363,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
 
         var cc = uitkCards[i];
         var navKey = cc.Card != null ? "card:" + cc.Card.ID : null;
-        UITK.SetNavKey(cell, navKey);
+        cell.SetNavKey(navKey);
         if (listView)
         {
             cell.AddToClassList("cl-row");
