@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using NewUI;
-using R3;
 using UR.Game.Screens;
 using UR.Game.Screens.CollectionScreen;
 using UnityEngine;
