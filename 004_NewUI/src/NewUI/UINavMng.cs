@@ -41,7 +41,7 @@ namespace NewUI
         }
 
         static readonly List<VisualElement> modals = new List<VisualElement>();
-        static VisualElement ring;
+        static VisualElement ring, initial;
         static string lastKey;
         readonly List<INavScope> scopes = new List<INavScope>();
         INavScope activeScope;
@@ -86,11 +86,13 @@ namespace NewUI
 
         public static void ReleaseModal(VisualElement panel) => modals.Remove(panel);
 
-        /// <summary>The first focus of a screen just shown: the preferred element once laid out
-        /// (typing fields get it on desktop only, so no touch keyboard pops up unasked).</summary>
+        /// <summary>The first focus of a screen just shown: the preferred element once laid out.
+        /// Typing fields get it on desktop only, so no touch keyboard pops up unasked; other
+        /// elements get it at once while navigating, else with the first navigation key.</summary>
         public static void FocusInitial(VisualElement preferred)
         {
             if (preferred == null) return;
+            initial = preferred;
             preferred.schedule.Execute(() =>
             {
                 if (preferred.panel == null || !Shown(preferred)) return;
@@ -203,7 +205,12 @@ namespace NewUI
             if (Input.GetKeyDown(KeyCode.JoystickButton0)) { submit = true; pad = true; }
             if (IsEditing || (dir == default && !submit)) return;
             GamepadActive = pad;
-            if (!NavMode) { NavMode = true; if (Focused() == null) { Focus(First(Front())); return; } }
+            if (!NavMode)
+            {
+                NavMode = true;
+                bool fresh = initial != null && initial.panel != null && Shown(initial);
+                if (fresh || Focused() == null) { Focus(fresh ? initial : First(Front())); initial = null; return; }
+            }
             if (dir != default) Move(dir);
             else Submit();
         }
