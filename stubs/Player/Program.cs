@@ -45,6 +45,7 @@ namespace Player
                 Console.WriteLine("> " + line);
                 if (!Run(line)) break;
             }
+            Application.Quit();
             return 0;
         }
 
@@ -74,17 +75,35 @@ namespace Player
                 }
         }
 
+        // As the engine loads a scene: every object is made first, then they wake, so an Awake finds the whole scene.
         static void Build((string name, string[] components)[] roots)
         {
+            var made = new List<GameObject>();
             foreach (var (name, components) in roots)
             {
                 var go = new GameObject(name);
                 go.SetActive(false);
-                foreach (var typeName in components)
+                foreach (var typeName in components.Where(n => !n.Contains('=')))
                 {
-                    var t = game.GetType(typeName) ?? typeof(GameObject).Assembly.GetType(typeName);
+                    var t = Type(typeName);
                     if (t == null) { Console.Error.WriteLine($"[player] scene object {name}: no component {typeName} in this build"); continue; }
                     go.AddComponent(t);
+                }
+                // "Owner.field=Type": the asset's child object named as the field, holding a Type (or just the object), or an asset (a ScriptableObject)
+                foreach (var (owner, field, typeName) in components.Where(n => n.Contains('='))
+                    .Select(n => n.Split('.', 2)).Select(p => (p[0], p[1].Split('=')[0], p[1].Split('=')[1])))
+                {
+                    var type = typeName == "GameObject" ? null : Type(typeName);
+                    object value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : null;
+                    if (value == null)
+                    {
+                        var child = new GameObject(field);
+                        child.transform.SetParent(go.transform, false);
+                        value = type == null ? child : child.AddComponent(type);
+                    }
+                    var c = go.GetComponents<MonoBehaviour>().First(m => m.GetType().Name == owner);
+                    for (var t = c.GetType(); t != null; t = t.BaseType)
+                        t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)?.SetValue(c, value);
                 }
                 // the serialized references the asset would hold: a UIDocument field gets the object's own document
                 var doc = go.GetComponent<UIDocument>();
@@ -92,9 +111,12 @@ namespace Player
                     for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
                         foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                             if (f.FieldType == typeof(UIDocument) && f.GetValue(c) == null && doc != null) f.SetValue(c, doc);
-                go.SetActive(true);
+                made.Add(go);
             }
+            foreach (var go in made) go.SetActive(true);
         }
+
+        static Type Type(string name) => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
 
         /// <summary>Runs one frame, pacing the loop at about 60 frames a second of real time.</summary>
         public static void Frame()

@@ -6,7 +6,9 @@ namespace Player
     {
         public const string First = "Boot";
 
-        /// <summary>Scene name, then its root objects: the object's name and its components' type names.</summary>
+        /// <summary>Scene name, then its root objects: the object's name and its components' type names; an entry
+        /// "Owner.field=Type" is the asset's child object named as the field, holding a Type ("GameObject": just the object; a ScriptableObject type: an empty asset),
+        /// set in the Owner component's serialized field.</summary>
         public static readonly (string scene, (string name, string[] components)[] roots)[] All =
         {
             (First, new[]
@@ -20,7 +22,15 @@ namespace Player
                     "NotificationsMng", "NewsMng", "RankingsMng", "OnboardingMng", "PopupsMng", "TourneyMng", "MemoryMng",
                     "SpotMng", "ParallaxMng", "SecureWebMng", "UR.KeyboardMng", "BattleMng", "BattleRulesMng", "ClansDB",
                     "StickersDB", "ClubChatMng", "DaytimeMng", "FirebaseMng",
+                    "SoundMng.sfxSource=AudioSource", "SoundMng.ambiencesSource=AudioSource", "SoundMng.packOpeningSource=AudioSource",
+                    "SoundMng.weathersSource=AudioSource", "SoundMng.musicsSource=AudioSource", "SoundMng.soundDB=SoundDB",
                 }),
+                // the first scene's views, kept with it: each on its own object with its document
+                ("FirstLoading", new[] { "UnityEngine.UIElements.UIDocument", "FirstLoadingView" }),
+                ("Transition", new[] { "UnityEngine.UIElements.UIDocument", "TransitionView" }),
+                ("GenericPopup", new[] { "UnityEngine.UIElements.UIDocument", "GenericPopupView" }),
+                ("SystemDialogs", new[] { "UnityEngine.UIElements.UIDocument", "SystemDialogsUITKView" }),
+                ("SettingsButtons", new[] { "SettingsButtonsView" }),
             }),
             ("SceneHop", new (string, string[])[0]),
             ("Login", new[] { ("LoginScene", new[] { "UnityEngine.UIElements.UIDocument", "LoginScene" }) }),

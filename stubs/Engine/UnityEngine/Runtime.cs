@@ -88,7 +88,13 @@ namespace UnityEngine
             UrlOpened?.Invoke(url);
         }
         public static void Quit() => Quit(0);
-        public static void Quit(int exitCode) { QuitRequested = true; quitting?.Invoke(); }
+        public static void Quit(int exitCode)
+        {
+            if (QuitRequested) return;
+            QuitRequested = true;
+            foreach (var o in StandIn.EngineLoop.AllObjects(true).OfType<MonoBehaviour>()) StandIn.EngineLoop.Send(o, "OnApplicationQuit", null);
+            quitting?.Invoke();
+        }
         internal static void Log(string condition, string stack, LogType type) => logMessageReceived?.Invoke(condition, stack, type);
     }
 
