@@ -23,7 +23,7 @@ namespace Player
                     "SpotMng", "ParallaxMng", "SecureWebMng", "UR.KeyboardMng", "BattleMng", "BattleRulesMng", "ClansDB",
                     "StickersDB", "ClubChatMng", "DaytimeMng", "FirebaseMng",
                     "SoundMng.sfxSource=AudioSource", "SoundMng.ambiencesSource=AudioSource", "SoundMng.packOpeningSource=AudioSource",
-                    "SoundMng.weathersSource=AudioSource", "SoundMng.musicsSource=AudioSource", "SoundMng.soundDB=SoundDB",
+                    "SoundMng.weathersSource=AudioSource", "SoundMng.musicsSource=AudioSource", "SoundMng.soundDB=SoundDB", "PopupsMng.profileView=ProfileView",
                 }),
                 // the first scene's views, kept with it: each on its own object with its document
                 ("FirstLoading", new[] { "UnityEngine.UIElements.UIDocument", "FirstLoadingView" }),
@@ -31,6 +31,7 @@ namespace Player
                 ("GenericPopup", new[] { "UnityEngine.UIElements.UIDocument", "GenericPopupView" }),
                 ("SystemDialogs", new[] { "UnityEngine.UIElements.UIDocument", "SystemDialogsUITKView" }),
                 ("SettingsButtons", new[] { "SettingsButtonsView" }),
+                ("ClintCityPass", new[] { "ClintCityPassView" }),
             }),
             ("SceneHop", new (string, string[])[0]),
             ("Login", new[] { ("LoginScene", new[] { "UnityEngine.UIElements.UIDocument", "LoginScene" }) }),
