@@ -416,6 +416,8 @@ public class LightRewardsView : MonoBehaviour, ILightRewardsViewCompositionHost,
         popup.Hide(false);
     }
 
+    void Awake() => Init();
+
     public void Init()
     {
         // Each scene instance registers itself in the static slot that matches its orientation,

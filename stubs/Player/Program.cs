@@ -55,6 +55,8 @@ namespace Player
             game = typeof(Data).Assembly;
             foreach (var (scene, roots) in Scenes.All)
                 SceneManager.Register(scene, () => Build(roots));
+            foreach (var (path, active, components) in Scenes.Prefabs)
+                Resources.Register(path, () => EngineLoop.AsPrefab(Make(path.Substring(path.LastIndexOf('/') + 1), components), active));
             RunHooks(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                      RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
             SceneManager.LoadScene(Scenes.First);
@@ -78,42 +80,45 @@ namespace Player
         // As the engine loads a scene: every object is made first, then they wake, so an Awake finds the whole scene.
         static void Build((string name, string[] components)[] roots)
         {
-            var made = new List<GameObject>();
-            foreach (var (name, components) in roots)
-            {
-                var go = new GameObject(name);
-                go.SetActive(false);
-                foreach (var typeName in components.Where(n => !n.Contains('=')))
-                {
-                    var t = Type(typeName);
-                    if (t == null) { Console.Error.WriteLine($"[player] scene object {name}: no component {typeName} in this build"); continue; }
-                    go.AddComponent(t);
-                }
-                // "Owner.field=Type": the asset's child object named as the field, holding a Type (or just the object), or an asset (a ScriptableObject)
-                foreach (var (owner, field, typeName) in components.Where(n => n.Contains('='))
-                    .Select(n => n.Split('.', 2)).Select(p => (p[0], p[1].Split('=')[0], p[1].Split('=')[1])))
-                {
-                    var type = typeName == "GameObject" ? null : Type(typeName);
-                    object value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : null;
-                    if (value == null)
-                    {
-                        var child = new GameObject(field);
-                        child.transform.SetParent(go.transform, false);
-                        value = type == null ? child : child.AddComponent(type);
-                    }
-                    var c = go.GetComponents<MonoBehaviour>().First(m => m.GetType().Name == owner);
-                    for (var t = c.GetType(); t != null; t = t.BaseType)
-                        t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)?.SetValue(c, value);
-                }
-                // the serialized references the asset would hold: a UIDocument field gets the object's own document
-                var doc = go.GetComponent<UIDocument>();
-                foreach (var c in go.GetComponents<MonoBehaviour>())
-                    for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                        foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            if (f.FieldType == typeof(UIDocument) && f.GetValue(c) == null && doc != null) f.SetValue(c, doc);
-                made.Add(go);
-            }
+            var made = roots.Select(r => Make(r.name, r.components)).ToList();
             foreach (var go in made) go.SetActive(true);
+        }
+
+        /// <summary>An inactive object with its components and the serialized references its asset would hold.</summary>
+        static GameObject Make(string name, string[] components)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            foreach (var typeName in components.Where(n => !n.Contains('=')))
+            {
+                var t = Type(typeName);
+                if (t == null) { Console.Error.WriteLine($"[player] scene object {name}: no component {typeName} in this build"); continue; }
+                go.AddComponent(t);
+            }
+            // "Owner.field=Type": the asset's child object named as the field, holding a Type (or just the object; a GameObject field gets the object), or an asset (a ScriptableObject)
+            foreach (var (owner, field, typeName) in components.Where(n => n.Contains('='))
+                .Select(n => n.Split('.', 2)).Select(p => (p[0], p[1].Split('=')[0], p[1].Split('=')[1])))
+            {
+                var type = typeName == "GameObject" ? null : Type(typeName);
+                object value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : null;
+                if (value == null)
+                {
+                    var child = new GameObject(field);
+                    child.transform.SetParent(go.transform, false);
+                    value = type == null ? child : type == typeof(Transform) ? child.transform : child.AddComponent(type);
+                }
+                var c = go.GetComponents<MonoBehaviour>().First(m => m.GetType().Name == owner);
+                for (var t = c.GetType(); t != null; t = t.BaseType)
+                    if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f)
+                        f.SetValue(c, f.FieldType == typeof(GameObject) && value is Component k ? k.gameObject : value);
+            }
+            // the serialized references the asset would hold: a UIDocument field gets the object's own document
+            var doc = go.GetComponent<UIDocument>();
+            foreach (var c in go.GetComponents<MonoBehaviour>())
+                for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (f.FieldType == typeof(UIDocument) && f.GetValue(c) == null && doc != null) f.SetValue(c, doc);
+            return go;
         }
 
         static Type Type(string name) => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);

@@ -32,12 +32,28 @@ namespace Player
                 ("SystemDialogs", new[] { "UnityEngine.UIElements.UIDocument", "SystemDialogsUITKView" }),
                 ("SettingsButtons", new[] { "SettingsButtonsView" }),
                 ("ClintCityPass", new[] { "ClintCityPassView" }),
+                ("LightRewards", new[] { "UnityEngine.UIElements.UIDocument", "LightRewardsView", "LightRewardsView.rewardsLayout=Transform" }),
             }),
             ("SceneHop", new (string, string[])[0]),
             ("Login", new[] { ("LoginScene", new[] { "UnityEngine.UIElements.UIDocument", "LoginScene" }) }),
-            ("Home", new[] { ("HomeScene", new[] { "HomeScene" }) }),
+            ("Home", new[] { ("HomeScene", new[] { "HomeScene",
+                "HomeScene.homeBackground=SpriteRenderer", "HomeScene.homeBackground2=SpriteRenderer", "HomeScene.homeBackground3=SpriteRenderer",
+                "HomeScene.soloBgMask=GameObject", "HomeScene.multiplayerBgMask=GameObject", "HomeScene.playBackground=GameObject",
+                "HomeScene.riftBackground=GameObject", "HomeScene.missionsBackground=GameObject", "HomeScene.shopBackground=GameObject",
+                "HomeScene.bricksBackground=GameObject" }) }),
             ("Fight", new[] { ("BattleScene", new[] { "BattleScene" }) }),
             ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
+        };
+
+        /// <summary>The prefabs under Resources, by path: whether the asset's root is active, and its components (as above).</summary>
+        public static readonly (string path, bool active, string[] components)[] Prefabs =
+        {
+            ("Views/Popup-View-Rewards", false, new[] { "UnityEngine.UIElements.UIDocument", "RewardsView", "RewardsView.rewardsLayout=Transform" }),
+            ("Views/Profile", true, new[] { "UnityEngine.UIElements.UIDocument", "ProfileUITKView" }),
+            ("Views/DeckTools", true, new[] { "UnityEngine.UIElements.UIDocument", "DeckToolsUITKView" }),
+            ("Views/IleCertificate", true, new[] { "UnityEngine.UIElements.UIDocument", "IleCertificateUITKView" }),
+            ("Views/DeckInMatchmaking", true, new[] { "UnityEngine.UIElements.UIDocument", "DeckInMatchmakingUITKView" }),
+            ("Views/Popup-View-TrainingLoading", true, new[] { "UnityEngine.UIElements.UIDocument", "TrainingLoadingView" }),
         };
     }
 }

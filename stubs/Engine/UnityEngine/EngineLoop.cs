@@ -148,6 +148,14 @@ namespace UnityEngine.StandIn
         }
 
         /// <summary>Instantiate: copies a hierarchy (or a plain asset); references inside it point to the copies.</summary>
+        /// <summary>Makes an object built inactive into a prefab: out of every scene, never woken, active or not as the asset is.</summary>
+        public static GameObject AsPrefab(GameObject go, bool active)
+        {
+            foreach (var t in go.GetComponentsInChildren<Transform>(true)) objects.Remove(t.gameObject);
+            go.activeSelfValue = active;
+            return go;
+        }
+
         internal static Object Clone(Object original, Transform parent)
         {
             if (original is GameObject g) return CloneHierarchy(g, parent);

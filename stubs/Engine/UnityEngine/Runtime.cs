@@ -181,9 +181,15 @@ namespace UnityEngine
     /// <summary>The project ships no assets here: loads find nothing, and callers handle null.</summary>
     public static partial class Resources
     {
-        public static T Load<T>(string path) where T : Object => null;
-        public static Object Load(string path) => null;
-        public static Object Load(string path, Type systemTypeInstance) => null;
+        // The assets under Resources, by path: the driver (stubs/Player) registers how each is made, and it is made once,
+        // on its first load. A prefab is an object outside every scene that never wakes; Instantiate makes the live copies.
+        static readonly Dictionary<string, Func<Object>> makers = new Dictionary<string, Func<Object>>();
+        static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        public static void Register(string path, Func<Object> make) { makers[path] = make; assets.Remove(path); }
+        public static T Load<T>(string path) where T : Object => Load(path) as T;
+        public static Object Load(string path)
+            => path == null ? null : assets.TryGetValue(path, out var a) ? a : makers.TryGetValue(path, out var make) ? assets[path] = make() : null;
+        public static Object Load(string path, Type systemTypeInstance) => Load(path) is Object o && systemTypeInstance.IsInstanceOfType(o) ? o : null;
         public static ResourceRequest LoadAsync<T>(string path) where T : Object { var r = new ResourceRequest(); r.Complete(); return r; }
         public static ResourceRequest LoadAsync(string path) { var r = new ResourceRequest(); r.Complete(); return r; }
         public static T[] LoadAll<T>(string path) where T : Object => Array.Empty<T>();
