@@ -1,0 +1,78 @@
+extern alias PlayerStub;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
+using Xunit;
+using Driver = PlayerStub::Player.Program;
+
+namespace Game.Tests
+{
+    /// <summary>The start job: the program's own start (the Player's Start and frames) against the server's stand-in.</summary>
+    public class StartTests
+    {
+        static string DataDir()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "GameServer", "data"))) return Path.Combine(d.FullName, "stubs", "GameServer", "data");
+            throw new DirectoryNotFoundException("stubs/GameServer/data");
+        }
+
+        // Runs frames until the element shows, within the time limit.
+        static VisualElement Await(Func<VisualElement> find, DateTime limit, string what)
+        {
+            VisualElement e;
+            while ((e = find()) == null && DateTime.UtcNow < limit) Driver.Frame();
+            Assert.True(e != null, what + " did not show in time");
+            return e;
+        }
+
+        [Fact]
+        public void AGuestSignsInAndReachesHome()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var log = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(log));
+            var server = GameServer.Program.Build(url, DataDir());
+            server.StartAsync().Wait();
+            try
+            {
+                Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, url);
+                typeof(ServerConfig).GetField("baseUrl", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
+                var limit = DateTime.UtcNow.AddSeconds(90);
+
+                Driver.Start();
+                UIInput.Click(Await(() => Driver.Find("PLAY AS GUEST"), limit, "the login screen"));
+                UIInput.Click(Await(() => Driver.Find("I agree"), limit, "the terms of use"));
+                var name = Await(() => UIBootstrapName(), limit, "the top bar with the player's name");
+
+                Assert.Equal("Home", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.Equal("Guest4201", ((Label)name).text);
+                Assert.Contains("[server] auth.register", log.ToString());
+                Assert.Contains("[server] general.initPlayer", log.ToString());
+            }
+            finally
+            {
+                server.StopAsync().Wait();
+                Console.SetOut(console);
+            }
+        }
+
+        // The player's name in the top bar of Home (mounted by UIBootstrap as TopBarManager).
+        static VisualElement UIBootstrapName()
+        {
+            var bar = UR.Bootstrap.UIBootstrap.Mounted("TopBarManager")?.GetComponent<UIDocument>();
+            return bar == null ? null : bar.rootVisualElement.Query<Label>(className: "nm").ToList().FirstOrDefault(l => !string.IsNullOrEmpty(l.text));
+        }
+    }
+}
