@@ -3,7 +3,7 @@
 // frames, takes the user's input from a script file or standard input, and prints the screen.
 //
 // Commands, one a line:  click <name|class|text>   type <field name|label> <text>   key <KeyCode>
-//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print   quit   # comment
+//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document]   quit   # comment
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -137,7 +137,7 @@ namespace Player
             switch (parts[0])
             {
                 case "quit": return false;
-                case "print": Console.Write(Screen()); return true;
+                case "print": Console.Write(Screen(arg)); return true;
                 case "wait":
                     if (arg.EndsWith("s") && float.TryParse(arg.TrimEnd('s'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var secs))
                     { var end = DateTime.UtcNow.AddSeconds(secs); while (DateTime.UtcNow < end && !Application.QuitRequested) Frame(); }
@@ -213,11 +213,12 @@ namespace Player
                 ?? shown.FirstOrDefault(e => e.ClassListContains(what));
         }
 
-        /// <summary>The UI Toolkit tree of every live document: names, classes, texts, and what is hidden.</summary>
-        public static string Screen()
+        /// <summary>The UI Toolkit tree of every live document (or of those whose object's name holds the filter):
+        /// names, classes, texts, and what is hidden.</summary>
+        public static string Screen(string filter = "")
         {
             var sb = new StringBuilder();
-            foreach (var doc in UIDocument.Live.Where(d => d.isActiveAndEnabled))
+            foreach (var doc in UIDocument.Live.Where(d => d.isActiveAndEnabled && d.gameObject.name.Contains(filter ?? "")))
             {
                 sb.AppendLine($"== {doc.gameObject.name} ({SceneManager.GetActiveScene().name})");
                 Dump(doc.rootVisualElement, 1, sb);
