@@ -618,6 +618,10 @@ namespace UnityEngine.UIElements
         private InlineStyle S => E.inlineStyle;
         private float Len(string n, float basis = 0, float def = 0) => S.TryGet<StyleLength>(n, out var l) ? l.value.Resolve(basis) : def;
         private float Flt(string n, float def = 0) => S.TryGet<StyleFloat>(n, out var f) ? f.value : def;
+        // inherited like the other text styles
+        FontDefinition unityFontDefinition => S.TryGet<StyleFontDefinition>("unityFontDefinition", out var f) ? f.value : E.hierarchy.parent?.resolvedStyle.unityFontDefinition ?? default;
+        float letterSpacing => S.TryGet<StyleLength>("letterSpacing", out var l) ? l.value.Resolve(0) : E.hierarchy.parent?.resolvedStyle.letterSpacing ?? 0f;
+        float wordSpacing => S.TryGet<StyleLength>("wordSpacing", out var l) ? l.value.Resolve(0) : E.hierarchy.parent?.resolvedStyle.wordSpacing ?? 0f;
         private Color Col(string n, Color def) => S.TryGet<StyleColor>(n, out var c) ? c.value : def;
         private T En<T>(string n, T def) where T : struct, IConvertible => S.TryGet<StyleEnum<T>>(n, out var e) ? e.value : def;
         private float ParentWidth => E.hierarchy.parent?.layout.width ?? Screen.width;

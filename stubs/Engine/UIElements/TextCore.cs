@@ -10,6 +10,7 @@ namespace UnityEngine.TextCore.Text
     public partial class TextSettings : ScriptableObject
     {
         public FontAsset defaultFontAsset { get; set; }
+        public System.Collections.Generic.List<FontAsset> fallbackFontAssets { get; set; } = new System.Collections.Generic.List<FontAsset>();
     }
     public partial class PanelTextSettings : TextSettings { }
 }

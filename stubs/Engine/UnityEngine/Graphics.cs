@@ -79,6 +79,8 @@ namespace UnityEngine
 
     public static partial class ImageConversion
     {
+        /// <summary>The stand-in has no JPEG encoder: the picture's PNG bytes stand in.</summary>
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) => tex.EncodeToPNG();
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false) => tex.LoadImage(data, markNonReadable);
         public static byte[] EncodeToPNG(this Texture2D tex) => tex.EncodeToPNG();
 

@@ -237,6 +237,34 @@ namespace UnityEngine
 
     public partial class Transform : Component, IEnumerable
     {
+        // GameObject and Component hand these to the transform: its own lookups walk the hierarchy.
+        System.Collections.Generic.IEnumerable<Transform> Down(bool includeInactive)
+        {
+            if (gameObject == null || (!includeInactive && !gameObject.activeInHierarchy)) yield break;
+            yield return this;
+            foreach (var c in children.ToArray())
+                foreach (var t in c.Down(includeInactive)) yield return t;
+        }
+
+        System.Collections.Generic.IEnumerable<Transform> Up(bool includeInactive)
+        {
+            for (var t = this; t != null; t = t.parentValue)
+                if (t.gameObject != null && (includeInactive || t.gameObject.activeInHierarchy)) yield return t;
+        }
+
+        public new T[] GetComponentsInChildren<T>(bool includeInactive = false)
+            => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(Down(includeInactive), t => t.gameObject.GetComponents<T>()));
+        public new T GetComponentInChildren<T>(bool includeInactive = false)
+            => System.Linq.Enumerable.FirstOrDefault(GetComponentsInChildren<T>(includeInactive));
+        public new Component GetComponentInChildren(System.Type type, bool includeInactive = false)
+        {
+            foreach (var t in Down(includeInactive)) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
+            return null;
+        }
+        public new T[] GetComponentsInParent<T>(bool includeInactive = false)
+            => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(Up(includeInactive), t => t.gameObject.GetComponents<T>()));
+        public new T GetComponentInParent<T>(bool includeInactive = false)
+            => System.Linq.Enumerable.FirstOrDefault(GetComponentsInParent<T>(includeInactive));
         internal Transform parentValue;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }

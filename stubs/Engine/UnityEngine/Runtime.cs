@@ -37,6 +37,12 @@ namespace UnityEngine
 
     public static partial class Application
     {
+        /// <summary>The deep link that launched the app; empty when none.</summary>
+        public static string absoluteURL { get; set; } = "";
+        /// <summary>Raised when a deep link opens the running app.</summary>
+        public static event Action<string> deepLinkActivated;
+        /// <summary>Stand-in hook: delivers a deep link as the platform would.</summary>
+        public static void ActivateDeepLink(string url) { absoluteURL = url ?? ""; deepLinkActivated?.Invoke(absoluteURL); }
         static string dataPath;
         /// <summary>The run's data folder: UNITY_PERSISTENT_DATA_PATH, else a folder under the system's temp folder.</summary>
         public static string persistentDataPath

@@ -155,6 +155,7 @@ public partial class LTDescr
 
 public partial class LeanTween
 {
+    public static void cancel(RectTransform rect) => cancel(rect != null ? rect.gameObject : null);
     static readonly List<LTDescr> tweens = new List<LTDescr>();
     static bool hooked;
 
