@@ -35,10 +35,7 @@ namespace Game.Tests
         public void EveryCompositionAViewCreatesIsFoundOnTheDesktop()
         {
             var game = typeof(UiCompositions).Assembly;
-            foreach (var hook in game.GetTypes()
-                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                .Where(m => m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()?.loadType == RuntimeInitializeLoadType.SubsystemRegistration))
-                hook.Invoke(null, null);
+            TestServer.RunHooksBeforeScene();
 
             Assert.Equal(UiPlatform.Desktop, UiPlatforms.Of(DisplayProfile.Kind.Desktop));
             var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
