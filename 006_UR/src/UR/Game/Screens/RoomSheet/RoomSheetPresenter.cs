@@ -244,10 +244,10 @@ namespace UR.Game.Screens.RoomSheet
                 .OrderBy(p =>
                 {
                     int n;
-                    // The leading "0" makes the regex always match, so a name with no digits sorts
+                    // The trailing " 0" makes the regex always match, so a name with no digits sorts
                     // as 0. A name like "Dojo 12" sorts as 12; a digit run too long for an int
                     // also falls back to 0.
-                    return int.TryParse(Regex.Match("0" + p.Name, @"\d+").Value, out n) ? n : 0;
+                    return int.TryParse(Regex.Match(p.Name + " 0", @"\d+").Value, out n) ? n : 0;
                 })
                 .ToList();
             if (!data.DojoFullUnlocked)
