@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UR.Game.Screens.RiftHub;
+using UR.Game.Screens.RiftHud;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>Job 12, Rift: starting or continuing a run, the skill reset, the end card's claim and the ranking climb.</summary>
+    public class RiftTests
+    {
+        sealed class HubData : IRiftHubData
+        {
+            public bool HasRun { get; set; }
+            public bool ResetBlockedByRun { get; set; }
+            public int ResetCost => 50;
+            public bool ExplorerUnlocked { get; set; }
+            public int Need, Have;
+            public bool LacksPlayableCharacters(out int min, out int now) { min = Need; now = Have; return Have < Need; }
+            public Action Ok, Failed;
+            public int Creates;
+            public void CreateNewRift(Action ok, Action failed) { Creates++; Ok = ok; Failed = failed; }
+            public int Resets;
+            public void ResetSkills(Action done) { Resets++; done(); }
+            public void FetchRanking(Action<Ranking> done) => done(null);
+            public Player Me => null;
+        }
+
+        sealed class HubNav : IRiftHubNavigation
+        {
+            public readonly List<string> Calls = new List<string>();
+            public void ShowRift() => Calls.Add("rift");
+            public void Back() => Calls.Add("back");
+            public void OpenSite(string path) => Calls.Add("site");
+            public void ShowObjectives() => Calls.Add("objectives");
+            public void HideObjectivesBadge() => Calls.Add("badge");
+            public void Alert(string titleKey, string textKey, params object[] args) => Calls.Add("alert:" + string.Format(textKey, args));
+            public void Confirm(string titleKey, string textKey, object[] args, Action yes) { Calls.Add("confirm:" + string.Format(textKey, args)); yes(); }
+        }
+
+        [Fact]
+        public void PlayRefusesAShortfallCreatesOnceAndAFailureGivesTheButtonBack()
+        {
+            var data = new HubData { Need = 8, Have = 5 };
+            var nav = new HubNav();
+            var hub = new RiftHubPresenter(data, nav);
+            Assert.Equal("starting=0 label=Play hint=8/5", hub.Snapshot());
+            hub.Play();
+            Assert.Equal("alert:You need 8 playable characters to start a run (5 now).", nav.Calls.Single());
+            Assert.Equal(0, data.Creates);
+
+            data.Have = 8;
+            hub.Play();
+            hub.Play();                              // a second tap while creating is ignored
+            Assert.Equal("starting=1 label=Wait hint=-", hub.Snapshot());
+            Assert.Equal(1, data.Creates);
+            data.Failed();
+            Assert.Equal(RiftPlayLabel.Play, hub.PlayLabel);
+            hub.Play();
+            data.Ok();
+            Assert.Equal("rift", nav.Calls.Last());
+            Assert.False(hub.StartingRun);
+
+            data.HasRun = true; data.Have = 0;       // an existing run skips the shortfall
+            Assert.Equal("starting=0 label=Continue hint=-", hub.Snapshot());
+            hub.Play();
+            Assert.Equal(2, data.Creates);
+            Assert.Equal(3, nav.Calls.Count);
+        }
+
+        [Fact]
+        public void SkillsResetOnlyOutsideARunAndObjectivesNeedTheExplorersLeague()
+        {
+            var data = new HubData { ResetBlockedByRun = true };
+            var nav = new HubNav();
+            var hub = new RiftHubPresenter(data, nav);
+            var changes = new List<RiftHubChange>();
+            hub.Changed += changes.Add;
+            hub.ResetSkills();
+            hub.OpenObjectives();
+            Assert.Equal(0, data.Resets);
+            data.ResetBlockedByRun = false; data.ExplorerUnlocked = true;
+            hub.ResetSkills();
+            hub.OpenObjectives();
+            Assert.Equal(new[] { "alert:You can't reset your skills while you have an ongoing rift run",
+                "alert:Unlocks exploration objectives and legendary paths", "confirm:Reset your skills for 50 clintz?", "badge", "objectives" }, nav.Calls);
+            Assert.Equal(new[] { RiftHubChange.Skills }, changes);
+        }
+
+        sealed class Opener : IRiftHudRewards
+        {
+            public int Opened;
+            public void Open(IReadOnlyList<Reward> rewards) => Opened++;
+        }
+
+        static Reward Reward() => new Reward(PlayTests.D(("type", "gold"), ("value", 5L)));
+
+        [Fact]
+        public void TheClaimButtonWaitsForRewardsOrTheTimeoutAndHidesWhenNothingCame()
+        {
+            var opener = new Opener();
+            var hud = new RiftHudPresenter(opener);
+            hud.OpenGameOver();
+            Assert.False(hud.Claim());
+            hud.SetRewards(null);
+            Assert.Equal("infos=-- go=1 ready=0 claimed=0 rewards=null btn=Pending- stats=0", hud.Snapshot());
+            hud.ClaimTimeout();
+            Assert.Equal("infos=-- go=1 ready=1 claimed=0 rewards=null btn=Continue+ stats=0", hud.Snapshot());
+            Assert.True(hud.Claim());
+            Assert.Equal("infos=-- go=1 ready=1 claimed=1 rewards=null btn=Continue+(hidden) stats=1", hud.Snapshot());
+            hud.SetRewards(new[] { Reward(), null });   // late rewards open at once
+            Assert.Equal("infos=-- go=1 ready=1 claimed=1 rewards=1 btn=MyRewards+ stats=1", hud.Snapshot());
+            Assert.Equal(1, opener.Opened);
+            Assert.False(hud.Claim());
+            Assert.Equal(2, opener.Opened);
+
+            hud.OpenGameOver();
+            hud.SetRewards(new[] { Reward() });
+            hud.ClaimTimeout();                       // too late: the Claim label stays
+            Assert.Equal(RiftClaimLabel.Claim, hud.ClaimLabel);
+            hud.CloseGameOver();
+            hud.OpenGameOver();
+            hud.CloseGameOver();
+            hud.ClaimTimeout();
+            Assert.False(hud.RewardsReady);
+        }
+
+        sealed class Run : IRiftHudRun
+        {
+            public Action<Ranking> Done;
+            public bool TryGetRunStats(out RiftRunStats stats) { stats = new RiftRunStats { Fights = 3 }; return true; }
+            public void FetchRanking(Action<Ranking> done) => Done = done;
+            public string PlayerName => "me";
+        }
+
+        static Ranking Board(int myRank, params int[] ranks) => new Ranking(PlayTests.D(
+            ("rankingLines", ranks.Select(r => (object)new Dictionary<string, object> { { "rank", (long)r } }).ToList()),
+            ("playerRankingLine", new Dictionary<string, object> { { "rank", (long)myRank }, { "score", 99L } })));
+
+        [Theory]
+        [InlineData(0, new int[0], false, "", false, 0, 0)]
+        [InlineData(8, new[] { 9, 5, 1, 2, 3, 4 }, true, "2,3,4,5", true, 4, 12)]
+        [InlineData(60, new[] { 59, 57, 58 }, true, "57,58,59", false, 4, 72)]
+        [InlineData(3, new int[0], true, "", false, 1, 4)]
+        public void TheClimbEstimateComesFromTheLinesAboveThePlayer(int myRank, int[] ranks, bool ranked, string above, bool gap, int climb, int start)
+        {
+            var c = RiftHudPresenter.BuildClimb(Board(myRank, ranks), "me");
+            Assert.Equal(ranked, c.Ranked);
+            Assert.Equal(above, string.Join(",", c.Above.Select(l => l.Rank)));
+            Assert.Equal(gap, c.Gap);
+            Assert.Equal(climb, c.Climb);
+            Assert.Equal(start, c.StartRank);
+        }
+
+        [Fact]
+        public void ARankingThatArrivesAfterTheCardClosedIsDropped()
+        {
+            var run = new Run();
+            var hud = new RiftHudPresenter(null, run);
+            hud.OpenGameOver();
+            hud.LoadRanking();
+            hud.CloseGameOver();
+            run.Done(Board(3));
+            Assert.True(hud.RankingLoading);
+            Assert.Null(hud.RankClimb);
+
+            hud.OpenGameOver();
+            hud.LoadRanking();
+            run.Done(Board(3));
+            Assert.False(hud.RankingLoading);
+            Assert.Equal("me", hud.RankClimb.MyName);
+            hud.RefreshRunStats();
+            Assert.Equal(3, hud.RunStats.Fights);
+        }
+    }
+}
