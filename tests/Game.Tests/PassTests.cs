@@ -113,9 +113,10 @@ namespace Game.Tests
             data.Fail = true;
             p.RunHomePassFlow(false, () => done++);
             data.Fail = false;
+            data.GetTask(1).IsSeen = false;                 // a failed load does not block the next walk
             p.RunHomePassFlow(false, () => done++);
             Assert.Equal(3, done);
-            Assert.Equal(2, data.Calls.Count);
+            Assert.Equal(4, data.Calls.Count);
         }
 
         [Theory]
