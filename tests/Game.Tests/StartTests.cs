@@ -44,10 +44,13 @@ namespace Game.Tests
             Console.SetOut(TextWriter.Synchronized(log));
             var server = GameServer.Program.Build(url, DataDir());
             server.StartAsync().Wait();
+            // this test's server and data folder; the other tests' are put back at the end
+            var baseUrl = typeof(ServerConfig).GetField("baseUrl", BindingFlags.Static | BindingFlags.NonPublic);
+            var (oldUrl, oldData) = (Environment.GetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING), Application.persistentDataPath);
             try
             {
                 Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, url);
-                typeof(ServerConfig).GetField("baseUrl", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+                baseUrl.SetValue(null, null);
                 Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
                 var limit = DateTime.UtcNow.AddSeconds(90);
 
@@ -65,6 +68,9 @@ namespace Game.Tests
             {
                 server.StopAsync().Wait();
                 Console.SetOut(console);
+                Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, oldUrl);
+                baseUrl.SetValue(null, null);
+                Application.persistentDataPath = oldData;
             }
         }
 
