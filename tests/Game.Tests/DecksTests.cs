@@ -416,8 +416,14 @@ namespace Game.Tests
         public void APresetDateReadsTodayYesterdayOrTheShortDate(long ts, string text, bool isKey)
         {
             var today = new DateTime(2026, 3, 10);
-            Assert.Equal(text, PresetsPresenter.WhenText(ts, today, t => new DateTime(2026, 3, (int)t, 18, 0, 0), out bool key));
-            Assert.Equal(isKey, key);
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+            try
+            {
+                Assert.Equal(text, PresetsPresenter.WhenText(ts, today, t => new DateTime(2026, 3, (int)t, 18, 0, 0), out bool key));
+                Assert.Equal(isKey, key);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         }
 
         // ---- Formats ----
