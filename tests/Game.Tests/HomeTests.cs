@@ -151,6 +151,10 @@ namespace Game.Tests
             home.LoadContract();
             Assert.Contains("refreshContract", data.Calls);
             Assert.Null(home.Contract);
+            data.Last = new Contract(new Data());
+            home.LoadContract();
+            Assert.Same(data.Last, home.Contract);
+            Assert.Single(data.Calls);
         }
 
         // ---- News ----
