@@ -34,6 +34,10 @@ namespace Game.Tests
         protected override object Invoke(MethodInfo method, object[] args)
         {
             Log.Add((method.Name, args ?? new object[0]));
+            var ps = method.GetParameters();
+            for (var i = 0; i < ps.Length; i++)   // an out value left unset comes back as its default
+                if (ps[i].ParameterType.IsByRef && args[i] == null && ps[i].ParameterType.GetElementType().IsValueType)
+                    args[i] = Activator.CreateInstance(ps[i].ParameterType.GetElementType());
             var key = method.Name.StartsWith("get_") ? method.Name.Substring(4) : method.Name;
             if (answers.TryGetValue(key, out var answer)) return answer(args);
             var type = method.ReturnType;
