@@ -223,6 +223,32 @@ namespace Game.Tests
             Assert.Equal(2, host.Calls("Confirm").Count);
         }
 
+        static ChatBubble Bubble(int stamp, int player) => new ChatBubble(new Data(Given.D("timestamp", (long)stamp, "playerID", (long)player)));
+
+        [Fact]
+        public void TheClubChatMarksTheFirstUnseenMessageOfOthersAndMovesTheSeenMarkOnlyForAcceptedBubbles()
+        {
+            var (m, data, host) = Messaging();
+            var seen = 100;
+            data.On("MyPlayerId", 1L).On("ClubSeen", _ => seen).On("set_ClubSeen", a => { seen = (int)a[0]; return null; })
+                .On("ClubContent", new List<ChatBubble> { Bubble(90, 2), Bubble(120, 1), Bubble(130, 3) }).On("ClubChatAvailable", true);
+            Assert.Equal(2, m.ClubFirstUnseen());
+            Assert.Equal(130, seen);
+
+            m.SelectTab("club");
+            Assert.True(m.EnterClub());
+            m.HookClubStream();
+            var onMessage = (Action<ChatBubble>)data.Last("HookClub")[1];
+            onMessage(Bubble(140, 2));
+            Assert.Equal(130, seen);   // the view refused it
+            host.On("AppendClubBubble", true);
+            onMessage(Bubble(150, 2));
+            Assert.Equal(150, seen);
+            Assert.Equal(new[] { "PlaySfx(chat_pop)" }, host.Calls("PlaySfx"));
+            m.SelectTab("dm");
+            Assert.Equal((1, 1), (data.Count("UnhookClubAvailability"), data.Count("UnhookClubStream")));
+        }
+
         // --- Spot wall and promotion
 
         static SpotPost Post(int id, int author = 0) => new SpotPost(new Data(author == 0 ? Given.D("id", (long)id) : Given.D("id", (long)id, "player", Given.D("id", (long)author))));
