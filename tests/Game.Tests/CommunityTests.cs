@@ -259,13 +259,13 @@ namespace Game.Tests
             var data = Seam<ISpotWallData>.Make().On("MyId", 1).On("LastSeenComment", 10);
             var wall = new SpotWallPresenter(data.It, Seam<ISpotWallNavigation>.Make().It);
             wall.OpenComments(Post(99));
-            var page = Enumerable.Range(0, SpotWallPresenter.CommentsPerPage).Select(i => Post(i + 1, 2)).ToList();
+            var page = Enumerable.Range(0, SpotWallPresenter.CommentsPerPage).Select(i => Post(i + 1, i == 10 ? 1 : 2)).ToList();   // 11 is mine
             data.Complete("LoadComments", page, true);
             Assert.False(wall.CommentsSettled);
             Assert.Equal(0, wall.NewSeparatorBefore);
             data.Complete("LoadComments", new List<SpotPost> { Post(60, 1), Post(61, 3) }, true);
             Assert.True(wall.CommentsSettled);
-            Assert.Equal(11, wall.NewSeparatorBefore);
+            Assert.Equal(12, wall.NewSeparatorBefore);
             Assert.Equal(new[] { "SetLastSeenComment(99,61)" }, data.Calls("SetLastSeenComment"));
         }
 
