@@ -136,10 +136,10 @@ namespace Game.Tests
             Assert.Equal((156f, 844f), (tip.DimRight.x, tip.DimRight.width));
             Assert.True(tip.BubbleBelow);
             Assert.Equal(306f, tip.BubbleOffset);
-            target = new Rect(100, 600, 50, 50);
+            target = new Rect(100, 350, 50, 88);   // starts above the middle, ends below it
             tip.ShowAt("deck", "Tap here", false, null, 1000, 800);
             Assert.False(tip.BubbleBelow);
-            Assert.Equal(800f - 594f + 12f, tip.BubbleOffset);
+            Assert.Equal(800f - 344f + 12f, tip.BubbleOffset);
         }
 
         [Fact]
