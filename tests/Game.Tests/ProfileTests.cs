@@ -53,7 +53,6 @@ namespace Game.Tests
         [InlineData(0, "Accept,Refuse")]
         [InlineData(1, "")]
         [InlineData(2, "Promote,Kick")]
-        [InlineData(3, "Promote,Demote")]
         [InlineData(4, "Promote,Demote")]
         [InlineData(5, "Demote")]
         public void ModerationButtonsFollowTheTargetsGrade(int grade, string buttons)

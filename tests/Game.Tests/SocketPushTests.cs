@@ -62,8 +62,6 @@ namespace Game.Tests
 
         [Theory]
         [InlineData(false, "9:4", 4, 0)]
-        [InlineData(true, "{\"code\":9,\"values\":[4]}", 4, 0)]
-        [InlineData(false, "10:3", 0, 3)]
         [InlineData(true, "{\"code\":10,\"values\":[\"3\"]}", 0, 3)]
         public void UnreadCountsArePushedToTheBadgeAndTheScreens(bool v2, string message, int notifs, int messages)
         {

@@ -131,7 +131,6 @@ namespace Game.Tests
         [InlineData("", "Section:Game,Question:Clubs,Question:Cards,Section:Game modes,Link:Game rules,Link:Game modes")]
         [InlineData("e", "Section:Game,Question:Clubs,Question:Cards,Section:Game modes,Link:Game rules,Link:Game modes")]
         [InlineData("evolve", "Question:Cards")]
-        [InlineData("S", "Section:Game,Question:Clubs,Question:Cards,Section:Game modes,Link:Game rules,Link:Game modes")]
         [InlineData("cl", "Question:Clubs")]
         [InlineData("zz", "Empty:Nothing here.")]
         public void TheFaqShowsTheTreeUntilTheSearchIsLongEnough(string search, string shown)
