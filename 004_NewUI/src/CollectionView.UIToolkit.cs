@@ -428,6 +428,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
             deckGo.SetActive(false);
             deckbuilderUI = deckGo.AddComponent<DeckbuilderUI>();
         }
+        if (DecksView.Instance == null) deckbuilderUI.gameObject.AddComponent<DecksView>();
     }
 
     #endregion
