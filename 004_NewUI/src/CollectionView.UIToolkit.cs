@@ -428,7 +428,6 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
             deckGo.SetActive(false);
             deckbuilderUI = deckGo.AddComponent<DeckbuilderUI>();
         }
-        if (DecksView.Instance == null) deckbuilderUI.gameObject.AddComponent<DecksView>();
     }
 
     #endregion
