@@ -74,7 +74,7 @@ namespace Player
             }),
             ("SceneHop", new (string, string[])[0]),
             ("Login", new[] { ("LoginScene", new[] { Doc, "LoginScene" }) }),
-            ("Home", new[] { ("HomeToast", new[] { Doc, "NewUI.HomeToastView" }), ("HomeScene", new[] { "HomeScene",
+            ("Home", new[] { ("HomeToast", new[] { Doc, "NewUI.HomeToastView" }), ("DecksView", new[] { Doc, "DecksView" }), ("HomeScene", new[] { "HomeScene",
                 "HomeScene.homeBackground=SpriteRenderer", "HomeScene.homeBackground2=SpriteRenderer", "HomeScene.homeBackground3=SpriteRenderer",
                 "HomeScene.soloBgMask=GameObject", "HomeScene.multiplayerBgMask=GameObject", "HomeScene.playBackground=GameObject",
                 "HomeScene.riftBackground=GameObject", "HomeScene.missionsBackground=GameObject", "HomeScene.shopBackground=GameObject",
