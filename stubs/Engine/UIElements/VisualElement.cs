@@ -285,8 +285,8 @@ namespace UnityEngine.UIElements
             get
             {
                 if (isPanelRoot) return new Rect(0, 0, Screen.width, Screen.height);
-                var p = hierarchyParent;
-                float pw = p?.layout.width ?? Screen.width, ph = p?.layout.height ?? Screen.height;
+                var pl = hierarchyParent?.layout;
+                float pw = pl?.width ?? Screen.width, ph = pl?.height ?? Screen.height;
                 float w = StyleLen("width", pw), h = StyleLen("height", ph), x = StyleLen("left", pw), y = StyleLen("top", ph);
                 if (resolvedStyle.position == Position.Absolute)
                 {
