@@ -133,11 +133,27 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => transform.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => transform.GetComponentsInParent<T>(includeInactive);
+        // the lookups walk the hierarchy here; Component (and so Transform) hands them to its GameObject
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Down(transform, includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public Component GetComponentInChildren(Type type, bool includeInactive = false)
+            => Down(transform, includeInactive).Select(t => t.gameObject.GetComponent(type)).FirstOrDefault(c => c != null);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => Up(transform, includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
+
+        static IEnumerable<Transform> Down(Transform t, bool includeInactive)
+        {
+            if (t.gameObject == null || (!includeInactive && !t.gameObject.activeInHierarchy)) yield break;
+            yield return t;
+            foreach (var c in t.children.ToArray())
+                foreach (var d in Down(c, includeInactive)) yield return d;
+        }
+
+        static IEnumerable<Transform> Up(Transform t, bool includeInactive)
+        {
+            for (; t != null; t = t.parentValue)
+                if (t.gameObject != null && (includeInactive || t.gameObject.activeInHierarchy)) yield return t;
+        }
         public bool CompareTag(string t) => tag == t;
         public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         { foreach (var c in components.OfType<MonoBehaviour>().ToArray()) EngineLoop.Send(c, method, value); }
@@ -237,34 +253,6 @@ namespace UnityEngine
 
     public partial class Transform : Component, IEnumerable
     {
-        // GameObject and Component hand these to the transform: its own lookups walk the hierarchy.
-        System.Collections.Generic.IEnumerable<Transform> Down(bool includeInactive)
-        {
-            if (gameObject == null || (!includeInactive && !gameObject.activeInHierarchy)) yield break;
-            yield return this;
-            foreach (var c in children.ToArray())
-                foreach (var t in c.Down(includeInactive)) yield return t;
-        }
-
-        System.Collections.Generic.IEnumerable<Transform> Up(bool includeInactive)
-        {
-            for (var t = this; t != null; t = t.parentValue)
-                if (t.gameObject != null && (includeInactive || t.gameObject.activeInHierarchy)) yield return t;
-        }
-
-        public new T[] GetComponentsInChildren<T>(bool includeInactive = false)
-            => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(Down(includeInactive), t => t.gameObject.GetComponents<T>()));
-        public new T GetComponentInChildren<T>(bool includeInactive = false)
-            => System.Linq.Enumerable.FirstOrDefault(GetComponentsInChildren<T>(includeInactive));
-        public new Component GetComponentInChildren(System.Type type, bool includeInactive = false)
-        {
-            foreach (var t in Down(includeInactive)) { var c = t.gameObject.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
-        public new T[] GetComponentsInParent<T>(bool includeInactive = false)
-            => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.SelectMany(Up(includeInactive), t => t.gameObject.GetComponents<T>()));
-        public new T GetComponentInParent<T>(bool includeInactive = false)
-            => System.Linq.Enumerable.FirstOrDefault(GetComponentsInParent<T>(includeInactive));
         internal Transform parentValue;
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
