@@ -2,9 +2,6 @@ extern alias PlayerStub;
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using UnityEngine.UIElements;
@@ -16,13 +13,6 @@ namespace Game.Tests
     /// <summary>The start job: the program's own start (the Player's Start and frames) against the server's stand-in.</summary>
     public class StartTests
     {
-        static string DataDir()
-        {
-            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "GameServer", "data"))) return Path.Combine(d.FullName, "stubs", "GameServer", "data");
-            throw new DirectoryNotFoundException("stubs/GameServer/data");
-        }
-
         // Runs frames until the element shows, within the time limit.
         static VisualElement Await(Func<VisualElement> find, DateTime limit, string what)
         {
@@ -35,22 +25,14 @@ namespace Game.Tests
         [Fact]
         public void AGuestSignsInAndReachesHome()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            TestServer.Start();
             var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
-            var server = GameServer.Program.Build(url, DataDir());
-            server.StartAsync().Wait();
-            // this test's server and data folder; the other tests' are put back at the end
-            var baseUrl = typeof(ServerConfig).GetField("baseUrl", BindingFlags.Static | BindingFlags.NonPublic);
-            var (oldUrl, oldData) = (Environment.GetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING), Application.persistentDataPath);
+            // a fresh client data folder: no stored tokens; the other tests' folder is put back at the end
+            var oldData = Application.persistentDataPath;
             try
             {
-                Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, url);
-                baseUrl.SetValue(null, null);
                 Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
                 var limit = DateTime.UtcNow.AddSeconds(90);
 
@@ -66,10 +48,7 @@ namespace Game.Tests
             }
             finally
             {
-                server.StopAsync().Wait();
                 Console.SetOut(console);
-                Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, oldUrl);
-                baseUrl.SetValue(null, null);
                 Application.persistentDataPath = oldData;
             }
         }

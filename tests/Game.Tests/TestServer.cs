@@ -12,7 +12,7 @@ using UnityEngine.StandIn;
 
 namespace Game.Tests
 {
-    /// <summary>The game server's stand-in, run in the test process on a free loopback port, and the
+    /// <summary>The game server's stand-in with its sample data, run in the test process on a free loopback port, and the
     /// frame pump that lets the program's coroutines and requests move on.</summary>
     public static class TestServer
     {
@@ -28,11 +28,17 @@ namespace Game.Tests
             Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Environment.SetEnvironmentVariable(ServerConfig.SERVER_URL_SETTING, Url);
-            var root = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            DataDir = Path.Combine(root, "server");
-            Directory.CreateDirectory(DataDir);
-            Application.persistentDataPath = Path.Combine(root, "client");
+            DataDir = SampleData();
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
             UnityEngine.Debug.PrintLogs = false;
+        }
+
+        /// <summary>The server stand-in's own sample data, stubs/GameServer/data.</summary>
+        static string SampleData()
+        {
+            for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "GameServer", "data"))) return Path.Combine(d.FullName, "stubs", "GameServer", "data");
+            throw new DirectoryNotFoundException("stubs/GameServer/data");
         }
 
         public static void Start()
