@@ -53,6 +53,8 @@ namespace Player
         public static void Start()
         {
             game = typeof(Data).Assembly;
+            Assets.Init(game);
+            UR.Bootstrap.UIBootstrap.ScreenMounted += Mounted;
             foreach (var (scene, roots) in Scenes.All)
                 SceneManager.Register(scene, () => Build(roots));
             foreach (var (path, active, components) in Scenes.Prefabs)
@@ -77,51 +79,33 @@ namespace Player
                 }
         }
 
-        // As the engine loads a scene: every object is made first, then they wake, so an Awake finds the whole scene.
+        // As the engine loads a scene: every object is made first, then their references are filled as the asset holds
+        // them (so one may reference another root), then they wake, so an Awake finds the whole scene.
         static void Build((string name, string[] components)[] roots)
         {
-            var made = roots.Select(r => Make(r.name, r.components)).ToList();
-            foreach (var go in made) go.SetActive(true);
+            var made = roots.Select(r => (go: Assets.Make(r.name, r.components), r.components)).ToList();
+            sceneRoots = made.SelectMany(m => m.go.GetComponents<Component>()).Where(c => !(c is Transform)).ToList();
+            foreach (var (go, entries) in made) Assets.Fill(go, new Assets.Build(entries, sceneRoots));
+            foreach (var (go, _) in made) go.SetActive(true);
         }
+        static List<Component> sceneRoots = new List<Component>();
 
-        /// <summary>An inactive object with its components and the serialized references its asset would hold.</summary>
+        /// <summary>A prefab under Resources: its object, filled as its asset holds it, out of every scene.</summary>
         static GameObject Make(string name, string[] components)
         {
-            var go = new GameObject(name);
-            go.SetActive(false);
-            foreach (var typeName in components.Where(n => !n.Contains('=')))
-            {
-                var t = Type(typeName);
-                if (t == null) { Console.Error.WriteLine($"[player] scene object {name}: no component {typeName} in this build"); continue; }
-                go.AddComponent(t);
-            }
-            // "Owner.field=Type": the asset's child object named as the field, holding a Type (or just the object; a GameObject field gets the object), or an asset (a ScriptableObject)
-            foreach (var (owner, field, typeName) in components.Where(n => n.Contains('='))
-                .Select(n => n.Split('.', 2)).Select(p => (p[0], p[1].Split('=')[0], p[1].Split('=')[1])))
-            {
-                var type = typeName == "GameObject" ? null : Type(typeName);
-                object value = typeof(ScriptableObject).IsAssignableFrom(type) ? ScriptableObject.CreateInstance(type) : null;
-                if (value == null)
-                {
-                    var child = new GameObject(field);
-                    child.transform.SetParent(go.transform, false);
-                    value = type == null ? child : type == typeof(Transform) ? child.transform : child.AddComponent(type);
-                }
-                var c = go.GetComponents<MonoBehaviour>().First(m => m.GetType().Name == owner);
-                for (var t = c.GetType(); t != null; t = t.BaseType)
-                    if (t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly) is FieldInfo f)
-                        f.SetValue(c, f.FieldType == typeof(GameObject) && value is Component k ? k.gameObject : value);
-            }
-            // the serialized references the asset would hold: a UIDocument field gets the object's own document
-            var doc = go.GetComponent<UIDocument>();
-            foreach (var c in go.GetComponents<MonoBehaviour>())
-                for (var t = c.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (f.FieldType == typeof(UIDocument) && f.GetValue(c) == null && doc != null) f.SetValue(c, doc);
+            var go = Assets.Make(name, components);
+            Assets.Fill(go, new Assets.Build(components, null));
             return go;
         }
 
-        static Type Type(string name) => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+        /// <summary>A screen that the game mounts at run time (UIBootstrap) gets what its asset holds, as the scene's objects do.</summary>
+        static void Mounted(string id, GameObject go)
+        {
+            var entries = Scenes.Mounted.FirstOrDefault(m => m.name == id).components ?? new string[0];
+            foreach (var t in entries.Where(e => !Assets.IsReference(e)).Select(Assets.Type).Where(t => t != null && go.GetComponent(t) == null))
+                go.AddComponent(t);
+            Assets.Fill(go, new Assets.Build(entries, sceneRoots));
+        }
 
         /// <summary>Runs one frame, pacing the loop at about 60 frames a second of real time.</summary>
         public static void Frame()

@@ -1,5 +1,23 @@
 // Stand-in for the engine's scene and prefab assets: the root objects and components that each
 // scene of the game would create, and the serialized references the assets would hold. No logic.
+//
+// An object is described by a list of entries:
+//   "TypeName"                  a component on the object (a game type, or an engine type such as UnityEngine.UIElements.UIDocument)
+//   "Owner.field=Type"          the asset sets Owner's field to a Type: a child object named as the field holding a Type
+//                               ("GameObject": just the object), a blank asset for a ScriptableObject type, a blank
+//                               placeholder for art (Sprite, Texture2D, AudioClip, ...)
+//   "Owner.field[N]"            an array or List field with N elements, each made as the element type says
+//   "Owner.field[N]=Type"       the same, each element made as a Type
+//   "Owner.field=None"          the asset leaves the field empty (a reference the code sets itself)
+// Owner is a component type name (short or with its namespace, or a base type's); the entry holds for every
+// component of that type in the object's tree, so "RewardPrefab.cardObject=..." reaches the RewardPrefab made
+// for "RewardsView.rewardPrefab=RewardPrefab": references one level down, and deeper, as prefabs nest.
+// Every serialized reference that no entry names is filled by stubs/Player/Assets.cs the way an asset holds it:
+// an existing singleton or a root of the scene, else a child object with that type (its own references filled in
+// turn, Assets.Depth levels deep; a "Prefab" field: an asset out of the scene), a blank StyleSheet /
+// PanelSettings / ScriptableObject, blank art, an empty array. Every UIDocument has the one blank PanelSettings.
+// So entries are only needed where a GameObject field must hold a component, an array needs a length, or a
+// field must stay empty.
 namespace Player
 {
     public static class Scenes
@@ -7,9 +25,7 @@ namespace Player
         public const string First = "Boot";
         const string Doc = "UnityEngine.UIElements.UIDocument";
 
-        /// <summary>Scene name, then its root objects: the object's name and its components' type names; an entry
-        /// "Owner.field=Type" is the asset's child object named as the field, holding a Type ("GameObject": just the object; a ScriptableObject type: an empty asset),
-        /// set in the Owner component's serialized field.</summary>
+        /// <summary>Scene name, then its root objects: the object's name and its entries (see the header).</summary>
         public static readonly (string scene, (string name, string[] components)[] roots)[] All =
         {
             (First, new[]
@@ -32,7 +48,7 @@ namespace Player
                 ("GenericPopup", new[] { Doc, "GenericPopupView" }),
                 ("SystemDialogs", new[] { Doc, "SystemDialogsUITKView" }),
                 ("SettingsButtons", new[] { "SettingsButtonsView" }),
-                ("ClintCityPass", new[] { "ClintCityPassView" }),
+                ("ClintCityPass", new[] { "ClintCityPassView", "ScrollingTextInPassBg.bgTextLeft[3]", "ScrollingTextInPassBg.bgTextRight[3]", "ScrollingTextInPassBg.scrollSpeeds[3]" }),
                 ("LightRewards", new[] { Doc, "LightRewardsView", "LightRewardsView.rewardsLayout=Transform" }),
                 ("SettingsUITKView", new[] { Doc, "SettingsUITKView" }),
                 ("SmallMenuView", new[] { Doc, "SmallMenuView" }),
@@ -83,7 +99,7 @@ namespace Player
             ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
         };
 
-        /// <summary>The prefabs under Resources, by path: whether the asset's root is active, and its components (as above).</summary>
+        /// <summary>The prefabs under Resources, by path: whether the asset's root is active, and its entries (as above).</summary>
         public static readonly (string path, bool active, string[] components)[] Prefabs =
         {
             ("Views/Popup-View-Rewards", false, new[] { Doc, "RewardsView", "RewardsView.rewardsLayout=Transform" }),
@@ -92,6 +108,12 @@ namespace Player
             ("Views/IleCertificate", true, new[] { Doc, "IleCertificateUITKView" }),
             ("Views/DeckInMatchmaking", true, new[] { Doc, "DeckInMatchmakingUITKView" }),
             ("Views/Popup-View-TrainingLoading", true, new[] { Doc, "TrainingLoadingView" }),
+        };
+
+        /// <summary>The screens that the game mounts at run time (UR.Bootstrap.UIBootstrap), by mount id: the entries of
+        /// their assets (the game adds the document and the view; components named here are added beside them).</summary>
+        public static readonly (string name, string[] components)[] Mounted =
+        {
         };
     }
 }

@@ -1,0 +1,236 @@
+// Stand-in for the engine's asset data: what a scene's or a prefab's asset holds in its objects'
+// serialized fields. The Player makes an object's components from the entries of Scenes.cs, then
+// fills the serialized references the way the asset holds them (see Scenes.cs for the entries):
+//   - serialized: public or [SerializeField] instance fields (not static, readonly, [NonSerialized],
+//     [HideInInspector], [SerializeReference]) of the game's own components and assets;
+//   - a UIDocument field: the object's own document (else one up its parents, else one added to it);
+//     every document gets the project's one PanelSettings (blank);
+//   - a component of the type of one that an object was made for (a part pointing back at its view): that one;
+//   - a component whose type keeps a static instance of itself (a singleton, a manager) and already
+//     exists: that object; a component that a root of the scene being built holds: that root;
+//   - else a GameObject, Transform or component field: a child object named as the field holding that
+//     type, its own fields filled in turn (as prefabs nest), down to Depth levels; a field whose name or
+//     type says Prefab: the same object made as a prefab asset (out of the scene, never woken);
+//   - a StyleSheet, PanelSettings or ScriptableObject field: a blank asset (its own fields filled);
+//   - art (Sprite, Texture, AudioClip, Material, Font, Mesh, VideoClip, ...): a blank placeholder;
+//   - an array or List: empty, or the length that an entry names, each element made as above.
+// PLAYER_ASSETS_LOG=1 prints every serialized field met, with its value before the fill ("(entry)": named in Scenes.cs).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
+using Object = UnityEngine.Object;
+
+namespace Player
+{
+    public static class Assets
+    {
+        /// <summary>How deep the objects made for fields nest below the object that the scene or prefab lists.</summary>
+        public const int Depth = 4;
+        const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+        static Assembly game;
+        static readonly bool Log = Environment.GetEnvironmentVariable("PLAYER_ASSETS_LOG") == "1";
+        static PanelSettings panelSettings;
+        // the components whose fields are being filled, outermost first: a field of one's type references it (a part pointing back at its view)
+        static readonly List<Component> filling = new List<Component>();
+
+        public static void Init(Assembly gameAssembly) { game = gameAssembly; }
+
+        /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None".</summary>
+        internal sealed class Rule
+        {
+            public string owner, field, type;
+            public int length = -1;
+            public static Rule Parse(string entry)
+            {
+                var eq = entry.IndexOf('=');
+                var lhs = eq < 0 ? entry : entry.Substring(0, eq);
+                var r = new Rule { type = eq < 0 ? null : entry.Substring(eq + 1).Trim() };
+                var br = lhs.IndexOf('[');
+                if (br >= 0) { r.length = int.Parse(lhs.Substring(br + 1, lhs.IndexOf(']') - br - 1)); lhs = lhs.Substring(0, br); }
+                var dot = lhs.LastIndexOf('.');
+                r.owner = lhs.Substring(0, dot); r.field = lhs.Substring(dot + 1);
+                return r;
+            }
+            public bool Holds(Type t, string f)
+            {
+                if (f != field) return false;
+                for (; t != null; t = t.BaseType) if (t.Name == owner || t.FullName == owner) return true;
+                return false;
+            }
+        }
+
+        /// <summary>What one scene object or prefab is built with: its entries and the scene's roots it may reference.</summary>
+        public sealed class Build
+        {
+            internal readonly List<Rule> rules;
+            internal readonly IList<Component> roots;
+            public Build(IEnumerable<string> entries, IList<Component> sceneRoots)
+            {
+                rules = entries.Where(IsReference).Select(Rule.Parse).ToList();
+                roots = sceneRoots ?? new List<Component>();
+            }
+        }
+
+        /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
+        public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[');
+
+        public static Type Type(string name)
+            => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+
+        /// <summary>An inactive object with the components its entries name (not filled yet).</summary>
+        public static GameObject Make(string name, IEnumerable<string> entries)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            foreach (var typeName in entries.Where(e => !IsReference(e)))
+            {
+                var t = Type(typeName);
+                if (t == null) { Console.Error.WriteLine($"[player] object {name}: no component {typeName} in this build"); continue; }
+                go.AddComponent(t);
+            }
+            return go;
+        }
+
+        /// <summary>Fills the serialized references of the object's components (and of what is made for them).</summary>
+        public static void Fill(GameObject go, Build build)
+        {
+            foreach (var c in go.GetComponents<Component>()) Fill(c, build, 0);
+        }
+
+        static bool Serialized(FieldInfo f)
+            => !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized
+               && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
+               && !f.IsDefined(typeof(HideInInspector)) && !f.IsDefined(typeof(SerializeReference));
+
+        static bool IsNull(object v) => v == null || (v is Object o && !o);
+
+        static void Fill(Object target, Build build, int depth)
+        {
+            if (target is UIDocument doc)
+            {
+                if (doc.panelSettings == null) doc.panelSettings = panelSettings ??= Blank<PanelSettings>("PanelSettings");
+                return;
+            }
+            if (target.GetType().Assembly != game) return;   // the engine's and plug-ins' components hold their own defaults
+            for (var t = target.GetType(); t != null && t.Assembly == game; t = t.BaseType)
+                foreach (var f in t.GetFields(Declared))
+                {
+                    if (!Serialized(f)) continue;
+                    var rule = build.rules.FirstOrDefault(r => r.Holds(target.GetType(), f.Name));
+                    var value = f.GetValue(target);
+                    if (Log) Console.Error.WriteLine($"[assets] {new string(' ', depth * 2)}{target.GetType().Name}.{f.Name} : {f.FieldType.Name} = {(IsNull(value) ? "null" : value is Array a ? "[" + a.Length + "]" : value is Object ? "set" : "value")}{(rule != null ? " (entry)" : "")}");
+                    if (rule != null)
+                    {
+                        if (rule.type == "None") { f.SetValue(target, null); continue; }
+                        var want = rule.type == null ? null : rule.type == "GameObject" ? typeof(GameObject) : Type(rule.type);
+                        if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
+                        f.SetValue(target, rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
+                                                            : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth));
+                    }
+                    else if (ElementType(f.FieldType) is Type et)
+                    { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
+                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value))
+                    {
+                        var made = MakeOne(f.FieldType, f.FieldType, f.Name, target, build, depth);
+                        if (made != null) f.SetValue(target, made);
+                    }
+                }
+        }
+
+        static Type ElementType(Type t)
+            => t.IsArray && t.GetArrayRank() == 1 ? t.GetElementType()
+             : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) ? t.GetGenericArguments()[0] : null;
+
+        static bool Serializable(Type t)
+            => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
+               || (!t.IsGenericType && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && ElementType(t) == null);
+
+        static object MakeList(Type fieldType, Type want, int length, string name, Object owner, Build build, int depth)
+        {
+            var et = ElementType(fieldType);
+            var items = Enumerable.Range(0, length).Select(i => typeof(Object).IsAssignableFrom(et) ? MakeOne(et, want ?? et, name + i, owner, build, depth) : Default(et)).ToList();
+            if (fieldType.IsArray)
+            {
+                var a = Array.CreateInstance(et, length);
+                for (int i = 0; i < length; i++) a.SetValue(items[i], i);
+                return a;
+            }
+            var list = (IList)Activator.CreateInstance(fieldType);
+            foreach (var x in items) list.Add(x);
+            return list;
+        }
+
+        static object Default(Type t) => t == typeof(string) ? "" : t.IsValueType || t.GetConstructor(System.Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
+
+        /// <summary>The value the asset holds for a field of type fieldType: a want (fieldType or the type an entry names).</summary>
+        static object MakeOne(Type fieldType, Type want, string name, Object owner, Build build, int depth)
+        {
+            var at = owner as Component;
+            if (want == typeof(UIDocument) && at != null)
+            {
+                var doc = at.GetComponent<UIDocument>() ?? at.GetComponentInParent<UIDocument>(true) ?? at.gameObject.AddComponent<UIDocument>();
+                Fill(doc, build, depth);
+                return doc;
+            }
+            if (want == typeof(PanelSettings)) return panelSettings ??= Blank<PanelSettings>("PanelSettings");
+            if (typeof(ScriptableObject).IsAssignableFrom(want))
+            {
+                if (want.IsAbstract) return null;
+                var so = ScriptableObject.CreateInstance(want);
+                so.name = name;
+                if (depth < Depth) Fill(so, build, depth + 1);
+                return so;
+            }
+            if (want == typeof(GameObject) || typeof(Component).IsAssignableFrom(want))
+            {
+                if (want != typeof(GameObject) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
+                if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
+                bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || want.Name.Contains("Prefab");
+                var child = new GameObject(name);
+                child.SetActive(false);
+                if (!prefab && at != null) child.transform.SetParent(at.transform, false);
+                var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
+                if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
+                if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(true);
+                return c == null ? child : As(fieldType, c);
+            }
+            return Placeholder(want, name);
+        }
+
+        static object As(Type fieldType, Component c) => fieldType == typeof(GameObject) ? c.gameObject : fieldType == typeof(Transform) ? c.transform : c;
+
+        /// <summary>A singleton that exists already, or a root of the scene being built, of that type.</summary>
+        static Component Existing(Type want, Build build)
+        {
+            var root = build.roots.FirstOrDefault(r => r && want.IsInstanceOfType(r));
+            if (root != null) return root;
+            bool singleton = want.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(f => want.IsAssignableFrom(f.FieldType))
+                          || want.GetProperties(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Any(p => want.IsAssignableFrom(p.PropertyType));
+            return singleton ? EngineLoop.AllObjects(true).OfType<Component>().FirstOrDefault(c => want.IsInstanceOfType(c)) : null;
+        }
+
+        static T Blank<T>(string name) where T : ScriptableObject { var a = ScriptableObject.CreateInstance<T>(); a.name = name; return a; }
+
+        /// <summary>Missing art: a blank sprite, texture, clip, material, ...; null for what has no blank form.</summary>
+        static Object Placeholder(Type want, string name)
+        {
+            Object o;
+            if (want == typeof(Sprite)) o = Sprite.Create(new Texture2D(4, 4) { name = name }, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            else if (want == typeof(Texture) || want == typeof(Texture2D)) o = new Texture2D(4, 4);
+            else if (want == typeof(RenderTexture)) o = new RenderTexture(4, 4, 0);
+            else if (want == typeof(AudioClip)) o = AudioClip.Create(name, 44100, 1, 44100, false);   // a second of silence
+            else if (want == typeof(Material)) o = new Material(Shader.Find("Standard"));
+            else if (want == typeof(Shader)) o = Shader.Find(name);
+            else if (!want.IsAbstract && want.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null) != null)
+                o = (Object)Activator.CreateInstance(want, true);
+            else return null;
+            o.name = name;
+            return o;
+        }
+    }
+}
