@@ -9,8 +9,9 @@
 //   - a component whose type keeps a static instance of itself (a singleton, a manager) and already
 //     exists: that object; a component that a root of the scene being built holds: that root;
 //   - else a GameObject, Transform or component field: a child object named as the field holding that
-//     type, its own fields filled in turn (as prefabs nest), down to Depth levels; a field whose name or
-//     type says Prefab: the same object made as a prefab asset (out of the scene, never woken);
+//     type, its own fields filled in turn (as prefabs nest), down to Depth levels (a renderer with a blank
+//     material); a GameObject field named as a prefab: the same object made as a prefab asset (out of
+//     the scene, never woken, for the code to clone);
 //   - a StyleSheet, PanelSettings or ScriptableObject field: a blank asset (its own fields filled);
 //   - art (Sprite, Texture, AudioClip, Material, Font, Mesh, VideoClip, ...): a blank placeholder;
 //   - an array or List: empty, or the length that an entry names, each element made as above.
@@ -87,7 +88,7 @@ namespace Player
         {
             var go = new GameObject(name);
             go.SetActive(false);
-            foreach (var typeName in entries.Where(e => !IsReference(e)))
+            foreach (var typeName in entries.Where(e => !IsReference(e) && e != Scenes.Inactive))
             {
                 var t = Type(typeName);
                 if (t == null) { Console.Error.WriteLine($"[player] object {name}: no component {typeName} in this build"); continue; }
@@ -116,7 +117,18 @@ namespace Player
                 if (doc.panelSettings == null) doc.panelSettings = panelSettings ??= Blank<PanelSettings>("PanelSettings");
                 return;
             }
-            if (target.GetType().Assembly != game) return;   // the engine's and plug-ins' components hold their own defaults
+            if (target.GetType().Assembly != game)
+            {
+                // the engine's and plug-ins' components hold their own defaults, but for what an entry names
+                foreach (var r in build.rules.Where(r => r.Holds(target.GetType(), r.field)))
+                {
+                    var p = target.GetType().GetProperty(r.field, BindingFlags.Instance | BindingFlags.Public);
+                    var want = r.type == null ? null : Type(r.type);
+                    if (p != null && p.CanWrite)
+                        p.SetValue(target, r.length >= 0 ? MakeList(p.PropertyType, want, r.length, r.field, target, build, depth) : MakeOne(p.PropertyType, want ?? p.PropertyType, r.field, target, build, depth));
+                }
+                return;
+            }
             for (var t = target.GetType(); t != null && t.Assembly == game; t = t.BaseType)
                 foreach (var f in t.GetFields(Declared))
                 {
@@ -190,11 +202,13 @@ namespace Player
             {
                 if (want != typeof(GameObject) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
                 if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
-                bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || want.Name.Contains("Prefab");
+                // a GameObject field named as a prefab holds a prefab asset (that the code clones); other fields, the asset's own parts
+                bool prefab = (fieldType == typeof(GameObject) || fieldType == typeof(Transform)) && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
                 var child = new GameObject(name);
                 child.SetActive(false);
                 if (!prefab && at != null) child.transform.SetParent(at.transform, false);
                 var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
+                if (c is Renderer rd && rd.sharedMaterials.Length == 0) rd.sharedMaterial = (Material)Placeholder(typeof(Material), name);
                 if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
                 if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(true);
                 return c == null ? child : As(fieldType, c);

@@ -86,7 +86,7 @@ namespace Player
             var made = roots.Select(r => (go: Assets.Make(r.name, r.components), r.components)).ToList();
             sceneRoots = made.SelectMany(m => m.go.GetComponents<Component>()).Where(c => !(c is Transform)).ToList();
             foreach (var (go, entries) in made) Assets.Fill(go, new Assets.Build(entries, sceneRoots));
-            foreach (var (go, _) in made) go.SetActive(true);
+            foreach (var (go, entries) in made) if (!entries.Contains(Scenes.Inactive)) go.SetActive(true);
         }
         static List<Component> sceneRoots = new List<Component>();
 

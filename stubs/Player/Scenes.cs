@@ -9,12 +9,15 @@
 //   "Owner.field[N]"            an array or List field with N elements, each made as the element type says
 //   "Owner.field[N]=Type"       the same, each element made as a Type
 //   "Owner.field=None"          the asset leaves the field empty (a reference the code sets itself)
-// Owner is a component type name (short or with its namespace, or a base type's); the entry holds for every
+//   "(inactive)"                the scene object is inactive in its asset (Scenes.Inactive)
+// Owner is a component type name (short, with its namespace, or a base type's); the entry holds for every
 // component of that type in the object's tree, so "RewardPrefab.cardObject=..." reaches the RewardPrefab made
-// for "RewardsView.rewardPrefab=RewardPrefab": references one level down, and deeper, as prefabs nest.
+// for "RewardsView.rewardPrefab=RewardPrefab": references one level down, and deeper, as prefabs nest. On an
+// engine component (MeshRenderer, ...) an entry names a property ("MeshRenderer.sharedMaterials[2]"): only
+// entries set an engine component's values.
 // Every serialized reference that no entry names is filled by stubs/Player/Assets.cs the way an asset holds it:
 // an existing singleton or a root of the scene, else a child object with that type (its own references filled in
-// turn, Assets.Depth levels deep; a "Prefab" field: an asset out of the scene), a blank StyleSheet /
+// turn, Assets.Depth levels deep; a GameObject field named "...Prefab": a prefab asset out of the scene), a blank StyleSheet /
 // PanelSettings / ScriptableObject, blank art, an empty array. Every UIDocument has the one blank PanelSettings.
 // So entries are only needed where a GameObject field must hold a component, an array needs a length, or a
 // field must stay empty.
@@ -24,6 +27,10 @@ namespace Player
     {
         public const string First = "Boot";
         const string Doc = "UnityEngine.UIElements.UIDocument";
+        /// <summary>An entry that leaves the scene object inactive, as its asset has it (it wakes when the game shows it).</summary>
+        public const string Inactive = "(inactive)";
+        // what the reward item prefabs hold: the reward's card mesh with its materials, the slots of the reward materials
+        static readonly string[] RewardItems = { "RewardPrefab.cardObject=MeshRenderer", "MeshRenderer.sharedMaterials[2]", "RewardPrefab.rewardMaterials[7]" };
 
         /// <summary>Scene name, then its root objects: the object's name and its entries (see the header).</summary>
         public static readonly (string scene, (string name, string[] components)[] roots)[] All =
@@ -49,7 +56,11 @@ namespace Player
                 ("SystemDialogs", new[] { Doc, "SystemDialogsUITKView" }),
                 ("SettingsButtons", new[] { "SettingsButtonsView" }),
                 ("ClintCityPass", new[] { "ClintCityPassView", "ScrollingTextInPassBg.bgTextLeft[3]", "ScrollingTextInPassBg.bgTextRight[3]", "ScrollingTextInPassBg.scrollSpeeds[3]" }),
-                ("LightRewards", new[] { Doc, "LightRewardsView", "LightRewardsView.rewardsLayout=Transform" }),
+                ("LightRewards", new[] { Doc, "LightRewardsView", "LightRewardsView.rewardsLayout=Transform",
+                    "LightRewardsView.rewardPrefab=RewardPrefab", "LightRewardsView.cardRewardPrefab=RewardCardHandlerPrefab",
+                    "LightRewardsView.stickerRewardPrefab=RewardStickerHandlerPrefab", RewardItems[0], RewardItems[1], RewardItems[2] }),
+                ("InfoCardView", new[] { "InfoCardView" }),
+                ("GenericFXsUI", new[] { "GenericFXsUI" }),
                 ("SettingsUITKView", new[] { Doc, "SettingsUITKView" }),
                 ("SmallMenuView", new[] { Doc, "SmallMenuView" }),
                 ("ProgressedTaskUITKView", new[] { Doc, "ProgressedTaskUITKView" }),
@@ -66,7 +77,7 @@ namespace Player
                 ("SeasonLevelUITKView", new[] { Doc, "SeasonLevelUITKView" }),
                 ("TWOFACodeInputUITKView", new[] { Doc, "TWOFACodeInputUITKView" }),
                 ("PhoneNumberInputUITKView", new[] { Doc, "PhoneNumberInputUITKView" }),
-                ("BugReportUITKView", new[] { Doc, "BugReportUITKView" }),
+                ("BugReportUITKView", new[] { Doc, "BugReportUITKView", "BugReportView" }),
                 ("NewBloodsUITKView", new[] { Doc, "NewBloodsUITKView" }),
                 ("TutorialBasicsUITKView", new[] { Doc, "TutorialBasicsUITKView" }),
                 ("ClintCityPassUITKView", new[] { Doc, "ClintCityPassUITKView" }),
@@ -83,6 +94,15 @@ namespace Player
                 ("AIBotUITKView", new[] { Doc, "AIBotUITKView" }),
                 ("GallarexView", new[] { Doc, "GallarexView" }),
                 ("TeamBattleUITKView", new[] { Doc, "TeamBattleUITKView" }),
+                // the team battle's shell and panels: shown on demand (their Show activates them)
+                ("TeamBattleBackground", new[] { Inactive, "TeamBattleBackgroundView" }),
+                ("TeamBattleMatchmaking", new[] { Inactive, "TeamBattleMatchmakingView" }),
+                ("TeamBattleInvite", new[] { Inactive, "TeamBattleInviteView" }),
+                ("TeamBattleFound", new[] { Inactive, "TeamBattleFoundView" }),
+                ("TeamBattlePicksAndBans", new[] { Inactive, "TeamBattlePicksAndBansView" }),
+                ("TeamBattleDeckBuilder", new[] { Inactive, "TeamBattleDeckBuilderView" }),
+                ("TeamBattleResult", new[] { Inactive, "TeamBattleResultView" }),
+                ("TeamBattleForfeit", new[] { Inactive, "TeamBattleForfeitView" }),
                 ("ShopPackInfoView", new[] { Doc, "ShopPackInfoView" }),
                 ("SpotUITKView", new[] { Doc, "NewUI.SpotUITKView" }),
                 ("MarketFiltersSheetView", new[] { Doc, "MarketFiltersSheetView" }),
@@ -102,7 +122,13 @@ namespace Player
         /// <summary>The prefabs under Resources, by path: whether the asset's root is active, and its entries (as above).</summary>
         public static readonly (string path, bool active, string[] components)[] Prefabs =
         {
-            ("Views/Popup-View-Rewards", false, new[] { Doc, "RewardsView", "RewardsView.rewardsLayout=Transform" }),
+            ("Views/Popup-View-Rewards", false, new[] { Doc, "RewardsView", "RewardsView.rewardsLayout=Transform",
+                "RewardsView.rewardPrefab=RewardPrefab", "RewardsView.cardRewardPrefab=RewardCardHandlerPrefab",
+                "RewardsView.stickerRewardPrefab=RewardStickerHandlerPrefab", "RewardsView.cardPackInRewardsPrefab=CardPackInRewardsPrefab",
+                RewardItems[0], RewardItems[1], RewardItems[2] }),
+            ("Views/InfoCard", true, new[] { Doc, "InfoCardUITKView" }),
+            ("Views/Popup-View-SlotMachine", true, new[] { Doc, "SlotMachinePopupView",
+                "SlotMachinePopupView.uiIcons[13]", "SlotMachinePopupView.uiBlurred[13]", "SlotMachinePopupView.uiNudges[3]" }),
             ("Views/Profile", true, new[] { Doc, "ProfileUITKView" }),
             ("Views/DeckTools", true, new[] { Doc, "DeckToolsUITKView" }),
             ("Views/IleCertificate", true, new[] { Doc, "IleCertificateUITKView" }),
