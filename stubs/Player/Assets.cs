@@ -11,7 +11,8 @@
 //   - else a GameObject, Transform or component field: a child object named as the field holding that
 //     type, its own fields filled in turn (as prefabs nest), down to Depth levels (a renderer with a blank
 //     material); a GameObject field named as a prefab: the same object made as a prefab asset (out of
-//     the scene, never woken, for the code to clone);
+//     the scene, never woken, for the code to clone), holding the game's component named as the field
+//     if there is one (rewardPrefab: a RewardPrefab);
 //   - a StyleSheet, PanelSettings or ScriptableObject field: a blank asset (its own fields filled);
 //   - art (Sprite, Texture, AudioClip, Material, Font, Mesh, VideoClip, ...): a blank placeholder;
 //   - an array or List: empty, or the length that an entry names, each element made as above.
@@ -57,12 +58,14 @@ namespace Player
                 r.owner = lhs.Substring(0, dot); r.field = lhs.Substring(dot + 1);
                 return r;
             }
-            public bool Holds(Type t, string f)
-            {
-                if (f != field) return false;
-                for (; t != null; t = t.BaseType) if (t.Name == owner || t.FullName == owner) return true;
-                return false;
-            }
+            public bool Holds(Type t, string f) => f == field && Is(t, owner);
+        }
+
+        /// <summary>Whether the type, or one of its base types, has that name (short or full).</summary>
+        static bool Is(Type t, string name)
+        {
+            for (; t != null; t = t.BaseType) if (t.Name == name || t.FullName == name) return true;
+            return false;
         }
 
         /// <summary>What one scene object or prefab is built with: its entries and the scene's roots it may reference.</summary>
@@ -80,8 +83,12 @@ namespace Player
         /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
         public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[');
 
+        /// <summary>A type by its full name, else by its short name among the game's and the engine's types.</summary>
         public static Type Type(string name)
-            => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+            => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name)
+               ?? (byName ??= game.GetTypes().Concat(typeof(GameObject).Assembly.GetTypes()).Where(t => typeof(Object).IsAssignableFrom(t))
+                       .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First())).GetValueOrDefault(name);
+        static Dictionary<string, Type> byName;
 
         /// <summary>An inactive object with the components its entries name (not filled yet).</summary>
         public static GameObject Make(string name, IEnumerable<string> entries)
@@ -111,6 +118,23 @@ namespace Player
         static bool IsNull(object v) => v == null || (v is Object o && !o);
 
         static void Fill(Object target, Build build, int depth)
+        {
+            // a component the game's prefabs always build the same way: its object's other components, and its tree's entries
+            var part = target is Component pc ? Scenes.Parts.FirstOrDefault(p => Is(pc.GetType(), p.component)).entries : null;
+            if (part == null) { FillFields(target, build, depth); return; }
+            var rules = part.Where(IsReference).Select(Rule.Parse).ToList();
+            build.rules.InsertRange(0, rules);
+            try
+            {
+                var go = ((Component)target).gameObject;
+                var added = part.Where(e => !IsReference(e)).Select(Type).Where(t => t != null && go.GetComponent(t) == null).Select(go.AddComponent).ToList();
+                FillFields(target, build, depth);
+                foreach (var c in added) Fill(c, build, depth);
+            }
+            finally { build.rules.RemoveRange(0, rules.Count); }
+        }
+
+        static void FillFields(Object target, Build build, int depth)
         {
             if (target is UIDocument doc)
             {
@@ -204,6 +228,8 @@ namespace Player
                 if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
                 // a GameObject field named as a prefab holds a prefab asset (that the code clones); other fields, the asset's own parts
                 bool prefab = (fieldType == typeof(GameObject) || fieldType == typeof(Transform)) && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                // as the game names them, such a prefab holds the component named as the field (rewardPrefab: a RewardPrefab)
+                if (prefab && want == fieldType && game.GetType(char.ToUpperInvariant(name[0]) + name.Substring(1)) is Type named && typeof(MonoBehaviour).IsAssignableFrom(named)) want = named;
                 var child = new GameObject(name);
                 child.SetActive(false);
                 if (!prefab && at != null) child.transform.SetParent(at.transform, false);

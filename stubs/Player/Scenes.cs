@@ -140,6 +140,17 @@ namespace Player
         /// their assets (the game adds the document and the view; components named here are added beside them).</summary>
         public static readonly (string name, string[] components)[] Mounted =
         {
+            ("Canvas-View-Shop", new[] { "ShopView.singlesCardPrefab=CollectionCardHandlerPrefab" }),
+        };
+
+        /// <summary>What the game's prefabs hold wherever they are used (a prefab nested in many assets): by component type,
+        /// the other components on its object and the entries of its tree (as above), put in place wherever the Player
+        /// makes or fills a component of that type.</summary>
+        public static readonly (string component, string[] entries)[] Parts =
+        {
+            // the 3D card: its hover motion, the card and border meshes (slots 1 front, 2 picture, 3 back), sparkles in sorting groups
+            ("CardPrefab", new[] { "LevitateOnHover", "CardPrefab.cardModel=MeshRenderer", "CardPrefab.borderModel=MeshRenderer", "MeshRenderer.sharedMaterials[4]",
+                "CardPrefab.andromedaSparkles=SortingGroup", "CardPrefab.knightBlazeSparkles=SortingGroup", "CardPrefab.voidSparkles=SortingGroup" }),
         };
     }
 }
