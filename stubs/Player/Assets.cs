@@ -163,6 +163,13 @@ namespace Player
                     if (rule != null)
                     {
                         if (rule.type == "None") { f.SetValue(target, null); continue; }
+                        if (rule.type == "this" && target is Component self)
+                        {
+                            var own = self.GetComponent(f.FieldType);
+                            if (own == null) { own = self.gameObject.AddComponent(f.FieldType); Fill(own, build, depth); }
+                            f.SetValue(target, own);
+                            continue;
+                        }
                         var want = rule.type == null ? null : rule.type == "GameObject" ? typeof(GameObject) : Type(rule.type);
                         if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
                         f.SetValue(target, rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)

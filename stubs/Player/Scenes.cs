@@ -9,6 +9,7 @@
 //   "Owner.field[N]"            an array or List field with N elements, each made as the element type says
 //   "Owner.field[N]=Type"       the same, each element made as a Type
 //   "Owner.field=None"          the asset leaves the field empty (a reference the code sets itself)
+//   "Owner.field=this"          a component of the field's type on Owner's own object (a sheet view's DraggablePopup)
 //   "(inactive)"                the scene object is inactive in its asset (Scenes.Inactive)
 // Owner is a component type name (short, with its namespace, or a base type's); the entry holds for every
 // component of that type in the object's tree, so "RewardPrefab.cardObject=..." reaches the RewardPrefab made
@@ -29,6 +30,8 @@ namespace Player
         const string Doc = "UnityEngine.UIElements.UIDocument";
         /// <summary>An entry that leaves the scene object inactive, as its asset has it (it wakes when the game shows it).</summary>
         public const string Inactive = "(inactive)";
+        // a sheet view's DraggablePopup has no uGUI panel to slide: it shows and hides the view's own object
+        static readonly string[] NoPanel = { "DraggablePopup.popupView=None", "DraggablePopup.popup=None" };
         // what the reward item prefabs hold: the reward's card mesh with its materials, the slots of the reward materials
         static readonly string[] RewardItems = { "RewardPrefab.cardObject=MeshRenderer", "MeshRenderer.sharedMaterials[2]", "RewardPrefab.rewardMaterials[7]" };
 
@@ -89,7 +92,7 @@ namespace Player
                 ("MessagingView", new[] { Doc, "MessagingView" }),
                 ("CommunityUITKView", new[] { Doc, "CommunityUITKView" }),
                 ("ClubBrowserUITKView", new[] { Doc, "ClubBrowserUITKView" }),
-                ("ClubzView", new[] { Doc, "ClubzView" }),
+                ("ClubzView", new[] { Doc, "ClubzView", "ClubzView.draggablePopup=this", NoPanel[0], NoPanel[1] }),
                 ("RankingsUITKView", new[] { Doc, "RankingsUITKView" }),
                 ("AIBotUITKView", new[] { Doc, "AIBotUITKView" }),
                 ("GallarexView", new[] { Doc, "GallarexView" }),
@@ -140,6 +143,8 @@ namespace Player
         /// their assets (the game adds the document and the view; components named here are added beside them).</summary>
         public static readonly (string name, string[] components)[] Mounted =
         {
+            ("Canvas-View-Room", new[] { "RoomView.popup=this", NoPanel[0], NoPanel[1] }),
+            ("Canvas-View-Events", new[] { "EventsView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Shop", new[] { "ShopView.singlesCardPrefab=CollectionCardHandlerPrefab" }),
         };
 
