@@ -24,4 +24,15 @@ public class CardInDeck : Card {
 	public override CardEvo GetEvo() {
 		return GetEvo(level);
 	}
+
+	/// <summary>A collection copy is this deck card when it is the same character at the same level and state.</summary>
+	public override bool Equals(object obj) {
+		CardInCollection owned = obj as CardInCollection;
+		if (owned == null) return base.Equals(obj);
+		return owned.Card != null && owned.Card.ID == ID && owned.Level == level && (owned.State ?? "") == state;
+	}
+
+	public override int GetHashCode() {
+		return base.GetHashCode();
+	}
 }

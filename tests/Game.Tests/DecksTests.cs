@@ -197,6 +197,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACollectionCopyRemovesTheDeckCardOfItsLevelAndState()
+        {
+            var deck = SavedDeck(5, "a", cards: 0);
+            var decks = new BuilderDecks { Loaded = new Dictionary<int, Deck> { { 1, deck } }, SelectedIndex = 1 };
+            var host = new BuilderHost();
+            var builder = new DeckbuilderPresenter(decks, host);
+            var card = new Card(new Data(O(("id", 7), ("levelMin", 1), ("levelMax", 3))));
+            builder.Add(card, 2, "", 2);
+            Assert.False(builder.Remove(new CardInCollection(card, 1, "")));
+            Assert.True(builder.Contains(new CardInCollection(card, 2, "")));
+            Assert.True(builder.Remove(new CardInCollection(card, 2, "")));
+            Assert.Empty(deck.TemporaryCharacters);
+            Assert.Equal("card_added,card_removed", string.Join(",", host.Calls));
+        }
+
+        [Fact]
         public void SavingNeedsEightCardsAndRevertingAnUneditedDeckEmptiesIt()
         {
             var deck = SavedDeck(5, "a", cards: 7);
