@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// A character put to the vote (EFC votes) with the votes for and against it so far.
+/// A character put to the vote (EFC votes) with the votes so far for it to stay (for) and to ban it (against).
 /// </summary>
 public class CharacterDataToVote : ServerObject {
 	private int characterID;

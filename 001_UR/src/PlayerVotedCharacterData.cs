@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// A vote the player cast: on which character, and which kind ("for" / "against").
+/// A vote the player cast: on which character, and which kind ("ban" / "unban").
 /// </summary>
 public class PlayerVotedCharacterData : ServerObject {
 	private int characterID;

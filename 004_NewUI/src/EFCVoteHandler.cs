@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// The EFC votes: which characters are put to the vote (efc.votes) and casting a vote
-/// (efc.vote). A vote "for" is a vote to ban the character, "against" a vote for it to stay.
+/// (efc.vote). A vote is "ban" or "unban" (for the character to stay).
 /// </summary>
 public static class EFCVoteHandler
 {
@@ -43,7 +43,7 @@ public static class EFCVoteHandler
 	/// </summary>
 	public static void DoEFCVote(int characterID, bool ban, Action done)
 	{
-		API.DoSingleApiCall(new APICall("efc.vote", new Dictionary<string, object> { { "characterID", characterID }, { "kindOfVote", ban ? "for" : "against" } }, (Data data, ErrorsData errors) =>
+		API.DoSingleApiCall(new APICall("efc.vote", new Dictionary<string, object> { { "characterID", characterID }, { "kindOfVote", ban ? "ban" : "unban" } }, (Data data, ErrorsData errors) =>
 		{
 			if (errors != null && errors.HasErrors()) { Popups.Instance.Show(T._("Error"), errors.Errors[0].Message); return; }
 			if (done != null) done();

@@ -88,6 +88,36 @@ namespace Game.Tests
             Assert.Equal("open sub='{0} votes left' left=2 [1 vote banned] [2 vote] [3 voted=ban]", vote.Snapshot());
         }
 
+        [Fact]
+        public void ABanVoteIsSentAsTheKindThePopupReadsBackAsBan()
+        {
+            // the managers the API reads, as the API's own tests make them
+            TestServer.RunHooksBeforeScene();
+            var go = new UnityEngine.GameObject("Managers");
+            go.AddComponent<CoroutinesMng>();
+            go.AddComponent<ServerMng>();
+            go.AddComponent<TranslationMng>();
+            go.AddComponent<SettingsMng>();
+            TestServer.Start();
+            var log = new System.IO.StringWriter();
+            var console = Console.Out;
+            Console.SetOut(System.IO.TextWriter.Synchronized(log));
+            try
+            {
+                EFCVoteHandler.DoEFCVote(3, true, null);
+                Assert.True(TestServer.Pump(() => log.ToString().Contains("efc.vote")));
+            }
+            finally { Console.SetOut(console); }
+            var sent = System.Text.RegularExpressions.Regex.Match(log.ToString(), "\"kindOfVote\":\"(\\w+)\"").Groups[1].Value;
+
+            var services = Seam<IEFCVoteServices>.Make();
+            var vote = new EFCVotePresenter(services.It);
+            vote.Show();
+            services.Complete("LoadVotes", true, new List<CharacterDataToVote> { Character(3, 0, 0) }, 0, null,
+                new List<PlayerVotedCharacterData> { new PlayerVotedCharacterData(new Data(Given.D("characterID", 3L, "kindOfVote", sent))) }, null);
+            Assert.Equal("open sub='' left=0 [3 voted=ban]", vote.Snapshot());
+        }
+
         [Theory]
         [InlineData(false, 2, "closed sub='Vote closed' left=2 [1]")]
         [InlineData(true, 0, "open sub='{0} votes left' left=0 [1]")]
