@@ -59,7 +59,6 @@ public class Player : ServerObject {
 	protected bool isTutorialDone;
 	protected bool isConfirmed;
 	protected bool isPasswordSet;
-	protected bool has2FA;
 	protected bool isMailBounced;
 	protected bool isMailCheckDue;
 	protected bool showUrbanniversaryPopup;
@@ -125,7 +124,8 @@ public class Player : ServerObject {
 	public bool IsTutorialDone { get { return isTutorialDone; } }
 	public bool IsConfirmed { get { return isConfirmed; } }
 	public bool IsPasswordSet { get { return isPasswordSet; } set { isPasswordSet = value; } }
-	public bool Has2FA { get { return has2FA; } }
+	/// <summary>2FA is on while a phone number is set (PlayerMng.SetPhoneNumber sets it, Revoke2FA clears it).</summary>
+	public bool Has2FA { get { return !string.IsNullOrEmpty(number); } }
 	public bool IsMailBounced { get { return isMailBounced; } }
 	public bool IsMailCheckDue { get { return isMailCheckDue; } set { isMailCheckDue = value; } }
 	public bool ShowUrbanniversaryPopup { get { return showUrbanniversaryPopup; } set { showUrbanniversaryPopup = value; } }

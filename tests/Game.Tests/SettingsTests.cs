@@ -170,6 +170,21 @@ namespace Game.Tests
             Assert.Equal("visible=False|ticking=False|input=1234|send=True|until=130", twoFa.Snapshot());
         }
 
+        [Fact]
+        public void ThePlayersOwnTwoFaHostAsksTheCodeOnceAPhoneNumberIsSet()
+        {
+            var saved = PlayerMng.Instance;
+            try
+            {
+                new UnityEngine.GameObject("Managers").AddComponent<PlayerMng>().Player = Given.Player(1, "number", "******1234");
+                var host = (ITwoFAHost)Activator.CreateInstance(typeof(TWOFACodeInputUITKView).GetNestedType("TwoFAHost", System.Reflection.BindingFlags.NonPublic));
+                Assert.True(new TwoFACodeInputPresenter(host).Show(null, null, null, false, "+1"));
+                PlayerMng.Instance.Player.Number = "";          // as PlayerMng.Revoke2FA leaves it
+                Assert.False(new TwoFACodeInputPresenter(host).Show(null, null, null, false, "+1"));
+            }
+            finally { PlayerMng.Instance = saved; }
+        }
+
         [Theory]
         [InlineData("fr_FR", "06 12", "+006 12", 231)]   // no country matches: the default
         [InlineData("FR", "06 12", "+3306 12", 1)]
