@@ -33,7 +33,7 @@ public enum PassHighlight
   // The names the views use for the same highlights; the play buttons to the market keep their
   // order (VS_FIRST to MARKET), which IsHighlightTextTop reads as a range.
   None = NONE, NamePanel = HUD_FIRST, ClntcPanel = HUD_SECOND, GradePanel = HUD_GRADE, ClintzPanel = HUD_CLINTZ,
-  NewComersAccount = NEWCOMERS, NewComersWelcome = NEWCOMERS, ButtonTraining = VS_FIRST, ButtonFight = VS_SECOND,
+  NewComersAccount = NEWCOMERS, NewComersWelcome = FIRST_FIGHT, ButtonTraining = VS_FIRST, ButtonFight = VS_SECOND,
   DockCharactersDock = COLLECTION_FIRST, DockCharactersTop = COLLECTION_SECOND, DockCharactersCollection = COLLECTION,
   ButtonTournament = VS, ButtonRealTimeBattle = VS_DOJO, ButtonStory = VS_RIFT, ButtonTemple = VS_TEMPLE,
   DockMissionsDock = MISSIONS, DockMissionsMenu = MISSIONS_FIRST, DockStoreDock = SHOP, DockStoreMenu = SHOP_FULL,

@@ -280,6 +280,14 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheNewcomersWelcomeCallEndsInTheFirstFight()
+        {
+            var k = new KateDialogPresenter(new Host());
+            k.ShowCall(false, true, new List<string>(), new List<string>(), highlight: (int)PassHighlight.NewComersWelcome);
+            Assert.Equal("Let's fight!", k.AnswerText);
+        }
+
+        [Fact]
         public void HidingMidChatSkipsAndDropsThePendingStepsAndAnEmptyRecapNeverOpens()
         {
             var host = new Host();
