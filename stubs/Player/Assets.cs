@@ -8,6 +8,8 @@
 //   - a component of the type of one that an object was made for (a part pointing back at its view): that one;
 //   - a component whose type keeps a static instance of itself (a singleton, a manager) and already
 //     exists: that object; a component that a root of the scene being built holds: that root;
+//   - a uGUI part (UnityEngine.UI, UGUI text, RectTransform, Canvas, ...): left empty, as the UI Toolkit views'
+//     assets hold no uGUI canvas (an entry may still name one);
 //   - else a GameObject, Transform or component field: a child object named as the field holding that
 //     type, its own fields filled in turn (as prefabs nest), down to Depth levels (a renderer with a blank
 //     material); a GameObject field named as a prefab: the same object made as a prefab asset (out of
@@ -177,13 +179,19 @@ namespace Player
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
-                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value))
+                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value) && !UGui(f.FieldType))
                     {
                         var made = MakeOne(f.FieldType, f.FieldType, f.Name, target, build, depth);
                         if (made != null) f.SetValue(target, made);
                     }
                 }
         }
+
+        /// <summary>A uGUI part (canvas, rect, image, button, UGUI text, input field, scroll rect, ...): the views are UI
+        /// Toolkit documents, and their assets hold no uGUI canvas, so these stay empty unless an entry names them.</summary>
+        static bool UGui(Type t)
+            => t.Namespace == "UnityEngine.UI" || t.Namespace == "UnityEngine.EventSystems" || (t.Namespace == "TMPro" && t != typeof(TMPro.TextMeshPro))
+               || t == typeof(RectTransform) || t == typeof(Canvas) || t == typeof(CanvasGroup) || t == typeof(CanvasRenderer);
 
         static Type ElementType(Type t)
             => t.IsArray && t.GetArrayRank() == 1 ? t.GetElementType()

@@ -146,6 +146,9 @@ namespace Player
             ("Canvas-View-Room", new[] { "RoomView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Events", new[] { "EventsView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Shop", new[] { "ShopView.singlesCardPrefab=CollectionCardHandlerPrefab" }),
+            // the collection's deck editing and format filter are logic hosts; the deck's cards show in the document, not in a uGUI list
+            ("Group-View-Collection", new[] { "CollectionView.formatsUI=FormatsUI", "DeckbuilderUI.deckCardsLayout=None", "DeckbuilderUI.cardUIPrefab=None",
+                "DeckbuilderUI.cardSlotUIPrefab=None" }),
         };
 
         /// <summary>What the game's prefabs hold wherever they are used (a prefab nested in many assets): by component type,
