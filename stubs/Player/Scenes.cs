@@ -64,6 +64,7 @@ namespace Player
                     "LightRewardsView.stickerRewardPrefab=RewardStickerHandlerPrefab", RewardItems[0], RewardItems[1], RewardItems[2] }),
                 ("InfoCardView", new[] { "InfoCardView" }),
                 ("GenericFXsUI", new[] { "GenericFXsUI" }),
+                ("BugReportUITKView", new[] { Doc, "BugReportUITKView", "BugReportView" }),
                 ("SettingsUITKView", new[] { Doc, "SettingsUITKView" }),
                 ("SmallMenuView", new[] { Doc, "SmallMenuView" }),
                 ("ProgressedTaskUITKView", new[] { Doc, "ProgressedTaskUITKView" }),
@@ -80,7 +81,6 @@ namespace Player
                 ("SeasonLevelUITKView", new[] { Doc, "SeasonLevelUITKView" }),
                 ("TWOFACodeInputUITKView", new[] { Doc, "TWOFACodeInputUITKView" }),
                 ("PhoneNumberInputUITKView", new[] { Doc, "PhoneNumberInputUITKView" }),
-                ("BugReportUITKView", new[] { Doc, "BugReportUITKView", "BugReportView" }),
                 ("NewBloodsUITKView", new[] { Doc, "NewBloodsUITKView" }),
                 ("TutorialBasicsUITKView", new[] { Doc, "TutorialBasicsUITKView" }),
                 ("ClintCityPassUITKView", new[] { Doc, "ClintCityPassUITKView" }),
@@ -146,6 +146,9 @@ namespace Player
             ("Canvas-View-Room", new[] { "RoomView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Events", new[] { "EventsView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Shop", new[] { "ShopView.singlesCardPrefab=CollectionCardHandlerPrefab" }),
+            // the collection's deck editing and format filter are logic hosts; the deck's cards show in the document, not in a uGUI list
+            ("Group-View-Collection", new[] { "CollectionView.formatsUI=FormatsUI", "DeckbuilderUI.deckCardsLayout=None", "DeckbuilderUI.cardUIPrefab=None",
+                "DeckbuilderUI.cardSlotUIPrefab=None" }),
         };
 
         /// <summary>What the game's prefabs hold wherever they are used (a prefab nested in many assets): by component type,
