@@ -163,7 +163,7 @@ namespace UnityEngine.UIElements
                 else SetValueWithoutNotify(value);
             }
         }
-        public virtual void SetValueWithoutNotify(TValueType newValue) { rawValueField = newValue; IncrementVersion(); }
+        public virtual void SetValueWithoutNotify(TValueType newValue) { rawValueField = newValue; }
     }
 
     public abstract partial class TextInputBaseField<TValueType> : BaseField<TValueType>

@@ -592,9 +592,10 @@ namespace UnityEngine.UIElements
         private void Set<T>(T value, [System.Runtime.CompilerServices.CallerMemberName] string name = null) where T : struct
         {
             var s = (InlineStyle)this;
-            if (((IStyleValueKeyword)value).keyword == StyleKeyword.Null) s.values.Remove(name);
+            if (((IStyleValueKeyword)value).keyword == StyleKeyword.Null) { if (!s.values.Remove(name)) return; }
+            else if (s.values.TryGetValue(name, out var old) && value.Equals(old)) return;  // unchanged: no new layout
             else s.values[name] = value;
-            s.owner.IncrementVersion();
+            if (InlineStyle.Layout.Contains(name)) s.owner.IncrementVersion();
         }
     }
 
@@ -603,6 +604,12 @@ namespace UnityEngine.UIElements
         internal readonly Dictionary<string, object> values = new Dictionary<string, object>();
         internal readonly VisualElement owner;
         internal InlineStyle(VisualElement owner) { this.owner = owner; }
+        /// <summary>The styles the layout reads: a change of one of them lays the panel out again.</summary>
+        internal static readonly HashSet<string> Layout = new HashSet<string> {
+            "width", "height", "minWidth", "minHeight", "maxWidth", "maxHeight", "left", "top", "right", "bottom",
+            "marginLeft", "marginTop", "marginRight", "marginBottom", "paddingLeft", "paddingTop", "paddingRight", "paddingBottom",
+            "borderLeftWidth", "borderTopWidth", "borderRightWidth", "borderBottomWidth", "flexBasis", "flexGrow", "flexShrink",
+            "flexDirection", "flexWrap", "alignItems", "alignSelf", "justifyContent", "display", "position", "fontSize" };
         internal bool TryGet<T>(string name, out T v)
         {
             if (values.TryGetValue(name, out var o) && o is T t && ((IStyleValueKeyword)t).keyword == StyleKeyword.Undefined) { v = t; return true; }
@@ -610,8 +617,8 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>Styles as resolved: the inline style where set, else the engine's defaults (no style sheets,
-    /// no layout). Lengths in percent resolve against the parent's resolved size.</summary>
+    /// <summary>Styles as resolved: the inline style where set, else the engine's defaults (no style sheets);
+    /// width, height, left and top from the layout pass. Lengths in percent resolve against the parent's layout.</summary>
     public partial interface IResolvedStyle
     {
         private VisualElement E => ((ResolvedStyle)this).owner;

@@ -1,6 +1,6 @@
 // Stand-in for the engine's UI Toolkit element tree: Focusable, VisualElement (hierarchy, classes, style,
-// geometry from style values, events, scheduling), panels, focus, queries and the element extensions.
-// No layout engine and no rendering: layout comes from style left/top/width/height where set.
+// geometry from the layout pass of Layout.cs, events, scheduling), panels, focus, queries and the element
+// extensions. No rendering.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -266,40 +266,19 @@ namespace UnityEngine.UIElements
         }
 
         // ---- classes ----
-        public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && classList.Add(className)) { classOrder.Add(className); IncrementVersion(); } }
-        public void RemoveFromClassList(string className) { if (className != null && classList.Remove(className)) { classOrder.Remove(className); IncrementVersion(); } }
+        // (no style sheets are read, so classes leave the layout as it is)
+        public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && classList.Add(className)) classOrder.Add(className); }
+        public void RemoveFromClassList(string className) { if (className != null && classList.Remove(className)) classOrder.Remove(className); }
         public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => cls != null && classList.Contains(cls);
         public IEnumerable<string> GetClasses() => classOrder.ToList();
-        public void ClearClassList() { classList.Clear(); classOrder.Clear(); IncrementVersion(); }
+        public void ClearClassList() { classList.Clear(); classOrder.Clear(); }
 
-        // ---- geometry (no layout engine: from the style) ----
-        internal float StyleLen(string n, float basis, float def = 0) => inlineStyle.TryGet<StyleLength>(n, out var l) ? l.value.Resolve(basis) : def;
-        internal bool HasStyle(string n) => inlineStyle.TryGet<StyleLength>(n, out _);
-        /// <summary>From the inline style: left/top/width/height (percent of the parent's layout); an absolute element
-        /// with both left and right (top and bottom) set spans between them; display none gives a zero size; the
-        /// panel root has the screen's size. Otherwise zero.</summary>
-        public Rect layout
-        {
-            get
-            {
-                if (isPanelRoot) return new Rect(0, 0, Screen.width, Screen.height);
-                var pl = hierarchyParent?.layout;
-                float pw = pl?.width ?? Screen.width, ph = pl?.height ?? Screen.height;
-                float w = StyleLen("width", pw), h = StyleLen("height", ph), x = StyleLen("left", pw), y = StyleLen("top", ph);
-                if (resolvedStyle.position == Position.Absolute)
-                {
-                    float r = StyleLen("right", pw), b = StyleLen("bottom", ph);
-                    if (!HasStyle("width") && HasStyle("left") && HasStyle("right")) w = pw - x - r;
-                    if (!HasStyle("height") && HasStyle("top") && HasStyle("bottom")) h = ph - y - b;
-                    if (!HasStyle("left") && HasStyle("right")) x = pw - w - r;
-                    if (!HasStyle("top") && HasStyle("bottom")) y = ph - h - b;
-                }
-                if (resolvedStyle.display == DisplayStyle.None) w = h = 0;
-                return new Rect(x, y, Math.Max(0, w), Math.Max(0, h));
-            }
-        }
+        // ---- geometry (from the layout pass, see Layout.cs) ----
+        /// <summary>The rect the last layout pass gave the element, in its parent's space (zero before its first
+        /// pass); the panel root has the screen's size.</summary>
+        public Rect layout => isPanelRoot ? new Rect(0, 0, Screen.width, Screen.height) : layoutRect;
         public Rect contentRect
         {
             get
@@ -474,8 +453,9 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// <summary>The UI Toolkit part of the frame: scheduled items (and animations), then GeometryChangedEvents
-    /// for elements whose style-derived layout changed (or that were newly attached).</summary>
+    /// <summary>The UI Toolkit part of the frame: scheduled items (and animations), then for each changed panel
+    /// the layout pass and GeometryChangedEvents for elements whose layout changed (or that were newly
+    /// attached).</summary>
     internal static partial class UIToolkitLoop
     {
         static bool hooked;
@@ -487,7 +467,9 @@ namespace UnityEngine.UIElements
         {
             long now = NowMs;
             foreach (var s in items.ToList()) if (!s.Tick(now)) items.Remove(s);
-            foreach (var p in Panel.all.ToList()) if (p.isDirty) { p.isDirty = false; Geometry(p.visualTree); }
+            // one pass a frame: what a geometry callback changes is laid out in the next frame (with no style
+            // sheets, some callbacks meant for absolute elements push the flow a little further every frame)
+            foreach (var p in Panel.all.ToList()) if (p.isDirty) { p.isDirty = false; LayoutPass.Run(p); Geometry(p.visualTree); }
         }
         static void Geometry(VisualElement e)
         {
