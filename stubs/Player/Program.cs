@@ -2,8 +2,12 @@
 // game's [RuntimeInitializeOnLoadMethod] hooks in load-type order, loads the first scene, runs
 // frames, takes the user's input from a script file or standard input, and prints the screen.
 //
-// Commands, one a line:  click <name|class|text>   type <field name|label> <text>   key <KeyCode>
-//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document]   quit   # comment
+// Commands, one a line:  click <element> [at X%[,Y%]]   hover <element>   type <field> <text>   key <KeyCode>
+//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document|layer]   quit   # comment
+// An <element> is a name, a text (whole, then part) or a class; a <field> is a text field's name, label, class
+// or placeholder ("quoted" when it has spaces). Both look in every shown document and in the layers added to
+// a panel outside the documents (tips, menus), top part first, as print lists them; a leading "@part" looks in
+// one document or layer only, a leading "#N" takes the N-th match: click @BugReport #2 Report a bug
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -155,18 +159,41 @@ namespace Player
                         return true;
                     }
                 case "click":
+                case "hover":
                     {
-                        var el = Find(arg);
-                        if (el == null) Console.WriteLine($"[player] nothing shown matches '{arg}'");
-                        else { UIInput.Click(el); Frame(); }
+                        var what = arg;
+                        float? px = null, py = null;
+                        var at = System.Text.RegularExpressions.Regex.Match(what, @"\s+at\s+(\d+(?:\.\d+)?)%(?:\s*,\s*(\d+(?:\.\d+)?)%)?$");
+                        if (parts[0] == "click" && at.Success)
+                        {
+                            px = float.Parse(at.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) / 100f;
+                            if (at.Groups[2].Success) py = float.Parse(at.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) / 100f;
+                            what = what.Substring(0, at.Index);
+                        }
+                        var el = Find(what);
+                        if (el == null) { Console.WriteLine($"[player] nothing shown matches '{what}'"); return true; }
+                        if (parts[0] == "hover") UIInput.Hover(el);
+                        else
+                        {
+                            var b = el.worldBound;
+                            if (px == null) UIInput.Click(el);
+                            else UIInput.Click(el, new Vector2(b.x + b.width * px.Value, b.y + b.height * (py ?? 0.5f)));
+                        }
+                        Frame();
                         return true;
                     }
                 case "type":
                     {
-                        var p = arg.Split(' ', 2);
-                        var field = Shown().OfType<TextField>().FirstOrDefault(t => t.name == p[0] || t.label == p[0]);
-                        if (field == null) Console.WriteLine($"[player] no text field '{p[0]}'");
-                        else { UIInput.Type(field, p.Length > 1 ? p[1] : ""); Frame(); }
+                        var (scope, nth, rest) = Selector(arg);
+                        string name, text;
+                        if (rest.StartsWith("\"") && rest.IndexOf('"', 1) > 0) { int q = rest.IndexOf('"', 1); name = rest.Substring(1, q - 1); text = rest.Substring(q + 1).TrimStart(); }
+                        else { var p = rest.Split(' ', 2); name = p[0]; text = p.Length > 1 ? p[1] : ""; }
+                        var fields = Shown(scope).OfType<TextField>().ToList();
+                        var field = Pick(nth, fields.Where(t => t.name == name), fields.Where(t => t.label == name),
+                                         fields.Where(t => t.ClassListContains(name)), fields.Where(t => Placeholders(t).Any(p => p == name)),
+                                         fields.Where(t => Placeholders(t).Any(p => p.Contains(name))));
+                        if (field == null) Console.WriteLine($"[player] no text field '{name}'");
+                        else { UIInput.Type(field, text); Frame(); }
                         return true;
                     }
                 case "key":
@@ -184,12 +211,35 @@ namespace Player
             }
         }
 
-        static bool Displayed(VisualElement e)
+        /// <summary>The leading "@part" (one document or layer) and "#N" (the N-th match) of a command's argument.</summary>
+        static (string scope, int nth, string rest) Selector(string arg)
         {
-            for (var p = e; p != null; p = p.parent)
-                if (p.resolvedStyle.display == DisplayStyle.None || !p.visible) return false;
-            return true;
+            string scope = null; int nth = 1;
+            while (true)
+            {
+                var p = arg.Split(' ', 2);
+                if (p.Length < 2) break;
+                if (p[0].Length > 1 && p[0][0] == '@') scope = p[0].Substring(1);
+                else if (p[0].Length > 1 && p[0][0] == '#' && int.TryParse(p[0].Substring(1), out var n) && n > 0) nth = n;
+                else break;
+                arg = p[1].TrimStart();
+            }
+            return (scope, nth, arg);
         }
+
+        /// <summary>The N-th of the matches, taken kind by kind in that order (each kind top part first).</summary>
+        static T Pick<T>(int nth, params IEnumerable<T>[] kinds) where T : class
+            => kinds.SelectMany(k => k).Distinct().Skip(nth - 1).FirstOrDefault();
+
+        // a field's placeholder: its own, or a text inside it (besides its label and its value)
+        static IEnumerable<string> Placeholders(TextField t)
+        {
+            if (!string.IsNullOrEmpty(t.textEdition.placeholder)) yield return t.textEdition.placeholder;
+            foreach (var d in All(t).OfType<TextElement>())
+                if ((VisualElement)d != t && d != t.labelElement && d.parent != t.labelElement && !string.IsNullOrEmpty(d.text) && d.text != t.value) yield return d.text;
+        }
+
+        static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None || !e.visible;
 
         static IEnumerable<VisualElement> All(VisualElement e)
         {
@@ -198,42 +248,67 @@ namespace Player
                 foreach (var d in All(c)) yield return d;
         }
 
-        static IEnumerable<VisualElement> Shown()
-            => UIDocument.Live.Where(d => d.isActiveAndEnabled).Reverse().SelectMany(d => All(d.rootVisualElement)).Where(Displayed);
+        static IEnumerable<VisualElement> Displayed(VisualElement e)
+        {
+            if (Hidden(e)) yield break;
+            yield return e;
+            foreach (var c in e.hierarchy.Children())
+                foreach (var d in Displayed(c)) yield return d;
+        }
+
+        /// <summary>What the panels show, top part first: each panel's documents and the layers added to the panel
+        /// outside every document (tips, menus), by the name print gives them.</summary>
+        static List<(string name, VisualElement root)> Parts()
+        {
+            var docs = UIDocument.Live.Where(d => d.isActiveAndEnabled).ToList();
+            var panels = docs.Select(d => d.rootVisualElement.panel).Where(p => p != null).Distinct()
+                .OrderByDescending(p => (p as Panel)?.settings?.sortingOrder ?? 0).ToList();
+            var parts = new List<(string, VisualElement)>();
+            foreach (var panel in panels)
+                foreach (var c in panel.visualTree.hierarchy.Children().Reverse())
+                {
+                    var doc = docs.FirstOrDefault(d => d.rootVisualElement == c);
+                    parts.Add((doc != null ? doc.gameObject.name : "layer " + (string.IsNullOrEmpty(c.name) ? c.GetClasses().FirstOrDefault() ?? c.GetType().Name : c.name), c));
+                }
+            return parts;
+        }
+
+        static IEnumerable<VisualElement> Shown(string scope = null)
+            => Parts().Where(p => scope == null || p.name.Contains(scope)).SelectMany(p => Displayed(p.root));
 
         static string Text(VisualElement e) => e is TextField tf ? tf.value : e is TextElement te ? te.text : null;
 
-        /// <summary>The shown element with that name, then with that text, then with that class.</summary>
+        /// <summary>The shown element with that name, then with that text, then containing it, then with that class;
+        /// a leading "@part" looks in one document or layer, a leading "#N" takes the N-th match.</summary>
         public static VisualElement Find(string what)
         {
-            var shown = Shown().ToList();
-            return shown.FirstOrDefault(e => e.name == what)
-                ?? shown.FirstOrDefault(e => Text(e) == what)
-                ?? shown.FirstOrDefault(e => Text(e)?.Contains(what) == true)
-                ?? shown.FirstOrDefault(e => e.ClassListContains(what));
+            var (scope, nth, rest) = Selector(what);
+            var shown = Shown(scope).ToList();
+            return Pick(nth, shown.Where(e => e.name == rest), shown.Where(e => Text(e) == rest),
+                        shown.Where(e => Text(e)?.Contains(rest) == true), shown.Where(e => e.ClassListContains(rest)));
         }
 
-        /// <summary>The UI Toolkit tree of every live document (or of those whose object's name holds the filter):
-        /// names, classes, texts, and what is hidden.</summary>
+        /// <summary>The UI Toolkit tree of every shown document and layer, top part first (or of those whose name
+        /// holds the filter): names, classes, texts, and what is hidden.</summary>
         public static string Screen(string filter = "")
         {
             var sb = new StringBuilder();
-            foreach (var doc in UIDocument.Live.Where(d => d.isActiveAndEnabled && d.gameObject.name.Contains(filter ?? "")))
+            foreach (var (name, root) in Parts().Where(p => p.name.Contains(filter ?? "")))
             {
-                sb.AppendLine($"== {doc.gameObject.name} ({SceneManager.GetActiveScene().name})");
-                Dump(doc.rootVisualElement, 1, sb);
+                sb.AppendLine($"== {name} ({SceneManager.GetActiveScene().name})");
+                Dump(root, 1, sb);
             }
             return sb.ToString();
         }
 
         static void Dump(VisualElement e, int depth, StringBuilder sb)
         {
-            bool hidden = e.resolvedStyle.display == DisplayStyle.None || !e.visible;
             var classes = string.Concat(e.GetClasses().Select(c => "." + c));
             var text = Text(e);
             sb.Append(' ', depth * 2).Append(string.IsNullOrEmpty(e.name) ? e.GetType().Name : "#" + e.name).Append(classes);
             if (!string.IsNullOrEmpty(text)) sb.Append(" \"").Append(text.Replace("\n", "\\n")).Append('"');
-            if (hidden) { sb.AppendLine(" [hidden]"); return; }
+            else if (e is TextField tf && !string.IsNullOrEmpty(tf.textEdition.placeholder)) sb.Append(" (\"").Append(tf.textEdition.placeholder).Append("\")");
+            if (Hidden(e)) { sb.AppendLine(" [hidden]"); return; }
             sb.AppendLine();
             foreach (var c in e.hierarchy.Children()) Dump(c, depth + 1, sb);
         }
