@@ -83,7 +83,7 @@ public class Poll
     public static Poll From(Data data)
     {
         if (data == null || data.IsNull()) return null;
-        object raw = data.Get("poll");
+        object raw = data.Exist("poll") ? data.Get("poll") : null;
         // Any value under "poll" that is not an object, including null, means there is no poll.
         if (!(raw is Dictionary<string, object> d)) return null;
         return new Poll(d);

@@ -68,6 +68,13 @@ namespace Game.Tests
             Assert.Null(p.Poll);
         }
 
+        [Fact]
+        public void AReplyWithoutAPollMeansNoPoll()
+        {
+            Assert.Null(Poll.From(new Data(new Dictionary<string, object>())));
+            Assert.Equal(3, Poll.From(new Data(Given.D("poll", Given.D("id", 3L)))).ID);
+        }
+
         // --- EFC vote
 
         static CharacterDataToVote Character(int id, int against, int forIt) =>
