@@ -69,6 +69,8 @@ namespace GameServer
         public JsonNode Load(string name)
         {
             var path = Path.Combine(dataDir, name + ".json");
+            // a variant folder (GAME_SERVER_DATA) holds only the replies that differ from the sample data
+            if (!File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, "data", name + ".json");
             if (!File.Exists(path)) return null;
             var node = JsonNode.Parse(File.ReadAllText(path));
             if (node is JsonArray list && name != "socket-events")
