@@ -5,7 +5,8 @@ using UnityEngine;
 /// <summary>
 /// Notices a session that did not end cleanly: a marker file lives while the game runs and is
 /// removed on quit. When the next start finds it, the last error logged by that session becomes
-/// the pending report, offered with the next bug report.
+/// the pending report, offered with the next bug report. The errors and exceptions logged are the
+/// bug report's logs.
 /// </summary>
 public static class CrashTracker
 {
@@ -49,5 +50,7 @@ public static class CrashTracker
 		if (type != LogType.Exception && type != LogType.Error) return;
 		try { File.WriteAllText(LastErrorPath, "[" + type + "] " + message + "\n" + stackTrace); }
 		catch (IOException) { }
+		// an error logged before the views register has no bug report to go to
+		Services.Find<IBootScreens>()?.AddBugReportLog("[" + type + "] " + message + "\n" + stackTrace);
 	}
 }

@@ -174,5 +174,19 @@ namespace Game.Tests
             Assert.Equal(new[] { "SendReport(it broke)" }, services.Calls("SendReport"));
             Assert.Equal(hidden, changes.Count(c => c == BugReportChange.Hidden));
         }
+
+        [Fact]
+        public void AnErrorLoggedBecomesALogOfTheBugReport()
+        {
+            TestServer.RunHooksBeforeScene();
+            var saved = BugReportView.Instance;
+            try
+            {
+                var view = new UnityEngine.GameObject("BugReport").AddComponent<BugReportView>();
+                UnityEngine.Debug.LogError("the deck did not load");
+                Assert.Contains(view.Logs, l => l.StartsWith("[Error] the deck did not load"));
+            }
+            finally { BugReportView.Instance = saved; }
+        }
     }
 }
