@@ -201,7 +201,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         row.Add(NewUI.UITK.L("dks-stat pow komik", ev != null ? ev.Power.ToString() : ""));
         row.Add(NewUI.UITK.L("dks-stat dmg komik", ev != null ? ev.Damages.ToString() : ""));
         row.Add(NewUI.UITK.Btn("fa dks-del", "\uF1F8",
-            () => deckbuilderUI.RemoveCardFromSelectedDeck(new CardInCollection(full, cid.Level, cid.State, 0))));
+            () => { deckbuilderUI.RemoveCardFromSelectedDeck(new CardInCollection(full, cid.Level, cid.State, 0)); RenderDeckHeader(); RefreshCardStates(); }));
         return row;
     }
 
