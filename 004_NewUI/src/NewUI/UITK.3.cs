@@ -113,6 +113,7 @@ namespace NewUI
                 // While a press is still pending, small moves within the touch slop are ignored,
                 // so that a scroll gesture starting on the slider does not jump its value.
                 if (pending && ((Vector2)e.position - downAt).sqrMagnitude <= BD.TouchSlopSq) return;
+                pending = false;
                 setFromLocalX(slider.WorldToLocal(e.position).x);
             });
             slider.RegisterCallback<PointerUpEvent>(e =>
@@ -120,7 +121,7 @@ namespace NewUI
                 if (e.pointerId != pid) return;
                 // A tap that never left the slop still sets the value once on release. After a
                 // drag the last move has already set it.
-                if (!pending) setFromLocalX(slider.WorldToLocal(e.position).x);
+                if (pending) setFromLocalX(slider.WorldToLocal(e.position).x);
                 pid = -1;
             });
             slider.RegisterCallback<PointerCancelEvent>(e => { if (e.pointerId == pid) pid = -1; });
