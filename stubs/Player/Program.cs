@@ -7,7 +7,7 @@
 // An <element> is a name, a text (whole, then part) or a class; a <field> is a text field's name, label, class
 // or placeholder ("quoted" when it has spaces). Both look in every shown document and in the layers added to
 // a panel outside the documents (tips, menus), top part first, as print lists them; a leading "@part" looks in
-// one document or layer only, a leading "#N" takes the N-th match: click @BugReport #2 Report a bug
+// one document or layer only, a leading "#N" takes the N-th match: click @Settings #3 ur-slider-track at 90%
 using System;
 using System.Collections.Generic;
 using System.IO;
