@@ -43,7 +43,7 @@ namespace UnityEngine.UIElements
             public Length? marginLeft, marginTop, marginRight, marginBottom, paddingLeft, paddingTop, paddingRight, paddingBottom;
             public float borderLeft, borderTop, borderRight, borderBottom, grow, shrink;
             public FlexDirection direction; public Wrap wrap; public Align alignItems, alignSelf; public Justify justify;
-            public bool hidden, absolute, hasText;
+            public bool hidden, absolute, hasText, scrollsX;
             public Vector2 text;
         }
 
@@ -60,11 +60,12 @@ namespace UnityEngine.UIElements
             s.marginLeft = s.marginTop = s.marginRight = s.marginBottom = s.paddingLeft = s.paddingTop = s.paddingRight = s.paddingBottom = null;
             s.borderLeft = s.borderTop = s.borderRight = s.borderBottom = 0;
             // the engine's own sheet for the scroll view: the viewport fills it, the content does not shrink
-            // (and runs in a row when the view scrolls horizontally)
+            // (and runs in a row, as wide as it needs, when the view scrolls horizontally)
             var content = e.hierarchy.parent?.hierarchy.parent is ScrollView sv && sv.contentContainer == e ? sv : null;
             s.grow = e.hierarchy.parent is ScrollView v && v.contentViewport == e ? 1 : 0;
             s.shrink = content != null ? 0 : 1;
             s.direction = content?.mode == ScrollViewMode.Horizontal ? FlexDirection.Row : FlexDirection.Column;
+            s.scrollsX = content != null && content.mode != ScrollViewMode.Vertical;
             s.wrap = Wrap.NoWrap; s.alignItems = Align.Stretch; s.alignSelf = Align.Auto; s.justify = UIElements.Justify.FlexStart;
             s.hidden = s.absolute = false;
             foreach (var kv in e.inlineStyle.values)
@@ -261,6 +262,7 @@ namespace UnityEngine.UIElements
                 var c = kids[i]; var k = S[i] = Of(c); var m = M[i] = Margins(k, cw);
                 if (Len(k.width, cw, out var sw)) W[i] = sw;
                 else W[i] = AlignOf(k, s.alignItems) == Align.Stretch ? cw - m.l - m.r : Math.Min(MeasureW(c), cw - m.l - m.r);
+                if (k.scrollsX) W[i] = Math.Max(W[i], MeasureW(c));
                 W[i] = ClampW(k, W[i], cw);
                 if (Len(k.basis, ch, out var fb) || Len(k.height, ch, out fb)) H[i] = fb;
                 else H[i] = MeasureH(c, W[i]);
