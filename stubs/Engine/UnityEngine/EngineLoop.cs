@@ -347,7 +347,9 @@ namespace UnityEngine
                 if (cur is IEnumerator nested) { stack.Push(nested); if (++guard > 100000) return; continue; }
                 waitingOn = cur;
                 if (cur is WaitForSeconds ws) waitUntil = Time.timeAsDouble + ws.seconds;
-                if (cur == null || cur is WaitForEndOfFrame || cur is WaitForFixedUpdate || Waiting()) return;
+                // any other value (yield return 0, true, ...) waits one frame, as the engine does
+                bool known = cur is YieldInstruction || cur is CustomYieldInstruction || cur is System.Threading.Tasks.Task;
+                if (cur == null || !known || cur is WaitForEndOfFrame || cur is WaitForFixedUpdate || Waiting()) return;
                 waitingOn = null;
                 if (++guard > 100000) return;
             }
