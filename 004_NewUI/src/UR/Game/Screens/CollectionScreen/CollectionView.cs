@@ -60,7 +60,7 @@ using UR.Game.Screens.CollectionScreen;
             siteRarities.Clear();
             // The All rarities chip lights only while all five rarity flags are on.
             siteRarities.Add(Chip(T._("All rarities"), null, null, f.ShowCommons && f.ShowUncommons && f.ShowRares &&
-                f.ShowLegendaries && f.ShowCollectors, () => SetRarity(0)));
+                f.ShowLegendaries && f.ShowCollectors, () => SetRarity(-1)));
             RarityChip(T._("Common"), "sw-common", RarityConfig.RARITIES.COMMON, f.ShowCommons, 0);
             RarityChip(T._("Uncommon"), "sw-uncommon", RarityConfig.RARITIES.UNCOMMON, f.ShowUncommons, 1);
             RarityChip(T._("Rare"), "sw-rare", RarityConfig.RARITIES.RARE, f.ShowRares, 2);
