@@ -122,10 +122,11 @@ namespace Player
         static void Fill(Object target, Build build, int depth)
         {
             // a component the game's prefabs always build the same way: its object's other components, and its tree's entries
-            var part = target is Component pc ? Scenes.Parts.FirstOrDefault(p => Is(pc.GetType(), p.component)).entries : null;
-            if (part == null) { FillFields(target, build, depth); return; }
+            var part = target is Component pc ? Scenes.Parts.Where(p => Is(pc.GetType(), p.component)).SelectMany(p => p.entries).ToList() : null;
+            if (part == null || part.Count == 0) { FillFields(target, build, depth); return; }
             var rules = part.Where(IsReference).Select(Rule.Parse).ToList();
-            build.rules.InsertRange(0, rules);
+            int at = build.rules.Count;
+            build.rules.AddRange(rules);   // after the scene's own entries, which win
             try
             {
                 var go = ((Component)target).gameObject;
@@ -133,7 +134,7 @@ namespace Player
                 FillFields(target, build, depth);
                 foreach (var c in added) Fill(c, build, depth);
             }
-            finally { build.rules.RemoveRange(0, rules.Count); }
+            finally { build.rules.RemoveRange(at, rules.Count); }
         }
 
         static void FillFields(Object target, Build build, int depth)

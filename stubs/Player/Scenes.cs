@@ -145,7 +145,6 @@ namespace Player
         {
             ("Canvas-View-Room", new[] { "RoomView.popup=this", NoPanel[0], NoPanel[1] }),
             ("Canvas-View-Events", new[] { "EventsView.popup=this", NoPanel[0], NoPanel[1] }),
-            ("Canvas-View-Shop", new[] { "ShopView.singlesCardPrefab=CollectionCardHandlerPrefab" }),
             // the collection's deck editing and format filter are logic hosts; the deck's cards show in the document, not in a uGUI list
             ("Group-View-Collection", new[] { "CollectionView.formatsUI=FormatsUI", "DeckbuilderUI.deckCardsLayout=None", "DeckbuilderUI.cardUIPrefab=None",
                 "DeckbuilderUI.cardSlotUIPrefab=None" }),
@@ -156,9 +155,13 @@ namespace Player
         /// makes or fills a component of that type.</summary>
         public static readonly (string component, string[] entries)[] Parts =
         {
-            // the 3D card: its hover motion, the card and border meshes (slots 1 front, 2 picture, 3 back), sparkles in sorting groups
+            // the 3D collection card that the views' card stages clone, wherever a field is named for it
+            ("MonoBehaviour", new[] { "MonoBehaviour.cardPrefab3D=CollectionCardHandlerPrefab", "MonoBehaviour.showcaseCardPrefab=CollectionCardHandlerPrefab",
+                "MonoBehaviour.singlesCardPrefab=CollectionCardHandlerPrefab", "CollectionView.cardPrefab=CollectionCardHandlerPrefab" }),
+            // the 3D card: its hover motion, the card and border meshes (slots 1 front, 2 picture, 3 back), its stickers' canvas,
+            // sparkles in sorting groups
             ("CardPrefab", new[] { "LevitateOnHover", "CardPrefab.cardModel=MeshRenderer", "CardPrefab.borderModel=MeshRenderer", "MeshRenderer.sharedMaterials[4]",
-                "CardPrefab.andromedaSparkles=SortingGroup", "CardPrefab.knightBlazeSparkles=SortingGroup", "CardPrefab.voidSparkles=SortingGroup" }),
+                "CardPrefab.stickerzCanvas=Canvas", "CardPrefab.andromedaSparkles=SortingGroup", "CardPrefab.knightBlazeSparkles=SortingGroup", "CardPrefab.voidSparkles=SortingGroup" }),
         };
     }
 }
