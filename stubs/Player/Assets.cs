@@ -1,6 +1,8 @@
 // Stand-in for the engine's asset data: what a scene's or a prefab's asset holds in its objects'
 // serialized fields. The Player makes an object's components from the entries of Scenes.cs, then
 // fills the serialized references the way the asset holds them (see Scenes.cs for the entries):
+//   - a component that Scenes.Parts names (a prefab nested in many assets) gets, wherever it is made or filled,
+//     the other components and the entries its prefab holds;
 //   - serialized: public or [SerializeField] instance fields (not static, readonly, [NonSerialized],
 //     [HideInInspector], [SerializeReference]) of the game's own components and assets;
 //   - a UIDocument field: the object's own document (else one up its parents, else one added to it);
