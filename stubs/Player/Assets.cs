@@ -1,6 +1,8 @@
 // Stand-in for the engine's asset data: what a scene's or a prefab's asset holds in its objects'
 // serialized fields. The Player makes an object's components from the entries of Scenes.cs, then
 // fills the serialized references the way the asset holds them (see Scenes.cs for the entries):
+//   - a component that Scenes.Parts names (a prefab nested in many assets) gets, wherever it is made or filled,
+//     the other components and the entries its prefab holds;
 //   - serialized: public or [SerializeField] instance fields (not static, readonly, [NonSerialized],
 //     [HideInInspector], [SerializeReference]) of the game's own components and assets;
 //   - a UIDocument field: the object's own document (else one up its parents, else one added to it);
@@ -122,10 +124,11 @@ namespace Player
         static void Fill(Object target, Build build, int depth)
         {
             // a component the game's prefabs always build the same way: its object's other components, and its tree's entries
-            var part = target is Component pc ? Scenes.Parts.FirstOrDefault(p => Is(pc.GetType(), p.component)).entries : null;
-            if (part == null) { FillFields(target, build, depth); return; }
+            var part = target is Component pc ? Scenes.Parts.Where(p => Is(pc.GetType(), p.component)).SelectMany(p => p.entries).ToList() : null;
+            if (part == null || part.Count == 0) { FillFields(target, build, depth); return; }
             var rules = part.Where(IsReference).Select(Rule.Parse).ToList();
-            build.rules.InsertRange(0, rules);
+            int at = build.rules.Count;
+            build.rules.AddRange(rules);   // after the scene's own entries, which win
             try
             {
                 var go = ((Component)target).gameObject;
@@ -133,7 +136,7 @@ namespace Player
                 FillFields(target, build, depth);
                 foreach (var c in added) Fill(c, build, depth);
             }
-            finally { build.rules.RemoveRange(0, rules.Count); }
+            finally { build.rules.RemoveRange(at, rules.Count); }
         }
 
         static void FillFields(Object target, Build build, int depth)
