@@ -3,7 +3,7 @@
 // frames, takes the user's input from a script file or standard input, and prints the screen.
 //
 // Commands, one a line:  click <element> [at X%[,Y%]]   hover <element>   type <field> <text>   key <KeyCode>
-//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document|layer]   quit   # comment
+//   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document|layer|3D]   quit   # comment
 // An <element> is a name, a text (whole, then part) or a class; a <field> is a text field's name, label, class
 // or placeholder ("quoted" when it has spaces). Both look in every shown document and in the layers added to
 // a panel outside the documents (tips, menus), top part first, as print lists them; a leading "@part" looks in
@@ -282,8 +282,17 @@ namespace Player
                 sb.AppendLine($"== {name} ({SceneManager.GetActiveScene().name})");
                 Dump(root, 1, sb);
             }
+            // the texts that the cameras show in the scene itself (a reward's amount, a 3D card's lines), as "3D texts"
+            var texts = UnityEngine.Object.FindObjectsOfType<TMPro.TextMeshPro>().Where(t => t.enabled && t.text.Length > 0).ToList();
+            if (texts.Count > 0 && "3D texts".Contains(filter ?? ""))
+            {
+                sb.AppendLine($"== 3D texts ({SceneManager.GetActiveScene().name})");
+                foreach (var t in texts) sb.Append("  ").Append(PathOf(t.transform)).Append(" \"").Append(t.text.Replace("\n", "\\n")).AppendLine("\"");
+            }
             return sb.ToString();
         }
+
+        static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
 
         static void Dump(VisualElement e, int depth, StringBuilder sb)
         {
