@@ -642,6 +642,8 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 					// Rewards come from the first spin that carries any. Otherwise the request's
 					// rewards are used, or null when both are empty.
 					List<Reward> rewards2 = ((spins.FirstOrDefault((SlotSpin s) => s.Rewards != null && s.Rewards.Count > 0) is SlotSpin slotSpin && slotSpin.Rewards != null && slotSpin.Rewards.Count > 0) ? slotSpin.Rewards : ((rewards == null || rewards.Count <= 0) ? null : rewards));
+					// The landed spin is played: the bonus rounds go on with the spins left, and none left ends them.
+					spins.RemoveAt(0);
 					this.OnEndSpinUITK(spins, num, rewards2);
 				}
 			});
