@@ -116,6 +116,9 @@ namespace Player
                 if (doc.panelSettings == null) doc.panelSettings = panelSettings ??= Blank<PanelSettings>("PanelSettings");
                 return;
             }
+            // a renderer's materials: blank ones, as many as an entry names (the mesh's slots)
+            if (target is Renderer ren && build.rules.FirstOrDefault(r => r.Holds(ren.GetType(), "materials") && r.length >= 0) is Rule mr)
+                ren.sharedMaterials = Enumerable.Range(0, mr.length).Select(i => (Material)Placeholder(typeof(Material), "material" + i)).ToArray();
             if (target.GetType().Assembly != game) return;   // the engine's and plug-ins' components hold their own defaults
             for (var t = target.GetType(); t != null && t.Assembly == game; t = t.BaseType)
                 foreach (var f in t.GetFields(Declared))
@@ -127,10 +130,17 @@ namespace Player
                     if (rule != null)
                     {
                         if (rule.type == "None") { f.SetValue(target, null); continue; }
-                        var want = rule.type == null ? null : rule.type == "GameObject" ? typeof(GameObject) : Type(rule.type);
+                        // "Type+Other": the child holds a Type and the other components beside it
+                        var types = rule.type?.Split('+');
+                        var want = rule.type == null ? null : types[0] == "GameObject" ? typeof(GameObject) : Type(types[0]);
                         if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
-                        f.SetValue(target, rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
-                                                            : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth));
+                        var made = rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
+                                                    : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth);
+                        f.SetValue(target, made);
+                        var holder = made is Component mc ? mc.gameObject : made as GameObject;
+                        if (holder != null && types != null)
+                            foreach (var extra in types.Skip(1).Select(Type).Where(x => x != null && holder.GetComponent(x) == null))
+                                Fill(holder.AddComponent(extra), build, depth + 1);
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }

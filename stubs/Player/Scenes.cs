@@ -9,6 +9,8 @@
 //   "Owner.field[N]"            an array or List field with N elements, each made as the element type says
 //   "Owner.field[N]=Type"       the same, each element made as a Type
 //   "Owner.field=None"          the asset leaves the field empty (a reference the code sets itself)
+//   "Owner.field=Type+Other"    the child holds a Type and the Other components beside it
+//   "Renderer.materials[N]"     every such renderer made for the object has N blank materials (its mesh's slots)
 // Owner is a component type name (short or with its namespace, or a base type's); the entry holds for every
 // component of that type in the object's tree, so "RewardPrefab.cardObject=..." reaches the RewardPrefab made
 // for "RewardsView.rewardPrefab=RewardPrefab": references one level down, and deeper, as prefabs nest.
@@ -41,6 +43,8 @@ namespace Player
                     "StickersDB", "ClubChatMng", "DaytimeMng", "FirebaseMng", "CommonAssetsMng",
                     "SoundMng.sfxSource=AudioSource", "SoundMng.ambiencesSource=AudioSource", "SoundMng.packOpeningSource=AudioSource",
                     "SoundMng.weathersSource=AudioSource", "SoundMng.musicsSource=AudioSource", "SoundMng.soundDB=SoundDB", "PopupsMng.profileView=ProfileView",
+                    // no sceneries' data: the rift arena shows its stages bare (an empty database would leave no scenery to fall back to)
+                    "RiftEnvironmentsMng.riftEnvironmentsDB=None",
                 }),
                 // the first scene's views, kept with it: each on its own object with its document
                 ("FirstLoading", new[] { Doc, "FirstLoadingView" }),
@@ -96,7 +100,22 @@ namespace Player
                 "HomeScene.riftBackground=GameObject", "HomeScene.missionsBackground=GameObject", "HomeScene.shopBackground=GameObject",
                 "HomeScene.bricksBackground=GameObject" }) }),
             ("Fight", new[] { ("BattleScene", new[] { "BattleScene" }) }),
-            ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
+            ("Rift", new[]
+            {
+                ("RiftScene", new[] { "RiftScene",
+                    "RiftScene.mainCamera=Camera", "RiftScene.riftArenaUI=RiftArenaUI+ShakeThis", "RiftArenaUI.weathers[10]=GameObject",
+                    "RiftScene.riftCardPrefab=RiftCardPrefab", "RiftScene.riftHiddenCardPrefab=RiftCardPrefab", "RiftScene.riftPerkPrefab=RiftPerkPrefab",
+                    "RiftCardPrefab.stars[5]", "RiftCardPrefab.rarities[7]", "RiftCardPrefab.cardShape=MeshRenderer+BoxCollider", "MeshRenderer.materials[4]",
+                    "RiftCardPrefab.infoText=TMPro.TextMeshPro+Translatable", "RiftCardPrefab.glowCardVFX=ParticleSystem", "RiftCardPrefab.powerUpVFX=ParticleSystem",
+                    "RiftCardPrefab.factionVFX=ParticleSystem", "RiftCardPrefab.playerHitCardVFX=ParticleSystem", "RiftCardPrefab.opponentHitCardVFX=ParticleSystem",
+                    "RiftCardPrefab.levelUpCardVFX=ParticleSystem",
+                    "RiftPerkPrefab.perkText=TMPro.TextMeshPro+Translatable", "RiftPerkPrefab.perkRenderer=MeshRenderer+BoxCollider", "RiftPerkPrefab.perksSprites[12]",
+                    "RiftPerkPrefab.perksRaritiesMats[10]",
+                    "MiddleInfosInRiftUI.winrates[7]", "RiftScene.koFightParticles=ParticleSystem", "RiftScene.prismaticModeParticles=ParticleSystem",
+                    "RiftScene.prismaticModeText=TMPro.TextMeshPro" }),
+                ("RiftFXs", new[] { "RiftFXsUI" }),
+                ("RiftHUD", new[] { Doc, "NewUI.RiftHUDUITKView" }),
+            }),
         };
 
         /// <summary>The prefabs under Resources, by path: whether the asset's root is active, and its entries (as above).</summary>
