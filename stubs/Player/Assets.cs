@@ -130,14 +130,26 @@ namespace Player
                     if (rule != null)
                     {
                         if (rule.type == "None") { f.SetValue(target, null); continue; }
-                        // "Type+Other": the child holds a Type and the other components beside it
-                        var types = rule.type?.Split('+');
+                        // "Type+Other": the child holds a Type and the other components beside it; "...#Tag": the child's tag
+                        var tag = rule.type != null && rule.type.Contains('#') ? rule.type.Substring(rule.type.IndexOf('#') + 1) : null;
+                        // "Holder>Type...": the child sits in an object of its own holding the Holder components (a plate under a text)
+                        var spec = rule.type?.Split('#')[0];
+                        var plate = spec != null && spec.Contains('>') ? spec.Substring(0, spec.IndexOf('>')) : null;
+                        var types = spec?.Substring(spec.IndexOf('>') + 1).Split('+');
                         var want = rule.type == null ? null : types[0] == "GameObject" ? typeof(GameObject) : Type(types[0]);
                         if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
                         var made = rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
                                                     : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth);
                         f.SetValue(target, made);
                         var holder = made is Component mc ? mc.gameObject : made as GameObject;
+                        if (holder != null && tag != null) holder.tag = tag;
+                        if (holder != null && plate != null && target is Component oc)
+                        {
+                            var p = new GameObject(f.Name + "Plate");
+                            p.transform.SetParent(oc.transform, false);
+                            foreach (var pt in plate.Split('+').Select(Type).Where(x => x != null)) Fill(p.AddComponent(pt), build, depth + 1);
+                            holder.transform.SetParent(p.transform, false);
+                        }
                         if (holder != null && types != null)
                             foreach (var extra in types.Skip(1).Select(Type).Where(x => x != null && holder.GetComponent(x) == null))
                                 Fill(holder.AddComponent(extra), build, depth + 1);

@@ -4,6 +4,8 @@
 //
 // Commands, one a line:  click <name|class|text>   type <field name|label> <text>   key <KeyCode>
 //   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document]   quit   # comment
+//   tap [<holder>/]<text>   (a 3D object of the scene: its clickable collider, found by the text or name in its object's
+//   tree, under an object named holder; the pointer goes over it, presses and lets go)   scene [holder]   (the 3D texts shown)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -121,6 +123,21 @@ namespace Player
             switch (parts[0])
             {
                 case "quit": return false;
+                case "scene": Console.Write(Scene3D(arg)); return true;
+                case "tap":
+                    {
+                        var target = Pointable(arg);
+                        if (target == null) { Console.WriteLine($"[player] no 3D object shown matches '{arg}'"); return true; }
+                        var cam = Camera.main;
+                        var sp = cam != null ? cam.WorldToScreenPoint(target.bounds.center) : Vector3.zero;
+                        InputState.MousePosition = sp.z > 0f ? new Vector3(sp.x, sp.y, 0f) : new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+                        InputState.PointedCollider = target;
+                        Frame();
+                        InputState.PressMouse(0); Frame();
+                        InputState.ReleaseMouse(0); Frame();
+                        InputState.PointedCollider = null;
+                        return true;
+                    }
                 case "print": Console.Write(Screen(arg)); return true;
                 case "wait":
                     if (arg.EndsWith("s") && float.TryParse(arg.TrimEnd('s'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var secs))
@@ -180,6 +197,46 @@ namespace Player
             yield return e;
             foreach (var c in e.hierarchy.Children())
                 foreach (var d in All(c)) yield return d;
+        }
+
+        /// <summary>A scene object's object tree: its 3D texts (TextMeshPro) and the names of its objects.</summary>
+        static IEnumerable<string> Words(GameObject go)
+            => go.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))
+               .Concat(go.GetComponentsInChildren<Transform>(false).Select(t => t.name));
+
+        /// <summary>The object that a clickable collider belongs to: the child of its holder (a layout) that holds it.</summary>
+        static GameObject Owner(Collider c)
+        {
+            var t = c.transform;
+            while (t.parent != null && t.parent.parent != null && t.parent.GetComponent<MonoBehaviour>() == null) t = t.parent;
+            return t.parent != null ? t.parent.gameObject : t.gameObject;
+        }
+
+        static IEnumerable<Collider> Clickable()
+            => EngineLoop.AllObjects(false).OfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (c.CompareTag("Clickable") || c.CompareTag("LongClickable")));
+
+        /// <summary>The first shown clickable collider whose object's tree holds the text (exactly, then in part), under an object named holder.</summary>
+        static Collider Pointable(string what)
+        {
+            var slash = what.IndexOf('/');
+            var holder = slash > 0 ? what.Substring(0, slash) : null;
+            var text = slash > 0 ? what.Substring(slash + 1) : what;
+            var found = Clickable().Where(c => holder == null || c.GetComponentsInParent<Transform>(true).Any(t => t.name == holder)).ToList();
+            return found.FirstOrDefault(c => Words(Owner(c)).Any(w => w == text)) ?? found.FirstOrDefault(c => Words(Owner(c)).Any(w => w.Contains(text)));
+        }
+
+        /// <summary>The clickable 3D objects shown, by holder: their texts.</summary>
+        public static string Scene3D(string holder = "")
+        {
+            var sb = new StringBuilder();
+            foreach (var g in Clickable().Select(Owner).Distinct().GroupBy(o => o.transform.parent != null ? o.transform.parent.name : "")
+                         .Where(g => string.IsNullOrEmpty(holder) || g.Key == holder))
+            {
+                sb.AppendLine($"== {g.Key} ({SceneManager.GetActiveScene().name}, 3D)");
+                foreach (var o in g)
+                    sb.AppendLine("  " + string.Join(" | ", o.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))));
+            }
+            return sb.ToString();
         }
 
         static IEnumerable<VisualElement> Shown()

@@ -9,7 +9,8 @@
 //   "Owner.field[N]"            an array or List field with N elements, each made as the element type says
 //   "Owner.field[N]=Type"       the same, each element made as a Type
 //   "Owner.field=None"          the asset leaves the field empty (a reference the code sets itself)
-//   "Owner.field=Type+Other"    the child holds a Type and the Other components beside it
+//   "Owner.field=Type+Other"    the child holds a Type and the Other components beside it ("...#Tag": the child's tag;
+//                               "Holder>Type...": the child sits in an object of its own holding the Holder components)
 //   "Renderer.materials[N]"     every such renderer made for the object has N blank materials (its mesh's slots)
 // Owner is a component type name (short or with its namespace, or a base type's); the entry holds for every
 // component of that type in the object's tree, so "RewardPrefab.cardObject=..." reaches the RewardPrefab made
@@ -105,11 +106,11 @@ namespace Player
                 ("RiftScene", new[] { "RiftScene",
                     "RiftScene.mainCamera=Camera", "RiftScene.riftArenaUI=RiftArenaUI+ShakeThis", "RiftArenaUI.weathers[10]=GameObject",
                     "RiftScene.riftCardPrefab=RiftCardPrefab", "RiftScene.riftHiddenCardPrefab=RiftCardPrefab", "RiftScene.riftPerkPrefab=RiftPerkPrefab",
-                    "RiftCardPrefab.stars[5]", "RiftCardPrefab.rarities[7]", "RiftCardPrefab.cardShape=MeshRenderer+BoxCollider", "MeshRenderer.materials[4]",
-                    "RiftCardPrefab.infoText=TMPro.TextMeshPro+Translatable", "RiftCardPrefab.glowCardVFX=ParticleSystem", "RiftCardPrefab.powerUpVFX=ParticleSystem",
+                    "RiftCardPrefab.stars[5]", "RiftCardPrefab.rarities[7]", "RiftCardPrefab.cardShape=MeshRenderer+BoxCollider#Clickable", "MeshRenderer.materials[4]",
+                    "RiftCardPrefab.infoText=SpriteRenderer>TMPro.TextMeshPro+Translatable", "RiftCardPrefab.glowCardVFX=ParticleSystem", "RiftCardPrefab.powerUpVFX=ParticleSystem",
                     "RiftCardPrefab.factionVFX=ParticleSystem", "RiftCardPrefab.playerHitCardVFX=ParticleSystem", "RiftCardPrefab.opponentHitCardVFX=ParticleSystem",
                     "RiftCardPrefab.levelUpCardVFX=ParticleSystem",
-                    "RiftPerkPrefab.perkText=TMPro.TextMeshPro+Translatable", "RiftPerkPrefab.perkRenderer=MeshRenderer+BoxCollider", "RiftPerkPrefab.perksSprites[12]",
+                    "RiftPerkPrefab.perkText=TMPro.TextMeshPro+Translatable", "RiftPerkPrefab.perkRenderer=MeshRenderer+BoxCollider#Clickable", "RiftPerkPrefab.perksSprites[12]",
                     "RiftPerkPrefab.perksRaritiesMats[10]",
                     "MiddleInfosInRiftUI.winrates[7]", "RiftScene.koFightParticles=ParticleSystem", "RiftScene.prismaticModeParticles=ParticleSystem",
                     "RiftScene.prismaticModeText=TMPro.TextMeshPro" }),

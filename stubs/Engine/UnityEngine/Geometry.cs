@@ -1,5 +1,6 @@
 // Stand-in for the engine's geometry types (Bounds, Ray, Plane) and physics:
-// colliders hold values; casts hit nothing (no physics world).
+// colliders hold values; no physics world: a cast hits the collider under the pointer that the
+// driver sets (InputState.PointedCollider, when it points at a scene object), else nothing.
 using System;
 
 namespace UnityEngine
@@ -60,11 +61,18 @@ namespace UnityEngine
         public Transform transform => collider?.transform;
     }
 
-    /// <summary>No physics world: casts hit nothing.</summary>
+    /// <summary>No physics world: a cast hits the collider under the pointer (set by the driver), else nothing.</summary>
     public static partial class Physics
     {
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => false;
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5) { hit = default; return false; }
+        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = -5) => Raycast(ray, out _, maxDistance, layerMask);
+        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5)
+        {
+            var c = StandIn.InputState.PointedCollider;
+            hit = default;
+            if (c == null || !c.enabled || !c.gameObject.activeInHierarchy) return false;
+            hit = new RaycastHit { collider = c, point = c.bounds.center, normal = -ray.direction, distance = Vector3.Distance(ray.origin, c.bounds.center) };
+            return true;
+        }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = -5) { hit = default; return false; }
     }
 

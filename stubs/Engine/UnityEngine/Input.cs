@@ -15,6 +15,8 @@ namespace UnityEngine.StandIn
     public static class InputState
     {
         public static Vector3 MousePosition { get; set; }
+        /// <summary>The scene object's collider under the pointer (no physics world here: a driver that points at a 3D object sets it; null: none).</summary>
+        public static Collider PointedCollider { get; set; }
         public static readonly List<Touch> Touches = new List<Touch>();
         internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         static bool hooked;
@@ -29,7 +31,7 @@ namespace UnityEngine.StandIn
         /// <summary>Mouse button n is KeyCode.Mouse0 + n.</summary>
         public static void PressMouse(int button) => Press(KeyCode.Mouse0 + button);
         public static void ReleaseMouse(int button) => Release(KeyCode.Mouse0 + button);
-        public static void Reset() { held.Clear(); down.Clear(); up.Clear(); Touches.Clear(); MousePosition = Vector3.zero; }
+        public static void Reset() { held.Clear(); down.Clear(); up.Clear(); Touches.Clear(); MousePosition = Vector3.zero; PointedCollider = null; }
     }
 }
 
