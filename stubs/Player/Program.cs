@@ -5,7 +5,7 @@
 // Commands, one a line:  click <name|class|text>   type <field name|label> <text>   key <KeyCode>
 //   wait <frames> | wait <seconds>s   waitfor <text> [seconds]   print [document]   quit   # comment
 //   tap [<holder>/]<text>   (a 3D object of the scene: its clickable collider, found by the text or name in its object's
-//   tree, under an object named holder; the pointer goes over it, presses and lets go)   scene [holder]   (the 3D texts shown)
+//   tree, under an object named holder, waited for up to 30 s; the pointer goes over it, presses and lets go)   scene [holder]   (the 3D texts shown)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,8 +126,10 @@ namespace Player
                 case "scene": Console.Write(Scene3D(arg)); return true;
                 case "tap":
                     {
-                        var target = Pointable(arg);
-                        if (target == null) { Console.WriteLine($"[player] no 3D object shown matches '{arg}'"); return true; }
+                        var end = DateTime.UtcNow.AddSeconds(30);
+                        Collider target;
+                        while ((target = Pointable(arg)) == null && DateTime.UtcNow < end && !Application.QuitRequested) Frame();
+                        if (target == null) { Console.WriteLine($"[player] no 3D object shown matches '{arg}' within 30 s"); return true; }
                         var cam = Camera.main;
                         var sp = cam != null ? cam.WorldToScreenPoint(target.bounds.center) : Vector3.zero;
                         InputState.MousePosition = sp.z > 0f ? new Vector3(sp.x, sp.y, 0f) : new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
