@@ -8,9 +8,13 @@
 //   - a component of the type of one that an object was made for (a part pointing back at its view): that one;
 //   - a component whose type keeps a static instance of itself (a singleton, a manager) and already
 //     exists: that object; a component that a root of the scene being built holds: that root;
+//   - a uGUI part (UnityEngine.UI, UGUI text, RectTransform, Canvas, ...): left empty, as the UI Toolkit views'
+//     assets hold no uGUI canvas (an entry may still name one);
 //   - else a GameObject, Transform or component field: a child object named as the field holding that
-//     type, its own fields filled in turn (as prefabs nest), down to Depth levels; a field whose name or
-//     type says Prefab: the same object made as a prefab asset (out of the scene, never woken);
+//     type, its own fields filled in turn (as prefabs nest), down to Depth levels (a renderer with a blank
+//     material); a GameObject field named as a prefab: the same object made as a prefab asset (out of
+//     the scene, never woken, for the code to clone), holding the game's component named as the field
+//     if there is one (rewardPrefab: a RewardPrefab);
 //   - a StyleSheet, PanelSettings or ScriptableObject field: a blank asset (its own fields filled);
 //   - art (Sprite, Texture, AudioClip, Material, Font, Mesh, VideoClip, ...): a blank placeholder;
 //   - an array or List: empty, or the length that an entry names, each element made as above.
@@ -56,12 +60,14 @@ namespace Player
                 r.owner = lhs.Substring(0, dot); r.field = lhs.Substring(dot + 1);
                 return r;
             }
-            public bool Holds(Type t, string f)
-            {
-                if (f != field) return false;
-                for (; t != null; t = t.BaseType) if (t.Name == owner || t.FullName == owner) return true;
-                return false;
-            }
+            public bool Holds(Type t, string f) => f == field && Is(t, owner);
+        }
+
+        /// <summary>Whether the type, or one of its base types, has that name (short or full).</summary>
+        static bool Is(Type t, string name)
+        {
+            for (; t != null; t = t.BaseType) if (t.Name == name || t.FullName == name) return true;
+            return false;
         }
 
         /// <summary>What one scene object or prefab is built with: its entries and the scene's roots it may reference.</summary>
@@ -79,15 +85,19 @@ namespace Player
         /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
         public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[');
 
+        /// <summary>A type by its full name, else by its short name among the game's and the engine's types.</summary>
         public static Type Type(string name)
-            => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name) ?? typeof(GameObject).Assembly.GetType("UnityEngine." + name);
+            => game.GetType(name) ?? typeof(GameObject).Assembly.GetType(name)
+               ?? (byName ??= game.GetTypes().Concat(typeof(GameObject).Assembly.GetTypes()).Where(t => typeof(Object).IsAssignableFrom(t))
+                       .GroupBy(t => t.Name).ToDictionary(g => g.Key, g => g.First())).GetValueOrDefault(name);
+        static Dictionary<string, Type> byName;
 
         /// <summary>An inactive object with the components its entries name (not filled yet).</summary>
         public static GameObject Make(string name, IEnumerable<string> entries)
         {
             var go = new GameObject(name);
             go.SetActive(false);
-            foreach (var typeName in entries.Where(e => !IsReference(e)))
+            foreach (var typeName in entries.Where(e => !IsReference(e) && e != Scenes.Inactive))
             {
                 var t = Type(typeName);
                 if (t == null) { Console.Error.WriteLine($"[player] object {name}: no component {typeName} in this build"); continue; }
@@ -111,15 +121,40 @@ namespace Player
 
         static void Fill(Object target, Build build, int depth)
         {
+            // a component the game's prefabs always build the same way: its object's other components, and its tree's entries
+            var part = target is Component pc ? Scenes.Parts.FirstOrDefault(p => Is(pc.GetType(), p.component)).entries : null;
+            if (part == null) { FillFields(target, build, depth); return; }
+            var rules = part.Where(IsReference).Select(Rule.Parse).ToList();
+            build.rules.InsertRange(0, rules);
+            try
+            {
+                var go = ((Component)target).gameObject;
+                var added = part.Where(e => !IsReference(e)).Select(Type).Where(t => t != null && go.GetComponent(t) == null).Select(go.AddComponent).ToList();
+                FillFields(target, build, depth);
+                foreach (var c in added) Fill(c, build, depth);
+            }
+            finally { build.rules.RemoveRange(0, rules.Count); }
+        }
+
+        static void FillFields(Object target, Build build, int depth)
+        {
             if (target is UIDocument doc)
             {
                 if (doc.panelSettings == null) doc.panelSettings = panelSettings ??= Blank<PanelSettings>("PanelSettings");
                 return;
             }
-            // a renderer's materials: blank ones, as many as an entry names (the mesh's slots)
-            if (target is Renderer ren && build.rules.FirstOrDefault(r => r.Holds(ren.GetType(), "materials") && r.length >= 0) is Rule mr)
-                ren.sharedMaterials = Enumerable.Range(0, mr.length).Select(i => (Material)Placeholder(typeof(Material), "material" + i)).ToArray();
-            if (target.GetType().Assembly != game) return;   // the engine's and plug-ins' components hold their own defaults
+            if (target.GetType().Assembly != game)
+            {
+                // the engine's and plug-ins' components hold their own defaults, but for what an entry names
+                foreach (var r in build.rules.Where(r => r.Holds(target.GetType(), r.field)))
+                {
+                    var p = target.GetType().GetProperty(r.field, BindingFlags.Instance | BindingFlags.Public);
+                    var want = r.type == null ? null : Type(r.type);
+                    if (p != null && p.CanWrite)
+                        p.SetValue(target, r.length >= 0 ? MakeList(p.PropertyType, want, r.length, r.field, target, build, depth) : MakeOne(p.PropertyType, want ?? p.PropertyType, r.field, target, build, depth));
+                }
+                return;
+            }
             for (var t = target.GetType(); t != null && t.Assembly == game; t = t.BaseType)
                 foreach (var f in t.GetFields(Declared))
                 {
@@ -130,6 +165,13 @@ namespace Player
                     if (rule != null)
                     {
                         if (rule.type == "None") { f.SetValue(target, null); continue; }
+                        if (rule.type == "this" && target is Component self)
+                        {
+                            var own = self.GetComponent(f.FieldType);
+                            if (own == null) { own = self.gameObject.AddComponent(f.FieldType); Fill(own, build, depth); }
+                            f.SetValue(target, own);
+                            continue;
+                        }
                         // "Type+Other": the child holds a Type and the other components beside it; "...#Tag": the child's tag
                         var tag = rule.type != null && rule.type.Contains('#') ? rule.type.Substring(rule.type.IndexOf('#') + 1) : null;
                         // "Holder>Type...": the child sits in an object of its own holding the Holder components (a plate under a text)
@@ -156,13 +198,19 @@ namespace Player
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
-                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value))
+                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value) && !UGui(f.FieldType))
                     {
                         var made = MakeOne(f.FieldType, f.FieldType, f.Name, target, build, depth);
                         if (made != null) f.SetValue(target, made);
                     }
                 }
         }
+
+        /// <summary>A uGUI part (canvas, rect, image, button, UGUI text, input field, scroll rect, ...): the views are UI
+        /// Toolkit documents, and their assets hold no uGUI canvas, so these stay empty unless an entry names them.</summary>
+        static bool UGui(Type t)
+            => t.Namespace == "UnityEngine.UI" || t.Namespace == "UnityEngine.EventSystems" || (t.Namespace == "TMPro" && t != typeof(TMPro.TextMeshPro))
+               || t == typeof(RectTransform) || t == typeof(Canvas) || t == typeof(CanvasGroup) || t == typeof(CanvasRenderer);
 
         static Type ElementType(Type t)
             => t.IsArray && t.GetArrayRank() == 1 ? t.GetElementType()
@@ -212,11 +260,15 @@ namespace Player
             {
                 if (want != typeof(GameObject) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
                 if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
-                bool prefab = name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0 || want.Name.Contains("Prefab");
+                // a GameObject field named as a prefab holds a prefab asset (that the code clones); other fields, the asset's own parts
+                bool prefab = (fieldType == typeof(GameObject) || fieldType == typeof(Transform)) && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
+                // as the game names them, such a prefab holds the component named as the field (rewardPrefab: a RewardPrefab)
+                if (prefab && want == fieldType && game.GetType(char.ToUpperInvariant(name[0]) + name.Substring(1)) is Type named && typeof(MonoBehaviour).IsAssignableFrom(named)) want = named;
                 var child = new GameObject(name);
                 child.SetActive(false);
                 if (!prefab && at != null) child.transform.SetParent(at.transform, false);
                 var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
+                if (c is Renderer rd && rd.sharedMaterials.Length == 0) rd.sharedMaterial = (Material)Placeholder(typeof(Material), name);
                 if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
                 if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(true);
                 return c == null ? child : As(fieldType, c);
