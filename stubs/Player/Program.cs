@@ -136,7 +136,7 @@ namespace Player
                         if (target == null) { Console.WriteLine($"[player] no 3D object shown matches '{arg}' within 30 s"); return true; }
                         var cam = Camera.main;
                         var sp = cam != null ? cam.WorldToScreenPoint(target.bounds.center) : Vector3.zero;
-                        InputState.MousePosition = sp.z > 0f ? new Vector3(sp.x, sp.y, 0f) : new Vector3(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f, 0f);
+                        InputState.MousePosition = FreeSpot(sp.z > 0f ? new Vector2(sp.x, sp.y) : new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f));
                         InputState.PointedCollider = target;
                         Frame();
                         InputState.PressMouse(0); Frame();
@@ -275,6 +275,26 @@ namespace Player
             var text = slash > 0 ? what.Substring(slash + 1) : what;
             var found = Clickable().Where(c => holder == null || c.GetComponentsInParent<Transform>(true).Any(t => t.name == holder)).ToList();
             return found.FirstOrDefault(c => Words(Owner(c)).Any(w => w == text)) ?? found.FirstOrDefault(c => Words(Owner(c)).Any(w => w.Contains(text)));
+        }
+
+        /// <summary>Whether a UI Toolkit element (not a panel's bare root) is under the screen point.</summary>
+        static bool OverUI(Vector2 screen)
+            => UIDocument.Live.Where(d => d.isActiveAndEnabled && d.rootVisualElement?.panel != null).Any(d =>
+            {
+                var root = d.rootVisualElement;
+                var picked = root.panel.Pick(RuntimePanelUtils.ScreenToPanel(root.panel, new Vector2(screen.x, UnityEngine.Screen.height - screen.y)));
+                return picked != null && picked != root;
+            });
+
+        /// <summary>The screen point itself when no UI covers it, else the nearest point of the screen that the UI leaves free
+        /// (where the user would click the object's visible part).</summary>
+        static Vector3 FreeSpot(Vector2 at)
+        {
+            if (!OverUI(at)) return at;
+            float w = UnityEngine.Screen.width, h = UnityEngine.Screen.height;
+            var free = Enumerable.Range(0, 24 * 24).Select(i => new Vector2((i % 24 + 0.5f) * w / 24f, (i / 24 + 0.5f) * h / 24f))
+                .Where(p => !OverUI(p)).OrderBy(p => Vector2.Distance(p, at)).ToList();
+            return free.Count > 0 ? (Vector3)free[0] : (Vector3)at;
         }
 
         /// <summary>The clickable 3D objects shown, by holder: their texts.</summary>
