@@ -120,7 +120,7 @@ namespace Player
             Thread.Sleep(16);
         }
 
-        static bool Run(string line)
+        public static bool Run(string line)
         {
             var parts = line.Split(' ', 2);
             var arg = parts.Length > 1 ? parts[1].Trim() : "";

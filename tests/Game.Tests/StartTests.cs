@@ -22,11 +22,14 @@ namespace Game.Tests
             return e;
         }
 
-        [Fact]
-        public void AGuestSignsInAndReachesHome()
+        // The program starts once in the test process (the engine's start runs once): the guest's sign-in, and what it logged.
+        static readonly StringWriter log = new StringWriter();
+        static VisualElement signedIn;
+
+        static void SignIn()
         {
+            if (signedIn != null) return;
             TestServer.Start();
-            var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
             // a fresh client data folder: no stored tokens; the other tests' folder is put back at the end
@@ -39,12 +42,7 @@ namespace Game.Tests
                 Driver.Start();
                 UIInput.Click(Await(() => Driver.Find("PLAY AS GUEST"), limit, "the login screen"));
                 UIInput.Click(Await(() => Driver.Find("I agree"), limit, "the terms of use"));
-                var name = Await(() => UIBootstrapName(), limit, "the top bar with the player's name");
-
-                Assert.Equal("Home", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-                Assert.Equal("Guest4201", ((Label)name).text);
-                Assert.Contains("[server] auth.register", log.ToString());
-                Assert.Contains("[server] general.initPlayer", log.ToString());
+                signedIn = Await(() => UIBootstrapName(), limit, "the top bar with the player's name");
             }
             finally
             {
@@ -53,11 +51,58 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void AGuestSignsInAndReachesHome()
+        {
+            SignIn();
+            Assert.Equal("Home", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Equal("Guest4201", ((Label)signedIn).text);
+            Assert.Contains("[server] auth.register", log.ToString());
+            Assert.Contains("[server] general.initPlayer", log.ToString());
+        }
+
         // The player's name in the top bar of Home (mounted by UIBootstrap as TopBarManager).
         static VisualElement UIBootstrapName()
         {
             var bar = UR.Bootstrap.UIBootstrap.Mounted("TopBarManager")?.GetComponent<UIDocument>();
             return bar == null ? null : bar.rootVisualElement.Query<Label>(className: "nm").ToList().FirstOrDefault(l => !string.IsNullOrEmpty(l.text));
+        }
+
+        // The rift job: Play -> the Rift mode -> the hub's Play starts a run (rifts.start) and loads the Rift scene with its
+        // leaders to pick; a leader tapped, then a hand card, is picked (rifts.pickLeader) and the next pick is asked.
+        [Fact]
+        public void ARiftRunStartsAndItsLeaderIsPicked()
+        {
+            SignIn();
+            var console = Console.Out;
+            var riftLog = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(riftLog));
+            try
+            {
+                var limit = DateTime.UtcNow.AddSeconds(240);
+                UIInput.Click(Await(() => Driver.Find("nav-fab"), limit, "the dock's Play"));
+                Await(() => Driver.Find("pw-name"), limit, "the modes");
+                UIInput.Click(Await(() => Driver.Find("Rift"), limit, "the Rift mode"));
+                UIInput.Click(Await(() => Driver.Find("Let's go"), limit, "the rift's intro"));
+                UIInput.Click(Await(() => Driver.Find("Play"), limit, "the hub's Play"));
+                Await(() => Driver.Find("Pick a leader or skip"), limit, "the leader pick");
+                Await(() => Driver.Find("Skip"), limit, "the leaders offered");
+                Driver.Run("tap pickCardsLayout/Rowan");
+                Driver.Run("tap playerCardsLayout/Marlo");
+                Await(() => Driver.Find("Pick a card or skip"), limit, "the next pick");
+
+                Assert.Equal("Rift", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.Contains("[server] rifts.start {}", riftLog.ToString());
+                Assert.Contains("[server] rifts.pickLeader {\"pickedPos\":0,\"targetedPos\":0}", riftLog.ToString());
+                Assert.True(RiftMng.Instance.CurrentRift.PlayerHand.GetCardAtPosition(0).IsLeader);
+                Assert.DoesNotContain("Exception", riftLog.ToString());
+
+                // the run is left for Home (the other start tests begin there)
+                UIInput.Click(Await(() => Driver.Find("rstage-exitbtn"), limit, "the run's Exit"));
+                UIInput.Click(Await(() => Driver.Find("BACK TO HOME"), limit, "the exit's Back to home"));
+                Await(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Home" ? UIBootstrapName() : null, limit, "Home");
+            }
+            finally { Console.SetOut(console); }
         }
     }
 }
