@@ -8,6 +8,8 @@
 // or placeholder ("quoted" when it has spaces). Both look in every shown document and in the layers added to
 // a panel outside the documents (tips, menus), top part first, as print lists them; a leading "@part" looks in
 // one document or layer only, a leading "#N" takes the N-th match: click @Settings #3 ur-slider-track at 90%
+//   tap [<holder>/]<text>   (a 3D object of the scene: its clickable collider, found by the text or name in its object's
+//   tree, under an object named holder, waited for up to 30 s; the pointer goes over it, presses and lets go)   scene [holder]   (the 3D texts shown)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -118,13 +120,30 @@ namespace Player
             Thread.Sleep(16);
         }
 
-        static bool Run(string line)
+        public static bool Run(string line)
         {
             var parts = line.Split(' ', 2);
             var arg = parts.Length > 1 ? parts[1].Trim() : "";
             switch (parts[0])
             {
                 case "quit": return false;
+                case "scene": Console.Write(Scene3D(arg)); return true;
+                case "tap":
+                    {
+                        var end = DateTime.UtcNow.AddSeconds(30);
+                        Collider target;
+                        while ((target = Pointable(arg)) == null && DateTime.UtcNow < end && !Application.QuitRequested) Frame();
+                        if (target == null) { Console.WriteLine($"[player] no 3D object shown matches '{arg}' within 30 s"); return true; }
+                        var cam = Camera.main;
+                        var sp = cam != null ? cam.WorldToScreenPoint(target.bounds.center) : Vector3.zero;
+                        InputState.MousePosition = FreeSpot(sp.z > 0f ? new Vector2(sp.x, sp.y) : new Vector2(UnityEngine.Screen.width / 2f, UnityEngine.Screen.height / 2f));
+                        InputState.PointedCollider = target;
+                        Frame();
+                        InputState.PressMouse(0); Frame();
+                        InputState.ReleaseMouse(0); Frame();
+                        InputState.PointedCollider = null;
+                        return true;
+                    }
                 case "print": Console.Write(Screen(arg)); return true;
                 case "wait":
                     if (arg.EndsWith("s") && float.TryParse(arg.TrimEnd('s'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var secs))
@@ -230,6 +249,66 @@ namespace Player
             yield return e;
             foreach (var c in e.hierarchy.Children())
                 foreach (var d in All(c)) yield return d;
+        }
+
+        /// <summary>A scene object's object tree: its 3D texts (TextMeshPro) and the names of its objects.</summary>
+        static IEnumerable<string> Words(GameObject go)
+            => go.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))
+               .Concat(go.GetComponentsInChildren<Transform>(false).Select(t => t.name));
+
+        /// <summary>The object that a clickable collider belongs to: the child of its holder (a layout) that holds it.</summary>
+        static GameObject Owner(Collider c)
+        {
+            var t = c.transform;
+            while (t.parent != null && t.parent.parent != null && t.parent.GetComponent<MonoBehaviour>() == null) t = t.parent;
+            return t.parent != null ? t.parent.gameObject : t.gameObject;
+        }
+
+        static IEnumerable<Collider> Clickable()
+            => EngineLoop.AllObjects(false).OfType<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (c.CompareTag("Clickable") || c.CompareTag("LongClickable")));
+
+        /// <summary>The first shown clickable collider whose object's tree holds the text (exactly, then in part), under an object named holder.</summary>
+        static Collider Pointable(string what)
+        {
+            var slash = what.IndexOf('/');
+            var holder = slash > 0 ? what.Substring(0, slash) : null;
+            var text = slash > 0 ? what.Substring(slash + 1) : what;
+            var found = Clickable().Where(c => holder == null || c.GetComponentsInParent<Transform>(true).Any(t => t.name == holder)).ToList();
+            return found.FirstOrDefault(c => Words(Owner(c)).Any(w => w == text)) ?? found.FirstOrDefault(c => Words(Owner(c)).Any(w => w.Contains(text)));
+        }
+
+        /// <summary>Whether a UI Toolkit element (not a panel's bare root) is under the screen point.</summary>
+        static bool OverUI(Vector2 screen)
+            => UIDocument.Live.Where(d => d.isActiveAndEnabled && d.rootVisualElement?.panel != null).Any(d =>
+            {
+                var root = d.rootVisualElement;
+                var picked = root.panel.Pick(RuntimePanelUtils.ScreenToPanel(root.panel, new Vector2(screen.x, UnityEngine.Screen.height - screen.y)));
+                return picked != null && picked != root;
+            });
+
+        /// <summary>The screen point itself when no UI covers it, else the nearest point of the screen that the UI leaves free
+        /// (where the user would click the object's visible part).</summary>
+        static Vector3 FreeSpot(Vector2 at)
+        {
+            if (!OverUI(at)) return at;
+            float w = UnityEngine.Screen.width, h = UnityEngine.Screen.height;
+            var free = Enumerable.Range(0, 24 * 24).Select(i => new Vector2((i % 24 + 0.5f) * w / 24f, (i / 24 + 0.5f) * h / 24f))
+                .Where(p => !OverUI(p)).OrderBy(p => Vector2.Distance(p, at)).ToList();
+            return free.Count > 0 ? (Vector3)free[0] : (Vector3)at;
+        }
+
+        /// <summary>The clickable 3D objects shown, by holder: their texts.</summary>
+        public static string Scene3D(string holder = "")
+        {
+            var sb = new StringBuilder();
+            foreach (var g in Clickable().Select(Owner).Distinct().GroupBy(o => o.transform.parent != null ? o.transform.parent.name : "")
+                         .Where(g => string.IsNullOrEmpty(holder) || g.Key == holder))
+            {
+                sb.AppendLine($"== {g.Key} ({SceneManager.GetActiveScene().name}, 3D)");
+                foreach (var o in g)
+                    sb.AppendLine("  " + string.Join(" | ", o.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))));
+            }
+            return sb.ToString();
         }
 
         static IEnumerable<VisualElement> Displayed(VisualElement e)
