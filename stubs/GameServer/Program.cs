@@ -4,6 +4,16 @@
 // realtime WebSocket (ticket, ping/pong, pushed events). Replies come from data/<call>.json: one
 // reply, or a list of replies given in order with the last repeating; a call with no file gets an
 // empty data. Every call is printed with its params.
+// A reply file may instead step on the player's own calls:
+//   {"key": "id", "steps": {"battles.playCard": 1, "battles.forfeit": 9}, "replies": [...] or {"<id>": [...], "*": [...]}}
+// gives the reply at the sum of the steps of the named calls the player has made so far (with the same value
+// of the "key" param, when there is one; the last reply repeating), out of the list for that key value (else "*").
+// In any reply, {"$param": "name"} stands for the value of that param of the call.
+// data/socket-events.json lists pushes: [{"after": seconds, "code", "values"}], sent in order after the socket
+// is validated (code 20); an entry with "on": "<call>" is sent instead to the caller's socket after each such
+// call, when its "if" params (if any) are those of the call and its "when": {"<call>": {params}} (if any) holds
+// for the player's latest call of that name, unless an "until": "<call>" came in between. In its values,
+// {"$reply": "a.b"} is that field of the call's reply data, and "{now}" in a text the time in unix seconds.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -60,6 +70,8 @@ namespace GameServer
         readonly ConcurrentDictionary<string, string> codes = new ConcurrentDictionary<string, string>();
         readonly ConcurrentDictionary<string, long> tickets = new ConcurrentDictionary<string, long>();
         readonly ConcurrentDictionary<long, Func<string, Task>> sockets = new ConcurrentDictionary<long, Func<string, Task>>();
+        // every call each player made, in order: what stepped replies and pushes after a call read
+        readonly ConcurrentDictionary<long, List<(string name, JsonNode p)>> history = new ConcurrentDictionary<long, List<(string, JsonNode)>>();
         long nextPlayer = Environment.TickCount64 % 100000 + 1000;
 
         public Server(string dataDir, string baseUrl) { this.dataDir = dataDir; this.baseUrl = baseUrl.TrimEnd('/'); }
@@ -138,13 +150,19 @@ namespace GameServer
             if (!authOnly && player == null) { ctx.Response.StatusCode = 401; return; }
 
             var reply = new JsonObject();
+            var pushes = new List<Func<Task>>();
             foreach (var c in calls)
             {
                 var name = Str(c, "call");
                 if (name == null || reply.ContainsKey(name)) continue;
-                reply[name] = Answer(name, c["params"], player ?? 0);
+                var p = c["params"];
+                int seq = Record(player ?? 0, name, p);
+                reply[name] = Answer(name, p, player ?? 0);
+                var data = reply[name]?["data"];
+                pushes.Add(() => After(name, p, data, player ?? 0, seq));
             }
             await Reply(ctx, reply);
+            foreach (var push in pushes) _ = push();
         }
 
         JsonNode Answer(string name, JsonNode p, long player)
@@ -173,8 +191,81 @@ namespace GameServer
                     return Ok(new JsonObject { ["ticket"] = ticket });
             }
             var stored = Load(name);
+            if (stored is JsonObject s && s.ContainsKey("replies")) stored = Stepped(s, p, player);
+            stored = Echo(stored, p);
             if (stored is JsonObject o && (o.ContainsKey("data") || o.ContainsKey("errors"))) return stored;
             return Ok(stored);
+        }
+
+        int Record(long player, string name, JsonNode p)
+        {
+            var calls = history.GetOrAdd(player, _ => new List<(string, JsonNode)>());
+            lock (calls) { calls.Add((name, p?.DeepClone())); return calls.Count - 1; }
+        }
+
+        List<(string name, JsonNode p)> History(long player)
+        {
+            var calls = history.GetOrAdd(player, _ => new List<(string, JsonNode)>());
+            lock (calls) return calls.ToList();
+        }
+
+        /// <summary>The reply at the sum of the steps of the player's calls so far (see the header).</summary>
+        JsonNode Stepped(JsonObject file, JsonNode p, long player)
+        {
+            var key = Str(file, "key");
+            var value = key == null ? null : Str(p, key);
+            var replies = file["replies"];
+            if (replies is JsonObject byKey) replies = (value != null ? byKey[value] : null) ?? byKey["*"];
+            if (replies is not JsonArray list || list.Count == 0) return null;
+            int index = 0;
+            if (file["steps"] is JsonObject steps)
+                foreach (var (name, q) in History(player))
+                    if (steps[name] != null && (key == null || Str(q, key) == value)) index += steps[name].GetValue<int>();
+            return list[Math.Min(index, list.Count - 1)]?.DeepClone();
+        }
+
+        /// <summary>{"$param": "name"} anywhere in a reply: that param's value.</summary>
+        static JsonNode Echo(JsonNode node, JsonNode p)
+        {
+            if (node is JsonObject o)
+            {
+                if (o.Count == 1 && o["$param"] != null) return p?[o["$param"].ToString()]?.DeepClone();
+                foreach (var k in o.Select(kv => kv.Key).ToList()) o[k] = Echo(o[k], p);
+            }
+            else if (node is JsonArray a)
+                for (int i = 0; i < a.Count; i++) a[i] = Echo(a[i], p);
+            return node;
+        }
+
+        static bool Matches(JsonNode want, JsonNode p)
+            => want is not JsonObject o || o.All(kv => Str(p, kv.Key) == kv.Value?.ToString());
+
+        /// <summary>The pushes of data/socket-events.json that follow this call (see the header), to the caller's socket.</summary>
+        async Task After(string name, JsonNode p, JsonNode reply, long player, int seq)
+        {
+            if (Load("socket-events") is not JsonArray list) return;
+            var calls = History(player);
+            var events = list.Where(e => Str(e, "on") == name && Matches(e["if"], p)
+                && (e["when"] is not JsonObject when || when.All(w => calls.LastOrDefault(c => c.name == w.Key) is var last && last.name != null && Matches(w.Value, last.p))))
+                .Select(e => e.DeepClone()).ToList();
+            foreach (var e in events)
+            {
+                var after = e["after"]?.GetValue<double>() ?? 0;
+                if (after > 0) await Task.Delay(TimeSpan.FromSeconds(after));
+                var until = Str(e, "until");
+                if (until != null && History(player).Skip(seq + 1).Any(c => c.name == until)) continue;
+                if (e["values"] is JsonArray values)
+                    for (int i = 0; i < values.Count; i++)
+                        values[i] = values[i] is JsonObject r && r["$reply"] != null ? Field(reply, r["$reply"].ToString())
+                                  : values[i]?.GetValueKind() == JsonValueKind.String ? values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()) : values[i];
+                if (sockets.TryGetValue(player, out var send)) await Send(player, true, send, e);
+            }
+        }
+
+        static JsonNode Field(JsonNode node, string path)
+        {
+            foreach (var part in path.Split('.')) node = node?[part];
+            return node?.DeepClone();
         }
 
         /// <summary>The sign-in stand-in: opening the login page grants its state.</summary>
@@ -233,7 +324,7 @@ namespace GameServer
                     v2 = type == "ticket";
                     if (v2 && !tickets.TryRemove(Str(frame, "ticket") ?? "", out player)) { await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "bad ticket", CancellationToken.None); break; }
                     if (!v2) long.TryParse(msg.Substring(10), out player);
-                    sockets[player] = Send;
+                    sockets[player] = Send; formats[player] = v2;
                     _ = Push(player, v2, Send);
                 }
                 else if (type == "toclient" || msg.StartsWith("toclient:"))
@@ -247,21 +338,29 @@ namespace GameServer
             if (player >= 0) sockets.TryRemove(player, out _);
         }
 
-        /// <summary>Pushes the validation (code 20) and then data/socket-events.json: [{"after": seconds, "code", "values"}].</summary>
+        /// <summary>Pushes the validation (code 20) and then the entries of data/socket-events.json with no "on": [{"after": seconds, "code", "values"}].</summary>
         async Task Push(long player, bool v2, Func<string, Task> send)
         {
             var events = new List<JsonNode> { new JsonObject { ["code"] = 20, ["values"] = new JsonArray() } };
-            if (Load("socket-events") is JsonArray list) events.AddRange(list.Select(e => e.DeepClone()));
+            if (Load("socket-events") is JsonArray list) events.AddRange(list.Where(e => e?["on"] == null).Select(e => e.DeepClone()));
             foreach (var e in events)
             {
                 var after = e["after"]?.GetValue<double>() ?? 0;
                 if (after > 0) await Task.Delay(TimeSpan.FromSeconds(after));
-                var values = (e["values"] as JsonArray ?? new JsonArray()).Select(v => v?.ToString() ?? "").ToList();
-                var text = v2 ? new JsonObject { ["code"] = e["code"]?.DeepClone(), ["values"] = e["values"]?.DeepClone() ?? new JsonArray() }.ToJsonString()
-                              : e["code"] + (values.Count > 0 ? ":" + string.Join(":", values) : "");
-                Log($"socket -> {player} {text}");
-                await send(text);
+                await Send(player, v2, send, e);
             }
+        }
+
+        readonly ConcurrentDictionary<long, bool> formats = new ConcurrentDictionary<long, bool>();
+
+        async Task Send(long player, bool v2, Func<string, Task> send, JsonNode e)
+        {
+            v2 = formats.GetOrAdd(player, v2);
+            var values = (e["values"] as JsonArray ?? new JsonArray()).Select(v => v?.ToString() ?? "").ToList();
+            var text = v2 ? new JsonObject { ["code"] = e["code"]?.DeepClone(), ["values"] = e["values"]?.DeepClone() ?? new JsonArray() }.ToJsonString()
+                          : e["code"] + (values.Count > 0 ? ":" + string.Join(":", values) : "");
+            Log($"socket -> {player} {text}");
+            await send(text);
         }
     }
 }
