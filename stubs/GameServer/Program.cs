@@ -230,10 +230,10 @@ namespace GameServer
             if (node is JsonObject o)
             {
                 if (o.Count == 1 && o["$param"] != null) return p?[o["$param"].ToString()]?.DeepClone();
-                foreach (var k in o.Select(kv => kv.Key).ToList()) o[k] = Echo(o[k], p);
+                foreach (var k in o.Select(kv => kv.Key).ToList()) if (Echo(o[k], p) is var v && v != o[k]) o[k] = v;
             }
             else if (node is JsonArray a)
-                for (int i = 0; i < a.Count; i++) a[i] = Echo(a[i], p);
+                for (int i = 0; i < a.Count; i++) if (Echo(a[i], p) is var v && v != a[i]) a[i] = v;
             return node;
         }
 
@@ -256,8 +256,8 @@ namespace GameServer
                 if (until != null && History(player).Skip(seq + 1).Any(c => c.name == until)) continue;
                 if (e["values"] is JsonArray values)
                     for (int i = 0; i < values.Count; i++)
-                        values[i] = values[i] is JsonObject r && r["$reply"] != null ? Field(reply, r["$reply"].ToString())
-                                  : values[i]?.GetValueKind() == JsonValueKind.String ? values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()) : values[i];
+                        if (values[i] is JsonObject r && r["$reply"] != null) values[i] = Field(reply, r["$reply"].ToString());
+                        else if (values[i]?.GetValueKind() == JsonValueKind.String) values[i] = values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
                 if (sockets.TryGetValue(player, out var send)) await Send(player, true, send, e);
             }
         }
