@@ -115,7 +115,12 @@ namespace Player
                 "HomeScene.soloBgMask=GameObject", "HomeScene.multiplayerBgMask=GameObject", "HomeScene.playBackground=GameObject",
                 "HomeScene.riftBackground=GameObject", "HomeScene.missionsBackground=GameObject", "HomeScene.shopBackground=GameObject",
                 "HomeScene.bricksBackground=GameObject" }) }),
-            ("Fight", new[] { ("BattleScene", new[] { "BattleScene" }) }),
+            // the fight: its effects, curves and log, the combat HUD, and (waking last, as it starts the fight) the scene's view:
+            // four card slots a side, a tip a card, a weather a kind from RAIN
+            ("Fight", new[] { ("FightFXsUI", new[] { "FightFXsUI" }), ("CustomCurvesMng", new[] { "CustomCurvesMng" }), ("BattleLogUI", new[] { "BattleLogUI" }),
+                ("CombatHUD", new[] { Doc, "NewUI.CombatHUDUITKView" }),
+                ("BattleScene", new[] { "BattleScene", "ShakeThis", "BattleScene.playerCards[4]", "BattleScene.opponentCards[4]",
+                    "BattleScene.battleTips[4]", "BattleScene.weathers[11]" }) }),
             ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
         };
 
@@ -149,7 +154,7 @@ namespace Player
         public static readonly (string component, string[] entries)[] Parts =
         {
             // the 3D card: its hover motion, the card and border meshes (slots 1 front, 2 picture, 3 back), sparkles in sorting groups
-            ("CardPrefab", new[] { "LevitateOnHover", "CardPrefab.cardModel=MeshRenderer", "CardPrefab.borderModel=MeshRenderer", "MeshRenderer.sharedMaterials[4]",
+            ("CardPrefab", new[] { "LevitateOnHover", "SortingGroup", "CardPrefab.cardModel=MeshRenderer", "CardPrefab.borderModel=MeshRenderer", "MeshRenderer.sharedMaterials[4]",
                 "CardPrefab.andromedaSparkles=SortingGroup", "CardPrefab.knightBlazeSparkles=SortingGroup", "CardPrefab.voidSparkles=SortingGroup" }),
         };
     }
