@@ -42,12 +42,37 @@ namespace Player
 
         public static void Init(Assembly gameAssembly) { game = gameAssembly; }
 
-        /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None".</summary>
+        /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None"; an array's
+        /// "[N]@x,y,z" lays its N objects in a row, element i in a slot at i times (x,y,z) in its owner's space ("[N]@a,b,c,x,y,z": from
+        /// (a,b,c) on; "field@x,y,z": the
+        /// object at (x,y,z)); an entry ending in
+        /// " (inactive)" leaves the object it makes inactive, as the asset has it (the game shows it).</summary>
         internal sealed class Rule
         {
             public string owner, field, type;
             public int length = -1;
+            public bool inactive;
+            public Vector3? step;
+            public Vector3 origin;
             public static Rule Parse(string entry)
+            {
+                bool inactive = entry.EndsWith(" " + Scenes.Inactive);
+                if (inactive) entry = entry.Substring(0, entry.Length - Scenes.Inactive.Length - 1);
+                var at = entry.IndexOf('@');
+                Vector3? step = null, r0 = null;
+                if (at >= 0)
+                {
+                    var end = entry.IndexOf('=', at);
+                    var v = (end < 0 ? entry.Substring(at + 1) : entry.Substring(at + 1, end - at - 1)).Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    step = new Vector3(v[0], v[1], v[2]);
+                    if (v.Length >= 6) { r0 = step; step = new Vector3(v[3], v[4], v[5]); }
+                    entry = entry.Substring(0, at) + (end < 0 ? "" : entry.Substring(end));
+                }
+                var r = ParseRef(entry);
+                r.inactive = inactive; r.step = step; r.origin = r0 ?? Vector3.zero;
+                return r;
+            }
+            static Rule ParseRef(string entry)
             {
                 var eq = entry.IndexOf('=');
                 var lhs = eq < 0 ? entry : entry.Substring(0, eq);
@@ -81,7 +106,7 @@ namespace Player
         }
 
         /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
-        public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[');
+        public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[') || entry.Contains('@') || entry.EndsWith(" " + Scenes.Inactive);
 
         /// <summary>A type by its full name, else by its short name among the game's and the engine's types.</summary>
         public static Type Type(string name)
@@ -172,8 +197,8 @@ namespace Player
                         }
                         var want = rule.type == null ? null : rule.type == "GameObject" ? typeof(GameObject) : Type(rule.type);
                         if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
-                        f.SetValue(target, rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
-                                                            : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth));
+                        f.SetValue(target, rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth, rule)
+                                                            : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth, rule));
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
@@ -193,10 +218,21 @@ namespace Player
             => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
                || (!t.IsGenericType && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && ElementType(t) == null);
 
-        static object MakeList(Type fieldType, Type want, int length, string name, Object owner, Build build, int depth)
+        static object MakeList(Type fieldType, Type want, int length, string name, Object owner, Build build, int depth, Rule rule = null)
         {
             var et = ElementType(fieldType);
-            var items = Enumerable.Range(0, length).Select(i => typeof(Object).IsAssignableFrom(et) ? MakeOne(et, want ?? et, name + i, owner, build, depth) : Default(et)).ToList();
+            var items = Enumerable.Range(0, length).Select(i => typeof(Object).IsAssignableFrom(et) ? MakeOne(et, want ?? et, name + i, owner, build, depth, rule) : Default(et)).ToList();
+            if (rule?.step is Vector3 step)
+                for (int i = 0; i < length; i++)
+                {
+                    var tr = (items[i] as Component)?.transform ?? (items[i] as GameObject)?.transform;
+                    if (tr == null) continue;
+                    // each in its own slot in the row, as the asset holds them (the code moves an element about its slot)
+                    var slot = new GameObject(name + "Slot" + i).transform;
+                    slot.SetParent(tr.parent, false);
+                    slot.localPosition = rule.origin + step * i;
+                    tr.SetParent(slot, false);
+                }
             if (fieldType.IsArray)
             {
                 var a = Array.CreateInstance(et, length);
@@ -211,7 +247,7 @@ namespace Player
         static object Default(Type t) => t == typeof(string) ? "" : t.IsValueType || t.GetConstructor(System.Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
 
         /// <summary>The value the asset holds for a field of type fieldType: a want (fieldType or the type an entry names).</summary>
-        static object MakeOne(Type fieldType, Type want, string name, Object owner, Build build, int depth)
+        static object MakeOne(Type fieldType, Type want, string name, Object owner, Build build, int depth, Rule rule = null)
         {
             var at = owner as Component;
             if (want == typeof(UIDocument) && at != null)
@@ -231,7 +267,9 @@ namespace Player
             }
             if (want == typeof(GameObject) || typeof(Component).IsAssignableFrom(want))
             {
-                if (want != typeof(GameObject) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
+                // an array's elements, and an object the asset places, are objects of their own (a type keeping a static of itself, as
+                // CardPrefab.Selected or Camera.main, is no singleton there)
+                if (want != typeof(GameObject) && (rule == null || (rule.length < 0 && rule.step == null)) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
                 if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
                 // a GameObject field named as a prefab holds a prefab asset (that the code clones); other fields, the asset's own parts
                 bool prefab = (fieldType == typeof(GameObject) || fieldType == typeof(Transform)) && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -243,7 +281,8 @@ namespace Player
                 var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
                 if (c is Renderer rd && rd.sharedMaterials.Length == 0) rd.sharedMaterial = (Material)Placeholder(typeof(Material), name);
                 if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
-                if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(true);
+                if (rule?.step is Vector3 at1 && rule.length < 0) child.transform.localPosition = at1;
+                if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(rule == null || !rule.inactive);
                 return c == null ? child : As(fieldType, c);
             }
             return Placeholder(want, name);

@@ -119,11 +119,15 @@ namespace Player
                 "HomeScene.riftBackground=GameObject", "HomeScene.missionsBackground=GameObject", "HomeScene.shopBackground=GameObject",
                 "HomeScene.bricksBackground=GameObject" }) }),
             // the fight: its effects, curves and log, the combat HUD, and (waking last, as it starts the fight) the scene's view:
-            // four card slots a side, a tip a card, a weather a kind from RAIN
+            // four card slots a side in a row, a tip a card, a weather a kind from RAIN, the camera before the cards, the zoom and result
+            // panels hidden until shown (entries: "[N]@x,y,z" a row, "@x,y,z" a place, " (inactive)" hidden; see Assets.Rule)
             ("Fight", new[] { ("FightFXsUI", new[] { "FightFXsUI" }), ("CustomCurvesMng", new[] { "CustomCurvesMng" }), ("BattleLogUI", new[] { "BattleLogUI" }),
                 ("CombatHUD", new[] { Doc, "NewUI.CombatHUDUITKView" }),
-                ("BattleScene", new[] { "BattleScene", "ShakeThis", "BattleScene.playerCards[4]", "BattleScene.opponentCards[4]",
-                    "BattleScene.battleTips[4]", "BattleScene.weathers[11]" }) }),
+                ("BattleScene", new[] { "BattleScene", "ShakeThis", "BattleScene.playerCards[4]@-3.75,-2,0,2.5,0,0", "BattleScene.opponentCards[4]@-3.75,2,0,2.5,0,0",
+                    "BattleScene.battleTips[4]", "BattleScene.weathers[11]", "BattleScene.fightCamera@0,0,-10",
+                    "BattleScene.cardInBattleZoomedUI (inactive)", "CardInBattleZoomedUI.infoBoxUI (inactive)", "CardInBattleZoomedUI.pillzBoxUI (inactive)",
+                    "CardInBattleZoomedUI.teamBattleTipUI (inactive)", "BattleScene.resultUI (inactive)", "BattleScene.smallResultUI (inactive)",
+                    "BattleScene.playerImmortalVSEffect=ParticleSystem", "BattleScene.opponentImmortalVSEffect=ParticleSystem" }) }),
             ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
         };
 
