@@ -49,7 +49,6 @@ public class CardInBattleZoomedUI : MonoBehaviour
 
         CardInBattle card = cP.CardInBattle;
         bool ownBattle = battle.Player.ID == PlayerMng.Instance.Player.ID;
-        System.Console.WriteLine("DBG zoom " + card.InBattleID + " own=" + ownBattle + " pc=" + card.IsPlayerCard + " rp=" + card.RoundPlayed + " played=" + battle.HasPlayerPlayedThisRound() + " lock=" + BattleMng.Instance.IsPlayCardLocked + " ids " + battle.Player.ID + "/" + PlayerMng.Instance.Player.ID);
         if (ownBattle && card.IsPlayerCard && card.RoundPlayed < 0 && !battle.HasPlayerPlayedThisRound() && !BattleMng.Instance.IsPlayCardLocked)
             pillzBoxUI.Show(cP);
         else if (!ownBattle && battle.IsTeamBattle && card.IsPlayerCard && card.RoundPlayed < 0)

@@ -44,8 +44,7 @@ namespace Player
 
         /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None"; an array's
         /// "[N]@x,y,z" lays its N objects in a row, element i in a slot at i times (x,y,z) in its owner's space ("[N]@a,b,c,x,y,z": from
-        /// (a,b,c) on; "field@x,y,z": the
-        /// object at (x,y,z)); an entry ending in
+        /// (a,b,c) on; "field@x,y,z": the object at (x,y,z)); "=Type+Other": the object holds both; an entry ending in
         /// " (inactive)" leaves the object it makes inactive, as the asset has it (the game shows it).</summary>
         internal sealed class Rule
         {
@@ -54,6 +53,7 @@ namespace Player
             public bool inactive;
             public Vector3? step;
             public Vector3 origin;
+            public string[] extra = new string[0];
             public static Rule Parse(string entry)
             {
                 bool inactive = entry.EndsWith(" " + Scenes.Inactive);
@@ -69,6 +69,7 @@ namespace Player
                     entry = entry.Substring(0, at) + (end < 0 ? "" : entry.Substring(end));
                 }
                 var r = ParseRef(entry);
+                if (r.type != null && r.type.Contains('+')) { var ts = r.type.Split('+'); r.type = ts[0]; r.extra = ts.Skip(1).ToArray(); }
                 r.inactive = inactive; r.step = step; r.origin = r0 ?? Vector3.zero;
                 return r;
             }
@@ -281,6 +282,8 @@ namespace Player
                 var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
                 if (c is Renderer rd && rd.sharedMaterials.Length == 0) rd.sharedMaterial = (Material)Placeholder(typeof(Material), name);
                 if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
+                foreach (var x in rule?.extra ?? new string[0])
+                    if (Type(x) is Type xt && child.GetComponent(xt) == null) Fill(child.AddComponent(xt), build, depth + 1);
                 if (rule?.step is Vector3 at1 && rule.length < 0) child.transform.localPosition = at1;
                 if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(rule == null || !rule.inactive);
                 return c == null ? child : As(fieldType, c);

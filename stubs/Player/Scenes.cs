@@ -121,13 +121,15 @@ namespace Player
             // the fight: its effects, curves and log, the combat HUD, and (waking last, as it starts the fight) the scene's view:
             // four card slots a side in a row, a tip a card, a weather a kind from RAIN, the camera before the cards, the zoom and result
             // panels hidden until shown (entries: "[N]@x,y,z" a row, "@x,y,z" a place, " (inactive)" hidden; see Assets.Rule)
-            ("Fight", new[] { ("FightFXsUI", new[] { "FightFXsUI" }), ("CustomCurvesMng", new[] { "CustomCurvesMng" }), ("BattleLogUI", new[] { "BattleLogUI" }),
+            ("Fight", new[] { ("FightFXsUI", new[] { "FightFXsUI", "FightFXsUI.koParent=SortingGroup" }), ("CustomCurvesMng", new[] { "CustomCurvesMng" }), ("BattleLogUI", new[] { "BattleLogUI" }),
                 ("CombatHUD", new[] { Doc, "NewUI.CombatHUDUITKView" }),
                 ("BattleScene", new[] { "BattleScene", "ShakeThis", "BattleScene.playerCards[4]@-3.75,-2,0,2.5,0,0", "BattleScene.opponentCards[4]@-3.75,2,0,2.5,0,0",
                     "BattleScene.battleTips[4]", "BattleScene.weathers[11]", "BattleScene.fightCamera@0,0,-10",
                     "BattleScene.cardInBattleZoomedUI (inactive)", "CardInBattleZoomedUI.infoBoxUI (inactive)", "CardInBattleZoomedUI.pillzBoxUI (inactive)",
                     "CardInBattleZoomedUI.teamBattleTipUI (inactive)", "BattleScene.resultUI (inactive)", "BattleScene.smallResultUI (inactive)",
-                    "BattleScene.playerImmortalVSEffect=ParticleSystem", "BattleScene.opponentImmortalVSEffect=ParticleSystem" }) }),
+                    "BattleScene.playerImmortalVSEffect=ParticleSystem", "BattleScene.opponentImmortalVSEffect=ParticleSystem",
+                    "BattleScene.playerAttackText=TextMeshPro+BounceEffect", "BattleScene.opponentAttackText=TextMeshPro+BounceEffect",
+                    "CardPrefab.playerHitCardEffect=ParticleSystem", "CardPrefab.opponentHitCardEffect=ParticleSystem", "CardPrefab.previouslyPlayedEffect=MeshRenderer" }) }),
             ("Rift", new[] { ("RiftScene", new[] { "RiftScene" }) }),
         };
 

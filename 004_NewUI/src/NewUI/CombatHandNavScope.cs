@@ -78,7 +78,7 @@ namespace NewUI
         public bool HandleMove(Vector2Int dir)
         {
             if (!Browsable()) { ClearHighlight(); return false; }
-            RebuildCards(); System.Console.WriteLine("DBG move " + dir + " cards=" + cards.Count + " cur=" + (current == null ? -1 : current.CardInBattle.InBattleID));
+            RebuildCards();
             if (cards.Count == 0) { ClearHighlight(); return false; }
 
             Camera cam = FightCam();
@@ -153,7 +153,7 @@ namespace NewUI
                 // Opponent cards are skipped here, so the first selection lands on a player card
                 // when one exists.
                 if (c.CardInBattle == null || !c.CardInBattle.IsPlayerCard) continue;
-                float screenX = ScreenPos(cam, c).x; System.Console.WriteLine("DBG cand " + c.CardInBattle.InBattleID + " x=" + screenX + " pos=" + c.transform.position);
+                float screenX = ScreenPos(cam, c).x;
                 if (screenX < bestScore) { bestScore = screenX; best = c; }
             }
             // With no player card selectable, the first opponent card in the list is used instead.
