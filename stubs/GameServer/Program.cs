@@ -6,7 +6,7 @@
 // empty data. Every call is printed with its params.
 // A reply file may instead step on the player's own calls:
 //   {"key": "id", "steps": {"battles.playCard": 1, "battles.forfeit": 9}, "replies": [...] or {"<id>": [...], "*": [...]}}
-// gives the reply at the sum of the steps of the named calls the player has made so far (with the same value
+// gives the reply at the sum of the steps of the named calls the player made before (with the same value
 // of the "key" param, when there is one; the last reply repeating), out of the list for that key value (else "*").
 // In any reply, {"$param": "name"} stands for the value of that param of the call.
 // data/socket-events.json lists pushes: [{"after": seconds, "code", "values"}], sent in order after the socket
@@ -156,8 +156,8 @@ namespace GameServer
                 var name = Str(c, "call");
                 if (name == null || reply.ContainsKey(name)) continue;
                 var p = c["params"];
-                int seq = Record(player ?? 0, name, p);
                 reply[name] = Answer(name, p, player ?? 0);
+                int seq = Record(player ?? 0, name, p);
                 var data = reply[name]?["data"];
                 pushes.Add(() => After(name, p, data, player ?? 0, seq));
             }

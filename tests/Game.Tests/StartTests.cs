@@ -22,11 +22,14 @@ namespace Game.Tests
             return e;
         }
 
-        [Fact]
-        public void AGuestSignsInAndReachesHome()
+        // The program starts once in the test process (the engine's start runs once): the guest's sign-in, and what it logged.
+        static readonly StringWriter log = new StringWriter();
+        static VisualElement signedIn;
+
+        static void SignIn()
         {
+            if (signedIn != null) return;
             TestServer.Start();
-            var log = new StringWriter();
             var console = Console.Out;
             Console.SetOut(TextWriter.Synchronized(log));
             // a fresh client data folder: no stored tokens; the other tests' folder is put back at the end
@@ -39,18 +42,61 @@ namespace Game.Tests
                 Driver.Start();
                 UIInput.Click(Await(() => Driver.Find("PLAY AS GUEST"), limit, "the login screen"));
                 UIInput.Click(Await(() => Driver.Find("I agree"), limit, "the terms of use"));
-                var name = Await(() => UIBootstrapName(), limit, "the top bar with the player's name");
-
-                Assert.Equal("Home", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-                Assert.Equal("Guest4201", ((Label)name).text);
-                Assert.Contains("[server] auth.register", log.ToString());
-                Assert.Contains("[server] general.initPlayer", log.ToString());
+                signedIn = Await(() => UIBootstrapName(), limit, "the top bar with the player's name");
             }
             finally
             {
                 Console.SetOut(console);
                 Application.persistentDataPath = oldData;
             }
+        }
+
+        [Fact]
+        public void AGuestSignsInAndReachesHome()
+        {
+            SignIn();
+            Assert.Equal("Home", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+            Assert.Equal("Guest4201", ((Label)signedIn).text);
+            Assert.Contains("[server] auth.register", log.ToString());
+            Assert.Contains("[server] general.initPlayer", log.ToString());
+        }
+
+        static void Key(KeyCode key)
+        {
+            UnityEngine.StandIn.InputState.Press(key);
+            Driver.Frame();
+            UnityEngine.StandIn.InputState.Release(key);
+            for (int i = 0; i < 5; i++) Driver.Frame();
+        }
+
+        // The fight job: Play -> the practice room's Play -> the Fight scene with both fighters -> a card played with a pillz
+        // bet -> the round's damage on the opponent's life and the next round.
+        [Fact]
+        public void APracticeFightOpensAndPlaysItsFirstRound()
+        {
+            SignIn();
+            var console = Console.Out;
+            var fightLog = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(fightLog));
+            try
+            {
+                var limit = DateTime.UtcNow.AddSeconds(240);
+                UIInput.Click(Await(() => Driver.Find("PLAY"), limit, "the dock's Play"));
+                UIInput.Click(Await(() => Driver.Find("pw-play"), limit, "the practice mode's Play"));
+                Await(() => Driver.Find("Practice Bot"), limit, "the opponent's name in the fight");
+                Assert.Equal("Fight", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.NotNull(Driver.Find("Guest4201"));
+                Await(() => Driver.Find("YOUR TURN"), limit, "the player's turn");
+                Key(KeyCode.UpArrow); Key(KeyCode.UpArrow); Key(KeyCode.Return);   // the hand's first card, its pillz box
+                Key(KeyCode.Alpha3); Key(KeyCode.Return);                            // three pillz on it
+                Await(() => Driver.Find("ROUND 2 / 4"), limit, "the second round");
+
+                Assert.Contains("[server] battles.playCard {\"id\":9001,\"inBattleID\":1,\"pillz\":3,\"fury\":false}", fightLog.ToString());
+                var lives = BattleScene.Instance != null ? BattleMng.Instance.CurrentBattle.Opponent.Life : -1;
+                Assert.Equal(10, lives);
+                Assert.DoesNotContain("Exception", fightLog.ToString());
+            }
+            finally { Console.SetOut(console); }
         }
 
         // The player's name in the top bar of Home (mounted by UIBootstrap as TopBarManager).
