@@ -1,6 +1,8 @@
 // Stand-in for the engine's asset data: what a scene's or a prefab's asset holds in its objects'
 // serialized fields. The Player makes an object's components from the entries of Scenes.cs, then
 // fills the serialized references the way the asset holds them (see Scenes.cs for the entries):
+//   - a component that Scenes.Parts names (a prefab nested in many assets) gets, wherever it is made or filled,
+//     the other components and the entries its prefab holds;
 //   - serialized: public or [SerializeField] instance fields (not static, readonly, [NonSerialized],
 //     [HideInInspector], [SerializeReference]) of the game's own components and assets;
 //   - a UIDocument field: the object's own document (else one up its parents, else one added to it);
@@ -8,6 +10,8 @@
 //   - a component of the type of one that an object was made for (a part pointing back at its view): that one;
 //   - a component whose type keeps a static instance of itself (a singleton, a manager) and already
 //     exists: that object; a component that a root of the scene being built holds: that root;
+//   - a uGUI part (UnityEngine.UI, UGUI text, RectTransform, Canvas, ...): left empty, as the UI Toolkit views'
+//     assets hold no uGUI canvas (an entry may still name one);
 //   - else a GameObject, Transform or component field: a child object named as the field holding that
 //     type, its own fields filled in turn (as prefabs nest), down to Depth levels (a renderer with a blank
 //     material); a GameObject field named as a prefab: the same object made as a prefab asset (out of
@@ -146,10 +150,11 @@ namespace Player
         static void Fill(Object target, Build build, int depth)
         {
             // a component the game's prefabs always build the same way: its object's other components, and its tree's entries
-            var part = target is Component pc ? Scenes.Parts.FirstOrDefault(p => Is(pc.GetType(), p.component)).entries : null;
-            if (part == null) { FillFields(target, build, depth); return; }
+            var part = target is Component pc ? Scenes.Parts.Where(p => Is(pc.GetType(), p.component)).SelectMany(p => p.entries).ToList() : null;
+            if (part == null || part.Count == 0) { FillFields(target, build, depth); return; }
             var rules = part.Where(IsReference).Select(Rule.Parse).ToList();
-            build.rules.InsertRange(0, rules);
+            int at = build.rules.Count;
+            build.rules.AddRange(rules);   // after the scene's own entries, which win
             try
             {
                 var go = ((Component)target).gameObject;
@@ -157,7 +162,7 @@ namespace Player
                 FillFields(target, build, depth);
                 foreach (var c in added) Fill(c, build, depth);
             }
-            finally { build.rules.RemoveRange(0, rules.Count); }
+            finally { build.rules.RemoveRange(at, rules.Count); }
         }
 
         static void FillFields(Object target, Build build, int depth)
@@ -203,13 +208,19 @@ namespace Player
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
-                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value))
+                    else if (typeof(Object).IsAssignableFrom(f.FieldType) && IsNull(value) && !UGui(f.FieldType))
                     {
                         var made = MakeOne(f.FieldType, f.FieldType, f.Name, target, build, depth);
                         if (made != null) f.SetValue(target, made);
                     }
                 }
         }
+
+        /// <summary>A uGUI part (canvas, rect, image, button, UGUI text, input field, scroll rect, ...): the views are UI
+        /// Toolkit documents, and their assets hold no uGUI canvas, so these stay empty unless an entry names them.</summary>
+        static bool UGui(Type t)
+            => t.Namespace == "UnityEngine.UI" || t.Namespace == "UnityEngine.EventSystems" || (t.Namespace == "TMPro" && t != typeof(TMPro.TextMeshPro))
+               || t == typeof(RectTransform) || t == typeof(Canvas) || t == typeof(CanvasGroup) || t == typeof(CanvasRenderer);
 
         static Type ElementType(Type t)
             => t.IsArray && t.GetArrayRank() == 1 ? t.GetElementType()
