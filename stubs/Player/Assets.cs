@@ -46,12 +46,41 @@ namespace Player
 
         public static void Init(Assembly gameAssembly) { game = gameAssembly; }
 
-        /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None".</summary>
+        /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None"; an array's
+        /// "[N]@x,y,z" lays its N objects in a row, element i in a slot at i times (x,y,z) in its owner's space ("[N]@a,b,c,x,y,z": from
+        /// (a,b,c) on; "field@x,y,z": the object at (x,y,z)); "=Type+Other": the object holds both; an entry ending in
+        /// " (inactive)" leaves the object it makes inactive, as the asset has it (the game shows it).</summary>
         internal sealed class Rule
         {
-            public string owner, field, type;
+            public string owner, field, type, tag, plate;
             public int length = -1;
+            public bool inactive;
+            public Vector3? step;
+            public Vector3 origin;
+            public string[] extra = new string[0];
             public static Rule Parse(string entry)
+            {
+                bool inactive = entry.EndsWith(" " + Scenes.Inactive);
+                if (inactive) entry = entry.Substring(0, entry.Length - Scenes.Inactive.Length - 1);
+                var at = entry.IndexOf('@');
+                Vector3? step = null, r0 = null;
+                if (at >= 0)
+                {
+                    var end = entry.IndexOf('=', at);
+                    var v = (end < 0 ? entry.Substring(at + 1) : entry.Substring(at + 1, end - at - 1)).Split(',').Select(x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                    step = new Vector3(v[0], v[1], v[2]);
+                    if (v.Length >= 6) { r0 = step; step = new Vector3(v[3], v[4], v[5]); }
+                    entry = entry.Substring(0, at) + (end < 0 ? "" : entry.Substring(end));
+                }
+                var r = ParseRef(entry);
+                // "...#Tag": the child's tag; "Holder>Type...": the child sits in an object of its own holding the Holder components
+                if (r.type != null && r.type.Contains('#')) { r.tag = r.type.Substring(r.type.IndexOf('#') + 1); r.type = r.type.Substring(0, r.type.IndexOf('#')); }
+                if (r.type != null && r.type.Contains('>')) { r.plate = r.type.Substring(0, r.type.IndexOf('>')); r.type = r.type.Substring(r.type.IndexOf('>') + 1); }
+                if (r.type != null && r.type.Contains('+')) { var ts = r.type.Split('+'); r.type = ts[0]; r.extra = ts.Skip(1).ToArray(); }
+                r.inactive = inactive; r.step = step; r.origin = r0 ?? Vector3.zero;
+                return r;
+            }
+            static Rule ParseRef(string entry)
             {
                 var eq = entry.IndexOf('=');
                 var lhs = eq < 0 ? entry : entry.Substring(0, eq);
@@ -85,7 +114,7 @@ namespace Player
         }
 
         /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
-        public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[');
+        public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[') || entry.Contains('@') || entry.EndsWith(" " + Scenes.Inactive);
 
         /// <summary>A type by its full name, else by its short name among the game's and the engine's types.</summary>
         public static Type Type(string name)
@@ -175,29 +204,20 @@ namespace Player
                             f.SetValue(target, own);
                             continue;
                         }
-                        // "Type+Other": the child holds a Type and the other components beside it; "...#Tag": the child's tag
-                        var tag = rule.type != null && rule.type.Contains('#') ? rule.type.Substring(rule.type.IndexOf('#') + 1) : null;
-                        // "Holder>Type...": the child sits in an object of its own holding the Holder components (a plate under a text)
-                        var spec = rule.type?.Split('#')[0];
-                        var plate = spec != null && spec.Contains('>') ? spec.Substring(0, spec.IndexOf('>')) : null;
-                        var types = spec?.Substring(spec.IndexOf('>') + 1).Split('+');
-                        var want = rule.type == null ? null : types[0] == "GameObject" ? typeof(GameObject) : Type(types[0]);
+                        var want = rule.type == null ? null : rule.type == "GameObject" ? typeof(GameObject) : Type(rule.type);
                         if (rule.type != null && want == null) { Console.Error.WriteLine($"[player] {t.Name}.{f.Name}: no type {rule.type} in this build"); continue; }
-                        var made = rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth)
-                                                    : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth);
+                        var made = rule.length >= 0 ? MakeList(f.FieldType, want, rule.length, f.Name, target, build, depth, rule)
+                                                    : MakeOne(f.FieldType, want ?? f.FieldType, f.Name, target, build, depth, rule);
                         f.SetValue(target, made);
                         var holder = made is Component mc ? mc.gameObject : made as GameObject;
-                        if (holder != null && tag != null) holder.tag = tag;
-                        if (holder != null && plate != null && target is Component oc)
+                        if (holder != null && rule.tag != null) holder.tag = rule.tag;
+                        if (holder != null && rule.plate != null && target is Component oc)
                         {
                             var p = new GameObject(f.Name + "Plate");
                             p.transform.SetParent(oc.transform, false);
-                            foreach (var pt in plate.Split('+').Select(Type).Where(x => x != null)) Fill(p.AddComponent(pt), build, depth + 1);
+                            foreach (var pt in rule.plate.Split('+').Select(Type).Where(x => x != null)) Fill(p.AddComponent(pt), build, depth + 1);
                             holder.transform.SetParent(p.transform, false);
                         }
-                        if (holder != null && types != null)
-                            foreach (var extra in types.Skip(1).Select(Type).Where(x => x != null && holder.GetComponent(x) == null))
-                                Fill(holder.AddComponent(extra), build, depth + 1);
                     }
                     else if (ElementType(f.FieldType) is Type et)
                     { if (value == null && Serializable(et)) f.SetValue(target, MakeList(f.FieldType, null, 0, f.Name, target, build, depth)); }
@@ -223,10 +243,21 @@ namespace Player
             => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
                || (!t.IsGenericType && !t.IsAbstract && t.IsDefined(typeof(SerializableAttribute), false) && ElementType(t) == null);
 
-        static object MakeList(Type fieldType, Type want, int length, string name, Object owner, Build build, int depth)
+        static object MakeList(Type fieldType, Type want, int length, string name, Object owner, Build build, int depth, Rule rule = null)
         {
             var et = ElementType(fieldType);
-            var items = Enumerable.Range(0, length).Select(i => typeof(Object).IsAssignableFrom(et) ? MakeOne(et, want ?? et, name + i, owner, build, depth) : Default(et)).ToList();
+            var items = Enumerable.Range(0, length).Select(i => typeof(Object).IsAssignableFrom(et) ? MakeOne(et, want ?? et, name + i, owner, build, depth, rule) : Default(et)).ToList();
+            if (rule?.step is Vector3 step)
+                for (int i = 0; i < length; i++)
+                {
+                    var tr = (items[i] as Component)?.transform ?? (items[i] as GameObject)?.transform;
+                    if (tr == null) continue;
+                    // each in its own slot in the row, as the asset holds them (the code moves an element about its slot)
+                    var slot = new GameObject(name + "Slot" + i).transform;
+                    slot.SetParent(tr.parent, false);
+                    slot.localPosition = rule.origin + step * i;
+                    tr.SetParent(slot, false);
+                }
             if (fieldType.IsArray)
             {
                 var a = Array.CreateInstance(et, length);
@@ -241,7 +272,7 @@ namespace Player
         static object Default(Type t) => t == typeof(string) ? "" : t.IsValueType || t.GetConstructor(System.Type.EmptyTypes) != null ? Activator.CreateInstance(t) : null;
 
         /// <summary>The value the asset holds for a field of type fieldType: a want (fieldType or the type an entry names).</summary>
-        static object MakeOne(Type fieldType, Type want, string name, Object owner, Build build, int depth)
+        static object MakeOne(Type fieldType, Type want, string name, Object owner, Build build, int depth, Rule rule = null)
         {
             var at = owner as Component;
             if (want == typeof(UIDocument) && at != null)
@@ -261,7 +292,9 @@ namespace Player
             }
             if (want == typeof(GameObject) || typeof(Component).IsAssignableFrom(want))
             {
-                if (want != typeof(GameObject) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
+                // an array's elements, and an object the asset places, are objects of their own (a type keeping a static of itself, as
+                // CardPrefab.Selected or Camera.main, is no singleton there)
+                if (want != typeof(GameObject) && (rule == null || (rule.length < 0 && rule.step == null)) && (filling.LastOrDefault(want.IsInstanceOfType) ?? Existing(want, build)) is Component found) return As(fieldType, found);
                 if (depth >= Depth || want.IsAbstract || want.IsInterface) return null;
                 // a GameObject field named as a prefab holds a prefab asset (that the code clones); other fields, the asset's own parts
                 bool prefab = (fieldType == typeof(GameObject) || fieldType == typeof(Transform)) && name.IndexOf("prefab", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -273,7 +306,10 @@ namespace Player
                 var c = want == typeof(GameObject) ? null : want == typeof(Transform) ? child.transform : child.AddComponent(want);
                 if (c is Renderer rd && rd.sharedMaterials.Length == 0) rd.sharedMaterial = (Material)Placeholder(typeof(Material), name);
                 if (c != null) { filling.Add(at); Fill(c, build, depth + 1); filling.RemoveAt(filling.Count - 1); }
-                if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(true);
+                foreach (var x in rule?.extra ?? new string[0])
+                    if (Type(x) is Type xt && child.GetComponent(xt) == null) Fill(child.AddComponent(xt), build, depth + 1);
+                if (rule?.step is Vector3 at1 && rule.length < 0) child.transform.localPosition = at1;
+                if (prefab) EngineLoop.AsPrefab(child, true); else child.SetActive(rule == null || !rule.inactive);
                 return c == null ? child : As(fieldType, c);
             }
             return Placeholder(want, name);

@@ -61,6 +61,44 @@ namespace Game.Tests
             Assert.Contains("[server] general.initPlayer", log.ToString());
         }
 
+        static void Key(KeyCode key)
+        {
+            UnityEngine.StandIn.InputState.Press(key);
+            Driver.Frame();
+            UnityEngine.StandIn.InputState.Release(key);
+            for (int i = 0; i < 5; i++) Driver.Frame();
+        }
+
+        // The fight job: Play -> the practice room's Play -> the Fight scene with both fighters -> a card played with a pillz
+        // bet -> the round's damage on the opponent's life and the next round.
+        [Fact]
+        public void APracticeFightOpensAndPlaysItsFirstRound()
+        {
+            SignIn();
+            var console = Console.Out;
+            var fightLog = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(fightLog));
+            try
+            {
+                var limit = DateTime.UtcNow.AddSeconds(240);
+                UIInput.Click(Await(() => Driver.Find("PLAY"), limit, "the dock's Play"));
+                UIInput.Click(Await(() => Driver.Find("pw-play"), limit, "the practice mode's Play"));
+                Await(() => Driver.Find("Practice Bot"), limit, "the opponent's name in the fight");
+                Assert.Equal("Fight", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+                Assert.NotNull(Driver.Find("Guest4201"));
+                Await(() => Driver.Find("YOUR TURN"), limit, "the player's turn");
+                Key(KeyCode.UpArrow); Key(KeyCode.UpArrow); Key(KeyCode.Return);   // the hand's first card, its pillz box
+                Key(KeyCode.Alpha3); Key(KeyCode.Return);                            // three pillz on it
+                Await(() => Driver.Find("ROUND 2 / 4"), limit, "the second round");
+
+                Assert.Contains("[server] battles.playCard {\"id\":9001,\"inBattleID\":1,\"pillz\":3,\"fury\":false}", fightLog.ToString());
+                var lives = BattleScene.Instance != null ? BattleMng.Instance.CurrentBattle.Opponent.Life : -1;
+                Assert.Equal(10, lives);
+                Assert.DoesNotContain("Exception", fightLog.ToString());
+            }
+            finally { Console.SetOut(console); }
+        }
+
         // The player's name in the top bar of Home (mounted by UIBootstrap as TopBarManager).
         static VisualElement UIBootstrapName()
         {
