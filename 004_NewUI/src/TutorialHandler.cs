@@ -12,6 +12,16 @@ public static class TutorialHandler
 	{
 		Onboarding onboarding = OnboardingMng.Instance != null ? OnboardingMng.Instance.Onboarding : null;
 		if (!force && (shown || onboarding == null || onboarding.IsFightDone)) return;
+		// Home is entered under the scene transition, which holds the screen host's panel: the
+		// lines wait for its end (TutorialView drops them while no screen host document is found).
+		var transition = NewUI.DimensionalTransitionManager.Existing;
+		if (transition != null && transition.IsRunning)
+		{
+			System.Action<bool> later = null;
+			later = running => { if (running) return; transition.RunningChanged -= later; ShowTutorial(force); };
+			transition.RunningChanged += later;
+			return;
+		}
 		shown = true;
 		TutorialView.Instance.StartTutorial(new List<TutorialLine>
 		{
