@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UR.Game.Screens.Intro;
 using UR.Game.Screens.Spotlight;
@@ -78,6 +79,41 @@ namespace Game.Tests
         {
             TutorialBasicsPresenter.RoundBoard(frame, out var pillz, out var mine, out var theirs, out var carlo, out var scubb);
             Assert.Equal(board, string.Join("|", pillz, mine, theirs, carlo, scubb));
+        }
+
+        [Fact]
+        public void HomesWelcomeLinesWaitForTheSceneTransitionThatHoldsTheScreenHost()
+        {
+            TestServer.RunHooksBeforeScene();
+            var host = new GameObject("ScreenHost").AddComponent<UnityEngine.UIElements.UIDocument>();
+            host.panelSettings = ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
+            host.rootVisualElement.styleSheets.Add(ScriptableObject.CreateInstance<UnityEngine.UIElements.StyleSheet>());
+            var onboarding = new GameObject("OnboardingMng").AddComponent<OnboardingMng>();
+            onboarding.Init(new Data(new Dictionary<string, object> { { "isFightDone", false } }));
+            // kept across scene loads: another test's game may still be navigating
+            UnityEngine.Object.DontDestroyOnLoad(host.gameObject);
+            UnityEngine.Object.DontDestroyOnLoad(onboarding.gameObject);
+            var transition = NewUI.DimensionalTransitionManager.Instance;
+            string line = null;   // the overlay as its first line showed
+            Action<TutorialChange> seen = c => { if ((c & TutorialChange.Line) != 0) line ??= TutorialView.Instance.Presenter.Snapshot(); };
+            TutorialView.Instance.Presenter.Changed += seen;
+            try
+            {
+                Assert.True(TestServer.Pump(() => !transition.IsRunning));
+                transition.Play(null);
+                // Home is entered while the transition has the screen host's panel redirected
+                Assert.True(TestServer.Pump(() => transition.IsRunning && UnityEngine.Object.FindObjectsOfType<UnityEngine.UIElements.UIDocument>().Any(d => d.panelSettings != null && d.panelSettings.targetTexture != null)));
+                TutorialHandler.ShowTutorial(false);
+                Assert.Null(line);
+                TestServer.Pump(() => line != null);
+                Assert.StartsWith("visible=True;remaining=1;line=0:Welcome to Clint City!", line);
+            }
+            finally
+            {
+                TutorialView.Instance.Presenter.Changed -= seen;
+                UnityEngine.Object.Destroy(host.gameObject);
+                UnityEngine.Object.Destroy(onboarding.gameObject);
+            }
         }
 
         // --- Intro
