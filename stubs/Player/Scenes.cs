@@ -32,7 +32,7 @@ namespace Player
         const string Doc = "UnityEngine.UIElements.UIDocument";
         /// <summary>An entry that leaves the scene object inactive, as its asset has it (it wakes when the game shows it).</summary>
         public const string Inactive = "(inactive)";
-        // a sheet view's DraggablePopup has no uGUI panel to slide: it shows and hides the view's own object
+        // a sheet view's DraggablePopup has no uGUI panel to slide: it shows and hides its own object (the view's own, for a mounted screen that starts hidden; else a child, inactive while closed, so its Escape is registered only while shown)
         static readonly string[] NoPanel = { "DraggablePopup.popupView=None", "DraggablePopup.popup=None" };
         // what the reward item prefabs hold: the reward's card mesh with its materials, the slots of the reward materials
         static readonly string[] RewardItems = { "RewardPrefab.cardObject=MeshRenderer", "MeshRenderer.sharedMaterials[2]", "RewardPrefab.rewardMaterials[7]" };
@@ -63,7 +63,7 @@ namespace Player
                 ("SystemDialogs", new[] { Doc, "SystemDialogsUITKView" }),
                 ("SettingsButtons", new[] { "SettingsButtonsView" }),
                 ("ClintCityPass", new[] { "ClintCityPassView", "ScrollingTextInPassBg.bgTextLeft[3]", "ScrollingTextInPassBg.bgTextRight[3]", "ScrollingTextInPassBg.scrollSpeeds[3]" }),
-                ("LightRewards", new[] { Doc, "LightRewardsView", "LightRewardsView.rewardsLayout=Transform",
+                ("LightRewards", new[] { Doc, "LightRewardsView", "LightRewardsView.rewardsLayout=Transform", "LightRewardsView.popup=DraggablePopup (inactive)",
                     "LightRewardsView.rewardPrefab=RewardPrefab", "LightRewardsView.cardRewardPrefab=RewardCardHandlerPrefab",
                     "LightRewardsView.stickerRewardPrefab=RewardStickerHandlerPrefab", RewardItems[0], RewardItems[1], RewardItems[2] }),
                 ("InfoCardView", new[] { "InfoCardView" }),
@@ -96,7 +96,7 @@ namespace Player
                 ("MessagingView", new[] { Doc, "MessagingView" }),
                 ("CommunityUITKView", new[] { Doc, "CommunityUITKView" }),
                 ("ClubBrowserUITKView", new[] { Doc, "ClubBrowserUITKView" }),
-                ("ClubzView", new[] { Doc, "ClubzView", "ClubzView.draggablePopup=this", NoPanel[0], NoPanel[1] }),
+                ("ClubzView", new[] { Doc, "ClubzView", "ClubzView.draggablePopup=DraggablePopup (inactive)", NoPanel[0], NoPanel[1] }),
                 ("RankingsUITKView", new[] { Doc, "RankingsUITKView" }),
                 ("AIBotUITKView", new[] { Doc, "AIBotUITKView" }),
                 ("GallarexView", new[] { Doc, "GallarexView" }),
