@@ -12,6 +12,17 @@ public class CardInDeck : Card {
 
 	public CardInDeck(Data data) : base(data) {
 		if (state == null) state = "";
+		Card known;
+		// The owned copies and market prices that the card views read (CardPrefab, the team draft's sorts): the
+		// collection card's, else the (empty) figures of this data.
+		if (CardsDB.Instance != null && CardsDB.Instance.CollectionCards != null && CardsDB.Instance.CollectionCards.TryGetValue(id, out known)
+			&& known.CollectionData != null && known.MarketData != null) {
+			CollectionData = known.CollectionData;
+			MarketData = known.MarketData;
+		} else {
+			CollectionData = new CollectionData(data);
+			MarketData = new MarketData(data);
+		}
 	}
 
 	/// <summary>A copy of the given card, placed at its lowest level in the normal state until set.</summary>
