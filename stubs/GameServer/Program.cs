@@ -8,6 +8,7 @@
 //   {"key": "id", "steps": {"battles.playCard": 1, "battles.forfeit": 9}, "replies": [...] or {"<id>": [...], "*": [...]}}
 // gives the reply at the sum of the steps of the named calls the player made before (with the same value
 // of the "key" param, when there is one; the last reply repeating), out of the list for that key value (else "*").
+// A step may count only the calls with given params: "steps": {"battles.result": {"if": {"id": 9201}, "step": 1}}.
 // In any reply, {"$param": "name"} stands for the value of that param of the call.
 // data/socket-events.json lists pushes: [{"after": seconds, "code", "values"}], sent in order after the socket
 // is validated (code 20); an entry with "on": "<call>" is sent instead to the caller's socket after each such
@@ -222,7 +223,8 @@ namespace GameServer
             int index = 0;
             if (file["steps"] is JsonObject steps)
                 foreach (var (name, q) in History(player))
-                    if (steps[name] != null && (key == null || Str(q, key) == value)) index += steps[name].GetValue<int>();
+                    if (steps[name] is JsonNode step && (key == null || Str(q, key) == value))
+                        index += step is JsonObject only ? (Matches(only["if"], q) ? only["step"].GetValue<int>() : 0) : step.GetValue<int>();
             return list[Math.Min(index, list.Count - 1)]?.DeepClone();
         }
 
