@@ -8,7 +8,8 @@
 //   {"key": "id", "steps": {"battles.playCard": 1, "battles.forfeit": 9}, "replies": [...] or {"<id>": [...], "*": [...]}}
 // gives the reply at the sum of the steps of the named calls the player made before (with the same value
 // of the "key" param, when there is one; the last reply repeating), out of the list for that key value (else "*").
-// A step may count only the calls with given params: "steps": {"battles.result": {"if": {"id": 9201}, "step": 1}}.
+// A step may count the calls with given params instead (whatever their key value): "steps": {"teambattles.forfeit":
+// {"if": {"teamBattleID": 7001}, "step": 9}}.
 // In any reply, {"$param": "name"} stands for the value of that param of the call.
 // data/socket-events.json lists pushes: [{"after": seconds, "code", "values"}], sent in order after the socket
 // is validated (code 20); an entry with "on": "<call>" is sent instead to the caller's socket after each such
@@ -223,8 +224,11 @@ namespace GameServer
             int index = 0;
             if (file["steps"] is JsonObject steps)
                 foreach (var (name, q) in History(player))
-                    if (steps[name] is JsonNode step && (key == null || Str(q, key) == value))
-                        index += step is JsonObject only ? (Matches(only["if"], q) ? only["step"].GetValue<int>() : 0) : step.GetValue<int>();
+                {
+                    var only = steps[name] as JsonObject;
+                    if (only != null ? Matches(only["if"], q) : steps[name] != null && (key == null || Str(q, key) == value))
+                        index += (only?["step"] ?? steps[name]).GetValue<int>();
+                }
             return list[Math.Min(index, list.Count - 1)]?.DeepClone();
         }
 
