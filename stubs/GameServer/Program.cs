@@ -72,6 +72,8 @@ namespace GameServer
         readonly ConcurrentDictionary<string, string> codes = new ConcurrentDictionary<string, string>();
         readonly ConcurrentDictionary<string, long> tickets = new ConcurrentDictionary<string, long>();
         readonly ConcurrentDictionary<long, Func<string, Task>> sockets = new ConcurrentDictionary<long, Func<string, Task>>();
+        // each player's socket frames: V2 JSON or V1 words
+        readonly ConcurrentDictionary<long, bool> formats = new ConcurrentDictionary<long, bool>();
         // every call each player made, in order: what stepped replies and pushes after a call read
         readonly ConcurrentDictionary<long, List<(string name, JsonNode p)>> history = new ConcurrentDictionary<long, List<(string, JsonNode)>>();
         long nextPlayer = Environment.TickCount64 % 100000 + 1000;
@@ -266,7 +268,7 @@ namespace GameServer
                     for (int i = 0; i < values.Count; i++)
                         if (values[i] is JsonObject r && r["$reply"] != null) values[i] = Field(reply, r["$reply"].ToString());
                         else if (values[i]?.GetValueKind() == JsonValueKind.String) values[i] = values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
-                if (sockets.TryGetValue(player, out var send)) await Send(player, true, send, e);
+                if (sockets.TryGetValue(player, out var send)) await Send(player, send, e);
             }
         }
 
@@ -332,8 +334,8 @@ namespace GameServer
                     v2 = type == "ticket";
                     if (v2 && !tickets.TryRemove(Str(frame, "ticket") ?? "", out player)) { await ws.CloseAsync(WebSocketCloseStatus.PolicyViolation, "bad ticket", CancellationToken.None); break; }
                     if (!v2) long.TryParse(msg.Substring(10), out player);
-                    sockets[player] = Send; formats[player] = v2;
-                    _ = Push(player, v2, Send);
+                    formats[player] = v2; sockets[player] = Send;
+                    _ = Push(player, Send);
                 }
                 else if (type == "toclient" || msg.StartsWith("toclient:"))
                 {
@@ -347,7 +349,7 @@ namespace GameServer
         }
 
         /// <summary>Pushes the validation (code 20) and then the entries of data/socket-events.json with no "on": [{"after": seconds, "code", "values"}].</summary>
-        async Task Push(long player, bool v2, Func<string, Task> send)
+        async Task Push(long player, Func<string, Task> send)
         {
             var events = new List<JsonNode> { new JsonObject { ["code"] = 20, ["values"] = new JsonArray() } };
             if (Load("socket-events") is JsonArray list) events.AddRange(list.Where(e => e?["on"] == null).Select(e => e.DeepClone()));
@@ -355,15 +357,13 @@ namespace GameServer
             {
                 var after = e["after"]?.GetValue<double>() ?? 0;
                 if (after > 0) await Task.Delay(TimeSpan.FromSeconds(after));
-                await Send(player, v2, send, e);
+                await Send(player, send, e);
             }
         }
 
-        readonly ConcurrentDictionary<long, bool> formats = new ConcurrentDictionary<long, bool>();
-
-        async Task Send(long player, bool v2, Func<string, Task> send, JsonNode e)
+        async Task Send(long player, Func<string, Task> send, JsonNode e)
         {
-            v2 = formats.GetOrAdd(player, v2);
+            var v2 = formats[player];
             var values = (e["values"] as JsonArray ?? new JsonArray()).Select(v => v?.ToString() ?? "").ToList();
             var text = v2 ? new JsonObject { ["code"] = e["code"]?.DeepClone(), ["values"] = e["values"]?.DeepClone() ?? new JsonArray() }.ToJsonString()
                           : e["code"] + (values.Count > 0 ? ":" + string.Join(":", values) : "");

@@ -41,6 +41,8 @@ namespace Player
         static Assembly game;
         static readonly bool Log = Environment.GetEnvironmentVariable("PLAYER_ASSETS_LOG") == "1";
         static PanelSettings panelSettings;
+        // the project's one PanelSettings: every document's, and every PanelSettings field's
+        static PanelSettings BlankPanelSettings => panelSettings ??= Blank<PanelSettings>("PanelSettings");
         // the components whose fields are being filled, outermost first: a field of one's type references it (a part pointing back at its view)
         static readonly List<Component> filling = new List<Component>();
 
@@ -48,8 +50,9 @@ namespace Player
 
         /// <summary>One entry "Owner.field=Type", "Owner.field[N]", "Owner.field[N]=Type" or "Owner.field=None"; an array's
         /// "[N]@x,y,z" lays its N objects in a row, element i in a slot at i times (x,y,z) in its owner's space ("[N]@a,b,c,x,y,z": from
-        /// (a,b,c) on; "field@x,y,z": the object at (x,y,z)); "=Type+Other": the object holds both; an entry ending in
-        /// " (inactive)" leaves the object it makes inactive, as the asset has it (the game shows it).</summary>
+        /// (a,b,c) on; "field@x,y,z": the object at (x,y,z)); "=Type+Other": the object holds both; "...#Tag": its tag;
+        /// "=Holder>Type": it sits in an object of its own holding the Holder components; "=this": a component on the owner's own
+        /// object; an entry ending in " (inactive)" leaves the object it makes inactive, as the asset has it (the game shows it).</summary>
         internal sealed class Rule
         {
             public string owner, field, type, tag, plate;
@@ -113,7 +116,7 @@ namespace Player
             }
         }
 
-        /// <summary>A component entry names a type; a reference entry holds '=' or '['.</summary>
+        /// <summary>A component entry names a type; a reference entry holds '=', '[' or '@', or ends in " (inactive)".</summary>
         public static bool IsReference(string entry) => entry.Contains('=') || entry.Contains('[') || entry.Contains('@') || entry.EndsWith(" " + Scenes.Inactive);
 
         /// <summary>A type by its full name, else by its short name among the game's and the engine's types.</summary>
@@ -172,7 +175,7 @@ namespace Player
         {
             if (target is UIDocument doc)
             {
-                if (doc.panelSettings == null) doc.panelSettings = panelSettings ??= Blank<PanelSettings>("PanelSettings");
+                if (doc.panelSettings == null) doc.panelSettings = BlankPanelSettings;
                 return;
             }
             if (target.GetType().Assembly != game)
@@ -281,7 +284,7 @@ namespace Player
                 Fill(doc, build, depth);
                 return doc;
             }
-            if (want == typeof(PanelSettings)) return panelSettings ??= Blank<PanelSettings>("PanelSettings");
+            if (want == typeof(PanelSettings)) return BlankPanelSettings;
             if (typeof(ScriptableObject).IsAssignableFrom(want))
             {
                 if (want.IsAbstract) return null;

@@ -251,10 +251,13 @@ namespace Player
                 foreach (var d in All(c)) yield return d;
         }
 
-        /// <summary>A scene object's object tree: its 3D texts (TextMeshPro) and the names of its objects.</summary>
+        /// <summary>The 3D texts (TextMeshPro) shown in a scene object's tree.</summary>
+        static IEnumerable<string> Texts(GameObject go)
+            => go.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t));
+
+        /// <summary>A scene object's object tree: its 3D texts and the names of its objects.</summary>
         static IEnumerable<string> Words(GameObject go)
-            => go.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))
-               .Concat(go.GetComponentsInChildren<Transform>(false).Select(t => t.name));
+            => Texts(go).Concat(go.GetComponentsInChildren<Transform>(false).Select(t => t.name));
 
         /// <summary>The object that a clickable collider belongs to: the child of its holder (a layout) that holds it.</summary>
         static GameObject Owner(Collider c)
@@ -306,7 +309,7 @@ namespace Player
             {
                 sb.AppendLine($"== {g.Key} ({SceneManager.GetActiveScene().name}, 3D)");
                 foreach (var o in g)
-                    sb.AppendLine("  " + string.Join(" | ", o.GetComponentsInChildren<TMPro.TMP_Text>(false).Select(t => t.text).Where(t => !string.IsNullOrEmpty(t))));
+                    sb.AppendLine("  " + string.Join(" | ", Texts(o)));
             }
             return sb.ToString();
         }
