@@ -178,6 +178,9 @@ namespace Player
             // the collection's deck editing and format filter are logic hosts; the deck's cards show in the document, not in a uGUI list
             ("Group-View-Collection", new[] { "CollectionView.formatsUI=FormatsUI", "DeckbuilderUI.deckCardsLayout=None", "DeckbuilderUI.cardUIPrefab=None",
                 "DeckbuilderUI.cardSlotUIPrefab=None" }),
+            // the market's clan, filter and settings sheets: children, inactive while closed
+            ("Group-View-Market", new[] { "MarketView.clansAndFiltersDraggablePopup=DraggablePopup (inactive)", "MarketView.filtersPopup=DraggablePopup (inactive)",
+                "MarketView.settingsPopup=DraggablePopup (inactive)", NoPanel[0], NoPanel[1] }),
         };
 
         /// <summary>What the game's prefabs hold wherever they are used (a prefab nested in many assets): by component type,
