@@ -133,7 +133,9 @@ namespace Player
                     "CardInBattleZoomedUI.teamBattleTipUI (inactive)", "BattleScene.resultUI (inactive)", "BattleScene.smallResultUI (inactive)",
                     "BattleScene.playerImmortalVSEffect=ParticleSystem", "BattleScene.opponentImmortalVSEffect=ParticleSystem",
                     "BattleScene.playerAttackText=TextMeshPro+BounceEffect", "BattleScene.opponentAttackText=TextMeshPro+BounceEffect",
-                    "CardPrefab.playerHitCardEffect=ParticleSystem", "CardPrefab.opponentHitCardEffect=ParticleSystem", "CardPrefab.previouslyPlayedEffect=MeshRenderer" }) }),
+                    "CardPrefab.playerHitCardEffect=ParticleSystem", "CardPrefab.opponentHitCardEffect=ParticleSystem", "CardPrefab.previouslyPlayedEffect=MeshRenderer",
+                    // the fight card's mesh holds the collider that the scene's pointer hits (ClickOn3DScene)
+                    "CardPrefab.cardModel=MeshRenderer+BoxCollider#Clickable" }) }),
             ("Rift", new[]
             {
                 ("RiftScene", new[] { "RiftScene",
