@@ -133,7 +133,9 @@ namespace Player
                     "CardInBattleZoomedUI.teamBattleTipUI (inactive)", "BattleScene.resultUI (inactive)", "BattleScene.smallResultUI (inactive)",
                     "BattleScene.playerImmortalVSEffect=ParticleSystem", "BattleScene.opponentImmortalVSEffect=ParticleSystem",
                     "BattleScene.playerAttackText=TextMeshPro+BounceEffect", "BattleScene.opponentAttackText=TextMeshPro+BounceEffect",
-                    "CardPrefab.playerHitCardEffect=ParticleSystem", "CardPrefab.opponentHitCardEffect=ParticleSystem", "CardPrefab.previouslyPlayedEffect=MeshRenderer" }) }),
+                    "CardPrefab.playerHitCardEffect=ParticleSystem", "CardPrefab.opponentHitCardEffect=ParticleSystem", "CardPrefab.previouslyPlayedEffect=MeshRenderer",
+                    // the fight card's mesh holds the collider that the scene's pointer hits (ClickOn3DScene)
+                    "CardPrefab.cardModel=MeshRenderer+BoxCollider#Clickable" }) }),
             ("Rift", new[]
             {
                 ("RiftScene", new[] { "RiftScene",
@@ -178,6 +180,9 @@ namespace Player
             // the collection's deck editing and format filter are logic hosts; the deck's cards show in the document, not in a uGUI list
             ("Group-View-Collection", new[] { "CollectionView.formatsUI=FormatsUI", "DeckbuilderUI.deckCardsLayout=None", "DeckbuilderUI.cardUIPrefab=None",
                 "DeckbuilderUI.cardSlotUIPrefab=None" }),
+            // the market's clan, filter and settings sheets: children, inactive while closed
+            ("Group-View-Market", new[] { "MarketView.clansAndFiltersDraggablePopup=DraggablePopup (inactive)", "MarketView.filtersPopup=DraggablePopup (inactive)",
+                "MarketView.settingsPopup=DraggablePopup (inactive)", NoPanel[0], NoPanel[1] }),
         };
 
         /// <summary>What the game's prefabs hold wherever they are used (a prefab nested in many assets): by component type,
