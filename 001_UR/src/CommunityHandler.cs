@@ -245,7 +245,7 @@ public class CommunityHandler : MonoBehaviour
 					var player = new Player(new Data(item));
 					// The server doesn't send the relation flags, so they are set from the list
 					// being loaded. Followers are marked Following, followed players Followed, and
-					// friends both.
+					// friends both (the community hub marks the friends among these from its friends walk).
 					player.Following = true;
 					list.Add(player);
 				}

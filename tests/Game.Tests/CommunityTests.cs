@@ -126,6 +126,24 @@ namespace Game.Tests
             Assert.Equal("2,0,1", string.Join(",", h.NetworkRows().Select(r => r.Value)));
         }
 
+        [Fact]
+        public void FriendsAmongFollowersAndFollowedAreMarkedBothSoTheNotFriendsFiltersLeaveThemOut()
+        {
+            var (h, data, _) = Hub();
+            h.Show(null);
+            data.Complete("LoadFriends", Players(2), false);
+            h.ApplyFilter(new NetworkRow { Filter = NetworkFilter.FollowersNotFriends });
+            var followers = Players(2, 3); followers.ForEach(p => p.Following = true);   // as CommunityHandler marks a page
+            data.Complete("LoadFollowers", followers, false);
+            Assert.Equal(new[] { 3 }, h.VisibleContacts(out _).Select(p => p.ID));
+            Assert.True(followers[0].Followed);   // its button reads Followed, not Follow back
+
+            h.ApplyFilter(new NetworkRow { Filter = NetworkFilter.FollowingNoBack });
+            var followed = Players(2, 4); followed.ForEach(p => p.Followed = true);
+            data.Complete("LoadFollowed", followed, false);
+            Assert.Equal(new[] { 4 }, h.VisibleContacts(out _).Select(p => p.ID));
+        }
+
         [Theory]
         [InlineData(true, "spot", 3, CommunityHubPresenter.Followers)]
         [InlineData(true, null, 0, CommunityHubPresenter.Following)]

@@ -198,6 +198,9 @@ namespace UR.Game.Screens.CommunityHub
                 // was and the same page is asked again.
                 page++;
                 if (list != null) People.AddRange(list);
+                // A page marks only its own side (CommunityHandler); the friends walked are marked both.
+                foreach (Player p in People)
+                    if (NetFriends.Exists(delegate(Player f) { return f.ID == p.ID; })) p.Followed = p.Following = true;
                 Fire(CommunityHubChange.List);
             };
             if (CurTab == Followers)
