@@ -63,5 +63,49 @@ namespace Game.Tests
             var shouldShowResult = typeof(PostRoundBattleHandler).GetMethod("ShouldShowResult", BindingFlags.Static | BindingFlags.NonPublic);
             Assert.Equal(result, (bool)shouldShowResult.Invoke(null, null));
         }
+
+        static void Set(object o, string field, object value) => o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(o, value);
+
+        // A card at a world point, seen by the scene's camera as the engine does (screen y counted from the bottom).
+        static CardPrefab CardAt(float x, float y, bool mine)
+        {
+            var card = new GameObject("Card").AddComponent<CardPrefab>();
+            card.transform.position = new Vector3(x, y, 0);
+            Set(card, "card", new CardInBattle(new Data(new Dictionary<string, object> { { "isPlayerCard", mine } })));
+            var hover = new GameObject("Hover");
+            hover.SetActive(false);
+            Set(card, "hoverEffect", hover);
+            return card;
+        }
+
+        static bool Lit(CardPrefab card) => ((GameObject)typeof(CardPrefab).GetField("hoverEffect", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(card)).activeSelf;
+
+        // The hand (y -2) under the opponent's row (y 2), as the fight scene lays them out: Up goes to the row above, Down back.
+        [Fact]
+        public void KeyboardUpAndDownMoveBetweenTheHandAndTheRowAbove()
+        {
+            var go = new GameObject("BattleScene");
+            go.SetActive(false);
+            var scene = BattleScene.Instance = go.AddComponent<BattleScene>();
+            try
+            {
+                var hand = new[] { CardAt(-1, -2, true), CardAt(1, -2, true) };
+                var above = new[] { CardAt(-1, 2, false), CardAt(1, 2, false) };
+                Set(scene, "playerCards", hand);
+                Set(scene, "opponentCards", above);
+                var cam = new GameObject("Camera").AddComponent<Camera>();
+                cam.transform.position = new Vector3(0, 0, -10);
+                Set(scene, "fightCamera", cam);
+                BattleMng.FightStep = "play_card";
+                var nav = new GameObject("CombatHandNav").AddComponent<NewUI.CombatHandNavScope>();
+
+                Assert.True(nav.HandleMove(Vector2Int.up));     // the hand's left-most card
+                Assert.True(nav.HandleMove(Vector2Int.up));
+                Assert.True(Lit(above[0]) && !Lit(hand[0]));
+                Assert.True(nav.HandleMove(Vector2Int.down));
+                Assert.True(Lit(hand[0]) && !Lit(above[0]));
+            }
+            finally { BattleScene.Instance = null; BattleMng.FightStep = ""; }
+        }
     }
 }

@@ -72,7 +72,7 @@ namespace NewUI
                 foreach (CardPrefab c in battle.OpponentCards) if (Selectable(c)) cards.Add(c);   // opponents can be focused too
         }
 
-        /// <summary>Geometric neighbor walk. Arrows map to screen axes: Left=-x,Right=+x,Up=-y.
+        /// <summary>Geometric neighbor walk. Arrows map to screen axes: Left=-x,Right=+x,Up=+y.
         /// With nothing selected, an Up move selects the left-most player card; else it picks the nearest card in the requested direction,
         /// penalising perpendicular offset so the selection doesn't zig-zag. Returns false at a vertical edge / when nothing is selectable.</summary>
         public bool HandleMove(Vector2Int dir)
@@ -102,9 +102,9 @@ namespace NewUI
             {
                 if (c == current) continue;
                 Vector2 delta = ScreenPos(cam, c) - origin;
-                // Screen y grows upward while Up is dir.y=+1, so y is negated; e.g. a card 50px
+                // Screen y grows upward and Up is dir.y=+1, so y is taken as it is; e.g. a card 50px
                 // higher gives forward=50 for Up.
-                float forward = delta.x * dir.x + (-delta.y) * dir.y;     // >0 = in that direction on screen
+                float forward = delta.x * dir.x + delta.y * dir.y;        // >0 = in that direction on screen
                 // A 4px dead zone keeps cards in the same row or column from counting as lying
                 // ahead.
                 if (forward <= 4f) continue;                              // not meaningfully that way
