@@ -173,5 +173,21 @@ namespace Game.Tests
             hud.RefreshRunStats();
             Assert.Equal(3, hud.RunStats.Fights);
         }
+
+        // The perks offered are clones of one prefab, each given its text before its first frame (RiftPerkPrefab.Refresh):
+        // after Start each shows its own, as a clone's Translatable keeps parts of its own.
+        [Fact]
+        public void ClonedPerkTextsKeepTheirOwnTextsAfterTheirFirstFrame()
+        {
+            var prefab = new UnityEngine.GameObject("perkText");
+            prefab.AddComponent<TMPro.TextMeshPro>();
+            prefab.AddComponent<Translatable>();
+            var texts = new[] { "+5 Shield points", "+8 Health points", "+2 to a card" };
+            var perks = texts.Select(t => UnityEngine.Object.Instantiate(prefab)).ToList();
+            for (int i = 0; i < texts.Length; i++) perks[i].GetComponent<Translatable>().X_Start(texts[i]).Translate();
+            UnityEngine.StandIn.EngineLoop.Frame(1 / 60f);
+            Assert.Equal(texts, perks.Select(p => p.GetComponent<TMPro.TextMeshPro>().text));
+            foreach (var go in perks.Append(prefab)) UnityEngine.Object.Destroy(go);
+        }
     }
 }

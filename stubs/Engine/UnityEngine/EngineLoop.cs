@@ -206,17 +206,23 @@ namespace UnityEngine.StandIn
             for (var t = src.GetType(); t != null && t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
+                    // the game's components get what the engine serializes (public or [SerializeField], not readonly or
+                    // [NonSerialized], no delegate); the rest keeps what the copy's constructor gave it. The stand-in's own
+                    // components keep all their state in fields, so all of it is copied.
+                    if (t.Assembly != typeof(Component).Assembly && (!(f.IsPublic || f.IsDefined(typeof(SerializeField))) || f.IsInitOnly
+                        || f.IsDefined(typeof(NonSerializedAttribute)) || typeof(Delegate).IsAssignableFrom(f.FieldType))) continue;
                     var v = f.GetValue(src);
                     if (v is Object o && o != null && map.TryGetValue(o, out var mapped)) v = mapped;
-                    else if (v is Array arr && arr.GetType().GetElementType() is Type et && typeof(Object).IsAssignableFrom(et))
+                    else if (v is IList list && (v is Array || v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>)))
                     {
-                        var na = Array.CreateInstance(et, arr.Length);
-                        for (int i = 0; i < arr.Length; i++)
+                        // an array or a List of the copy's own (a List not shared with the original)
+                        var nl = v is Array ? Array.CreateInstance(v.GetType().GetElementType(), list.Count) : (IList)Activator.CreateInstance(v.GetType());
+                        for (int i = 0; i < list.Count; i++)
                         {
-                            var e = arr.GetValue(i) as Object;
-                            na.SetValue(e != null && map.TryGetValue(e, out var m) ? m : e, i);
+                            var e = list[i] is Object eo && eo != null && map.TryGetValue(eo, out var m) ? m : list[i];
+                            if (v is Array) nl[i] = e; else nl.Add(e);
                         }
-                        v = na;
+                        v = nl;
                     }
                     f.SetValue(dst, v);
                 }
