@@ -1215,7 +1215,8 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
         scroll.Add(SellSection(owned));
         box.Add(scroll);
         sellModal.Add(box);
-        root.Add(sellModal);
+        // The sheet's layer (else the root) holds the scrim, so the modal lies over the sheet.
+        scrimEl.parent.Add(sellModal);
         sellModal.BringToFront();
     }
 

@@ -1,3 +1,4 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,11 +7,14 @@ using UR.Game.Screens.MarketHistory;
 using UR.Game.Screens.MarketOfferFilters;
 using UR.Game.Screens.MarketPopup;
 using UR.Game.Screens.MarketScreen;
+using UnityEngine.StandIn;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
     /// <summary>Job 6, the market: hold-ups, the sell chooser and basket, the search sheet, offer filters, history and the offers popup.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class MarketTests
     {
         static Dictionary<string, object> O(params (string k, object v)[] kv) => kv.ToDictionary(p => p.k, p => p.v);
@@ -507,6 +511,34 @@ namespace Game.Tests
             popup.Cede();
             act.Ceded();
             Assert.Equal("mode=mysales;page=0;next=False;search=;loading=True;offers=-;card=-@0/0;cede=-|ann|900", popup.Snapshot());
+        }
+
+        // The program signed in (its own start): a card's details on its copies, their sell button: the sell modal lies on the
+        // card sheet's layer (the layer host's document, where the sheet is), and its Sell, once confirmed, puts a copy on sale.
+        [Fact]
+        public void TheCardDetailsSellModalLiesOnTheSheetsLayerAndSells()
+        {
+            StartTests.SignIn();
+            var console = Console.Out;
+            var log = new System.IO.StringWriter();
+            Console.SetOut(System.IO.TextWriter.Synchronized(log));
+            try
+            {
+                var limit = DateTime.UtcNow.AddSeconds(30);
+                InfoCardView.Instance.ShowCardInfos(CardsDB.Instance.CollectionCards[23], "#owned");   // Fern, owned
+                UIInput.Click(StartTests.Await(() => Driver.Find("@LayerServiceHost cur-ic"), limit, "the copies' sell button"));
+                StartTests.Await(() => Driver.Find("@LayerServiceHost ic-sell-modal"), limit, "the sell modal on the sheet's layer");
+                Driver.Run("type @LayerServiceHost unity-text-field 150");
+                Driver.Run("click @LayerServiceHost #2 Sell");
+                UIInput.Click(StartTests.Await(() => Driver.Find("@LayerServiceHost Yes"), limit, "the sale's confirmation"));
+                while (Driver.Find("@LayerServiceHost ic-sell-modal") != null && DateTime.UtcNow < limit) Driver.Frame();   // sold
+                Assert.Contains("[server] market.sell {\"id\":23,\"level\":1,\"state\":\"\",\"quantity\":1,\"price\":150,\"type\":\"public\"}", log.ToString());
+            }
+            finally
+            {
+                InfoCardUITKView.Instance.Hide();
+                Console.SetOut(console);
+            }
         }
     }
 }

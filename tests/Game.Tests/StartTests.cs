@@ -10,11 +10,14 @@ using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
+    // The tests of the running program (started once in the process, by the first of them to sign in) make one collection,
+    // run as a whole: no other test's own managers (ServerMng, PlayerMng...) come in between its start and its jobs.
     /// <summary>The start job: the program's own start (the Player's Start and frames) against the server's stand-in.</summary>
+    [Collection("Program")]
     public class StartTests
     {
         // Runs frames until the element shows, within the time limit.
-        static VisualElement Await(Func<VisualElement> find, DateTime limit, string what)
+        internal static VisualElement Await(Func<VisualElement> find, DateTime limit, string what)
         {
             VisualElement e;
             while ((e = find()) == null && DateTime.UtcNow < limit) Driver.Frame();
@@ -26,7 +29,7 @@ namespace Game.Tests
         static readonly StringWriter log = new StringWriter();
         static VisualElement signedIn;
 
-        static void SignIn()
+        internal static void SignIn()
         {
             if (signedIn != null) return;
             TestServer.Start();
