@@ -295,6 +295,9 @@ public class ShopMng : MonoBehaviour
                 foreach (var rewardObject in data.Get("rewards") as List<object>)
                 {
                     rewards.Add(new Reward(new Data(rewardObject)));
+                    // The bought card joins the collection as a market purchase's does (AddOwned).
+                    var won = rewards[rewards.Count - 1].Card;
+                    if (won != null) CardsDB.Instance.CollectionCards[won.ID].CollectionData.AddOwned(won.Level, won.State, 1);
                 }
             }
 
@@ -390,6 +393,10 @@ public class ShopMng : MonoBehaviour
                 foreach (var packRewardObject in packRewardsObject as List<object>)
                 {
                     rewardsObject.Add(packRewardObject);
+                    // The reveal counts the owned copies with the won cards in them, so each joins
+                    // the collection as a market purchase's card does (AddOwned).
+                    var won = new Reward(new Data(packRewardObject)).Card;
+                    if (won != null) CardsDB.Instance.CollectionCards[won.ID].CollectionData.AddOwned(won.Level, won.State, 1);
                 }
             }
 

@@ -9,6 +9,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>Job 7, the shop: catalog loads, credits purchases, its popups, the pack sheet and a card's sale listings.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class ShopTests
     {
         static Dictionary<string, object> O(params (string k, object v)[] kv) => kv.ToDictionary(p => p.k, p => p.v);
@@ -219,6 +220,34 @@ namespace Game.Tests
             Assert.Equal("refresh", services.Calls.Single());
             Assert.Same(b, services.Loads[2].card);
             Assert.Equal("card=set loading=1 offers=0 shown=0", sales.Snapshot());
+        }
+
+        // The program signed in (its own start): the Harbor Pack bought (its sample reply wins Bram, Marlo and Nell) is revealed
+        // with the copies owned now, the won one among them; the daily legendary bought (Rowan) joins the collection too.
+        [Fact]
+        public void ThePacksAndTheDailyLegendarysCardsJoinTheCollectionBeforeTheReveal()
+        {
+            StartTests.SignIn();
+            var reveal = Seam<IRewardScreens>.Make();
+            var screens = Services.Find<IRewardScreens>();
+            Func<int, int> owned = id => CardsDB.Instance.CollectionCards[id].CollectionData.TotalOwned;
+            var before = new[] { 13, 11, 14 }.Select(owned).ToList();
+            List<int> revealed = null;
+            reveal.On("ShowRewards", _ => revealed = new[] { 13, 11, 14 }.Select(owned).ToList());
+            Services.Register(reveal.It);
+            try
+            {
+                bool pack = false, legendary = false;
+                ShopMng.Instance.BuyPack(new CardsPack(new Data(O(("id", 1L), ("name", "Harbor Pack")))), 1, null, (g, s, l) => pack = true);
+                Assert.True(TestServer.Pump(() => pack));
+                Assert.Equal(before.Select(n => n + 1), revealed);
+
+                int rowan = owned(22);
+                ShopMng.Instance.LoadLegendaryOffers(offers => ShopMng.Instance.BuyLegendaryOffer(offers[0].ID, r => legendary = true, null));
+                Assert.True(TestServer.Pump(() => legendary));
+                Assert.Equal(rowan + 1, owned(22));
+            }
+            finally { Services.Register(screens); }
         }
     }
 }
