@@ -370,6 +370,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 			SlotSvc.Sound.StopMusic(true);
 			ComboZoomCancelUITK();
 			TopBarView.ClintzOverride = null;
+			TopBarView.Instance?.RefreshMoney();
 			gameObject.SetActive(false);
 		}
 	}
@@ -382,6 +383,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 			ComboZoomCancelUITK();
 			P.ForceClose();
 			TopBarView.ClintzOverride = null;
+			TopBarView.Instance?.RefreshMoney();
 			CloseHappyHourSheetUITK();
 			gameObject.SetActive(false);
 		}

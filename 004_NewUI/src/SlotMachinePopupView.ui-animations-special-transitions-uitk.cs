@@ -700,6 +700,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
         uitkShownClintz = v;
         if (uiClintz != null) uiClintz.text = BradaRio.GetCleanNumber(v);
         if (uiSpClintz != null) uiSpClintz.text = BradaRio.GetCleanNumber(v);
+        TopBarView.Instance?.RefreshMoney();
     }
 
     private void RefreshSessionInfosUITK()

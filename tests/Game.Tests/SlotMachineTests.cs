@@ -1,13 +1,18 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UR.Game.Screens.SlotMachine;
 using UR.Game.Screens.SlotMachineSlot;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
     /// <summary>Job 17, Slot machine: bets against the wallet, the spin lifecycle and its session stats, the star and scatter rules, the reel cell.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class SlotMachineTests
     {
         static long nextPlayer = 9000;
@@ -184,6 +189,27 @@ namespace Game.Tests
             p.SetSlot(Slot(id, type), position, 2, blurred);
             if (!p.CheckWild()) p.ShowWinningAnim();
             Assert.Equal(calls, string.Join("|", cell.Calls));
+        }
+
+        // The program signed in (its own start), with its top bar: the top bar's Clintz count along with the machine's shown
+        // balance (less the bet of 10 once the spin's reply is in), and read the player's balance (210 by that reply) once the
+        // machine is closed while its reels still turn.
+        [Fact]
+        public void TheTopBarFollowsTheMachinesShownBalanceAndTheRealOneOnceClosed()
+        {
+            StartTests.SignIn();
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            var bar = UR.Bootstrap.UIBootstrap.Mount("TopBarManager", typeof(NewUI.TopBarView), true).GetComponent<UIDocument>();
+            var clintz = (Label)StartTests.Await(() => bar.rootVisualElement.Q<Label>(className: "cl"), limit, "the top bar's Clintz");
+            string bet = (PlayerMng.Instance.Player.Clintz - 10).ToString();
+            SlotMachinePopupView.Instance.Show();
+            StartTests.Await(() => Driver.Find("@Popup-View-SlotMachine 10"), limit, "the machine's bets");
+            UIInput.Click(Driver.Find("#2 slot-plate-btn"));
+            while (clintz.text != bet && DateTime.UtcNow < limit) Driver.Frame();
+            Assert.Equal(bet, clintz.text);
+            SlotMachinePopupView.Instance.ForceCloseUITK();
+            for (int i = 0; i < 40; i++) Driver.Frame();
+            Assert.Equal("210", clintz.text);
         }
     }
 }

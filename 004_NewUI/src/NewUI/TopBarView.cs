@@ -523,6 +523,7 @@ namespace NewUI
         {
             if (!built) return;
             presenter.RefreshMoney();
+            UITK.RefreshWallets();
         }
 
         public void RefreshNotifications()

@@ -503,6 +503,7 @@ namespace NewUI
             // The static event holds the binding; the detach callback is where it is meant to be
             // released so a removed label is not kept alive.
             Player.MoneyChanged += wallet.OnMoneyChanged;
+            WalletsRefreshed += wallet.OnMoneyChanged;
             wallet.lbl.RegisterCallback<DetachFromPanelEvent>(wallet.OnDetach);
         }
 

@@ -199,6 +199,12 @@ namespace NewUI
             }
         }
 
+        static event Action WalletsRefreshed;
+
+        /// <summary>Every bound wallet label reads its balance again: an override of the shown
+        /// balance (TopBarView.ClintzOverride) changes with no money change.</summary>
+        public static void RefreshWallets() => WalletsRefreshed?.Invoke();
+
         private sealed partial class WalletBinding
         {
             long from, to;
@@ -224,6 +230,7 @@ namespace NewUI
             public void OnDetach(DetachFromPanelEvent e)
             {
                 Player.MoneyChanged -= OnMoneyChanged;
+                WalletsRefreshed -= OnMoneyChanged;
                 anim?.Pause();
                 anim = null;
             }
