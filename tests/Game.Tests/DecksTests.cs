@@ -1,5 +1,7 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UR.Game.Screens.Deckbuilder;
 using UR.Game.Screens.Decks;
@@ -9,6 +11,7 @@ using UR.Game.Screens.FormatInfos;
 using UR.Game.Screens.Formats;
 using UR.Game.Screens.Presets;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -440,6 +443,67 @@ namespace Game.Tests
                 Assert.Equal(isKey, key);
             }
             finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        // ---- From the program's start (signed in as the start tests are, from Home and back) ----
+
+        /// <summary>The Player's commands from Home, then frames until the server's log holds the text (at most 20 s); the
+        /// log of the calls. The collection's deck panel is opened first when asked (the decks are then loaded).</summary>
+        static string Play(bool deckPanel, string until, params string[] lines)
+        {
+            StartTests.SignIn();
+            // the start tests' practice fight may be left under way: it is forfeited for Home
+            if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Fight")
+                foreach (var line in new[] { "click Forfeit", "wait 1s", "click Yes", "waitfor ‹ Home 30", "click ‹ Home" }) Driver.Run(line);
+            for (var end = DateTime.UtcNow.AddSeconds(30); Driver.Find("Collection") == null && DateTime.UtcNow < end; ) Driver.Frame();
+            var console = Console.Out;
+            var log = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(log));
+            try
+            {
+                Driver.Run("click Collection");
+                Driver.Run("wait 1s");
+                CloseModal();
+                Driver.Run("click @Group-View-Collection Album");
+                if (deckPanel && Driver.Find("@Group-View-Collection Rename") == null) { Driver.Run("click dk-toggle"); Driver.Run("wait 1s"); }
+                foreach (var line in lines) Driver.Run(line);
+                for (var end = DateTime.UtcNow.AddSeconds(20); !log.ToString().Contains(until) && DateTime.UtcNow < end; ) Driver.Frame();
+                Driver.Run("wait 0.5s");
+                return log.ToString();
+            }
+            finally { Console.SetOut(console); }
+        }
+
+        static void CloseModal()
+        {
+            if (Driver.Find("@SiteModal sh-close") != null) Driver.Run("click @SiteModal sh-close");
+        }
+
+        static void BackHome()
+        {
+            CloseModal();
+            if (Driver.Find("poll-hero-close") != null) Driver.Run("click poll-hero-close");
+            Driver.Run("click Home");
+            Driver.Run("wait 2s");
+            // the deck name's field keeps the focus and stays the first focus of the keys once its popup is gone (the
+            // closed sheet still counts as shown here): dropped, so that the fight's keys of the start tests reach its hand
+            foreach (var d in UnityEngine.UIElements.UIDocument.Live) (d.rootVisualElement?.panel?.focusController?.focusedElement as UnityEngine.UIElements.VisualElement)?.Blur();
+            NewUI.UINavMng.FocusInitial(new UnityEngine.UIElements.VisualElement());
+        }
+
+        static string[] AddCards(int n) => Enumerable.Repeat(new[] { "click @Group-View-Collection + Deck", "wait 10" }, n).SelectMany(l => l).ToArray();
+
+        [Fact]
+        public void ARowOfThePublicPresetsOpensThatPresetWithItsCardsAndCopy()
+        {
+            var log = Play(false, "presets.get", "click Presets", "waitfor @SiteModal Quiet Garden 10", "wait 0.5s", "click @SiteModal Quiet Garden");
+            try
+            {
+                Assert.Contains("[server] presets.get {\"id\":702}", log);
+                Assert.NotNull(Driver.Find("@Group-View-Collection Copy"));
+                Assert.Contains("\"Rowan\"", Driver.Screen("3D texts"));
+            }
+            finally { BackHome(); }
         }
 
         // ---- Formats ----

@@ -26,7 +26,7 @@ namespace Game.Tests
         static readonly StringWriter log = new StringWriter();
         static VisualElement signedIn;
 
-        static void SignIn()
+        internal static void SignIn()
         {
             if (signedIn != null) return;
             TestServer.Start();

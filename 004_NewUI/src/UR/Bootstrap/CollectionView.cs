@@ -206,7 +206,7 @@ using UR.Bootstrap;
         private void SwitchColTab(string key) {
             // The presenter may refuse a tab. In that case the chips, bodies and handlers stay as
             // they were.
-            if (!Presenter.SelectTab(key)) return;
+            if (!Presenter.SelectTab(key, prPendingOpen != null)) return;
             foreach (var t in colTabChips) t.EnableInClassList("act", (string)t.userData == key);
             bool album = key == "album";
             albumToolbar.style.display = album ? DisplayStyle.Flex : DisplayStyle.None;

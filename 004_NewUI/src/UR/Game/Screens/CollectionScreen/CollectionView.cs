@@ -400,7 +400,7 @@ using UR.Game.Screens.CollectionScreen;
             SyncRtClip();
         }
 
-        private static bool IsModalTab(string key) { return key == "showcase" || key == "stickerz"; }
+        private static bool IsModalTab(string key) { return key == "showcase" || key == "stickerz" || key == "presets"; }
 
         private void SyncColModal(string key)
         {
@@ -409,7 +409,7 @@ using UR.Game.Screens.CollectionScreen;
             colModal.style.display = showcase ? DisplayStyle.Flex : DisplayStyle.None;
             if (showcase)
             {
-                colModalTitle.text = key == "showcase" ? T._("My Showcase") : T._("My Stickerz");
+                colModalTitle.text = key == "showcase" ? T._("My Showcase") : key == "presets" ? T._("Presets") : T._("My Stickerz");
                 albumToolbar.style.display = DisplayStyle.Flex;
             }
             // The stage moves only for showcase. The stickers tab leaves it in the album root.

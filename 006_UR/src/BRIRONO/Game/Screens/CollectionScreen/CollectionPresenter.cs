@@ -72,10 +72,11 @@ namespace UR.Game.Screens.CollectionScreen
             return deck;
         }
 
-        public bool SelectTab(string key)
+        public bool SelectTab(string key, bool openingPreset = false)
         {
-            // When presets live in a modal, the tab does not change and no event is raised.
-            if (caps.PresetsInModal && key == Presets)
+            // When presets live in a modal, the tab does not change and no event is raised, unless
+            // one preset is to be opened on the tab.
+            if (caps.PresetsInModal && key == Presets && !openingPreset)
             {
                 nav.ShowPresetsModal();
                 return false;
