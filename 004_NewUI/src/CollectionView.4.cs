@@ -133,7 +133,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
     }
 
     // ---- header ----
-    private void RenderDeckHeader() {
+    public void RenderDeckHeader() {
         if (deckHeaderInner == null || deckbuilderUI == null) {
             return;
         }

@@ -51,6 +51,7 @@ public class DeckbuilderUI : MonoBehaviour
         /// </summary>
         public void RefreshPinnedFormatIfAny() => Collection.FormatsUI?.RefreshPinnedFormat();
         public void RefreshCollection() => Collection.UpdateAllCardsInCollection();
+        public void RenderDeckHeader() => Collection.RenderDeckHeader();
 
         public bool BottomPanelVisible => Collection.IsBottomPanelVisible;
         public bool SelectedDeckLoaded => DecksView.Instance.LoadedDecks.ContainsKey(DecksView.Instance.SelectedDeckIndex);
@@ -403,6 +404,7 @@ public class DeckbuilderUI : MonoBehaviour
         {
             Host.SpawnSavedText(saveBtn);
             RefreshDisplayedName();
+            Host.RenderDeckHeader();
         });
     }
 

@@ -506,6 +506,20 @@ namespace Game.Tests
             finally { BackHome(); }
         }
 
+        [Fact]
+        public void ASavedDeckHeaderLosesItsUnsavedMark()
+        {
+            var lines = new[] { "click @Group-View-Collection Load", "wait 1s", "click @SiteModal Harbor Starter", "wait 1s" }
+                .Concat(AddCards(5)).Append("click @Group-View-Collection Save").ToArray();
+            var log = Play(true, "collections.saveDeck", lines);
+            try
+            {
+                Assert.Contains("\"name\":\"Harbor Starter\",\"id\":501}", log);
+                Assert.Equal("Harbor Starter", ((UnityEngine.UIElements.Label)Driver.Find("dks-pick-t")).text);
+            }
+            finally { BackHome(); }
+        }
+
         // ---- Formats ----
 
         sealed class FormatsHost : IFormatsHost
