@@ -400,11 +400,14 @@ public class DeckbuilderUI : MonoBehaviour
         // A null deck means there is nothing to save, and no request is sent.
         if (deck == null) return; // nothing to save
 
+        bool first = deck.ID == 0;
         Host.SaveDeck(deck, () =>
         {
             Host.SpawnSavedText(saveBtn);
             RefreshDisplayedName();
             Host.RenderDeckHeader();
+            // The first save gives a new deck its ID: the server is told it is the current one, as the auto-deck does.
+            if (first) CollectionHandler.SelectDeck(deck, null);
         });
     }
 

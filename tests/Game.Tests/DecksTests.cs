@@ -520,6 +520,16 @@ namespace Game.Tests
             finally { BackHome(); }
         }
 
+        [Fact]
+        public void ANewDeckBecomesTheServersCurrentDeckAtItsFirstSave()
+        {
+            var lines = new[] { "click @Group-View-Collection Load", "wait 1s", "click @SiteModal CREATE A DECK", "wait 1s" }
+                .Concat(AddCards(8)).Append("click @Group-View-Collection Save").ToArray();
+            var log = Play(true, "collections.setCurrentDeckID", lines);
+            try { Assert.Contains("[server] collections.setCurrentDeckID {\"id\":503}", log); }
+            finally { BackHome(); }
+        }
+
         // ---- Formats ----
 
         sealed class FormatsHost : IFormatsHost
