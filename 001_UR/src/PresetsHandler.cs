@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 public class PresetsHandler : MonoBehaviour
@@ -91,6 +92,15 @@ public class PresetsHandler : MonoBehaviour
                 Popups.Instance.Show(T._("Error"), T._("The deck could not be copied."));
                 return;
             }
+
+            // The copy is a new deck: once the decks are loaded (My decks), it joins them as the server lists it.
+            DecksView decks = DecksView.Instance;
+            if (decks != null && decks.AreDecksLoaded)
+                CollectionHandler.GetDecks(decks.gameObject, list =>
+                {
+                    Deck copy = list.Find(d => d.ID == newDeckID);
+                    if (copy != null) decks.LoadedDecks.Add(decks.LoadedDecks.Keys.DefaultIfEmpty().Max() + 1, copy);
+                });
 
             if (onPresetCopied != null)
             {

@@ -530,6 +530,22 @@ namespace Game.Tests
             finally { BackHome(); }
         }
 
+        [Fact]
+        public void ACopiedPresetIsListedInMyDecks()
+        {
+            var log = Play(true, "collections.decks", "click Presets", "waitfor @SiteModal Dockside Rush 10", "wait 0.5s",
+                "click @SiteModal prm-copy", "wait 1s", "click Ok");
+            try
+            {
+                Assert.Contains("[server] presets.copy {\"id\":701,\"name\":\"Dockside Rush\"}", log);
+                Driver.Run("click @SiteModal sh-close");
+                Driver.Run("click @Group-View-Collection Load");
+                Driver.Run("wait 1s");
+                Assert.NotNull(Driver.Find("@SiteModal Dockside Rush"));
+            }
+            finally { BackHome(); }
+        }
+
         // ---- Formats ----
 
         sealed class FormatsHost : IFormatsHost
