@@ -16,6 +16,7 @@ using Driver = PlayerStub::Player.Program;
 namespace Game.Tests
 {
     /// <summary>Job 5, decks: the loaded decks, the deck picker, the deck builder, auto-deck, presets and formats.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class DecksTests
     {
         static Dictionary<string, object> O(params (string k, object v)[] kv) => kv.ToDictionary(p => p.k, p => p.v);
