@@ -453,9 +453,6 @@ namespace Game.Tests
         static string Play(bool deckPanel, string until, params string[] lines)
         {
             StartTests.SignIn();
-            // the start tests' practice fight may be left under way: it is forfeited for Home
-            if (UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Fight")
-                foreach (var line in new[] { "click Forfeit", "wait 1s", "click Yes", "waitfor ‹ Home 30", "click ‹ Home" }) Driver.Run(line);
             for (var end = DateTime.UtcNow.AddSeconds(30); Driver.Find("Collection") == null && DateTime.UtcNow < end; ) Driver.Frame();
             var console = Console.Out;
             var log = new StringWriter();

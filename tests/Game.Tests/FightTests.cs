@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -73,6 +74,7 @@ namespace Game.Tests
             card.transform.position = new Vector3(x, y, 0);
             Set(card, "card", new CardInBattle(new Data(new Dictionary<string, object> { { "isPlayerCard", mine } })));
             var hover = new GameObject("Hover");
+            hover.transform.SetParent(card.transform);
             hover.SetActive(false);
             Set(card, "hoverEffect", hover);
             return card;
@@ -87,17 +89,21 @@ namespace Game.Tests
             var go = new GameObject("BattleScene");
             go.SetActive(false);
             var scene = BattleScene.Instance = go.AddComponent<BattleScene>();
+            var made = new List<GameObject> { go };
             try
             {
                 var hand = new[] { CardAt(-1, -2, true), CardAt(1, -2, true) };
                 var above = new[] { CardAt(-1, 2, false), CardAt(1, 2, false) };
+                made.AddRange(hand.Concat(above).Select(c => c.gameObject));
                 Set(scene, "playerCards", hand);
                 Set(scene, "opponentCards", above);
                 var cam = new GameObject("Camera").AddComponent<Camera>();
                 cam.transform.position = new Vector3(0, 0, -10);
+                made.Add(cam.gameObject);
                 Set(scene, "fightCamera", cam);
                 BattleMng.FightStep = "play_card";
                 var nav = new GameObject("CombatHandNav").AddComponent<NewUI.CombatHandNavScope>();
+                made.Add(nav.gameObject);
 
                 Assert.True(nav.HandleMove(Vector2Int.up));     // the hand's left-most card
                 Assert.True(nav.HandleMove(Vector2Int.up));
@@ -105,7 +111,12 @@ namespace Game.Tests
                 Assert.True(nav.HandleMove(Vector2Int.down));
                 Assert.True(Lit(hand[0]) && !Lit(above[0]));
             }
-            finally { BattleScene.Instance = null; BattleMng.FightStep = ""; }
+            finally
+            {
+                BattleScene.Instance = null;
+                BattleMng.FightStep = "";
+                foreach (var o in made) Object.DestroyImmediate(o);   // the scene's camera and keys are the program's again
+            }
         }
     }
 }

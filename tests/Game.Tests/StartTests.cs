@@ -98,6 +98,10 @@ namespace Game.Tests
                 var lives = BattleScene.Instance != null ? BattleMng.Instance.CurrentBattle.Opponent.Life : -1;
                 Assert.Equal(10, lives);
                 Assert.DoesNotContain("Exception", fightLog.ToString());
+
+                // the fight is forfeited for Home (the other tests of the running program begin there)
+                foreach (var line in new[] { "click Forfeit", "wait 1s", "click Yes", "waitfor ‹ Home 30", "click ‹ Home" }) Driver.Run(line);
+                Await(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Home" ? UIBootstrapName() : null, limit, "Home");
             }
             finally { Console.SetOut(console); }
         }
