@@ -15,7 +15,8 @@
 // is validated (code 20); an entry with "on": "<call>" is sent instead to the caller's socket after each such
 // call, when its "if" params (if any) are those of the call and its "when": {"<call>": {params}} (if any) holds
 // for the player's latest call of that name, unless an "until": "<call>" came in between. In its values,
-// {"$reply": "a.b"} is that field of the call's reply data, and "{now}" in a text the time in unix seconds.
+// {"$reply": "a.b"} is that field of the call's reply data, "{now}" in a text the time in unix seconds, and "{$name}"
+// in a text the call's param of that name as JSON (a text in quotes: "{\"message\":{$message}}").
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -267,7 +268,8 @@ namespace GameServer
                 if (e["values"] is JsonArray values)
                     for (int i = 0; i < values.Count; i++)
                         if (values[i] is JsonObject r && r["$reply"] != null) values[i] = Field(reply, r["$reply"].ToString());
-                        else if (values[i]?.GetValueKind() == JsonValueKind.String) values[i] = values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString());
+                        else if (values[i]?.GetValueKind() == JsonValueKind.String) values[i] = (p as JsonObject ?? new JsonObject()).Aggregate(values[i].ToString().Replace("{now}", DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString()),
+                            (text, param) => text.Replace("{$" + param.Key + "}", param.Value?.ToJsonString() ?? "null"));
                 if (sockets.TryGetValue(player, out var send)) await Send(player, send, e);
             }
         }
