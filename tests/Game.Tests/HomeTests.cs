@@ -250,6 +250,23 @@ namespace Game.Tests
             Assert.Equal("later", toasts.Current.TextLiteral);
         }
 
+        [Fact]
+        public void ToastsPushedDuringTheFadeWaitForHiddenAndShowInTurn()
+        {
+            var toasts = new HomeToastPresenter(new ToastHost());
+            toasts.Ready();
+            toasts.ActionToast("Nadia", "Wave", null);
+            toasts.Act();                                   // the fade starts
+            toasts.ActionToast("Quinn", "Wave", null);
+            toasts.Toast("You waved at Nadia!");
+            Assert.False(toasts.Showing);
+            toasts.Hidden(null);
+            Assert.Equal("Quinn", toasts.Current.TextLiteral);
+            toasts.Dismiss();
+            toasts.Hidden(null);
+            Assert.Equal("You waved at Nadia!", toasts.Current.TextLiteral);
+        }
+
         // ---- Rankings widget ----
 
         sealed class RankingsData : IRankingsData

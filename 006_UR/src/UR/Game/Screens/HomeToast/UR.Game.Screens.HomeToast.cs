@@ -47,6 +47,8 @@ namespace UR.Game.Screens.HomeToast
         /// and only after the fade starts.
         /// </summary>
         Action dismissedDone;
+        /// <summary>True from Dismiss until Hidden: a toast pushed during the fade waits for Hidden.</summary>
+        bool fading;
 
         public HomeToastPresenter(IHomeToastHost host)
         {
@@ -125,7 +127,7 @@ namespace UR.Game.Screens.HomeToast
         {
             queue.Enqueue(entry);
             // Only one toast shows at a time; later ones wait until Hidden advances the queue.
-            if (ready && !Showing) Next();
+            if (ready && !Showing && !fading) Next();
         }
 
         void Next()
@@ -152,6 +154,7 @@ namespace UR.Game.Screens.HomeToast
             // Repeated dismissals (button and timeout together) are ignored after the first.
             if (!Showing) return;
             Showing = false;
+            fading = true;
             dismissedDone = Current?.OnDone;
             Current = null;
             Raise(HomeToastChange.Dismissing);
@@ -170,6 +173,7 @@ namespace UR.Game.Screens.HomeToast
         public void Hidden(Action done)
         {
             if (done != null) done();
+            fading = false;
             // Advances even after a follow-up ran; an empty queue leaves Showing false.
             Next();
         }
