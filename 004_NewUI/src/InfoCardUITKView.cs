@@ -2252,7 +2252,7 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
         {
             InfoServices.Sfx("card_sell");
             RefreshCollectionScreen();
-            if (showing) CloseOwnedSection();
+            if (showing) { RefreshSiteHead(); RenderTabs(); CloseOwnedSection(); }
             else ownedSection = "";
         };
         // The lot choice is re-checked at send time against current gates, like the form does.

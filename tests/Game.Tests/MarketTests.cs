@@ -540,5 +540,28 @@ namespace Game.Tests
                 Console.SetOut(console);
             }
         }
+
+        // The program signed in: two copies of Marlo sold from the card sheet; its header and its Owned tab count what is left.
+        [Fact]
+        public void ASaleFromTheCardDetailsRedrawsItsHeaderAndOwnedTab()
+        {
+            StartTests.SignIn();
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            var marlo = CardsDB.Instance.CollectionCards[11];
+            int left = marlo.CollectionData.TotalOwned - 2;
+            try
+            {
+                InfoCardView.Instance.ShowCardInfos(marlo, "#owned");
+                UIInput.Click(StartTests.Await(() => Driver.Find("@LayerServiceHost cur-ic"), limit, "the copies' sell button"));
+                StartTests.Await(() => Driver.Find("@LayerServiceHost ic-sell-modal"), limit, "the sell modal");
+                Driver.Run("click @LayerServiceHost #2 qb");     // two copies
+                Driver.Run("click @LayerServiceHost #2 Sell");
+                UIInput.Click(StartTests.Await(() => Driver.Find("@LayerServiceHost Yes"), limit, "the sale's confirmation"));
+                StartTests.Await(() => Driver.Find("@LayerServiceHost Copies x" + left), limit, "the copies left");
+                Assert.Equal("YOU OWN " + left + " OF THEM, CONGRATULATIONS!!", ((UnityEngine.UIElements.Label)Driver.Find("@LayerServiceHost ic-site-owned")).text);
+                Assert.NotNull(Driver.Find("@LayerServiceHost Owned  " + left));
+            }
+            finally { InfoCardUITKView.Instance.Hide(); }
+        }
     }
 }
