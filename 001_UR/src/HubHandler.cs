@@ -349,7 +349,10 @@ public class HubHandler
 			}
 
 			AfterCollectionChange();
-			onDone?.Invoke(new HubWorkshopOutcome(data));
+			HubWorkshopOutcome outcome = new HubWorkshopOutcome(data);
+			// The crafted card joins the collection card before the reveal, as a deal's cards do (Rewards).
+			if (outcome.Result != "jumpMissed" && outcome.Crafted != null) CardsDB.Instance.CollectionCards[outcome.Crafted.Id].CollectionData.AddOwned(outcome.Crafted.Level, outcome.Crafted.State, 1);
+			onDone?.Invoke(outcome);
 		}));
 
 		request.AddAPICall(GetCall(true, onBoard, null));
@@ -364,7 +367,13 @@ public class HubHandler
 		List<Reward> rewards = new List<Reward>();
 
 		foreach (Data reward in Hub.List(data, "rewards"))
+		{
 			rewards.Add(new Reward(reward));
+			// The reveal counts the owned copies with the won card in them: it joins the collection
+			// card as the shop's won cards do (AddOwned); the reload that follows replaces that record.
+			CardInReward won = rewards[rewards.Count - 1].Card;
+			if (won != null) CardsDB.Instance.CollectionCards[won.ID].CollectionData.AddOwned(won.Level, won.State, 1);
+		}
 
 		return rewards;
 	}

@@ -69,10 +69,10 @@ public class RiftSkillTree
         return n != null && rp != null && rp.UnlockedSkillsIDs.Contains(n.skill.ID);
     }
 
-    /// <summary>Not unlocked yet, its parent is, and a skill point is left.</summary>
+    /// <summary>Not unlocked yet and its parent is; the skill points are not tested (the screens test them).</summary>
     public static bool IsAvailable(Node n, RiftPlayer rp)
     {
-        return n != null && rp != null && !IsUnlocked(n, rp) && rp.AvailableSkillPoints > 0
+        return n != null && rp != null && !IsUnlocked(n, rp)
             && (n.parent == null || IsUnlocked(n.parent, rp));
     }
 }

@@ -7,6 +7,7 @@ using Xunit;
 namespace Game.Tests
 {
     /// <summary>Job 8, the hub: the exchange board and workshop arriving in any order, its sections, jump links and scroll focus.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class HubTests
     {
         static HubOffer Offer(int id, bool isNew = false) { var o = new HubOffer(new Data()); o.Id = id; o.IsNew = isNew; return o; }
@@ -106,6 +107,27 @@ namespace Game.Tests
             Assert.Equal("workshop", hub.TakeFocus(false));
             Assert.Equal("workshop", hub.TakeFocus(true));
             Assert.Null(hub.TakeFocus(true));
+        }
+
+        // The program signed in (its own start): a deal closed (hub.order's sample reply wins Tess) is revealed with the copies
+        // owned now, the won one among them, though the reload after it replaces Tess's record; so is a craft (Tess in Golden
+        // Aura), whose reveal reads the collection card as the reply comes.
+        [Fact]
+        public void ADealsAndACraftsCardJoinTheCollectionBeforeTheReveal()
+        {
+            StartTests.SignIn();
+            Func<CollectionData> tess = () => CardsDB.Instance.CollectionCards[12].CollectionData;
+            var before = tess();
+            int owned = before.TotalOwned, crafted = -1;
+            List<Reward> won = null;
+            HubHandler.Order(801, new List<HubCopy>(), (rewards, dbl) => won = rewards, null, null);
+            Assert.True(TestServer.Pump(() => won != null && tess() != before));   // the reload is in
+            Assert.Equal(owned + 1, won.Single().Card.CollectionData.TotalOwned);
+
+            owned = tess().TotalOwned;
+            HubHandler.WorkshopCraft(12, 1, outcome => crafted = tess().TotalOwned, null, null, null);
+            Assert.True(TestServer.Pump(() => crafted >= 0));
+            Assert.Equal(owned + 1, crafted);
         }
     }
 }

@@ -1,13 +1,18 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UR.Game.Screens.RiftHub;
 using UR.Game.Screens.RiftHud;
+using UnityEngine.StandIn;
+using UnityEngine.UIElements;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
     /// <summary>Job 12, Rift: starting or continuing a run, the skill reset, the end card's claim and the ranking climb.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
     public class RiftTests
     {
         sealed class HubData : IRiftHubData
@@ -172,6 +177,33 @@ namespace Game.Tests
             Assert.Equal("me", hud.RankClimb.MyName);
             hud.RefreshRunStats();
             Assert.Equal(3, hud.RunStats.Fights);
+        }
+
+        // The program signed in (its own start), its rift player with no point left: in the skills tree, a skill whose parent
+        // is unlocked shows its Unlock disabled, not "Signal lost · requires : <the parent>".
+        [Fact]
+        public void WithNoPointLeftASkillWhoseParentIsUnlockedShowsItsUnlockDisabled()
+        {
+            StartTests.SignIn();
+            bool loaded = false;
+            RiftMng.Instance.GetRiftPlayer(() => loaded = true);
+            Assert.True(TestServer.Pump(() => loaded));
+            var rp = RiftMng.Instance.RiftPlayer;
+            rp.SetData(PlayTests.D(("availableSkillPoints", 0L)));
+            var first = RiftMng.Instance.FirstSkill;
+            int branch = first.Skills.FindIndex(s => !rp.UnlockedSkillsIDs.Contains(s.ID));
+            var host = new VisualElement();
+            Driver.Find("LayerServiceHost-container").Add(host);
+            try
+            {
+                RiftSkillsModal.ShowInline(RiftSkillTree.Build(first), host);
+                UIInput.Click(Driver.Find(RiftSkillTree.IdentityNames[branch % 4].ToUpperInvariant()));
+                UIInput.Click(Driver.Find(first.Skills[branch].Title));
+                var state = (TextElement)StartTests.Await(() => Driver.Find("sk-cta") ?? Driver.Find("sk-d-state"), DateTime.UtcNow.AddSeconds(30), "its details");
+                Assert.Equal("UNLOCK · 1 PT", state.text);
+                Assert.False(state.enabledSelf);
+            }
+            finally { RiftSkillsModal.HideInline(); host.RemoveFromHierarchy(); }
         }
     }
 }
