@@ -350,7 +350,11 @@ public class HubHandler
 
 			AfterCollectionChange();
 			HubWorkshopOutcome outcome = new HubWorkshopOutcome(data);
-			// The crafted card joins the collection card before the reveal, as a deal's cards do (Rewards).
+			// The burned copies leave the collection card, the lowest levels first, and the crafted card
+			// joins it before the reveal, as a deal's cards do (Rewards).
+			CollectionData owned = CardsDB.Instance.CollectionCards[characterId].CollectionData;
+			foreach (HubWorkshopCopies burned in outcome.Burned)
+				for (int i = 0; i < burned.Copies; i++) owned.RemoveFromOwned(owned.GetLowestOwnedForState(burned.State), burned.State, 1);
 			if (outcome.Result != "jumpMissed" && outcome.Crafted != null) CardsDB.Instance.CollectionCards[outcome.Crafted.Id].CollectionData.AddOwned(outcome.Crafted.Level, outcome.Crafted.State, 1);
 			onDone?.Invoke(outcome);
 		}));

@@ -111,7 +111,7 @@ namespace Game.Tests
 
         // The program signed in (its own start): a deal closed (hub.order's sample reply wins Tess) is revealed with the copies
         // owned now, the won one among them, though the reload after it replaces Tess's record; so is a craft (Tess in Golden
-        // Aura), whose reveal reads the collection card as the reply comes.
+        // Aura), whose reveal reads the collection card as the reply comes: the copies it burned taken off.
         [Fact]
         public void ADealsAndACraftsCardJoinTheCollectionBeforeTheReveal()
         {
@@ -124,10 +124,12 @@ namespace Game.Tests
             Assert.True(TestServer.Pump(() => won != null && tess() != before));   // the reload is in
             Assert.Equal(owned + 1, won.Single().Card.CollectionData.TotalOwned);
 
+            tess().AddOwned(1, "", 1);   // Classic x2, as the workshop board reads
             owned = tess().TotalOwned;
-            HubHandler.WorkshopCraft(12, 1, outcome => crafted = tess().TotalOwned, null, null, null);
+            int burned = -1;
+            HubHandler.WorkshopCraft(12, 1, outcome => { crafted = tess().TotalOwned; burned = outcome.Burned.Sum(b => b.Copies); }, null, null, null);
             Assert.True(TestServer.Pump(() => crafted >= 0));
-            Assert.Equal(owned + 1, crafted);
+            Assert.Equal(owned - burned + 1, crafted);
         }
     }
 }
