@@ -320,10 +320,10 @@ public class CardsDB : MonoBehaviour
             {
                 c.SetCardData(cd);
             }
-            else
+            else if (collectionCards != null)
             {
-                // Cards that aren't in the collection yet are added as new Card objects. This
-                // assumes collectionCards is not null at this point.
+                // Cards that aren't in the collection yet are added as new Card objects, once the
+                // collection has been assigned.
                 collectionCards.Add(cd.ID, new Card(cd));
             }
 
