@@ -5,8 +5,8 @@ using System.Text;
 using UnityEngine;
 
 /// <summary>
-/// OAuth 1.0 HMAC-SHA1 signer. The nonce and timestamp are fixed when the instance is built, so
-/// each instance holds one nonce and timestamp for all its signatures.
+/// OAuth 1.0 HMAC-SHA1 signer. The nonce and timestamp are renewed each time a signature is
+/// generated, so every signed request carries its own nonce and timestamp.
 /// </summary>
 public class ClassicOAuth
 {
@@ -33,14 +33,24 @@ public class ClassicOAuth
 
     public string GenerateRequestSignature(string url, string HTTP_Method, Dictionary<string, string> moreParams, bool doubleEncoding = false)
     {
+        RefreshNonceAndTimestamp();
         string signatureBase = GenerateSignatureBase(url, HTTP_Method, moreParams);
         return GenerateSignature(signatureBase);
     }
 
     public string GenerateUrbanSignature(string url, string HTTP_Method, string moreParams)
     {
+        RefreshNonceAndTimestamp();
         string signatureBase = GenerateUrbanSignatureBase(url, HTTP_Method, moreParams);
         return GenerateSignature(signatureBase);
+    }
+
+    private void RefreshNonceAndTimestamp()
+    {
+        this.oauthNonce = GetNonce();
+        this.oauthTimeStamp = GetTimestamp();
+        urlParamsDictionary[Uri.EscapeDataString("oauth_nonce")] = Uri.EscapeDataString(this.oauthNonce);
+        urlParamsDictionary[Uri.EscapeDataString("oauth_timestamp")] = Uri.EscapeDataString(this.oauthTimeStamp);
     }
     
     
