@@ -154,7 +154,8 @@ public class Data {
 
         object val = Get(oldKey);
         RemoveData(oldKey);
-        // data.Add bypasses looseIndex, so the index may not hold newKey until it is rebuilt.
+        // data.Add bypasses looseIndex, so the index is given newKey separately.
         data.Add(newKey, val);
+        if(looseIndex != null) looseIndex[newKey] = newKey;
     }
 }
