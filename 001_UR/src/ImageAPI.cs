@@ -162,14 +162,20 @@ public class ImageAPI : MonoBehaviour
                 yield return request.SendWebRequest();
 
                 if (request.result != UnityWebRequest.Result.Success)
+                {
+                    cb?.Invoke();
                     yield break;
+                }
 
                 if (img == null || img.gameObject == null)
                     yield break;
 
                 var bytes = request.downloadHandler?.data;
                 if (bytes == null || bytes.Length == 0)
+                {
+                    cb?.Invoke();
                     yield break;
+                }
 
                 var gifImage = img.gameObject.GetComponent<GifImage>();
                 if (gifImage == null)
