@@ -683,7 +683,7 @@ public class MarketHandler : MonoBehaviour
             {"level", level},
             {"state", state},
             {"quantity", quantity},
-            {"price", negotiable ? 0 : price},
+            {"price", negotiable && NegotiationOpen ? 0 : price},
             {"type", "public"},
         };
 
