@@ -374,7 +374,16 @@ public class PlayerMng : MonoBehaviour {
 
 	public void LoadProfileParameters(Action onParametersLoaded) {
 		API.DoSingleApiCall(new APICall("general.getSettings", null, (Data data, ErrorsData errors) => {
-			if(errors != null && errors.HasErrors()) return;
+			if(errors != null && errors.HasErrors()) {
+				// Without the server's settings the local-only ones still get their saved or default value.
+				if(profileParameters == null) {
+					profileParameters = new Dictionary<string, bool>();
+					foreach(string localOnlyParam in new string[] { "market_purchaseconfirm", "clintz_card" })
+						profileParameters[localOnlyParam] = SaveHandler.HasValue("ACCOUNT_PARAMETER_" + localOnlyParam) ? SaveHandler.GetValue<bool>("ACCOUNT_PARAMETER_" + localOnlyParam) : true;
+				}
+				if(onParametersLoaded != null) onParametersLoaded();
+				return;
+			}
 			profileParameters = new Dictionary<string, bool>();
 			foreach(KeyValuePair<string, object> kvp in data.Get("settings") as Dictionary<string, object>) {
 				profileParameters[ToSnakeCase(kvp.Key)] = (kvp.Value is bool) ? (bool)kvp.Value : bool.Parse(kvp.Value.ToString());
