@@ -113,6 +113,9 @@ public class ServerMng : MonoBehaviour
 
 	public void BeginEmbeddedLogin()
 	{
+		embeddedLoginAnswered = false;
+		Coroutines.SecureStop(ref embeddedLoginBackstopCr);
+		embeddedLoginBackstopCr = StartCoroutine(EmbeddedLoginBackstopRoutine());
 		Connect();
 	}
 
