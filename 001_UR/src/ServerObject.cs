@@ -70,11 +70,14 @@ public abstract class ServerObject {
         return fieldCache.GetOrAdd(t, type => {
             Dictionary<string, FieldInfo> cache = new Dictionary<string, FieldInfo>();
 
-            foreach(FieldInfo fi in type.GetFields(FIELD_FLAGS)) {
+            // private fields of base classes are only returned when each level is queried itself
+            for(Type level = type; level != null; level = level.BaseType) {
+            foreach(FieldInfo fi in level.GetFields(FIELD_FLAGS | BindingFlags.DeclaredOnly)) {
                 FieldInfo current;
-                // GetFields with FlattenHierarchy can return a name declared at several levels;
+                // Walking the hierarchy can meet a name declared at several levels;
                 // the subclass declaration replaces the base one.
                 if(!cache.TryGetValue(fi.Name, out current) || fi.DeclaringType.IsSubclassOf(current.DeclaringType)) cache[fi.Name] = fi;
+            }
             }
 
             return cache;
