@@ -347,7 +347,8 @@ public class SettingsMng : MonoBehaviour
 				return;
 			}
 			this.currentAntiAliasingIndex = value;
-			SaveHandler.SetValue("CURRENT_ANTI_ALIASING_INDEX", value);
+			// Saved in the older numbering that the load remaps: FXAA (1) as 2, MSAA (2) as 3.
+			SaveHandler.SetValue("CURRENT_ANTI_ALIASING_INDEX", value > 0 ? value + 1 : value);
 			ApplyAntiAliasing();
 		}
 	}
@@ -986,8 +987,8 @@ public class SettingsMng : MonoBehaviour
 			currentPostProcessQualityIndex = 2;
 		}
 		if (SaveHandler.HasValue("CURRENT_ANTI_ALIASING_INDEX")) {
-			// Stored values use the older numbering and are remapped on every load; saved values
-			// in the new numbering are left as they are by the mapping only when they are 0 or 1.
+			// Stored values use the older numbering, which the setter also saves in, and are
+			// remapped on every load.
 			currentAntiAliasingIndex = MigrateAntiAliasingIndex(SaveHandler.GetValue<int>("CURRENT_ANTI_ALIASING_INDEX"));
 		}
 		else {

@@ -185,6 +185,22 @@ namespace Game.Tests
             finally { PlayerMng.Instance = saved; }
         }
 
+        [Fact]
+        public void MsaaPickedInTheSettingsIsStillMsaaAfterARestart()
+        {
+            TestServer.RunHooksBeforeScene();
+            var saved = SettingsMng.Instance;
+            var go = new UnityEngine.GameObject("Managers");
+            if (TranslationMng.Instance == null) go.AddComponent<TranslationMng>();
+            try
+            {
+                go.AddComponent<SettingsMng>().CurrentAntiAliasingIndex = 0;
+                SettingsMng.Instance.CurrentAntiAliasingIndex = 2;
+                Assert.Equal(2, go.AddComponent<SettingsMng>().CurrentAntiAliasingIndex);   // the next start reads what was saved
+            }
+            finally { SaveHandler.RemoveValue("CURRENT_ANTI_ALIASING_INDEX"); SettingsMng.Instance = saved; }
+        }
+
         [Theory]
         [InlineData("fr_FR", "06 12", "+006 12", 231)]   // no country matches: the default
         [InlineData("FR", "06 12", "+3306 12", 1)]
