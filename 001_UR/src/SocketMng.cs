@@ -652,7 +652,7 @@ public class SocketMng : MonoBehaviour
                 {
                     var ap = valueString.Split(':');
                     if (ap.Length < 4) break;
-                    if (Toasts.Instance != null) Toasts.Instance.ShowToast(" " + T._("{0} accepted your dare — the duel is on!", ap[1]));
+                    if (Toasts.Instance != null) Toasts.Instance.ShowToast(" " + T._("{0} accepted your dare — the duel is on!", ap[0]));
                     RefreshDareSurfaces();
                 }
                 break;
