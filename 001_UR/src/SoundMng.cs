@@ -202,9 +202,9 @@ public class SoundMng : MonoBehaviour
 
     public void PlayAmbience(string name, bool shouldFade=true, float speed=1)
     {
-        // A repeated request with the same name, pattern included, is ignored, so a playing
-        // ambience is not restarted.
-        if (currentAmbienceName.Equals(name)) return;
+        // A repeated request with the same name, pattern included, is ignored unless that ambience
+        // is fading out, so a playing ambience is not restarted.
+        if (currentAmbienceName.Equals(name) && (ambienceFadeTweenID == -1 || isAmbienceFadeIn)) return;
         if (name.Contains("*"))
         {
             List<AudioClip> ambiences = new List<AudioClip>();
@@ -331,7 +331,7 @@ public class SoundMng : MonoBehaviour
     public void PlayWeather(string name, bool shouldFade=true, float speed=1)
     {
         // Same rules as PlayAmbience, applied to the weather source.
-        if (currentWeatherName.Equals(name)) return;
+        if (currentWeatherName.Equals(name) && (weatherFadeTweenID == -1 || isWeatherFadeIn)) return;
         if (name.Contains("*"))
         {
             List<AudioClip> weathers = new List<AudioClip>();
