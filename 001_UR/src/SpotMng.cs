@@ -387,10 +387,10 @@ public class SpotMng : MonoBehaviour
             new APICall(name, parameters,
                         (Data data, ErrorsData errors) => {
                             
-                            // There is no return here, so the success callback also runs after the
-                            // error popup.
+                            // On error only the popup is shown; the success callback does not run.
                             if (errors != null && errors.HasErrors()) {
                                 Popups.Instance.Show (T._("Error"), errors.Errors[0].Message);
+                                return;
                             }
                             
                             if (caller != null && onSpotPostCommented != null) {
