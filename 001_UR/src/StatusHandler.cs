@@ -381,8 +381,7 @@ public class StatusHandler
                         }
                         else
                         {
-                            cb?.Invoke();
-                            SendGetStatus();
+                            SendGetStatus(cb);
                         }
                     }));
                 }
