@@ -223,9 +223,9 @@ public class TeamBattleHandler
             }
 
             var ret = new List<int>();
-            // This assumes "clanIDs" is present even when the call errors. Each entry is converted
+            // A missing "clanIDs" list yields an empty result. Each entry is converted
             // to int.
-            foreach (var d in (data.Get("clanIDs") as List<object>))
+            foreach (var d in (data.Get<List<object>>("clanIDs") ?? new List<object>()))
             {
                 ret.Add(Convert.ToInt32(d));
             }
@@ -245,7 +245,7 @@ public class TeamBattleHandler
             }
 
             var ret = new List<CardInDeck>();
-            foreach (var d in (data.Get("charactersData") as List<object>))
+            foreach (var d in (data.Get<List<object>>("charactersData") ?? new List<object>()))
             {
                 ret.Add(new CardInDeck(new Data(d)));
             }
