@@ -25,6 +25,7 @@ public class AdvancedNotificationsUITKView : MonoBehaviour, IAdvancedNotificatio
     private Label textLbl;
     private bool built;                    // document present and panel built
     private IVisualElementScheduledItem autoHide;
+    private IVisualElementScheduledItem pendingHide;
 
     private DragHandleManipulator drag;
     private float animY;                // toast slide offset layered onto the drag offset, animated
@@ -205,8 +206,9 @@ public class AdvancedNotificationsUITKView : MonoBehaviour, IAdvancedNotificatio
         if ((c & ToastChange.Shown) != 0)
         {
             // A toast that shows early must not be hidden by the previous toast's pending
-            // ten-second timer, so that timer is paused first.
+            // ten-second timer or its pending slide-out hide, so both are paused first.
             autoHide?.Pause();
+            pendingHide?.Pause();
             textLbl.text = Render(presenter.Text);
             // A "land" class is added when the screen is wider than tall, so landscape gets its
             // own styling.
@@ -232,7 +234,7 @@ public class AdvancedNotificationsUITKView : MonoBehaviour, IAdvancedNotificatio
             SetAnimY(-12f);
             // After 240 ms for the slide-out, the toast is hidden and only then is the next one
             // asked for, so two toasts never overlap.
-            UITK.Once(toast, () =>
+            pendingHide = UITK.Once(toast, () =>
             {
                 toast.style.display = DisplayStyle.None;
                 presenter.ShowNext();

@@ -1,3 +1,4 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +10,7 @@ using UR.Game.Screens.NewBloods;
 using UR.Game.Screens.SpotPromotion;
 using UR.Game.Screens.SpotWall;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
