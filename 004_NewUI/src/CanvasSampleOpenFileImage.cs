@@ -26,7 +26,7 @@ public class CanvasSampleOpenFileImage : MonoBehaviour, IPointerDownHandler
     private void OnClick()
     {
         // Only one .png is picked. A cancelled panel returns no paths and nothing loads.
-        var paths = StandaloneFileBrowser.OpenFilePanel("Title", "", ".png", false);
+        var paths = StandaloneFileBrowser.OpenFilePanel("Title", "", "png", false);
         if (paths.Length > 0)
         {
             StartCoroutine(OutputRoutine(new Uri(paths[0]).AbsoluteUri));
