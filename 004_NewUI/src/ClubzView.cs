@@ -530,8 +530,8 @@ public class ClubzView : MonoBehaviour, IClubzViewCompositionHost, IInit
         // Images are skipped until AddClubSheet has created the loader container, so pictures
         // asked for before then are never loaded.
         if (string.IsNullOrEmpty(url) || clubLoaders == null) return;
-        // Each call adds a hidden UI Image under clubLoaders. These loader objects are not removed
-        // here, so every render adds more of them.
+        // Each call adds a hidden UI Image under clubLoaders. The loader object is destroyed once
+        // its picture has been copied into the element.
         var go = new GameObject("cloader", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
         go.transform.SetParent(clubLoaders, false);
         var img = go.GetComponent<Image>();
@@ -543,6 +543,7 @@ public class ClubzView : MonoBehaviour, IClubzViewCompositionHost, IInit
             // The callback may run after the loader was destroyed, so the Unity null check on img
             // guards it.
             if (img != null && img.sprite != null && ve != null) ve.style.backgroundImage = new StyleBackground(img.sprite);
+            if (go != null) Destroy(go);
         }, true, false);
     }
 }
