@@ -251,7 +251,8 @@ public class CollectionCardHandlerPrefab : MonoBehaviour
     {
         if (this.isTeamBattleCard)
         {
-            TeamBattleDeckBuilderView.Instance.OnClickOnCard(this.cardInCollection.Card);
+            if (TeamBattleDeckBuilderView.Instance != null)
+                TeamBattleDeckBuilderView.Instance.OnClickOnCard(this.cardInCollection.Card);
         }
         else
         {
@@ -274,7 +275,7 @@ public class CollectionCardHandlerPrefab : MonoBehaviour
     /// </summary>
     private void OnLongClick(CardPrefab cP)
     {
-        if (HomeScene.Instance.CollectionView.DeckbuilderUI.IsEditingDeck() && this.cardInCollection != null)
+        if (HomeScene.Instance != null && HomeScene.Instance.CollectionView.DeckbuilderUI.IsEditingDeck() && this.cardInCollection != null)
         {
             if (!HomeScene.Instance.CollectionView.DeckbuilderUI.HasMaxCardInSelectedDeck(this.cardInCollection.Card.ID, this.cardInCollection.Level, this.cardInCollection.State, this.cardInCollection.Card.CollectionData.GetOwnedForLevel(this.cardInCollection.Level, this.cardInCollection.State)))
             {
@@ -304,7 +305,7 @@ public class CollectionCardHandlerPrefab : MonoBehaviour
     /// </summary>
     private void DuringLongClick(CardPrefab cP, float duration)
     {
-        if (HomeScene.Instance.CollectionView.DeckbuilderUI.IsEditingDeck() && this.cardInCollection != null)
+        if (HomeScene.Instance != null && HomeScene.Instance.CollectionView.DeckbuilderUI.IsEditingDeck() && this.cardInCollection != null)
         {
             // Material slot 1 holds the shine; the renderer needs at least two materials.
             Material mat = this.shineEffectRenderer.materials[1];
