@@ -442,7 +442,12 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
         if ((e.currentTarget as VisualElement)?.userData is not int i) return;
         if (i < 0 || i >= uitkCards.Count) return;
         // In deck mode a tap toggles the card in the deck; otherwise it opens the card sheet.
-        if (deckMode) { ToggleInDeck(i); return; }
+        if (deckMode)
+        {
+            if (deckbuilderUI == null || !deckbuilderUI.IsEditingDeck()) { ToggleWhenDeckReady(i); return; }
+            ToggleInDeck(i);
+            return;
+        }
         OpenCardSheet(uitkCards[i]);
     }
 
@@ -461,7 +466,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
             deckbuilderUI.RemoveCardFromSelectedDeck(c);
             removed = true;
         }
-        else if (!deckbuilderUI.HasMaxCardInSelectedDeck(c.Card.ID, c.Level, c.State, c.Card.CollectionData.GetOwnedForLevel(c.Level, c.State)))
+        else if (!deckbuilderUI.HasMaxCardInSelectedDeck(c.Card.ID, c.Level, c.State, c.Card.CollectionData != null ? c.Card.CollectionData.GetOwnedForLevel(c.Level, c.State) : 0))
         {
             deckbuilderUI.AddCardToSelectedDeck(c.Card, c.Level, c.State);
             added = true;
