@@ -241,6 +241,8 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
 
         // Sticker detail sheet under the picture
         VisualElement stkSheet = NewUI.UITK.E("stk-pop-sheet");
+        // Presses inside the sheet stay in the sheet, so they do not reach the scrim and close it.
+        stkSheet.RegisterCallback<PointerDownEvent>(evt => evt.StopPropagation());
 
         VisualElement skHead = NewUI.UITK.E("ic-head");
         VisualElement skTitle = NewUI.UITK.E("ic-title");

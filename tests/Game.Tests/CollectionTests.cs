@@ -1,3 +1,4 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,6 +8,7 @@ using UR.Game.Screens.CollectionScreen;
 using UR.Game.Screens.IleCertificate;
 using UR.Game.Screens.InfoCardScreen;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -394,6 +396,40 @@ namespace Game.Tests
             cert.Hide();
             host.Loads[1]();
             Assert.Equal("showing=False;card=-;level=2;serial=22;queued=0", cert.Snapshot());
+        }
+    }
+
+    /// <summary>Job 4 from the program's start (signed in as the start tests are, from Home and back).</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
+    public class CollectionProgramTests
+    {
+        // The sticker popup of an unlocked sticker: a press on its sheet (the description) leaves it open; only the
+        // scrim around closes it.
+        [Fact]
+        public void APressOnTheStickerSheetKeepsThePopupOpen()
+        {
+            StartTests.SignIn();
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            try
+            {
+                Driver.Run("click Collection");
+                Driver.Run("waitfor @Group-View-Collection Stickerz 20");
+                Driver.Run("click @Group-View-Collection Stickerz");
+                Driver.Run("waitfor @Group-View-Collection Anchor 20");
+                Driver.Run("click @Group-View-Collection Anchor");
+                StartTests.Await(() => Driver.Find("@Group-View-Collection Stick it!"), limit, "the sticker popup");
+                Driver.Run("click @Group-View-Collection A steady hand.");
+                Driver.Run("wait 10");
+                Assert.NotNull(Driver.Find("@Group-View-Collection Stick it!"));
+            }
+            finally
+            {
+                if (Driver.Find("stk-pop-scrim") != null) Driver.Run("click stk-pop-scrim");
+                if (Driver.Find("@SiteModal sh-close") != null) Driver.Run("click @SiteModal sh-close");
+                Driver.Run("click @Group-View-Collection Album");
+                Driver.Run("click Home");
+                Driver.Run("wait 2s");
+            }
         }
     }
 }
