@@ -796,9 +796,10 @@ public class CommunityUITKView : MonoBehaviour, ICommunityUITKViewCompositionHos
         // Null players get a fresh default avatar that is never cached.
         if (p == null) return UITK.Avatar(null, "da", false);
         // An avatar element can sit in only one parent, so a cached one is detached before it is
-        // reused in the new row.
+        // reused in the new row; while it is still shown elsewhere a fresh one is returned instead.
         if (avatarCache.TryGetValue(p.ID, out var av))
         {
+            if (av.panel != null) return UITK.Avatar(p, "da", false);
             av.RemoveFromHierarchy();
             return av;
         }

@@ -380,4 +380,55 @@ namespace Game.Tests
             Assert.Equal(new[] { NewBloodsChange.Content, NewBloodsChange.Prices }, changes);
         }
     }
+
+    /// <summary>Job 20 from the program's start (signed in as the start tests are, at Home).</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
+    public class CommunityProgramTests
+    {
+        // A toast dismissed with Ok, and the next one added during its slide-out: the next one stays shown.
+        [Fact]
+        public void AToastAddedWhileThePreviousSlidesOutStaysShown()
+        {
+            StartTests.SignIn();
+            var toasts = AdvancedNotificationsUITKView.Instance;
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            try
+            {
+                toasts.AddNewAdvancedNotification(new AdvancedNotification(4, ""));
+                UnityEngine.StandIn.UIInput.Click(StartTests.Await(() => Driver.Find("@AdvancedNotificationsUITKView Ok"), limit, "the first toast"));
+                toasts.AddNewAdvancedNotification(new AdvancedNotification(5, "Kim"));
+                Driver.Run("wait 1s");
+                Assert.NotNull(Driver.Find("@AdvancedNotificationsUITKView A live video by Kim"));
+            }
+            finally
+            {
+                toasts.Presenter.Dismiss();
+                Driver.Run("wait 1s");
+            }
+        }
+
+        // The Contacts' Suggestions tab: the same players in its grid and in the side column's Suggestions box, each
+        // row with its avatar.
+        [Fact]
+        public void SuggestedPlayersKeepTheirAvatarsInTheGridAndTheSideColumn()
+        {
+            StartTests.SignIn();
+            try
+            {
+                Driver.Run("click @CommunityUITKView Contacts");
+                Driver.Run("wait 1s");
+                Driver.Run("click @CommunityUITKView Suggestions");
+                Driver.Run("wait 2s");
+                var side = Driver.Find("@CommunityUITKView #4 cms-box-t");
+                Assert.Equal("Suggestions", ((UnityEngine.UIElements.Label)side).text);
+                Assert.Equal(2, UnityEngine.UIElements.UQueryExtensions.Query(side.parent, className: "av").ToList().Count);
+                Assert.Equal(2, UnityEngine.UIElements.UQueryExtensions.Query(Driver.Find("@CommunityUITKView cms-grid"), className: "av").ToList().Count);
+            }
+            finally
+            {
+                Driver.Run("click @CommunityUITKView The Spot");
+                Driver.Run("wait 1s");
+            }
+        }
+    }
 }
