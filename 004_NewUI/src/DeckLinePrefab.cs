@@ -55,10 +55,14 @@ public class DeckLinePrefab : MonoBehaviour
 
         if (deck.TemporaryCharacters == null)
         {
-            // This fetch fills Cards asynchronously; the refresh below does not wait for it.
+            // This fetch fills Cards asynchronously; the refresh waits for it.
             CollectionHandler.GetDeckCharacters(deck.ID, (cards) => {
                 deck.Cards = cards;
+                LoadCardsData(() => {
+                    Refresh();
+                });
             });
+            return;
         }
 
 
