@@ -470,7 +470,15 @@ public class DeckbuilderUI : MonoBehaviour
         // Clear previous deck cards
         ClearDeckCards();
         if (deckCardsLayout == null)
+        {
+            // No deckbuilder: only count the edited cards again (a new deck has none yet)
+            if (Presenter.IsEditing && Presenter.Editing.TemporaryCharacters != null)
+                foreach (CardInDeck c in Presenter.Editing.TemporaryCharacters)
+                    if (!Presenter.IsLockedMeteora(c, c.Level))
+                        Presenter.Count(c.Level);
+            RefreshDisplayedCardsInfo();
             return;
+        }
 
         // Instantiate deck cards
         int i = 0;
