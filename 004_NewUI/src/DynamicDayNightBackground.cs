@@ -268,6 +268,8 @@ public class DynamicDayNightBackground : MonoBehaviour
             }
             return;
         }
+        // Leaving an override: both targets hold its frame, so both moments are fetched again.
+        if (shownOverride >= 0f) keyIndex = -1;
         shownOverride = -1f;
 
         float stepLen = LowEnd ? LowEndStepSeconds : StepSeconds;
