@@ -697,7 +697,7 @@ public class HomeScene : MonoBehaviour
     public void ShowPlayBackground()
     {
         if (homeBackground != null) homeBackground.SetActive(false);
-        if (playBackground != null) playBackground.SetActive(false);
+        if (playBackground != null) { playBackground.SetActive(true); FitBackground(playBackground); }
         if (riftBackground != null) riftBackground.SetActive(false);
         if (missionsBackground != null) missionsBackground.SetActive(false);
         if (shopBackground != null) shopBackground.SetActive(false);
@@ -719,7 +719,7 @@ public class HomeScene : MonoBehaviour
         if (homeBackground != null) homeBackground.SetActive(false);
         if (playBackground != null) playBackground.SetActive(false);
         if (riftBackground != null) riftBackground.SetActive(false);
-        if (missionsBackground != null) missionsBackground.SetActive(false);
+        if (missionsBackground != null) { missionsBackground.SetActive(true); FitBackground(missionsBackground); }
         if (shopBackground != null) shopBackground.SetActive(false);
         if (bricksBackground != null) bricksBackground.SetActive(false);
     }
