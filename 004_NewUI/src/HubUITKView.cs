@@ -1429,7 +1429,7 @@ public class HubUITKView : MonoBehaviour, IHubUITKViewCompositionHost
         {
             case "": return T._("a Legendary");
             case "p": return T._("a prismatic Legendary");
-            case "m1": return T._("an arcade Legendary");
+            case "ar1": return T._("an arcade Legendary");
             default: return "";
         }
     }
@@ -1574,6 +1574,7 @@ public class HubUITKView : MonoBehaviour, IHubUITKViewCompositionHost
     void RenderPicker(HubOffer o, List<HubPickerEntry> entries, bool keepOnePerCard = false)
     {
         body.Clear();
+        pickFoot.Clear();
         var guide = UITK.L("hub-note", T._("The copies you are least likely to miss are picked for you: never one your deck plays, never your last one, never an edition as rare as what you get. Change them if you want."));
         guide.style.whiteSpace = WhiteSpace.Normal;
         body.Add(guide);

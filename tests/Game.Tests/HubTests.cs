@@ -1,8 +1,11 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UR.Game.Screens.HubScreen;
+using UnityEngine.StandIn;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -130,6 +133,26 @@ namespace Game.Tests
             HubHandler.WorkshopCraft(12, 1, outcome => { crafted = tess().TotalOwned; burned = outcome.Burned.Sum(b => b.Copies); }, null, null, null);
             Assert.True(TestServer.Pump(() => crafted >= 0));
             Assert.Equal(owned - burned + 1, crafted);
+        }
+
+        // The program signed in: deal 801's picker, its keep-one rule switched there and back; the foot holds one warning
+        // and one confirm, of the picks shown, not one more of each per switch.
+        [Fact]
+        public void SwitchingThePickersKeepOneRuleLeavesOneConfirm()
+        {
+            StartTests.SignIn();
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            try
+            {
+                HubUITKView.Show();
+                UIInput.Click(StartTests.Await(() => Driver.Find("@HubUITKView Close the deal"), limit, "the deal's Close"));
+                UIInput.Click(StartTests.Await(() => Driver.Find("@HubUITKView Keep one per card"), limit, "the picker's rules"));
+                UIInput.Click(Driver.Find("@HubUITKView Keep one per level"));
+                var foot = Driver.Screen("HubUITKView");
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(foot, "\"Destroy and close\""));
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(foot, "\"These copies are DESTROYED"));
+            }
+            finally { HubUITKView.Instance?.Hide(); }
         }
     }
 }
