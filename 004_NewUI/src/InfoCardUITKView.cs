@@ -36,6 +36,7 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
     Image cardImg;
     PanelSettings panelBeforeHost;
     LayerMount layerMount;
+    bool layerMounted;                        // the last Mount() call was accepted
     // The RenderTexture the stage 3D card renders into, displayed by cardImg. Released on Hide.
     RenderTexture cardRT;
     IVisualElementScheduledItem rtRepaint;   // re-paints the card image while 3D is active
@@ -597,7 +598,7 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
             scrimEl.style.display = DisplayStyle.None;
             sheet.RemoveFromClassList("on");
             sheet.style.display = DisplayStyle.None;
-            if (layerMount != null) layerMount.Unmount();
+            if (layerMount != null && layerMounted) layerMount.Unmount();
             else NewUI.UITK.LeaveSheetPanel(document, ref panelBeforeHost);
         }, 240);
         // Values are copied before the callback so the callback sees the card, level and state as
@@ -615,7 +616,8 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
             });
         // When the layer mount is refused, the document joins whatever sheet panel is open and is
         // raised above the other documents. The host is remembered so Hide can leave it.
-        if (!layerMount.Mount())
+        layerMounted = layerMount.Mount();
+        if (!layerMounted)
         {
             var host = NewUI.UITK.JoinOpenSheetPanel(document);
             if (host != null) panelBeforeHost = host;
@@ -932,8 +934,10 @@ public class InfoCardUITKView : MonoBehaviour, IInfoCardUITKViewCompositionHost
     {
         uv = new Rect(0f, 0f, 1f, 1f);
         if (!threeDActive || InfoServices.Stage == null) return false;
-        return InfoServices.Stage.TryGetCardLocalRectUV(Vector2.zero, CardLocalSize, out uv)
-            && uv.width > 0.05f && uv.height > 0.05f;
+        if (InfoServices.Stage.TryGetCardLocalRectUV(Vector2.zero, CardLocalSize, out uv)
+            && uv.width > 0.05f && uv.height > 0.05f) return true;
+        uv = new Rect(0f, 0f, 1f, 1f);
+        return false;
     }
 
     void CaptureRestRect()
