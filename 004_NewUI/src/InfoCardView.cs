@@ -41,6 +41,7 @@ public class InfoCardView : MonoBehaviour, IInit
     [SerializeField] GameObject cardStormFX;
     [SerializeField] GameObject cardEvolveFX;
     Vector3 parentCardObjectPos;
+    readonly Dictionary<GameObject, Vector3> restScales = new Dictionary<GameObject, Vector3>();
 
     public System.Action OnOwnedCardsLoaded { set => onOwnedCardsLoaded = value; }
     public bool IsZoomed => false;
@@ -144,9 +145,13 @@ public class InfoCardView : MonoBehaviour, IInit
         // move toward the rest depth.
         cardObject.transform.parent.localPosition = new Vector3 (cardObject.transform.parent.localPosition.x, cardObject.transform.parent.localPosition.y, -10);
         cardObject.transform.localRotation = Quaternion.identity;
-        // The rest scale is read before shrinking to 82% so the ease-out-back tween returns to the
-        // original size rather than compounding the shrink on repeat spawns.
-        Vector3 restScale = cardObject.transform.localScale;
+        // The rest scale is recorded on the first spawn, before shrinking to 82%, so the ease-out-back
+        // tween returns to the original size rather than compounding the shrink on repeat spawns.
+        if (!restScales.TryGetValue(cardObject, out Vector3 restScale))
+        {
+            restScale = cardObject.transform.localScale;
+            restScales[cardObject] = restScale;
+        }
         cardObject.transform.localScale = restScale * 0.82f;
         // Pending tweens on both the card and its parent are cancelled so a respawn does not race
         // an earlier spawn's callbacks, which would re-enable hover or toggle the storm FX late.
@@ -402,6 +407,10 @@ public class InfoCardView : MonoBehaviour, IInit
 
         cardObj.transform.localRotation = Quaternion.identity;
         cardObj.transform.localPosition = Vector3.zero;
+        if (restScales.TryGetValue(cardObj, out Vector3 restScale))
+        {
+            cardObj.transform.localScale = restScale;
+        }
         if (parent != null)
         {
             parent.localPosition = new Vector3(parent.localPosition.x, parent.localPosition.y, 3f);
