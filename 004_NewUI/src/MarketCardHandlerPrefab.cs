@@ -25,10 +25,11 @@ public class MarketCardHandlerPrefab : MonoBehaviour
     //METHODS
     public void SetCard(CardInMarket c)
     {
-        // A null card empties the slot and hides any spawned card without removing visibility
+        // A null card empties the slot, hides any spawned card and removes visibility
         // callbacks.
         if(c == null)
         {
+            visibilityChecker.RemoveCallbacks(OnVisible, OnInvisible);
             cardInMarket = null;
 
             if (spawnedCard != null)
