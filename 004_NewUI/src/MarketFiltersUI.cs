@@ -346,19 +346,20 @@ public class MarketFiltersUI : MonoBehaviour
     }
     /// <summary>
     /// The option order follows AvailableEditionIndexes, and the selected index handed to the popup
-    /// is the presenter's edition index. Indexes 0 and 2 get translated group labels, as in
+    /// is the position of the presenter's edition index in that list. Indexes 0 and 2 get translated group labels, as in
     /// Refresh.
     /// </summary>
     public void OnEdition()
     {
         var opts = new Dictionary<string, Sprite>();
-        foreach (int i in P.AvailableEditionIndexes())
+        var available = P.AvailableEditionIndexes();
+        foreach (int i in available)
         {
             var e = UR.Game.Screens.MarketOfferFilters.MarketOfferFiltersPresenter.Edition(i);
             string key = i == 2 ? T._(UR.Game.Screens.MarketOfferFilters.MarketOfferFiltersPresenter.AllShinyKey) : i == 0 ? T._(UR.Game.Screens.MarketOfferFilters.MarketOfferFiltersPresenter.AllEditionsKey) : StateName(e);
             opts.Add(key, StateIcon(e));
         }
-        BiggerGenericSelectorPopup.Instance.ShowOptions(opts, P.EditionIndex, P.SetEdition);
+        BiggerGenericSelectorPopup.Instance.ShowOptions(opts, available.IndexOf(P.EditionIndex), pos => P.SetEdition(available[pos]));
     }
 
     public int SortByIndex => P.SortByIndex;
