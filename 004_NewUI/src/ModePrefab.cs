@@ -160,7 +160,7 @@ public class ModePrefab : MonoBehaviour
             backgroundImg.material = null;
             infos1Text.gameObject.SetActive(false);
         }
-        infos2Text.gameObject.SetActive(false);
+        infos2Text.gameObject.SetActive(true);
     }
 
     public void RefreshDailyBox()
