@@ -211,7 +211,7 @@ namespace NewUI
         {
             StopJiggle();
             var t0 = Time.realtimeSinceStartupAsDouble;
-            jiggle = doneHost.schedule.Execute(() =>
+            jiggle = (doneHost ?? dragLayer)?.schedule.Execute(() =>
             {
                 var t = (float)(Time.realtimeSinceStartupAsDouble - t0);
                 var i = 0;
