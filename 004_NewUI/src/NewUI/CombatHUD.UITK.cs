@@ -240,13 +240,13 @@ namespace NewUI
             // Places and scales both halves before the first animation frame. Without this they
             // would show for a frame at their default style.
             Strobe(0f);
-            // This animation only drives Strobe. Its t is remapped to run from HeartTearAt to
+            // This animation only drives Strobe. Its t is scaled to run from 0 to
             // HeartTearProgressMax, linearly over 650 ms.
-            l.experimental.animation.Start(0f, 1f, 650, (e, t) => Strobe(HeartTearAt + t * (HeartTearProgressMax - HeartTearAt))).Ease(Easing.Linear).OnCompleted(() =>
+            l.experimental.animation.Start(0f, 1f, 650, (e, t) => Strobe(t * HeartTearProgressMax)).Ease(Easing.Linear).OnCompleted(() =>
             {
-                // The fade animations run from 1 to 0 with a cubic ease, so t starts at 1 and
-                // falls. Each half removes itself when its fade completes.
-                l.experimental.animation.Start(1f, 0f, HeartTearFadeOutMs, (e, t) =>
+                // The fade animations run from 0 to 1 with a cubic ease, so t starts at 0 and
+                // rises. Each half removes itself when its fade completes.
+                l.experimental.animation.Start(0f, 1f, HeartTearFadeOutMs, (e, t) =>
                 {
                     // The size is floored at HeartFuryPopBase so a half never shrinks below that.
                     // Scale is taken relative to the original size.
@@ -257,7 +257,7 @@ namespace NewUI
                     l.style.rotate = new StyleRotate(new Rotate(-spin * (1f + FlipBackSpinMore * t)));
                     l.style.opacity = 1f - FlipBackScaleLoss * t;
                 }).Ease((p) => p * p * p).OnCompleted(() => l.RemoveFromHierarchy());
-                r.experimental.animation.Start(1f, 0f, HeartTearFadeOutMs, (e, t) =>
+                r.experimental.animation.Start(0f, 1f, HeartTearFadeOutMs, (e, t) =>
                 {
                     float s = Mathf.Max(HeartFuryPopBase, size * (1f - FlipBackScaleLoss * t));
                     r.style.left = c.x + I() + (HeartTearGap + FlipBackGap) + FlipBackDrop * t;
