@@ -365,7 +365,7 @@ namespace NewUI
         {
             if (!enable)
             {
-                zoomScrimGraphics.Clear();
+                SetLegacyZoomScrimRaycast(true); // restore any earlier switch-off before recording anew
                 CardInBattleZoomedUI zoom = FightGame.Zoom;
                 if (zoom == null) return;
                 foreach (UnityEngine.UI.Button b in zoom.GetComponentsInChildren<UnityEngine.UI.Button>(true))
