@@ -119,9 +119,9 @@ namespace NewUI
                 // Screen y counts up from the bottom while panel top counts down, so it is flipped
                 // before dividing by hudScale to get panel units.
                 float fromTop = (Screen.height - screen.y) / hudScale;
-                // This offset uses the PbTypeName constant as it stands. The plate's own
-                // worldBound is then added on top.
-                float ly = fromTop - PbTypeName;
+                // The strip is centred on the plate position, so half its height is subtracted.
+                // The plate's own worldBound is then added on top.
+                float ly = fromTop - CENTER_WORLD_STRIP_H * 0.5f;
                 Rect wb = plate.worldBound;
                 centerHit.style.left = wb.x;
                 centerHit.style.top = ly + wb.y;
