@@ -85,8 +85,8 @@ namespace NewUI
                 {
                     var av = UITK.E("av gm-av");
                     av.style.unityBackgroundScaleMode = UnityEngine.ScaleMode.ScaleAndCrop;
-                    // Framed tiles read p.PictureURL, so they assume a non-null player.
-                    UITK.LoadRemote(p.PictureURL, av);
+                    // Framed tiles read p.PictureURL when a player is passed.
+                    if (p != null) UITK.LoadRemote(p.PictureURL, av);
                     var frame = UITK.AvatarFrameOverlay(code);
                     if (frame != null) av.Add(frame);
                     icon.Add(av);
