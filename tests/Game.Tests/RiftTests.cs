@@ -205,5 +205,54 @@ namespace Game.Tests
             }
             finally { RiftSkillsModal.HideInline(); host.RemoveFromHierarchy(); }
         }
+
+        static void Set(object o, string field, object value) => o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(o, value);
+        static object Get(object o, string field) => o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
+
+        // At a pick, a hand card (y -2) under a table card (y 2), seen by the rift's camera (far from the program's own
+        // scene): with the hand card lit, Up goes to the card above and Down back.
+        [Fact]
+        public void KeyboardUpAndDownMoveBetweenTheRiftsCardsAsTheyLieOnScreen()
+        {
+            var (oldScene, oldMng) = (RiftScene.Instance, RiftMng.Instance);
+            var made = new List<UnityEngine.GameObject>();
+            UnityEngine.GameObject Made(string name, bool active = true)
+            {
+                var go = new UnityEngine.GameObject(name);
+                go.SetActive(active);
+                made.Add(go);
+                return go;
+            }
+            RiftCardPrefab CardAt(float y)
+            {
+                var card = Made("Card").AddComponent<RiftCardPrefab>();
+                card.transform.position = new UnityEngine.Vector3(1000, y, 0);
+                Set(card, "card", new RiftCard(PlayTests.D(("idCharacter", 1L))));
+                return card;
+            }
+            try
+            {
+                RiftScene.Instance = Made("RiftScene", false).AddComponent<RiftScene>();
+                var cam = Made("Camera").AddComponent<UnityEngine.Camera>();
+                cam.transform.position = new UnityEngine.Vector3(1000, 0, -10);
+                Set(RiftScene.Instance, "mainCamera", cam);
+                RiftMng.Instance = Made("RiftMng", false).AddComponent<RiftMng>();
+                Set(RiftMng.Instance, "currentRift", new Rift(PlayTests.D(("step", "R_PICK_CARD"))));
+                var hand = CardAt(-2);
+                var above = CardAt(2);
+                var nav = Made("RiftNav").AddComponent<NewUI.RiftNavScope>();
+                Set(nav, "current", hand);
+
+                Assert.True(nav.HandleMove(UnityEngine.Vector2Int.up));
+                Assert.Same(above, Get(nav, "current"));
+                Assert.True(nav.HandleMove(UnityEngine.Vector2Int.down));
+                Assert.Same(hand, Get(nav, "current"));
+            }
+            finally
+            {
+                (RiftScene.Instance, RiftMng.Instance) = (oldScene, oldMng);
+                foreach (var o in made) UnityEngine.Object.DestroyImmediate(o);
+            }
+        }
     }
 }

@@ -384,10 +384,9 @@ namespace NewUI
             {
                 if (c == current) continue;
                 UnityEngine.Vector2 d = ScreenPos(cam, c) - cur;
-                // Screen space has y growing upward while the directional input is treated as
-                // y-down, so d.y is negated. For example, dir=(0,1) with a target 100px below
-                // gives fwd=100.
-                float fwd = d.x * dir.x + (-d.y) * dir.y;
+                // Screen space has y growing upward, the same as the directional input, so d.y
+                // is used as is. For example, dir=(0,1) with a target 100px above gives fwd=100.
+                float fwd = d.x * dir.x + d.y * dir.y;
                 // Targets no more than 4px ahead along the pressed axis are skipped, so a card at
                 // nearly the same position as the current one is never picked. Sideways-only
                 // neighbours are skipped the same way.
