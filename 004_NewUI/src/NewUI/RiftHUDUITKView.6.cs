@@ -103,9 +103,20 @@ namespace NewUI
             MetroFold();
             VisualElement e = mapOverlay;
             e.experimental.animation
-                .Start(c, 0f, Theme.CloseMs, (el, v) => el.style.opacity = v)
+                .Start(c, 0f, Theme.CloseMs, (el, v) =>
+                {
+                    if (!mapShown)
+                    {
+                        el.style.opacity = v;
+                    }
+                })
                 .OnCompleted(() =>
                 {
+                    // Reopened before the fade ended: the overlay stays as ShowRiftMap left it.
+                    if (mapShown)
+                    {
+                        return;
+                    }
                     e.style.display = DisplayStyle.None;
                     // The inline opacity is cleared after the fade so that the stylesheet classes
                     // control opacity again on the next show.
