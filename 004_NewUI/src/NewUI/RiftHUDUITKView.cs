@@ -188,9 +188,9 @@ namespace NewUI
             if (n == 0) return false;
             const float gap = 2f;
             float labelH = 8f;
-            // Panel y grows downward. A hand card takes maxY plus 10, which is its lower edge on
-            // screen. A table card takes minY minus 10, its upper edge.
-            spot = new Vector2(sumX / n, cp.InPlayerHand ? maxY + gap + labelH : minY - gap - labelH);
+            // Panel y grows downward. A hand card takes minY minus 10, which is its upper edge on
+            // screen. A table card takes maxY plus 10, its lower edge.
+            spot = new Vector2(sumX / n, cp.InPlayerHand ? minY - gap - labelH : maxY + gap + labelH);
             return true;
         }
 
