@@ -315,7 +315,10 @@ namespace NewUI
                 GenericPopupView.Instance.Show(T._("Error"), T._("This image could not be read."), false);
                 return false;
             }
-            b64 = ImageResizer.ToJpegBase64(ImageResizer.FitSocial(tex));
+            Texture2D fit = ImageResizer.FitSocial(tex);
+            b64 = ImageResizer.ToJpegBase64(fit);
+            if (fit != tex) DestroyImmediate(fit);
+            DestroyImmediate(tex);
             // A failed JPEG encode also cancels the attachment, but without a popup.
             if (b64 == null) return false;
             ext = "jpg";
