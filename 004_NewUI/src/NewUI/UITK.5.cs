@@ -79,7 +79,7 @@ namespace NewUI
                 if (!down) return;
                 if (!dragging)
                 {
-                    if (evt.pointerId < 0 || evt.button != 0)
+                    if (evt.pointerId < 0 || (evt.pressedButtons & 1) == 0)
                         return;
                     dragging = true;
                     t.CapturePointer(evt.pointerId);
@@ -137,9 +137,8 @@ namespace NewUI
                     const float startupDecel = 85f;
                     float decel = startupDecel;
                     // The deceleration starts at 85 and grows by 500 per second of unscaled frame
-                    // time. The tuple assignment returns the negated value, and that negation also
-                    // flips decel's sign on every call.
-                    _flick(sv, _offset(sv), velocity, () => (decel += 500f * Time.unscaledDeltaTime, decel = -decel), mom => momentum = mom);
+                    // time. The tuple returns the negated value without changing decel's sign.
+                    _flick(sv, _offset(sv), velocity, () => (decel += 500f * Time.unscaledDeltaTime, -decel), mom => momentum = mom);
                     if (momentum != null)
                         momentum.Every(16);
                 }
