@@ -513,6 +513,30 @@ namespace Game.Tests
             Assert.Equal("mode=mysales;page=0;next=False;search=;loading=True;offers=-;card=-@0/0;cede=-|ann|900", popup.Snapshot());
         }
 
+        // The program signed in: the hold-up's countdown (two days left) that drops under a day, then under an hour, names
+        // its first number's unit as it goes: Hours, then Minutes.
+        [Fact]
+        public void TheHoldUpCountdownNamesHoursThenMinutesAsItDrops()
+        {
+            StartTests.SignIn();
+            long left = 2 * 86400;
+            var row = NewUI.UITK.Countdown(() => left, false, "cd--sm", null);
+            var num = (UnityEngine.UIElements.Label)row[0][0];     // the first box: its number, then its unit
+            var unit = (UnityEngine.UIElements.Label)row[0][1];
+            Driver.Find("LayerServiceHost-container").Add(row);
+            try
+            {
+                Assert.Equal(T._("Days"), unit.text);
+                left = 5000;
+                Assert.True(TestServer.Pump(() => num.text == "1:23:20", 5));
+                Assert.Equal(T._("Hours"), unit.text);
+                left = 300;
+                Assert.True(TestServer.Pump(() => num.text == "5:00", 5));
+                Assert.Equal(T._("Minutes"), unit.text);
+            }
+            finally { row.RemoveFromHierarchy(); }
+        }
+
         // The program signed in (its own start): a card's details on its copies, their sell button: the sell modal lies on the
         // card sheet's layer (the layer host's document, where the sheet is), and its Sell, once confirmed, puts a copy on sale.
         [Fact]

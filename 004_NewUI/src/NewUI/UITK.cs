@@ -598,8 +598,8 @@ namespace NewUI
                 // stay as the last non-compact tick left them.
                 if (!compact && t < 60) { units[0].text = T._("Seconds"); units[1].text = "\u00B7"; units[2].text = "\u00B7"; return; }
                 if (compact) return;
-                if (t < 3600) { boxes[1].style.display = DisplayStyle.None; boxes[2].style.display = DisplayStyle.None; return; }
-                if (t < 24 * 3600) { nums[1].text = m.ToString("00"); units[1].text = T._("Minutes"); boxes[1].style.display = DisplayStyle.Flex; boxes[2].style.display = DisplayStyle.None; }
+                if (t < 3600) { units[0].text = T._("Minutes"); boxes[1].style.display = DisplayStyle.None; boxes[2].style.display = DisplayStyle.None; return; }
+                if (t < 24 * 3600) { units[0].text = T._("Hours"); nums[1].text = m.ToString("00"); units[1].text = T._("Minutes"); boxes[1].style.display = DisplayStyle.Flex; boxes[2].style.display = DisplayStyle.None; }
                 else { nums[1].text = "\u00B7"; nums[2].text = "\u00B7"; units[0].text = T._("Days"); units[1].text = T._("Hours"); units[2].text = T._("Minutes"); boxes[1].style.display = DisplayStyle.Flex; boxes[2].style.display = DisplayStyle.Flex; }
             };
             // The first call fills the labels right away, so the row never shows empty for its
