@@ -91,6 +91,7 @@ namespace NewUI
             /// authored one rather than stacking presses.
             /// </summary>
             public Vector3 RestTranslate;        // pre-press translate
+            public StyleTranslate RestInline;    // pre-press inline translate
         }
 
         private static readonly ConditionalWeakTable<VisualElement, State> states = new();
@@ -146,7 +147,10 @@ namespace NewUI
             if (ve == null || !states.TryGetValue(ve, out State st) || st.Pressed == pressed)
                 return;
             if (pressed)
+            {
                 st.RestTranslate = ve.resolvedStyle.translate;   // remember authored offset
+                st.RestInline = ve.style.translate;
+            }
             st.Pressed = pressed;
             ve.EnableInClassList(PressedClass, pressed);
             Apply(ve, st);
@@ -200,11 +204,15 @@ namespace NewUI
                 return;
             }
 
-            // Foreign art wins permanently for this resolve; the look is left unread and Apply
-            // stays off.
+            // Foreign art wins permanently for this resolve; a look already baked is cleared, the
+            // look is left unread and Apply stays off.
             st.Foreign = HasForeignArt(ve, st);
             if (st.Foreign)
+            {
+                if (st.AppliedKey != null)
+                    Clear(ve, st);
                 return;
+            }
 
             var look = new Look { Outline = outline };
             cs.TryGetValue(PRadius, out look.Radius);
@@ -269,6 +277,8 @@ namespace NewUI
             // and a Background can arrive via a rule the hooks missed.
             if (HasForeignArt(ve, st))
             {
+                if (st.AppliedKey != null)
+                    Clear(ve, st);
                 st.Foreign = true;
                 return;
             }
@@ -336,9 +346,9 @@ namespace NewUI
             }
             else if (st.TranslateSet)
             {
-                // Only clears a translate this class set; an authored inline translate is left
+                // Only restores a translate this class set; an authored inline translate is left
                 // alone when never pressed.
-                ve.style.translate = StyleKeyword.Null;
+                ve.style.translate = st.RestInline;
                 st.TranslateSet = false;
             }
         }
@@ -363,7 +373,7 @@ namespace NewUI
             ve.style.borderBottomWidth = StyleKeyword.Null;
             if (st.TranslateSet)
             {
-                ve.style.translate = StyleKeyword.Null;
+                ve.style.translate = st.RestInline;
                 st.TranslateSet = false;
             }
 
