@@ -42,6 +42,10 @@ public class PlaySpriteSheet : MonoBehaviour
 			// The array is read once per pass, so a new Sprites value is picked up only after the
 			// current cycle ends.
 			Sprite[] array = sprites;
+			if (array.Length == 0)
+			{
+				yield return null;
+			}
 			foreach (Sprite sprite in array)
 			{
 				if ((bool)image)
