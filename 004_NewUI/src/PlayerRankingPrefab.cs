@@ -113,6 +113,7 @@ public class PlayerRankingPrefab : MonoBehaviour
     {
         if (isClub)
         {
+            if (rankedPlayer == null) return;
             // In club mode the ranked player's ID is used as the club ID. This needs a
             // RankedPlayer source, since the other two leave rankedPlayer null.
             Data tmpData = new Data();
