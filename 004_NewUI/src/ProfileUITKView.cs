@@ -1224,8 +1224,9 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
         paneHolder.Clear();
         paneHolder.Add(NewUITK.L("empty-note muted", "…"));
         int scScore = 0; bool scLiked = false;
+        var target = player;
         ShowcaseHandler.GetShowcase(items => {
-            if (paneHolder.panel == null) return;
+            if (paneHolder.panel == null || player != target || tab != "showcase") return;
             paneHolder.Clear(); ReleasePaneHeight();
             if (isSelf && Svc.Home != null) paneHolder.Add(NewUITK.IconBtn("sm primary prof-edit", "\uf304", T._("Edit my Showcase"), () => OpenCollectionTab("showcase")));
             if (items == null || items.Count == 0) { paneHolder.Add(NewUITK.L("tiny t3", T._("Empty showcase."))); return; }
@@ -1461,7 +1462,7 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
 
     void RefreshLinkRows()
     {
-        if (linkRowsHost == null) return;
+        if (linkRowsHost == null) { if (settingsShown) RenderSiteSettings(null); return; }
         SettingsServices.LoadExternalAccounts(() => {
             if (linkRowsHost == null || linkRowsHost.panel == null) return;
             linkRowsHost.Clear();
@@ -1660,8 +1661,10 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
                 Svc.Players.Player.IsPasswordSet = false;
                 Svc.Popup.Show(T._("Error"), message, false);
                 ShowAccount(); break;
-            case 4:                                                 // invalid code
+            case 22:                                                // server throttle
                 twoFALockedUntil = AcuteUtils.Timestamp + LockoutSeconds;
+                Svc.Popup.Show(T._("Error"), message, false); break;
+            case 4:                                                 // invalid code
                 Svc.Popup.Show(T._("Error"), message, false); break;
             case 11:                                                // code already sent / too early
             case 12:
@@ -1780,7 +1783,7 @@ public class ProfileUITKView : MonoBehaviour, IProfileUITKViewCompositionHost
         {
             choices.Add(kvp.Value);
             skins.Add(Svc.CommonAssets != null ? Svc.CommonAssets.GetHUDSkin(kvp.Key) : null);
-            if (Svc.Players.Player.HUDSKIN.Equals(kvp.Key)) selection = idx;
+            if ((Svc.Players.Player.HUDSKIN ?? "default").Equals(kvp.Key)) selection = idx;
             idx++;
         }
         ChoicePopupView.Show(T._("HUD Skin"), choices, skins, selection, (newSelection) => {

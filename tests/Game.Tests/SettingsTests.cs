@@ -201,6 +201,32 @@ namespace Game.Tests
             finally { SaveHandler.RemoveValue("CURRENT_ANTI_ALIASING_INDEX"); SettingsMng.Instance = saved; }
         }
 
+        // A mistyped code only tells the error; the 15-minute lockout follows the server's throttle answer (22).
+        [Theory]
+        [InlineData(4, false)]
+        [InlineData(22, true)]
+        public void OnlyTheServersThrottleLocksTheTwoFaActions(int errorCode, bool locked)
+        {
+            var lockedUntil = typeof(ProfileUITKView).GetField("twoFALockedUntil", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            var savedPopup = GenericPopupView.Instance;
+            var go = new UnityEngine.GameObject("Profile");
+            go.SetActive(false);
+            try
+            {
+                GenericPopupView.Instance = go.AddComponent<GenericPopupView>();
+                var view = go.AddComponent<ProfileUITKView>();
+                typeof(ProfileUITKView).GetMethod("Handle2FAFailure", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(view,
+                    new object[] { errorCode, "Wrong code", "1234", "pw", (Action<string, string>)((c, p) => { }), (Func<Action<string>, Action>)(a => null) });
+                Assert.Equal(locked, (long)lockedUntil.GetValue(null) > AcuteUtils.Timestamp);
+            }
+            finally
+            {
+                lockedUntil.SetValue(null, 0L);
+                GenericPopupView.Instance = savedPopup;
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
         [Theory]
         [InlineData("fr_FR", "06 12", "+006 12", 231)]   // no country matches: the default
         [InlineData("FR", "06 12", "+3306 12", 1)]
