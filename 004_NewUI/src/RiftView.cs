@@ -857,9 +857,9 @@ public class RiftView : MonoBehaviour, IRiftViewCompositionHost
             get { Rift r = RiftMng.Instance != null ? RiftMng.Instance.CurrentRift : null; return r != null && r.Step != RiftConfig.STEP.NEW; }
         }
         /// <summary>
-        /// Unlike HasRun, this reads CurrentRift without a null check.
+        /// Unlike HasRun, this reads RiftMng.Instance without a null check; a missing run does not block.
         /// </summary>
-        public bool ResetBlockedByRun { get { return RiftMng.Instance.CurrentRift.Step != RiftConfig.STEP.NEW; } }
+        public bool ResetBlockedByRun { get { Rift r = RiftMng.Instance.CurrentRift; return r != null && r.Step != RiftConfig.STEP.NEW; } }
         public int ResetCost { get { return RiftMng.Instance.ResetCost; } }
         public bool ExplorerUnlocked { get { return RiftMng.Instance.IsExplorerTabUnlocked(); } }
 
