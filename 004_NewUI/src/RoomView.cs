@@ -226,7 +226,7 @@ public class RoomView : MonoBehaviour
         siteCompat.Add(chip);
         // Play is marked locked while the current deck does not fit, mirroring the chip. A tap on
         // the chip shows the failing rules instead.
-        if (playBtn != null) playBtn.EnableInClassList("locked", !isDeckCompatible);
+        if (playBtn != null) playBtn.EnableInClassList("locked", !isDeckCompatible || !RoomUnlocked());
     }
 
     /// <summary>Titled section box of the room page.</summary>
@@ -1245,6 +1245,7 @@ public class RoomView : MonoBehaviour
         {
             // The image or element may be gone by the time the load returns, so both are checked.
             if (img != null && img.sprite != null && ve != null) ve.style.backgroundImage = new StyleBackground(img.sprite);
+            if (go != null) Destroy(go);
         }, true, false);
     }
 
