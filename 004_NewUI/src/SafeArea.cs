@@ -103,6 +103,11 @@ public class SafeArea : MonoBehaviour
 		}
 	}
 
+	protected void OnDisable()
+	{
+		helpers.Remove(this);
+	}
+
 	protected void OnDestroy()
 	{
 		if (helpers != null && helpers.Contains(this))
