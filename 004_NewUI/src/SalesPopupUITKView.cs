@@ -90,6 +90,8 @@ public class SalesPopupUITKView : MonoBehaviour, ISalesPopupUITKViewCompositionH
         sc.Add(body);
         // Every scroll movement checks whether another batch of offers should be appended.
         sc.verticalScroller.valueChanged += _ => MaybeMore();
+        // A layout change checks as well, so a list that fits the viewport still grows.
+        sc.contentContainer.RegisterCallback<GeometryChangedEvent>(_ => MaybeMore());
         sheet.Add(sc);
         UITK.EnableSheetSwipe(sc, sheet, Hide);
         root.Add(sheet);
@@ -166,12 +168,11 @@ public class SalesPopupUITKView : MonoBehaviour, ISalesPopupUITKViewCompositionH
         if (scroll == null || presenter.Shown >= presenter.Offers.Count) return;
         var viewH = scroll.contentViewport.layout.height;
         var contentH = scroll.contentContainer.layout.height;
-        // If the content does not yet overflow the viewport there is nothing to scroll, so no
-        // batch is revealed.
-        if (contentH <= viewH) return;
+        // If the content does not yet overflow the viewport there is nothing to scroll, so the
+        // next batch is revealed at once.
         // Loads the next batch once the view is within 240 px of the bottom; for content 2000 and
         // viewport 600 that is an offset of 1160 or more.
-        if (scroll.scrollOffset.y < contentH - viewH - 240) return;
+        if (contentH > viewH && scroll.scrollOffset.y < contentH - viewH - 240) return;
         int from, to;
         if (presenter.RevealMore(out from, out to)) RenderRange(from, to);
     }
