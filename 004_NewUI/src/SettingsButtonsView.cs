@@ -8,10 +8,14 @@ public class SettingsButtonsView : MonoBehaviour
     [SerializeField] GameObject chatNotification;
 
     /// <summary>
-    /// Sets the static instance from the constructor, so it points at whichever instance was
-    /// constructed most recently.
+    /// The static instance is set in Awake, so it points at whichever instance was
+    /// awakened most recently.
     /// </summary>
     public SettingsButtonsView()
+    {
+    }
+
+    void Awake()
     {
         Instance = this;
     }
