@@ -251,7 +251,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 		// Scaling happens around the 220-pixel machine's centre, so the scaled bottom is top + 110
 		// + 110 * s. For s = 0.5 that is top + 165.
 		float machineBottom = machineTop + 110f * (1f + s);
-		float y = sh + (h - sh) * 0.5f - barHeight;
+		float y = h - ((sh > h + 0.5f) ? 0f : ((h - sh) * 0.5f)) - barHeight;
 		float spaceTop = machineBottom + 10f;
 		float spaceBottom = y - 10f;
 		// The scale never exceeds 1 and never drops below STOP_ZETA, even when the gap is
