@@ -166,8 +166,8 @@ public class SmallMenuView : MonoBehaviour, ISmallMenuViewCompositionHost
         if ((c & SmallMenuChange.Rows) != 0) BuildMenu();
         if ((c & SmallMenuChange.Dots) != 0)
             foreach (var kv in dots)
-                if (kv.Key.Dot && kv.Value.panel != null)
-                    kv.Value.style.display = DisplayStyle.Flex;
+                if (kv.Value.panel != null)
+                    kv.Value.style.display = kv.Key.Dot ? DisplayStyle.Flex : DisplayStyle.None;
         // The close animation is skipped before Build because scrim and sheet do not exist yet.
         // FinishClose runs once the 240 ms CloseSheet animation has played.
         if ((c & SmallMenuChange.Closing) != 0 && built)
