@@ -151,7 +151,7 @@ public class TransitionView : MonoBehaviour, ITransitionViewCompositionHost
 
     public void CancelTransition()
     {
-        if (tweenID != -1) { LeanTween.cancel(tweenID); tweenID = -1; }
+        if (tweenID != -1) { LeanTween.cancel(tweenID); tweenID = -1; if (fade != null) { fade.style.display = DisplayStyle.None; fade.pickingMode = PickingMode.Ignore; fade.style.opacity = 0f; } }
     }
 
     public void ShowStylizedTransition(GameObject caller, Action onTransitionDone, bool dontClose = false)
