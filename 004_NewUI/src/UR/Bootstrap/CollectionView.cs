@@ -263,7 +263,7 @@ using UR.Bootstrap;
             if (!Presenter.SetDeckMode(on)) return;
             deckToggle?.EnableInClassList("act", on);
             deckToggle?.Q(null, "toggle")?.EnableInClassList("on", on);
-            deckAnim?.Pause();
+            deckAnim?.Pause(); deckAnimating = false;
             deckBar.style.display = on && colTab == "album" ? DisplayStyle.Flex : DisplayStyle.None;
             // Turning deck mode on unfolds the bar.
             if (on) { deckBarFolded = false; deckBar.RemoveFromClassList("min"); }
