@@ -123,6 +123,25 @@ namespace Game.Tests
             Assert.Equal(2 * 4, new CollectionPresenter(data, new ColNav(), null).GenerateEvos(new[] { card }).Count);
         }
 
+        // The pro table's NAME header (column 4) sorts the rows by name, not by the owned total.
+        [Fact]
+        public void TheProTableSortsByTheClickedHeadersOwnColumn()
+        {
+            var go = new UnityEngine.GameObject("Collection");
+            go.SetActive(false);
+            try
+            {
+                var view = go.AddComponent<CollectionView>();
+                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                var cards = new[] { MakeCard(1, "Cy", 1, owned: ":1:1"), MakeCard(2, "Ada", 1, owned: ":1:2"), MakeCard(3, "Bo", 1, owned: ":1:3") };
+                typeof(CollectionView).GetField("uitkCards", flags).SetValue(view, cards.Select(c => new CardInCollection(c, 1, "")).ToList());
+                typeof(CollectionView).GetField("proSortCol", flags).SetValue(view, 4);
+                var groups = (System.Collections.IEnumerable)typeof(CollectionView).GetMethod("ProGroups", flags).Invoke(view, null);
+                Assert.Equal("Ada,Bo,Cy", string.Join(",", groups.Cast<object>().Select(g => ((Card)g.GetType().GetField("Card").GetValue(g)).Name)));
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+
         // ---- Filter sheet ----
 
         sealed class SheetSource : ICollectionFiltersSource

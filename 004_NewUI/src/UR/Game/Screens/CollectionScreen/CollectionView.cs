@@ -171,14 +171,14 @@ using UR.Game.Screens.CollectionScreen;
             {
                 // Column indexes match the header array in ProHeader: 1 Qty is covered by the
                 // default, 2 Clan, 3 Rarity, 4 Name, 5 Level, 6 Edition, 7 power, 8 damages and 9
-                // Ability. This switch maps them one step lower, so clicking a header sorts by the
-                // column to its left, and Qty falls to the default key of total owned. Every key
+                // Ability. This switch maps each header to its own column, and Qty falls to the
+                // default key of total owned. Every key
                 // reads the group's Top copy, so a group sorts by its highest-level copy.
                 System.Func<ProGroup, System.IComparable> key = proSortCol switch
                 {
-                    1 => g => g.Top.Card.Clan?.GetDisplayLevel() ?? 0,
-                    2 => g => g.Top.Card.Rarity.GetDisplayLevel(),
-                    3 => g => g.Top.Card.Name,
+                    2 => g => g.Top.Card.Clan?.GetDisplayLevel() ?? 0,
+                    3 => g => g.Top.Card.Rarity.GetDisplayLevel(),
+                    4 => g => g.Top.Card.Name,
                     5 => g => g.Top.Level,
                     6 => g => (System.IComparable)g.Top.State.GetStateOrder(),
                     7 => g => g.Top.GetEvo().Power,
