@@ -722,12 +722,12 @@ public class BattleScene : MonoBehaviour
     {
         foreach (CardPrefab cP in playerCards)
         {
-            if (cP.CardInBattle.InBattleID == inBattleID)
+            if (cP != null && cP.CardInBattle != null && cP.CardInBattle.InBattleID == inBattleID)
                 return cP;
         }
         foreach (CardPrefab cP in opponentCards)
         {
-            if (cP.CardInBattle.InBattleID == inBattleID)
+            if (cP != null && cP.CardInBattle != null && cP.CardInBattle.InBattleID == inBattleID)
                 return cP;
         }
         return null;
