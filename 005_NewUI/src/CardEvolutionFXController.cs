@@ -205,9 +205,12 @@ public class CardEvolutionFXController : MonoBehaviour
             yield return null;
         }
 
-        quad.SetActive(false);
-        // Returns the quad under the controller so it is not destroyed with the card root.
-        quad.transform.SetParent(transform, false);
+        if (quad != null)
+        {
+            quad.SetActive(false);
+            // Returns the quad under the controller so it is not destroyed with the card root.
+            quad.transform.SetParent(transform, false);
+        }
         material.SetTexture("_IllustrationTexture", null);
         running = false;
         lastEndAt = Time.unscaledTime;
