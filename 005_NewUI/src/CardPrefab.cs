@@ -504,7 +504,7 @@ public class CardPrefab : MonoBehaviour
         else
         {
             abilityText.text = card.GetEvo(displayedLevel).GetCurrentAbility().Description;
-            bonusText.text = card.Clan.GetCurrentBonus().Description;
+            bonusText.text = card.Clan != null ? card.Clan.GetCurrentBonus().Description : T._("No bonus");
         }
 
         powerText.text = card.GetEvo(displayedLevel).Power.ToString();
