@@ -953,7 +953,7 @@ public class VersusBattleHandler
         }
 
         // Then the opponent's pills, each taken off its counter.
-        LeanTween.delayedCall(0.5f + playerPillz * 0.15f, () =>
+        versusTweenID = LeanTween.delayedCall(0.5f + playerPillz * 0.15f, () =>
         {
             versusTweenID = -1;
             for(int n = 0; n < opponentPillz; n++)
@@ -987,7 +987,7 @@ public class VersusBattleHandler
                 versusTweenID = -1;
                 ApplyPostRevealAbilities();
             }).uniqueId;
-        });
+        }).uniqueId;
     }
 
     private static void ApplyPostRevealAbilities()
