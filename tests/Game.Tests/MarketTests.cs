@@ -466,6 +466,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AListReplyForAModeLeftBeforeItLandedIsDropped()
+        {
+            var data = new PopupData();
+            var popup = new MarketPopupPresenter(data, new PopupActions(), 10);
+            popup.Show(MarketPopupPresenter.MySales);
+            var mine = data.Page;
+            popup.Show(MarketPopupPresenter.PrivateSales);
+            mine(new List<MarketOffer> { Offer(1) }, true);
+            Assert.Null(popup.Offers);
+            data.Page(new List<MarketOffer> { Offer(2) }, false);
+            Assert.Equal(new[] { 2 }, popup.Offers.Select(o => o.OfferID));
+            Assert.False(popup.HasNext);
+        }
+
+        [Fact]
         public void CardOffersArePagedFromTheServerTotalAndAStaleAnswerIsDropped()
         {
             var data = new PopupData();

@@ -19,6 +19,7 @@ namespace UR.Game.Screens.MarketPopup
 		private readonly IMarketPopupData data;
 		private readonly IMarketPopupActions act;
 		private readonly int perModalPage;
+		private int listRequest;
 
 		// --- inner-view state ---
 
@@ -152,11 +153,13 @@ namespace UR.Game.Screens.MarketPopup
 			// old rows.
 			Offers = null;
 			Raise(MarketPopupChange.List);
+			int req = ++listRequest;
+			string reqMode = Mode;
 			Action<List<MarketOffer>, bool> handle = (offers, next) =>
 			{
-				// Only a null mode counts as closed here; a reply for a page or mode the user has
-				// since left is still applied.
+				// A reply for a page or mode the user has since left is dropped.
 				if (Mode == null) return; // closed
+				if (req != listRequest || Mode != reqMode) return;
 				Page = p;
 				HasNext = next;
 				Loading = false;
