@@ -36,6 +36,7 @@ namespace UR.Game.Screens.SpotWall
         public bool WallHasNext { get; private set; }
         public bool WallLoading { get; private set; }
         private int wallPage;
+        private int wallGen;
 
         /// <summary>the wall panel's own record that covers the current language filter;
         /// written and read back by the view like <see cref="WallLoading"/> (project rule 12)</summary>
@@ -49,6 +50,7 @@ namespace UR.Game.Screens.SpotWall
         {
             WallPosts.Clear();
             wallPage = 0;
+            wallGen++;
             WallHasNext = false;
             WallLoading = false;
             // Subscribers see the reset before the fetch starts, so the view can clear its rows
@@ -67,8 +69,10 @@ namespace UR.Game.Screens.SpotWall
         {
             if (WallLoading) return;
             WallLoading = true;
+            int gen = wallGen;
             data.LoadPosts(wallPage, (posts, hasNext) =>
             {
+                if (gen != wallGen) return;
                 WallLoading = false;
                 WallHasNext = hasNext;
                 // The page index moves on even when the page adds nothing, so the next request
@@ -117,6 +121,7 @@ namespace UR.Game.Screens.SpotWall
         /// the game's own <c>lastSeenComment</c> / <c>shouldScrollDown</c> pair.</summary>
         public int NewSeparatorBefore { get; private set; }
         private int commentsPage;
+        private int commentsGen;
 
         /// <summary>opens the post's thread and loads it from page 0</summary>
         public void OpenComments(SpotPost post)
@@ -135,6 +140,7 @@ namespace UR.Game.Screens.SpotWall
         {
             Comments.Clear();
             commentsPage = 0;
+            commentsGen++;
             CommentsHasNext = false;
             CommentsLoading = false;
             CommentsSettled = false;
@@ -153,8 +159,10 @@ namespace UR.Game.Screens.SpotWall
         {
             if (CommentsLoading || OpenedPost == null) return;
             CommentsLoading = true;
+            int gen = commentsGen;
             data.LoadComments(OpenedPost.ID, commentsPage, (list, hasNext) =>
             {
+                if (gen != commentsGen) return;
                 CommentsLoading = false;
                 // a page shorter than CommentsPerPage ends paging, even where the
                 // server says there is more
