@@ -26,8 +26,12 @@ namespace UR.Game.Screens.BackButton
         public void Show(object caller, Action onBack)
         {
             // Re-showing the same caller drops its old entry first, so it moves to the top with a
-            // fresh priority; its old priority is not unregistered with the host.
-            if (entries.ContainsKey(caller)) entries.Remove(caller);
+            // fresh priority; its old priority is unregistered with the host.
+            if (entries.ContainsKey(caller))
+            {
+                host.UnregisterEscape(entries[caller].Priority);
+                entries.Remove(caller);
+            }
             // One above the host's highest, so the latest caller always wins escape.
             var priority = host.HighestEscapePriority + 1;
             entries.Add(caller, new Entry { OnBack = onBack, Priority = priority });
