@@ -57,6 +57,7 @@ namespace UR.Game.Screens.ClubBrowser
 		private int warsPage;
 		private int warsHistoryPage;
 		private int rankingPage;
+		private int fetchGeneration;
 		public ClubTab Tab { get; private set; }
 
 		/// <summary>
@@ -219,8 +220,9 @@ namespace UR.Game.Screens.ClubBrowser
 		{
 			Tab = tab;
 			// Cleared so the new tab's first load is not turned away by a fetch still pending for
-			// the old tab; that reply is dropped by its tab check.
+			// the old tab; that reply is dropped by its tab or generation check.
 			Loading = false;
+			fetchGeneration++;
 			HasNext = false;
 			Clubs.Clear();
 			Wars.Clear();
@@ -260,11 +262,12 @@ namespace UR.Game.Screens.ClubBrowser
 				return;
 			}
 			Loading = true;
+			int generation = fetchGeneration;
 			data.GetClubs(clubsPage, SortBy[SortIndex], OrderBy[OrderIndex], delegate(List<Club> list, bool next)
 			{
-				// A late reply for a tab no longer shown is dropped, and Loading stays as the new
-				// tab set it.
-				if (Tab != ClubTab.Clubs)
+				// A late reply for a tab no longer shown, or for a reselected tab, is dropped, and
+				// Loading stays as the new tab set it.
+				if (Tab != ClubTab.Clubs || generation != fetchGeneration)
 				{
 					return;
 				}
@@ -288,9 +291,10 @@ namespace UR.Game.Screens.ClubBrowser
 				return;
 			}
 			Loading = true;
+			int generation = fetchGeneration;
 			data.GetWars(warsPage, delegate(List<ClubWar> list, bool next)
 			{
-				if (Tab != ClubTab.Wars)
+				if (Tab != ClubTab.Wars || generation != fetchGeneration)
 				{
 					return;
 				}
@@ -314,11 +318,12 @@ namespace UR.Game.Screens.ClubBrowser
 			Loading = true;
 			// Set before the reply so NearEnd pages history, not open wars, from now on.
 			WarHistoryShown = true;
+			int generation = fetchGeneration;
 			data.GetWarsHistory(warsHistoryPage, delegate(List<ClubWarHistory> list, bool next)
 			{
-				// Only the tab is checked, so a history reply can still land after the player has
-				// gone back to open wars.
-				if (Tab != ClubTab.Wars)
+				// The tab and the generation are checked, so a history reply is dropped once the
+				// player has gone back to open wars.
+				if (Tab != ClubTab.Wars || generation != fetchGeneration)
 				{
 					return;
 				}
@@ -339,6 +344,8 @@ namespace UR.Game.Screens.ClubBrowser
 		/// </Summary>
 		public void ShowWarHistory()
 		{
+			Loading = false;
+			fetchGeneration++;
 			warsHistoryPage = 0;
 			WarsHistory.Clear();
 			// Set so the first history page is requested, whatever the open-wars paging last
