@@ -81,7 +81,14 @@ namespace UR.Game.Screens.Clubz
 			}
 			// The reply clears Loaded and bumps the generation again, so any pane callback armed
 			// before this load is dropped.
-			data.LoadClubData(Club, OnClubLoaded);
+			int gen = generation;
+			data.LoadClubData(Club, delegate
+			{
+				if (gen == generation)
+				{
+					OnClubLoaded();
+				}
+			});
 		}
 
 		/// <Summary>
