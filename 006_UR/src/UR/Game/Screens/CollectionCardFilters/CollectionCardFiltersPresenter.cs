@@ -477,7 +477,7 @@ namespace UR.Game.Screens.CollectionCardFilters
 
 		public void StepEdition(int d)
 		{
-			EditionIndex = Wrap(EditionIndex + d, 13);
+			EditionIndex = Wrap(EditionIndex + d, LastEdition);
 			Applied();
 		}
 
