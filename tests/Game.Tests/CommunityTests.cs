@@ -91,7 +91,9 @@ namespace Game.Tests
             h.SelectTab(CommunityHubPresenter.Following);
             data.Complete("LoadFollowers", Players(1, 2), true);
             Assert.Empty(h.People);
-            Assert.False(h.Loading);
+            Assert.True(h.Loading);   // the new tab's first page was asked for
+            data.Complete("LoadFollowed", Players(3), false);
+            Assert.Equal(new[] { 3 }, h.People.Select(p => p.ID));
         }
 
         [Fact]

@@ -77,6 +77,7 @@ namespace UR.Game.Screens.CommunityHub
 
         int page;
         bool isFollowersLoad;
+        int loadGen;
         bool netWalking;
         int sideGen;
 
@@ -136,6 +137,8 @@ namespace UR.Game.Screens.CommunityHub
             Arrivals.Clear();
             page = 0;
             HasNext = false;
+            Loading = false;
+            loadGen++;
             if (!caps.WebLight)
             {
                 ResetShowcases();
@@ -185,10 +188,12 @@ namespace UR.Game.Screens.CommunityHub
             // nothing and must wait for the next List change.
             if (Loading) return;
             Loading = true;
-            // Runs on both paths; a reply that comes back for an old tab still clears the busy
-            // flag so the next request is allowed.
+            int gen = loadGen;
+            // Runs on both paths; a reply that comes back for an old tab selection is dropped,
+            // since selecting a tab already cleared the busy flag.
             Action<List<Player>, bool> done = delegate(List<Player> list, bool next)
             {
+                if (gen != loadGen) return;
                 Loading = false;
                 // The tab moved on while the POST was in flight; the reply is
                 // for a tab that no longer exists.
@@ -340,10 +345,12 @@ namespace UR.Game.Screens.CommunityHub
 
         void SiteOnShow()
         {
-            NetFriends.Clear();
-            NetDone = false;
-            netWalking = false;
-            WalkNetwork();
+            if (!netWalking)
+            {
+                NetFriends.Clear();
+                NetDone = false;
+                WalkNetwork();
+            }
             Fire(CommunityHubChange.Stats);
             RefreshSide();
             data.LoadEmoteMutes(delegate()
