@@ -50,9 +50,9 @@ namespace UR.Game.Screens.Deckbuilder
         /// current, and into getting hold of the decks if nothing has been fetched yet.</summary>
         public void Open()
         {
-            // Keys start at 1, so Count < index catches an index past the end. It does not catch a
-            // gap inside the keys.
-            if (decks.SelectedIndex == -1 || decks.Loaded == null || decks.Loaded.Count < decks.SelectedIndex)
+            // Any index with no matching key, whether past the end or in a gap inside the keys,
+            // falls back to the current deck.
+            if (decks.SelectedIndex == -1 || decks.Loaded == null || !decks.Loaded.ContainsKey(decks.SelectedIndex))
             {
                 OpenCurrentDeck();
                 return;
