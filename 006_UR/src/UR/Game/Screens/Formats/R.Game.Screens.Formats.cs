@@ -77,8 +77,8 @@ namespace UR.Game.Screens.Formats
         public void RefreshFilterButton()
         {
             if (!host.HasFilterButton) return;
-            // Assumes the list is loaded; Formats is indexed directly.
-            var f = Formats[Index];
+            // With no list loaded, Current falls back to the host's unrestricted format.
+            var f = Current;
             // Index 0 passes no label key, so the button shows the plain name instead of "Allowed
             // in".
             host.SetFilterButton(Index == 0 ? null : AllowedInKey, f.Name, host.EditingDeck, f.Valid);
