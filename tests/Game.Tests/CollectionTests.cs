@@ -416,6 +416,20 @@ namespace Game.Tests
             host.Loads[1]();
             Assert.Equal("showing=False;card=-;level=2;serial=22;queued=0", cert.Snapshot());
         }
+
+        [Fact]
+        public void ALoadForACertificateClosedBeforeTheNextOneShowsIsDropped()
+        {
+            var host = new CertHost();
+            var cert = new IleCertificatePresenter(host);
+            cert.Enqueue(new[] { new IleCertificateEntry(MakeCard(1, "A", 3), 0, 11), new IleCertificateEntry(MakeCard(2, "B", 2), 2, 22) });
+            cert.Hide();
+            cert.Closed();
+            host.Loads[0]();
+            Assert.Equal("showing=True;card=-;level=2;serial=22;queued=0", cert.Snapshot());
+            host.Loads[1]();
+            Assert.Equal("showing=True;card=2;level=2;serial=22;queued=0", cert.Snapshot());
+        }
     }
 
     /// <summary>Job 4 from the program's start (signed in as the start tests are, from Home and back).</summary>

@@ -28,6 +28,7 @@ namespace UR.Game.Screens.IleCertificate
     {
         readonly IIleCertificateHost host;
         readonly Queue<IleCertificateEntry> queue = new Queue<IleCertificateEntry>();
+        int showGeneration;
 
         public bool Showing { get; private set; }
         public Card Card { get; private set; }
@@ -130,12 +131,13 @@ namespace UR.Game.Screens.IleCertificate
             host.PlaySfx("reveal_immortal_epic");
 
             Showing = true;
+            var generation = ++showGeneration;
             Raise(IleCertificateChange.Opened);
 
             host.LoadCard(c, () =>
             {
-                // A load that finishes after Hide is dropped.
-                if (!Showing)
+                // A load that finishes after Hide, or after a later Show, is dropped.
+                if (!Showing || generation != showGeneration)
                     return;
 
                 Card = c;
