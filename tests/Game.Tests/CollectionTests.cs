@@ -369,6 +369,22 @@ namespace Game.Tests
             Assert.Equal(InfoCardPresenter.TabInfos, info.Tab);
         }
 
+        [Fact]
+        public void TheCardSheetDropsTheLoadOfACardShownBefore()
+        {
+            var data = new InfoData();
+            var info = new InfoCardPresenter(data, new InfoHost());
+            var first = MakeCard(9, "A", 3);
+            info.Show(first, "", 0, null, false);
+            var firstLoaded = data.Loaded;
+            var second = MakeCard(10, "B", 2);
+            info.Show(second, "", 0, null, false);
+            firstLoaded();
+            Assert.Null(info.Card);
+            data.Loaded();
+            Assert.Same(second, info.Card);
+        }
+
         [Theory]
         [InlineData(250, 100, 40, 100, 60)]
         [InlineData(250, 400, 40, 250, 0)]

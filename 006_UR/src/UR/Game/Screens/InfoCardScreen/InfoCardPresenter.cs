@@ -17,6 +17,7 @@ namespace UR.Game.Screens.InfoCardScreen
     {
         readonly IInfoCardData data;
         readonly IInfoCardHost host;
+        int showToken;
 
         public Card Card { get; private set; }
         public int Level { get; set; }
@@ -51,6 +52,7 @@ namespace UR.Game.Screens.InfoCardScreen
         {
             // The serial and owned section reset at once, so nothing from the previous card shows
             // while the new data loads.
+            int token = ++showToken;
             RiftMode = riftMode;
             Serial = 0;
             OwnedSection = "";
@@ -60,8 +62,8 @@ namespace UR.Game.Screens.InfoCardScreen
 
             data.LoadCardData(c, () =>
             {
-                // The modal may have closed while the data loaded; the continuation then stops.
-                if (!host.Showing)
+                // The modal may have closed, or been shown again, while the data loaded; the continuation then stops.
+                if (!host.Showing || token != showToken)
                     return;
 
                 Card = c;
