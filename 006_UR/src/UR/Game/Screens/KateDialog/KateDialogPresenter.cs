@@ -303,11 +303,15 @@ namespace UR.Game.Screens.KateDialog
             AnswerEnabled = true;
 
             // Recap replies: a greeting first, random stock replies in between, and a thank-you on
-            // the last line, which also marks the recap as seen.
+            // the last line. Reaching the last line marks the recap as seen.
             if (IsYearlyRecap)
             {
                 if (isFirstMessage)
+                {
+                    if (queue.Count <= 0)
+                        host.MarkYearlyRecapSeen();
                     SetAnswer(T._TAG("Hi Kate!"), true);
+                }
                 else if (queue.Count > 0)
                     SetAnswer(RandomAnswer(), true);
                 else
