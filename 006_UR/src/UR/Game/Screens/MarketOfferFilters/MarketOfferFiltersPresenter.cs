@@ -559,7 +559,7 @@ namespace UR.Game.Screens.MarketOfferFilters
                     list = SortByDesc ? list.OrderByDescending(c => c.GetEvo().Damages).ToList() : list.OrderBy(c => c.GetEvo().Damages).ToList();
                     break;
                 case 5:
-                    list = SortByDesc ? list.OrderByDescending(c => c.CollectionData.TotalOwned).ToList() : list.OrderBy(c => c.CollectionData.TotalOwned).ToList();
+                    list = SortByDesc ? list.OrderByDescending(c => c.CollectionData?.TotalOwned ?? 0).ToList() : list.OrderBy(c => c.CollectionData?.TotalOwned ?? 0).ToList();
                     break;
                 case 6:
                     // The ID tiebreak runs opposite to the date, so cards with the same timestamp
