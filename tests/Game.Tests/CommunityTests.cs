@@ -225,6 +225,25 @@ namespace Game.Tests
             Assert.Equal(1, data.Count("DecrementUnreadNotifications"));
         }
 
+        static Conversation Conv(int id) => new Conversation(new Data(Given.D("conversationID", (long)id)));
+
+        [Fact]
+        public void AConversationPageFromARestartedRunIsDroppedSoNoRowRepeats()
+        {
+            var (m, data, _) = Messaging();
+            m.SelectTab("dm");
+            m.RestartConvs();
+            m.LoadMoreConvs();
+            var stale = (Action<List<Conversation>, bool>)data.Last("LoadConversations")[1];
+            m.RestartConvs();                               // a push while the page loads
+            m.LoadMoreConvs();
+            stale(new List<Conversation> { Conv(1) }, true);
+            data.Complete("LoadConversations", new List<Conversation> { Conv(1) }, true);
+            Assert.Single(m.Convs);
+            m.LoadMoreConvs();
+            Assert.Equal(1, (int)data.Last("LoadConversations")[0]);
+        }
+
         [Fact]
         public void DeleteAllRunsFullPassesAndNeverDeletesAnIdTwice()
         {

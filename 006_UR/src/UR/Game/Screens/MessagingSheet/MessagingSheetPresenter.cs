@@ -44,6 +44,11 @@ namespace UR.Game.Screens.MessagingSheet
         /// dropped.
         /// </summary>
         int notifGen;
+        /// <summary>
+        /// Bumped on every conversation restart; a load callback carrying an older value is
+        /// dropped.
+        /// </summary>
+        int convGen;
 
         // Which club callbacks are currently attached to the data backend.
         bool availabilityHooked, streamHooked;
@@ -324,10 +329,10 @@ namespace UR.Game.Screens.MessagingSheet
         // reads the row it lands on. Returns whether anything expanded.
         public bool StepNotif(int dir)
         {
-            // Stepping follows the search matches only, not the category filter.
+            // Stepping follows the shown rows: the search matches and the category filter.
             var rows = new List<Notification>();
             foreach (var x in Notifs)
-                if (Matches(x.Title, x.Message))
+                if (NotifShown(x))
                     rows.Add(x);
             if (rows.Count == 0)
                 return false;
@@ -487,6 +492,7 @@ namespace UR.Game.Screens.MessagingSheet
             // The list-view gate in the load callback would otherwise leave the flag set for good.
             ConvLoading = false; // else the open's read strands behind the list-view gate
             ConvHasNext = false;
+            convGen++;
         }
 
         public void LoadMoreConvs()
@@ -494,8 +500,11 @@ namespace UR.Game.Screens.MessagingSheet
             if (ConvLoading)
                 return;
             ConvLoading = true;
+            var gen = convGen;
             data.LoadConversations(convPage, (list, hasNext) =>
             {
+                if (gen != convGen)
+                    return; // restarted mid-flight: the old page must not land here
                 ConvLoading = false;
                 // The flag is cleared either way; the page is dropped when the tab changed or a
                 // thread hides the list.
@@ -506,7 +515,11 @@ namespace UR.Game.Screens.MessagingSheet
                 convPage++;
                 Convs.AddRange(list);
                 Raise(MessagingChange.ConvList | MessagingChange.ConvPage);
-            }, () => ConvLoading = false);
+            }, () =>
+            {
+                if (gen == convGen)
+                    ConvLoading = false;
+            });
         }
 
         public bool AnyUnreadConv { get { return Convs.Exists(c => c.HasUnread); } }
@@ -905,6 +918,7 @@ namespace UR.Game.Screens.MessagingSheet
         {
             // Dropping subscribers stops late backend callbacks from reaching disposed views.
             Changed = null;
+            UnhookClub();
         }
     }
 }
