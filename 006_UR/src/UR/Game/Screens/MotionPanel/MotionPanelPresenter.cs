@@ -4,6 +4,7 @@ namespace UR.Game.Screens.MotionPanel
 public sealed class MotionPanelPresenter
 {
     private readonly IMotionPanelHost host;
+    private int hideVersion;
 
     public bool IsHiding { get; private set; }
 
@@ -18,6 +19,7 @@ public sealed class MotionPanelPresenter
         if (host.GroupActive && !IsHiding) return;
 
         IsHiding = false;
+        hideVersion++;
         host.SetGroupActive(true);
         if (host.HasZone) host.ZoneIn();
         if (host.HasArrow) host.ArrowIn();
@@ -28,9 +30,11 @@ public sealed class MotionPanelPresenter
         // Repeated Hide calls are ignored while a hide is running, and their callbacks never run.
         if (IsHiding) return;
         IsHiding = true;
+        int version = ++hideVersion;
 
         Action onDone = () =>
         {
+            if (version != hideVersion) return;
             // The callback runs before the group is turned off and IsHiding is cleared.
             cb?.Invoke();
             host.SetGroupActive(false);
