@@ -387,6 +387,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AFilterPickedWhileAPageLoadsReloadsAndDropsTheOldPage()
+        {
+            var data = new PresetsData();
+            var presets = new PresetsPresenter(data, new PresetsNav());
+            presets.Reload();
+            var stale = data.Pending;
+            presets.PickFormat(3);
+            Assert.Equal(3, data.Queries.Last().Format);
+            stale(new List<Preset> { P(1, "old") }, true, null);
+            data.Pending(new List<Preset> { P(2, "new") }, false, null);
+            Assert.Equal(new[] { 2 }, presets.Rows.Select(p => p.ID));
+            Assert.Equal(1, presets.Page);
+        }
+
+        [Fact]
         public void PresetSortsOnServerColumnsReloadWhileLocalColumnsSortTheLoadedRows()
         {
             var data = new PresetsData();

@@ -37,6 +37,7 @@ namespace UR.Game.Screens.Presets
 		private readonly IPresetsData data;
 		private readonly IPresetsNav nav;
 		private Preset copyTarget;
+		private int generation;
 
 		public int Page { get; private set; }
 
@@ -205,6 +206,8 @@ namespace UR.Game.Screens.Presets
 			Rows.Clear();
 			Page = 0;
 			HasMore = false;
+			generation++;
+			Loading = false;
 			Raise(PresetsChange.Filters | PresetsChange.Loading);
 			LoadNext();
 		}
@@ -218,6 +221,7 @@ namespace UR.Game.Screens.Presets
 			// queued.
 			if (Loading) return;
 			Loading = true;
+			int gen = generation;
 
 			var query = new PresetsQuery
 			{
@@ -228,6 +232,7 @@ namespace UR.Game.Screens.Presets
 			};
 			data.List(query, (list, hasNext, error) =>
 			{
+				if (gen != generation) return; // a newer reload has replaced this request
 				// Loading is cleared before the alive check so a later screen can load again.
 				Loading = false;
 				if (!nav.TableAlive) return; // l'ecran est parti pendant l'aller-retour
