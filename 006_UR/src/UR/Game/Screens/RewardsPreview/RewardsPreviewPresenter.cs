@@ -435,8 +435,9 @@ namespace UR.Game.Screens.RewardsPreview
         {
             // Read before hiding, so the action captured at Open runs after the window is gone.
             var action = pendingAction;
+            pendingAction = null;
             host.Hide();
-            action();
+            action?.Invoke();
         }
 
         /// <summary>« Voir la carte »: the preview hides, the card shows.</summary>
