@@ -147,6 +147,9 @@ namespace Game.Tests
             Assert.Equal((PackInfoMode.Promo, 1, 6), (sheet.Mode, sheet.Qty, sheet.PromoMissing));
             sheet.OpenPromo();
             Assert.Empty(data.Calls);                        // not full yet
+
+            sheet.ShowSkin(new SkinGauge(new Data(O(("nbCredits", 2), ("maxCredits", 5)))));
+            Assert.Equal((PackInfoMode.Skin, 3), (sheet.Mode, sheet.SkinMissing));
         }
 
         [Fact]

@@ -79,9 +79,8 @@ namespace UR.Game.Screens.ShopPackInfo
 
 		public void ShowSkin( SkinGauge g )
 		{
-			// Unlike the other Show methods, this skips Reset, so Pack, Promo, quantity and clans
-			// carry over. Mode still reads Promo first.
-			Skin = g;
+			// Like the other Show methods, this resets Pack, Promo, quantity and clans first.
+			Reset( null, null, g );
 			Raise( ShopPackInfoChange.SkinSite );
 			host.ScreenView( "chromaflux" );
 		}
