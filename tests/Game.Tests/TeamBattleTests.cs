@@ -111,17 +111,18 @@ namespace Game.Tests
         [Fact]
         public void BansAreCappedCheckedAndSentAsACopyOnlyOnMyTurn()
         {
-            var data = new BattleData { IsBansStep = true, Banned = { 4 }, MyPicks = { 3 } };
+            var data = new BattleData { IsBansStep = true, Banned = { 4 }, MyPicks = { 3 }, AvailableClans = new List<int> { 1, 2, 3, 4, 5 } };
             var actions = new Actions();
             var p = new TeamBattlePresenter(data, actions);
             p.BeginPicksAndBans();
             p.Ban();
             p.ClickClan(4);
             p.ClickClan(3);
-            p.ClickClan(1); p.ClickClan(2); p.ClickClan(1);   // the third is refused: deselecting at the cap too
+            p.ClickClan(1); p.ClickClan(2); p.ClickClan(5);   // the third is refused
+            p.ClickClan(2); p.ClickClan(2);                   // deselecting at the cap is not
             Assert.Equal(new[] { "alert:Select at least one clan to ban, or skip the selection", "alert:This clan is banned",
                 "alert:You already picked this clan", "alert:You can't ban more than 2 clans" }, actions.Calls);
-            Assert.Equal(new[] { (1, true, false), (2, true, false), (3, false, false), (4, false, true) },
+            Assert.Equal(new[] { (1, true, false), (2, true, false), (3, false, false), (4, false, true), (5, false, false) },
                 p.PbClanTiles().Select(t => (t.ClanId, t.Selected, t.Banned)));
 
             actions.Calls.Clear();
@@ -131,7 +132,7 @@ namespace Game.Tests
             Assert.Empty(p.PbSelected);
 
             data.IsBansStep = false;
-            Assert.Equal(new[] { 1, 2, 3 }, p.PbClanTiles().Select(t => t.ClanId));
+            Assert.Equal(new[] { 1, 2, 3, 5 }, p.PbClanTiles().Select(t => t.ClanId));
             p.RandomOrFinish();
             Assert.Equal("pick:40:0", actions.Calls.Last());
             Assert.True(TeamBattlePresenter.IsDonePicking(new List<int> { 5, 0 }));

@@ -414,10 +414,11 @@ namespace UR.Game.Screens.TeamBattleScreen
             if (data.BannedClans().Contains(clanId)) { actions.Alert(T._TAG("Wait!"), T._TAG("This clan is banned"), Array.Empty<object>()); return; }
             if (data.MyPicks.Contains(clanId)) { actions.Alert(T._TAG("Wait!"), T._TAG("You already picked this clan"), Array.Empty<object>()); return; }
             bool bans = data.IsBansStep;
-            // The cap is checked before the toggle, so a full selection also blocks deselecting
+            // The cap applies only when adding, so a full selection can still deselect
             // one of its own clans.
-            if (bans && PbSelected.Count >= MaxBans) { actions.Alert(T._TAG("Wait!"), T._TAG("You can't ban more than {0} clans"), new object[] { MaxBans }); return; }
-            if (!bans && PbSelected.Count >= MaxPicks) { actions.Alert(T._TAG("Wait!"), T._TAG("You can't pick more than {0} clans"), new object[] { MaxPicks }); return; }
+            bool adding = !PbSelected.Contains(clanId);
+            if (adding && bans && PbSelected.Count >= MaxBans) { actions.Alert(T._TAG("Wait!"), T._TAG("You can't ban more than {0} clans"), new object[] { MaxBans }); return; }
+            if (adding && !bans && PbSelected.Count >= MaxPicks) { actions.Alert(T._TAG("Wait!"), T._TAG("You can't pick more than {0} clans"), new object[] { MaxPicks }); return; }
             if (PbSelected.Contains(clanId)) PbSelected.Remove(clanId);
             else PbSelected.Add(clanId);
             Raise(TeamBattleChange.PbClans);
