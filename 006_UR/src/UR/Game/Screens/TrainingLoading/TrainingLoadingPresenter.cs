@@ -44,7 +44,7 @@ namespace UR.Game.Screens.TrainingLoading
             Changed?.Invoke(TrainingLoadingChange.Hidden);
             // Deactivation waits HideDelay so the hide is not abrupt. Visible turns false right
             // away.
-            host.After(HideDelay, () => host.SetActive(false));
+            host.After(HideDelay, () => { if (!Visible) host.SetActive(false); });
         }
 
         /// <summary>
