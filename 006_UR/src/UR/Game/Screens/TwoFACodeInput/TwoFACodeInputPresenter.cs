@@ -37,8 +37,8 @@ namespace UR.Game.Screens.TwoFACodeInput
         {
             if (!host.PlayerHas2FA && !force) { onSkip?.Invoke(); return false; }
             onValidate = validate; onCancel = cancel; this.phone = phone;
-            // The cooldown is cleared on every Show, so sending starts enabled for a new session.
-            Input = ""; CooldownUntil = 0;
+            // The cooldown is kept across Shows, so sending stays blocked until it ends.
+            Input = "";
             SendEnabled = !SendWaiting;
             Ticking = true;
             Visible = true;
