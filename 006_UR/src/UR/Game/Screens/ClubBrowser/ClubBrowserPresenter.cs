@@ -361,9 +361,10 @@ namespace UR.Game.Screens.ClubBrowser
 				return;
 			}
 			Loading = true;
+			int generation = fetchGeneration;
 			data.GetRanking(rankingPage, delegate(ClubRankingPage page)
 			{
-				if (Tab != ClubTab.Ranking)
+				if (Tab != ClubTab.Ranking || generation != fetchGeneration)
 				{
 					return;
 				}
