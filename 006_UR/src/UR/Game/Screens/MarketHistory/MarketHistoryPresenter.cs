@@ -16,6 +16,7 @@ namespace UR.Game.Screens.MarketHistory {
         private readonly List<MarketHistoryRow> rows = new List<MarketHistoryRow>();
         private int buyPage, sellPage;
         private bool buyMore, sellMore;
+        private int listGen;
 
         public MarketHistoryPresenter(IMarketHistoryData data) {
             this.data = data ?? throw new ArgumentNullException("data");
@@ -32,6 +33,7 @@ namespace UR.Game.Screens.MarketHistory {
             // A reload starts both sides at page 0 with no rows; Raise(Tabs) goes out before the
             // first page request so the view repaints the tab strip first.
             rows.Clear(); buyPage = sellPage = 0;
+            listGen++;
             // Outside the Sales and Purchases tabs both sides are flagged as having more, so the
             // first LoadNext asks each side for page 0.
             buyMore = sellMore = Kind != MarketHistoryKind.Sales && Kind != MarketHistoryKind.Purchases;
@@ -50,6 +52,7 @@ namespace UR.Game.Screens.MarketHistory {
         public void LoadNext() {
             Raise(MarketHistoryChange.Loading);
             int pending = 0;
+            int gen = listGen;
             // Table is raised once per LoadNext, after the last pending callback. If the source
             // answers synchronously, the first callback can bring pending to 0 before the second
             // request is counted, and Table is then raised more than once.
@@ -60,6 +63,8 @@ namespace UR.Game.Screens.MarketHistory {
                 // before the reply asks for the next page, not the same one.
                 int p = buyPage++;
                 data.GetPurchases(p, (list, hasMore) => {
+                    // A reply for a kind or reload the user has since left is dropped.
+                    if (gen != listGen) return;
                     // A null list adds no rows, but hasMore is still taken from the reply.
                     if (list != null) rows.AddRange(list.Select(o => new MarketHistoryRow { O = o, Sale = false }));
                     buyMore = hasMore; finish();
@@ -69,6 +74,7 @@ namespace UR.Game.Screens.MarketHistory {
                 pending++;
                 int p = sellPage++;
                 data.GetSales(p, (list, hasMore) => {
+                    if (gen != listGen) return;
                     if (list != null) rows.AddRange(list.Select(o => new MarketHistoryRow { O = o, Sale = true }));
                     sellMore = hasMore; finish();
                 });
