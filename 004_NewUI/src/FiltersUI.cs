@@ -418,16 +418,17 @@ public class FiltersUI : MonoBehaviour
     public void OnEdition()
     {
         Dictionary<string, Sprite> d = new Dictionary<string, Sprite>();
-        // Entry 0 is "all editions", so the popup index matches EditionIndex only while
-        // SelectorEditionIndexes lists editions in index order. Two editions with the same label
-        // would make Add throw.
+        // Entry 0 is "all editions"; the popup position is mapped to its edition index through
+        // the listed indexes. Two editions with the same label would make Add throw.
         d.Add(T._(CollectionCardFiltersPresenter.AllEditionsKey), StateIcon(CollectionCardFiltersPresenter.Edition(0)));
+        List<int> listed = new List<int> { 0 };
         foreach (int i in P.SelectorEditionIndexes())
         {
             EditionSpec e = CollectionCardFiltersPresenter.Edition(i);
             d.Add(EditionLabel(e), StateIcon(e));
+            listed.Add(i);
         }
-        GenericSelectorPopup.Instance.ShowOptions(d, P.EditionIndex, new Action<int>(P.SelectEdition));
+        GenericSelectorPopup.Instance.ShowOptions(d, listed.IndexOf(P.EditionIndex), pos => P.SelectEdition(listed[pos]));
     }
     public void OnPreviousEdition() { P.StepEdition(-1); }
     public void OnNextEdition() { P.StepEdition(1); }
