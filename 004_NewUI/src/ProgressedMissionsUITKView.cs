@@ -21,6 +21,7 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 	private ScrollView scroll;
 	private bool built;
 	private IVisualElementScheduledItem autoHide;
+	private IVisualElementScheduledItem pendingHide;
 	private DragHandleManipulator drag;
 	private Label grip;
 
@@ -240,9 +241,10 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 
 	private void RenderToast(PlayerMission m)
 	{
-		// A pending auto-hide from an earlier toast is paused so it cannot dismiss this new one
-		// early.
+		// A pending auto-hide or fade-out hide from an earlier toast is paused so it cannot dismiss
+		// or hide this new one early.
 		autoHide?.Pause();
+		pendingHide?.Pause();
 		PlaceToast();                                              // reposition for visible panels
 		toast.Clear();
 		// toast.Clear() detached the grip too, so it is re-added; the drag manipulator stays
@@ -311,7 +313,7 @@ public class ProgressedMissionsUITKView : MonoBehaviour, IProgressedMissionsUITK
 		SetAnimY(-12f);
 		// display None is set only after the 240ms fade, then the presenter is told so it can show
 		// the next queued mission.
-		UITK.Once(toast, () =>
+		pendingHide = UITK.Once(toast, () =>
 		{
 			toast.style.display = DisplayStyle.None;
 			presenter.Faded();
