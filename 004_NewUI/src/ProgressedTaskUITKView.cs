@@ -19,6 +19,7 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 	private VisualElement root, toast;
 	private bool built;
 	private IVisualElementScheduledItem autoHide;
+	private IVisualElementScheduledItem pendingHide;
 	private DragHandleManipulator drag;
 	private Label grip;
 
@@ -110,8 +111,10 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 			return;
 		}
 
-		// Stops the previous task's 5s timer so it cannot dismiss the task being shown now.
+		// Stops the previous task's 5s timer and its pending fade-out hide so neither can dismiss or
+		// hide the task being shown now.
 		autoHide?.Pause();
+		pendingHide?.Pause();
 
 		// Orientation is read on each render; this toast has no per-frame re-placement.
 		toast.EnableInClassList("land", Screen.width > Screen.height);
@@ -161,7 +164,7 @@ public class ProgressedTaskUITKView : MonoBehaviour, IProgressedTaskUITKViewComp
 		SetAnimY(-12f);
 		// Display None waits for the 240ms fade; Dismissed then lets the presenter move to the
 		// next task.
-		UITK.Once(toast, () =>
+		pendingHide = UITK.Once(toast, () =>
 		{
 			toast.style.display = DisplayStyle.None;
 			presenter.Dismissed();
