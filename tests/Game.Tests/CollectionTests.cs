@@ -1,3 +1,4 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -7,6 +8,7 @@ using UR.Game.Screens.CollectionScreen;
 using UR.Game.Screens.IleCertificate;
 using UR.Game.Screens.InfoCardScreen;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -119,6 +121,25 @@ namespace Game.Tests
             Assert.Equal(new[] { 7, 3, 0 }, rows.Where(r => r.State == "i").Select(r => r.Serial));
             data.Clock = 300;
             Assert.Equal(2 * 4, new CollectionPresenter(data, new ColNav(), null).GenerateEvos(new[] { card }).Count);
+        }
+
+        // The pro table's NAME header (column 4) sorts the rows by name, not by the owned total.
+        [Fact]
+        public void TheProTableSortsByTheClickedHeadersOwnColumn()
+        {
+            var go = new UnityEngine.GameObject("Collection");
+            go.SetActive(false);
+            try
+            {
+                var view = go.AddComponent<CollectionView>();
+                var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+                var cards = new[] { MakeCard(1, "Cy", 1, owned: ":1:1"), MakeCard(2, "Ada", 1, owned: ":1:2"), MakeCard(3, "Bo", 1, owned: ":1:3") };
+                typeof(CollectionView).GetField("uitkCards", flags).SetValue(view, cards.Select(c => new CardInCollection(c, 1, "")).ToList());
+                typeof(CollectionView).GetField("proSortCol", flags).SetValue(view, 4);
+                var groups = (System.Collections.IEnumerable)typeof(CollectionView).GetMethod("ProGroups", flags).Invoke(view, null);
+                Assert.Equal("Ada,Bo,Cy", string.Join(",", groups.Cast<object>().Select(g => ((Card)g.GetType().GetField("Card").GetValue(g)).Name)));
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
         }
 
         // ---- Filter sheet ----
@@ -348,6 +369,22 @@ namespace Game.Tests
             Assert.Equal(InfoCardPresenter.TabInfos, info.Tab);
         }
 
+        [Fact]
+        public void TheCardSheetDropsTheLoadOfACardShownBefore()
+        {
+            var data = new InfoData();
+            var info = new InfoCardPresenter(data, new InfoHost());
+            var first = MakeCard(9, "A", 3);
+            info.Show(first, "", 0, null, false);
+            var firstLoaded = data.Loaded;
+            var second = MakeCard(10, "B", 2);
+            info.Show(second, "", 0, null, false);
+            firstLoaded();
+            Assert.Null(info.Card);
+            data.Loaded();
+            Assert.Same(second, info.Card);
+        }
+
         [Theory]
         [InlineData(250, 100, 40, 100, 60)]
         [InlineData(250, 400, 40, 250, 0)]
@@ -394,6 +431,54 @@ namespace Game.Tests
             cert.Hide();
             host.Loads[1]();
             Assert.Equal("showing=False;card=-;level=2;serial=22;queued=0", cert.Snapshot());
+        }
+
+        [Fact]
+        public void ALoadForACertificateClosedBeforeTheNextOneShowsIsDropped()
+        {
+            var host = new CertHost();
+            var cert = new IleCertificatePresenter(host);
+            cert.Enqueue(new[] { new IleCertificateEntry(MakeCard(1, "A", 3), 0, 11), new IleCertificateEntry(MakeCard(2, "B", 2), 2, 22) });
+            cert.Hide();
+            cert.Closed();
+            host.Loads[0]();
+            Assert.Equal("showing=True;card=-;level=2;serial=22;queued=0", cert.Snapshot());
+            host.Loads[1]();
+            Assert.Equal("showing=True;card=2;level=2;serial=22;queued=0", cert.Snapshot());
+        }
+    }
+
+    /// <summary>Job 4 from the program's start (signed in as the start tests are, from Home and back).</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
+    public class CollectionProgramTests
+    {
+        // The sticker popup of an unlocked sticker: a press on its sheet (the description) leaves it open; only the
+        // scrim around closes it.
+        [Fact]
+        public void APressOnTheStickerSheetKeepsThePopupOpen()
+        {
+            StartTests.SignIn();
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            try
+            {
+                Driver.Run("click Collection");
+                Driver.Run("waitfor @Group-View-Collection Stickerz 20");
+                Driver.Run("click @Group-View-Collection Stickerz");
+                Driver.Run("waitfor @Group-View-Collection Anchor 20");
+                Driver.Run("click @Group-View-Collection Anchor");
+                StartTests.Await(() => Driver.Find("@Group-View-Collection Stick it!"), limit, "the sticker popup");
+                Driver.Run("click @Group-View-Collection A steady hand.");
+                Driver.Run("wait 10");
+                Assert.NotNull(Driver.Find("@Group-View-Collection Stick it!"));
+            }
+            finally
+            {
+                if (Driver.Find("stk-pop-scrim") != null) Driver.Run("click stk-pop-scrim");
+                if (Driver.Find("@SiteModal sh-close") != null) Driver.Run("click @SiteModal sh-close");
+                Driver.Run("click @Group-View-Collection Album");
+                Driver.Run("click Home");
+                Driver.Run("wait 2s");
+            }
         }
     }
 }

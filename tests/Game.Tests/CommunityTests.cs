@@ -1,3 +1,4 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,6 +10,7 @@ using UR.Game.Screens.NewBloods;
 using UR.Game.Screens.SpotPromotion;
 using UR.Game.Screens.SpotWall;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -89,7 +91,9 @@ namespace Game.Tests
             h.SelectTab(CommunityHubPresenter.Following);
             data.Complete("LoadFollowers", Players(1, 2), true);
             Assert.Empty(h.People);
-            Assert.False(h.Loading);
+            Assert.True(h.Loading);   // the new tab's first page was asked for
+            data.Complete("LoadFollowed", Players(3), false);
+            Assert.Equal(new[] { 3 }, h.People.Select(p => p.ID));
         }
 
         [Fact]
@@ -219,6 +223,25 @@ namespace Game.Tests
             data.Complete("SetNotificationsRead");
             Assert.True(m.Notifs[1].IsRead);
             Assert.Equal(1, data.Count("DecrementUnreadNotifications"));
+        }
+
+        static Conversation Conv(int id) => new Conversation(new Data(Given.D("conversationID", (long)id)));
+
+        [Fact]
+        public void AConversationPageFromARestartedRunIsDroppedSoNoRowRepeats()
+        {
+            var (m, data, _) = Messaging();
+            m.SelectTab("dm");
+            m.RestartConvs();
+            m.LoadMoreConvs();
+            var stale = (Action<List<Conversation>, bool>)data.Last("LoadConversations")[1];
+            m.RestartConvs();                               // a push while the page loads
+            m.LoadMoreConvs();
+            stale(new List<Conversation> { Conv(1) }, true);
+            data.Complete("LoadConversations", new List<Conversation> { Conv(1) }, true);
+            Assert.Single(m.Convs);
+            m.LoadMoreConvs();
+            Assert.Equal(1, (int)data.Last("LoadConversations")[0]);
         }
 
         [Fact]
@@ -376,6 +399,57 @@ namespace Game.Tests
             host.Complete("LoadMarket", new List<KeyValuePair<int, long>> { new(4, 500), new(7, 0), new(8, 9) });
             Assert.Equal("season=1,2;previous=4:500,7:70,3:30", nb.Snapshot());
             Assert.Equal(new[] { NewBloodsChange.Content, NewBloodsChange.Prices }, changes);
+        }
+    }
+
+    /// <summary>Job 20 from the program's start (signed in as the start tests are, at Home).</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
+    public class CommunityProgramTests
+    {
+        // A toast dismissed with Ok, and the next one added during its slide-out: the next one stays shown.
+        [Fact]
+        public void AToastAddedWhileThePreviousSlidesOutStaysShown()
+        {
+            StartTests.SignIn();
+            var toasts = AdvancedNotificationsUITKView.Instance;
+            var limit = DateTime.UtcNow.AddSeconds(30);
+            try
+            {
+                toasts.AddNewAdvancedNotification(new AdvancedNotification(4, ""));
+                UnityEngine.StandIn.UIInput.Click(StartTests.Await(() => Driver.Find("@AdvancedNotificationsUITKView Ok"), limit, "the first toast"));
+                toasts.AddNewAdvancedNotification(new AdvancedNotification(5, "Kim"));
+                Driver.Run("wait 1s");
+                Assert.NotNull(Driver.Find("@AdvancedNotificationsUITKView A live video by Kim"));
+            }
+            finally
+            {
+                toasts.Presenter.Dismiss();
+                Driver.Run("wait 1s");
+            }
+        }
+
+        // The Contacts' Suggestions tab: the same players in its grid and in the side column's Suggestions box, each
+        // row with its avatar.
+        [Fact]
+        public void SuggestedPlayersKeepTheirAvatarsInTheGridAndTheSideColumn()
+        {
+            StartTests.SignIn();
+            try
+            {
+                Driver.Run("click @CommunityUITKView Contacts");
+                Driver.Run("wait 1s");
+                Driver.Run("click @CommunityUITKView Suggestions");
+                Driver.Run("wait 2s");
+                var side = Driver.Find("@CommunityUITKView #4 cms-box-t");
+                Assert.Equal("Suggestions", ((UnityEngine.UIElements.Label)side).text);
+                Assert.Equal(2, UnityEngine.UIElements.UQueryExtensions.Query(side.parent, className: "av").ToList().Count);
+                Assert.Equal(2, UnityEngine.UIElements.UQueryExtensions.Query(Driver.Find("@CommunityUITKView cms-grid"), className: "av").ToList().Count);
+            }
+            finally
+            {
+                Driver.Run("click @CommunityUITKView The Spot");
+                Driver.Run("wait 1s");
+            }
         }
     }
 }
