@@ -6,8 +6,8 @@ using UnityEngine.UIElements;
 
 namespace NewUI
 {
-    // The method halves of UITK.2's state classes, the field half of UITK.7's MarqueeHost, and the
-    // drag, wheel and keyboard-inset helpers of UITK.5.
+    // The method halves of UITK.Builders' state classes, the field half of UITK.EnumsAndMarquee's
+    // MarqueeHost, and the drag, wheel and keyboard-inset helpers of UITK.SheetsAndCardArt.
     public static partial class UITK
     {
         #region One-line labels
