@@ -279,7 +279,7 @@ namespace NewUI
             }
             var s = KoSettings;
             koBoomerang ??= new KOBoomerang();
-            // A rejected Play returns 0 without calling onHit.
+            // A rejected Play has already called onHit itself; 0 is returned.
             if (!koBoomerang.Play(BoomerangRequest(layer, logo, art, size, loser.avatar, tint, onHit), s))
                 return 0f;
             LastFxRealtime = Time.realtimeSinceStartup;
