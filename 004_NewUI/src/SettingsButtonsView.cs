@@ -11,10 +11,6 @@ public class SettingsButtonsView : MonoBehaviour
     /// The static instance is set in Awake, so it points at whichever instance was
     /// awakened most recently.
     /// </summary>
-    public SettingsButtonsView()
-    {
-    }
-
     void Awake()
     {
         Instance = this;
