@@ -39,8 +39,8 @@ public class CollectionFiltersSheetView : MonoBehaviour, ICollectionFiltersSheet
         presenter = new CollectionFiltersPresenter(
             new CollectionFiltersSource(), new CollectionFiltersHost(this));
         // Every presenter change rebuilds the whole body, so the rows hold no state of their own
-        // across edits. A slider drag restages on every integer step, and each step rebuilds this
-        // row.
+        // across edits. A slider drag restages on every integer step (SetRange), which raises no
+        // change, so a drag does not rebuild its row.
         presenter.Changed += _ => RenderBody();
         composition = CreateComposition(UiPlatforms.Current());
     }
