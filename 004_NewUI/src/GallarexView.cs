@@ -47,8 +47,7 @@ public class GallarexView : MonoBehaviour, IGallarexViewCompositionHost {
     }
 
     IGallarexViewComposition CreateComposition(UiPlatform p) {
-        var composition = UiCompositions.Create<IGallarexViewCompositionHost, IGallarexViewComposition>(p, this);
-        return composition;
+        return UiCompositions.Create<IGallarexViewCompositionHost, IGallarexViewComposition>(p, this);
     }
 
     /// <summary>

@@ -48,8 +48,7 @@ public class RewardsCalendarUITKView : MonoBehaviour, IRewardsCalendarUITKViewCo
     }
 
     IRewardsCalendarUITKViewComposition CreateComposition(UiPlatform p) {
-        var composition = UR.Game.Screens.UiCompositions.Create<IRewardsCalendarUITKViewCompositionHost, IRewardsCalendarUITKViewComposition>(p, this);
-        return composition;
+        return UR.Game.Screens.UiCompositions.Create<IRewardsCalendarUITKViewCompositionHost, IRewardsCalendarUITKViewComposition>(p, this);
     }
 
     /// <summary>
