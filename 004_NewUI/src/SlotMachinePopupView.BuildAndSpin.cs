@@ -221,7 +221,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 		float scale = Mathf.Min(holeWidth / LAND_REELS_W, holeHeight / 220f);
 		uiMachine.style.scale = new Scale(new Vector2(scale, scale));
 		LayoutPlateBarUITK(width, height, stageWidth);
-		LayoutLandBalance(height, stageHeight, machineTop, scale);
+		LayoutLandBalance(height, y, machineTop, scale);
 		if (uiInfoBtn != null)
 		{
 			// Falls back to 36 until the button's own width has resolved.
@@ -234,7 +234,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 	/// Centres the balance box in the gap between the machine's scaled bottom and the bottom bar,
 	/// shrinking it if the gap is too small.
 	/// </summary>
-	private void LayoutLandBalance(float h, float sh, float machineTop, float s)
+	private void LayoutLandBalance(float h, float stageTop, float machineTop, float s)
 	{
 		// When the balance lives inside the bottom bar, that layout owns it.
 		if (uiBal == null || uiBal.parent == uiLandBar)
@@ -251,7 +251,7 @@ public partial class SlotMachinePopupView : MonoBehaviour, ISlotMachinePopupView
 		// Scaling happens around the 220-pixel machine's centre, so the scaled bottom is top + 110
 		// + 110 * s. For s = 0.5 that is top + 165.
 		float machineBottom = machineTop + 110f * (1f + s);
-		float y = h - ((sh > h + 0.5f) ? 0f : ((h - sh) * 0.5f)) - barHeight;
+		float y = h - stageTop - barHeight;
 		float spaceTop = machineBottom + 10f;
 		float spaceBottom = y - 10f;
 		// The scale never exceeds 1 and never drops below STOP_ZETA, even when the gap is
