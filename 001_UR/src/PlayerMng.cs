@@ -378,8 +378,7 @@ public class PlayerMng : MonoBehaviour {
 				// Without the server's settings the local-only ones still get their saved or default value.
 				if(profileParameters == null) {
 					profileParameters = new Dictionary<string, bool>();
-					foreach(string localOnlyParam in new string[] { "market_purchaseconfirm", "clintz_card" })
-						profileParameters[localOnlyParam] = SaveHandler.HasValue("ACCOUNT_PARAMETER_" + localOnlyParam) ? SaveHandler.GetValue<bool>("ACCOUNT_PARAMETER_" + localOnlyParam) : true;
+					ApplyLocalOnlyParameters();
 				}
 				if(onParametersLoaded != null) onParametersLoaded();
 				return;
@@ -396,13 +395,18 @@ public class PlayerMng : MonoBehaviour {
 			PlayersHandler.LoadEmoteMutes(null);
 			PlayersHandler.LoadBlacklist(null);
 			messagingScope = data.Exist("messagingScope") ? data.Get<string>("messagingScope") : ScopeFromFlags();
-			foreach(string localOnlyParam in new string[] { "market_purchaseconfirm", "clintz_card" }) {
-				if(profileParameters.ContainsKey(localOnlyParam))
-					SaveHandler.SetValue("ACCOUNT_PARAMETER_" + localOnlyParam, profileParameters[localOnlyParam]);
-				else
-					profileParameters[localOnlyParam] = SaveHandler.HasValue("ACCOUNT_PARAMETER_" + localOnlyParam) ? SaveHandler.GetValue<bool>("ACCOUNT_PARAMETER_" + localOnlyParam) : true;
-			}
+			ApplyLocalOnlyParameters();
 			if(onParametersLoaded != null) onParametersLoaded();
 		}));
+	}
+
+	// The local-only settings: a value the server sent is saved, else the saved value (or true) is taken.
+	void ApplyLocalOnlyParameters() {
+		foreach(string localOnlyParam in new string[] { "market_purchaseconfirm", "clintz_card" }) {
+			if(profileParameters.ContainsKey(localOnlyParam))
+				SaveHandler.SetValue("ACCOUNT_PARAMETER_" + localOnlyParam, profileParameters[localOnlyParam]);
+			else
+				profileParameters[localOnlyParam] = SaveHandler.HasValue("ACCOUNT_PARAMETER_" + localOnlyParam) ? SaveHandler.GetValue<bool>("ACCOUNT_PARAMETER_" + localOnlyParam) : true;
+		}
 	}
 }
