@@ -102,7 +102,7 @@ namespace UR.Game.Screens.CurrencyTooltip {
             this.Changed?.Invoke(TooltipChange.Opened);
         }
 
-        /// <summary>Hides the modal, then runs the action unless it is None.</summary>
+        /// <summary>Hides the modal, then runs the action unless it is Ok.</summary>
         public void Press(TooltipAction action) {
             // The modal is hidden before the action runs, so an action that opens another screen
             // or modal is not covered by this one.

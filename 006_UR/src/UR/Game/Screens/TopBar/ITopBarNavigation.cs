@@ -9,9 +9,10 @@ namespace UR.Game.Screens.TopBar {
         void OpenPlay();
         void OpenProfile(Player p);
         /// <summary>
-        /// Only the three listed tab names are meant to be passed.
+        /// Null opens the messaging sheet on its default tab; otherwise one of the sheet's tab
+        /// keys (MessagingSheetPresenter.IsTabKey).
         /// </summary>
-        void OpenMessaging(string tab); // "messages" | "archives" | "notifications"
+        void OpenMessaging(string tab); // null | "notifs" | "dm" | "club" | "nego"
         void OpenSettings();
         void OpenShortcutsMenu();
     }
