@@ -100,7 +100,6 @@ public class ClassicOAuth
         // which the signature base and the header follow.
         urlParamsDictionary.Remove("oauth_version");
         urlParamsDictionary["oauth_token"] = t;
-        urlParamsDictionary["oauth_token_secret"] = ts;
         urlParamsDictionary["oauth_version"] = oauthVersion;
     }
 
@@ -114,7 +113,6 @@ public class ClassicOAuth
 
         urlParamsDictionary.Remove("oauth_version");
         urlParamsDictionary["oauth_token"] = t;
-        urlParamsDictionary["oauth_token_secret"] = ts;
         urlParamsDictionary["oauth_version"] = oauthVersion;
     }
 

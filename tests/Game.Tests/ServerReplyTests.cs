@@ -52,5 +52,15 @@ namespace Game.Tests
             Assert.Equal(43, verifier.Length);
             Assert.DoesNotContain('=', verifier + PKCE.GenerateState());
         }
+
+        [Fact]
+        public void AnOAuthTokensSecretOnlyKeysTheSignatureAndIsNotSent()
+        {
+            var oauth = new ClassicOAuth("consumer", "consumer-secret");
+            oauth.AddRequestToken("token", "token-secret");
+            var header = oauth.BuildOAuthParams();
+            Assert.Contains("oauth_token=\"token\",", header);
+            Assert.DoesNotContain("token-secret", header);
+        }
     }
 }
