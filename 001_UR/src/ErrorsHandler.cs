@@ -18,9 +18,9 @@ public class ErrorsHandler
 
     public static void HandleAPIErrors(Error error)
     {
-        // Error IDs 1 and 4 end the session; 5 goes to the blocked-session flow; all others are
+        // Error codes 1 and 4 end the session; 5 goes to the blocked-session flow; all others are
         // left to the caller.
-        switch(error.ID)
+        switch(error.ErrorCode)
         {
             case 1:
             case 4:

@@ -38,6 +38,16 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AReplysClientErrorLeavesTheSessionWhateverItsId()
+        {
+            // ids 1, 4 and 5 with a client error's code: no logout (it renews the OAuth signer) and no blocked screen
+            var oauth = ServerMng.Instance.GetClassicOAuth();
+            foreach (var id in new[] { 1, 4, 5 })
+                ErrorsHandler.HandleAPIErrors(new Error(id, Error.ERROR_CLIENT, "Not enough credits"));
+            Assert.Same(oauth, ServerMng.Instance.GetClassicOAuth());
+        }
+
+        [Fact]
         public void ARefusedOrUnreachableServerReachesTheFailureCallbacks()
         {
             TestServer.Start();
