@@ -368,7 +368,7 @@ public partial class CollectionView : View, ICollectionViewCompositionHost {
 	// .mks-sel: static text + chevron (the native-select disguise)
 	static VisualElement SiteSelect(string text, System.Action onOpen) {
 		var sel = UITK.E("mks-sel");
-		sel.Add(UITK.L("", text));
+		sel.Add(UITK.L("mks-sel-t", text));
 		sel.Add(UITK.L("fa mks-sel-chev", "\uf078"));
 		UITK.OnClick(sel, onOpen);
 		return sel;

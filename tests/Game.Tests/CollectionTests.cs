@@ -480,5 +480,36 @@ namespace Game.Tests
                 Driver.Run("wait 2s");
             }
         }
+
+        // A clan picked in the site toolbar's More filters: the toolbar's clan select (the one holding the clan's icon,
+        // handed to the composition) shows that clan's name.
+        [Fact]
+        public void AClanPickedInTheSiteToolbarShowsInItsClanSelect()
+        {
+            StartTests.SignIn();
+            try
+            {
+                Driver.Run("click Collection");
+                Driver.Run("waitfor @Group-View-Collection cc-3d 20");   // the cards are in
+                Driver.Run("click @Group-View-Collection More filters");
+                Driver.Run("click @Group-View-Collection #4 mks-sel");   // More filters' clan
+                Driver.Run("waitfor Harbor Crew 20");
+                Driver.Run("click Harbor Crew");
+                Driver.Run("wait 10");
+                var view = UnityEngine.Object.FindObjectOfType<CollectionView>();
+                var icon = (UnityEngine.UIElements.VisualElement)typeof(CollectionView)
+                    .GetField("siteClanIcon", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(view);
+                Assert.Contains("Harbor Crew", icon.parent.Children().OfType<UnityEngine.UIElements.Label>().Select(l => l.text));
+            }
+            finally
+            {
+                Driver.Run("click @Group-View-Collection #4 mks-sel");
+                Driver.Run("waitfor All clans 20");
+                Driver.Run("click All clans");
+                Driver.Run("click @Group-View-Collection More filters");
+                Driver.Run("click Home");
+                Driver.Run("wait 2s");
+            }
+        }
     }
 }
