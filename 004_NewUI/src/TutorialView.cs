@@ -170,7 +170,7 @@ public class TutorialView : ITutorialViewCompositionHost
     void OnPresenterChanged(TutorialChange c)
     {
         if ((c & TutorialChange.Ended) != 0)
-            root.style.display = DisplayStyle.Flex;
+            if (root != null) root.style.display = DisplayStyle.None;
         // Clear runs before Show within the same change, so the previous line's bubbles, cursors
         // and button are gone before the new ones appear.
         if ((c & TutorialChange.Cleared) != 0)

@@ -116,6 +116,25 @@ namespace Game.Tests
             }
         }
 
+        [Fact]
+        public void TheOverlayHidesWhenItsLastLineIsDone()
+        {
+            TestServer.RunHooksBeforeScene();
+            var host = new GameObject("ScreenHost").AddComponent<UnityEngine.UIElements.UIDocument>();
+            host.panelSettings = ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
+            host.rootVisualElement.styleSheets.Add(ScriptableObject.CreateInstance<UnityEngine.UIElements.StyleSheet>());
+            try
+            {
+                TutorialView.Instance.StartTutorial(new List<TutorialLine> { Line(0, W.NEXT) });
+                var root = ((ITutorialViewCompositionHost)TutorialView.Instance).root;
+                Assert.Equal(UnityEngine.UIElements.DisplayStyle.Flex, root.style.display.value);
+                TutorialView.Instance.OnTutorialLineAction();
+                Assert.Equal("visible=False;remaining=0;line=-;next=False", TutorialView.Instance.Presenter.Snapshot());
+                Assert.Equal(UnityEngine.UIElements.DisplayStyle.None, root.style.display.value);
+            }
+            finally { UnityEngine.Object.Destroy(host.gameObject); }
+        }
+
         // --- Intro
 
         [Fact]
