@@ -447,7 +447,7 @@ namespace NewUI
             { "cosmohnuts", Open(109,  175, 1338, 899, 1002) },
             { PbFrameFallback, Open(110,  177, 1341, 901, 1000) },
             { "fangpiclang",Open(112,  177, 1336, 899,  997) },
-            { "freaks",     Open(PbTypeBig,  177, 1338, 909, 1025) },
+            { "freaks",     Open(102,  177, 1338, 909, 1025) },
             { "frozn",      Open(112,  176, 1336, 898, 1025) },
             { "gheist",     Open(108,  177, 1340, 895, 1025) },
             { "ghostown",   Open(106,  173, 1342, 898, 1025) },
