@@ -84,8 +84,8 @@ public static class RiftSkillsModal
     public static void Show(RiftSkillTree skillTree, System.Action unlocked = null)
     {
         if (skillTree == null) return;
-        if (tree != skillTree) skContent = null; // new scene, new skillset. Rebuild instead of stale refs
         HideInline();
+        if (tree != skillTree) skContent = null; // new scene, new skillset. Rebuild instead of stale refs
 
         tree = skillTree;
         onUnlocked = unlocked;

@@ -206,6 +206,27 @@ namespace Game.Tests
             finally { RiftSkillsModal.HideInline(); host.RemoveFromHierarchy(); }
         }
 
+        // A skills tree shown inline, then another tree opened in the modal: the inline host no longer holds the first.
+        [Fact]
+        public void AnotherTreeOpenedInTheModalLeavesTheInlineHostEmpty()
+        {
+            StartTests.SignIn();
+            bool loaded = false;
+            RiftMng.Instance.GetRiftPlayer(() => loaded = true);
+            Assert.True(TestServer.Pump(() => loaded));
+            var first = RiftMng.Instance.FirstSkill;
+            var host = new VisualElement();
+            Driver.Find("LayerServiceHost-container").Add(host);
+            try
+            {
+                RiftSkillsModal.ShowInline(RiftSkillTree.Build(first), host);
+                Assert.Equal(1, host.childCount);
+                RiftSkillsModal.Show(RiftSkillTree.Build(first));
+                Assert.Equal(0, host.childCount);
+            }
+            finally { NewUI.SiteModal.Hide(); host.RemoveFromHierarchy(); }
+        }
+
         static void Set(object o, string field, object value) => o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(o, value);
         static object Get(object o, string field) => o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(o);
 
