@@ -33,8 +33,9 @@ public partial class CollectionView : View, ICollectionViewCompositionHost
 
     public void ApplyFiltersUITK()
     {
-        // Filtering needs a clan to filter by, so nothing happens until one is chosen.
-        if (currentClanUITK == null) return;
+        // Filtering needs a clan to filter by and the cards to filter, so nothing happens until
+        // both are there; the cards' load filters once they are in.
+        if (currentClanUITK == null || collectionCards == null) return;
         filtersUI.FilterCards(currentClanUITK, collectionCards, fC =>
         {
             Svc.FilterCardsByCriteria(fC);

@@ -500,6 +500,12 @@ namespace Game.Tests
                 var icon = (UnityEngine.UIElements.VisualElement)typeof(CollectionView)
                     .GetField("siteClanIcon", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(view);
                 Assert.Contains("Harbor Crew", icon.parent.Children().OfType<UnityEngine.UIElements.Label>().Select(l => l.text));
+                // The same pick before the cards are in (no card list yet) filters nothing and throws nothing.
+                var cards = typeof(CollectionView).GetField("collectionCards", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                var held = cards.GetValue(view);
+                cards.SetValue(view, null);
+                try { view.SetCurrentClan(ClansMng.Instance.Clans.First(c => c.Name == "Harbor Crew")); }
+                finally { cards.SetValue(view, held); }
             }
             finally
             {
