@@ -74,6 +74,17 @@ namespace Game.Tests
             Assert.Equal("active=-;locked=;dots=missions,shop,;chrome=True;hints=closed:Dock:keys;topbar=False", dock.Snapshot());
         }
 
+        [Fact]
+        public void ALateSeasonWithNothingUnclaimedKeepsTheMissionsDotTheDaresTurnedOn()
+        {
+            var data = new DockData { DaresEnabled = true };
+            var dock = new DockPresenter(data, new DockNav(), null);
+            dock.RefreshNotifications();
+            data.Dares();                                    // a pending dare found first
+            data.Season(false);
+            Assert.True(dock.Dot("missions"));
+        }
+
         [Theory]
         [InlineData("market", "", "", "tel:market,go:MarketView")]
         [InlineData("market", "MarketView", "", "tel:home,home")]

@@ -173,9 +173,9 @@ namespace UR.Game.Screens.Dock
             // can only switch the dot on and never off.
             if (data.DaresEnabled && !dared) data.RefreshDares(() => SetDot("missions", true));
             // This callback can finish before or after the dares callback. Because it ORs in the
-            // earlier state, a late "no unclaimed" result cannot clear a dot that bm or dared
-            // already set.
-            if (data.Unlocked(PassFeature.MISSIONS)) data.LoadSeason(unclaimed => SetDot("missions", bm || dared || unclaimed));
+            // dot's current state, a late "no unclaimed" result cannot clear a dot that bm, dared
+            // or the dares callback already set.
+            if (data.Unlocked(PassFeature.MISSIONS)) data.LoadSeason(unclaimed => SetDot("missions", Dot("missions") || unclaimed));
             // Starter-pack tasks show the shop dot even when NewBloods is locked.
             bool newBloods = data.CurrentTaskIsStarterPack
                 || (data.Unlocked(PassFeature.NOTIF_NEWBLOODS) && data.ShowNewBloods);
