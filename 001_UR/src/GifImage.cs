@@ -21,6 +21,8 @@ public class GifImage : MonoBehaviour
     Coroutine playGifCr;
 
     string sourceUrl;
+    // true while frames is this player's own decode that GifCache did not take
+    bool ownFrames;
 
     /// <summary>
     /// Fires as soon as the first frame is up.
@@ -81,6 +83,7 @@ public class GifImage : MonoBehaviour
         var decoded = new List<Sprite>();
         var delays = new List<float>();
         bool firstAnnounced = false;
+        ownFrames = true;
 
         GifStream gifStream;
         try
@@ -188,7 +191,8 @@ public class GifImage : MonoBehaviour
             Ready();
 
         // A GIF that yields no frames never reaches this call, so the cache only ever holds
-        // non-empty frame lists.
+        // non-empty frame lists. The cache takes them only under a URL it does not hold yet.
+        ownFrames = string.IsNullOrEmpty(sourceUrl) || GifCache.Owns(sourceUrl);
         GifCache.Store(sourceUrl, frames, frameDelays);
         // Restarting makes PlayGif run again if it stopped while only one frame had been decoded.
         RestartPlayback();
@@ -279,8 +283,12 @@ public class GifImage : MonoBehaviour
 
     void ReleaseFrames()
     {
+        // Frames this player decoded and the cache did not take are destroyed with their textures.
         // New lists are assigned rather than clearing the old ones, so the lists shared with other
         // players or with GifCache are never emptied.
+        if (ownFrames)
+            foreach (var sprite in frames) { Destroy(sprite.texture); Destroy(sprite); }
+        ownFrames = false;
         frames = new List<Sprite>();
         frameDelays = new List<float>();
         currentFrame = 0;

@@ -88,4 +88,30 @@ namespace Game.Tests
             Assert.NotNull(entry.Root.Q<Label>("rebuilt"));
         }
     }
+
+    /// <summary>The shared animated GIF player (001_UR GifImage) and its cache.</summary>
+    public class GifImageTests
+    {
+        [Fact]
+        public void AnOwnDecodeIsDestroyedWhenReleasedButACachedOneIsNot()
+        {
+            // a 1x1 GIF with two frames
+            byte[] bytes = { 0x47, 0x49, 0x46, 0x38, 0x39, 0x61, 1, 0, 1, 0, 0, 0, 0,
+                0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 0,
+                0x2C, 0, 0, 0, 0, 1, 0, 1, 0, 0, 2, 0, 0x3B };
+            var own = new UnityEngine.GameObject("gif").AddComponent<GifImage>();
+            own.DecodeGif(bytes);                        // no URL: the cache does not take it
+            var first = own.CurrentSprite; var firstTexture = first.texture;
+            own.DecodeGif(bytes);
+            Assert.True(first == null && firstTexture == null);
+
+            var cached = new UnityEngine.GameObject("gif").AddComponent<GifImage>();
+            cached.SetSourceUrl("https://example.test/own-or-cached.gif");
+            cached.DecodeGif(bytes);
+            var shared = cached.CurrentSprite;
+            UnityEngine.Object.Destroy(cached.gameObject);
+            UnityEngine.Object.Destroy(own.gameObject);
+            Assert.True(shared != null && shared.texture != null);
+        }
+    }
 }
