@@ -288,6 +288,13 @@ namespace Game.Tests
             Assert.Equal(expected, string.Join(",", p.GateDojoList(players).Select(x => x.Name)));
         }
 
+        [Fact]
+        public void WithNoRoomAnNpcCanBeChallenged()
+        {
+            var p = new RoomSheetPresenter(new SheetData(), new SheetHost());
+            Assert.True(p.CanChallenge(new Player(PlayTests.D(("id", 3L), ("isNPC", true)))));
+        }
+
         [Theory]
         [InlineData(-5, 0, "< 800")]
         [InlineData(1250, 3, "1200 – 1400")]
