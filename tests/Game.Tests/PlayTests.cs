@@ -237,6 +237,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void PickingADeckThatFailsTheFormatKeepsTheTutorialRoomOpenToFight()
+        {
+            var data = new SheetData(); var host = new SheetHost();
+            var p = new RoomSheetPresenter(data, host);
+            var format = new Dictionary<string, object> { { "criterias", new List<object> { new Dictionary<string, object> { { "name", "min_characters" }, { "value", 1L } } } } };
+            p.Open(new Room(PlayTests.D(("id", 5L), ("idBattleRule", (long)ModesConfig.TUTORIAL), ("deckFormat", format))), null, null);
+            p.ReloadDecks();
+            data.DeckAsks[-1].ok(new List<Deck> { Deck(1, true), Deck(2) });   // no cards: both fail the format
+            p.SelectDeck(p.Decks[1]);
+            Assert.True(p.IsDeckCompatible);
+        }
+
+        [Fact]
         public void AnUpcomingRoomAlertsBeforeTheDeckAndTheRiftNeedsNoJoinNorDeck()
         {
             var data = new SheetData(); var host = new SheetHost();

@@ -547,7 +547,7 @@ namespace UR.Game.Screens.RoomSheet
                 // The local flags change only after the host reports success, so a failed pick
                 // leaves the old current deck.
                 foreach (var c in Decks) c.IsCurrent = c.ID == d.ID;
-                IsDeckCompatible = DeckIsCompatible(d);
+                IsDeckCompatible = NoDeckNeeded || DeckIsCompatible(d);
                 Raise(RoomSheetChange.DeckPick | RoomSheetChange.DecksList);
             });
 
