@@ -348,8 +348,9 @@ public class InitBattleHandler  {
 						LeanTween.moveLocalZ(cP.gameObject, 0, 0.1f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 							((BattleScene.Instance.ArenaLayout.GetComponentInParent<ShakeThis>())).Shake(0.1f, 0.2f);
 							foreach(CardPrefab _cP in BattleScene.Instance.PlayerCards) {
-								// The triggering card was already switched above; the others
-								// switch only after their hazard effect, 0.25 s later.
+								// The triggering card was already switched above; the other
+								// random-ability cards switch here, the rest only after their
+								// hazard effect, 0.25 s later.
 								if(_cP.CardInBattle.Ability.AbilityData.SpecialAction!=SPECIAL_ACTION.RANDOM_ABILITIES) {
 									LeanTween.moveLocalZ(_cP.gameObject, -10, 0.2f).setEase(LeanTweenType.easeInOutSine).setOnComplete(()=> {
 										_cP.PlayHazardEffect();
@@ -358,6 +359,8 @@ public class InitBattleHandler  {
 											LeanTween.moveLocalZ(_cP.gameObject, 0, 0.2f).setEase(LeanTweenType.easeInOutSine);
 										});
 									});
+								} else {
+									_cP.ForceFightAbility();
 								}
 							}
 						});
@@ -383,6 +386,8 @@ public class InitBattleHandler  {
 											LeanTween.moveLocalZ(_cP.gameObject, 0, 0.2f).setEase(LeanTweenType.easeInOutSine);
 										});
 									});
+								} else {
+									_cP.ForceFightAbility();
 								}
 							}
 						});

@@ -118,5 +118,49 @@ namespace Game.Tests
                 foreach (var o in made) Object.DestroyImmediate(o);   // the scene's camera and keys are the program's again
             }
         }
+
+        // Two cards with the random ability on each side, shown with their base ability as the deal leaves them: once the
+        // init sequence's random-ability step has played, all four show their fight ability, not only each side's first.
+        [Fact]
+        public void EveryRandomAbilityCardShowsItsFightAbilityAfterTheInit()
+        {
+            var random = new Dictionary<string, object> { { "description", "Shuffled" }, { "abilityData", new Dictionary<string, object> { { "specialAction", "random_abilities" } } } };
+            Dictionary<string, object> Side(long id) => new Dictionary<string, object> { { "id", id }, { "characters", new List<object> {
+                new Dictionary<string, object> { { "inBattleID", id * 10 + 1 }, { "ability", random } },
+                new Dictionary<string, object> { { "inBattleID", id * 10 + 2 }, { "ability", random } } } } };
+            Manager().CurrentBattle = new Battle(new Data(new Dictionary<string, object> { { "id", 78L }, { "status", "new_round" }, { "player", Side(1) }, { "opponent", Side(2) } }));
+            var go = new GameObject("BattleScene");
+            go.SetActive(false);
+            var scene = BattleScene.Instance = go.AddComponent<BattleScene>();
+            var arena = new GameObject("Arena");
+            arena.AddComponent<ShakeThis>();
+            var made = new List<GameObject> { go, arena };
+            try
+            {
+                CardPrefab[] Cards(PlayerInBattle side) => side.CharacterList.Select(c =>
+                {
+                    var card = new GameObject("Card").AddComponent<CardPrefab>();
+                    Set(card, "card", c);
+                    var text = new GameObject("Ability").AddComponent<TMPro.TextMeshPro>();
+                    text.text = "Base";
+                    Set(card, "abilityText", text);
+                    made.AddRange(new[] { card.gameObject, text.gameObject });
+                    return card;
+                }).ToArray();
+                var cards = Cards(BattleMng.Instance.CurrentBattle.Player).Concat(Cards(BattleMng.Instance.CurrentBattle.Opponent)).ToArray();
+                Set(scene, "playerCards", cards.Take(2).ToArray());
+                Set(scene, "opponentCards", cards.Skip(2).ToArray());
+                Set(scene, "arenaLayout", arena.transform);
+
+                typeof(InitBattleHandler).GetMethod("CheckOnInitAbilities", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                TestServer.Pump(() => cards.All(c => c.AbilityText.text == "Shuffled"), 2);   // the stamp's tweens, then the shake
+                Assert.Equal(new[] { "Shuffled", "Shuffled", "Shuffled", "Shuffled" }, cards.Select(c => c.AbilityText.text));
+            }
+            finally
+            {
+                BattleScene.Instance = null;
+                foreach (var o in made) Object.DestroyImmediate(o);
+            }
+        }
     }
 }
