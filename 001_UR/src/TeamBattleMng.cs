@@ -183,8 +183,7 @@ public class TeamBattleMng : MonoBehaviour
 								BattleMng.Presentation.StartRefreshTeamBattleForfeitButton();
 							}
 
-							// The forfeit panel opened here is closed again a few lines below in
-							// the same pass, so it ends up closed on every step 5 refresh.
+							// The forfeit panel is open while a teammate's forfeit vote is pending.
 							if (Instance.currentTeam.TeamBattle.ShouldShowForfeitPopup())
 							{
 								this.ShouldOpenTeamBattleForfeitView();
@@ -198,7 +197,6 @@ public class TeamBattleMng : MonoBehaviour
 							this.ShouldCloseTeamBattlePicksAndBansView();
 							this.ShouldCloseTeamBattleDeckBuilderView();
 							this.ShouldCloseTeamBattleResultView();
-							this.ShouldCloseTeamBattleForfeitView();
 
 							// The status fetch runs only once per newly seen team, since the flag
 							// is cleared right after.

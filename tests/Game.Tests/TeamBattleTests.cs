@@ -1,9 +1,17 @@
+extern alias PlayerStub;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Hosting;
 using UR.Game.Screens.TeamBattleScreen;
 using UR.Game.Screens.TeamEmotes;
 using Xunit;
+using Driver = PlayerStub::Player.Program;
 
 namespace Game.Tests
 {
@@ -212,6 +220,54 @@ namespace Game.Tests
             var actions = new Actions();
             Assert.False(new TeamBattlePresenter(new BattleData(), actions).CanShowResult());
             Assert.Equal("status", actions.Calls.Single());
+        }
+    }
+
+    /// <summary>Job 11 from the program's start (signed in as the start tests are): the manager's status poll.</summary>
+    [Collection("Program")]   // its tests of the running program: see StartTests
+    public class TeamBattleProgramTests
+    {
+        // A poll at the battles step (5) while Juno Park, the teammate, asks to forfeit (1 of 2): the forfeit view is
+        // open when the poll is done. A server of its own answers the sample's step-5 reply with his vote, then no team
+        // (to the status fetch that follows a new team), which closes every team view again; the team views are a
+        // recording seam meanwhile, so the program's own are left as they were.
+        [Fact]
+        public void AStepFivePollWithATeammatesForfeitVoteLeavesTheForfeitViewOpen()
+        {
+            StartTests.SignIn();
+            Driver.Run("wait 2s");   // Home's own first polls are answered
+            var sample = JsonNode.Parse(File.ReadAllText(Path.Combine(TestServer.DataDir, "teams.get.json")))["replies"].AsArray();
+            var vote = sample.First(r => (int?)r["team"]?["teamBattle"]?["step"] == 5).DeepClone();
+            vote["team"]["teamBattle"]["teams"][0]["players"][1]["forfeit"] = true;
+            var data = Directory.CreateTempSubdirectory("team-forfeit-").FullName;
+            File.WriteAllText(Path.Combine(data, "teams.get.json"), new JsonArray(vote, new JsonObject()).ToJsonString());
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var app = GameServer.Program.Build(url, data);
+            app.Start();
+            var baseUrl = typeof(ServerConfig).GetField("baseUrl", BindingFlags.Static | BindingFlags.NonPublic);
+            var server = baseUrl.GetValue(null);
+            var screens = Services.Get<IMatchScreens>();
+            var open = new HashSet<TeamPanel>();
+            Services.Register(Seam<IMatchScreens>.Make().On("IsTeamPanelOpen", a => open.Contains((TeamPanel)a[0]))
+                .On("ShowTeamPanel", a => open.Add((TeamPanel)a[0])).On("HideTeamPanel", a => open.Remove((TeamPanel)a[0])).It);
+            baseUrl.SetValue(null, url);
+            try
+            {
+                bool? forfeit = null;
+                TeamBattleMng.Instance.GetTeamBattleStatus(() => forfeit = open.Contains(TeamPanel.Forfeit));
+                Assert.True(TestServer.Pump(() => forfeit != null));
+                Assert.True(forfeit);
+            }
+            finally
+            {
+                TestServer.Pump(() => TeamBattleMng.Instance.CurrentTeam == null && open.Count == 0);
+                Driver.Run("wait 1s");   // the status fetch's last calls
+                baseUrl.SetValue(null, server);
+                Services.Register(screens);
+            }
         }
     }
 
