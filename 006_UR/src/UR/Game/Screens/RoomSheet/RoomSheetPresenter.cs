@@ -267,7 +267,7 @@ namespace UR.Game.Screens.RoomSheet
         /// NPCs can be challenged only outside a room or in the tutorial room.
         /// </summary>
         public bool CanChallenge(Player p) =>
-            (Room == null || AllowsChallenge) && (!p.IsNPC || Room == null || Rule == ModesConfig.TUTORIAL);
+            Room == null || AllowsChallenge && (!p.IsNPC || Rule == ModesConfig.TUTORIAL);
 
         // NPCs drop out; when challenging, the viewer's own row too
         public List<Player> SitePlayers(List<Player> players, bool challenge)
