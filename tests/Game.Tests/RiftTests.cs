@@ -184,16 +184,11 @@ namespace Game.Tests
         [Fact]
         public void WithNoPointLeftASkillWhoseParentIsUnlockedShowsItsUnlockDisabled()
         {
-            StartTests.SignIn();
-            bool loaded = false;
-            RiftMng.Instance.GetRiftPlayer(() => loaded = true);
-            Assert.True(TestServer.Pump(() => loaded));
+            var host = SkillsHostOfALoadedRiftPlayer();
             var rp = RiftMng.Instance.RiftPlayer;
             rp.SetData(PlayTests.D(("availableSkillPoints", 0L)));
             var first = RiftMng.Instance.FirstSkill;
             int branch = first.Skills.FindIndex(s => !rp.UnlockedSkillsIDs.Contains(s.ID));
-            var host = new VisualElement();
-            Driver.Find("LayerServiceHost-container").Add(host);
             try
             {
                 RiftSkillsModal.ShowInline(RiftSkillTree.Build(first), host);
@@ -210,13 +205,8 @@ namespace Game.Tests
         [Fact]
         public void AnotherTreeOpenedInTheModalLeavesTheInlineHostEmpty()
         {
-            StartTests.SignIn();
-            bool loaded = false;
-            RiftMng.Instance.GetRiftPlayer(() => loaded = true);
-            Assert.True(TestServer.Pump(() => loaded));
+            var host = SkillsHostOfALoadedRiftPlayer();
             var first = RiftMng.Instance.FirstSkill;
-            var host = new VisualElement();
-            Driver.Find("LayerServiceHost-container").Add(host);
             try
             {
                 RiftSkillsModal.ShowInline(RiftSkillTree.Build(first), host);
@@ -225,6 +215,19 @@ namespace Game.Tests
                 Assert.Equal(0, host.childCount);
             }
             finally { NewUI.SiteModal.Hide(); host.RemoveFromHierarchy(); }
+        }
+
+        // The program signed in with its rift player loaded, and an empty host on the layer service's panel for an
+        // inline skills tree.
+        static VisualElement SkillsHostOfALoadedRiftPlayer()
+        {
+            StartTests.SignIn();
+            bool loaded = false;
+            RiftMng.Instance.GetRiftPlayer(() => loaded = true);
+            Assert.True(TestServer.Pump(() => loaded));
+            var host = new VisualElement();
+            Driver.Find("LayerServiceHost-container").Add(host);
+            return host;
         }
 
         static void Set(object o, string field, object value) => o.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(o, value);

@@ -81,13 +81,20 @@ namespace Game.Tests
             Assert.Equal(board, string.Join("|", pillz, mine, theirs, carlo, scubb));
         }
 
-        [Fact]
-        public void HomesWelcomeLinesWaitForTheSceneTransitionThatHoldsTheScreenHost()
+        // The scene hooks run and a screen host document for the tutorial overlay to build in.
+        static UnityEngine.UIElements.UIDocument ScreenHost()
         {
             TestServer.RunHooksBeforeScene();
             var host = new GameObject("ScreenHost").AddComponent<UnityEngine.UIElements.UIDocument>();
             host.panelSettings = ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
             host.rootVisualElement.styleSheets.Add(ScriptableObject.CreateInstance<UnityEngine.UIElements.StyleSheet>());
+            return host;
+        }
+
+        [Fact]
+        public void HomesWelcomeLinesWaitForTheSceneTransitionThatHoldsTheScreenHost()
+        {
+            var host = ScreenHost();
             var onboarding = new GameObject("OnboardingMng").AddComponent<OnboardingMng>();
             onboarding.Init(new Data(new Dictionary<string, object> { { "isFightDone", false } }));
             // kept across scene loads: another test's game may still be navigating
@@ -119,10 +126,7 @@ namespace Game.Tests
         [Fact]
         public void TheOverlayHidesWhenItsLastLineIsDone()
         {
-            TestServer.RunHooksBeforeScene();
-            var host = new GameObject("ScreenHost").AddComponent<UnityEngine.UIElements.UIDocument>();
-            host.panelSettings = ScriptableObject.CreateInstance<UnityEngine.UIElements.PanelSettings>();
-            host.rootVisualElement.styleSheets.Add(ScriptableObject.CreateInstance<UnityEngine.UIElements.StyleSheet>());
+            var host = ScreenHost();
             try
             {
                 TutorialView.Instance.StartTutorial(new List<TutorialLine> { Line(0, W.NEXT) });
